@@ -1,0 +1,123 @@
+using AlreDor.Model;
+using CMUtils;
+using System.Collections.Generic;
+
+namespace AlreDor.CMGraphics
+{
+    /// <summary>
+    /// Queues surface point sets per structure and rebuilds a structure's buffers only when its
+    /// queued point count differs from the one last loaded.
+    /// </summary>
+    public class CMGraphicsSurfaceManager
+    {
+        Dictionary<CMStructure, CMGraphicsSurfaceCard> SurfacesToDraw = new Dictionary<CMStructure, CMGraphicsSurfaceCard>();
+        Dictionary<CMStructure, CMGraphicsSurfaceCard> CurrentSurfaces = new Dictionary<CMStructure, CMGraphicsSurfaceCard>();
+        Dictionary<CMStructure, CMGraphicsSurfaceBuffers> BuffersByStructure = new Dictionary<CMStructure, CMGraphicsSurfaceBuffers>();
+        List<CMGraphicsSurfaceBuffers> AllBuffers = new List<CMGraphicsSurfaceBuffers>();
+
+        #region Drawing List Management
+
+        public void DrawSurfacePointsForStructure(List<CMColorPoint> points, CMStructure structure)
+        {
+            CMGraphicsSurfaceCard scard;
+            if (!SurfacesToDraw.TryGetValue(structure, out scard))
+            {
+                scard = new CMGraphicsSurfaceCard();
+                SurfacesToDraw[structure] = scard;
+            }
+
+            // Only the point count is compared later, so new points with the same count as the
+            // loaded surface cause no rebuild.
+            scard.NumberOfPoints = points.Count;
+            scard.Points = points;
+        }
+
+        public void ClearDrawLists()
+        {
+            SurfacesToDraw.Clear();
+        }
+
+        public void ClearSurfacesForStructure(CMStructure structure)
+        {
+            // Drops the structure from all four collections so a later queue for it is treated as
+            // new and rebuilt.
+            SurfacesToDraw.Remove(structure);
+            CurrentSurfaces.Remove(structure);
+            CMGraphicsSurfaceBuffers buffers;
+            if (BuffersByStructure.TryGetValue(structure, out buffers))
+            {
+                AllBuffers.Remove(buffers);
+                BuffersByStructure.Remove(structure);
+            }
+        }
+
+        #endregion
+        #region Surface list processing
+
+        public void ProcessSurfaceLists()
+        {
+            // Stays true only when every queued structure already has a loaded surface with the
+            // same point count; an empty queue also returns early.
+            bool IsCurrent = true;
+            List<CMStructure> toRemove = new List<CMStructure>();
+            foreach (CMStructure s in SurfacesToDraw.Keys)
+            {
+                CMGraphicsSurfaceCard draw = SurfacesToDraw[s];
+                CMGraphicsSurfaceCard present;
+                if (!CurrentSurfaces.TryGetValue(s, out present))
+                {
+                    IsCurrent = false;
+                    continue;
+                }
+
+                if (present.NumberOfPoints != draw.NumberOfPoints)
+                {
+                    IsCurrent = false;
+                    continue;
+                }
+
+                // Unchanged entries are collected and removed after the loop because a dictionary
+                // cannot be modified while its keys are enumerated.
+                toRemove.Add(s);
+            }
+
+            foreach (CMStructure s in toRemove)
+            {
+                SurfacesToDraw.Remove(s);
+            }
+
+            if (IsCurrent == true)
+            {
+                return;
+            }
+
+            // Reached when at least one entry changed or is new, and only those entries remain
+            // queued.
+            foreach (CMStructure s in SurfacesToDraw.Keys)
+            {
+                CMGraphicsSurfaceCard draw = SurfacesToDraw[s];
+
+                CMGraphicsSurfaceBuffers surfacebuffers;
+                if (BuffersByStructure.TryGetValue(s, out surfacebuffers))
+                {
+                    // Removes the old buffers so AllBuffers holds at most one set per structure.
+                    AllBuffers.Remove(surfacebuffers);
+                }
+
+                CMGraphicsSurfaceBuffers buffers = new CMGraphicsSurfaceBuffers();
+                buffers.Structure = s;
+                SurfaceReconstruction.CMGraphicsSurface surface = s.GLSurface;
+
+                CMMatrix ViC = CMMatrixMath.Invert(s.OriMat);
+                CMMatrix v = CMMatrixMath.Invert(s.StandardRotationMatrix());
+
+                surface.LoadSurface(buffers,ViC,v);
+                CurrentSurfaces[s] = draw;
+                AllBuffers.Add(buffers);
+                BuffersByStructure[s] = buffers;
+            }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,134 @@
+using AlreDor.Services;
+using CMUtils;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace AlreDor.Model
+{
+    public partial class CMCrystal : CMStructure, CMIRedBlueStereo
+    {
+        private sealed partial class ct
+        {
+            internal void aon(int iVoxel, ParallelLoopState loopState)
+            {
+                bool isCancelled = progressManager != null && progressManager.IsCancel();
+                if (!isCancelled)
+                {
+                    // The voxel index is mapped to a point in the unit cube, then scaled by
+                    // deltaRange and shifted by rangeMin into the sampled range.
+                    CMVector point = CMVolumetricDataset.PointForVoxelNumber((long)iVoxel, numVoxels, new CMVector(), new CMVector(1d, 1d, 1d));
+                    for (int axis = 0; axis < 3; axis++)
+                    {
+                        point[axis] = point[axis] * deltaRange[axis];
+                        point[axis] = point[axis] + rangeMin[axis];
+                    }
+
+                    // Distances are measured in orthogonal space, so the point is transformed with
+                    // oriMat before comparing it with atom centres.
+                    CMVector orthoPoint = CMMatrixMath.MultiplyVector(oriMat, point);
+                    // With no cell atoms the voxel keeps double.MaxValue.
+                    double minDistance = double.MaxValue;
+                    for (int iAtom = 0; iAtom < numCellAtoms; iAtom++)
+                    {
+                        double distance = CMVectorMath.VectorDistance(orthoPoint, atomCentres[iAtom].orthoCoordinates);
+                        // Subtracting the radius gives the distance to the atom surface, so the
+                        // value is negative inside an atom.
+                        distance -= atomCentres[iAtom].radius;
+                        if (distance < minDistance)
+                        {
+                            minDistance = distance;
+                        }
+                    }
+
+                    inputData[iVoxel] = minDistance;
+                    // Progress is reported only on every factorProgress-th voxel; factorProgress
+                    // must be non-zero.
+                    if (iVoxel % factorProgress == 0)
+                    {
+                        progressManager?.SetProgress(100);
+                    }
+                }
+                else
+                {
+                    // Reached only when progressManager is non-null, since isCancelled is false
+                    // otherwise.
+                    progressManager.Cancel();
+                    // Stop asks the parallel loop to start no further iterations; iterations
+                    // already running still finish.
+                    loopState.Stop();
+                }
+            }
+        }
+
+        private sealed class cw
+        {
+            public CMMatrix oriMatNew;
+            public double mergeDistance;
+        }
+
+        private sealed class cx
+        {
+            public Dictionary<string, List<CMSite>> dict;
+            public List<List<CMSite>> mArrayOfSiteArrays;
+            public cw aos;
+
+            internal void aot(int iElmt)
+            {
+                string element = dict.Keys.ElementAt(iElmt);
+                List<CMSite> sites = dict[element];
+                List<CMSite> mergedSites = mArrayOfSiteArrays[iElmt];
+                List<CMSite> remaining = sites.ToList();
+                // A do-while takes First on entry, so the element's site list must not be empty.
+                do
+                {
+                    // Greedy grouping: every remaining site closer than mergeDistance to this seed
+                    // joins its group, distances being measured from the seed only.
+                    CMSite site = remaining.First();
+                    remaining.Remove(site);
+                    List<CMSite> group = new List<CMSite>();
+                    group.Add(site);
+                    int index = 0;
+                    while (index < remaining.Count)
+                    {
+                        CMSite other = remaining[index];
+                        double distance = site.DistanceToSite(other, aos.oriMatNew);
+                        if (distance < aos.mergeDistance)
+                        {
+                            group.Add(other);
+                            // Removing shifts the next site into the current index, so index
+                            // advances only when nothing was removed.
+                            remaining.Remove(other);
+                        }
+                        else
+                        {
+                            index++;
+                        }
+                    }
+
+                    mergedSites.Add(CMSite.Create(group));
+                } while (remaining.Count > 0);
+            }
+        }
+
+        public struct CMAtomCentreDistance
+        {
+            public CMVector orthoCoordinates;
+            public double radius;
+        }
+
+        private struct CMShowMolecularCellSortRec
+        {
+            public int index;
+            public double distance;
+        }
+
+        private struct CMDistanceMap
+        {
+            public double distance;
+            public CMVector fracCoordinates;
+            public CMVector orthoCoordinates;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using AlreDor.Utils;
+using CMUtils;
+
+namespace AlreDor.Model
+{
+    public partial class CMCrystal : CMStructure, CMIRedBlueStereo
+    {
+
+    }
+}

@@ -1,0 +1,81 @@
+using System.Linq;
+using System.Windows;
+using AlreDor.Commands;
+using AlreDor.DragPanel;
+using AlreDor.Model;
+using AlreDor.Undo;
+using CMGraphics;
+using CMUtils;
+
+namespace AlreDor.ViewModel
+{
+	//------------------------------------------------------------
+	#region --- Class VMPackingExplorerGraphView ---
+
+	public class VMPackingExplorerGraphView : VMGraphView
+	{
+		public bool RotateMolecule { get; set; }
+		private VMPackingExplorer PackingExplorer;
+
+		//------------------------------------------------------------
+
+		public VMPackingExplorerGraphView(VMPackingExplorer moleculeToCrystal)
+		{
+			ToolStrip = new VMToolStrip();
+			RotateMolecule = false;
+			PackingExplorer = moleculeToCrystal;
+		}
+
+		//------------------------------------------------------------
+
+		public override void Rotate(double xAmount, double yAmount, double zAmount, bool redraw = true)
+		{
+			// ToList snapshots the visible structures before any rotation runs.
+			foreach (var structure in VMUtils.VisibleStructures(Structures).ToList())
+			{
+				// In molecule mode the explorer rotates the molecule once per visible structure,
+				// so two visible structures apply the same rotation twice.
+				if (RotateMolecule)
+				{
+					PackingExplorer.RotateMolecule(xAmount, yAmount, zAmount);
+				}
+				else
+				{
+					// Rotate A Single Lattice So Use Structure.Rotate
+					structure.Rotate((float)xAmount, (float)yAmount, (float)zAmount);
+					// Passing redraw false lets a caller batch several rotations before a single
+					// replot.
+					if (redraw)
+					{
+						ReplotAndUpdatePreview(doScale: false);
+					}
+				}
+			}
+		}
+
+		//------------------------------------------------------------
+
+		public override void MoveStructures(Vector deltaV)
+		{
+			// Y is negated because screen Y grows downward; a drag of (5, 3) moves the molecule by
+			// (5, -3).
+			PackingExplorer.MoveMolecule(deltaV.X, -deltaV.Y);
+		}
+
+		//------------------------------------------------------------
+
+		public void SelectAtomAtPoint(Point pt)
+		{
+			PackingExplorer.SelectAtomAtPoint(pt);
+		}
+
+		//------------------------------------------------------------
+
+		public void MeasureDistanceAtPoint(Point pt)
+		{
+			PackingExplorer.MeasureDistanceAtPoint(pt);
+		}
+	}
+	#endregion
+	//------------------------------------------------------------
+}

@@ -1,0 +1,22 @@
+using AlreDor.Model;
+
+namespace AlreDor.ViewModel
+{
+    public class VMVisualizeMolecularSurface : VMVisualizeFilledSpace
+    {
+        /// <summary>
+        /// Molecular-surface preset: a solvent-excluded surface of the selected atoms only, not
+        /// periodic.
+        /// </summary>
+        public VMVisualizeMolecularSurface() : base()
+        {
+            SelectedAtomsOnly = true;
+            TreatHiddenAtomsAsVoids = true;
+            MakePeriodic = false;
+            ProbeRadius = 1.41;
+            SurfaceType = CMSurfaceType.kSurfaceTypeSolventExcluded;
+            HasSelection = false;
+            ShowVoids = false;
+        }
+    }
+}
