@@ -89,13 +89,6 @@ namespace Microsoft.Xaml.Behaviors
         private EventInfo hookedEvent;
         private Delegate handler;
 
-        public EventTrigger() { }
-
-        public EventTrigger(string eventName)
-        {
-            this.eventName = eventName;
-        }
-
         public string EventName
         {
             get => eventName;
@@ -152,21 +145,12 @@ namespace Microsoft.Xaml.Behaviors
     /// <summary>Something done when a trigger fires.</summary>
     public abstract class TriggerAction : Animatable, IAttachedObject
     {
-        public static readonly DependencyProperty IsEnabledProperty =
-            DependencyProperty.Register("IsEnabled", typeof(bool), typeof(TriggerAction), new PropertyMetadata(true));
-
         private readonly Type associatedType;
         private DependencyObject associatedObject;
 
         internal TriggerAction(Type associatedType)
         {
             this.associatedType = associatedType;
-        }
-
-        public bool IsEnabled
-        {
-            get { return (bool)GetValue(IsEnabledProperty); }
-            set { SetValue(IsEnabledProperty, value); }
         }
 
         protected DependencyObject AssociatedObject
@@ -176,11 +160,7 @@ namespace Microsoft.Xaml.Behaviors
 
         DependencyObject IAttachedObject.AssociatedObject => AssociatedObject;
 
-        internal void CallInvoke(object parameter)
-        {
-            if (IsEnabled)
-                Invoke(parameter);
-        }
+        internal void CallInvoke(object parameter) => Invoke(parameter);
 
         protected abstract void Invoke(object parameter);
 
