@@ -329,7 +329,7 @@ namespace AlreDor.ViewModel
 
             // Authentication is tied to the product, the 64-bit Windows platform and the running
             // major version. A licence for another major version does not validate.
-            AuthenticateResult result = license.Authenticate(ProductCode.ZALSATOR,
+            AuthenticateResult result = license.Authenticate(ProductCode.ZalsaTor,
                                                              PlatformType.WIN64,
                                                              AppData.MajorVersion,
                                                              Preferences.BlackList);
