@@ -41,6 +41,19 @@ namespace CMUtils
         }
 
         /// <summary>
+        /// Returns true when the other occupant has the same symbol and, to within 0.001, the same
+        /// occupancy.
+        /// </summary>
+        /// <param name="other"></param>
+        /// <returns></returns>
+        public bool IsEqualToOccupant(CMSiteOccupant other)
+        {
+            if (other == null)
+                return false;
+            return Symbol == other.Symbol && Math.Abs(Occupancy - other.Occupancy) < 1E-3;
+        }
+
+        /// <summary>
         /// Returns a copy of this occupant.
         /// </summary>
         /// <returns></returns>

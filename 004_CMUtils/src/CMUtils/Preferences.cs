@@ -16,7 +16,7 @@ namespace CMUtils
     /// written with the DataContractSerializer, which, like binary serialization, runs no
     /// constructor when reading.
     /// </summary>
-    public class Preferences<T> : IDisposable where T : class, new()
+    public class Preferences<T> : IDisposable where T : class
     {
         /// <summary>
         /// What is kept besides the user preferences.
@@ -65,7 +65,7 @@ namespace CMUtils
         /// </summary>
         public Preferences()
         {
-            UserPreferences = new T();
+            UserPreferences = Factory();
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace CMUtils
         /// <param name="save"></param>
         public void Reset(bool save)
         {
-            UserPreferences = new T();
+            UserPreferences = Factory();
             if (save)
                 Save(true, false);
         }
@@ -141,7 +141,7 @@ namespace CMUtils
         /// </summary>
         public void ReloadUserPreferences()
         {
-            UserPreferences = Read<T>(Path.Combine(Folder, kUserPreferencesFile)) ?? new T();
+            UserPreferences = Read<T>(Path.Combine(Folder, kUserPreferencesFile)) ?? Factory();
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace CMUtils
         public void UpdateUserPreference(string[] names, object[] values)
         {
             string path = Path.Combine(Folder, kUserPreferencesFile);
-            T stored = Read<T>(path) ?? new T();
+            T stored = Read<T>(path) ?? Factory();
             for (int i = 0; i < names.Length; i++)
             {
                 StaticReflection.SetValue(UserPreferences, names[i], values[i]);
@@ -221,6 +221,15 @@ namespace CMUtils
                 if (Shared == this)
                     Shared = null;
             }
+        }
+
+        /// <summary>
+        /// Returns new user preferences with the factory values. T's constructor may be
+        /// protected, so that nothing but the preferences creates one.
+        /// </summary>
+        private static T Factory()
+        {
+            return (T)Activator.CreateInstance(typeof(T), true);
         }
 
         private static TData Read<TData>(string path) where TData : class
