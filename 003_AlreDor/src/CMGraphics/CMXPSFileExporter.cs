@@ -370,10 +370,10 @@ namespace AlreDor.CMGraphics
                 
                 switch (plotSpecs.BackGradient.Style)
                 {
-                    case CMGradientStyle.CMNoneStyle:
+                    case CMGradientStyle.kGradientStyleNone:
                         page.Background = new SolidColorBrush(Color.FromRgb((byte)(plotSpecs.BackColor.Red * 255), (byte)(plotSpecs.BackColor.Green * 255), (byte)(plotSpecs.BackColor.Blue * 255)));
                         break;
-                    case CMGradientStyle.CMOvalStyle:
+                    case CMGradientStyle.kGradientStyleRadial:
                         var rg = new RadialGradientBrush(startColorMedia, stopColorMedia);
                         // Since radial gradients can't be scaled based off the angle, we have to scale RadiusX or RadiusY based on the page's aspect ratio
                         if (PageSize.Width > PageSize.Height)
@@ -388,7 +388,7 @@ namespace AlreDor.CMGraphics
                         }
                         page.Background = rg;
                         break;
-                    case CMGradientStyle.CMLinearStyle:
+                    case CMGradientStyle.kGradientStyleLinear:
                         Point edge;
                         if (maxAngle < grad.Angle)
                         {
@@ -403,7 +403,7 @@ namespace AlreDor.CMGraphics
                         edge = new Point((centerLoc.X + (edge.X - centerLoc.X) * grad.Scale) / PageSize.Width, (centerLoc.Y - (edge.Y - centerLoc.Y) * grad.Scale) / PageSize.Height);
                         page.Background = new LinearGradientBrush(startColorMedia, stopColorMedia, edge, edge2);
                         break;
-                    case CMGradientStyle.CMDiamondStyle:
+                    case CMGradientStyle.kGradientStyleBand:
                         var gradStops = new GradientStop[3];
                         Point movePoint;
                         Point centerPoint;
@@ -423,7 +423,7 @@ namespace AlreDor.CMGraphics
                         lg.EndPoint = backMovePoint;
                         page.Background = lg;
                         break;
-                    case CMGradientStyle.CMQuadritStyle:
+                    case CMGradientStyle.kGradientStyleSquare:
                         double height = PageSize.Height / 2;
                         double width = PageSize.Width / 2;
                         // The half-diagonal is √(408² + 528²) ≈ 667. Points at this distance from
