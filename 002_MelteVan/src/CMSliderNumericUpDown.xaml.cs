@@ -1,4 +1,3 @@
-using CMUtils.Extensions;
 using System.Windows;
 using System.Windows.Controls;
 using Xceed.Wpf.Toolkit;

@@ -5,7 +5,6 @@ using System.Linq;
 using AlreDor.Model;
 using AlreDor.Utils;
 using CMUtils;
-using CMUtils.Extensions;
 
 namespace AlreDor.Files
 {

@@ -7,7 +7,6 @@ using System.Windows.Media.Media3D;
 using System.Windows;
 
 using CMUtils;
-using CMUtils.FileUtils;
 using AlreDor.Model;
 using AlreDor.Data;
 using AlreDor.Utils;

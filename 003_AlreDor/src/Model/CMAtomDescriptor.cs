@@ -8,7 +8,6 @@ using Prism.Mvvm;
 using Prism.Commands;
 
 using CMUtils;
-using CMUtils.StereoColor;
 
 namespace AlreDor.Model
 {

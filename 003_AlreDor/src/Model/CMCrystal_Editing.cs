@@ -11,8 +11,6 @@ using AlreDor.Utils;
 using AlreDor.Views;
 using AlreDor.Views.Command_Sheets;
 using CMUtils;
-using CMUtils.Base;
-using CMUtils.CrossPlatform;
 
 namespace AlreDor.Model
 {

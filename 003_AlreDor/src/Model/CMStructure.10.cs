@@ -1,9 +1,7 @@
 using CMCoreTypes;
 using AlreDor.Exceptions;
 using AlreDor.Utils;
-using CMParsingUtils;
 using CMUtils;
-using CMUtils.Interfaces;
 using log4net;
 using System;
 using System.Collections.Generic;

@@ -13,7 +13,6 @@ using AlreDor.Import;
 using AlreDor.Import.GaussianCube;
 using AlreDor.Work;
 using CMUtils;
-using CMUtils.CMVolData;
 using CMUtils.Geometry;
 using VelriRia;
 using VelriRia.DragDrop;

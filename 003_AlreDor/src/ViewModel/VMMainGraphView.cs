@@ -14,7 +14,6 @@ using AlreDor.Model;
 using AlreDor.Model.SpaceGroup;
 using AlreDor.Utils;
 using CMUtils;
-using CMUtils.Model;
 using Leap;
 using Prism.Commands;
 using Prism.Events;

@@ -4,7 +4,6 @@ using AlreDor.Services;
 using AlreDor.ViewModel.Services;
 using CMDragDrop.Wpf;
 using CMUtils;
-using CMUtils.ZalsaTor;
 using Microsoft.Win32;
 using Prism.Commands;
 using Prism.Common;

@@ -1,6 +1,5 @@
 using AlreDor.ViewModel;
 using AlreDor.UIModel;
-using CMUtils.NullSafe;
 using CMUtils;
 using System.Diagnostics;
 using System.Windows;
