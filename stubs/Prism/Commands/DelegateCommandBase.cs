@@ -17,11 +17,13 @@ namespace Prism.Commands
     public abstract class DelegateCommandBase : ICommand
     {
         private readonly SynchronizationContext synchronizationContext;
+        private readonly Thread thread;
         private readonly List<PropertyObserver> observers = new List<PropertyObserver>();
 
         protected DelegateCommandBase()
         {
             synchronizationContext = SynchronizationContext.Current;
+            thread = Thread.CurrentThread;
         }
 
         public event EventHandler CanExecuteChanged;
@@ -36,7 +38,7 @@ namespace Prism.Commands
             var handler = CanExecuteChanged;
             if (handler == null)
                 return;
-            if (synchronizationContext != null && synchronizationContext != SynchronizationContext.Current)
+            if (synchronizationContext != null && thread != Thread.CurrentThread)
                 synchronizationContext.Post(_ => handler(this, EventArgs.Empty), null);
             else
                 handler(this, EventArgs.Empty);

@@ -61,7 +61,7 @@ namespace Prism.Events
                 var action = target.Key;
                 switch (target.Value)
                 {
-                    case ThreadOption.UIThread when SynchronizationContext != null && SynchronizationContext != SynchronizationContext.Current:
+                    case ThreadOption.UIThread when SynchronizationContext != null:
                         SynchronizationContext.Post(_ => action(payload), null);
                         break;
                     case ThreadOption.BackgroundThread:
