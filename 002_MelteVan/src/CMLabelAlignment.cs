@@ -1,4 +1,3 @@
-using CMDragDrop;
 using Prism.Events;
 using System.Runtime.CompilerServices;
 using System.Windows;

@@ -10,7 +10,6 @@ using CMUtils;
 using GlmNet;
 using AlreDor;
 using static AlreDor.Utils.CMExceptionHandling;
-using Prism.Modularity;
 
 namespace AlreDor.CMGraphics {
 	// Structure to hold the polyhedral data for a given style

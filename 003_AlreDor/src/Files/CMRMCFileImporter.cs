@@ -13,7 +13,6 @@ namespace AlreDor.Files
 {
 	using AlreDor.Model;	// makes this easier to read...
 
-	using CMDragDrop;
 
 	using CMUtils;
 

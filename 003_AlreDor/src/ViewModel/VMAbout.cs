@@ -7,7 +7,6 @@ using AlreDor.Utils;
 using AlreDor.Services;
 
 using CMUtils;
-using CMDragDrop;
 
 using Microsoft.Win32;
 

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using CMUtils;
 using AlreDor.Model;
-using WPFCustomMessageBox;
 
 namespace AlreDor.ViewModel
 {

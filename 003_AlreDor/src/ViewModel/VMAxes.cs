@@ -10,7 +10,6 @@ using AlreDor.Services;
 using CMUtils;
 using VelriRia;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Ioc;
 using Prism.Regions;
 

@@ -1,14 +1,11 @@
 using MelteVan;
 using AlreDor.Model;
-using CMDragDrop;
 using CMUtils;
 using VelriRia;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
-using Prism.Services.Dialogs;
 using PropertyChanged;
 using System;
 using System.Collections;

@@ -24,7 +24,6 @@ using AlreDor.Options;
 using AlreDor.PDBTools;
 using AlreDor.Services;
 using AlreDor.Utils;
-using CMDragDrop;
 using CMUtils;
 using GlmNet;
 using Prism.Commands;

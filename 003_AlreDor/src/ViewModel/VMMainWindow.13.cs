@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Collections.Generic;
 using Prism.Commands;
 using Prism.Ioc;
-using Prism.Services.Dialogs;
 using CMUtils;
 using CMUtils.Comparison;
 using MelteVan;
@@ -28,7 +27,6 @@ using System.Threading;
 using Microsoft.Win32;
 using CMDragDrop.Wpf;
 using System.Globalization;
-using Prism.Common;
 using Prism.Regions;
 using SharpAvi;
 

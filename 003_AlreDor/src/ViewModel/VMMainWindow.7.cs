@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using AlreDor.Model;
 using Prism;
 using Prism.Commands;
-using Prism.Logging;
 using Prism.Regions;
 using Prism.Events;
 using CMUtils;
@@ -18,7 +17,6 @@ using AlreDor.Model.IO;
 using AlreDor.Services;
 using CMDragDrop.Wpf;
 using Microsoft.Win32;
-using WPFCustomMessageBox;
 
 namespace AlreDor.ViewModel
 {

@@ -11,7 +11,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
-using Prism.Services.Dialogs;
 using MelteVan;
 using AlreDor.Model;
 using AlreDor.Utils;

@@ -3,7 +3,6 @@ using AlreDor.Model;
 using CMUtils;
 using Prism.Commands;
 using Prism.Mvvm;
-using Prism.Services.Dialogs;
 
 namespace AlreDor.ViewModel
 {

@@ -1,11 +1,9 @@
 using System.Globalization;
 using System.ComponentModel;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Ioc;
-using Prism.Modularity;
 using Prism.Events;
 
 using MelteVan;

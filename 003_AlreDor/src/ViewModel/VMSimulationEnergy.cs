@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using Prism.Services.Dialogs;
 
 namespace AlreDor.ViewModel
 {

@@ -35,7 +35,6 @@ using Prism.Regions;
 
 using MelteVan;
 using AlreDor.Services;
-using Prism.Common;
 using System.Windows.Threading;
 
 namespace AlreDor.ViewModel
