@@ -1,0 +1,45 @@
+using System;
+using CMUtils;
+using Xunit;
+
+namespace Tests
+{
+    public class CMUtilsMathTests
+    {
+        static void AssertMatrix(CMMatrix expected, CMMatrix actual)
+        {
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                    Assert.Equal(expected[i, j], actual[i, j], 9);
+        }
+
+        [Fact]
+        public void InverseOfACellMatrixTimesTheMatrixIsIdentityAndASingularMatrixIsRefused()
+        {
+            CMMatrix cell = CMMatrixMath.TransformDirectToOrtho(5.1, 6.2, 7.3, 81, 95, 103);
+            Assert.True(CMMatrixMath.Invert(cell, out CMMatrix inverse));
+            AssertMatrix(CMMatrixMath.Identity(), CMMatrixMath.MultiplyMatrix(cell, inverse));
+
+            var singular = new CMMatrix(1, 2, 3, 2, 4, 6, 0, 1, 1);
+            Assert.False(CMMatrixMath.Invert(singular, out CMMatrix none));
+            Assert.True(CMMatrixMath.IsEmpty(none));
+        }
+
+        [Fact]
+        public void OrientationMatrixLooksAlongTheViewWithTheVerticalUp()
+        {
+            CMMatrix cell = CMMatrixMath.TransformDirectToOrtho(4, 5, 6, 90, 100, 90);
+            CMMatrix metric = CMMatrixMath.MultiplyMatrix(CMMatrixMath.Transpose(cell), cell);
+            CMVector view = new CMVector(1, 0, 0), vertical = new CMVector(0, 1, 0);
+
+            CMMatrix ori = CMMatrixMath.OrientationMatrixWithVertical(metric, view, vertical);
+
+            CMVector screenView = CMVectorMath.Normalize(CMMatrixMath.MultiplyVector(ori, view));
+            CMVector screenUp = CMVectorMath.Normalize(CMMatrixMath.MultiplyVector(ori, vertical));
+            Assert.True(CMVectorMath.AreWithinTolerance(new CMVector(0, 0, -1), screenView, 1e-9));
+            Assert.True(CMVectorMath.AreWithinTolerance(new CMVector(0, 1, 0), screenUp, 1e-9));
+            // A rotation keeps lengths: the lattice vector a is still 4 long on screen.
+            Assert.Equal(4.0, CMMatrixMath.MultiplyVector(ori, view).Magnitude(), 9);
+        }
+    }
+}
