@@ -5,6 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Data;
+using CMDragDrop.Wpf.Utilities;
 
 namespace VelriRia {
     /// <summary>

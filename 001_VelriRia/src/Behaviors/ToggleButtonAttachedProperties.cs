@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Microsoft.Xaml.Behaviors;
+using CMDragDrop.Wpf.Utilities;
 
 namespace VelriRia.Behaviors
 {
