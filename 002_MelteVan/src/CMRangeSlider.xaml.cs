@@ -611,6 +611,25 @@ namespace MelteVan
 
 		#region Helpers
 		/// <summary>
+		/// The colour of the track range image under a thumb value, read from the image's middle
+		/// row. A rescaled image spans the range between the thumbs, otherwise the whole track.
+		/// Null when there is no image or the value lies off either end of it.
+		/// </summary>
+		private CMColor ColorForThumbAt(double x)
+		{
+			if (TrackRangeImage == null) return null;
+
+			double fraction = RescaleTrackImage ? (x - MinThumbValue) / (MaxThumbValue - MinThumbValue) : (x - Min) / (Max - Min);
+			if (double.IsNaN(fraction) || fraction < 0.0 || fraction > 1.0) return null;
+
+			FormatConvertedBitmap image = new FormatConvertedBitmap(TrackRangeImage, PixelFormats.Bgra32, null, 0);
+			int column = (int)Math.Round(fraction * (image.PixelWidth - 1));
+			byte[] pixel = new byte[4];
+			image.CopyPixels(new Int32Rect(column, image.PixelHeight / 2, 1, 1), pixel, 4, 0);
+			return new CMColor(pixel[2], pixel[1], pixel[0], pixel[3]);
+		}
+
+		/// <summary>
 		/// Calculate the distance between the min and max thumb positions
 		/// </summary>
 		/// <returns></returns>

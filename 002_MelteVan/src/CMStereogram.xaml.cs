@@ -422,6 +422,19 @@ namespace MelteVan
 				this.RedrawWithEvent(e);
 		}
 		
+		/// <summary>
+		/// The square the circle is drawn in: kDefaultSize across from the top-left corner, whatever
+		/// the control's size. Inset moves it in by kBorderPixels on each side, for the bearing arc
+		/// drawn inside the rim.
+		/// </summary>
+		private Rect CircleRect(bool inset)
+		{
+			Rect rect = new Rect(0, 0, kDefaultSize, kDefaultSize);
+			if (inset)
+				rect.Inflate(-kBorderPixels, -kBorderPixels);
+			return rect;
+		}
+		
 		private double Radius()
 		{
 			Rect rect = this.CircleRect(false);

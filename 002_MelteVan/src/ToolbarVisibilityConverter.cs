@@ -39,15 +39,15 @@ namespace MelteVan
 			ToolbarVisibility ? val = value as ToolbarVisibility ? ; 
 			if( val.HasValue )
 			{
-				// For the text class, TextOnly or Default is a visible
+				// For the text class, TextOnly or IconText is a visible
 				if( param == "Text" )
 				{
-					return ( val.Value == ToolbarVisibility.Default || val.Value == ToolbarVisibility.TextOnly ) ? Visibility.Visible : Visibility.Collapsed ;
+					return ( val.Value == ToolbarVisibility.IconText || val.Value == ToolbarVisibility.TextOnly ) ? Visibility.Visible : Visibility.Collapsed ;
 				}
-				// For the icon class, IconOnly or Default is a visible
+				// For the icon class, IconOnly or IconText is a visible
 				if( param == "Icon" )
 				{ 
-					return ( val.Value == ToolbarVisibility.Default || val.Value == ToolbarVisibility.IconOnly ) ? Visibility.Visible : Visibility.Collapsed ;
+					return ( val.Value == ToolbarVisibility.IconText || val.Value == ToolbarVisibility.IconOnly ) ? Visibility.Visible : Visibility.Collapsed ;
 				}
 				if( param == "Toolbar" )
 				{
