@@ -262,6 +262,23 @@ namespace MelteVan
         }
 
         /// <summary>
+        /// Takes remaining from the other occupants (gives it to them when negative) in proportion
+        /// to what each holds, so together they hold what the changed occupant left. Occupants that
+        /// hold nothing share it equally, and none drops below 0.
+        /// </summary>
+        private void DistributeOccupancy(double remaining, IEnumerable<T> otherOccupants)
+        {
+            List<T> others = otherOccupants.ToList();
+            if (others.Count == 0) return;
+            double sum = others.Sum(o => o.Occupancy);
+            double target = Math.Max(0.0, sum - remaining);
+            foreach (T o in others)
+            {
+                o.Occupancy = sum > 0 ? o.Occupancy * target / sum : target / others.Count;
+            }
+        }
+
+        /// <summary>
         /// Resets the percentages so that everyone has teh same percent
         /// </summary>
         private void EqualizeOccupancies()
