@@ -14,5 +14,18 @@ namespace CMDragDrop.Wpf.Utilities
                 parent = VisualTreeHelper.GetParent(parent);
             return parent as T;
         }
+
+        /// <summary>The first descendant of type T in the visual tree, depth first, or null.</summary>
+        public static T GetVisualDescendent<T>(this DependencyObject d) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)
+            {
+                var child = VisualTreeHelper.GetChild(d, i);
+                var found = child as T ?? child.GetVisualDescendent<T>();
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
     }
 }
