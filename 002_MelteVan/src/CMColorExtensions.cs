@@ -1,6 +1,7 @@
 using System.Windows.Media;
+using CMUtils;
 
-namespace CMUtils
+namespace MelteVan
 {
     /// <summary>
     /// CMColor in WPF terms. A CMColor holds scRGB values from 0 to 1, as the plot controls read
