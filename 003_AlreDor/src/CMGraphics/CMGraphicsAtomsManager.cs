@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows;
 
-using CMUtils.GL;
 
 using CMUtils;
-using CMUtils.GL.OpenGL12;
 
 using AlreDor.Model;
 using System.Windows.Media.Media3D;
