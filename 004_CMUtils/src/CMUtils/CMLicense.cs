@@ -98,7 +98,7 @@ namespace CMUtils
         /// <param name="majorVersion"></param>
         /// <param name="blackList"></param>
         /// <returns></returns>
-        public AuthenticateResult Authenticate(ProductCode product, PlatformType platform, int majorVersion, List<int> blackList = null)
+        public AuthenticateResult Authenticate(ProductCode product, PlatformType platform, int majorVersion, IEnumerable<int> blackList = null)
         {
             // The result says which case it is: no code at all, or a code that was refused.
             bool noCode = Code.Length == 0 && string.IsNullOrEmpty(EncryptLicence);

@@ -3,10 +3,11 @@ using System;
 namespace CMUtils
 {
     /// <summary>
-    /// A point of a data set in data units, an X value and its Y value.
+    /// A point of a data set in data units, an X value and its Y value. A class, so a label's
+    /// point can be moved in place.
     /// </summary>
     [Serializable()]
-    public struct DataPoint
+    public class DataPoint
     {
         /// <summary>
         /// The X value in data units.
