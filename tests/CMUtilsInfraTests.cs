@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CMUtils;
+using CMUtils.CustomExtensions;
 using Xunit;
 
 namespace Tests
@@ -81,6 +82,23 @@ namespace Tests
                 Assert.Equal(1.0f, reader.ReadEndiannessSingle());
                 Assert.Equal("Fe", reader.GetEncoding().GetString(reader.ReadBytes(4)));
             }
+        }
+
+        [Fact]
+        public void DocumentValuesAreReadByTagAndMissingTagsGiveTheDefault()
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write("SCAL".ToCharArray()); w.Write(8u); w.Write(2.5);
+            w.Write("COL1".ToCharArray()); w.Write(16u); w.Write(0.25f); w.Write(0.5f); w.Write(0.75f); w.Write(1f);
+            w.Write("NAME".ToCharArray()); w.Write(3); w.Write(System.Text.Encoding.UTF8.GetBytes("Si2"));
+            var dict = CMDataDictionary.FromData(ms.ToArray());
+
+            Assert.Equal(2.5, dict.ReadDouble("SCAL", null));
+            Assert.Equal(new CMColor(0.25, 0.5, 0.75, 1), dict.ReadColor("COL1", null));
+            Assert.Equal("Si2", dict.ReadString("NAME"));
+            Assert.Equal(0.5, dict.ReadDouble("ANGL", 0.5));
+            Assert.True(dict.ReadBoolean("SHD?", true));
         }
 
         [Fact]
