@@ -1670,7 +1670,7 @@ namespace AlreDor.ViewModel
             Updating = true;
             if (DisplayMode == CMDistanceExplorerDisplayMode.kDisplayModePDF)
             {
-                PlotView.PlotType = CMPlotType.kPlotTypeLine;
+                PlotView.PlotType = CMPlotType.kPlotTypeArea;
             }
             else
             {

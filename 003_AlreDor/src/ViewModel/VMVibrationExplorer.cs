@@ -1103,7 +1103,7 @@ namespace AlreDor.ViewModel
 			PlotView.ShowGrid = true;
 			PlotView.PlotTitle = string.Format( CultureInfo.InvariantCulture, "Vibrational Spectrum for {0}", SourceMolecule.Name );
 			PlotView.ShowPlotTitle = false;
-			PlotView.PlotType = CMPlotType.kPlotTypeXY;
+			PlotView.PlotType = CMPlotType.kPlotTypeArea;
 			PlotView.ShowXAxisLabels = true;
 			
 			CMRange rng = FrequencyRange();
@@ -1199,7 +1199,7 @@ namespace AlreDor.ViewModel
 					// labels sit on the plotted line.
 					lab.DataPoint = new DataPoint( vib.Frequency, infrared.YValueAtX( vib.Frequency ) );
 					lab.ShowArrowHead = false;
-					lab.Alignment = CMLabelAlignment.kAlignLeft;
+					lab.Alignment = CMLabelAlignment.Float;
 					lab.Color = GraphColour.Clone();
 					labels.Add( lab );
 				}
@@ -1250,7 +1250,7 @@ namespace AlreDor.ViewModel
 				lab.DataPoint = new DataPoint( vib.Frequency, threshold.YValueAtX( vib.Frequency ) );
 				lab.Text = string.Format( CultureInfo.InvariantCulture, "{0:F1} {1}", vib.Frequency, FrequencyUnitsString );
 				lab.ShowArrowHead = true;
-				lab.Alignment = CMLabelAlignment.kAlignTop;
+				lab.Alignment = CMLabelAlignment.Top;
 				if( InvertSpectrumYAxis )
 				{
 					// The label's Y was read from the uninverted threshold points, so it is mapped
@@ -1258,11 +1258,11 @@ namespace AlreDor.ViewModel
 					// only after the labels are built.
 					var relative = ( lab.DataPoint.Y - yminn ) / ( ymaxx - yminn );
 					lab.DataPoint.Y = 1.0 - relative;
-					lab.Alignment = CMLabelAlignment.kAlignBottom;
+					lab.Alignment = CMLabelAlignment.Bottom;
 				}
 				else
 				{
-					lab.Alignment = CMLabelAlignment.kAlignTop;
+					lab.Alignment = CMLabelAlignment.Top;
 				}
 				labels.Add( lab );
 			}

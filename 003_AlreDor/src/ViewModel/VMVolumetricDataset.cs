@@ -258,7 +258,7 @@ namespace AlreDor.ViewModel
             HistogramPlot.Color = new CMColor(0, 0, 0, 1);
             HistogramPlot.FillFromZero = true;
             HistogramPlot.Opacity = 0.25;
-            HistogramPlot.LineStyle = CMLineStyle.Solid;
+            HistogramPlot.LineStyle = CMLineStyle.kLineStyleSolid;
             // Plot setup happens after `updating` is cleared. The earlier VolumetricDataset setter
             // found DatasetPlotView null and did not build the histogram then.
             HistogramPlot.Points = VolumetricDataset.Histogram();
@@ -266,7 +266,7 @@ namespace AlreDor.ViewModel
             DatasetPlotView.ShowGrid = true;
             DatasetPlotView.PlotTitle = "Histogram";
             DatasetPlotView.ShowPlotTitle = false;
-            DatasetPlotView.PlotType = CMPlotType.Histogram;
+            DatasetPlotView.PlotType = CMPlotType.kPlotTypeHistogram;
             DatasetPlotView.XAxisLabel = "Relative Value";
             DatasetPlotView.XAxisUnits = "%";
             DatasetPlotView.YAxisLabel = "N";
@@ -279,7 +279,7 @@ namespace AlreDor.ViewModel
             DatasetPlotView.ShowCursor = false;
             DatasetPlotView.Enabled = false;
             DatasetPlotView.ShowZeroLines = false;
-            DatasetPlotView.PlotType = CMPlotType.Histogram;
+            DatasetPlotView.PlotType = CMPlotType.kPlotTypeHistogram;
             DatasetPlotView.Plots = new List<CMPlot>(new[] { HistogramPlot });
             // Only the Y axis is auto-scaled. X stays fixed at 0–100 to match the percentage
             // threshold scale.
