@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using CMUtils;
 using Xunit;
 
@@ -40,6 +41,43 @@ namespace Tests
             Assert.True(CMVectorMath.AreWithinTolerance(new CMVector(0, 1, 0), screenUp, 1e-9));
             // A rotation keeps lengths: the lattice vector a is still 4 long on screen.
             Assert.Equal(4.0, CMMatrixMath.MultiplyVector(ori, view).Magnitude(), 9);
+        }
+
+        [Fact]
+        public void GepsOfASymbolAreNamedBackAsThatSymbol()
+        {
+            char lattice = 'P';
+            int count = 0;
+            var cards = new char[48][];
+            CMSpaceGroups.SpaceG("P 21/n", 0, 90, 97, 90, ref lattice, ref count, ref cards);
+            Assert.Equal(4, count);
+
+            string[] geps = cards.Take(count).Select(c => new string(c)).ToArray();
+            string symbol = "";
+            int origin = -1;
+            char detected = '?';
+            Assert.True(CMSpaceGroups.GetSpacegroupFromGEPs(geps, count, ref detected, ref symbol, ref origin));
+            Assert.Equal("P 21/n", symbol);
+            Assert.Equal(14, CMSpaceGroups.GetSpacegroupNumber(symbol, origin, CMSpaceGroups.CellChoiceNone));
+        }
+
+        [Fact]
+        public void CifSymbolWithOriginSuffixGivesThatSettingAndItsCentring()
+        {
+            string symbol = "Fd-3m:2";
+            int origin = 0;
+            Assert.True(CMSpaceGroups.ConvertSpacegroupSymbol(ref symbol, ref origin));
+            Assert.Equal(("F d -3 m", 2), (symbol, origin));
+
+            char lattice = 'P';
+            int count = 0;
+            var cards = new char[48][];
+            CMSpaceGroups.SpaceG(symbol, origin, 90, 90, 90, ref lattice, ref count, ref cards);
+            int centrings = 0;
+            CMSpaceGroups.Bravais(lattice, ref centrings, new double[4, 3]);
+            Assert.Equal(192, count * centrings);
+            // Origin choice 2 lies on a centre of symmetry.
+            Assert.Contains("-x,-y,-z", cards.Take(count).Select(c => new string(c)));
         }
     }
 }
