@@ -666,8 +666,8 @@ namespace AlreDor.ViewModel
                             }
                         }
 
-                        int spacegroupIndex;
-                        if (CMSpaceGroups.GetSpacegroupIndex(symbol, originChoice, CellChoice, out spacegroupIndex))
+                        int spacegroupIndex = 0;
+                        if (CMSpaceGroups.GetSpacegroupIndex(symbol, originChoice, CellChoice, ref spacegroupIndex))
                         {
                             info = string.Format(CultureInfo.InvariantCulture, "{0} space group (No. {1}): ",
                                                     CMSpaceGroups.CrystalSystemNameWithIndex(crystalSystem),
