@@ -68,6 +68,38 @@ namespace CMUtils
         }
 
         /// <summary>
+        /// Returns this matrix times v (see CMMatrixMath.MultiplyVector).
+        /// </summary>
+        public CMVector MultiplyVector(CMVector v)
+        {
+            return CMMatrixMath.MultiplyVector(this, v);
+        }
+
+        /// <summary>
+        /// Inverts this matrix into inverse; false, with an empty inverse, when it is singular.
+        /// </summary>
+        public bool Invert(out CMMatrix inverse)
+        {
+            return CMMatrixMath.Invert(this, out inverse);
+        }
+
+        /// <summary>
+        /// Returns a copy of the values, indexed [row, column].
+        /// </summary>
+        public double[,] ToArray()
+        {
+            return (double[,])Matrix.Clone();
+        }
+
+        /// <summary>
+        /// Returns a copy of the values transposed, indexed [column, row].
+        /// </summary>
+        public double[,] ToTransposeArray()
+        {
+            return CMMatrixMath.Transpose(this).Matrix;
+        }
+
+        /// <summary>
         /// Returns a deep copy of this matrix.
         /// </summary>
         public CMMatrix Clone()
