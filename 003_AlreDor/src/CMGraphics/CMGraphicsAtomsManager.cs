@@ -11,7 +11,6 @@ using CMUtils.GL.OpenGL12;
 using AlreDor.Model;
 using System.Windows.Media.Media3D;
 using MelteVan;
-using CMUtils.CMMath;
 
 
 namespace AlreDor.CMGraphics

@@ -15,7 +15,6 @@ using Prism.Events;
 
 using DryIoc;
 
-using CMMaths = CMUtils.CMMaths;
 using Prism.Ioc;
 using AlreDor.Commands;
 using System.Windows.Input;
