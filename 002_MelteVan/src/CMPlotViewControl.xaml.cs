@@ -452,7 +452,7 @@ namespace MelteVan
 			if (!DesignerProperties.GetIsInDesignMode(new DependencyObject()))
 			{
 				var window = Window.GetWindow(this);
-				window.KeyDown += OnPreviewKeyDown;
+				window.KeyDown += (s, ke) => OnPreviewKeyDown(ke);
 			}
 		}
 
@@ -1373,6 +1373,21 @@ namespace MelteVan
 			HistogramBase = bases;
 		}
 		
+		/// <summary>
+		/// Starts the stacking base at zero height, at the x values of the visible plot with the
+		/// most points, so every plot's points have a base point under them.
+		/// </summary>
+		private void CreateHistogramBase()
+		{
+			HistogramBase = new List<Point>();
+			CMPlot longest = VisiblePlots.OrderByDescending(p => p.Points.Count).FirstOrDefault();
+			if (longest != null)
+			{
+				foreach (Point point in longest.Points)
+					HistogramBase.Add(new Point(point.X, 0));
+			}
+		}
+
 		/// <summary>
 		/// Subtract the plot's values from the histogram base.
 		/// </summary>

@@ -153,7 +153,7 @@ namespace MelteVan
 		{
 			if (!DesignerProperties.GetIsInDesignMode(new DependencyObject()))
 			{
-				Window.GetWindow(this).KeyDown += OnPreviewKeyDown;
+				Window.GetWindow(this).KeyDown += (s, ke) => OnPreviewKeyDown(ke);
 			}
 		}
 
@@ -932,6 +932,21 @@ namespace MelteVan
 			context.DrawGeometry(null, plotPen, polyLinesGeometry);
 
 			DrawLabels(context, plot.Labels, GraphBounds);
+		}
+
+		/// <summary>
+		/// Starts the stacking base at zero height, at the x values of the visible plot with the
+		/// most points, so every plot's points have a base point under them.
+		/// </summary>
+		private void CreateHistogramBase()
+		{
+			HistogramBase = new List<Point>();
+			CMPlot longest = VisiblePlots.OrderByDescending(p => p.Points.Count).FirstOrDefault();
+			if (longest != null)
+			{
+				foreach (Point point in longest.Points)
+					HistogramBase.Add(new Point(point.X, 0));
+			}
 		}
 
 		/// <summary>
