@@ -21,20 +21,13 @@ namespace CMUtils
         public const double kTemperatureKelvinToEV = 8.617333262e-5;
 
         /// <summary>
-        /// Converts degrees to radians.
+        /// Degrees times this are radians.
         /// </summary>
-        public static double DegToRad(double degrees)
-        {
-            return degrees * Math.PI / 180.0;
-        }
-
+        public const double DegToRad = Math.PI / 180.0;
         /// <summary>
-        /// Converts radians to degrees.
+        /// Radians times this are degrees.
         /// </summary>
-        public static double RadToDeg(double radians)
-        {
-            return radians * 180.0 / Math.PI;
-        }
+        public const double RadToDeg = 180.0 / Math.PI;
 
         /// <summary>
         /// Returns value limited to the range min..max.

@@ -184,9 +184,9 @@ namespace CMUtils
         /// </summary>
         public static CMMatrix MatrixForRotation(double x, double y, double z)
         {
-            double cx = Math.Cos(CMMath.DegToRad(x)), sx = Math.Sin(CMMath.DegToRad(x));
-            double cy = Math.Cos(CMMath.DegToRad(y)), sy = Math.Sin(CMMath.DegToRad(y));
-            double cz = Math.Cos(CMMath.DegToRad(z)), sz = Math.Sin(CMMath.DegToRad(z));
+            double cx = Math.Cos(x * CMMath.DegToRad), sx = Math.Sin(x * CMMath.DegToRad);
+            double cy = Math.Cos(y * CMMath.DegToRad), sy = Math.Sin(y * CMMath.DegToRad);
+            double cz = Math.Cos(z * CMMath.DegToRad), sz = Math.Sin(z * CMMath.DegToRad);
             var rx = new CMMatrix(1, 0, 0, 0, cx, -sx, 0, sx, cx);
             var ry = new CMMatrix(cy, 0, sy, 0, 1, 0, -sy, 0, cy);
             var rz = new CMMatrix(cz, -sz, 0, sz, cz, 0, 0, 0, 1);
@@ -200,10 +200,10 @@ namespace CMUtils
         /// </summary>
         public static CMMatrix TransformDirectToOrtho(double a, double b, double c, double alpha, double beta, double gamma)
         {
-            double ca = Math.Cos(CMMath.DegToRad(alpha));
-            double cb = Math.Cos(CMMath.DegToRad(beta));
-            double cg = Math.Cos(CMMath.DegToRad(gamma));
-            double sg = Math.Sin(CMMath.DegToRad(gamma));
+            double ca = Math.Cos(alpha * CMMath.DegToRad);
+            double cb = Math.Cos(beta * CMMath.DegToRad);
+            double cg = Math.Cos(gamma * CMMath.DegToRad);
+            double sg = Math.Sin(gamma * CMMath.DegToRad);
             double cy = (ca - cb * cg) / sg;
             double cz = Math.Sqrt(Math.Max(0.0, 1.0 - cb * cb - cy * cy));
             return new CMMatrix(a, b * cg, c * cb,
@@ -231,9 +231,9 @@ namespace CMUtils
             double a = Math.Sqrt(metricTensor[0, 0]);
             double b = Math.Sqrt(metricTensor[1, 1]);
             double c = Math.Sqrt(metricTensor[2, 2]);
-            double alpha = CMMath.RadToDeg(Math.Acos(metricTensor[1, 2] / (b * c)));
-            double beta = CMMath.RadToDeg(Math.Acos(metricTensor[0, 2] / (a * c)));
-            double gamma = CMMath.RadToDeg(Math.Acos(metricTensor[0, 1] / (a * b)));
+            double alpha = Math.Acos(metricTensor[1, 2] / (b * c)) * CMMath.RadToDeg;
+            double beta = Math.Acos(metricTensor[0, 2] / (a * c)) * CMMath.RadToDeg;
+            double gamma = Math.Acos(metricTensor[0, 1] / (a * b)) * CMMath.RadToDeg;
             return TransformDirectToOrtho(a, b, c, alpha, beta, gamma);
         }
 
