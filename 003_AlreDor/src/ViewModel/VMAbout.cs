@@ -7,7 +7,6 @@ using AlreDor.Utils;
 using AlreDor.Services;
 
 using CMUtils;
-using CMDragDrop;
 
 using Microsoft.Win32;
 
@@ -16,7 +15,6 @@ using Prism.Events;
 
 using DryIoc;
 
-using CMMaths = CMUtils.CMMaths;
 using Prism.Ioc;
 using AlreDor.Commands;
 using System.Windows.Input;
