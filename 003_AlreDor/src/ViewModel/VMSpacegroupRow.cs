@@ -17,7 +17,6 @@ using MelteVan;
 using CMUtils;
 using VelriRia;
 using System.Runtime.CompilerServices;
-using Microsoft.Xaml.Behaviors.Core;
 using System.Windows.Controls.Primitives;
 
 namespace AlreDor.ViewModel
