@@ -9,7 +9,6 @@ using CMUtils;
 using AlreDor.Model;
 using System.Windows.Media.Media3D;
 using MelteVan;
-using CMUtils.CMMath;
 
 
 namespace AlreDor.CMGraphics
