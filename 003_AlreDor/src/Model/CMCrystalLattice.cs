@@ -14,111 +14,6 @@ namespace AlreDor.Model
     {
         private const double kCavitySearchPrecisionAngstroms = 1e-7;
 
-        // Computed properties specific to CMCrystal aggregators:-
-        
-        /// <summary>
-        /// Determines whether or not the CMCrystal has any symmetry, or is simply
-        /// P1 primitive. This property is used to provide a "bullet-proof" way of
-        /// handling cavity determination irrespective of whether or not the user
-        /// tells us that the structure has P1 symmetry.
-        ///
-        /// Usually this will be a simple check of our own Symmetry property
-        /// value, being "P1". However, for truly paranoia purposes, we can check
-        /// whether or not our symmetry operators list only contains a single item,
-        /// or whether ore than one operator is supplied. If more than one operator
-        /// is supplied, this means the user has added symmetry ops, and the structure
-        /// is therefore not P1.
-        /// </summary>
-        public bool HasP1Symmetry 
-        { 
-            // A structure counts as P1 only if both tests pass: at most one symmetry operator and
-            // a Symmetry label equal to "P1", ignoring case. A "P1" label with extra operators is
-            // treated as non-P1.
-            get => SymmetryOps.Count <= 1 && String.Equals(Symmetry, "P1", StringComparison.InvariantCultureIgnoreCase);
-        }
-
-        /// <summary>
-        /// The A axis length. For CMCrystals, this property is editable, and changing
-        /// it will result in a full recalculation of all relevant internals to propagate
-        /// the changes across the system. Specifically, changing any of the A B or C axis
-        /// lengths (or angles) results in a recalculation of the lattice matrix, orthogonalised
-        /// atom coordinates and fractional atom coordinates as appropriate.
-        /// </summary>
-        public override double A
-        {
-            get => _A;
-            set
-            {
-                // Store the raw length first, because UpdateMatricesAndOrthoCoordinates reads the
-                // new value to rebuild the lattice matrix and the atom coordinates.
-                _A = value;
-
-                UpdateMatricesAndOrthoCoordinates();
-            }
-        }
-
-        /// <summary>
-        /// The B axis length. For CMCrystals, this property is editable, and changing
-        /// it will result in a full recalculation of all relevant internals to propagate
-        /// the changes across the system. Specifically, changing any of the A B or C axis
-        /// lengths (or angles) results in a recalculation of the lattice matrix, orthogonalised
-        /// atom coordinates and fractional atom coordinates as appropriate.
-        /// </summary>
-        public override double B
-        {
-            get => _B;
-            set
-            {
-                _B = value;
-
-                UpdateMatricesAndOrthoCoordinates();
-            }
-        }
-
-        /// <summary>
-        /// The C axis length. For CMCrystals, this property is editable, and changing
-        /// it will result in a full recalculation of all relevant internals to propagate
-        /// the changes across the system. Specifically, changing any of the A B or C axis
-        /// lengths (or angles) results in a recalculation of the lattice matrix, orthogonalised
-        /// atom coordinates and fractional atom coordinates as appropriate.
-        /// </summary>
-        public override double C
-        {
-            get => _C;
-            set
-            {
-                _C = value;
-
-                UpdateMatricesAndOrthoCoordinates();
-            }
-        }
-
-        /// <summary>
-        /// Readonly view of sites, corresponding to underlying sites in the aggregator. When
-        /// any sites are added to or removed from the aggregator, this property ensures that
-        /// the most recent complete list of sites is transmitted to the readonly collection.
-        /// </summary>
-        public override ReadOnlyCollection<CMSite> Sites
-        {
-            get
-            {
-                // Each read copies _sites into a new list, so callers get a snapshot that later
-                // additions or removals do not change.
-                List<CMSite> currentSites = new List<CMSite>();
-
-                foreach (var site in _sites)
-                {
-                    currentSites.Add(site);
-                }
-
-                ReadOnlyCollection<CMSite> readOnlySites = new ReadOnlyCollection<CMSite>(currentSites);
-                return readOnlySites;
-            }
-        }
-
-        public override CMVector RangeMin { get => _rangeMin; set => _rangeMin = value; }
-        public override CMVector RangeMax { get => _rangeMax; set => _rangeMax = value; }
-
         /// <summary>
         /// Writes porosity voxel data to the output file specified as a file URI.
         /// The file format is a simple ASCII text format recognised by ZalsaTor
@@ -797,14 +692,6 @@ namespace AlreDor.Model
             fracCoordinates.Y = voxPoint.Y;
             fracCoordinates.Z = voxPoint.Z;
             cavityRadius = maxRadius;
-        }
-
-        private class LatticeScan
-        {
-            public char type;
-            public bool found;
-            public double[,] trans;
-            public int numTrans;
         }
     }
 }

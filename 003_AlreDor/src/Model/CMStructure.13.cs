@@ -525,18 +525,6 @@ namespace AlreDor.Model
             public double radius;
         }
 
-        private struct CMBareAtomRec
-        {
-            public bool selected;
-            public bool visible;
-        }
-
-        private struct CMBareBondRec
-        {
-            public long index1;
-            public long index2;
-        }
-
         public struct TurboAtom
         {
             public int index;
@@ -550,13 +538,6 @@ namespace AlreDor.Model
             public int index1;
             public int index2;
             public double distance;
-        }
-
-        private struct VisibleAtom
-        {
-            public CMAtom atom;
-            public double[] coordinates;
-            public double[,] xpaTranspose;
         }
     }
 }

@@ -48,6 +48,9 @@ namespace AlreDor.Model
 			get;
 		}
 
+		// creates an atom of the given element at an orthogonal point and adds it to the structure
+		public abstract CMAtom NewAtomWithSymbol(string symbol, double occupancy, CMVector orthoPoint);
+
 		// all the major components should implement the IRedBlueStereo interface; this means we can optimize them for red-blue stereo by calling a single
 		// method on the larger objects, which in turn will call the correct method for the more minor ones eg bonds, atoms
 		public void OptimizeForRedBlueStereo(bool useGreyscale)

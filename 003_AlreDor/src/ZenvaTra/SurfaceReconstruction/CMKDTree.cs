@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CMUtils;
 
-namespace AlreDor.ZenvaTra.SurfaceReconstruction
+namespace AlreDor.CMGraphics.SurfaceReconstruction
 {
     /// <summary>
     /// A data structure break up space based on the distance of points

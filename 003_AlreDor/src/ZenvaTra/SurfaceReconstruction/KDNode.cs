@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 
-namespace AlreDor.ZenvaTra.SurfaceReconstruction
+namespace AlreDor.CMGraphics.SurfaceReconstruction
 {
     /// <summary>
     /// Represents a general node in a KDTree. Represents a point at that specific

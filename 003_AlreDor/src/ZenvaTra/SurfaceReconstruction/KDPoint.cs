@@ -2,7 +2,7 @@ using CMUtils;
 using GlmNet;
 using System;
 
-namespace AlreDor.ZenvaTra.SurfaceReconstruction
+namespace AlreDor.CMGraphics.SurfaceReconstruction
 {
     /// <summary>
     /// A point in a multi-dimensional tree space.

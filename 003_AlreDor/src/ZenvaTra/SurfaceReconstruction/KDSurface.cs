@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace AlreDor.ZenvaTra.SurfaceReconstruction
+namespace AlreDor.CMGraphics.SurfaceReconstruction
 {
     /// <summary>
     /// Represents a mesh in terms of basic constituent triangles.

@@ -1,7 +1,7 @@
 using System;
 using GlmNet;
 
-namespace AlreDor.ZenvaTra.SurfaceReconstruction
+namespace AlreDor.CMGraphics.SurfaceReconstruction
 {
     /// <summary>
     /// A triangle represents the basic atom for Delaunay surface generation
