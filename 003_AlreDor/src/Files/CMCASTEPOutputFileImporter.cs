@@ -1,5 +1,4 @@
 using AlreDor.Model;
-using AlreDor.Organisers;
 using AlreDor.Services;
 using AlreDor.Utils;
 using CMUtils;

@@ -6,7 +6,6 @@ using System.Text;
 using CMUtils;
 
 using AlreDor.Model;
-using AlreDor.Custom_Classes;
 using AlreDor.Utils;
 
 

@@ -1,4 +1,3 @@
-using AlreDor.Layers;
 using AlreDor.Model;
 using AlreDor.Utils;
 using CMUtils;

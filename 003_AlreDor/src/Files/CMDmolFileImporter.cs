@@ -9,8 +9,6 @@ using System.Windows;
 using CMUtils;
 
 using AlreDor.Model;
-using AlreDor.Custom_Classes;
-using AlreDor.Global_Variables;
 using AlreDor.Utils;
 
 namespace AlreDor.Files

@@ -9,7 +9,6 @@ using System.Windows;
 using CMUtils;
 using CMUtils.FileUtils;
 using AlreDor.Model;
-using AlreDor.Data;
 using AlreDor.Utils;
 
 namespace AlreDor.Files

@@ -1,4 +1,3 @@
-using AlreDor.Dialogs;
 using AlreDor.Utils;
 using System;
 using System.Collections.Generic;

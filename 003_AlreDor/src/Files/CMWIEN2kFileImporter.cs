@@ -8,8 +8,6 @@ using System.Text;
 using CMUtils;
 
 using AlreDor.Model;
-using AlreDor.Custom_Classes;
-using AlreDor.Global_Variables;
 using AlreDor.Utils;
 
 namespace AlreDor.Files

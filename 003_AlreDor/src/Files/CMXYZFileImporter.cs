@@ -1,5 +1,4 @@
 using MelteVan;
-using AlreDor.Layers;
 using AlreDor.Model;
 using AlreDor.Utils;
 using CMUtils;

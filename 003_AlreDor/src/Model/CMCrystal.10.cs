@@ -1,5 +1,4 @@
 using MelteVan;
-using AlreDor.Graphics;
 using AlreDor.Utils;
 using CMUtils;
 using System;

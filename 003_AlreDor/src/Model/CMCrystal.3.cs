@@ -4,12 +4,10 @@ using System.Globalization;
 using System.Linq;
 using CMUtils;
 using AlreDor.Utils;
-using AlreDor.Render;
 using System.Xml.Serialization;
 using System.Windows.Media.Media3D;
 using System.Xml.Schema;
 using AlreDor.View;
-using AlreDor.Common;
 
 namespace AlreDor.Model
 {

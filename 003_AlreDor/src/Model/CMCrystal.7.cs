@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-using CMDataGraphics;
 using CMUtils;
 
 namespace AlreDor.Model

@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using MelteVan;
 using MelteVan.PropertyControls;
-using AlreDor.Commands;
 using AlreDor.Utils;
 using CMUtils;
 using CMUtils.Internal;

@@ -13,7 +13,6 @@ using System.Windows.Media;
 using CMUtils;
 using VelriRia;
 
-using AlreDor.Rendering;
 using AlreDor.Utils;
 
 namespace AlreDor.Model {

@@ -1,7 +1,4 @@
-using CMCoreTypes;
-using AlreDor.Exceptions;
 using AlreDor.Utils;
-using CMParsingUtils;
 using CMUtils;
 using CMUtils.Interfaces;
 using log4net;

@@ -9,8 +9,6 @@ using System.Windows.Documents;
 using CMUtils;
 using VelriRia;
 using AlreDor.Utils;
-using AlreDor.Commands;
-using AlreDor.GL;
 using AlreDor.CMGraphics.SurfaceReconstruction;
 
 namespace AlreDor.Model

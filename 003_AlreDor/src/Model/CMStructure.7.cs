@@ -1,7 +1,4 @@
 using AutoMapper;
-using AlreDor.Algorithms;
-using AlreDor.Datastore;
-using AlreDor.DetailedInfo;
 using CMUtils;
 using VelriRia;
 using System;

@@ -1,4 +1,3 @@
-using AlreDor.Controller;
 using AlreDor.Utils;
 using CMUtils;
 using VelriRia;
