@@ -5,6 +5,13 @@ namespace AlreDor.Files
 
     #region Structs for marshalling to CSD DLL
 
+    // fixed field lengths of a CSD entry: the 8-character refcode and the 6-character accession date (yymmdd)
+	internal static class Constants
+	{
+		public const int REFCODE_LEN = 8;
+		public const int LDATE_LEN = 6;
+	}
+
     // an unmanged arrays of 3x3 shorts and 3 shorts
 	[StructLayout(LayoutKind.Sequential)]
 	internal struct CSDOpsRec

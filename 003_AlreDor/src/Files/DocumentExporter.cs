@@ -184,17 +184,17 @@ namespace AlreDor.Files
       CurrentData = newData;
 
       var scalebar = WindowState.ScaleBar;
-      CurrentData.ExportBool(scalebar.IsSelected, "SEL?");
-      CurrentData.ExportDoubleColor(scalebar.Color, "COLR");
-      CurrentData.ExportString(scalebar.Font.FamilyName, "FONT");
-      CurrentData.ExportDouble(scalebar.Font.Size, "FSIZ");
+      ExportBool(scalebar.IsSelected, "SEL?");
+      ExportColor(scalebar.Color, "COLR");
+      ExportString(scalebar.Font.FamilyName, "FONT");
+      ExportDouble(scalebar.Font.Size, "FSIZ");
 
-      CurrentData.ExportInt((int)scalebar.DockChoice, "DOCK");
-      CurrentData.ExportDouble(scalebar.GuideLength, "GLEN");
-      CurrentData.ExportDouble(scalebar.InsetAmount, "ISET");
-      CurrentData.ExportDouble(scalebar.Thickness, "THCK");
-      CurrentData.ExportBool(scalebar.UseShadow, "SHD?");
-      CurrentData.ExportBool(scalebar.UseOutline, "OUT?");
+      ExportInt((int)scalebar.DockChoice, "DOCK");
+      ExportDouble(scalebar.GuideLength, "GLEN");
+      ExportDouble(scalebar.InsetAmount, "ISET");
+      ExportDouble(scalebar.Thickness, "THCK");
+      ExportBool(scalebar.UseShadow, "SHD?");
+      ExportBool(scalebar.UseOutline, "OUT?");
 
       //  Store subclass data as a byte array
       //  Put it into the stream
@@ -210,12 +210,12 @@ namespace AlreDor.Files
       CurrentData = newData;
 
       var legend = WindowState.Legend;
-      CurrentData.ExportBool(legend.IsSelected, "SEL?");
-      CurrentData.ExportString(legend.Font.FamilyName, "FONT");
-      CurrentData.ExportDouble(legend.Font.Size, "FSIZ");
-      CurrentData.ExportInt((int)legend.LegendDockChoice, "DOCK");
-      CurrentData.ExportBool(legend.ShowLegendFrame, "FRM?");
-      CurrentData.ExportBool(legend.ShowLegendBackground, "BCK?");
+      ExportBool(legend.IsSelected, "SEL?");
+      ExportString(legend.Font.FamilyName, "FONT");
+      ExportDouble(legend.Font.Size, "FSIZ");
+      ExportInt((int)legend.LegendDockChoice, "DOCK");
+      ExportBool(legend.ShowLegendFrame, "FRM?");
+      ExportBool(legend.ShowLegendBackground, "BCK?");
 
       //  Store subclass data as a byte array
       //  Put it into the stream

@@ -446,7 +446,7 @@ namespace AlreDor.Files
 			CMDataDictionary decoder = CMDataDictionary.FromData(dataBlock);
 			var aScaleBar = new CMScaleBar();
 			aScaleBar.IsSelected = decoder.ReadBoolean("SEL?", default(bool?));
-			aScaleBar.Color = decoder.ReadSCColor("COLR", null);
+			aScaleBar.Color = decoder.ReadColor("COLR", null);
 			string fontName = decoder.ReadString("FONT");
 			if(!SystemFontNames.Contains(fontName))
 				fontName = "Verdana";
