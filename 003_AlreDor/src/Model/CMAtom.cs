@@ -295,7 +295,7 @@ namespace AlreDor.Model
 
         public bool IsVisible()
         {
-            return Visible && SphereStyle != CMSphereStyleType.kSphereStyleNone;
+            return Visible && SphereStyle != CMSphereStyle.kSphereStyleBlank;
         }
 
         public double Volume()
