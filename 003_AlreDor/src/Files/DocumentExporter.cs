@@ -721,6 +721,52 @@ namespace AlreDor.Files
       CloseContainer(saveData, null);
     }
 
+    private void ExportCrystalAtom(CMAtom atom)
+    {
+      BinaryWriter saveData = NewContainer();
+
+      CMCrystal crystal = CurrentStructure as CMCrystal;
+
+      // The atom refers to its site by the site's ID; the reader takes the site's values for any
+      // style tag that is missing.
+      ExportInt(SiteToSiteID[atom.Site], "SITE");
+      if (!string.IsNullOrEmpty(atom.Label))
+      {
+        ExportString(atom.Label, "LABL");
+      }
+      ExportVector(atom.FracCoordinates, "FRAC");
+      ExportBool(atom.Visible, "VISI");
+
+      if (atom.ShowLabel)
+      {
+        ExportBool(atom.ShowLabel, "*LBL");
+      }
+      ExportInt((int)atom.SphereStyle, "SPH#");
+      ExportInt((int)atom.PolyStyle, "PLY#");
+      ExportColor(atom.Color, "ACOL");
+      ExportDouble(atom.Radius, "ARAD");
+      ExportDouble(atom.PlotRadius, "PRAD");
+      if (atom.Selected)
+      {
+        ExportBool(atom.Selected, "SLCT");
+      }
+
+      if (crystal.HasEllipsoids)
+      {
+        ExportInt((int)atom.EllipsoidStyle, "ELL#");
+        ExportBool(atom.PlotEllipsoidAsSphere, "ELLS");
+        if (atom.XPA != null) ExportMatrix(atom.XPA, "PAXS");
+        if (atom.OrthoAxes != null) ExportMatrix(atom.OrthoAxes, "AXES");
+      }
+
+      if (!atom.Reflectivity.AreEqual(AtomReflectivity))
+      {
+        ExportReflectivity(atom.Reflectivity, "REFL");
+      }
+
+      CloseContainer(saveData, null);
+    }
+
     private void ExportSites(IList<CMSite> sites, string key)
     {
       var oldData = CurrentData;
@@ -979,6 +1025,74 @@ namespace AlreDor.Files
       CloseContainer(saveData, key);
     }
 
+    private void ExportPolyhedron(CMPolyhedron polyhedron)
+    {
+      BinaryWriter saveData = NewContainer();
+
+      // Atoms are written as their IDs; a polyhedron with no host writes no HOST tag.
+      if (polyhedron.HostAtom != null)
+      {
+        ExportInt((int)AtomToAtomID[polyhedron.HostAtom], "HOST");
+      }
+
+      // Every face as a count followed by the IDs of its atoms.
+      var faces = polyhedron.Faces ?? new List<List<CMAtom>>();
+      var facesData = ByteArrayToBinaryWriter();
+      facesData.Write(faces.Count);
+      foreach (var face in faces)
+      {
+        facesData.Write(face.Count);
+        foreach (var faceAtom in face) facesData.Write((int)AtomToAtomID[faceAtom]);
+      }
+      ExportData((facesData.BaseStream as MemoryStream).ToArray(), "FACS");
+
+      // Concave edges: for each face, its edges as pairs of atom IDs.
+      if (polyhedron.ConcaveFaceEdges != null)
+      {
+        var edgesData = ByteArrayToBinaryWriter();
+        edgesData.Write(polyhedron.ConcaveFaceEdges.Count);
+        foreach (var faceEdges in polyhedron.ConcaveFaceEdges)
+        {
+          edgesData.Write(faceEdges.Count);
+          foreach (var edge in faceEdges)
+          {
+            edgesData.Write((int)AtomToAtomID[edge[0]]);
+            edgesData.Write((int)AtomToAtomID[edge[1]]);
+          }
+        }
+        ExportData((edgesData.BaseStream as MemoryStream).ToArray(), "CEGS");
+      }
+
+      // Concave face groups: for each group, its faces, each a count followed by atom IDs.
+      if (polyhedron.ConcaveFaceGroups != null)
+      {
+        var groupsData = ByteArrayToBinaryWriter();
+        groupsData.Write(polyhedron.ConcaveFaceGroups.Count);
+        foreach (var group in polyhedron.ConcaveFaceGroups)
+        {
+          groupsData.Write(group.Count);
+          foreach (var face in group)
+          {
+            groupsData.Write(face.Count);
+            foreach (var faceAtom in face) groupsData.Write((int)AtomToAtomID[faceAtom]);
+          }
+        }
+        ExportData((groupsData.BaseStream as MemoryStream).ToArray(), "CFGS");
+      }
+
+      ExportInt((int)polyhedron.Style, "STYL");
+      ExportInt((int)polyhedron.FrameStyle, "FSTY");
+      ExportDouble(polyhedron.FrameWidth, "FWID");
+      ExportDouble(polyhedron.Translucency, "TRNS");
+      ExportColor(polyhedron.Color, "COLR");
+      if (polyhedron.Reflectivity != null && !polyhedron.Reflectivity.AreEqual(PolyReflectivity))
+      {
+        ExportReflectivity(polyhedron.Reflectivity, "REFL");
+      }
+
+      CloseContainer(saveData, null);
+    }
+
     private void ExportAnnotations(IList<CMAnnotation> annotations, string key)
     {
       if (annotations == null || annotations.Count == 0) return;
@@ -1090,6 +1204,23 @@ namespace AlreDor.Files
       ExportVoxels(dataset);
 
       CloseContainer(saveData, null);
+    }
+
+    private void ExportInputData(CMVolumetricDataset dataset)
+    {
+      // The reader tells the layout from the bytes per value: byte data (0 or 1 per voxel) keeps
+      // one byte each, any other data a double each.
+      double[] input = dataset.InputData ?? new double[0];
+      if (dataset.VoxelType == CMVolumeVoxelType.kVolumeVoxelTypeByte)
+      {
+        byte[] bytes = new byte[input.Length];
+        for (int i = 0; i < input.Length; i++) bytes[i] = (byte)input[i];
+        ExportData(bytes, "RAWD");
+      }
+      else
+      {
+        ExportData(ToByteArray(input), "RAWD");
+      }
     }
 
     private static byte[] ToByteArray<T>(T[] source)
