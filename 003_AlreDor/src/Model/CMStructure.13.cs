@@ -8,8 +8,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using CMUtils;
 using AlreDor.Services;
-using CMTriangleTable = CMUtils.DataStructures.CMTriangleTable;
-using CMIntListArray = CMUtils.DataStructures.CMIntListArray;
 using AlreDor.CMGraphics.SurfaceReconstruction;
 using System.Threading.Tasks;
 using System.Linq;
