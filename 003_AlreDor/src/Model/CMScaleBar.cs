@@ -1,12 +1,14 @@
+using System;
 using CMUtils;
 using VelriRia;
 
 namespace AlreDor.Model
 {
     /// <summary>
-    /// The scale bar drawn over a viewer window: its look and where it docks. The window state
-    /// keeps one, the document saves it and VMScaleBar edits it.
+    /// The scale bar's settings as a document stores them (SCBR block) and VMScaleBar shows them.
+    /// A new scale bar starts with the factory values, the same as CMPreferences' built-in ones.
     /// </summary>
+    [Serializable]
     public class CMScaleBar
     {
         public bool IsSelected { get; set; }
@@ -25,11 +27,10 @@ namespace AlreDor.Model
         }
 
         /// <summary>
-        /// Puts the factory values (the same as the preferences' defaults) into the given scale bar.
+        /// Resets scaleBar to the factory values; the selection is left as it is.
         /// </summary>
         public void LoadScalebarFactory(CMScaleBar scaleBar)
         {
-            scaleBar.IsSelected = false;
             scaleBar.DockChoice = CMDockChoice.kLegendDockChoiceBottomRight;
             scaleBar.Thickness = 10;
             scaleBar.InsetAmount = 20;
