@@ -7,7 +7,6 @@ using System.Linq;
 using AlreDor.Model;
 using AlreDor.Utils;
 using CMUtils;
-using Xceed.Wpf.Toolkit.PropertyGrid;
 using System.Windows;
 using System.Diagnostics;
 using System.Linq.Expressions;

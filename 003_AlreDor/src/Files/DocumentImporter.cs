@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using MelteVan;
-using MelteVan.CustomKeyPressHandling;
 using AlreDor.Model;
 using CMUtils;
 using CMUtils.CustomExtensions;

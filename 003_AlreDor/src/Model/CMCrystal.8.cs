@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using MelteVan;
-using MelteVan.PropertyControls;
 using AlreDor.Utils;
 using CMUtils;
 using CMUtils.Internal;

@@ -12,7 +12,6 @@ using CMUtils;
 using CMUtils.CMVolData;
 using CMUtils.Geometry;
 using VelriRia;
-using VelriRia.DragDrop;
 using log4net;
 using Microsoft.Win32;
 using Table = System.Windows.Documents.Table;
