@@ -2259,7 +2259,7 @@ namespace AlreDor.Files
                 // Everything went alright: return new CMSite
 
                 cmSite = new CMSite(fracCoordinates.X, fracCoordinates.Y, fracCoordinates.Z, theSite.Label,
-                                    new List<CMSiteOccupant> { symbol });
+                                    new List<CMSiteOccupant> { symbol }, 0);
 
                 CMVector sigma = cmSite.SigmaFrac;
 

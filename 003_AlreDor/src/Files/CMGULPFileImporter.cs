@@ -330,7 +330,7 @@ namespace AlreDor.Files
                         // structure is still loaded without a dataset.
                         if (!GetElectrostaticPotential())
                         {
-                            ShowAlert("Error reading electrostatic potential!");
+                            ShowAlert("Error reading electrostatic potential!", "The structure is loaded without the potential grid.");
                         }
 
                     }

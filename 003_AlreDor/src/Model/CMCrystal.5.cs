@@ -127,6 +127,18 @@ namespace AlreDor.Model
 
 		//==================== Properties - CMCrystal ====================
 
+		// fractional tolerance for two positions to count as one
+		private const double kMinDeltaX = 1.0e-3;
+		// occupancies (and distances in Angstroms) below this are treated as zero
+		private const double kMinOccupancyForVisualizingDisorder = 0.01;
+		// fractional tolerance for matching an atom to its site or symmetry image
+		private const double MinMarchRValue = 1.0e-3;
+		// number of trial steps when searching site constraints; also the width of a one-digit column
+		private const int kCavitySearchResamplingFactor = 10;
+
+		private List<CMSite> _Sites;
+		private List<CMAtom> AtomsInZerothUnitCell;
+
 		public override bool IsMolecule
 		{
 			get { return false; }
@@ -144,6 +156,14 @@ namespace AlreDor.Model
 		public override double Alpha { get; set; }
 		public override double Beta { get; set; }
 		public override double Gamma { get; set; }
+
+		//standard uncertainties of the cell dimensions and angles
+		public double SigmaA { get; set; }
+		public double SigmaB { get; set; }
+		public double SigmaC { get; set; }
+		public double SigmaAlpha { get; set; }
+		public double SigmaBeta { get; set; }
+		public double SigmaGamma { get; set; }
 
 		//reciprocal cell dimensions and angles
 		public double AStar { get; set; }
@@ -186,6 +206,9 @@ namespace AlreDor.Model
 		public bool UseEllipsoids { get; set; }
 		public override CMVector RangeMin { get; set; }
 		public override CMVector RangeMax { get; set; }
+		// the range the atoms were last generated for, so that only new cells need generating
+		public CMVector PrevRangeMin { get; set; }
+		public CMVector PrevRangeMax { get; set; }
 		public List<CMLatticePlane> LatticePlanes { get; set; }
 		public CMUnitCellFrame CellFrame { get; set; }
 

@@ -378,6 +378,16 @@ namespace AlreDor.Model
         }
 
         /// <summary>
+        /// True for hexagonal axes: a = b, alpha = beta = 90 and gamma = 120 degrees, each to within
+        /// 0.01.
+        /// </summary>
+        private bool AxesAreHexagonal()
+        {
+            const double tolerance = 0.01;
+            return Math.Abs(A - B) < tolerance && Math.Abs(Alpha - 90.0) < tolerance && Math.Abs(Beta - 90.0) < tolerance && Math.Abs(Gamma - 120.0) < tolerance;
+        }
+
+        /// <summary>
         /// Does nothing unless the axes are hexagonal and the flag is set. It then snaps any
         /// coordinate within MinMarchRValue of 1/6, 1/3, 2/3 or 5/6 to that exact fraction, so
         /// symmetry copies coincide when duplicates are detected.

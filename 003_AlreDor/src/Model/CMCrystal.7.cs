@@ -47,6 +47,23 @@ namespace AlreDor.Model
 			// infinity rather than throwing.
 			return 1.0 / ReciprocalDSpacing(h, k, l);
 		}
+		// Lattice points per unit cell for the centring type: P 1; A, B, C and I 2; R (hexagonal
+		// axes, as FindMissingLatticeType finds it) 3; F 4.
+		public int NumLatticePoints() {
+			switch (LatticeType) {
+				case 'A':
+				case 'B':
+				case 'C':
+				case 'I':
+					return 2;
+				case 'R':
+					return 3;
+				case 'F':
+					return 4;
+				default:
+					return 1;
+			}
+		}
 		public int NumReciprocalLatticePointsInRadius(double dStarMax, out int hMax, out int kMax, out int lMax)
 		{
 			// Each index limit is the number of whole reciprocal axis lengths that fit inside

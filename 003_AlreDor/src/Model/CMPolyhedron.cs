@@ -710,7 +710,7 @@ namespace AlreDor.Model
 		public static bool IsSolidStyle ( CMPolyStyle style )
 		{
 			switch (style) {
-				case CMPolyStyle.kPolyStyleSolidDull:
+				case CMPolyStyle.kPolyStyleSolidStriped:
 				case CMPolyStyle.kPolyStyleSolid:
 				case CMPolyStyle.kPolyStyleSolidShaded:
 				case CMPolyStyle.kPolyStyleTranslucent:

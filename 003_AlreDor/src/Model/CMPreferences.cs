@@ -933,7 +933,7 @@ namespace AlreDor.Model
             // At 0.05 per bin, a span of 10 distance units splits into 10 / 0.05 = 200 bins.
             // Halving the bin size doubles the count and the work done per plot.
             DistanceExplorerBinSize = 0.05;
-	        DistanceExplorerPlotType = CMPlotType.kPlotTypeFilled;
+	        DistanceExplorerPlotType = CMPlotType.kPlotTypeArea;
             DistanceExplorerColorMode = CMDistanceExplorerColorMode.kDistanceExplorerColorByToElement;
             DistanceExplorerLineWidth = 1.0;
             DistanceExplorerFillFromZero = true;

@@ -25,6 +25,9 @@ namespace AlreDor.Model
 		public int NumInCell { get; set; }
 		public int CoordNum { get; set; }
 		public CMThermalEllipsoid ThermalEllipsoid { get; set; }
+		// the charge an input file gives the site (a cube file's nuclear charge), with a note of it
+		public double Charge { get; set; }
+		public string Notes { get; set; }
 		public long SiteID { get; private set; }
 		/// <summary>
 		/// Guards the shared static ObjectIDGenerator, whose GetId is not safe to call from several

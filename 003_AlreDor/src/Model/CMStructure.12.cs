@@ -605,8 +605,8 @@ public abstract partial class CMStructure : CMIRedBlueStereo, ICloneable
                     var pp = cPt.Point;
                     for (var j = 0; j < j1; j++)
                     {
-                        var r = CMVectorMath.VectorDistance(pp, pps[j]);
-                        if (r < dPiMinus)
+                        var rp = CMVectorMath.VectorDistance(pp, pps[j]);
+                        if (rp < dPiMinus)
                         {
                             doAdd = false;
                             break;

@@ -732,12 +732,12 @@ namespace AlreDor.Model
             bond.ShowLabel = true;
             if (Bonds != null && Bonds.Count > 0)
             {
-                AddBonds(bond);
+                AddBonds(new[] { bond });
             }
             else
             {
                 SetBonds(new List<CMBond>());
-                AddBonds(bond);
+                AddBonds(new[] { bond });
             }
             ReplotAndUpdatePreview();
             return bond;
@@ -758,12 +758,12 @@ namespace AlreDor.Model
             bond.Atom2 = atom2;
             if (Bonds != null && Bonds.Count > 0)
             {
-                AddBonds(bond);
+                AddBonds(new[] { bond });
             }
             else
             {
                 SetBonds(new List<CMBond>());
-                AddBonds(bond);
+                AddBonds(new[] { bond });
             }
 
             // Both end atoms may host polyhedra that the new bond affects.
