@@ -11,6 +11,16 @@ namespace AlreDor.Model
     {
         private sealed partial class ct
         {
+            public CMIProgressManager progressManager;
+            public CMIntVector numVoxels;
+            public CMVector deltaRange;
+            public CMVector rangeMin;
+            public CMMatrix oriMat;
+            public int numCellAtoms;
+            public CMAtomCentre[] atomCentres;
+            public double[] inputData;
+            public int factorProgress;
+
             internal void aon(int iVoxel, ParallelLoopState loopState)
             {
                 bool isCancelled = progressManager != null && progressManager.IsCancel();
@@ -60,6 +70,57 @@ namespace AlreDor.Model
                     loopState.Stop();
                 }
             }
+        }
+
+        /// <summary>
+        /// For each voxel of the fractional range rangeMin..rangeMax, the distance in Angstroms from
+        /// the voxel to the surface of the nearest atom (negative inside an atom). The atoms of the
+        /// cell and their images in the neighbouring cells are measured, so the map is periodic.
+        /// Hidden sites count as voids when treatHiddenSitesAsVoids is set. Returns null when
+        /// cancelled.
+        /// </summary>
+        private double[] DistanceMap(CMIntVector numVoxels, CMVector rangeMin, CMVector rangeMax, bool treatHiddenSitesAsVoids,
+                                     bool useVanDerWaalsRadii, CMIProgressManager progressManager)
+        {
+            List<CMAtom> cellAtoms = treatHiddenSitesAsVoids ? VisibleCellAtoms() : GetAtomsInZerothCell();
+            CMMatrix oriMat = OriMat;
+
+            List<CMAtomCentre> centres = new List<CMAtomCentre>();
+            foreach (CMAtom atom in cellAtoms)
+            {
+                double radius = useVanDerWaalsRadii ? atom.VanDerWaalsRadius() : atom.Radius;
+                for (int u = -1; u <= 1; u++)
+                {
+                    for (int v = -1; v <= 1; v++)
+                    {
+                        for (int w = -1; w <= 1; w++)
+                        {
+                            CMAtomCentre centre = new CMAtomCentre();
+                            centre.fracCoordinates = new CMVector(atom.FracCoordinates.X + u, atom.FracCoordinates.Y + v, atom.FracCoordinates.Z + w);
+                            centre.orthoCoordinates = CMMatrixMath.MultiplyVector(oriMat, centre.fracCoordinates);
+                            centre.radius = radius;
+                            centres.Add(centre);
+                        }
+                    }
+                }
+            }
+
+            int numTotalVoxels = numVoxels.X * numVoxels.Y * numVoxels.Z;
+            ct scan = new ct();
+            scan.progressManager = progressManager;
+            scan.numVoxels = numVoxels;
+            scan.rangeMin = rangeMin;
+            scan.deltaRange = new CMVector(rangeMax.X - rangeMin.X, rangeMax.Y - rangeMin.Y, rangeMax.Z - rangeMin.Z);
+            scan.oriMat = oriMat;
+            scan.atomCentres = centres.ToArray();
+            scan.numCellAtoms = scan.atomCentres.Length;
+            scan.inputData = new double[numTotalVoxels];
+            scan.factorProgress = Math.Max(1, numTotalVoxels / 100);
+
+            ParallelLoopResult loopResult = Parallel.For(0, numTotalVoxels, scan.aon);
+            if (!loopResult.IsCompleted)
+                return null;
+            return scan.inputData;
         }
 
         private sealed class cw

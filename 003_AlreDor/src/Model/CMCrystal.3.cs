@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using CMUtils;
 using AlreDor.Utils;
 using System.Xml.Serialization;
@@ -589,6 +590,38 @@ namespace AlreDor.Model
       ApplyTransformationMatrix(transMat);
     }
     
+    ///////////////////////////////////////////////////////////////////////
+
+    // The inverse of MakeSupercell: the cell shrinks to 1/numX x 1/numY x 1/numZ of its edges, the
+    // sites folding onto each other; with mergeDistance above zero, sites of one element closer
+    // than mergeDistance (Angstroms) are then merged into one, element by element in parallel.
+    public void CollapseSupercell(int numX, int numY, int numZ, double mergeDistance)
+    {
+      CMMatrix transMat = CMMatrixMath.Identity();
+      transMat[0, 0] = 1.0 / numX;
+      transMat[1, 1] = 1.0 / numY;
+      transMat[2, 2] = 1.0 / numZ;
+      ApplyTransformationMatrix(transMat);
+
+      if (mergeDistance <= 0.0 || Sites.Count == 0) return;
+
+      cw aos = new cw();
+      aos.oriMatNew = OriMat;
+      aos.mergeDistance = mergeDistance;
+      cx merge = new cx();
+      merge.aos = aos;
+      merge.dict = Sites.GroupBy(site => site.PrincipalElementSymbol()).ToDictionary(group => group.Key, group => group.ToList());
+      merge.mArrayOfSiteArrays = merge.dict.Keys.Select(key => new List<CMSite>()).ToList();
+      Parallel.For(0, merge.dict.Count, merge.aot);
+
+      SetSites(merge.mArrayOfSiteArrays.SelectMany(sites => sites).ToList());
+      SetBonds(Bonds.Empty());
+      SetPolyhedra(Polyhedra.Empty());
+      SetAtoms(Atoms.Empty());
+      AtomVectors = AtomVectors.Empty();
+      Regenerate();
+    }
+
     ///////////////////////////////////////////////////////////////////////
 
     public bool ProjectCellOntoPlane(CMIntVector plane)

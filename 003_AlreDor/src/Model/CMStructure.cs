@@ -103,6 +103,23 @@ namespace AlreDor.Model
 		}
 
 		/// <summary>
+		/// Voxels along each cell axis for a sampling interval in Angstroms: the axis length over the
+		/// interval, rounded up, and kept between kMinNumVoxelsPerAxis and the smaller of the given
+		/// limit and kMaxNumVoxelsPerAxis.
+		/// </summary>
+		protected CMIntVector CalculateNumVoxels(CMVector samplingInterval, int maxNumVoxelsPerAxis)
+		{
+			int upper = Math.Min(maxNumVoxelsPerAxis, kMaxNumVoxelsPerAxis);
+			double[] lengths = { A, B, C };
+			CMIntVector numVoxels = new CMIntVector();
+			for (int i = 0; i < 3; i++) {
+				int n = (int)Math.Ceiling(lengths[i] / samplingInterval[i]);
+				numVoxels[i] = Math.Max(kMinNumVoxelsPerAxis, Math.Min(upper, n));
+			}
+			return numVoxels;
+		}
+
+		/// <summary>
 		/// Based on atom locations, creates a volumetric dataset representing either free space or the van der Waals envelope of all visible
 		/// (or selected) atoms, and adds it to the datasets of this structure.
 		/// </summary>
