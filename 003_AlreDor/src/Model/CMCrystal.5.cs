@@ -173,6 +173,9 @@ namespace AlreDor.Model
 		public double BetaStar { get; set; }
 		public double GammaStar { get; set; }
 
+		// a sphere of radius r reaches r * a* along a in fractions, so the factor over r / a is a * a*
+		public override CMVector RangeExtensionFactors() => new CMVector(A * AStar, B * BStar, C * CStar);
+
 		public bool HasErrors { get; set; }
 		public string SpaceGroupSymbol { get; set; }
 		public char LatticeType { get; set; }

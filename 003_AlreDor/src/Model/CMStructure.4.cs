@@ -657,6 +657,10 @@ namespace AlreDor.Model
         public virtual double A { get => 1.0; set { } }
         public virtual double B { get => 1.0; set { } }
         public virtual double C { get => 1.0; set { } }
+
+        // Factors that turn a distance over an axis length into the fractional half-width of a
+        // sphere along that axis: 1 for orthogonal axes.
+        public virtual CMVector RangeExtensionFactors() => new CMVector(1.0, 1.0, 1.0);
         public virtual double Alpha { get => 90.0; set { } }
         public virtual double Beta { get => 90.0; set { } }
         public virtual double Gamma { get => 90.0; set { } }

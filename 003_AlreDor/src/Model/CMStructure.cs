@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Documents;
@@ -117,6 +118,91 @@ namespace AlreDor.Model
 				numVoxels[i] = Math.Max(kMinNumVoxelsPerAxis, Math.Min(upper, n));
 			}
 			return numVoxels;
+		}
+
+		/// <summary>
+		/// Samples the fractional range min..max every samplingIntervalAngstroms. A voxel holds 1
+		/// inside the solvent-excluded envelope of the atom centres (the space that a probe sphere of
+		/// probeRadius cannot reach; with no probe, the atom spheres themselves) and 0 outside, or
+		/// the reverse when free space is shown. A range of one whole cell is treated as periodic.
+		/// Returns null when cancelled.
+		/// </summary>
+		private CMVolumetricDataset Dataset(bool showFilledSpace, double probeRadius, double samplingIntervalAngstroms, CMVector min, CMVector max,
+		                                    CMAtomCentre[] centres, CMIProgressManager progressManager)
+		{
+			double[] lengths = { A, B, C };
+			CMIntVector numVoxels = new CMIntVector();
+			for (int i = 0; i < 3; i++) {
+				int n = (int)Math.Ceiling((max[i] - min[i]) * lengths[i] / samplingIntervalAngstroms);
+				numVoxels[i] = Math.Max(2, Math.Min(kMaxNumVoxelsPerAxis, n));
+			}
+			int total = numVoxels.X * numVoxels.Y * numVoxels.Z;
+			CMMatrix oriMat = OriMat;
+			// centres left unset (unselected atoms) have no coordinates and are skipped
+			CMAtomCentre[] atomCentres = centres.Where(c => c.orthoCoordinates != null).ToArray();
+
+			bool[] insideAtom = new bool[total];
+			bool[] probeFits = new bool[total];
+			ParallelLoopResult scan = Parallel.For(0, total, (iVoxel, loopState) => {
+				if (progressManager != null && progressManager.IsCancel()) {
+					progressManager.Cancel();
+					loopState.Stop();
+					return;
+				}
+				CMVector ortho = CMMatrixMath.MultiplyVector(oriMat, CMVolumetricDataset.PointForVoxelNumber(iVoxel, numVoxels, min, max));
+				double nearest = double.MaxValue;
+				foreach (CMAtomCentre centre in atomCentres) {
+					double d = CMVectorMath.VectorDistance(ortho, centre.orthoCoordinates) - centre.radius;
+					if (d < nearest) nearest = d;
+				}
+				insideAtom[iVoxel] = nearest < 0.0;
+				probeFits[iVoxel] = nearest >= probeRadius;
+			});
+			if (!scan.IsCompleted) return null;
+
+			bool[] filled = insideAtom;
+			if (probeRadius > 0.0) {
+				// every voxel within probeRadius of a place where the probe fits is reachable by it
+				bool periodic = CMVectorMath.AreEqual(min, CMVectorMath.ZeroVector()) && CMVectorMath.AreEqual(max, CMVectorMath.UnitVector());
+				CMVector factors = RangeExtensionFactors();
+				int[] reach = new int[3];
+				double[] step = new double[3];
+				for (int i = 0; i < 3; i++) {
+					step[i] = (max[i] - min[i]) / numVoxels[i];
+					reach[i] = (int)Math.Ceiling(probeRadius * factors[i] / (lengths[i] * step[i]));
+				}
+				List<CMIntVector> offsets = new List<CMIntVector>();
+				for (int di = -reach[0]; di <= reach[0]; di++)
+					for (int dj = -reach[1]; dj <= reach[1]; dj++)
+						for (int dk = -reach[2]; dk <= reach[2]; dk++) {
+							CMVector delta = CMMatrixMath.MultiplyVector(oriMat, new CMVector(di * step[0], dj * step[1], dk * step[2]));
+							if (CMVectorMath.VectorDistance(delta, CMVectorMath.ZeroVector()) <= probeRadius) offsets.Add(new CMIntVector(di, dj, dk));
+						}
+				bool[] reachable = new bool[total];
+				Parallel.For(0, total, iVoxel => {
+					if (!probeFits[iVoxel]) return;
+					CMIntVector at = CMVolumetricDataset.IndicesForVoxelNumber(iVoxel, numVoxels);
+					foreach (CMIntVector offset in offsets) {
+						int[] index = { at.X + offset.X, at.Y + offset.Y, at.Z + offset.Z };
+						bool outside = false;
+						for (int i = 0; i < 3; i++) {
+							if (periodic) index[i] = ((index[i] % numVoxels[i]) + numVoxels[i]) % numVoxels[i];
+							else if (index[i] < 0 || index[i] >= numVoxels[i]) outside = true;
+						}
+						if (!outside) reachable[(index[0] * numVoxels.Y + index[1]) * numVoxels.Z + index[2]] = true;
+					}
+				});
+				filled = reachable.Select(r => !r).ToArray();
+			}
+
+			double[] values = new double[total];
+			for (int i = 0; i < total; i++) {
+				values[i] = filled[i] == showFilledSpace ? 1.0 : 0.0;
+			}
+			CMVolumetricDataset vd = new CMVolumetricDataset(values, numVoxels, new CMRange(0.0, 1.0));
+			vd.InputPlotRangeMin = min;
+			vd.InputPlotRangeMax = max;
+			return vd;
 		}
 
 		/// <summary>
@@ -516,6 +602,20 @@ namespace AlreDor.Model
 			return FormulaStringForAtoms(atoms, false);
 		}
 		
+		// each occupant of each atom counts by its occupancy; relative amounts are reduced by their common divisor
+		public static Dictionary<string, double> FormulaDictionaryForAtoms(List<CMAtom> theAtoms, bool useRelativeAmounts)
+		{
+			Dictionary<string, double> dict = new Dictionary<string, double>();
+			foreach (CMAtom atom in theAtoms) {
+				foreach (CMSiteOccupant occupant in atom.Occupants) {
+					dict.TryGetValue(occupant.Symbol, out double amount);
+					dict[occupant.Symbol] = amount + occupant.Occupancy;
+				}
+			}
+			if (useRelativeAmounts) OptimizeFormulaDictionary(dict);
+			return dict;
+		}
+
 		public static String FormulaStringForAtoms(List<CMAtom> theAtoms, bool useRelativeAmounts)
 		{
 			Dictionary<string, double> dict = FormulaDictionaryForAtoms(theAtoms, useRelativeAmounts);
