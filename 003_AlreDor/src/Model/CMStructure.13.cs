@@ -245,6 +245,45 @@ namespace AlreDor.Model
 
         }
 
+        /// <summary>
+        /// The centres at which a probe sphere of probeRadius touches all three atoms: the points
+        /// lying radius plus probeRadius from each atom centre. There are two, one on each side of
+        /// the plane of the centres, or none when the spheres are too far apart.
+        /// </summary>
+        private List<CMVector> ProbeSpherePositions(double probeRadius, CMAtom atomA, CMAtom atomB, CMAtom atomC)
+        {
+            List<CMVector> positions = new List<CMVector>();
+            CMVector p1 = atomA.OrthoCoordinates;
+            double r1 = atomA.Radius + probeRadius;
+            double r2 = atomB.Radius + probeRadius;
+            double r3 = atomC.Radius + probeRadius;
+
+            CMVector p2p1 = CMVectorMath.SubtractVector(atomB.OrthoCoordinates, p1);
+            CMVector p3p1 = CMVectorMath.SubtractVector(atomC.OrthoCoordinates, p1);
+            double d = CMVectorMath.VectorDistance(atomB.OrthoCoordinates, p1);
+            if (d == 0) return positions;
+            CMVector ex = CMVectorMath.CopyWithScale(p2p1, 1.0 / d);
+            double i = CMVectorMath.Dot(ex, p3p1);
+            CMVector eyUnscaled = CMVectorMath.SubtractVector(p3p1, CMVectorMath.CopyWithScale(ex, i));
+            double eyLength = CMVectorMath.VectorDistance(eyUnscaled, CMVectorMath.ZeroVector());
+            // collinear centres have no unique pair of positions
+            if (eyLength == 0) return positions;
+            CMVector ey = CMVectorMath.CopyWithScale(eyUnscaled, 1.0 / eyLength);
+            CMVector ez = CMVectorMath.Cross(ex, ey);
+            double j = CMVectorMath.Dot(ey, p3p1);
+
+            double x = (r1 * r1 - r2 * r2 + d * d) / (2 * d);
+            double y = (r1 * r1 - r3 * r3 + i * i + j * j) / (2 * j) - i / j * x;
+            double zSquared = r1 * r1 - x * x - y * y;
+            if (zSquared < 0) return positions;
+            double z = Math.Sqrt(zSquared);
+
+            CMVector inPlane = CMVectorMath.Add(p1, CMVectorMath.Add(CMVectorMath.CopyWithScale(ex, x), CMVectorMath.CopyWithScale(ey, y)));
+            positions.Add(CMVectorMath.Add(inPlane, CMVectorMath.CopyWithScale(ez, z)));
+            positions.Add(CMVectorMath.SubtractVector(inPlane, CMVectorMath.CopyWithScale(ez, z)));
+            return positions;
+        }
+
         private bool VerifyProbeSphereTouchesAtoms(CMAtom atomA, CMAtom atomB, CMAtom atomC, double probeRadius)
         {
             CMVector cenA = atomA.OrthoCoordinates;

@@ -453,6 +453,26 @@ namespace AlreDor.Model
 
         public double AtomZMax { get; set; }
         public double AtomZMin { get; set; }
+
+        /// <summary>
+        /// Sets AtomZMin and AtomZMax, the depth range that depth fading and the renderer's furthest
+        /// z read, to the orthogonal z extent of the visible atoms, their plotted radii included.
+        /// With no visible atom the range is left as it is.
+        /// </summary>
+        public void UpdateDepthFadingRange()
+        {
+            double zMin = double.MaxValue;
+            double zMax = double.MinValue;
+            foreach (CMAtom atom in _Atoms)
+            {
+                if (!atom.Visible) continue;
+                zMin = Math.Min(zMin, atom.OrthoCoordinates.Z - atom.PlotRadius);
+                zMax = Math.Max(zMax, atom.OrthoCoordinates.Z + atom.PlotRadius);
+            }
+            if (zMin > zMax) return;
+            AtomZMin = zMin;
+            AtomZMax = zMax;
+        }
         public double MaxDim { get; set; }
         public CMVector PlotCentre { get; set; }
 

@@ -1188,6 +1188,32 @@ namespace AlreDor.Model
         }
         // ----------------------------------------------------------------------------------------
 
+        /// <summary>
+        /// Perspective projection onto the plane through the plot centre, seen from the renderer's
+        /// eye distance (viewDistance plus half the structure's size); a view distance of zero
+        /// means no perspective, and the point is returned as it is.
+        /// </summary>
+        public Point ScreenPointForCoordinates(CMVector orthoCoordinates, double viewDistance)
+        {
+            if (viewDistance <= 0)
+                return new Point(orthoCoordinates.X, orthoCoordinates.Y);
+            double eye = viewDistance + MaxDim / 2;
+            double scale = eye / (eye - (orthoCoordinates.Z - PlotCentre.Z));
+            return new Point(PlotCentre.X + (orthoCoordinates.X - PlotCentre.X) * scale, PlotCentre.Y + (orthoCoordinates.Y - PlotCentre.Y) * scale);
+        }
+
+        /// <summary>
+        /// The inverse of ScreenPointForCoordinates: the point at depth z that projects onto pt.
+        /// </summary>
+        public CMVector CoordinatesForScreenPoint(Point pt, double z, double viewDistance)
+        {
+            if (viewDistance <= 0)
+                return new CMVector(pt.X, pt.Y, z);
+            double eye = viewDistance + MaxDim / 2;
+            double scale = eye / (eye - (z - PlotCentre.Z));
+            return new CMVector(PlotCentre.X + (pt.X - PlotCentre.X) / scale, PlotCentre.Y + (pt.Y - PlotCentre.Y) / scale, z);
+        }
+
         public CMISelection ObjectAtPoint(Point pt, double viewDistance)
         {
             return ObjectAtPoint(pt, viewDistance, null);
