@@ -132,6 +132,28 @@ namespace AlreDor.Model
             this.PointOnPlane = this.OrthoCentroid();
         }
 
+        // Gets the plane relative position: where PointOnPlane lies along OrthoNormalMin..OrthoNormalMax [0-1]
+        private double GetRelativePosition()
+        {
+            CMVector span = CMVectorMath.SubtractVector(this.OrthoNormalMax, this.OrthoNormalMin);
+            double lengthSquared = CMVectorMath.Dot(span, span);
+            if (lengthSquared == 0.0)
+                return 0.0;
+            double positionFrac = CMVectorMath.Dot(CMVectorMath.SubtractVector(this.PointOnPlane, this.OrthoNormalMin), span) / lengthSquared;
+            return Math.Max(0.0, Math.Min(1.0, positionFrac));
+        }
+
+        // Takes up new Miller indices: the d-spacing 1/sqrt(h.G*.h), the normal G*.h (a direct-lattice
+        // vector) and the outermost plane of the region between rangeMin and rangeMax
+        public void ApplyNewIndicesWithMetricTensor(CMMatrix directMetricTensor, CMMatrix reciprocalMetricTensor, CMMatrix oriMat, CMVector rangeMin, CMVector rangeMax)
+        {
+            CMVector fracNormal = CMMatrixMath.MultiplyVector(reciprocalMetricTensor, this.Indices);
+            this.DSpacing = 1.0 / Math.Sqrt(CMVectorMath.Dot(this.Indices, fracNormal));
+            this.SetNormalWithFracCoordinates(fracNormal, CMVectorMath.Normalize(CMMatrixMath.MultiplyVector(oriMat, fracNormal)));
+            this.MoveToIntercepts(rangeMin, rangeMax, oriMat);
+            this.CalculateIntercepts(oriMat, rangeMin, rangeMax);
+        }
+
         // Sets the plane relative position
         private void SetRelativePosition(double positionFrac)
         {

@@ -301,6 +301,21 @@ namespace AlreDor.Model
 
 		#region **** Symmetry operators operations ****
 
+		// Return true if this symmetry operator is the identity: unit rotation, no translation (modulo whole cells)
+		public bool IsIdentityOperator()
+		{
+			return IsEqualTo(new CMSymmetryOperator("x y z"));
+		}
+
+		// Return true if this symmetry operator and 'op' differ only by 'translation' (a centring translation):
+		// the same rotation, with this translation equal to that of 'op' plus 'translation' modulo whole cells.
+		public bool IsRelatedTo(CMSymmetryOperator op, CMVector translation)
+		{
+			CMSymmetryOperator shifted = (CMSymmetryOperator)op.Clone();
+			shifted.Transformation = CMVectorMath.Add(op.Transformation, translation);
+			return IsEqualTo(shifted);
+		}
+
 		// Return true if this symmetry operator is an inversion operator
 		public bool IsInversionOperator()
 		{
