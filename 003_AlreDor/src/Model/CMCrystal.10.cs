@@ -732,6 +732,20 @@ namespace AlreDor.Model
       return centroid;
     }
 
+    // True when an orthogonal point lies in the slab between two parallel planes (to within
+    // 0.001 Angstrom), whichever way their normals point
+    public static bool PointLiesBetweenPlanes( CMVector orthoPoint, CMLatticePlane planeOne, CMLatticePlane planeTwo )
+    {
+      double separation = planeOne.DistanceToPoint( planeTwo.OrthoCentroid() );
+      return planeOne.DistanceToPoint( orthoPoint ) + planeTwo.DistanceToPoint( orthoPoint ) <= separation + 1.0e-3;
+    }
+
+    // The atoms in the slab between two parallel planes
+    public IEnumerable<CMAtom> AtomsBetweenLatticePlane( CMLatticePlane planeOne, CMLatticePlane planeTwo )
+    {
+      return Atoms.Where( atom => PointLiesBetweenPlanes( atom.OrthoCoordinates, planeOne, planeTwo ) ).ToList();
+    }
+
     public void AddBondsRelatedBySymmetry( CMAtom atomOne, CMAtom atomTwo )
     {
       List<CMAtom> atomsForSiteOne = AtomsForSite( atomOne.Site );

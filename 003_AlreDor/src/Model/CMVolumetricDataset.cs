@@ -1201,6 +1201,33 @@ namespace AlreDor.Model
             return numSelected;
         }
 
+        // Shows only the voxels lying in the slab between two parallel lattice planes
+        public void ShowVoxelsBetweenLatticePlane(CMLatticePlane planeOne, CMLatticePlane planeTwo, CMMatrix oriMat)
+        {
+            CMVector voxelSize = VoxelSize();
+            CMVector voxelOrigin = VoxelOrigin();
+            CMVector point = new CMVector();
+            int voxelIndex = 0;
+            point.X = voxelOrigin.X;
+            for (int ix = 0; ix < NumVoxels.X; ix++)
+            {
+                point.Y = voxelOrigin.Y;
+                for (int iy = 0; iy < NumVoxels.Y; iy++)
+                {
+                    point.Z = voxelOrigin.Z;
+                    for (int iz = 0; iz < NumVoxels.Z; iz++)
+                    {
+                        CMVector pt = CMMatrixMath.MultiplyVector(oriMat, point);
+                        Voxels[voxelIndex].Visible = CMCrystal.PointLiesBetweenPlanes(pt, planeOne, planeTwo);
+                        voxelIndex++;
+                        point.Z += voxelSize.Z;
+                    }
+                    point.Y += voxelSize.Y;
+                }
+                point.X += voxelSize.X;
+            }
+        }
+
         public void ShowVoxelsAroundPoint(CMVector orthoCenPt, double rMin, double rMax, CMMatrix oriMat)
         {
             CMVector voxelSize = VoxelSize();
@@ -1338,7 +1365,7 @@ namespace AlreDor.Model
             VolumeComplete = true;
             GraphicsVolume.AlignVolume();
             GraphicsVolume.GeneratePointCloud(PlotRangeMin, PlotRangeMax);
-            ThresholdChanged();
+            RegenerateVolume();
         }
 
         public void CompletePreviewVolume()
@@ -1493,6 +1520,20 @@ namespace AlreDor.Model
                 if (indices[i] >= NumVoxels[i]) return false;
             }
             return true;
+        }
+
+        // Counts of the input values in numBins equal bins across InputDataRange
+        private int[] HistogramDataWithBins(int numBins)
+        {
+            int[] bins = new int[numBins];
+            double width = InputDataRange.Max - InputDataRange.Min;
+            if (InputData == null || width <= 0) return bins;
+            foreach (double value in InputData)
+            {
+                int bin = (int)((value - InputDataRange.Min) / width * numBins);
+                bins[Math.Max(0, Math.Min(numBins - 1, bin))]++;
+            }
+            return bins;
         }
 
         public List<Point> Histogram()
