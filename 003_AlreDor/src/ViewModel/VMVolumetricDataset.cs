@@ -629,7 +629,7 @@ namespace AlreDor.ViewModel
             // The dataset receives a clone, so later edits to the local Threshold do not alter the
             // committed range until this method runs again.
             VolumetricDataset.Threshold = Threshold.Clone();
-            VolumetricDataset.ThresholdChanged();
+            VolumetricDataset.RegenerateVolume();
             RaisePropertyChanged("Threshold");
             RaisePropertyChanged("ThresholdString");
 
@@ -653,7 +653,7 @@ namespace AlreDor.ViewModel
                 }
                 Logger.Instance.DebugFormat("OnFastReplotTimer:Enter", IsSliderMoving);
                 VolumetricDataset.EnableOversampling(true);
-                VolumetricDataset.ThresholdChanged();
+                VolumetricDataset.RegenerateVolume();
                 RaisePropertyChanged("Threshold");
                 Logger.Instance.DebugFormat("OnFastReplotTimer:Exit", IsSliderMoving);
             }
