@@ -488,6 +488,12 @@ namespace AlreDor.Model
             DiscardAtomsInZerothCell();
         }
 
+		// The simplest lattice direction nearest the vertical: indices up to <111> (h²+k²+l² ≤ 3)
+		private CMVector BestLatticeVectorForAutoRotation()
+		{
+			return MostVerticalLatticeVectorToN(3);
+		}
+
 		public override CMVector MostVerticalAxis()
 		{
 			return BestLatticeVectorForAutoRotation();

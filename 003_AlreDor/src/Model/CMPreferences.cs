@@ -219,6 +219,14 @@ namespace AlreDor.Model
         public double GalleryWindowTop;
         public double GalleryPreviewHeight;
         public CMFileBrowserElement GallerySelectedCollection;
+        public double FileBrowserPreviewHeight;
+        public CMFileBrowserElement FileBrowserSelectionCollection;
+        public double FileBrowserSidebarWidth;
+        public bool FileBrowserSidebarVisible;
+        public bool FileBrowserShowFolderNotes;
+        public bool FileBrowserAllowPreviewGeneration;
+        public int FileBrowserPreviewGenerationMaxSize;     // in kilobytes
+        public List<CMFileBrowserElement> Favourites;
         public double DistanceExplorerBinSize;
         public CMPlotType DistanceExplorerPlotType;
         public CMDistanceExplorerColorMode DistanceExplorerColorMode;
@@ -412,6 +420,7 @@ namespace AlreDor.Model
 			// Starts null, so code reading the selected collection must handle having none.
 			GallerySelectedCollection = null;
 			GalleryPreviewHeight = 90;
+			LoadFileBrowserFactory();
         }
         #endregion
         #region Versioning support
@@ -423,8 +432,24 @@ namespace AlreDor.Model
         /// </summary>
         [OnDeserializing]
 		// ReSharper disable once UnusedParameter.Local
-		void SetVersionedDefault(StreamingContext sc) { }
+		void SetVersionedDefault(StreamingContext sc) { LoadFileBrowserFactory(); }
 		#endregion
+        #region Library browser
+        /// <summary>
+        /// The library browser's settings, which older preference files do not hold.
+        /// </summary>
+        public void LoadFileBrowserFactory()
+        {
+            FileBrowserPreviewHeight = 90;
+            FileBrowserSelectionCollection = null;
+            FileBrowserSidebarWidth = 200;
+            FileBrowserSidebarVisible = true;
+            FileBrowserShowFolderNotes = true;
+            FileBrowserAllowPreviewGeneration = true;
+            FileBrowserPreviewGenerationMaxSize = 10240;
+            Favourites = new List<CMFileBrowserElement>();
+        }
+        #endregion
         #region Backgrounds
         public void LoadBackgroundFactory()
         {

@@ -493,6 +493,44 @@ namespace AlreDor.Model
             return ok;
         }
 
+        /// <summary>
+        /// Every distance between minDistance and maxDistance from each of fromAtoms to an atom of
+        /// one of toSymbols, shortest first. Without duplicates, a pair of labels at one distance
+        /// (symmetry copies, or the same pair seen from its other end) is listed once.
+        /// </summary>
+        public List<CMDistanceExplorer> DistancesFromAtoms(List<CMAtom> fromAtoms, List<string> toSymbols, double minDistance, double maxDistance,
+                                                          bool includeDuplicates, IProgressBarService progress)
+        {
+            List<CMDistanceExplorer> results = new List<CMDistanceExplorer>();
+            HashSet<string> seen = new HashSet<string>();
+            List<CMAtom> toAtoms = Atoms.Where(atom => toSymbols.Contains(atom.PrincipalElementSymbol())).ToList();
+            foreach (CMAtom fromAtom in fromAtoms)
+            {
+                progress?.IncrementProgress(fromAtoms.Count);
+                foreach (CMAtom toAtom in toAtoms)
+                {
+                    if (toAtom == fromAtom) continue;
+                    double distance = CMVectorMath.VectorDistance(fromAtom.OrthoCoordinates, toAtom.OrthoCoordinates);
+                    if (distance < minDistance || distance > maxDistance) continue;
+                    if (!includeDuplicates)
+                    {
+                        string[] labels = { fromAtom.LabelForAtomOrSite(), toAtom.LabelForAtomOrSite() };
+                        Array.Sort(labels, StringComparer.Ordinal);
+                        if (!seen.Add(string.Format(CultureInfo.InvariantCulture, "{0}|{1}|{2:F4}", labels[0], labels[1], distance))) continue;
+                    }
+                    results.Add(new CMDistanceExplorer
+                    {
+                        FromAtom = fromAtom,
+                        ToAtom = toAtom,
+                        Distance = distance,
+                        FromSymbol = fromAtom.PrincipalElementSymbol(),
+                        ToSymbol = toAtom.PrincipalElementSymbol()
+                    });
+                }
+            }
+            return results.OrderBy(result => result.Distance).ToList();
+        }
+
         public class BondTable
         {
             public string FromAtom;
