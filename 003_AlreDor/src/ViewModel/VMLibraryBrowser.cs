@@ -2429,8 +2429,8 @@ namespace AlreDor.ViewModel
 		{
 			VMLibraryBrowserViewer.GraphView.GraphicsEngine.UseFastRotationMode = UserPreferences.UseFastRotationMode;
 			VMLibraryBrowserViewer.GraphView.GraphicsEngine.TurnOffDepthFadingOnFastRotation = UserPreferences.TurnOffDepthFadingOnFastRotation;
-			VMLibraryBrowserViewer.GraphView.AnimationTimerPerStructure = UserPreferences.WindowState.AnimationTimePerStructure;
-			VMLibraryBrowserViewer.GraphView.AnimationLoopBackAndForth = UserPreferences.WindowState.AnimationLoopBackAndForth;
+			VMLibraryBrowserViewer.GraphView.AnimationTimerPerStructure = UserPreferences.AnimationTimePerStructure;
+			VMLibraryBrowserViewer.GraphView.AnimationLoopBackAndForth = UserPreferences.AnimationLoopBackAndForth;
 		}
 		/// <summary>
 		/// The viewer receives every file in the current list for stepping. A null parameter
