@@ -395,9 +395,9 @@ namespace AlreDor.ViewModel
 			if (windowState != null)
 			{
 				var showLegend = windowState?.ShowLegend ?? true;
-				Legend.DockChoice = windowState.LegendDockChoice;
-				Legend.FillBackground = windowState.ShowLegendBackground;
-				Legend.ShowFrame = windowState.ShowLegendFrame;
+				Legend.DockChoice = windowState.Legend.LegendDockChoice;
+				Legend.FillBackground = windowState.Legend.ShowLegendBackground;
+				Legend.ShowFrame = windowState.Legend.ShowLegendFrame;
 				Legend.ShowLegend = showLegend;
 			}
 			RebuildLegend(primarySelection);
