@@ -938,6 +938,142 @@ namespace AlreDor.Model
 
             progressManager?.ShowMessage("Plotting results...");
         }
+        /// <summary>
+        /// The scattering factor record for each element of the crystal, by symbol; the symbols
+        /// without a record are listed in missingSymbols, which stays null when all are found.
+        /// </summary>
+        public Dictionary<string, CMAtomicScatteringFactor> IndexScatteringFactors(List<CMAtomicScatteringFactor> scatteringFactors, out List<string> missingSymbols)
+        {
+            var factors = new Dictionary<string, CMAtomicScatteringFactor>();
+            missingSymbols = null;
+            foreach (string symbol in Sites.SelectMany(site => site.Occupants).Select(occupant => occupant.Symbol).Distinct())
+            {
+                var factor = scatteringFactors?.FirstOrDefault(f => string.Equals(f.Symbol, symbol, StringComparison.OrdinalIgnoreCase));
+                if (factor != null)
+                {
+                    factors[symbol] = factor;
+                }
+                else
+                {
+                    if (missingSymbols == null) missingSymbols = new List<string>();
+                    missingSymbols.Add(symbol);
+                }
+            }
+            return factors;
+        }
+
+        // f(s) = a1 exp(-b1 s²) + ... + a4 exp(-b4 s²) + c, with s = sin(theta)/lambda and the
+        // coefficients held as F1..F9 = a1, b1, a2, b2, a3, b3, a4, b4, c; B damps it as a
+        // temperature factor exp(-B s²)
+        private static double ScatteringFactorAt(CMAtomicScatteringFactor factor, double sSquared)
+        {
+            double f = factor.F1 * Math.Exp(-factor.F2 * sSquared) + factor.F3 * Math.Exp(-factor.F4 * sSquared)
+                     + factor.F5 * Math.Exp(-factor.F6 * sSquared) + factor.F7 * Math.Exp(-factor.F8 * sSquared) + factor.F9;
+            return f * Math.Exp(-factor.B * sSquared);
+        }
+
+        /// <summary>
+        /// The electron density across the unit cell, sampled every voxelSize Angstroms, as the
+        /// Fourier sum of the structure factors of every reflection down to a d-spacing of
+        /// resolution. The atoms are those of the whole cell when useSymmetry is set, otherwise the
+        /// sites alone; each scatters by its occupancy. The result (an ElectronDensityResult) is
+        /// handed back through the progress manager.
+        /// </summary>
+        public void ElectronDensityInUnitCell(double voxelSize, double resolution, bool useSymmetry, Dictionary<string, CMAtomicScatteringFactor> scatteringFactors,
+                                              AlreDor.Services.CMIProgressManager progressManager)
+        {
+            progressManager?.ShowMessage("Generating structure factors...");
+            List<CMAtomDescriptor> scatterers = useSymmetry ? GetAtomsInZerothCell().Cast<CMAtomDescriptor>().ToList() : Sites.Cast<CMAtomDescriptor>().ToList();
+
+            double dStarMax = 1.0 / resolution;
+            NumReciprocalLatticePointsInRadius(dStarMax, out int hMax, out int kMax, out int lMax);
+            var reflexions = new List<CMReflexion>();
+            double fZero = 0.0;
+            foreach (var scatterer in scatterers)
+                foreach (var occupant in scatterer.Occupants)
+                    if (scatteringFactors.TryGetValue(occupant.Symbol, out var factor)) fZero += occupant.Occupancy * ScatteringFactorAt(factor, 0.0);
+            for (int h = -hMax; h <= hMax; h++)
+            {
+                for (int k = -kMax; k <= kMax; k++)
+                {
+                    for (int l = -lMax; l <= lMax; l++)
+                    {
+                        if (h == 0 && k == 0 && l == 0) continue;
+                        double dStar = ReciprocalDSpacing(h, k, l);
+                        if (dStar > dStarMax) continue;
+                        double sSquared = 0.25 * dStar * dStar;
+                        var reflexion = new CMReflexion { H = h, K = k, L = l, DSpacing = 1.0 / dStar };
+                        foreach (var scatterer in scatterers)
+                        {
+                            double phase = 2.0 * Math.PI * (h * scatterer.FracCoordinates.X + k * scatterer.FracCoordinates.Y + l * scatterer.FracCoordinates.Z);
+                            foreach (var occupant in scatterer.Occupants)
+                            {
+                                if (!scatteringFactors.TryGetValue(occupant.Symbol, out var factor)) continue;
+                                double f = occupant.Occupancy * ScatteringFactorAt(factor, sSquared);
+                                reflexion.FReal += f * Math.Cos(phase);
+                                reflexion.FImag += f * Math.Sin(phase);
+                            }
+                        }
+                        reflexions.Add(reflexion);
+                    }
+                }
+            }
+
+            progressManager?.ShowMessage("Generating electron density...");
+            CMIntVector numVoxels = CalculateNumVoxels(new CMVector(voxelSize, voxelSize, voxelSize), 250);
+            int numTotalVoxels = numVoxels.X * numVoxels.Y * numVoxels.Z;
+            double[] density = new double[numTotalVoxels];
+            double volume = Volume;
+            int factorProgress = Math.Max(1, numTotalVoxels / 100);
+            // rho(r) = (F000 + sum over hkl of Re(F(hkl) exp(-2 pi i h.r))) / V
+            ParallelLoopResult loop = Parallel.For(0, numTotalVoxels, (iVoxel, loopState) =>
+            {
+                if (progressManager != null && progressManager.IsCancel())
+                {
+                    progressManager.Cancel();
+                    loopState.Stop();
+                    return;
+                }
+                CMVector point = CMVolumetricDataset.PointForVoxelNumber(iVoxel, numVoxels, new CMVector(), new CMVector(1d, 1d, 1d));
+                double sum = fZero;
+                foreach (var reflexion in reflexions)
+                {
+                    double phase = 2.0 * Math.PI * (reflexion.H * point.X + reflexion.K * point.Y + reflexion.L * point.Z);
+                    sum += reflexion.FReal * Math.Cos(phase) + reflexion.FImag * Math.Sin(phase);
+                }
+                density[iVoxel] = sum / volume;
+                if (iVoxel % factorProgress == 0) progressManager?.SetProgress(100);
+            });
+            if (!loop.IsCompleted) return;
+
+            AlreDor.Utils.WindowLogger.Instance.InfoFormat(CultureInfo.InvariantCulture, "Electron density from {0} reflexions to d = {1:F3} Å on {2} x {3} x {4} points", reflexions.Count, resolution, numVoxels.X, numVoxels.Y, numVoxels.Z);
+            progressManager?.SetResult(new ElectronDensityResult
+            {
+                NumVoxels = numVoxels,
+                NumVoxelsXYZ = numTotalVoxels,
+                NumReflexions = reflexions.Count,
+                DMin = resolution,
+                VoxelsPtr = density
+            });
+        }
+
+        /// <summary>
+        /// Adds the electron density map as a dataset, tiled across the plot range.
+        /// </summary>
+        public void VisualizeElectronDensityWithVoxels(double[] voxels, CMIntVector numVoxels)
+        {
+            int numTotalVoxels = numVoxels.X * numVoxels.Y * numVoxels.Z;
+            if (numTotalVoxels == 0 || voxels == null)
+                return;
+            CMRange valueRange = new CMRange(voxels.Min(), voxels.Max());
+            CMVolumetricDataset volumetricDataset = new CMVolumetricDataset(voxels, numVoxels, valueRange);
+            volumetricDataset.Title = MakeUniqueDatasetTitle("Electron Density");
+            volumetricDataset.Threshold = new CMRange(0.5, 1.0);
+            volumetricDataset.DisplayMode = CMVolumeDisplayMode.kVolumeDisplayModeIsosurfaceColor;
+            volumetricDataset.CreateVoxelsInRange(RangeMin, RangeMax);
+            Datasets.Add(volumetricDataset);
+        }
+
         private string MakeUniqueDatasetTitle(string title)
         {
             int numFound = 0;
