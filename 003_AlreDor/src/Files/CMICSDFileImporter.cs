@@ -487,6 +487,67 @@ namespace AlreDor.Files
     }
 
     /// <summary>
+    /// Reads the indented lines under an atom card, one site per line: the label, then the
+    /// oxidation state and the Wyckoff site (multiplicity and letter), then x, y, z and the site
+    /// occupancy, each number possibly followed by a bracketed uncertainty. A line whose label
+    /// names a site already read (the thermal parameters under PARM) adds nothing. The first line
+    /// with a printable character at the margin is pushed back as the next card.
+    /// </summary>
+    bool ReadAtoms(string buffer)
+    {
+      var sites = Crystal.Sites.ToList();
+      int margin = buffer.Length - buffer.TrimStart().Length;
+      while (LineIndex < NumLines)
+      {
+        string line = Lines[LineIndex++];
+        if (string.IsNullOrWhiteSpace(line))
+          continue;
+        string ascii = line.ToUTF8();
+        if (ascii.Length > margin && ascii[margin] > ' ')
+        {
+          LineIndex--;
+          break;
+        }
+
+        DeleteBracketedTextInCString(ref ascii);
+        string[] words = ascii.Split(LineSeparators, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length < 4 || sites.Any(site => site.Label == words[0]))
+          continue;
+
+        // The coordinates follow the Wyckoff letter ("4 a" or "4a"); without one they are the
+        // three numbers after the label.
+        int first = 1;
+        for (int i = 1; i < words.Length; i++)
+        {
+          string w = words[i];
+          if (char.IsLetter(w[w.Length - 1]) && (w.Length == 1 || char.IsDigit(w[0])))
+          {
+            first = i + 1;
+            break;
+          }
+        }
+        if (words.Length < first + 3)
+          continue;
+
+        double x, y, z, occupancy = 1.0;
+        if (!double.TryParse(words[first], NumberStyles.Float, CultureInfo.InvariantCulture, out x) ||
+            !double.TryParse(words[first + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out y) ||
+            !double.TryParse(words[first + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
+        {
+          Error = "Error reading atoms from ICSD file at line:";
+          ErrorDetail = line;
+          return false;
+        }
+        if (words.Length > first + 3)
+          double.TryParse(words[first + 3], NumberStyles.Float, CultureInfo.InvariantCulture, out occupancy);
+
+        sites.Add(new Model.CMSite(words[0].FromUTF8(), occupancy, new CMVector(x, y, z), sites.Count + 1));
+      }
+      Crystal.SetSites(sites);
+      return true;
+    }
+
+    /// <summary>
     /// Removes every "(...)" group. An unclosed "(" drops the rest of the string. A "(" in the
     /// first column is not matched, because the loop needs a position greater than 0.
     /// </summary>
