@@ -8,7 +8,6 @@ using System.Windows;
 
 using CMUtils;
 using AlreDor.Model;
-using AlreDor.Data;
 using AlreDor.Utils;
 
 namespace AlreDor.Files

@@ -5,11 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using AlreDor.Dialogs;
-using AlreDor.Helpers;
 using AlreDor.Utils;
-using AlreDor.Views;
-using AlreDor.Views.Command_Sheets;
 using CMUtils;
 
 namespace AlreDor.Model

@@ -1,5 +1,3 @@
-using CMCoreTypes;
-using AlreDor.Exceptions;
 using AlreDor.Utils;
 using CMUtils;
 using log4net;
