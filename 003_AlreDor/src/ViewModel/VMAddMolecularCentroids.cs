@@ -3,7 +3,7 @@ using System.Diagnostics;
 using AlreDor.Model;
 using CMUtils.Internal;
 using Microsoft.Win32;
-using WinCM;
+using md = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel;
 

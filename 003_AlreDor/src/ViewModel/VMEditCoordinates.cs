@@ -1,7 +1,7 @@
 using CMUtils;
 using Prism.Commands;
 using Prism.Mvvm;
-using md = WinCM.md;
+using md = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel
 {

@@ -740,6 +740,15 @@ namespace AlreDor.ViewModel
 		}
 
 		/// <summary>
+		/// Query the graphic engine to draw the visible structures with the plot settings of
+		/// the selected structure.
+		/// </summary>
+		public virtual void Draw(bool onlyRedraw = false)
+		{
+			GraphicsEngine.DrawWithPlotSpecs(PlotSpecs, VisibleStructures, IsAnimating, onlyRedraw);
+		}
+
+		/// <summary>
 		/// Query the graphic engine to draw the annotations. If any structures are also
 		/// visible they will be combined with the primary structure's annotation into a
 		/// sorted list and drawn in sequence.

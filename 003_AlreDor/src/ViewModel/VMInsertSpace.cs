@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using CMUtils.Internal;
-using WinCM;
+using md = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel;
 

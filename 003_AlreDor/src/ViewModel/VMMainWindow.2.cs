@@ -37,11 +37,8 @@ namespace AlreDor.ViewModel
 {
     public partial class VMMainWindow : DefaultDropHandler, INotifyPropertyChanged
     {
-        Preferences<CMPreferences> preferences;
-        ObservableCollection<VMStructure> structures;
         VMMainGraphView graphView;
         VMStructure primarySelection;
-        CMToolbar toolbar;
         bool showClusterPopover;
         bool showRangePopover;
         bool showRotatorPopover;

@@ -16,7 +16,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
-using WinCM;
+using md = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel
 {

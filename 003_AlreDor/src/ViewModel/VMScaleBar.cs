@@ -10,7 +10,7 @@ using Prism.Commands;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
-using md = WinCM.md;
+using md = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel
 {

@@ -4,7 +4,7 @@ using AlreDor.Model;
 using CMUtils;
 using CMUtils.Internal;
 using Prism.Mvvm;
-using WinCM;
+using md = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel;
 

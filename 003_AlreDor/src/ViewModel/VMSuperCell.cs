@@ -20,7 +20,7 @@ namespace AlreDor.ViewModel
 				if (x==value) return;
 				x = value;
 				OnXChanged();
-				OnPropertyChanged(AlriNor.md.X);
+				OnPropertyChanged(WinCM.PropertyNames.X);
 		 }
 		}
 		public int Y {
@@ -29,7 +29,7 @@ namespace AlreDor.ViewModel
 				if (y==value) return;
 				y = value;
 				OnYChanged();
-				OnPropertyChanged(AlriNor.md.Y);
+				OnPropertyChanged(WinCM.PropertyNames.Y);
 		 }
 		}
 		public int Z {
@@ -38,7 +38,7 @@ namespace AlreDor.ViewModel
 				if (z==value) return;
 				z = value;
 				OnZChanged();
-				OnPropertyChanged(AlriNor.md.Z);
+				OnPropertyChanged(WinCM.PropertyNames.Z);
 		 }
 		}
 		public SuperCellPreset SuperCellPreset {
@@ -47,7 +47,7 @@ namespace AlreDor.ViewModel
 				if (superCellPreset==value) return;
 				superCellPreset = value;
 				OnSuperCellPresetChanged();
-				OnPropertyChanged(AlriNor.md.SuperCellPreset);
+				OnPropertyChanged(WinCM.PropertyNames.SuperCellPreset);
 		 }
 		}
 

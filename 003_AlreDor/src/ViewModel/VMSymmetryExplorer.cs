@@ -23,7 +23,6 @@ using PropertyChanged;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
-using WinCM;
 using Timer = System.Timers.Timer;
 
 namespace AlreDor.ViewModel

@@ -26,7 +26,6 @@ using CMUtils.Internal;
 
 using AlreDor.Model;
 using AlreDor.Utils;
-using AlriNor;
 
 using Prism.Ioc;
 using Prism.Commands;
