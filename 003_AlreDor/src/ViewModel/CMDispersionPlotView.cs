@@ -140,9 +140,9 @@ namespace AlreDor.ViewModel
             foreach (CMPlot plot in Plots)
             {
                 if (ShowMarkers)
-                    plot.MarkerStyle = CMMarkerStyle.Circle;
+                    plot.MarkerStyle = CMMarkerStyle.kMarkerStyleCircleSolid;
                 else
-                    plot.MarkerStyle = CMMarkerStyle.None;
+                    plot.MarkerStyle = CMMarkerStyle.kMarkerStyleNone;
             }
             InvalidateVisual();
         }

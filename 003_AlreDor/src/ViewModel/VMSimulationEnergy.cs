@@ -25,8 +25,8 @@ namespace AlreDor.ViewModel
     public class VMSimulationEnergy : INotifyPropertyChanged
     {
         private const int kNumPointsInMovingAverage = 30;
-        private const CMMarkerStyle kMarkerStyle = CMMarkerStyle.kCircle;
-        private const CMLineStyle kLineStyle = CMLineStyle.kSolid;        
+        private const CMMarkerStyle kMarkerStyle = CMMarkerStyle.kMarkerStyleCircleSolid;
+        private const CMLineStyle kLineStyle = CMLineStyle.kLineStyleSolid;        
         private bool Updating;
         /// <summary>
         /// Single shared instance. The constructor is private.
@@ -274,16 +274,16 @@ namespace AlreDor.ViewModel
             if (ColorIndex >= PlotColors.Count)
                 ColorIndex = 0;
             plot.Color = PlotColors[ColorIndex++];
-            plot.MarkerStyle = ShowMarkers ? kMarkerStyle : CMMarkerStyle.kNone;
-            plot.LineStyle = ShowLines ? kLineStyle : CMLineStyle.kNoLine;
+            plot.MarkerStyle = ShowMarkers ? kMarkerStyle : CMMarkerStyle.kMarkerStyleNone;
+            plot.LineStyle = ShowLines ? kLineStyle : CMLineStyle.kLineStyleNone;
             plot.LineWidth = 1.0;
             plot.Title = dataName;
 
             var baseline = new CMPlot
             {
                 Color = new CMColor(0.5, 0.5, 0.5, 1.0),
-                LineStyle = CMLineStyle.kDotted,
-                MarkerStyle = CMMarkerStyle.kNone,
+                LineStyle = CMLineStyle.kLineStyleDotted,
+                MarkerStyle = CMMarkerStyle.kMarkerStyleNone,
                 Visible = ShowBaseLine,
                 Title = "Baseline"
             };
@@ -292,8 +292,8 @@ namespace AlreDor.ViewModel
             var average = new CMPlot
             {
                 Color = new CMColor(0.2, 0.2, 0.8, 1.0),
-                LineStyle = CMLineStyle.kSolid,
-                MarkerStyle = CMMarkerStyle.kNone,
+                LineStyle = CMLineStyle.kLineStyleSolid,
+                MarkerStyle = CMMarkerStyle.kMarkerStyleNone,
                 LineWidth = 3.0,
                 Visible = ShowAverage,
                 Title = UseMovingMinimum ? "Moving Minimum" : string.Format(CultureInfo.InvariantCulture, "{0}-Point Moving Average", kNumPointsInMovingAverage)
@@ -451,8 +451,8 @@ namespace AlreDor.ViewModel
               {
                  continue;
               }
-              plot.MarkerStyle = ShowMarkers ? kMarkerStyle : CMMarkerStyle.kNone;
-              plot.LineStyle = ShowLines ? kLineStyle : CMLineStyle.kNoLine;
+              plot.MarkerStyle = ShowMarkers ? kMarkerStyle : CMMarkerStyle.kMarkerStyleNone;
+              plot.LineStyle = ShowLines ? kLineStyle : CMLineStyle.kLineStyleNone;
            }
         }
 

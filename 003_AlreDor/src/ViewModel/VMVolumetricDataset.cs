@@ -258,7 +258,7 @@ namespace AlreDor.ViewModel
             HistogramPlot.Color = new CMColor(0, 0, 0, 1);
             HistogramPlot.FillFromZero = true;
             HistogramPlot.Opacity = 0.25;
-            HistogramPlot.LineStyle = CMLineStyle.Solid;
+            HistogramPlot.LineStyle = CMLineStyle.kLineStyleSolid;
             // Plot setup happens after `updating` is cleared. The earlier VolumetricDataset setter
             // found DatasetPlotView null and did not build the histogram then.
             HistogramPlot.Points = VolumetricDataset.Histogram();
