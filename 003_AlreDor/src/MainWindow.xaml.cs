@@ -1,7 +1,6 @@
 using AlreDor.Model;
 using AlreDor.Utils;
 using AlreDor.View;
-using AlreDor.View.DataTemplates;
 using AlreDor.View.Utils;
 using AlreDor.ViewModel;
 using log4net;

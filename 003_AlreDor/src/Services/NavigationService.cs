@@ -1,7 +1,6 @@
 using AutoMapper;
 using MelteVan.FontChooser;
 using AlreDor.Model;
-using AlreDor.Model.Crystal;
 using AlreDor.Services;
 using AlreDor.Utils;
 using AlreDor.View;

@@ -1,4 +1,3 @@
-using AlreDor.Controller;
 using System.Windows;
 
 namespace AlreDor.ViewModel

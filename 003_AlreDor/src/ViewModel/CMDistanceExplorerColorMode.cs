@@ -1,6 +1,5 @@
 using CMUtils.GraphicsMath;
 using AlreDor.Model;
-using AlreDor.OpenGL;
 using MelteVan;
 using System.Windows;
 using System.Runtime.CompilerServices;

@@ -18,7 +18,6 @@ using DryIoc;
 
 using CMMaths = CMUtils.CMMaths;
 using Prism.Ioc;
-using AlreDor.Commands;
 using System.Windows.Input;
 
 namespace AlreDor.ViewModel {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using Prism.Commands;
-using AlreDor.Common;
 using CMUtils;
 using Prism.Events;
 using Prism.Ioc;

@@ -1,8 +1,5 @@
-using AlreDor.Commands;
-using AlreDor.Extensions;
 using AlreDor.Model;
 using AlreDor.View;
-using AlreDor.Views;
 
 using CMUtils;
 

@@ -1,6 +1,5 @@
 using MelteVan;
 using AlreDor.CMGraphics;
-using AlreDor.Globals;
 using AlreDor.Model;
 using CMUtils;
 using PropertyChanged;

@@ -1,5 +1,3 @@
-using AlreDor.Commands;
-using AlreDor.DragPanel;
 using AlreDor.Model;
 using CMUtils;
 

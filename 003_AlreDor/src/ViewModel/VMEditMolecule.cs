@@ -1,7 +1,4 @@
-using AlreDor.Coordinates;
-using AlreDor.Extensions;
 using AlreDor.Model;
-using AlreDor.Resources;
 using AlreDor.Services;
 using AlreDor.View;
 

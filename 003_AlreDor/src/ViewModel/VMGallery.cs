@@ -3,7 +3,6 @@ using AlreDor.Model;
 using AlreDor.Services;
 using AlreDor.Utils;
 using AlreDor.View;
-using AlreDor.Workspace;
 using CMUtils;
 using Prism.Commands;
 using Prism.Ioc;

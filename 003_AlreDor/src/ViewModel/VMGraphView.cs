@@ -17,11 +17,7 @@ using System.Windows.Media;
 
 using CMControlsLibrary;
 using AlreDor.CMGraphics;
-using AlreDor.Commands;
-using AlreDor.Dialogs;
 using AlreDor.Model;
-using AlreDor.Options;
-using AlreDor.PDBTools;
 using AlreDor.Services;
 using AlreDor.Utils;
 using CMDragDrop;

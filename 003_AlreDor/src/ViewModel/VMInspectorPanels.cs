@@ -10,7 +10,6 @@ using CMUtils;
 using System.Windows.Threading;
 using Prism.Commands;
 using VelriRia;
-using AlreDor.ViewModelMethods;
 using PropertyChanged;
 
 namespace AlreDor.ViewModel {

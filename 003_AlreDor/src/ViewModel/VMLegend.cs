@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using MelteVan;
 using AutoMapper;
 using AlreDor.CMGraphics;
-using AlreDor.Menus.Context;
 using AlreDor.Model;
 using AlreDor.Services;
 using AlreDor.Utils;

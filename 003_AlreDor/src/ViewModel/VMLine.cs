@@ -2,7 +2,6 @@
 
 using System.Windows;
 using System.ComponentModel;
-using AlreDor.Core;
 using AlreDor.Model;
 using Prism.Commands;
 using CMUtils;

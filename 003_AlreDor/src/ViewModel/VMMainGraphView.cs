@@ -11,7 +11,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Xml.Linq;
 using AlreDor.Model;
-using AlreDor.Model.SpaceGroup;
 using AlreDor.Utils;
 using CMUtils;
 using CMUtils.Model;

@@ -1,7 +1,6 @@
 using AutoMapper;
 using AlreDor.Model;
 using AlreDor.Services;
-using AlreDor.ViewModel.Services;
 using CMDragDrop.Wpf;
 using CMUtils;
 using CMUtils.ZalsaTor;

@@ -22,7 +22,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Regions;
 using Xceed.Wpf.Toolkit;
-using static AlreDor.SceneGraph;
 
 namespace AlreDor.ViewModel
 {

@@ -1,9 +1,6 @@
 using MelteVan.Utils;
 using AlreDor.Files;
-using AlreDor.Files.MDL;
-using AlreDor.Input.Mouse;
 using AlreDor.Model;
-using AlreDor.Preferences;
 using AlreDor.Services;
 using AlreDor.Utils;
 using CMDragDrop.Wpf;

@@ -13,8 +13,6 @@ using System.ComponentModel;
 using System.Windows;
 using AutoMapper;
 using AutoMapper.Configuration;
-using AlreDor.Events;
-using AlreDor.Model.IO;
 using AlreDor.Services;
 using CMDragDrop.Wpf;
 using Microsoft.Win32;

@@ -1,16 +1,6 @@
 using MelteVan;
-using AlreDor.Commands;
-using AlreDor.GraphView.Interfaces;
-using AlreDor.Gui;
-using AlreDor.LegacyIO;
-using AlreDor.Maths;
 using AlreDor.Model;
-using AlreDor.Preferences;
-using AlreDor.ShapeUtils;
 using AlreDor.Utils;
-using AlreDor.ViewModel.Prism;
-using AlreDor.Windows.Shared.Export;
-using AlreDor.Windows.Shared.Export.Export.AnimationMovie;
 using CMMivoRa.Graph;
 using CMDragDrop.Wpf;
 using Prism.Commands;

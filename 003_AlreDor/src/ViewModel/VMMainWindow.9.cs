@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using AlreDor.Dialogs;
 using AlreDor.Model;
 using MelteVan;
 using CMDragDrop.Wpf;

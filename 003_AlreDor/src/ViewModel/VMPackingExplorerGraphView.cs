@@ -1,9 +1,6 @@
 using System.Linq;
 using System.Windows;
-using AlreDor.Commands;
-using AlreDor.DragPanel;
 using AlreDor.Model;
-using AlreDor.Undo;
 using CMGraphics;
 using CMUtils;
 

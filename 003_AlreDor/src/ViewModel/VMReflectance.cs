@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using AlreDor.View;
-using AlreDor.ViewModel.ControlsGallery;
 using CMUtils;
 using AutoMapper;
 

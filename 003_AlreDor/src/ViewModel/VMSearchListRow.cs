@@ -1,5 +1,3 @@
-using AlreDor.Coordinates;
-using AlreDor.Extensions;
 using AlreDor.Model;
 
 using CMUtils;

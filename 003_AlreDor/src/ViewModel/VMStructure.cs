@@ -21,16 +21,12 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using AutoMapper;
-using AlreDor.ZalsaTor.Events;
-using AlreDor.Events;
 using CMUtils;
 using CMUtils.Internal;
 using VelriRia;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
-using AtomHighlightEvent = AlreDor.ZalsaTor.Events.AtomHighlightEvent;
-using AtomHighlightEventArgs = AlreDor.ZalsaTor.Events.AtomHighlightEventArgs;
 using Point = System.Windows.Point;
 using Size = System.Drawing.Size;
 

@@ -1,11 +1,9 @@
 using AlreDor.ViewModel;
-using AlreDor.UIModel;
 using CMUtils.NullSafe;
 using CMUtils;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using AlreDor.Annotations;
 
 
 namespace AlreDor.ViewModel

@@ -1,5 +1,3 @@
-using AlreDor.Commands;
-using AlreDor.DragPanel;
 using System.Windows.Markup;
 using CMUtils;
 

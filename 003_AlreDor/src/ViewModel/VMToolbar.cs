@@ -10,7 +10,6 @@ using Prism.Commands;
 using Prism.Events;
 using AlreDor.Utils;
 using AlreDor.Model;
-using AlreDor.Adorners;
 using System.Windows.Threading;
 
 namespace AlreDor.ViewModel {

@@ -1,8 +1,4 @@
 using AlreDor.CMGraphics;
-using AlreDor.Controls;
-using AlreDor.Dialogs.Files;
-using AlreDor.Dialogs.Templates;
-using AlreDor.Menus;
 using AlreDor.Model;
 using AlreDor.Services;
 using AlreDor.Utils;
