@@ -336,6 +336,9 @@ namespace AlreDor
             ContainerLocator.SetContainerExtension(CreateContainerExtension);
             var containerProvider = ContainerLocator.Container;
             RegisterServices(containerProvider);
+            // View models that ask CommonServiceLocator get the same container.
+            var serviceLocator = new ContainerServiceLocator(containerProvider);
+            CommonServiceLocator.ServiceLocator.SetLocatorProvider(() => serviceLocator);
 
             AlreDor.ViewModel.AppData.Init();
 

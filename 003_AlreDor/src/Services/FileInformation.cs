@@ -10,7 +10,7 @@ namespace AlreDor.Services {
         public string Description { get; set; }
         public List<string> Extensions { get; set; }
 
-        public FileInformation(string description, string[] extensions) {
+        public FileInformation(string description, params string[] extensions) {
           Description = description;
           // The array is copied into a new list; a null array throws here.
           Extensions = extensions.ToList();

@@ -16,7 +16,7 @@ namespace AlreDor.Services
         void ShowWarning(String title, String msg);
         void ShowAlert(String title, String msg);
         void ShowError(String title, String msg);
-        void ShowSubtitle(String msg, Boolean autoclose);
+        void ShowSubtitle(String msg, Boolean transient = true);
         void ShowFrameworkAlert();
         void ShowNoBondingAlert();
         void ShowNoMoleculeAlert();

@@ -14,7 +14,7 @@ namespace AlreDor.Services
         // Call with just a message for a progress spinner with no progress number
         void Show(string msg);
         // Shows a progress bar that blocks the UI until Hide() is called
-        void ShowSync(string msg, ICommand cancelCommand);
+        void ShowSync(string msg, ICommand cancelCommand = null);
         // Call to update the progress bar as you progress through your calculations from a background thread
         void SetProgress(double percentage);
         // Instead of setting progress, you can call this to increment by one. If maximum is sent, it will also set the max first

@@ -432,7 +432,7 @@ namespace AlreDor.ViewModel
 		public void ShowRectangleSelectionSize(double dX, double dY)
 		{
 			string msg = string.Format(CultureInfo.InvariantCulture, "Width: {0:F3} Å • Height: {1:F3} Å", dX, dY);
-			CMUtils.DisplayMessage.ShowSubtitle(msg, transient: true);
+			DisplayMessage.ShowSubtitle(msg, transient: true);
 		}
 
 
@@ -465,7 +465,7 @@ namespace AlreDor.ViewModel
 				numAnnotationsSelected += structure.SelectAnnotationsInRectangle(screenRectangle);
 			}
 
-			CMUtils.DisplayMessage.ShowSubtitle(SelectionMessage(numAtomsSelected, numVoxelsSelected, numAnnotationsSelected), true);
+			DisplayMessage.ShowSubtitle(SelectionMessage(numAtomsSelected, numVoxelsSelected, numAnnotationsSelected), true);
 			SelectionEvent.Publish(true);
 		}
 
@@ -505,7 +505,7 @@ namespace AlreDor.ViewModel
 			// selection overlay requires redraw
 			Draw(false);
 
-			CMUtils.DisplayMessage.ShowSubtitle(SelectionMessage(numAtomsSelected, numVoxelsSelected, numAnnotationsSelected), true);
+			DisplayMessage.ShowSubtitle(SelectionMessage(numAtomsSelected, numVoxelsSelected, numAnnotationsSelected), true);
 			SelectionEvent.Publish(true);
 		}
 
@@ -579,7 +579,7 @@ namespace AlreDor.ViewModel
 
 				bool success = false;
 
-				if (CMUtils.DisplayMessage.Show("Discard Symmetry?", "This command requires that the symmetry be reduced to 'P 1'", "Continue", "Cancel"))
+				if (DisplayMessage.Show("Discard Symmetry?", "This command requires that the symmetry be reduced to 'P 1'", "Continue", "Cancel"))
 				{
 					// we need to discard the symmetry
 					success = VMUtils.DiscardSymmetryForSelectedStructures(Structures);
@@ -658,7 +658,7 @@ namespace AlreDor.ViewModel
 				// drag step.
 				var centerDiff = CMVectorMath.SubtractVector(this.SavePlotCentre, plotCentre);
 				string msgStr = string.Format(CultureInfo.InvariantCulture, "Δx: {0:F3} Å • Δy: {1:F3} Å", centerDiff.X, centerDiff.Y);
-				CMUtils.DisplayMessage.ShowSubtitle(msgStr, transient: true);
+				DisplayMessage.ShowSubtitle(msgStr, transient: true);
 			}
 		}
 		#endregion // Moving and Rotating structures    
@@ -688,7 +688,7 @@ namespace AlreDor.ViewModel
 			if (VMUtils.HasSelectedAtoms(Structures))
 			{
 				string msgStr = string.Format(CultureInfo.InvariantCulture, "Δx: {0:F3} Å • Δy: {1:F3} Å", dX, dY);
-				CMUtils.DisplayMessage.ShowSubtitle(msgStr, transient: true);
+				DisplayMessage.ShowSubtitle(msgStr, transient: true);
 			}
 		}
 

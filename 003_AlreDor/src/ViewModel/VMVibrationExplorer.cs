@@ -1677,7 +1677,7 @@ namespace AlreDor.ViewModel
 		void OnWriteVibrationsCommand()
 		{
 			// Although this is a secondary window, the save file doesn't need a parent
-			string fileName = DisplayMessage.SaveFile( new FileInformation( "Export file", "txt" ), SourceMolecule.Name );
+			string fileName = DisplayMessage.SaveFile( new[] { new FileInformation( "Export file", "txt" ) }, SourceMolecule.Name );
 			if( string.IsNullOrEmpty( fileName ) )
 				return;
 
@@ -1767,7 +1767,7 @@ namespace AlreDor.ViewModel
 			string type = "avi";
 			// Although this is a secondary window, the save file doesn't need a parent
 			string initialFileName = string.Format( "Vibrations Explorer ({0})", PrimarySelection.Name );
-			string fileName = DisplayMessage.SaveFile( new FileInformation( String.Format( "{0} Files", type.ToString().ToUpper() ), type.ToString().ToLower() ), initialFileName );
+			string fileName = DisplayMessage.SaveFile( new[] { new FileInformation( String.Format( "{0} Files", type.ToString().ToUpper() ), type.ToString().ToLower() ) }, initialFileName );
 			if( string.IsNullOrEmpty( fileName ) )
 				return;
 
