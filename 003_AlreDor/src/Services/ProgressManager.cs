@@ -1,4 +1,3 @@
-using CMUtils.Progress;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Threading;

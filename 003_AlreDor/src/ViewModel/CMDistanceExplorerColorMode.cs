@@ -1,4 +1,3 @@
-using CMUtils.GraphicsMath;
 using AlreDor.Model;
 using MelteVan;
 using System.Windows;

@@ -16,7 +16,6 @@ using Prism.Events;
 
 using DryIoc;
 
-using CMMaths = CMUtils.CMMaths;
 using Prism.Ioc;
 using System.Windows.Input;
 

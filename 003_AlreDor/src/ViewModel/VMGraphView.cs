@@ -15,7 +15,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using CMControlsLibrary;
 using AlreDor.CMGraphics;
 using AlreDor.Model;
 using AlreDor.Services;

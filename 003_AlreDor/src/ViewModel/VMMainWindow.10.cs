@@ -3,7 +3,6 @@ using AlreDor.Model;
 using AlreDor.Services;
 using CMDragDrop.Wpf;
 using CMUtils;
-using CMUtils.ZalsaTor;
 using Microsoft.Win32;
 using Prism.Commands;
 using Prism.Common;

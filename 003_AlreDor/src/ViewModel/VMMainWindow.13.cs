@@ -9,7 +9,6 @@ using Prism.Commands;
 using Prism.Ioc;
 using Prism.Services.Dialogs;
 using CMUtils;
-using CMUtils.Comparison;
 using MelteVan;
 using AlreDor.Model;
 using AlreDor.CMGraphics;

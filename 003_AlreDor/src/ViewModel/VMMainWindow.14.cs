@@ -1,4 +1,3 @@
-using MelteVan.Utils;
 using AlreDor.Files;
 using AlreDor.Model;
 using AlreDor.Services;

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Input;
 using CMDragDrop.Wpf;
+using CmdArgs = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel
 {

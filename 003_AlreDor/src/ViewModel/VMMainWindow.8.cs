@@ -1,7 +1,6 @@
 using MelteVan;
 using AlreDor.Model;
 using AlreDor.Utils;
-using CMMivoRa.Graph;
 using CMDragDrop.Wpf;
 using Prism.Commands;
 using System;

@@ -483,7 +483,7 @@ namespace AlreDor.ViewModel
 		//---------------------------------------------------------------------------
 		//   MRU
 		//---------------------------------------------------------------------------
-		private SmartRecentFilesManager RecentFilesManager;
+		private SmartRecentFilesManager RecentFilesManager = new SmartRecentFilesManager();
 
 		/// <summary>
 		/// Null until the toolbar is built.

@@ -12,7 +12,6 @@ using AlreDor.Model;
 using AlreDor.Utils;
 using AlreDor.Services;
 
-using CMDesktop = VelriRia.Desktop;
 using CMUtils;
 
 using CommonServiceLocator;

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using AlreDor.Model;
-using CMGraphics;
 using CMUtils;
 
 namespace AlreDor.ViewModel

@@ -17,11 +17,8 @@ using AlreDor.View;
 using AlreDor.Model;
 using MelteVan;
 using CMUtils;
-using CMUtils.Controls;
 using VelriRia;
-using CMUtils.Concurrency;
 using System.Runtime.CompilerServices;
-using Microsoft.Xaml.Behaviors.Core;
 using System.Windows.Controls.Primitives;
 
 namespace AlreDor.ViewModel

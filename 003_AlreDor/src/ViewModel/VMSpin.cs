@@ -16,7 +16,6 @@ using CMUtils;
 using VelriRia;
 using AlreDor.View;
 using AlreDor.Model;
-using CMUtils.Controls;
 using System.Windows.Ink;
 
 namespace AlreDor.ViewModel

@@ -1,5 +1,4 @@
 using AlreDor.ViewModel;
-using CMUtils.NullSafe;
 using CMUtils;
 using System.Diagnostics;
 using System.Windows;

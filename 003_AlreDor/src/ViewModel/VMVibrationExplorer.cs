@@ -18,7 +18,6 @@ using System.Globalization;
 
 
 using Xceed.Wpf.Toolkit;
-using Microsoft.Xaml.Behaviors.Media;
 
 using SharpAvi;
 using CMUtils;
