@@ -19,7 +19,6 @@ using AlreDor.CMGraphics;
 using AlreDor.Model;
 using AlreDor.Services;
 using AlreDor.Utils;
-using CMDragDrop;
 using CMUtils;
 using GlmNet;
 using Prism.Commands;

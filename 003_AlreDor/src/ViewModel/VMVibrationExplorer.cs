@@ -33,7 +33,6 @@ using Prism.Regions;
 
 using MelteVan;
 using AlreDor.Services;
-using Prism.Common;
 using System.Windows.Threading;
 
 namespace AlreDor.ViewModel
