@@ -18,7 +18,6 @@ using Vector = System.Windows.Vector;
 using Prism.Commands;
 using Prism.Events;
 using CM = CMUtils.CMMath;
-using MV = AlreDor.Model.CMPhysics;
 
 namespace AlreDor.ViewModel
 {
