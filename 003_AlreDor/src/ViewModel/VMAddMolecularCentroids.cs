@@ -13,7 +13,7 @@ namespace AlreDor.ViewModel;
 /// </summary>
 public class VMAddMolecularCentroids : VMMenuBase {
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string symbol;
-	public string Symbol { get => symbol; set { if (string.Equals(symbol, value, StringComparison.Ordinal)) return; symbol = value; RaisePropertyChanged(md.Symbol); } }
+	public string Symbol { get => symbol; set { if (string.Equals(symbol, value, StringComparison.Ordinal)) return; symbol = value; OnPropertyChanged(md.Symbol); } }
 
 	public VMAddMolecularCentroids() : base("Add Molecular Centroids") {
 		Symbol = "Zz";

@@ -16,13 +16,13 @@ public class VMBendSelection : VMMenuBase {
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double maxOverlapDistance;
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool deleteOverlaps;
 
-	public double Radius { get => radius; set { if (radius == value) return; radius = value; RaisePropertyChanged(md.Radius); } }
+	public double Radius { get => radius; set { if (radius == value) return; radius = value; OnPropertyChanged(md.Radius); } }
 
-	public double Offset { get => offset; set { if (offset == value) return; offset = value; RaisePropertyChanged(md.Offset); } }
+	public double Offset { get => offset; set { if (offset == value) return; offset = value; OnPropertyChanged(md.Offset); } }
 
-	public double MaxOverlapDistance { get => maxOverlapDistance; set { if (maxOverlapDistance == value) return; maxOverlapDistance = value; RaisePropertyChanged(md.MaxOverlapDistance); } }
+	public double MaxOverlapDistance { get => maxOverlapDistance; set { if (maxOverlapDistance == value) return; maxOverlapDistance = value; OnPropertyChanged(md.MaxOverlapDistance); } }
 
-	public bool DeleteOverlaps { get => deleteOverlaps; set { if (deleteOverlaps == value) return; deleteOverlaps = value; RaisePropertyChanged(md.DeleteOverlaps); } }
+	public bool DeleteOverlaps { get => deleteOverlaps; set { if (deleteOverlaps == value) return; deleteOverlaps = value; OnPropertyChanged(md.DeleteOverlaps); } }
 
 	public VMBendSelection() : base("Bend Selection") {
 		// These assignments go through the setters, so each raises a change notice once.

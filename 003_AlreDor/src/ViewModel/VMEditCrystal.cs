@@ -27,7 +27,7 @@ namespace AlreDor.ViewModel
                     return;
                 _editingSpacegroupSymbol = value;
                 OnEditingSpacegroupSymbolChanged();
-                RaisePropertyChanged(nameof(EditingSpacegroupSymbol));
+                OnPropertyChanged(nameof(EditingSpacegroupSymbol));
             }
         }
         private string _editingSpacegroupSymbol;
@@ -41,7 +41,7 @@ namespace AlreDor.ViewModel
                     return;
                 _spacegroupSymbol = value;
                 OnSpacegroupSymbolChanged();
-                RaisePropertyChanged(nameof(SpacegroupSymbol));
+                OnPropertyChanged(nameof(SpacegroupSymbol));
             }
         }
         private string _spacegroupSymbol;
@@ -54,7 +54,7 @@ namespace AlreDor.ViewModel
                 if (string.Equals(_spacegroupInformation, value, StringComparison.Ordinal))
                     return;
                 _spacegroupInformation = value;
-                RaisePropertyChanged(nameof(SpacegroupInformation));
+                OnPropertyChanged(nameof(SpacegroupInformation));
             }
         }
         private string _spacegroupInformation;
@@ -67,7 +67,7 @@ namespace AlreDor.ViewModel
                 if (_isValidSpacegroup == value)
                     return;
                 _isValidSpacegroup = value;
-                RaisePropertyChanged(nameof(IsValidSpacegroup));
+                OnPropertyChanged(nameof(IsValidSpacegroup));
             }
         }
         private bool _isValidSpacegroup;
@@ -80,7 +80,7 @@ namespace AlreDor.ViewModel
                 if (_isDualOriginSpacegroup == value)
                     return;
                 _isDualOriginSpacegroup = value;
-                RaisePropertyChanged(nameof(IsDualOriginSpacegroup));
+                OnPropertyChanged(nameof(IsDualOriginSpacegroup));
             }
         }
         private bool _isDualOriginSpacegroup;
@@ -94,7 +94,7 @@ namespace AlreDor.ViewModel
                     return;
                 _a = value;
                 OnAChanged();
-                RaisePropertyChanged(nameof(A));
+                OnPropertyChanged(nameof(A));
             }
         }
         private double _a;
@@ -108,7 +108,7 @@ namespace AlreDor.ViewModel
                     return;
                 _b = value;
                 OnBChanged();
-                RaisePropertyChanged(nameof(B));
+                OnPropertyChanged(nameof(B));
             }
         }
         private double _b;
@@ -122,7 +122,7 @@ namespace AlreDor.ViewModel
                     return;
                 _c = value;
                 OnCChanged();
-                RaisePropertyChanged(nameof(C));
+                OnPropertyChanged(nameof(C));
             }
         }
         private double _c;
@@ -136,7 +136,7 @@ namespace AlreDor.ViewModel
                     return;
                 _alpha = value;
                 OnAlphaChanged();
-                RaisePropertyChanged(nameof(Alpha));
+                OnPropertyChanged(nameof(Alpha));
             }
         }
         private double _alpha;
@@ -150,7 +150,7 @@ namespace AlreDor.ViewModel
                     return;
                 _beta = value;
                 OnBetaChanged();
-                RaisePropertyChanged(nameof(Beta));
+                OnPropertyChanged(nameof(Beta));
             }
         }
         private double _beta;
@@ -164,7 +164,7 @@ namespace AlreDor.ViewModel
                     return;
                 _gamma = value;
                 OnGammaChanged();
-                RaisePropertyChanged(nameof(Gamma));
+                OnPropertyChanged(nameof(Gamma));
             }
         }
         private double _gamma;
@@ -177,7 +177,7 @@ namespace AlreDor.ViewModel
                 if (_cellChoice == value)
                     return;
                 _cellChoice = value;
-                RaisePropertyChanged(nameof(CellChoice));
+                OnPropertyChanged(nameof(CellChoice));
             }
         }
         private char _cellChoice;
@@ -191,7 +191,7 @@ namespace AlreDor.ViewModel
                     return;
                 _originChoice = value;
                 OnOriginChoiceChanged();
-                RaisePropertyChanged(nameof(OriginChoice));
+                OnPropertyChanged(nameof(OriginChoice));
             }
         }
         private OriginChoice _originChoice;
@@ -204,7 +204,7 @@ namespace AlreDor.ViewModel
                 if (Equals(_originShift, value))
                     return;
                 _originShift = value;
-                RaisePropertyChanged(nameof(OriginShift));
+                OnPropertyChanged(nameof(OriginShift));
             }
         }
         private CMVector _originShift;
@@ -217,7 +217,7 @@ namespace AlreDor.ViewModel
                 if (Equals(Sites, value))
                     return;
                 _sites = value;
-                RaisePropertyChanged(nameof(Sites));
+                OnPropertyChanged(nameof(Sites));
             }
         }
         private ObservableCollection<VMSite> _sites;
@@ -231,7 +231,7 @@ namespace AlreDor.ViewModel
                     return;
                 _selectedSites = value;
                 OnSelectedSitesChanged();
-                RaisePropertyChanged(nameof(SelectedSites));
+                OnPropertyChanged(nameof(SelectedSites));
             }
         }
         private IList _selectedSites;
@@ -244,7 +244,7 @@ namespace AlreDor.ViewModel
                 if (Equals(GEPS, value))
                     return;
                 _geps = value;
-                RaisePropertyChanged(nameof(GEPS));
+                OnPropertyChanged(nameof(GEPS));
             }
         }
         private IList<CMSymmetryOperator> _geps;
@@ -257,7 +257,7 @@ namespace AlreDor.ViewModel
                 if (string.Equals(_selectedStatus, value, StringComparison.Ordinal))
                     return;
                 _selectedStatus = value;
-                RaisePropertyChanged(nameof(SelectedStatus));
+                OnPropertyChanged(nameof(SelectedStatus));
             }
         }
         private string _selectedStatus;
@@ -270,7 +270,7 @@ namespace AlreDor.ViewModel
                 if (_editMode == value)
                     return;
                 _editMode = value;
-                RaisePropertyChanged(nameof(EditMode));
+                OnPropertyChanged(nameof(EditMode));
             }
         }
         private bool _editMode;
@@ -284,7 +284,7 @@ namespace AlreDor.ViewModel
                     return;
                 _isValid = value;
                 OnIsValidChanged();
-                RaisePropertyChanged(nameof(IsValid));
+                OnPropertyChanged(nameof(IsValid));
             }
         }
         private bool _isValid;
@@ -297,7 +297,7 @@ namespace AlreDor.ViewModel
                 if (Equals(_addSiteByDoubleClickCommand, value))
                     return;
                 _addSiteByDoubleClickCommand = value;
-                RaisePropertyChanged(nameof(AddSiteByDoubleClickCommand));
+                OnPropertyChanged(nameof(AddSiteByDoubleClickCommand));
             }
         }
         private ICommand _addSiteByDoubleClickCommand;
@@ -310,7 +310,7 @@ namespace AlreDor.ViewModel
                 if (Equals(_addSiteCommand, value))
                     return;
                 _addSiteCommand = value;
-                RaisePropertyChanged(nameof(AddSiteCommand));
+                OnPropertyChanged(nameof(AddSiteCommand));
             }
         }
         private ICommand _addSiteCommand;
@@ -323,7 +323,7 @@ namespace AlreDor.ViewModel
                 if (Equals(_removeSiteCommand, value))
                     return;
                 _removeSiteCommand = value;
-                RaisePropertyChanged(nameof(RemoveSiteCommand));
+                OnPropertyChanged(nameof(RemoveSiteCommand));
             }
         }
         private ICommand _removeSiteCommand;
@@ -336,7 +336,7 @@ namespace AlreDor.ViewModel
                 if (Equals(_exploreSymmetryCommand, value))
                     return;
                 _exploreSymmetryCommand = value;
-                RaisePropertyChanged(nameof(ExploreSymmetryCommand));
+                OnPropertyChanged(nameof(ExploreSymmetryCommand));
             }
         }
         private ICommand _exploreSymmetryCommand;
@@ -354,7 +354,7 @@ namespace AlreDor.ViewModel
                 if (Equals(_spacegroupBrowser, value))
                     return;
                 _spacegroupBrowser = value;
-                RaisePropertyChanged(nameof(SpacegroupBrowser));
+                OnPropertyChanged(nameof(SpacegroupBrowser));
             }
         }
         private VMSpacegroupBrowser _spacegroupBrowser;
@@ -367,7 +367,7 @@ namespace AlreDor.ViewModel
                 if (_constrainCellParameters == value)
                     return;
                 _constrainCellParameters = value;
-                RaisePropertyChanged(nameof(ConstrainCellParameters));
+                OnPropertyChanged(nameof(ConstrainCellParameters));
             }
         }
         private bool _constrainCellParameters;
@@ -380,7 +380,7 @@ namespace AlreDor.ViewModel
                 if (_hasUniqueAParameter == value)
                     return;
                 _hasUniqueAParameter = value;
-                RaisePropertyChanged(nameof(HasUniqueAParameter));
+                OnPropertyChanged(nameof(HasUniqueAParameter));
             }
         }
         private bool _hasUniqueAParameter;
@@ -393,7 +393,7 @@ namespace AlreDor.ViewModel
                 if (_hasUniqueBParameter == value)
                     return;
                 _hasUniqueBParameter = value;
-                RaisePropertyChanged(nameof(HasUniqueBParameter));
+                OnPropertyChanged(nameof(HasUniqueBParameter));
             }
         }
         private bool _hasUniqueBParameter;
@@ -406,7 +406,7 @@ namespace AlreDor.ViewModel
                 if (_hasUniqueCParameter == value)
                     return;
                 _hasUniqueCParameter = value;
-                RaisePropertyChanged(nameof(HasUniqueCParameter));
+                OnPropertyChanged(nameof(HasUniqueCParameter));
             }
         }
         private bool _hasUniqueCParameter;
@@ -419,7 +419,7 @@ namespace AlreDor.ViewModel
                 if (_hasUniqueAlphaParameter == value)
                     return;
                 _hasUniqueAlphaParameter = value;
-                RaisePropertyChanged(nameof(HasUniqueAlphaParameter));
+                OnPropertyChanged(nameof(HasUniqueAlphaParameter));
             }
         }
         private bool _hasUniqueAlphaParameter;
@@ -432,7 +432,7 @@ namespace AlreDor.ViewModel
                 if (_hasUniqueBetaParameter == value)
                     return;
                 _hasUniqueBetaParameter = value;
-                RaisePropertyChanged(nameof(HasUniqueBetaParameter));
+                OnPropertyChanged(nameof(HasUniqueBetaParameter));
             }
         }
         private bool _hasUniqueBetaParameter;
@@ -445,7 +445,7 @@ namespace AlreDor.ViewModel
                 if (_hasUniqueGammaParameter == value)
                     return;
                 _hasUniqueGammaParameter = value;
-                RaisePropertyChanged(nameof(HasUniqueGammaParameter));
+                OnPropertyChanged(nameof(HasUniqueGammaParameter));
             }
         }
         private bool _hasUniqueGammaParameter;
@@ -458,7 +458,7 @@ namespace AlreDor.ViewModel
                 if (_rebuildAll == value)
                     return;
                 _rebuildAll = value;
-                RaisePropertyChanged(nameof(RebuildAll));
+                OnPropertyChanged(nameof(RebuildAll));
             }
         }
         private bool _rebuildAll;

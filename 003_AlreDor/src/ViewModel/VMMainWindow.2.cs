@@ -42,31 +42,6 @@ namespace AlreDor.ViewModel
         bool showViewDirectionPopover;
         IList<VMRecentFile> recentFiles;
         bool useFastList;
-        ICommand openEmptyWindowCommand;
-        ICommand newWindowWithStructureCommand;
-        ICommand openFileCommand;
-        ICommand loadFileNewWindowCommand;
-        ICommand loadFileCommand;
-        ICommand clearRecentFilesCommand;
-        ICommand takeSnapshotCommand;
-        string takeSnapshotCommandHeader;
-        ICommand saveCommand;
-        ICommand saveAsCommand;
-        string saveCommandHeader;
-        ICommand editStructureCommand;
-        ICommand newCrystalCommand;
-        ICommand newMoleculeCommand;
-        ICommand newEmptyMoleculeCommand;
-        ICommand showSymmetryExplorerCommand;
-        ICommand showRelaxationEnergyGraphCommand;
-        ICommand sidebarCommand;
-        ICommand inspectorCommand;
-        ICommand logCommand;
-        ICommand layoutCommand;
-        ICommand utilitiesCommand;
-        ICommand utilitiesToolbarCommand;
-        ICommand structuresLibraryCommand;
-        ICommand galleryCommand;
 
         public Guid LiveRotationSessionId { get; set; }
         public bool LiveSingleCrystalRotation { get; set; }

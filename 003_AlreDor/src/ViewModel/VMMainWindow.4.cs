@@ -36,7 +36,7 @@ namespace AlreDor.ViewModel
 				// The name passed here must match the property name exactly. WPF bindings look up
 				// the changed property by this string, and a mismatched name leaves the menu item
 				// bound to the old command.
-				NotifyPropertyChanged(CmdArgs.ShowAtomsInRangeCommand);
+				OnPropertyChanged(CmdArgs.ShowAtomsInRangeCommand);
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_HideMinimallyBondedAtomsCommand = value;
-				NotifyPropertyChanged(CmdArgs.HideMinimallyBondedAtomsCommand);
+				OnPropertyChanged(CmdArgs.HideMinimallyBondedAtomsCommand);
 			}
 		}
 
@@ -70,7 +70,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_TrimRangeToSelectionCommand = value;
-				NotifyPropertyChanged(CmdArgs.TrimRangeToSelectionCommand);
+				OnPropertyChanged(CmdArgs.TrimRangeToSelectionCommand);
 			}
 		}
 
@@ -87,7 +87,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AutoRangeCommand = value;
-				NotifyPropertyChanged(CmdArgs.AutoRangeCommand);
+				OnPropertyChanged(CmdArgs.AutoRangeCommand);
 			}
 		}
 
@@ -104,7 +104,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowRepairedCellCommand = value;
-				NotifyPropertyChanged(CmdArgs.ShowRepairedCellCommand);
+				OnPropertyChanged(CmdArgs.ShowRepairedCellCommand);
 			}
 		}
 
@@ -121,7 +121,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RepairEdgesCommand = value;
-				NotifyPropertyChanged(CmdArgs.RepairEdgesCommand);
+				OnPropertyChanged(CmdArgs.RepairEdgesCommand);
 			}
 		}
 
@@ -150,7 +150,7 @@ namespace AlreDor.ViewModel
 				_SpinCommandHeader = value;
 				// This raises the notice only after the field is stored. A handler that reads
 				// SpinCommandHeader during the notice therefore sees the new text.
-				NotifyPropertyChanged(CmdArgs.SpinCommandHeader);
+				OnPropertyChanged(CmdArgs.SpinCommandHeader);
 			}
 		}
 
@@ -167,7 +167,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AnimateCommandHeader = value;
-				NotifyPropertyChanged(CmdArgs.AnimateCommandHeader);
+				OnPropertyChanged(CmdArgs.AnimateCommandHeader);
 			}
 		}
 
@@ -184,7 +184,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ViewAlongSelectionCommandHeader = value;
-				NotifyPropertyChanged(CmdArgs.ViewAlongSelectionCommandHeader);
+				OnPropertyChanged(CmdArgs.ViewAlongSelectionCommandHeader);
 			}
 		}
 
@@ -201,7 +201,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ViewPerpendicularToSelectionCommandHeader = value;
-				NotifyPropertyChanged(CmdArgs.ViewPerpendicularToSelectionCommandHeader);
+				OnPropertyChanged(CmdArgs.ViewPerpendicularToSelectionCommandHeader);
 			}
 		}
 
@@ -227,7 +227,7 @@ namespace AlreDor.ViewModel
 				// The field is stored before the notice goes out. Handlers therefore see the new
 				// value when they read ShowViewDirection back.
 				_ShowViewDirection = value;
-				NotifyPropertyChanged(CmdArgs.ShowViewDirection);
+				OnPropertyChanged(CmdArgs.ShowViewDirection);
 			}
 		}
 
@@ -248,7 +248,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowRange = value;
-				NotifyPropertyChanged(CmdArgs.ShowRange);
+				OnPropertyChanged(CmdArgs.ShowRange);
 			}
 		}
 
@@ -269,7 +269,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowCluster = value;
-				NotifyPropertyChanged(CmdArgs.ShowCluster);
+				OnPropertyChanged(CmdArgs.ShowCluster);
 			}
 		}
 
@@ -290,7 +290,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowRotator = value;
-				NotifyPropertyChanged(CmdArgs.ShowRotator);
+				OnPropertyChanged(CmdArgs.ShowRotator);
 			}
 		}
 
@@ -311,7 +311,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowMolecularCellCommand = value;
-				NotifyPropertyChanged(CmdArgs.ShowMolecularCellCommand);
+				OnPropertyChanged(CmdArgs.ShowMolecularCellCommand);
 			}
 		}
 
@@ -328,7 +328,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowMolecularUnitCommand = value;
-				NotifyPropertyChanged(CmdArgs.ShowMolecularUnitCommand);
+				OnPropertyChanged(CmdArgs.ShowMolecularUnitCommand);
 			}
 		}
 
@@ -345,7 +345,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_HideMolecularFragmentsCommand = value;
-				NotifyPropertyChanged(CmdArgs.HideMolecularFragmentsCommand);
+				OnPropertyChanged(CmdArgs.HideMolecularFragmentsCommand);
 			}
 		}
 
@@ -362,7 +362,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RepairMolecularFragmentsCommand = value;
-				NotifyPropertyChanged(CmdArgs.RepairMolecularFragmentsCommand);
+				OnPropertyChanged(CmdArgs.RepairMolecularFragmentsCommand);
 			}
 		}
 
@@ -379,7 +379,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ColourByMoleculeCommand = value;
-				NotifyPropertyChanged(CmdArgs.ColourByMoleculeCommand);
+				OnPropertyChanged(CmdArgs.ColourByMoleculeCommand);
 			}
 		}
 
@@ -396,7 +396,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AddMolecularCentroidsCommand = value;
-				NotifyPropertyChanged(CmdArgs.AddMolecularCentroidsCommand);
+				OnPropertyChanged(CmdArgs.AddMolecularCentroidsCommand);
 			}
 		}
 
@@ -413,7 +413,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SilicateFrameworkCommand = value;
-				NotifyPropertyChanged(CmdArgs.SilicateFrameworkCommand);
+				OnPropertyChanged(CmdArgs.SilicateFrameworkCommand);
 			}
 		}
 
@@ -434,7 +434,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DetachSelectionCommand = value;
-				NotifyPropertyChanged(CmdArgs.DetachSelectionCommand);
+				OnPropertyChanged(CmdArgs.DetachSelectionCommand);
 			}
 		}
 
@@ -451,7 +451,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MergeSelectionCommand = value;
-				NotifyPropertyChanged(CmdArgs.MergeSelectionCommand);
+				OnPropertyChanged(CmdArgs.MergeSelectionCommand);
 			}
 		}
 
@@ -468,7 +468,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DuplicateSelectionCommand = value;
-				NotifyPropertyChanged(CmdArgs.DuplicateSelectionCommand);
+				OnPropertyChanged(CmdArgs.DuplicateSelectionCommand);
 			}
 		}
 
@@ -485,7 +485,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_BendSelectionCommand = value;
-				NotifyPropertyChanged(CmdArgs.BendSelectionCommand);
+				OnPropertyChanged(CmdArgs.BendSelectionCommand);
 			}
 		}
 
@@ -502,7 +502,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AddCentroidAtomCommand = value;
-				NotifyPropertyChanged(CmdArgs.AddCentroidAtomCommand);
+				OnPropertyChanged(CmdArgs.AddCentroidAtomCommand);
 			}
 		}
 
@@ -523,7 +523,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ToggleAtomLabelsForSelectionCommand = value;
-				NotifyPropertyChanged(CmdArgs.ToggleAtomLabelsForSelectionCommand);
+				OnPropertyChanged(CmdArgs.ToggleAtomLabelsForSelectionCommand);
 			}
 		}
 
@@ -544,7 +544,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ToggleAtomLabelsForSelectionCommandHeader = value;
-				NotifyPropertyChanged(CmdArgs.ToggleAtomLabelsForSelectionCommandHeader);
+				OnPropertyChanged(CmdArgs.ToggleAtomLabelsForSelectionCommandHeader);
 			}
 		}
 
@@ -561,7 +561,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RingCommand = value;
-				NotifyPropertyChanged(CmdArgs.RingCommand);
+				OnPropertyChanged(CmdArgs.RingCommand);
 			}
 		}
 
@@ -578,7 +578,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_LabelsToTextboxesCommand = value;
-				NotifyPropertyChanged(CmdArgs.LabelsToTextboxesCommand);
+				OnPropertyChanged(CmdArgs.LabelsToTextboxesCommand);
 			}
 		}
 
@@ -595,7 +595,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MoveOriginCommand = value;
-				NotifyPropertyChanged(CmdArgs.MoveOriginCommand);
+				OnPropertyChanged(CmdArgs.MoveOriginCommand);
 			}
 		}
 
@@ -616,7 +616,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SupercellCommand = value;
-				NotifyPropertyChanged(CmdArgs.SupercellCommand);
+				OnPropertyChanged(CmdArgs.SupercellCommand);
 			}
 		}
 
@@ -633,7 +633,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SubcellCommand = value;
-				NotifyPropertyChanged(CmdArgs.SubcellCommand);
+				OnPropertyChanged(CmdArgs.SubcellCommand);
 			}
 		}
 
@@ -650,7 +650,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SurfaceCellCommand = value;
-				NotifyPropertyChanged(CmdArgs.SurfaceCellCommand);
+				OnPropertyChanged(CmdArgs.SurfaceCellCommand);
 			}
 		}
 
@@ -667,7 +667,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MakeMirrorImageCommand = value;
-				NotifyPropertyChanged(CmdArgs.MakeMirrorImageCommand);
+				OnPropertyChanged(CmdArgs.MakeMirrorImageCommand);
 			}
 		}
 
@@ -684,7 +684,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_TransformCellCommand = value;
-				NotifyPropertyChanged(CmdArgs.TransformCellCommand);
+				OnPropertyChanged(CmdArgs.TransformCellCommand);
 			}
 		}
 
@@ -701,7 +701,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SliceCommand = value;
-				NotifyPropertyChanged(CmdArgs.SliceCommand);
+				OnPropertyChanged(CmdArgs.SliceCommand);
 			}
 		}
 
@@ -718,7 +718,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MakeSlabCommand = value;
-				NotifyPropertyChanged(CmdArgs.MakeSlabCommand);
+				OnPropertyChanged(CmdArgs.MakeSlabCommand);
 			}
 		}
 
@@ -735,7 +735,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_InsertSpaceCommand = value;
-				NotifyPropertyChanged(CmdArgs.InsertSpaceCommand);
+				OnPropertyChanged(CmdArgs.InsertSpaceCommand);
 			}
 		}
 
@@ -756,7 +756,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AutoGenerateBondsCommand = value;
-				NotifyPropertyChanged(CmdArgs.AutoGenerateBondsCommand);
+				OnPropertyChanged(CmdArgs.AutoGenerateBondsCommand);
 			}
 		}
 
@@ -773,7 +773,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AutoGenerateHydrogenBondsCommand = value;
-				NotifyPropertyChanged(CmdArgs.AutoGenerateHydrogenBondsCommand);
+				OnPropertyChanged(CmdArgs.AutoGenerateHydrogenBondsCommand);
 			}
 		}
 
@@ -790,7 +790,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DiscardSymmetryCommand = value;
-				NotifyPropertyChanged(CmdArgs.DiscardSymmetryCommand);
+				OnPropertyChanged(CmdArgs.DiscardSymmetryCommand);
 			}
 		}
 
@@ -807,7 +807,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_VisualizeDisorderedSitesCommand = value;
-				NotifyPropertyChanged(CmdArgs.VisualizeDisorderedSitesCommand);
+				OnPropertyChanged(CmdArgs.VisualizeDisorderedSitesCommand);
 			}
 		}
 
@@ -824,7 +824,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_CrystalToMoleculeCommand = value;
-				NotifyPropertyChanged(CmdArgs.CrystalToMoleculeCommand);
+				OnPropertyChanged(CmdArgs.CrystalToMoleculeCommand);
 			}
 		}
 
@@ -841,7 +841,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MoleculeToCrystalCommand = value;
-				NotifyPropertyChanged(CmdArgs.MoleculeToCrystalCommand);
+				OnPropertyChanged(CmdArgs.MoleculeToCrystalCommand);
 			}
 		}
 
@@ -858,7 +858,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ResetMolecularCoordinatesCommand = value;
-				NotifyPropertyChanged(CmdArgs.ResetMolecularCoordinatesCommand);
+				OnPropertyChanged(CmdArgs.ResetMolecularCoordinatesCommand);
 			}
 		}
 
@@ -879,7 +879,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RelaxStructureCommand = value;
-				NotifyPropertyChanged(CmdArgs.RelaxStructureCommand);
+				OnPropertyChanged(CmdArgs.RelaxStructureCommand);
 			}
 		}
 
@@ -900,7 +900,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RelaxStructureCommandHeader = value;
-				NotifyPropertyChanged(CmdArgs.RelaxStructureCommandHeader);
+				OnPropertyChanged(CmdArgs.RelaxStructureCommandHeader);
 			}
 		}
 
@@ -917,7 +917,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RelaxAllStructuresCommand = value;
-				NotifyPropertyChanged(CmdArgs.RelaxAllStructuresCommand);
+				OnPropertyChanged(CmdArgs.RelaxAllStructuresCommand);
 			}
 		}
 
@@ -934,7 +934,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RelaxSlabCommand = value;
-				NotifyPropertyChanged(CmdArgs.RelaxSlabCommand);
+				OnPropertyChanged(CmdArgs.RelaxSlabCommand);
 			}
 		}
 
@@ -951,7 +951,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SimulateTemperatureAndPressureCommand = value;
-				NotifyPropertyChanged(CmdArgs.SimulateTemperatureAndPressureCommand);
+				OnPropertyChanged(CmdArgs.SimulateTemperatureAndPressureCommand);
 			}
 		}
 
@@ -972,7 +972,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AddHydrogensCommand = value;
-				NotifyPropertyChanged(CmdArgs.AddHydrogensCommand);
+				OnPropertyChanged(CmdArgs.AddHydrogensCommand);
 			}
 		}
 
@@ -993,7 +993,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AddHydrogensCommandHeader = value;
-				NotifyPropertyChanged(CmdArgs.AddHydrogensCommandHeader);
+				OnPropertyChanged(CmdArgs.AddHydrogensCommandHeader);
 			}
 		}
 
@@ -1014,7 +1014,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectFirstStructureCommand = value;
-				NotifyPropertyChanged(CmdArgs.SelectFirstStructureCommand);
+				OnPropertyChanged(CmdArgs.SelectFirstStructureCommand);
 			}
 		}
 
@@ -1031,7 +1031,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectLastStructureCommand = value;
-				NotifyPropertyChanged(CmdArgs.SelectLastStructureCommand);
+				OnPropertyChanged(CmdArgs.SelectLastStructureCommand);
 			}
 		}
 
@@ -1048,7 +1048,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectNextStructureCommand = value;
-				NotifyPropertyChanged(CmdArgs.SelectNextStructureCommand);
+				OnPropertyChanged(CmdArgs.SelectNextStructureCommand);
 			}
 		}
 
@@ -1065,7 +1065,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectPreviousStructureCommand = value;
-				NotifyPropertyChanged(CmdArgs.SelectPreviousStructureCommand);
+				OnPropertyChanged(CmdArgs.SelectPreviousStructureCommand);
 			}
 		}
 
@@ -1082,7 +1082,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectIndexStructureCommand = value;
-				NotifyPropertyChanged(CmdArgs.SelectIndexStructureCommand);
+				OnPropertyChanged(CmdArgs.SelectIndexStructureCommand);
 			}
 		}
 
@@ -1103,7 +1103,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AngleCommand = value;
-				NotifyPropertyChanged(CmdArgs.AngleCommand);
+				OnPropertyChanged(CmdArgs.AngleCommand);
 			}
 		}
 
@@ -1120,7 +1120,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DSpacingCalculatorCommand = value;
-				NotifyPropertyChanged(CmdArgs.DSpacingCalculatorCommand);
+				OnPropertyChanged(CmdArgs.DSpacingCalculatorCommand);
 			}
 		}
 
@@ -1141,7 +1141,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleCoordinatesCommand = value;
-				NotifyPropertyChanged(CmdArgs.PrintVisibleCoordinatesCommand);
+				OnPropertyChanged(CmdArgs.PrintVisibleCoordinatesCommand);
 			}
 		}
 
@@ -1158,7 +1158,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleBondsCommand = value;
-				NotifyPropertyChanged(CmdArgs.PrintVisibleBondsCommand);
+				OnPropertyChanged(CmdArgs.PrintVisibleBondsCommand);
 			}
 		}
 
@@ -1175,7 +1175,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleAnglesCommand = value;
-				NotifyPropertyChanged(CmdArgs.PrintVisibleAnglesCommand);
+				OnPropertyChanged(CmdArgs.PrintVisibleAnglesCommand);
 			}
 		}
 
@@ -1192,7 +1192,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintDistancesAndAnglesCommand = value;
-				NotifyPropertyChanged(CmdArgs.PrintDistancesAndAnglesCommand);
+				OnPropertyChanged(CmdArgs.PrintDistancesAndAnglesCommand);
 			}
 		}
 
@@ -1209,7 +1209,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleCoordinationCommand = value;
-				NotifyPropertyChanged(CmdArgs.PrintVisibleCoordinationCommand);
+				OnPropertyChanged(CmdArgs.PrintVisibleCoordinationCommand);
 			}
 		}
 
@@ -1226,7 +1226,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintCrystalCoordinationCommand = value;
-				NotifyPropertyChanged(CmdArgs.PrintCrystalCoordinationCommand);
+				OnPropertyChanged(CmdArgs.PrintCrystalCoordinationCommand);
 			}
 		}
 
@@ -1243,7 +1243,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintPolyhedralDistortionIndicesCommand = value;
-				NotifyPropertyChanged(CmdArgs.PrintPolyhedralDistortionIndicesCommand);
+				OnPropertyChanged(CmdArgs.PrintPolyhedralDistortionIndicesCommand);
 			}
 		}
 
@@ -1260,7 +1260,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleMoleculesCommand = value;
-				NotifyPropertyChanged(CmdArgs.PrintVisibleMoleculesCommand);
+				OnPropertyChanged(CmdArgs.PrintVisibleMoleculesCommand);
 			}
 		}
 
@@ -1281,7 +1281,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DistancesCommand = value;
-				NotifyPropertyChanged(CmdArgs.DistancesCommand);
+				OnPropertyChanged(CmdArgs.DistancesCommand);
 			}
 		}
 
@@ -1298,7 +1298,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_CentroidCoordinatesCommand = value;
-				NotifyPropertyChanged(CmdArgs.CentroidCoordinatesCommand);
+				OnPropertyChanged(CmdArgs.CentroidCoordinatesCommand);
 			}
 		}
 
@@ -1315,7 +1315,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RingsThroughAtomCommand = value;
-				NotifyPropertyChanged(CmdArgs.RingsThroughAtomCommand);
+				OnPropertyChanged(CmdArgs.RingsThroughAtomCommand);
 			}
 		}
 
@@ -1332,7 +1332,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_LineThroughPointsCommand = value;
-				NotifyPropertyChanged(CmdArgs.LineThroughPointsCommand);
+				OnPropertyChanged(CmdArgs.LineThroughPointsCommand);
 			}
 		}
 
@@ -1349,7 +1349,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PlaneThroughPointsCommand = value;
-				NotifyPropertyChanged(CmdArgs.PlaneThroughPointsCommand);
+				OnPropertyChanged(CmdArgs.PlaneThroughPointsCommand);
 			}
 		}
 
@@ -1366,7 +1366,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DistanceFromPlaneCommand = value;
-				NotifyPropertyChanged(CmdArgs.DistanceFromPlaneCommand);
+				OnPropertyChanged(CmdArgs.DistanceFromPlaneCommand);
 			}
 		}
 
@@ -1383,7 +1383,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DistanceBetweenPlanesCommand = value;
-				NotifyPropertyChanged(CmdArgs.DistanceBetweenPlanesCommand);
+				OnPropertyChanged(CmdArgs.DistanceBetweenPlanesCommand);
 			}
 		}
 
@@ -1400,7 +1400,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AngleBetweenPlanesCommand = value;
-				NotifyPropertyChanged(CmdArgs.AngleBetweenPlanesCommand);
+				OnPropertyChanged(CmdArgs.AngleBetweenPlanesCommand);
 			}
 		}
 
@@ -1421,7 +1421,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AngleBetweenMoleculesCommand = value;
-				NotifyPropertyChanged(CmdArgs.AngleBetweenMoleculesCommand);
+				OnPropertyChanged(CmdArgs.AngleBetweenMoleculesCommand);
 			}
 		}
 

@@ -18,6 +18,11 @@ namespace AlreDor.ViewModel
 
         public event PropertyChangedEventHandler PropertyChanged;
 
+        protected void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
         public ICommand OkCommand { get; private set; }
         public string OkText { get; protected set; }
         public string CancelText { get; protected set; }

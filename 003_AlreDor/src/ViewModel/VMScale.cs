@@ -12,13 +12,13 @@ namespace AlreDor.ViewModel;
 /// </summary>
 public class VMScale : VMMenuBase {
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double scale;
-	public double Scale { get => scale; set { if (scale == value) return; scale = value; OnScaleChanged(); RaisePropertyChanged(md.Scale); } }
+	public double Scale { get => scale; set { if (scale == value) return; scale = value; OnScaleChanged(); OnPropertyChanged(md.Scale); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double scaleFrac;
-	public double ScaleFrac { get => scaleFrac; set { if (scaleFrac == value) return; scaleFrac = value; RaisePropertyChanged(md.ScaleFrac); } }
+	public double ScaleFrac { get => scaleFrac; set { if (scaleFrac == value) return; scaleFrac = value; OnPropertyChanged(md.ScaleFrac); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool scaleAllViews;
-	public bool ScaleAllViews { get => scaleAllViews; set { if (scaleAllViews == value) return; scaleAllViews = value; RaisePropertyChanged(md.ScaleAllViews); } }
+	public bool ScaleAllViews { get => scaleAllViews; set { if (scaleAllViews == value) return; scaleAllViews = value; OnPropertyChanged(md.ScaleAllViews); } }
 
 	private double SavedScale;
 

@@ -7,10 +7,10 @@ namespace AlreDor.ViewModel
 public class VMSurfaceCell : VMMenuBase
 {
 // Properties
-public int H { get => h; set { if (value == h) return; h = value; OnHChanged(); RaisePropertyChanged(WinCM.PropertyNames.H); } }
-public int K { get => k; set { if (value == k) return; k = value; OnKChanged(); RaisePropertyChanged(WinCM.PropertyNames.K); } }
-public int L { get => l; set { if (value == l) return; l = value; OnLChanged(); RaisePropertyChanged(WinCM.PropertyNames.L); } }
-public SurfaceCellPreset SurfaceCellPreset { get => surfaceCellPreset; set { if (value == surfaceCellPreset) return; surfaceCellPreset = value; OnSurfaceCellPresetChanged(); RaisePropertyChanged(WinCM.PropertyNames.SurfaceCellPreset); } }
+public int H { get => h; set { if (value == h) return; h = value; OnHChanged(); OnPropertyChanged(WinCM.PropertyNames.H); } }
+public int K { get => k; set { if (value == k) return; k = value; OnKChanged(); OnPropertyChanged(WinCM.PropertyNames.K); } }
+public int L { get => l; set { if (value == l) return; l = value; OnLChanged(); OnPropertyChanged(WinCM.PropertyNames.L); } }
+public SurfaceCellPreset SurfaceCellPreset { get => surfaceCellPreset; set { if (value == surfaceCellPreset) return; surfaceCellPreset = value; OnSurfaceCellPresetChanged(); OnPropertyChanged(WinCM.PropertyNames.SurfaceCellPreset); } }
 
 // Private data
 private int h;

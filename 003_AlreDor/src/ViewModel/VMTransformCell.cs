@@ -10,24 +10,24 @@ namespace AlreDor.ViewModel
 public class VMTransformCell : VMMenuBase
 {
 // Properties
-public double M11 { get => m11; set { if (value == m11) return; m11 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM11Changed(); RaisePropertyChanged(WinCM.PropertyNames.M11); } }
-public double M12 { get => m12; set { if (value == m12) return; m12 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM12Changed(); RaisePropertyChanged(WinCM.PropertyNames.M12); } }
-public double M13 { get => m13; set { if (value == m13) return; m13 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM13Changed(); RaisePropertyChanged(WinCM.PropertyNames.M13); } }
+public double M11 { get => m11; set { if (value == m11) return; m11 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM11Changed(); OnPropertyChanged(WinCM.PropertyNames.M11); } }
+public double M12 { get => m12; set { if (value == m12) return; m12 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM12Changed(); OnPropertyChanged(WinCM.PropertyNames.M12); } }
+public double M13 { get => m13; set { if (value == m13) return; m13 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM13Changed(); OnPropertyChanged(WinCM.PropertyNames.M13); } }
 
-public double M21 { get => m21; set { if (value == m21) return; m21 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM21Changed(); RaisePropertyChanged(WinCM.PropertyNames.M21); } }
-public double M22 { get => m22; set { if (value == m22) return; m22 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM22Changed(); RaisePropertyChanged(WinCM.PropertyNames.M22); } }
-public double M23 { get => m23; set { if (value == m23) return; m23 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM23Changed(); RaisePropertyChanged(WinCM.PropertyNames.M23); } }
+public double M21 { get => m21; set { if (value == m21) return; m21 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM21Changed(); OnPropertyChanged(WinCM.PropertyNames.M21); } }
+public double M22 { get => m22; set { if (value == m22) return; m22 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM22Changed(); OnPropertyChanged(WinCM.PropertyNames.M22); } }
+public double M23 { get => m23; set { if (value == m23) return; m23 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM23Changed(); OnPropertyChanged(WinCM.PropertyNames.M23); } }
 
-public double M31 { get => m31; set { if (value == m31) return; m31 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM31Changed(); RaisePropertyChanged(WinCM.PropertyNames.M31); } }
-public double M32 { get => m32; set { if (value == m32) return; m32 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM32Changed(); RaisePropertyChanged(WinCM.PropertyNames.M32); } }
-public double M33 { get => m33; set { if (value == m33) return; m33 = value; RaisePropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM33Changed(); RaisePropertyChanged(WinCM.PropertyNames.M33); } }
+public double M31 { get => m31; set { if (value == m31) return; m31 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM31Changed(); OnPropertyChanged(WinCM.PropertyNames.M31); } }
+public double M32 { get => m32; set { if (value == m32) return; m32 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM32Changed(); OnPropertyChanged(WinCM.PropertyNames.M32); } }
+public double M33 { get => m33; set { if (value == m33) return; m33 = value; OnPropertyChanged(WinCM.PropertyNames.TransformationMatrix); OnM33Changed(); OnPropertyChanged(WinCM.PropertyNames.M33); } }
 
-public TransformCellPreset TransformCellPreset { get => transformCellPreset; set { if (value == transformCellPreset) return; transformCellPreset = value; OnTransformCellPresetChanged(); RaisePropertyChanged(WinCM.PropertyNames.TransformCellPreset); } }
-public bool ValidMatrix { get => validMatrix; private set { if (value == validMatrix) return; validMatrix = value; RaisePropertyChanged(WinCM.PropertyNames.ValidMatrix); } }
-public char LatticeType { get => latticeType; set { if (value == latticeType) return; latticeType = value; OnLatticeTypeChanged(); RaisePropertyChanged(WinCM.PropertyNames.LatticeType); } }
+public TransformCellPreset TransformCellPreset { get => transformCellPreset; set { if (value == transformCellPreset) return; transformCellPreset = value; OnTransformCellPresetChanged(); OnPropertyChanged(WinCM.PropertyNames.TransformCellPreset); } }
+public bool ValidMatrix { get => validMatrix; private set { if (value == validMatrix) return; validMatrix = value; OnPropertyChanged(WinCM.PropertyNames.ValidMatrix); } }
+public char LatticeType { get => latticeType; set { if (value == latticeType) return; latticeType = value; OnLatticeTypeChanged(); OnPropertyChanged(WinCM.PropertyNames.LatticeType); } }
 public CMMatrix TransformationMatrix => new CMMatrix(M11, M12, M13, M21, M22, M23, M31, M32, M33);
 
-public ICommand ResetMatrixCommand { get => resetMatrixCommand; private set { if (Equals(resetMatrixCommand, value)) return; resetMatrixCommand = value; RaisePropertyChanged(WinCM.PropertyNames.ResetMatrixCommand); } }
+public ICommand ResetMatrixCommand { get => resetMatrixCommand; private set { if (Equals(resetMatrixCommand, value)) return; resetMatrixCommand = value; OnPropertyChanged(WinCM.PropertyNames.ResetMatrixCommand); } }
 
 // Input data
 private readonly CMMatrix kMatrixTransformNone = new CMMatrix(1,0,0, 0,1,0, 0,0,1);
