@@ -105,9 +105,10 @@ namespace AlreDor.ViewModel
         }
 
         /// <summary>
-        /// This is a fixed value with no backing field, so it never raises a change notification.
+        /// Read from AppData, which the licence check sets; the window raises it again when AppData
+        /// reports a change.
         /// </summary>
-        public bool IsDemoVersion => false;
+        public bool IsDemoVersion => AppData.IsDemoVersion;
 
         // Status variables
         public bool Saved 
