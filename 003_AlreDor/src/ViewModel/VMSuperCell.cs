@@ -1,10 +1,8 @@
 using AlreDor.ViewModel;
-using AlreDor.UIModel;
 using CMUtils;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using AlreDor.Annotations;
 
 
 namespace AlreDor.ViewModel
@@ -19,7 +17,7 @@ namespace AlreDor.ViewModel
 				if (x==value) return;
 				x = value;
 				OnXChanged();
-				OnPropertyChanged(AlriNor.md.X);
+				OnPropertyChanged(WinCM.PropertyNames.X);
 		 }
 		}
 		public int Y {
@@ -28,7 +26,7 @@ namespace AlreDor.ViewModel
 				if (y==value) return;
 				y = value;
 				OnYChanged();
-				OnPropertyChanged(AlriNor.md.Y);
+				OnPropertyChanged(WinCM.PropertyNames.Y);
 		 }
 		}
 		public int Z {
@@ -37,7 +35,7 @@ namespace AlreDor.ViewModel
 				if (z==value) return;
 				z = value;
 				OnZChanged();
-				OnPropertyChanged(AlriNor.md.Z);
+				OnPropertyChanged(WinCM.PropertyNames.Z);
 		 }
 		}
 		public SuperCellPreset SuperCellPreset {
@@ -46,7 +44,7 @@ namespace AlreDor.ViewModel
 				if (superCellPreset==value) return;
 				superCellPreset = value;
 				OnSuperCellPresetChanged();
-				OnPropertyChanged(AlriNor.md.SuperCellPreset);
+				OnPropertyChanged(WinCM.PropertyNames.SuperCellPreset);
 		 }
 		}
 
