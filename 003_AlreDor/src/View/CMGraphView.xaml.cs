@@ -2262,6 +2262,7 @@ namespace AlreDor.View
 
 				if (ViewModel.ToolStrip != null)
 				{
+					AddAdorner(new ToolStripAdorner(this, ViewModel.ToolStrip));
 					ViewModel.ToolStrip.PropertyChanged += (s, e) =>
 					{
 						if (e.PropertyName == StaticReflection.GetMemberName<VMToolStrip>(ViewModel.ToolStrip, t => t.CurrentTool))

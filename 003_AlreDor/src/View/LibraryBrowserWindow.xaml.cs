@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
-using AlreDor.Singletons;
 using AlreDor.ViewModel;
 using Prism.Commands;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Documents;
 using AlreDor.Model;
-using AlreDor.Singletons;
 using AlreDor.ViewModel;
 
 namespace AlreDor.View
@@ -19,6 +18,7 @@ namespace AlreDor.View
 		protected override double MaxDeltaCen => CMToolstripMaxDeltaCen;
 
 		protected override CMDockChoice DockChoice { get => Toolstrip.DockChoice; set => Toolstrip.DockChoice = value; }
+		protected override Thickness Inset => new Thickness(0);
 
 		private double CMToolstripMaxDeltaCen = 60;
 
@@ -46,6 +46,14 @@ namespace AlreDor.View
                                };
                        Init();
                }
+
+		/// <summary>
+		/// Writes through to VMToolStrip, whose PropertyChanged handler re-orients the strip.
+		/// </summary>
+		protected override void DockChoiceChange (CMDockChoice dockChoice)
+		{
+			DockChoice = dockChoice;
+		}
 
 		protected override void OnDockChoiceChanged ()
 		{
