@@ -1753,6 +1753,28 @@ namespace AlreDor.CMGraphics {
         }
 
         /// <summary>
+        /// Draws the structures with the given plot specs: the draw lists are rebuilt from the
+        /// model unless onlyRedraw, then a fast frame is drawn at once and, unless animating, a
+        /// high-quality frame once the timer runs out.
+        /// </summary>
+        public void DrawWithPlotSpecs(CMPlotSpecs plotSpecs, IEnumerable<CMStructure> structures, bool isAnimating, bool onlyRedraw) {
+            if (plotSpecs == null || structures == null) return;
+            HiQTimer?.Stop();
+
+            GetBusyLock();
+            ActivePlotSpecs = plotSpecs;
+            StructuresToDraw = structures.ToList();
+            if (!onlyRedraw && ScreenBuffers.IsReady) {
+                PlotAllStructures(StructuresToDraw);
+            }
+            ReleaseBusyLock();
+
+            Redraw();
+
+            if (!isAnimating) HiQTimer?.Start();
+        }
+
+        /// <summary>
         /// Fast redraw at viewport resolution without supersampling. It only clears the atom and
         /// bond draw lists.
         /// </summary>
@@ -3791,6 +3813,37 @@ namespace AlreDor.CMGraphics {
                 DrawStructureWithEngine(graphicsEngine, structure);
             }
             structure.DrawingPreview = false;
+        }
+
+        /// <summary>
+        /// Submits a structure's objects in its model type, then its atom vectors, axes, visible
+        /// volumetric datasets and surface. The visible objects are collected afresh.
+        /// </summary>
+        protected void DrawStructureWithEngine(CMGraphicsEngine graphicsEngine, CMStructure structure) {
+            if (!structure.DrawingPreview) structure.VisibleObjects.Clear();
+
+            switch (structure.ModelType) {
+            case CMModelType.kModelTypeBallAndStick: DrawBallAndStickModel(graphicsEngine, structure); break;
+            case CMModelType.kModelTypeSpaceFilling: DrawSpaceFillingModel(graphicsEngine, structure); break;
+            case CMModelType.kModelTypePolyhedral: DrawPolyhedralModel(graphicsEngine, structure); break;
+            case CMModelType.kModelTypeWireFrame: DrawWireFrameModel(graphicsEngine, structure); break;
+            case CMModelType.kModelTypeStick: DrawStickModel(graphicsEngine, structure); break;
+            case CMModelType.kModelTypeThermalEllipsoid: DrawThermalEllipsoidModel(graphicsEngine, structure); break;
+            }
+
+            DrawAtomVectors(graphicsEngine, structure);
+
+            if (structure.Axes != null && structure.Axes.Show) {
+                graphicsEngine.DrawStructureAxes(structure);
+            }
+
+            foreach (CMVolumetricDataset dataset in structure.Datasets.Where(d => d.Visible)) {
+                graphicsEngine.DrawVolumetricDataset(dataset, structure);
+            }
+
+            if (structure.ShowSurface && structure.SurfacePoints != null) {
+                graphicsEngine.DrawSurface(structure);
+            }
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
+using System;
 using AlreDor.Model;
 using CMUtils;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace AlreDor.CMGraphics
@@ -38,6 +38,15 @@ namespace AlreDor.CMGraphics
 
     public partial class CMGraphicsAtomCardComparer : IEqualityComparer<CMGraphicsAtomCard>
     {
+        public bool Equals(CMGraphicsAtomCard a, CMGraphicsAtomCard b)
+        {
+            // Equal when the card is for the same atom and every field that sets its appearance
+            // matches.
+            return (a.Atom == b.Atom) && (a.SphereStyle == b.SphereStyle) && (a.EllipsoidStyle == b.EllipsoidStyle) &&
+                (a.PlotEllipsoidAsSphere == b.PlotEllipsoidAsSphere) && (a.Radius == b.Radius) && Equals(a.Color, b.Color) &&
+                Equals(a.FracCoordinates, b.FracCoordinates) && (a.Selected == b.Selected) && (a.Occupancy == b.Occupancy);
+        }
+
         public int GetHashCode(CMGraphicsAtomCard card)
         {
             return card.GetHashCode();
@@ -71,6 +80,11 @@ namespace AlreDor.CMGraphics
 
 	public partial class CMGraphicsAtomLabelCardComparer : IEqualityComparer<CMGraphicsAtomLabelCard>
 	{
+		public bool Equals(CMGraphicsAtomLabelCard a, CMGraphicsAtomLabelCard b)
+		{
+			return (a.Atom == b.Atom) && (a.Radius == b.Radius) && Equals(a.FracCoordinates, b.FracCoordinates) && (a.Label == b.Label);
+		}
+
 		public int GetHashCode(CMGraphicsAtomLabelCard card)
 		{
 			return card.GetHashCode();
@@ -107,6 +121,14 @@ namespace AlreDor.CMGraphics
 
 	public partial class CMGraphicsAtomVectorCardComparer : IEqualityComparer<CMGraphicsAtomVectorCard>
 	{
+		public bool Equals(CMGraphicsAtomVectorCard a, CMGraphicsAtomVectorCard b)
+		{
+			// Lengths, radii and vectors match within VectorTolerance.
+			return (a.Vector == b.Vector) && (Math.Abs(a.Length - b.Length) < VectorTolerance) && Equals(a.Color, b.Color) &&
+				(Math.Abs(a.Radius - b.Radius) < VectorTolerance) && CMVectorMath.AreWithinTolerance(a.Direction, b.Direction, VectorTolerance) &&
+				(a.Style == b.Style) && CMVectorMath.AreWithinTolerance(a.FracCordinates, b.FracCordinates, VectorTolerance) && (a.Selected == b.Selected);
+		}
+
 		public int GetHashCode(CMGraphicsAtomVectorCard card)
 		{
 			return card.GetHashCode();
@@ -197,6 +219,12 @@ namespace AlreDor.CMGraphics
 
 	public partial class CMGraphicsEllipsoidCardComparer : IEqualityComparer<CMGraphicsEllipsoidCard>
     {
+		public bool Equals(CMGraphicsEllipsoidCard a, CMGraphicsEllipsoidCard b)
+		{
+			return (a.Atom == b.Atom) && (a.EllipsoidStyle == b.EllipsoidStyle) && (a.Radius == b.Radius) && Equals(a.Color, b.Color) &&
+				Equals(a.FracCoordinates, b.FracCoordinates) && (a.Selected == b.Selected) && CMMatrixMath.AreEqual(a.XPA, b.XPA);
+		}
+
 		public int GetHashCode(CMGraphicsEllipsoidCard card)
         {
 			return card.GetHashCode();
@@ -234,6 +262,14 @@ namespace AlreDor.CMGraphics
 
 	public partial class CMGraphicsBondCardComparer : IEqualityComparer<CMGraphicsBondCard>, IComparer<CMGraphicsBondCard>
 	{
+		public bool Equals(CMGraphicsBondCard a, CMGraphicsBondCard b)
+		{
+			// The bond's two atoms are compared through their own cards.
+			return (a.Bond == b.Bond) && (a.Style == b.Style) && (a.Selected == b.Selected) && Equals(a.Color1, b.Color1) &&
+				Equals(a.Color2, b.Color2) && (a.Radius == b.Radius) &&
+				AtomCardComparer.Equals(a.AtomCard1, b.AtomCard1) && AtomCardComparer.Equals(a.AtomCard2, b.AtomCard2);
+		}
+
 		public int Compare(CMGraphicsBondCard x, CMGraphicsBondCard y)
 		{
 			// Bond cards sort by the numeric value of their style, so cards with the same style
@@ -271,6 +307,11 @@ namespace AlreDor.CMGraphics
 
 	public partial class CMGraphicsBondLabelCardComparer : IEqualityComparer<CMGraphicsBondLabelCard>
 	{
+		public bool Equals(CMGraphicsBondLabelCard a, CMGraphicsBondLabelCard b)
+		{
+			return (a.Bond == b.Bond) && (a.Length == b.Length) && (a.FontName == b.FontName) && (a.FontSize == b.FontSize) && (a.BondStyle == b.BondStyle);
+		}
+
 		public int GetHashCode(CMGraphicsBondLabelCard obj)
 		{
 			return obj.GetHashCode();
@@ -343,6 +384,13 @@ namespace AlreDor.CMGraphics
 
 	partial class CMGraphicsPolyhedronCardComparer : IEqualityComparer<CMGraphicsPolyhedronCard>
 	{
+		public bool Equals(CMGraphicsPolyhedronCard a, CMGraphicsPolyhedronCard b)
+		{
+			// The host atom is compared through its own card.
+			return (a.Poly == b.Poly) && (a.Style == b.Style) && Equals(a.Color, b.Color) && (a.Selected == b.Selected) &&
+				AtomCardComparer.Equals(a.HostAtomCard, b.HostAtomCard);
+		}
+
 		public int GetHashCode(CMGraphicsPolyhedronCard card)
 		{
 			return card.GetHashCode();
@@ -378,6 +426,12 @@ namespace AlreDor.CMGraphics
 
 	public partial class CMGraphicsLatticePlaneCardComparer : IEqualityComparer<CMGraphicsLatticePlaneCard>
 	{
+		public bool Equals(CMGraphicsLatticePlaneCard a, CMGraphicsLatticePlaneCard b)
+		{
+			return (a.Plane == b.Plane) && (a.ShowMultiple == b.ShowMultiple) && Equals(a.Indices, b.Indices) &&
+				(a.RelativePosition == b.RelativePosition) && Equals(a.Color, b.Color) && (a.Opacity == b.Opacity);
+		}
+
 		public int GetHashCode(CMGraphicsLatticePlaneCard obj)
 		{
 			return obj.GetHashCode();
@@ -474,6 +528,13 @@ namespace AlreDor.CMGraphics
 
 	public partial class CMGraphicsStructureCardComparer : IEqualityComparer<CMGraphicsStructureCard>
 	{
+		public bool Equals(CMGraphicsStructureCard a, CMGraphicsStructureCard b)
+		{
+			return (a.IsMolecule == b.IsMolecule) && (a.A == b.A) && (a.B == b.B) && (a.C == b.C) && (a.Alpha == b.Alpha) &&
+				(a.Beta == b.Beta) && (a.Gamma == b.Gamma) && (a.ModelType == b.ModelType) && (a.Visible == b.Visible) &&
+				(a.LabelType == b.LabelType) && (a.EllipsoidSphereRadius == b.EllipsoidSphereRadius) && (a.EllipsoidProbability == b.EllipsoidProbability);
+		}
+
 		public int GetHashCode(CMGraphicsStructureCard obj)
 		{
 			return obj.GetHashCode();
