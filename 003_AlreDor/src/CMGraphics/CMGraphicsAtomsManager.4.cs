@@ -102,14 +102,14 @@ namespace AlreDor.CMGraphics
                 mYPtr += CMGraphicsAtom.Size;
             }
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, buffers.DataBufferOne);
-            gl.BufferData(OpenGL.GL_ARRAY_BUFFER, num * CMGraphicsAtom.Size, unmanagedPointer, OpenGL.GL_DYNAMIC_COPY);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, buffers.DataBufferOne);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, num * CMGraphicsAtom.Size, unmanagedPointer, gl.GL_DYNAMIC_COPY);
 
             // The second data buffer is filled only on the default context profile.
             if (gl.ContextVersion == GLContextVersion.Default)
             {
-                gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, buffers.DataBufferTwo);
-                gl.BufferData(OpenGL.GL_ARRAY_BUFFER, num * CMGraphicsAtom.Size, unmanagedPointer, OpenGL.GL_DYNAMIC_COPY);
+                gl.BindBuffer(gl.GL_ARRAY_BUFFER, buffers.DataBufferTwo);
+                gl.BufferData(gl.GL_ARRAY_BUFFER, num * CMGraphicsAtom.Size, unmanagedPointer, gl.GL_DYNAMIC_COPY);
             }
 
             // one buffer per color
@@ -120,15 +120,15 @@ namespace AlreDor.CMGraphics
 
             for (int i = 0; i < CMGraphicsMultiColoredAtomBuffers.kNumAtomColors; i++)
             {
-                gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, buffers.ColorBuffers[i]);
+                gl.BindBuffer(gl.GL_ARRAY_BUFFER, buffers.ColorBuffers[i]);
                 // colorData is a row-major [kNumAtomColors, num*4] float array, so row i starts at
                 // byte i * 16 * num; each row holds the RGBA of colour slot i for every atom. With
                 // num = 3, row 1 starts at byte 48.
                 Buffer.BlockCopy(colorData, i * bufferSize, bufferData, 0, bufferSize);
-                gl.BufferData(OpenGL.GL_ARRAY_BUFFER, bufferSize, bufferData, OpenGL.GL_STATIC_DRAW);
+                gl.BufferData(gl.GL_ARRAY_BUFFER, bufferSize, bufferData, gl.GL_STATIC_DRAW);
             }
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, 0);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, 0);
             Marshal.FreeHGlobal(unmanagedPointer);
         }
 
@@ -290,13 +290,13 @@ namespace AlreDor.CMGraphics
                 mYPtr += CMGraphicsAtomLabel.Size;
             }
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, buffers.DataBufferOne);
-            gl.BufferData(OpenGL.GL_ARRAY_BUFFER, numLabelsDrawn * CMGraphicsAtomLabel.Size, unmanagedPointer, OpenGL.GL_DYNAMIC_COPY);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, buffers.DataBufferOne);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, numLabelsDrawn * CMGraphicsAtomLabel.Size, unmanagedPointer, gl.GL_DYNAMIC_COPY);
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, buffers.DataBufferTwo);
-            gl.BufferData(OpenGL.GL_ARRAY_BUFFER, numLabelsDrawn * CMGraphicsAtomLabel.Size, unmanagedPointer, OpenGL.GL_DYNAMIC_COPY);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, buffers.DataBufferTwo);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, numLabelsDrawn * CMGraphicsAtomLabel.Size, unmanagedPointer, gl.GL_DYNAMIC_COPY);
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, 0);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, 0);
             Marshal.FreeHGlobal(unmanagedPointer);
         }
 
@@ -399,11 +399,11 @@ namespace AlreDor.CMGraphics
                 mYPtr += CMGraphicsAtomVector.Size;
             }
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, buffers.VectorDataBufferOne);
-            gl.BufferData(OpenGL.GL_ARRAY_BUFFER, CMGraphicsAtomVector.Size * total, unmanagedPointer, OpenGL.GL_STATIC_DRAW);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, buffers.VectorDataBufferOne);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, CMGraphicsAtomVector.Size * total, unmanagedPointer, gl.GL_STATIC_DRAW);
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, buffers.VectorDataBufferTwo);
-            gl.BufferData(OpenGL.GL_ARRAY_BUFFER, CMGraphicsAtomVector.Size * total, unmanagedPointer, OpenGL.GL_STATIC_DRAW);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, buffers.VectorDataBufferTwo);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, CMGraphicsAtomVector.Size * total, unmanagedPointer, gl.GL_STATIC_DRAW);
 
             Marshal.FreeHGlobal(unmanagedPointer);
             buffers.Total = atomVectorNum;
@@ -472,11 +472,11 @@ namespace AlreDor.CMGraphics
                 mYPtr += CMGraphicsAtom.Size;
             }
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, graphicsBuffers.DataBufferOne);
-            gl.BufferData(OpenGL.GL_ARRAY_BUFFER, CMGraphicsAtom.Size * numElbows, unmanagedPointer, OpenGL.GL_STATIC_DRAW);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, graphicsBuffers.DataBufferOne);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, CMGraphicsAtom.Size * numElbows, unmanagedPointer, gl.GL_STATIC_DRAW);
 
-            gl.BindBuffer(OpenGL.GL_ARRAY_BUFFER, graphicsBuffers.DataBufferTwo);
-            gl.BufferData(OpenGL.GL_ARRAY_BUFFER, CMGraphicsAtom.Size * numElbows, unmanagedPointer, OpenGL.GL_STATIC_DRAW);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, graphicsBuffers.DataBufferTwo);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, CMGraphicsAtom.Size * numElbows, unmanagedPointer, gl.GL_STATIC_DRAW);
 
             Marshal.FreeHGlobal(unmanagedPointer);
         }

@@ -81,9 +81,9 @@ namespace AlreDor.CMGraphics
             Creator.GenVertexArrays(1, lineVertexArray);
             gl.BindVertexArray(lineVertexArray[0]);
             Creator.GenBuffers(1, lineVertexBuffer);
-            gl.BindBuffer(all.ARRAY_BUFFER, lineVertexBuffer[0]);
+            gl.BindBuffer(gl.ARRAY_BUFFER, lineVertexBuffer[0]);
             // 12 bytes is exactly the three floats of the single vertex.
-            gl.BufferData(all.ARRAY_BUFFER, 12, lineVertices, all.STATIC_DRAW);
+            gl.BufferData(gl.ARRAY_BUFFER, 12, lineVertices, gl.STATIC_DRAW);
 
             var prefab = new CMGraphicsPrefab();
             prefab.VertexArray = lineVertexArray[0];
@@ -123,13 +123,13 @@ namespace AlreDor.CMGraphics
             Creator.GenVertexArrays(1, patchVertexArray);
             gl.BindVertexArray(patchVertexArray[0]);
             Creator.GenBuffers(2, patchBuffers);
-            gl.BindBuffer(all.ARRAY_BUFFER, patchBuffers[0]);
+            gl.BindBuffer(gl.ARRAY_BUFFER, patchBuffers[0]);
             // 12 bytes per vertex times 8 vertices gives 96 bytes.
-            gl.BufferData(all.ARRAY_BUFFER, 12 * 8, patchVertices, all.STATIC_DRAW);
-            gl.BindBuffer(all.ELEMENT_ARRAY_BUFFER, patchBuffers[1]);
+            gl.BufferData(gl.ARRAY_BUFFER, 12 * 8, patchVertices, gl.STATIC_DRAW);
+            gl.BindBuffer(gl.ELEMENT_ARRAY_BUFFER, patchBuffers[1]);
             // 24 unsigned indices times 4 bytes is also 96 bytes, so 12 * 8 happens to equal the
             // index size.
-            gl.BufferData(all.ELEMENT_ARRAY_BUFFER, 12 * 8, patchIndexes, all.STATIC_DRAW);
+            gl.BufferData(gl.ELEMENT_ARRAY_BUFFER, 12 * 8, patchIndexes, gl.STATIC_DRAW);
 
             var prefab = new CMGraphicsPrefab();
             prefab.VertexArray = patchVertexArray[0];
@@ -175,11 +175,11 @@ namespace AlreDor.CMGraphics
             Creator.GenVertexArrays(1, capsuleVertexArray);
             gl.BindVertexArray(capsuleVertexArray[0]);
             Creator.GenBuffers(2, capsuleBuffers);
-            gl.BindBuffer(all.ARRAY_BUFFER, capsuleBuffers[0]);
+            gl.BindBuffer(gl.ARRAY_BUFFER, capsuleBuffers[0]);
             // 10 vertices times 12 bytes gives 120 bytes.
-            gl.BufferData(all.ARRAY_BUFFER, 12 * 10, patchVertices, all.STATIC_DRAW);
-            gl.BindBuffer(all.ELEMENT_ARRAY_BUFFER, capsuleBuffers[1]);
-            gl.BufferData(all.ELEMENT_ARRAY_BUFFER, 4 * 48, patchIndexes, all.STATIC_DRAW);
+            gl.BufferData(gl.ARRAY_BUFFER, 12 * 10, patchVertices, gl.STATIC_DRAW);
+            gl.BindBuffer(gl.ELEMENT_ARRAY_BUFFER, capsuleBuffers[1]);
+            gl.BufferData(gl.ELEMENT_ARRAY_BUFFER, 4 * 48, patchIndexes, gl.STATIC_DRAW);
 
             var prefab = new CMGraphicsPrefab();
             prefab.VertexArray = capsuleVertexArray[0];
@@ -206,8 +206,8 @@ namespace AlreDor.CMGraphics
             Creator.GenVertexArrays(1, outlineVertexArray);
             gl.BindVertexArray(outlineVertexArray[0]);
             Creator.GenBuffers(1, outlineVertexBuffer);
-            gl.BindBuffer(all.ARRAY_BUFFER, outlineVertexBuffer[0]);
-            gl.BufferData(all.ARRAY_BUFFER, 12 * 4, outlineVertexesSide, all.STATIC_DRAW);
+            gl.BindBuffer(gl.ARRAY_BUFFER, outlineVertexBuffer[0]);
+            gl.BufferData(gl.ARRAY_BUFFER, 12 * 4, outlineVertexesSide, gl.STATIC_DRAW);
 
             var sidesPrefab = new CMGraphicsPrefab();
             sidesPrefab.VertexArray = outlineVertexArray[0];
@@ -233,9 +233,9 @@ namespace AlreDor.CMGraphics
             Creator.GenVertexArrays(1, outlineVertexArray);
             gl.BindVertexArray(outlineVertexArray[0]);
             Creator.GenBuffers(1, outlineVertexBuffer);
-            gl.BindBuffer(all.ARRAY_BUFFER, outlineVertexBuffer[0]);
+            gl.BindBuffer(gl.ARRAY_BUFFER, outlineVertexBuffer[0]);
             // 35 points times 3 floats times 4 bytes gives 420 bytes.
-            gl.BufferData(all.ARRAY_BUFFER, 35 * 3 * 4, ringVertices, all.STATIC_DRAW);
+            gl.BufferData(gl.ARRAY_BUFFER, 35 * 3 * 4, ringVertices, gl.STATIC_DRAW);
 
             ringPrefab = new CMGraphicsPrefab();
             ringPrefab.VertexArray = outlineVertexArray[0];
@@ -364,12 +364,12 @@ namespace AlreDor.CMGraphics
             Creator.GenVertexArrays(1, capsuleVertexArray);
             gl.BindVertexArray(capsuleVertexArray[0]);
             Creator.GenBuffers(1, capsuleVertexBuffer);
-            gl.BindBuffer(all.ARRAY_BUFFER, capsuleVertexBuffer[0]);
-            gl.BufferData(all.ARRAY_BUFFER, 4 * vertexCount, vertices, all.STATIC_DRAW);
+            gl.BindBuffer(gl.ARRAY_BUFFER, capsuleVertexBuffer[0]);
+            gl.BufferData(gl.ARRAY_BUFFER, 4 * vertexCount, vertices, gl.STATIC_DRAW);
 
             Creator.GenBuffers(1, capsuleElementBuffer);
-            gl.BindBuffer(all.ELEMENT_ARRAY_BUFFER, capsuleElementBuffer[0]);
-            gl.BufferData(all.ELEMENT_ARRAY_BUFFER, 4 * indicesCount, indices, all.STATIC_DRAW);
+            gl.BindBuffer(gl.ELEMENT_ARRAY_BUFFER, capsuleElementBuffer[0]);
+            gl.BufferData(gl.ELEMENT_ARRAY_BUFFER, 4 * indicesCount, indices, gl.STATIC_DRAW);
 
             prefab.VertexArray = capsuleVertexArray[0];
             prefab.VertexBuffer = capsuleVertexBuffer[0];
@@ -467,12 +467,12 @@ namespace AlreDor.CMGraphics
                 Creator.GenVertexArrays(1, cylinderVertexArray);
                 gl.BindVertexArray(cylinderVertexArray[0]);
                 Creator.GenBuffers(1, cylinderVertexBuffer);
-                gl.BindBuffer(all.ARRAY_BUFFER, cylinderVertexBuffer[0]);
-                gl.BufferData(all.ARRAY_BUFFER, 4 * (int)vertexCount, vertices, all.STATIC_DRAW);
+                gl.BindBuffer(gl.ARRAY_BUFFER, cylinderVertexBuffer[0]);
+                gl.BufferData(gl.ARRAY_BUFFER, 4 * (int)vertexCount, vertices, gl.STATIC_DRAW);
 
                 Creator.GenBuffers(1, cylinderElementBuffer);
-                gl.BindBuffer(all.ELEMENT_ARRAY_BUFFER, cylinderElementBuffer[0]);
-                gl.BufferData(all.ELEMENT_ARRAY_BUFFER, 4 * (int)indicesCount, indices, all.STATIC_DRAW);
+                gl.BindBuffer(gl.ELEMENT_ARRAY_BUFFER, cylinderElementBuffer[0]);
+                gl.BufferData(gl.ELEMENT_ARRAY_BUFFER, 4 * (int)indicesCount, indices, gl.STATIC_DRAW);
 
                 cylinderPrefab.VertexArray = cylinderVertexArray[0];
                 cylinderPrefab.VertexBuffer = cylinderVertexBuffer[0];
@@ -492,9 +492,9 @@ namespace AlreDor.CMGraphics
             if (Prefabs.ContainsKey(detailLevel)) {
                 var prefab = Prefabs[detailLevel];
                 gl.BindVertexArray(prefab.VertexArray);
-                gl.BindBuffer(all.ARRAY_BUFFER, prefab.VertexBuffer);
+                gl.BindBuffer(gl.ARRAY_BUFFER, prefab.VertexBuffer);
                 if (prefab.ElementBuffer != 0) {
-                    gl.BindBuffer(all.ELEMENT_ARRAY_BUFFER, prefab.ElementBuffer);
+                    gl.BindBuffer(gl.ELEMENT_ARRAY_BUFFER, prefab.ElementBuffer);
                 }
                 return true;
             }
@@ -513,29 +513,29 @@ namespace AlreDor.CMGraphics
                         // Patch draw: the side quads are drawn with endCaps = 0, then the first 8
                         // indices (both caps) with endCaps = 1. This tells the tessellation shader
                         // which kind of patch it is shaping.
-                        gl.PatchParameteri(all.PATCH_VERTICES, 4);
+                        gl.PatchParameteri(gl.PATCH_VERTICES, 4);
                         var tessellateCapLocation = gl.GetUniformLocation(shader, "endCaps");
                         gl.Uniform1i(tessellateCapLocation, 0);
                         // A byte offset of 32 skips the 8 cap indices. The side draw then covers
                         // 24 - 8 = 16 indices.
                         int offset = 4 * 2 * 4;
                         IntPtr indices = new IntPtr(offset);
-                        gl.DrawElementsInstanced(all.PATCHES, prefab.NumberOfElements - 8, all.UNSIGNED_INT, indices, (int)instances);
+                        gl.DrawElementsInstanced(gl.PATCHES, prefab.NumberOfElements - 8, gl.UNSIGNED_INT, indices, (int)instances);
                         gl.Uniform1i(tessellateCapLocation, 1);
                         indices = new IntPtr(0);
-                        gl.DrawElementsInstanced(all.PATCHES, 8, all.UNSIGNED_INT, indices, (int)instances);
+                        gl.DrawElementsInstanced(gl.PATCHES, 8, gl.UNSIGNED_INT, indices, (int)instances);
                         break;
                     }
                     case CMCylinderDetail.kDetailLevelLine:
-                        gl.DrawArraysInstanced(all.POINTS, 0, 1, (int)instances);
+                        gl.DrawArraysInstanced(gl.POINTS, 0, 1, (int)instances);
                         break;
                     case CMCylinderDetail.kDetailLevelOutlineSide:
-                        gl.DrawArraysInstanced(all.LINES, 0, prefab.NumberOfElements, (int)instances);
+                        gl.DrawArraysInstanced(gl.LINES, 0, prefab.NumberOfElements, (int)instances);
                         break;
                     case CMCylinderDetail.kDetailLevelOutlineRing:
                         // This draws 35 points, so the adjacency ends come from the three repeated
                         // ring points.
-                        gl.DrawArraysInstanced(all.LINE_STRIP_ADJACENCY, 0, prefab.NumberOfElements, (int)instances);
+                        gl.DrawArraysInstanced(gl.LINE_STRIP_ADJACENCY, 0, prefab.NumberOfElements, (int)instances);
                         break;
                     case CMCylinderDetail.kDetailLevelCylinder: {
                         // The first half of the indices is the side and the second half the caps.
@@ -547,36 +547,36 @@ namespace AlreDor.CMGraphics
                         if (tessellateCapLocation != -1)
                             gl.Uniform1i(tessellateCapLocation, 0);
 
-                        gl.DrawElementsInstanced(all.TRIANGLES, primitives, all.UNSIGNED_INT, IntPtr.Zero, (int)instances);
+                        gl.DrawElementsInstanced(gl.TRIANGLES, primitives, gl.UNSIGNED_INT, IntPtr.Zero, (int)instances);
 
                         {
                             // Culling is turned off before the caps are drawn and is not restored
                             // here.
-                            gl.Disable(all.CULL_FACE);
+                            gl.Disable(gl.CULL_FACE);
                             if (tessellateCapLocation != -1)
                                 gl.Uniform1i(tessellateCapLocation, 1);
 
                             var indices = new IntPtr(0 + 4 * primitives);
-                            gl.DrawElementsInstanced(all.TRIANGLES, primitives, all.UNSIGNED_INT, indices, (int)instances);
+                            gl.DrawElementsInstanced(gl.TRIANGLES, primitives, gl.UNSIGNED_INT, indices, (int)instances);
                         }
                         break;
                     }
                     case CMCylinderDetail.kDetailLevelCapsule:
                         if (gl.ContextVersion == GLContextVersion.Compatibility) {
-                            gl.DrawElementsInstanced(all.TRIANGLES, prefab.NumberOfElements, all.UNSIGNED_INT, IntPtr.Zero, (int)instances);
+                            gl.DrawElementsInstanced(gl.TRIANGLES, prefab.NumberOfElements, gl.UNSIGNED_INT, IntPtr.Zero, (int)instances);
                         } else {
                             // Tessellated capsule: the first 24 indices are the side triangles.
                             // The next 24, starting at byte 96, are the cap fans, drawn with
                             // endCaps = 1.
-                            gl.PatchParameteri(all.PATCH_VERTICES, 3);
+                            gl.PatchParameteri(gl.PATCH_VERTICES, 3);
                             var tessellateCapLocation = gl.GetUniformLocation(shader, "endCaps");
                             gl.Uniform1i(tessellateCapLocation, 0);
                             IntPtr indices = new IntPtr(0);
-                            gl.DrawElementsInstanced(all.PATCHES, 24, all.UNSIGNED_INT, indices, (int)instances);
+                            gl.DrawElementsInstanced(gl.PATCHES, 24, gl.UNSIGNED_INT, indices, (int)instances);
                             gl.Uniform1i(tessellateCapLocation, 1);
 
                             indices = new IntPtr(24 * 4);
-                            gl.DrawElementsInstanced(all.PATCHES, 24, all.UNSIGNED_INT, indices, (int)instances);
+                            gl.DrawElementsInstanced(gl.PATCHES, 24, gl.UNSIGNED_INT, indices, (int)instances);
                         }
                         break;
                 }
@@ -604,32 +604,32 @@ namespace AlreDor.CMGraphics
         /// </summary>
         private void DrawPreviewElements(uint shader, CMGraphicsPrefab prefab, CMBondStyle style) {
             if (IsLineStyle(style)) {
-                gl.Disable(all.CULL_FACE);
-                gl.DrawArrays(all.POINTS, 0, 1);
+                gl.Disable(gl.CULL_FACE);
+                gl.DrawArrays(gl.POINTS, 0, 1);
             } else {
                 if (gl.ContextVersion == GLContextVersion.Default) {
                     var tessellateCapLocation = gl.GetUniformLocation(shader, "endCaps");
-                    gl.PatchParameteri(all.PATCH_VERTICES, 4);
+                    gl.PatchParameteri(gl.PATCH_VERTICES, 4);
                     gl.Uniform1i(tessellateCapLocation, 0);
                     // This skips the 8 cap indices (32 bytes), as in the instanced patch draw.
                     IntPtr indices = new IntPtr(4 * 2 * 4);
-                    gl.DrawElements(all.PATCHES, prefab.NumberOfElements - 8, all.UNSIGNED_INT, indices);
+                    gl.DrawElements(gl.PATCHES, prefab.NumberOfElements - 8, gl.UNSIGNED_INT, indices);
                     gl.Uniform1i(tessellateCapLocation, 1);
                     indices = new IntPtr(0);
-                    gl.DrawElements(all.PATCHES, 8, all.UNSIGNED_INT, indices);
+                    gl.DrawElements(gl.PATCHES, 8, gl.UNSIGNED_INT, indices);
                 } else {
                     int primitives = prefab.NumberOfElements / 2;
                     var tessellateCapLocation = gl.GetUniformLocation(shader, "endCaps");
                     if (tessellateCapLocation != -1)
                         gl.Uniform1i(tessellateCapLocation, 0);
 
-                    gl.DrawElements(all.TRIANGLES, primitives, all.UNSIGNED_INT, IntPtr.Zero);
+                    gl.DrawElements(gl.TRIANGLES, primitives, gl.UNSIGNED_INT, IntPtr.Zero);
 
                     if (tessellateCapLocation != -1)
                         gl.Uniform1i(tessellateCapLocation, 1);
 
                     IntPtr indices = new IntPtr(primitives * 4);
-                    gl.DrawElements(all.TRIANGLES, primitives, all.UNSIGNED_INT, indices);
+                    gl.DrawElements(gl.TRIANGLES, primitives, gl.UNSIGNED_INT, indices);
                 }
             }
         }
@@ -652,7 +652,7 @@ namespace AlreDor.CMGraphics
             BindAtDetailLevel(detail);
 
             // Attribute 0 reads the bound prefab's vertex buffer as tightly packed xyz floats.
-            gl.VertexAttribPointer(0, 3, all.FLOAT, false, 0, IntPtr.Zero);
+            gl.VertexAttribPointer(0, 3, gl.FLOAT, false, 0, IntPtr.Zero);
             gl.EnableVertexAttribArray(0);
             param = gl.GetUniformLocation(shader, "projectionMatrix");
 
@@ -766,7 +766,7 @@ namespace AlreDor.CMGraphics
             // This binds the four side points. The count of 12 drawn below goes past those four
             // points.
             BindAtDetailLevel(CMCylinderDetail.kDetailLevelOutlineSide);
-            gl.VertexAttribPointer(0, 3, all.FLOAT, false, 0, IntPtr.Zero);
+            gl.VertexAttribPointer(0, 3, gl.FLOAT, false, 0, IntPtr.Zero);
             gl.EnableVertexAttribArray(0);
             var ortho = glm.ortho(-2.0f, 2.0f, -1.0f, 1.0f, -2.0f, 2.0f);
             gl.UniformMatrix4fv(screenLocation, 1, 0, ortho.to_array());
@@ -791,18 +791,18 @@ namespace AlreDor.CMGraphics
             gl.Uniform1f(lengthLocation, length);
             gl.Uniform2f(screenSizeLocation, CMGraphicsEngine.kBondPreviewSize.Width, CMGraphicsEngine.kBondPreviewSize.Height);
             gl.Uniform1f(widthLocation, 5.0f);
-            gl.DrawArrays(all.LINES, 0, 12);
+            gl.DrawArrays(gl.LINES, 0, 12);
             // Striated bonds also get side lines turned 60°, 90° and 120° around the bond axis.
             if (style == CMBondStyle.kBondStyleStriatedCylinder) {
                 var nrotate = rotationMatrix * glm.rotate(mat4.identity(), 1.0471976f, new vec3(0.0f, 1.0f, 0.0f));
                 gl.UniformMatrix4fv(transformLocation, 1, 0, nrotate.to_array());
-                gl.DrawArrays(all.LINES, 0, 12);
+                gl.DrawArrays(gl.LINES, 0, 12);
                 nrotate = rotationMatrix * glm.rotate(mat4.identity(), 1.5707964f, new vec3(0.0f, 1.0f, 0.0f));
                 gl.UniformMatrix4fv(transformLocation, 1, 0, nrotate.to_array());
-                gl.DrawArrays(all.LINES, 0, 12);
+                gl.DrawArrays(gl.LINES, 0, 12);
                 nrotate = rotationMatrix * glm.rotate(mat4.identity(), 2.0943952f, new vec3(0.0f, 1.0f, 0.0f));
                 gl.UniformMatrix4fv(transformLocation, 1, 0, nrotate.to_array());
-                gl.DrawArrays(all.LINES, 0, 12);
+                gl.DrawArrays(gl.LINES, 0, 12);
             }
             // bandCount must stay at 2 or more, because the gap below divides by bandCount - 1.
             int bandCount;
@@ -825,7 +825,7 @@ namespace AlreDor.CMGraphics
             var gap = 2 * length / (bandCount - 1);
             var prefab = Prefabs[CMCylinderDetail.kDetailLevelOutlineRing];
             BindAtDetailLevel(CMCylinderDetail.kDetailLevelOutlineRing);
-            gl.VertexAttribPointer(0, 3, all.FLOAT, false, 0, IntPtr.Zero);
+            gl.VertexAttribPointer(0, 3, gl.FLOAT, false, 0, IntPtr.Zero);
             gl.EnableVertexAttribArray(0);
             gl.Uniform1f(widthLocation, 3.0f);
             for (int j = 0; j < bandCount; j++) {
@@ -833,7 +833,7 @@ namespace AlreDor.CMGraphics
                 gl.UniformMatrix4fv(transformLocation, 1, 0, nrotate.to_array());
                 // LINE_LOOP joins the last point back to the first. The three repeated points just
                 // retrace the start of the ring.
-                gl.DrawArrays(all.LINE_LOOP, 0, prefab.NumberOfElements);
+                gl.DrawArrays(gl.LINE_LOOP, 0, prefab.NumberOfElements);
                 z -= gap;
             }
         }
@@ -906,7 +906,7 @@ namespace AlreDor.CMGraphics
                 gl.Uniform4f(param, 1.0f, 1.0f, 1.0f, 1.0f);
             // screenSize comes from the current viewport. With adjustForLines the width is divided
             // by 5, so a 500-pixel viewport reports 100.
-            gl.GetIntegerv(all.VIEWPORT, viewportSize);
+            gl.GetIntegerv(gl.VIEWPORT, viewportSize);
             param = gl.GetUniformLocation(shader, "screenSize");
             if (param != -1) {
                 if (adjustForLines)
@@ -1014,15 +1014,15 @@ namespace AlreDor.CMGraphics
             BindAtDetailLevel(detail);
 
             if (param != -1) {
-                gl.VertexAttribPointer((uint)param, 3, all.FLOAT, false, 0, IntPtr.Zero);
+                gl.VertexAttribPointer((uint)param, 3, gl.FLOAT, false, 0, IntPtr.Zero);
                 gl.EnableVertexAttribArray((uint)param);
             }
 
             // For the point prefab ElementBuffer is 0, which leaves no index buffer bound.
-            gl.BindBuffer(all.ELEMENT_ARRAY_BUFFER, prefab.ElementBuffer);
+            gl.BindBuffer(gl.ELEMENT_ARRAY_BUFFER, prefab.ElementBuffer);
 
             mat4 identity = mat4.identity();
-            gl.PatchParameteri(all.PATCH_VERTICES, 4);
+            gl.PatchParameteri(gl.PATCH_VERTICES, 4);
 
             param = gl.GetUniformLocation(shader, "projectionMatrix");
             // The shorter side spans 4 units and the longer side is widened by the aspect ratio.

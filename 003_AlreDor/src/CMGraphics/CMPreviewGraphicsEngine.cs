@@ -505,7 +505,7 @@ namespace AlreDor.CMGraphics
             // A positive height gives a bottom-up DIB, with the first row in memory being the
             // bottom of the image.
             bitmapinfo.biHeight = height;
-            bitmapinfo.biCompression = Macros.BI_RGB;
+            bitmapinfo.biCompression = CMWin32.BI_RGB;
             bitmapinfo.biBitCount = 32;
             bitmapinfo.biPlanes = 1;
             

@@ -328,7 +328,7 @@ namespace AlreDor.View
 				// Reads the finished frame as 4 bytes per pixel (BGRA) into the DIB section bits.
 				// The row order is bottom-up, which the flipped RenderTransform on GLOutput
 				// undoes.
-				gl.ReadPixels(0, 0, (int)GLSize.Width, (int)GLSize.Height, CM.GL_BGRA, CM.GL_UNSIGNED_BYTE, BitmapBits);
+				gl.ReadPixels(0, 0, (int)GLSize.Width, (int)GLSize.Height, gl.GL_BGRA, gl.GL_UNSIGNED_BYTE, BitmapBits);
 
 				RenderAction(BitmapBits);
 			}
@@ -2035,8 +2035,8 @@ namespace AlreDor.View
 			// version queries.
 			wgl.MakeCurrent(DeviceContextHandle, RenderContextHandle);
 
-			string vendor = gl.GetString(CM.GL_VENDOR);
-			string renderer = gl.GetString(CM.GL_RENDERER);
+			string vendor = gl.GetString(gl.GL_VENDOR);
+			string renderer = gl.GetString(gl.GL_RENDERER);
 			int[] version = new int[1];
 			int[] minorVersion = new int[1];
 			int[] contextType = new int[1];
@@ -2401,14 +2401,14 @@ namespace AlreDor.View
 			// A positive height makes the DIB bottom-up, matching the row order glReadPixels
 			// writes into BitmapBits.
 			bmi.biHeight = height;
-			bmi.biCompression = CM.BI_RGB;
+			bmi.biCompression = CMWin32.BI_RGB;
 			bmi.biBitCount = 32;
 			bmi.biPlanes = 1;
 
 
 			// CreateDIBSection fills BitmapBits with the pixel memory address that Update reads
 			// into. It is replaced on every call.
-			BitmapHandle = CMWin32.CreateDIBSection(DeviceContext, ref bmi, CM.DIB_RGB_COLORS, ref BitmapBits, IntPtr.Zero, 0);
+			BitmapHandle = CMWin32.CreateDIBSection(DeviceContext, ref bmi, CMWin32.DIB_RGB_COLORS, ref BitmapBits, IntPtr.Zero, 0);
 
 			if (BitmapHandle == IntPtr.Zero)
 			{
