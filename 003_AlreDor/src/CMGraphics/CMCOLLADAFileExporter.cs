@@ -34,7 +34,7 @@ namespace AlreDor.CMGraphics
         XmlElement MainScene;
         float XRange, YRange, ZRange;
         int atomMaterial;
-        int atomID, bondID, ellipsoidID, polyID, unitCellSegmentID, vectorID;
+        int atomID, bondID, ellipsoidID, polyID, unitCellSegmentID, vectorID, sphereID;
 
         // Atom export
         Dictionary<string, string> AtomMaterials = new Dictionary<string, string>();
@@ -107,7 +107,7 @@ namespace AlreDor.CMGraphics
             // Node-id counters restart on every export, so node names begin at 0 in each file.
             // They are not reset per structure, which keeps node ids unique when several
             // structures share one scene.
-            atomID = bondID = ellipsoidID = polyID = unitCellSegmentID = vectorID = 0;
+            atomID = bondID = ellipsoidID = polyID = unitCellSegmentID = vectorID = sphereID = 0;
 
             // Pass one: only library definitions are written here. The Export* overrides called
             // later from WriteVisualScene look their materials and geometries up in the
@@ -346,6 +346,50 @@ namespace AlreDor.CMGraphics
         protected override void ExportBondsInStructure(CMStructure structure)
         {
             base.ExportBondsInStructure(structure);
+        }
+
+        /// <summary>
+        /// COLLADA scenes carry no text, and ExportStructures exports no labels.
+        /// </summary>
+        protected override void ExportAtomLabel(CMAtom atom, CMStructure structure)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// A sphere of a sphere-style bond: the unit atom sphere, scaled to radius and moved to
+        /// location, with the atom material of its colour where one was written.
+        /// </summary>
+        protected override void ExportSphere(vec3 location, float radius, CMColor color)
+        {
+            string identifier = String.Format("CMSphere_{0}", sphereID++);
+            XmlElement node = Doc.CreateElement("node");
+            node.Attributes.Append(AttributeWithName("id", identifier));
+            node.Attributes.Append(AttributeWithName("name", identifier));
+            MainScene.AppendChild(node);
+
+            mat4 transformationMatrix = glm.translate(mat4.identity(), location) * glm.scale(mat4.identity(), new vec3(radius, radius, radius));
+            XmlElement transformation = Doc.CreateElement("matrix");
+            transformation.Attributes.Append(AttributeWithName("sid", "transform"));
+            transformation.InnerText = mat4ToString(transformationMatrix);
+            node.AppendChild(transformation);
+
+            XmlElement instanceGeometry = Doc.CreateElement("instance_geometry");
+            instanceGeometry.Attributes.Append(AttributeWithName("url", String.Format("#{0}", standardAtomName)));
+            node.AppendChild(instanceGeometry);
+
+            string colorKey = String.Format("{0:F3}{1:F3}{2:F3}", color.Red, color.Green, color.Blue);
+            if (AtomMaterials.ContainsKey(colorKey))
+            {
+                XmlElement bindMaterial = Doc.CreateElement("bind_material");
+                instanceGeometry.AppendChild(bindMaterial);
+                XmlElement techniqueCommon = Doc.CreateElement("technique_common");
+                bindMaterial.AppendChild(techniqueCommon);
+                XmlElement instanceMaterial = Doc.CreateElement("instance_material");
+                instanceMaterial.Attributes.Append(AttributeWithName("symbol", String.Format("{0}_Material", standardAtomName)));
+                instanceMaterial.Attributes.Append(AttributeWithName("target", String.Format("#{0}", AtomMaterials[colorKey])));
+                techniqueCommon.AppendChild(instanceMaterial);
+            }
         }
 
         protected override void ExportBondSegment(CMBond bond, mat4 transformationMatrix, CMStructure structure, int segment)
