@@ -211,7 +211,7 @@ namespace AlreDor.CMGraphics
 		/// of the matrix as the three semi-axes; each term is a direction cosine over an axis
 		/// length, assuming the rows are mutually perpendicular.
 		/// </summary>
-		private float EllipsoidRadiusInDirection(CMUtils.CMMatrix ellipsoidAxes, CMVector direction)
+		internal static float EllipsoidRadiusInDirection(CMUtils.CMMatrix ellipsoidAxes, CMVector direction)
 		{
 			CMVector axisA = new CMVector(ellipsoidAxes.Matrix[0, 0], ellipsoidAxes.Matrix[0, 1], ellipsoidAxes.Matrix[0, 2]);
 			CMVector axisB = new CMVector(ellipsoidAxes.Matrix[1, 0], ellipsoidAxes.Matrix[1, 1], ellipsoidAxes.Matrix[1, 2]);

@@ -116,6 +116,57 @@ namespace AlreDor.CMGraphics
 		}
 
 		/// <summary>
+		/// qsort comparator for full bond records without depth fading: by style, then by id, so
+		/// each style forms one run.
+		/// </summary>
+		public static int BondStandardSort (IntPtr a, IntPtr b)
+		{
+			unsafe {
+				CMGraphicsBond* ba = (CMGraphicsBond*)a;
+				CMGraphicsBond* bb = (CMGraphicsBond*)b;
+				if (ba->style == bb->style)
+					return ba->id - bb->id;
+				return ba->style - bb->style;
+			}
+		}
+
+		/// <summary>
+		/// qsort comparator for sphere bond records without depth fading: by style only.
+		/// </summary>
+		public static int SphereBondStandardSort (IntPtr a, IntPtr b)
+		{
+			unsafe {
+				return ((CMGraphicsSphereBond*)a)->style - ((CMGraphicsSphereBond*)b)->style;
+			}
+		}
+
+		/// <summary>
+		/// As RebuildShaderTablesForBonds, for sphere bond records: a see-through run (fade alpha
+		/// below 1) and an opaque run, each cut into same-style slices.
+		/// </summary>
+		void RebuildShaderTablesForSphereBonds(IntPtr spherePtr)
+		{
+			if (Total == 0) return;
+			unsafe {
+				CMGraphicsSphereBond* spheres = (CMGraphicsSphereBond*)spherePtr.ToPointer ();
+				int transparent = 0;
+				while (transparent < Total && spheres [transparent].depthFadingAlpha < 1.0f)
+					transparent++;
+				Transparent = transparent;
+				Opaque = Total - transparent;
+
+				TransparentShaderTable = new List<CMGraphicsBondRenderRec> ();
+				OpaqueShaderTable = new List<CMGraphicsBondRenderRec> ();
+				for (int i = 0; i < Total; i++) {
+					var table = i < transparent ? TransparentShaderTable : OpaqueShaderTable;
+					if (table.Count == 0 || (int)table [table.Count - 1].Style != spheres [i].style)
+						table.Add (new CMGraphicsBondRenderRec { Offset = i, Style = (CMBondStyle)spheres [i].style });
+					table [table.Count - 1].Total++;
+				}
+			}
+		}
+
+		/// <summary>
 		/// Sorts the mapped bond data in place and rebuilds the draw tables while the buffer is
 		/// still mapped; the pointer becomes invalid after UnmapBuffer.
 		/// </summary>
