@@ -1,7 +1,6 @@
 using AlreDor.Model;
 using CMUtils.Internal;
 using System.Collections.Generic;
-using WpfAppCommon.Graphics;
 
 
 namespace AlreDor.CMGraphics

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using MelteVan;
-using AlreDor.Commands;
 using AlreDor.Model;
 using CMUtils;
 using GlmNet;

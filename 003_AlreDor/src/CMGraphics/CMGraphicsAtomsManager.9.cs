@@ -6,7 +6,6 @@ using System.Linq;
 
 using AlreDor.Model;
 
-using ComputerGraphics;
 using CMUtils;
 using System.Windows.Media.Media3D;
 using System.Windows;

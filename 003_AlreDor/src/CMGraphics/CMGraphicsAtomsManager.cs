@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows;
 
-using CMUtils.GL;
 
 using CMUtils;
-using CMUtils.GL.OpenGL12;
 
 using AlreDor.Model;
 using System.Windows.Media.Media3D;
 using MelteVan;
-using CMUtils.CMMath;
 
 
 namespace AlreDor.CMGraphics

@@ -4,7 +4,6 @@ using AlreDor.Model;
 using System.Windows.Media.Media3D;
 using System.Drawing;
 using CMUtils;
-using AlreDor.Render;
 using GlmNet;
 
 namespace AlreDor.CMGraphics

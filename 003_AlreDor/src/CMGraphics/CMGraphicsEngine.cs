@@ -1,6 +1,5 @@
 using AlreDor.Model;
 using AlreDor.Utils;
-using CMOpenGL;
 using CMUtils;
 using BitmapImage = System.Windows.Media.Imaging.BitmapImage;
 using Size = System.Drawing.Size;

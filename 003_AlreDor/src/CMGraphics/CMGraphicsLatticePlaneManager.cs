@@ -1,4 +1,3 @@
-using AlreDor.Model.Conversions.CIF;
 using CMUtils;
 using GlmNet;
 using log4net.Repository.Hierarchy;

@@ -1,13 +1,8 @@
 using AlreDor.Model;
-using CMScienceUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlreDor.Model.Extensions;
 using glm = GlmNet.glm;
-using static CMScienceUtils.MathUtils;
-using CMUtils.Extensions;
-using AlreDor.Model.Interfaces;
 
 namespace AlreDor.CMGraphics
 {

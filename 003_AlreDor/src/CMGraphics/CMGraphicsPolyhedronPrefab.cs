@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using AlreDor.Model;
-using AlreDor.CMImports;
-using AlreDor.Math;
 using AlreDor.Utils;
 using CMUtils;
 using GlmNet;
 using AlreDor;
-using static AlreDor.Utils.CMExceptionHandling;
-using Prism.Modularity;
 
 namespace AlreDor.CMGraphics {
 	// Structure to hold the polyhedral data for a given style

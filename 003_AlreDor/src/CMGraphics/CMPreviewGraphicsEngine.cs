@@ -11,10 +11,7 @@ using GlmNet;
 using AlreDor.Model;
 using AlreDor.Utils;
 using CMUtils;
-using CMUtils.ColorMap;
 using CMUtils.Internal;
-using CMUtils.Plotting;
-using CMUtils.TypesInterop;
 using System.Text;
 
 using Size = System.Drawing.Size;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MelteVan;
-using AlreDor.Annotations;
 using AlreDor.ViewModel;
 using Xceed.Wpf.Toolkit;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using CMUtils.Geometry;
 
 namespace AlreDor.View.Overlays
 {

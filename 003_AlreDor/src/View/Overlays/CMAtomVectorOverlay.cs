@@ -1,6 +1,5 @@
 using System;
 using CMUtils;
-using CMUtils.Geometry;
 using AlreDor.Model;
 using AlreDor.ViewModel;
 using System.Windows;
