@@ -16,7 +16,6 @@ using Prism.Events;
 using DryIoc;
 
 using Prism.Ioc;
-using AlreDor.Commands;
 using System.Windows.Input;
 
 namespace AlreDor.ViewModel {
