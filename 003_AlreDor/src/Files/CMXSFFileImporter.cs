@@ -35,6 +35,11 @@ namespace AlreDor.Files
         /// </summary>
         bool IsAnimated;
         int NumStructures;
+        /// <summary>
+        /// The last PRIMVEC lattice vectors; the frames of an animation that give only PRIMCOORD
+        /// keep them.
+        /// </summary>
+        CMVector[] PrimitiveVectors;
 
         const string CMXSFFileImporterNoteString = "Imported from an XCrysDen Structure File (XSF)";
         const string CMXSFFileImporterErrorString = "Error reading XCrystDen file!";
@@ -293,6 +298,98 @@ namespace AlreDor.Files
             }
 
             return molecule;
+        }
+
+        /// <summary>
+        /// Reads a periodic block: PRIMVEC (three lattice vectors), an optional CONVVEC (not
+        /// needed), then PRIMCOORD: a line with the atom count, and one "symbol-or-number x y z"
+        /// line per atom in Cartesian coordinates (forces after them are ignored). Another keyword
+        /// ends the block and is left for the block loop. Returns null with no vectors or atoms.
+        /// </summary>
+        private CMCrystal ReadCrystal(string[] lines)
+        {
+            int numLines = lines.Length;
+            var sites = new List<CMSite>();
+
+            while (LineIndex < numLines)
+            {
+                string line = StringUtils.ToUTF8(lines[LineIndex++], true).Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                    continue;
+
+                if (line.StartsWith("PRIMVEC"))
+                {
+                    if (LineIndex + 3 > numLines)
+                        return null;
+                    var vectors = new[] { ParseVector(lines[LineIndex]), ParseVector(lines[LineIndex + 1]), ParseVector(lines[LineIndex + 2]) };
+                    LineIndex += 3;
+                    if (vectors.Any(v => v == null))
+                        return null;
+                    PrimitiveVectors = vectors;
+                }
+                else if (line.StartsWith("CONVVEC"))
+                {
+                    LineIndex += 3;
+                }
+                else if (line.StartsWith("PRIMCOORD"))
+                {
+                    if (LineIndex >= numLines)
+                        return null;
+                    var count = StringUtils.ToUTF8(lines[LineIndex++], true).Split(LineSeparators, StringSplitOptions.RemoveEmptyEntries);
+                    if (count.Length < 1 || !int.TryParse(count[0], out int numAtoms))
+                        return null;
+                    for (int i = 0; i < numAtoms && LineIndex < numLines; i++)
+                    {
+                        var components = StringUtils.ToUTF8(lines[LineIndex++], true).Split(LineSeparators, StringSplitOptions.RemoveEmptyEntries);
+                        if (components.Length < 4)
+                            return null;
+                        string symbol = int.TryParse(components[0], out int atomicNum) ? CMElements.SymbolForAtomicNumber(atomicNum) : StringUtils.FromUTF8(components[0]);
+                        var position = new CMVector();
+                        try
+                        {
+                            position.X = Convert.ToDouble(components[1], CultureInfo.InvariantCulture);
+                            position.Y = Convert.ToDouble(components[2], CultureInfo.InvariantCulture);
+                            position.Z = Convert.ToDouble(components[3], CultureInfo.InvariantCulture);
+                        }
+                        catch
+                        {
+                            return null;
+                        }
+                        var site = new CMSite(symbol);
+                        site.Label = String.Format(CultureInfo.InvariantCulture, "{0}{1}", symbol, i + 1);
+                        site.FracCoordinates = position;    // Cartesian until the cell is known
+                        sites.Add(site);
+                    }
+                    break;
+                }
+                else
+                {
+                    // Step back so the block loop dispatches this keyword.
+                    LineIndex--;
+                    break;
+                }
+            }
+
+            if (PrimitiveVectors == null || sites.Count == 0)
+                return null;
+
+            var crystal = NewCrystal();
+            if (!ApplyLatticeVectors(PrimitiveVectors, crystal))
+                return null;
+            CMMatrixMath.Invert(crystal.OriMat, out CMMatrix inverse);
+            foreach (var site in sites)
+                site.FracCoordinates = CMMatrixMath.MultiplyVector(inverse, site.FracCoordinates);
+            crystal.SetSites(sites);
+            crystal.Notes = CMXSFFileImporterNoteString;
+            crystal.PreviewImage = new CMImage(PreviewImage());
+            crystal.Generate();
+
+            if (UserPreferences.AutoGenerateBondsOnFileImport)
+            {
+                crystal.AutoGenerateBonds();
+            }
+
+            return crystal;
         }
 
         /// <summary>

@@ -153,6 +153,34 @@ namespace AlreDor.Files {
 			HideErrors = false;
 		}
 
+		/// <summary>
+		/// Gives the crystal the cell of three lattice vectors a, b, c (Cartesian, in Angstroms):
+		/// their lengths and angles, and an orientation matrix whose columns are the vectors, so
+		/// that the inverse of OriMat turns the file's Cartesian coordinates into fractional ones.
+		/// Returns false when the vectors make no cell.
+		/// </summary>
+		protected static bool ApplyLatticeVectors(CMVector[] lattice, CMCrystal crystal) {
+			double[] lengths = lattice.Select(v => Math.Sqrt(CMVectorMath.Dot(v, v))).ToArray();
+			if (lengths.Any(length => length <= 0.0)) return false;
+			Func<int, int, double> angle = (i, j) => Math.Acos(CMVectorMath.Dot(lattice[i], lattice[j]) / (lengths[i] * lengths[j])) * 180.0 / Math.PI;
+			CMMatrix matrix = new CMMatrix();
+			for (int row = 0; row < 3; row++) {
+				for (int column = 0; column < 3; column++) {
+					matrix[row, column] = lattice[column][row];
+				}
+			}
+			if (Math.Abs(CMVectorMath.Determinant(matrix)) < 1.0e-8) return false;
+			crystal.A = lengths[0];
+			crystal.B = lengths[1];
+			crystal.C = lengths[2];
+			crystal.Alpha = angle(1, 2);
+			crystal.Beta = angle(0, 2);
+			crystal.Gamma = angle(0, 1);
+			crystal.CalculateReciprocalCell();
+			crystal.OriMat = matrix;
+			return true;
+		}
+
 		protected CMCrystal NewCrystal() {
 			return FactoryService.NewCrystal();
 		}
