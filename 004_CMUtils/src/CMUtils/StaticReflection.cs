@@ -20,7 +20,7 @@ namespace CMUtils
         /// <param name="instance"></param>
         /// <param name="expression"></param>
         /// <returns></returns>
-        public static string GetMemberName<T>(T instance, Expression<Func<T, object>> expression)
+        public static string GetMemberName<T>(this T instance, Expression<Func<T, object>> expression)
         {
             return GetMemberName(expression);
         }
@@ -42,6 +42,15 @@ namespace CMUtils
             if (body is MethodCallExpression call)
                 return call.Method.Name;
             throw new ArgumentException("The expression does not read a member", nameof(expression));
+        }
+
+        /// <summary>
+        /// Returns the name of the member a parameterless lambda reads, for example "CellChoice"
+        /// for () => CellChoice.
+        /// </summary>
+        public static string GetMemberName<T>(Expression<Func<T>> expression)
+        {
+            return ((MemberExpression)expression.Body).Member.Name;
         }
 
         /// <summary>
