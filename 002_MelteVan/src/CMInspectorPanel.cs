@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace MelteVan
 {
@@ -76,7 +77,7 @@ namespace MelteVan
             Visible = true;
         }
 
-        protected void OnPropertyChanged(string name)
+        protected void OnPropertyChanged([CallerMemberName] string name = null)
         {
             // The handler is copied to a local so that a handler removed between the null check
             // and the call cannot make the call throw.

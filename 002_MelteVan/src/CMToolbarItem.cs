@@ -83,5 +83,10 @@ namespace MelteVan
 			if( handler != null )
 				handler( this, eventArgs ) ;
 		}
+
+		protected void OnPropertyChanged( string propertyName )
+		{
+			OnPropertyChanged( new PropertyChangedEventArgs( propertyName ) ) ;
+		}
 	}
 }
