@@ -23,6 +23,11 @@ namespace AlreDor.ViewModel
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        protected void OnPropertyChanged(PropertyChangedEventArgs eventArgs)
+        {
+            PropertyChanged?.Invoke(this, eventArgs);
+        }
+
         public ICommand OkCommand { get; private set; }
         public string OkText { get; protected set; }
         public string CancelText { get; protected set; }
