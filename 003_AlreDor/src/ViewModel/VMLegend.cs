@@ -213,6 +213,14 @@ namespace AlreDor.ViewModel
             RaisePropertyChanged(nameof(DockChoice));
         }
 
+        /// <summary>
+        /// Raises PropertyChanged for the property the lambda reads, for example p => p.Rows.
+        /// </summary>
+        private void OnPropertyChanged(System.Linq.Expressions.Expression<Func<VMLegend, object>> property)
+        {
+            RaisePropertyChanged(StaticReflection.GetMemberName(property));
+        }
+
         public List<VMLegendRow> Rows
         {
             get { return _rows; }
@@ -736,8 +744,8 @@ namespace AlreDor.ViewModel
 
                 Bitmap previewImage = null;
 
-                // Simple-bond styles get no preview image, and their row shows only the label.
-                if (uniqueBond.Style != CMBondStyle.kBond1AsSimpleBond)
+                // Blank bonds get no preview image, and their row shows only the label.
+                if (uniqueBond.Style != CMBondStyle.kBondStyleBlank)
                 {
                     // The preview is drawn on the application dispatcher because rebuilds can
                     // arrive on a background thread. Invoke blocks until the drawing is finished,

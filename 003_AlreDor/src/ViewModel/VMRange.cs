@@ -437,6 +437,23 @@ namespace AlreDor.ViewModel
             }
         }
 
+        /// <summary>
+        /// Moves every lower bound down and every upper bound up by delta cells. A contraction
+        /// that would make an axis empty or inverted skips that axis, as in ExpandCells.
+        /// </summary>
+        void ExpandPlotRange(double delta)
+        {
+            CMCrystal structure = Structure as CMCrystal;
+            if (structure == null)
+                return;
+
+            var rangeMax = structure.RangeMax;
+            var rangeMin = structure.RangeMin;
+            if (rangeMax.X + delta > rangeMin.X - delta) { XMax = rangeMax.X + delta; XMin = rangeMin.X - delta; }
+            if (rangeMax.Y + delta > rangeMin.Y - delta) { YMax = rangeMax.Y + delta; YMin = rangeMin.Y - delta; }
+            if (rangeMax.Z + delta > rangeMin.Z - delta) { ZMax = rangeMax.Z + delta; ZMin = rangeMin.Z - delta; }
+        }
+
         #endregion   
         #region Properties
 

@@ -240,6 +240,7 @@ namespace AlreDor.ViewModel
 
 
             graphics.PropertyChanged += Graphics_PropertyChanged;
+            PropertyChanged += VMSpin_PropertyChanged;
 
         }
         #endregion
@@ -461,6 +462,22 @@ namespace AlreDor.ViewModel
             // Runs after AutoRotate so the header shows the state AutoRotate left behind.
             UpdateSpinCommandHeader();
         }
+        /// <summary>
+        /// Copies the spin settings that Graphics holds into the panel without writing them back;
+        /// the angles follow Graphics through Graphics_PropertyChanged.
+        /// </summary>
+        public void Update()
+        {
+            Updating = true;
+            OscillationPeriod = Graphics.SpinOscillationPeriod;
+            OscillationMode = Graphics.SpinOscillationMode;
+            SpinOneRevolution = Graphics.SpinOneRevolution;
+            OnPropertyChanged(nameof(SpinLockRotationAxis));
+            OnPropertyChanged(nameof(SpinRestoreOrientation));
+            Updating = false;
+            UpdateSpinCommandHeader();
+        }
+
         private void UpdateSpinCommandHeader()
         {
             // A null Graphics shows "Start Spinning".
