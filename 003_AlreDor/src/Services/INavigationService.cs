@@ -65,6 +65,10 @@ namespace AlreDor.Services
         /// </summary>
         bool? ShowGallery(bool startup = false);
         bool? ShowLibraryBrowser();
+        /// <summary>
+        /// Opens a page of the local help, given by its full path.
+        /// </summary>
+        void ShowHelp(string path);
         void ShowPreferencesWindow(bool showElements = false);
         bool? ShowLicenceAgreement();
         bool? ShowDemo();

@@ -525,6 +525,11 @@ namespace AlreDor.Services
             }
         }
 
+        public void ShowHelp(string path)
+        {
+            Process.Start(path);
+        }
+
         public void ShowBackgroundColorWindow(object dataContext)
         {
             var window = System.Windows.Application.Current.Windows.Cast<Window>().FirstOrDefault(w => w is BackgroundColorWindow);
