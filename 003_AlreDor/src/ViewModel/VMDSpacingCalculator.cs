@@ -183,6 +183,25 @@ namespace AlreDor.ViewModel
             CalculateDSpacing();
         }
 
+        /// <summary>
+        /// Computes the spacing of the (h k l) planes of the current crystal; without a crystal, or
+        /// for (0 0 0), the display shows "---".
+        /// </summary>
+        private void CalculateDSpacing()
+        {
+            Updating = true;
+            if (CurrentCrystal != null && (IndexH != 0 || IndexK != 0 || IndexL != 0))
+            {
+                DSpacing = CurrentCrystal.DSpacing(IndexH, IndexK, IndexL);
+                DSpacingString = string.Format(CultureInfo.InvariantCulture, "{0:F5} Å", DSpacing);
+            }
+            else
+            {
+                DSpacingString = "---";
+            }
+            Updating = false;
+        }
+
         private void OnPrintDSpacing()
         {
             if (CurrentCrystal == null)

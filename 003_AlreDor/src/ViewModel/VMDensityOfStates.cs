@@ -142,6 +142,19 @@ namespace AlreDor.ViewModel
             AutoscaleXYCommand.Execute(null);
         }
 
+        /// <summary>
+        /// Rescales the x value of every point in place; equal units give factor 0 and leave them.
+        /// </summary>
+        private void ConvertFrequencies(CMFrequencyUnits oldUnits, CMFrequencyUnits newUnits)
+        {
+            double factor = VMVibrationExplorer.FactorToConvertFrequencyFromUnits(oldUnits, newUnits);
+            if (factor > 0.0)
+            {
+                for (int i = 0; i < Points.Count; i++)
+                    Points[i] = new Point(Points[i].X * factor, Points[i].Y);
+            }
+        }
+
         private void OnExportDataCommand()
         {
 

@@ -2256,6 +2256,34 @@ namespace AlreDor.ViewModel
         }
 
 
+        /// <summary>
+        /// The Y range of the bins over the whole distance range, whatever part is shown, and never
+        /// above 0 at its foot; stacked plot types add the plots up bin by bin. visibleOnly leaves
+        /// hidden plots out.
+        /// </summary>
+        CMRange CalculateBinRangeForFullXRange(bool visibleOnly)
+        {
+            bool stacked = PlotView.PlotType == CMPlotType.kPlotTypeStackedArea || PlotView.PlotType == CMPlotType.kPlotTypeStackedHistogram;
+            CMRange range = new CMRange(0, 0);
+            List<double> sums = new List<double>();
+            foreach (CMPlot plot in PlotView.Plots)
+            {
+                if (visibleOnly && !plot.Visible) continue;
+                for (int i = 0; i < plot.Points.Count; i++)
+                {
+                    double y = plot.Points[i].Y;
+                    if (stacked)
+                    {
+                        while (sums.Count <= i) sums.Add(0);
+                        y = sums[i] += y;
+                    }
+                    range.Min = Math.Min(range.Min, y);
+                    range.Max = Math.Max(range.Max, y);
+                }
+            }
+            return range;
+        }
+
         void OnZoomInCommand()
         {
             PlotView.ZoomIn();

@@ -8,7 +8,7 @@ namespace AlreDor.ViewModel
     /// </summary>
     public class VMGalleryCollection : VMGalleryElement
     {
-        public VMGalleryCollection(string title, GalleryCollection browserCollection, string path) : base(title, browserCollection, path)
+        public VMGalleryCollection(string title, GalleryCollection browserCollection, string path = null) : base(title, browserCollection, path)
         {
             this._Children                   = new List<VMGalleryElement>();
             this.CollectionChildren          = new System.Collections.ObjectModel.ObservableCollection<VMGalleryElement>();

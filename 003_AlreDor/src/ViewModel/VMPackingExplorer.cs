@@ -636,6 +636,64 @@ namespace AlreDor.ViewModel
 		}
 
 		/// <summary>
+		/// Runs on the UI thread. It swaps the crystal on show for the new one, keeping the old
+		/// plot specs, view direction and vertical, and fills in the info table.
+		/// </summary>
+		private void RespondToCrystalRebuilt(CMCrystal crystal)
+		{
+			CMVector viewDn = new CMVector(0, 0, -1);
+			CMVector vertDn = new CMVector(0, 1, 0);
+
+			var current = CurrentCrystal;
+			if (current != null)
+			{
+				crystal.PlotSpecs = current.PlotSpecs.Clone();
+				viewDn = current.ViewDn.Clone();
+				vertDn = current.VerticalDirectionAsLatticeVector();
+				GraphView.RemoveStructure(current);
+			}
+
+			CMMatrix ori = CMMatrixMath.OrientationMatrixWithVertical(crystal.DirectMetricTensor, viewDn, vertDn);
+			crystal.ApplyOrientationMatrix(ori);
+			SaveOriMat = (CMMatrix)crystal.OriMat.Clone();
+
+			GraphView.AddStructure(crystal);
+			PrimarySelection = GraphView.PrimarySelection = crystal;
+			crystal.CellFrame.LineColor = GraphView.HiliteColor.Clone();
+			crystal.CellFrame.Single = false;
+			crystal.CellFrame.Show = ShowUnitCell;
+			crystal.Axes.Show = ShowAxes;
+
+			UpdateInfoFields();
+			// The molecule's volume is worked out once, away from the UI thread.
+			if (MolecularVolume == 0.0)
+				System.Threading.Tasks.Task.Run(() => CalculateMolecularVolumeForCrystal(crystal));
+
+			if (ShowPreview)
+			{
+				GraphView.Draw(false);
+			}
+		}
+
+		/// <summary>
+		/// Moves the molecule in the plane of the screen by a drag of dx, dy pixels (y up), by
+		/// shifting its centroid the same distance in fractional coordinates.
+		/// </summary>
+		public void MoveMolecule(double dx, double dy)
+		{
+			var crystal = CurrentCrystal;
+			if (crystal == null) return;
+
+			double scale = GraphView.PlotSpecs.Scale;
+			CMMatrix invOriMat;
+			CMMatrixMath.Invert(crystal.OriMat, out invOriMat);
+			var delta = CMMatrixMath.MultiplyVector(invOriMat, new CMVector(dx / scale, dy / scale, 0));
+			CentroidX += delta.X;
+			CentroidY += delta.Y;
+			CentroidZ += delta.Z;
+		}
+
+		/// <summary>
 		/// Tries an atom first and a bond only when no atom is under the point, so atoms win where
 		/// they overlap bonds.
 		/// </summary>
@@ -1258,11 +1316,23 @@ namespace AlreDor.ViewModel
 		}
 
 		/// <summary>
-		/// Write-only preset. It moves all three centroid coordinates to the same fraction: 0, 1/8,
-		/// 1/4 or 1/2.
+		/// Preset. Setting it moves all three centroid coordinates to the same fraction: 0, 1/8,
+		/// 1/4 or 1/2; reading it gives the preset the coordinates match, or Custom.
 		/// </summary>
 		public CMCentroidPosition CentroidPosition
 		{
+			get
+			{
+				if (CentroidX != CentroidY || CentroidY != CentroidZ) return CMCentroidPosition.kCentroidPositionCustom;
+				switch (CentroidX)
+				{
+					case 0: return CMCentroidPosition.kCentroidPositionOrigin;
+					case 0.125: return CMCentroidPosition.kCentroidPositionEighth;
+					case 0.25: return CMCentroidPosition.kCentroidPositionQuarter;
+					case 0.5: return CMCentroidPosition.kCentroidPositionCentre;
+					default: return CMCentroidPosition.kCentroidPositionCustom;
+				}
+			}
 			set
 			{
 				if (CentroidPosition == value) return;
@@ -2159,6 +2229,27 @@ namespace AlreDor.ViewModel
 			MoleculeRotated();
 		}
 
+		/// <summary>
+		/// Rotates the molecule by the change since the last saved angles, then moves the saved
+		/// angles up to the current ones and asks for a new preview.
+		/// </summary>
+		private void MoleculeRotated()
+		{
+			if (!Updating)
+			{
+				double diffX = ThetaX - SaveThetaX;
+				double diffY = ThetaY - SaveThetaY;
+				double diffZ = ThetaZ - SaveThetaZ;
+
+				if (diffX != 0.0 || diffY != 0.0 || diffZ != 0.0)
+				{
+					SourceMolecule.Rotate((float)diffX, (float)diffY, (float)diffZ);
+					SaveThetaX = ThetaX; SaveThetaY = ThetaY; SaveThetaZ = ThetaZ;
+					UpdatePreview();
+				}
+			}
+		}
+
 		private void OnShowCloseContactsChanged()
 		{
 			UpdatePreview();
@@ -2971,7 +3062,8 @@ namespace AlreDor.ViewModel
 			MolecularVolume = 0.0;
 
 			// This may take a while
-			var filledVolume = crystal.FilledVolumeInUnitCell(.01, replicate: false, cancellationToken: null, debugXYZAtoms: false, debugXYZLattice: false, debugXYZSpaceGroup: false, closestAtomIfNoneWithin: null);
+			// The filled volume of the cell holds its Z molecules.
+			var filledVolume = crystal.FilledVolumeInUnitCell(.01, false, null, false, false, false, null) * SourceMolecule.Atoms.Count / crystal.NumAtomsInCell;
 			
 			// Invoke blocks until the UI thread has stored the value and rebuilt the info table,
 			// so the caller does not return before the table is updated.

@@ -43,7 +43,7 @@ namespace AlreDor.ViewModel
 					// replot.
 					if (redraw)
 					{
-						ReplotAndUpdatePreview(doScale: false);
+						ReplotAndUpdatePreview(false);
 					}
 				}
 			}

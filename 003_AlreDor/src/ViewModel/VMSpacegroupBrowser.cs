@@ -209,7 +209,7 @@ namespace AlreDor.ViewModel
             this.FindSpacegroup(this.Search, 0, CMSpaceGroups.CellChoiceNone, null);
         }
 
-        public bool FindSpacegroup(string symbol, int originChoice, char cellChoice, double[] cellPrms)
+        public bool FindSpacegroup(string symbol, int originChoice, char cellChoice, double[] cellPrms = null)
         {
             int iSystem = 0;
             int iLtyp = 0;
