@@ -1542,6 +1542,37 @@ namespace CMUtils
             card = TryParseOperator(input, out SymOp op) ? StringForOperator(op) : (input ?? string.Empty).ToLowerInvariant();
         }
 
+        /// <summary>
+        /// Unpacks a symmetry operator saved as one 32-bit number in the old binary crystal files
+        /// into its card ("-y,x-y,z+1/3"), written into card and padded with '\0' (a longer card
+        /// gets a new array).
+        /// No encoder or description of this number is left in the program, so the layout is the
+        /// plainest one that holds a GEP: ten bits per row of the operator, x in bits 0-9, y in
+        /// 10-19 and z in 20-29; in each row, three signed two-bit coefficients of x, y and z (0,
+        /// 1, or 3 for -1) and then four bits of translation in twelfths of a cell (every GEP
+        /// translation is a whole number of twelfths).
+        /// </summary>
+        public static void DecodeSymmCard(uint code, ref char[] card)
+        {
+            var r = new int[9];
+            var t = new int[3];
+            for (int i = 0; i < 3; i++)
+            {
+                uint row = (code >> (10 * i)) & 0x3FF;
+                for (int j = 0; j < 3; j++)
+                {
+                    int c = (int)((row >> (2 * j)) & 0x3);
+                    r[i * 3 + j] = c >= 2 ? c - 4 : c;
+                }
+                t[i] = (int)((row >> 6) & 0xF) * 2;
+            }
+            string text = StringForOperator(new SymOp(r, t));
+            if (card == null || card.Length < text.Length)
+                card = new char[text.Length];
+            for (int i = 0; i < card.Length; i++)
+                card[i] = i < text.Length ? text[i] : '\0';
+        }
+
         #endregion
 
         #region Text
