@@ -29,22 +29,22 @@ namespace CMUtils
             "½", null, null, "⅝", "⅔", null, "¾", null, "⅚", "⅞", null, null
         };
 
-        public static double DegreesToRadians(double degrees)
+        public static double DegreesToRadians(this double degrees)
         {
             return degrees * CMMath.DegToRad;
         }
 
-        public static double Sind(double degrees)
+        public static double Sind(this double degrees)
         {
             return Math.Sin(degrees * CMMath.DegToRad);
         }
 
-        public static double Cosd(double degrees)
+        public static double Cosd(this double degrees)
         {
             return Math.Cos(degrees * CMMath.DegToRad);
         }
 
-        public static double Tand(double degrees)
+        public static double Tand(this double degrees)
         {
             return Math.Tan(degrees * CMMath.DegToRad);
         }
@@ -52,7 +52,7 @@ namespace CMUtils
         /// <summary>
         /// The arc cosine in degrees.
         /// </summary>
-        public static double Acosd(double value)
+        public static double Acosd(this double value)
         {
             return Math.Acos(value) * CMMath.RadToDeg;
         }
@@ -60,7 +60,7 @@ namespace CMUtils
         /// <summary>
         /// Rounds to the nearest whole number, halves away from zero: 2.5 gives 3, -2.5 gives -3.
         /// </summary>
-        public static int NearestInteger(double value)
+        public static int NearestInteger(this double value)
         {
             return (int)Math.Round(value, MidpointRounding.AwayFromZero);
         }
@@ -68,17 +68,17 @@ namespace CMUtils
         /// <summary>
         /// True when value lies within 1e-4 of a whole number.
         /// </summary>
-        public static bool IsInteger(double value)
+        public static bool IsInteger(this double value)
         {
             return Math.Abs(value - Math.Round(value)) < kTolerance;
         }
 
-        public static double SmallestOfThree(double a, double b, double c)
+        public static double SmallestOfThree(this double a, double b, double c)
         {
             return Math.Min(a, Math.Min(b, c));
         }
 
-        public static double LargestOfThree(double a, double b, double c)
+        public static double LargestOfThree(this double a, double b, double c)
         {
             return Math.Max(a, Math.Max(b, c));
         }
@@ -86,7 +86,7 @@ namespace CMUtils
         /// <summary>
         /// The fractional part, with the sign of value: 1.25 gives 0.25, -1.25 gives -0.25.
         /// </summary>
-        public static double Modf(double value)
+        public static double Modf(this double value)
         {
             return value - Math.Truncate(value);
         }
@@ -95,7 +95,7 @@ namespace CMUtils
         /// Folds a fractional coordinate into the cell, 0 to below 1: 1.25 gives 0.25, -0.25 gives
         /// 0.75. A value a rounding error below 1 becomes 0.
         /// </summary>
-        public static double MoveIntoCell(double value)
+        public static double MoveIntoCell(this double value)
         {
             double result = value - Math.Floor(value);
             if (result > 1.0 - 1e-9)
@@ -107,7 +107,7 @@ namespace CMUtils
         /// True when the fractional part of value is a half, third, quarter, sixth or eighth (within
         /// 1e-4); whole numbers are no fraction.
         /// </summary>
-        public static bool NumberHasCrystalFraction(double value)
+        public static bool NumberHasCrystalFraction(this double value)
         {
             return !IsInteger(value) && GlyphIndex(value) >= 0;
         }
@@ -117,7 +117,7 @@ namespace CMUtils
         /// 1.75 "1¾". A value with no such character is written as n/d when it is a multiple of
         /// 1/24, as DoubleToFrac does, else with up to four decimals.
         /// </summary>
-        public static string StringForFraction(double value)
+        public static string StringForFraction(this double value)
         {
             int index = GlyphIndex(value);
             if (index < 0)
@@ -134,7 +134,7 @@ namespace CMUtils
         /// The value as a plain fraction in lowest terms: 0.5 gives "1/2", -0.375 "-3/8", 1.5
         /// "3/2", 2 "2". A value that is no multiple of 1/24 is written with up to four decimals.
         /// </summary>
-        public static string DoubleToFrac(double value)
+        public static string DoubleToFrac(this double value)
         {
             double scaled = value * 24.0;
             int numerator = NearestInteger(scaled);
