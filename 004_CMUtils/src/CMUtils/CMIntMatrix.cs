@@ -32,6 +32,20 @@ namespace CMUtils
         }
 
         /// <summary>
+        /// One row as a vector. The getter returns a copy; the setter writes the three values.
+        /// </summary>
+        public CMIntVector this[int row]
+        {
+            get { return new CMIntVector(Matrix[row, 0], Matrix[row, 1], Matrix[row, 2]); }
+            set
+            {
+                Matrix[row, 0] = value.X;
+                Matrix[row, 1] = value.Y;
+                Matrix[row, 2] = value.Z;
+            }
+        }
+
+        /// <summary>
         /// Returns a deep copy of this matrix.
         /// </summary>
         public CMIntMatrix Clone()

@@ -39,7 +39,7 @@ namespace CMUtils
         /// <summary>
         /// True when every pair of values differs by less than 1e-6.
         /// </summary>
-        public static bool AreEqual(CMMatrix m1, CMMatrix m2)
+        public static bool AreEqual(this CMMatrix m1, CMMatrix m2)
         {
             for (int i = 0; i < 3; i++)
                 for (int j = 0; j < 3; j++)
@@ -160,7 +160,7 @@ namespace CMUtils
         /// Returns m with v added to each row, which moves a matrix of three points (such as the
         /// principal-axis end points of an atom) by v.
         /// </summary>
-        public static CMMatrix TransposeByVector(CMMatrix m, CMVector v)
+        public static CMMatrix TransposeByVector(this CMMatrix m, CMVector v)
         {
             var result = new CMMatrix();
             for (int i = 0; i < 3; i++)
