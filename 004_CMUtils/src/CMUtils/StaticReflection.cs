@@ -14,13 +14,14 @@ namespace CMUtils
     {
         /// <summary>
         /// Returns the name of the member the expression reads, for example "ShowGrid" for
-        /// p => p.ShowGrid. The instance only fixes T.
+        /// p => p.ShowGrid. The instance only fixes T, so it can be called on one:
+        /// this.GetMemberName(v => v.FontFamily).
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="instance"></param>
         /// <param name="expression"></param>
         /// <returns></returns>
-        public static string GetMemberName<T>(T instance, Expression<Func<T, object>> expression)
+        public static string GetMemberName<T>(this T instance, Expression<Func<T, object>> expression)
         {
             return GetMemberName(expression);
         }
@@ -32,6 +33,23 @@ namespace CMUtils
         /// <param name="expression"></param>
         /// <returns></returns>
         public static string GetMemberName<T>(Expression<Func<T, object>> expression)
+        {
+            return MemberName(expression);
+        }
+
+        /// <summary>
+        /// Returns the name of the member the expression reads, for example "GraphView" for
+        /// () => GraphView.
+        /// </summary>
+        /// <typeparam name="T"></typeparam>
+        /// <param name="expression"></param>
+        /// <returns></returns>
+        public static string GetMemberName<T>(Expression<Func<T>> expression)
+        {
+            return MemberName(expression);
+        }
+
+        private static string MemberName(LambdaExpression expression)
         {
             Expression body = expression.Body;
             // A value-typed member is boxed to object, which wraps it in a Convert node.
