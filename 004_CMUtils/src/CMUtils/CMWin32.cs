@@ -20,6 +20,9 @@ namespace CMUtils
         public const uint PFD_GENERIC_FORMAT = 0x00000040;
         public const uint PFD_GENERIC_ACCELERATED = 0x00001000;
 
+        public const uint BI_RGB = 0;
+        public const uint DIB_RGB_COLORS = 0;
+
         private const uint GW_HWNDPREV = 3;
 
         [Flags]

@@ -191,6 +191,21 @@ namespace CMUtils
         }
 
         /// <summary>
+        /// True when the text has the form of an element symbol: a capital letter, then at most
+        /// one small letter ("O", "Fe"; not "fe", "FE" or "Fe3+").
+        /// </summary>
+        /// <param name="text"></param>
+        /// <returns></returns>
+        public static bool IsValidElementSymbol(this string text)
+        {
+            if (string.IsNullOrEmpty(text) || text.Length > 2)
+                return false;
+            if (text[0] < 'A' || text[0] > 'Z')
+                return false;
+            return text.Length == 1 || (text[1] >= 'a' && text[1] <= 'z');
+        }
+
+        /// <summary>
         /// Returns the text broken into lines of at most width characters, at spaces where it can.
         /// </summary>
         /// <param name="text"></param>
