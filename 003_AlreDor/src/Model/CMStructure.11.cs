@@ -39,14 +39,14 @@ namespace AlreDor.Model
 
                 CMVector point = new CMVector();
                 int index = 0;
-                point._X = origin._X;
-                for (int i = 0; i < nv._X; i++)
+                point.X = origin.X;
+                for (int i = 0; i < nv.X; i++)
                 {
-                    point._Y = origin._Y;
-                    for (int j = 0; j < nv._Y; j++)
+                    point.Y = origin.Y;
+                    for (int j = 0; j < nv.Y; j++)
                     {
-                        point._Z = origin._Z;
-                        for (int k = 0; k < nv._Z; k++)
+                        point.Z = origin.Z;
+                        for (int k = 0; k < nv.Z; k++)
                         {
                             if (voxels[index].Visible)
                             {
@@ -67,11 +67,11 @@ namespace AlreDor.Model
                             // The index advances for every voxel, visible or not, so that it stays
                             // aligned with the grid position.
                             index++;
-                            point._Z += stepSize._Z;
+                            point.Z += stepSize.Z;
                         }
-                        point._Y += stepSize._Y;
+                        point.Y += stepSize.Y;
                     }
-                    point._X += stepSize._X;
+                    point.X += stepSize.X;
                 }
             }
             return pickCount;
