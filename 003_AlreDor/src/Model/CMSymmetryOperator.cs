@@ -480,8 +480,9 @@ namespace AlreDor.Model
 			int sgn = 0;
 
 			// A '+' goes before a positive term only when something precedes it. Row (1, -1, 0)
-			// with no translation gives "x-y". Translation 1/2 with row (0, 0, 1) gives "1/2+z".
-			// An empty row with no translation gives an empty string.
+			// with no translation gives "x-y". Translation 1/2 with row (0, 0, 1) gives "½+z", as
+			// StringForFraction writes a fraction as one character. An empty row with no
+			// translation gives an empty string.
 			if (Mi.Matrix[iAxis, 0] > 0)
 			{
 				if (hadTranslation)
