@@ -242,7 +242,7 @@ namespace CMUtils
         /// </summary>
         /// <param name="process"></param>
         /// <returns></returns>
-        public static int GetZOrder(Process process)
+        public static int GetZOrder(this Process process)
         {
             int z = 0;
             for (IntPtr h = process.MainWindowHandle; h != IntPtr.Zero; h = GetWindow(h, GW_HWNDPREV))

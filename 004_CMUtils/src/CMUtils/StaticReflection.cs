@@ -112,7 +112,7 @@ namespace CMUtils
         /// <param name="target"></param>
         /// <param name="source"></param>
         /// <param name="propertyName"></param>
-        public static void CopyProperty(object target, object source, string propertyName)
+        public static void CopyProperty(this object target, object source, string propertyName)
         {
             if (target == null || source == null || string.IsNullOrEmpty(propertyName))
                 return;
