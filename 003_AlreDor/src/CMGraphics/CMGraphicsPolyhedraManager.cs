@@ -2,9 +2,7 @@ using AlreDor.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlreDor.Model.Extensions;
 using glm = GlmNet.glm;
-using AlreDor.Model.Interfaces;
 
 namespace AlreDor.CMGraphics
 {

@@ -245,6 +245,45 @@ namespace AlreDor.Model
 
         }
 
+        /// <summary>
+        /// The centres at which a probe sphere of probeRadius touches all three atoms: the points
+        /// lying radius plus probeRadius from each atom centre. There are two, one on each side of
+        /// the plane of the centres, or none when the spheres are too far apart.
+        /// </summary>
+        private List<CMVector> ProbeSpherePositions(double probeRadius, CMAtom atomA, CMAtom atomB, CMAtom atomC)
+        {
+            List<CMVector> positions = new List<CMVector>();
+            CMVector p1 = atomA.OrthoCoordinates;
+            double r1 = atomA.Radius + probeRadius;
+            double r2 = atomB.Radius + probeRadius;
+            double r3 = atomC.Radius + probeRadius;
+
+            CMVector p2p1 = CMVectorMath.SubtractVector(atomB.OrthoCoordinates, p1);
+            CMVector p3p1 = CMVectorMath.SubtractVector(atomC.OrthoCoordinates, p1);
+            double d = CMVectorMath.VectorDistance(atomB.OrthoCoordinates, p1);
+            if (d == 0) return positions;
+            CMVector ex = CMVectorMath.CopyWithScale(p2p1, 1.0 / d);
+            double i = CMVectorMath.Dot(ex, p3p1);
+            CMVector eyUnscaled = CMVectorMath.SubtractVector(p3p1, CMVectorMath.CopyWithScale(ex, i));
+            double eyLength = CMVectorMath.VectorDistance(eyUnscaled, CMVectorMath.ZeroVector());
+            // collinear centres have no unique pair of positions
+            if (eyLength == 0) return positions;
+            CMVector ey = CMVectorMath.CopyWithScale(eyUnscaled, 1.0 / eyLength);
+            CMVector ez = CMVectorMath.Cross(ex, ey);
+            double j = CMVectorMath.Dot(ey, p3p1);
+
+            double x = (r1 * r1 - r2 * r2 + d * d) / (2 * d);
+            double y = (r1 * r1 - r3 * r3 + i * i + j * j) / (2 * j) - i / j * x;
+            double zSquared = r1 * r1 - x * x - y * y;
+            if (zSquared < 0) return positions;
+            double z = Math.Sqrt(zSquared);
+
+            CMVector inPlane = CMVectorMath.Add(p1, CMVectorMath.Add(CMVectorMath.CopyWithScale(ex, x), CMVectorMath.CopyWithScale(ey, y)));
+            positions.Add(CMVectorMath.Add(inPlane, CMVectorMath.CopyWithScale(ez, z)));
+            positions.Add(CMVectorMath.SubtractVector(inPlane, CMVectorMath.CopyWithScale(ez, z)));
+            return positions;
+        }
+
         private bool VerifyProbeSphereTouchesAtoms(CMAtom atomA, CMAtom atomB, CMAtom atomC, double probeRadius)
         {
             CMVector cenA = atomA.OrthoCoordinates;
@@ -454,6 +493,44 @@ namespace AlreDor.Model
             return ok;
         }
 
+        /// <summary>
+        /// Every distance between minDistance and maxDistance from each of fromAtoms to an atom of
+        /// one of toSymbols, shortest first. Without duplicates, a pair of labels at one distance
+        /// (symmetry copies, or the same pair seen from its other end) is listed once.
+        /// </summary>
+        public List<CMDistanceExplorer> DistancesFromAtoms(List<CMAtom> fromAtoms, List<string> toSymbols, double minDistance, double maxDistance,
+                                                          bool includeDuplicates, IProgressBarService progress)
+        {
+            List<CMDistanceExplorer> results = new List<CMDistanceExplorer>();
+            HashSet<string> seen = new HashSet<string>();
+            List<CMAtom> toAtoms = Atoms.Where(atom => toSymbols.Contains(atom.PrincipalElementSymbol())).ToList();
+            foreach (CMAtom fromAtom in fromAtoms)
+            {
+                progress?.IncrementProgress(fromAtoms.Count);
+                foreach (CMAtom toAtom in toAtoms)
+                {
+                    if (toAtom == fromAtom) continue;
+                    double distance = CMVectorMath.VectorDistance(fromAtom.OrthoCoordinates, toAtom.OrthoCoordinates);
+                    if (distance < minDistance || distance > maxDistance) continue;
+                    if (!includeDuplicates)
+                    {
+                        string[] labels = { fromAtom.LabelForAtomOrSite(), toAtom.LabelForAtomOrSite() };
+                        Array.Sort(labels, StringComparer.Ordinal);
+                        if (!seen.Add(string.Format(CultureInfo.InvariantCulture, "{0}|{1}|{2:F4}", labels[0], labels[1], distance))) continue;
+                    }
+                    results.Add(new CMDistanceExplorer
+                    {
+                        FromAtom = fromAtom,
+                        ToAtom = toAtom,
+                        Distance = distance,
+                        FromSymbol = fromAtom.PrincipalElementSymbol(),
+                        ToSymbol = toAtom.PrincipalElementSymbol()
+                    });
+                }
+            }
+            return results.OrderBy(result => result.Distance).ToList();
+        }
+
         public class BondTable
         {
             public string FromAtom;
@@ -523,18 +600,6 @@ namespace AlreDor.Model
             public double radius;
         }
 
-        private struct CMBareAtomRec
-        {
-            public bool selected;
-            public bool visible;
-        }
-
-        private struct CMBareBondRec
-        {
-            public long index1;
-            public long index2;
-        }
-
         public struct TurboAtom
         {
             public int index;
@@ -548,13 +613,6 @@ namespace AlreDor.Model
             public int index1;
             public int index2;
             public double distance;
-        }
-
-        private struct VisibleAtom
-        {
-            public CMAtom atom;
-            public double[] coordinates;
-            public double[,] xpaTranspose;
         }
     }
 }
