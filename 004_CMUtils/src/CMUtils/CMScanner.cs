@@ -26,6 +26,9 @@ namespace CMUtils
             this.invalidTokensAreValues = invalidTokensAreValues;
         }
 
+        /// <summary>
+        /// True when a token is left that is taken as a double (see the class).
+        /// </summary>
         public bool hasNextDouble()
         {
             if (position >= tokens.Length)
@@ -33,6 +36,9 @@ namespace CMUtils
             return invalidTokensAreValues || TryParseDouble(tokens[position], out _);
         }
 
+        /// <summary>
+        /// True when a token is left that is taken as an int (see the class).
+        /// </summary>
         public bool hasNextInt()
         {
             if (position >= tokens.Length)

@@ -29,21 +29,33 @@ namespace CMUtils
             "½", null, null, "⅝", "⅔", null, "¾", null, "⅚", "⅞", null, null
         };
 
+        /// <summary>
+        /// An angle in degrees, in radians.
+        /// </summary>
         public static double DegreesToRadians(this double degrees)
         {
             return degrees * CMMath.DegToRad;
         }
 
+        /// <summary>
+        /// The sine of an angle in degrees.
+        /// </summary>
         public static double Sind(this double degrees)
         {
             return Math.Sin(degrees * CMMath.DegToRad);
         }
 
+        /// <summary>
+        /// The cosine of an angle in degrees.
+        /// </summary>
         public static double Cosd(this double degrees)
         {
             return Math.Cos(degrees * CMMath.DegToRad);
         }
 
+        /// <summary>
+        /// The tangent of an angle in degrees.
+        /// </summary>
         public static double Tand(this double degrees)
         {
             return Math.Tan(degrees * CMMath.DegToRad);
@@ -73,11 +85,17 @@ namespace CMUtils
             return Math.Abs(value - Math.Round(value)) < kTolerance;
         }
 
+        /// <summary>
+        /// The smallest of the three values.
+        /// </summary>
         public static double SmallestOfThree(this double a, double b, double c)
         {
             return Math.Min(a, Math.Min(b, c));
         }
 
+        /// <summary>
+        /// The largest of the three values.
+        /// </summary>
         public static double LargestOfThree(this double a, double b, double c)
         {
             return Math.Max(a, Math.Max(b, c));
