@@ -14,7 +14,8 @@ namespace CMUtils
     {
         /// <summary>
         /// Returns the name of the member the expression reads, for example "ShowGrid" for
-        /// p => p.ShowGrid. The instance only fixes T.
+        /// p => p.ShowGrid. The instance only fixes T, so it can be called on one:
+        /// this.GetMemberName(v => v.FontFamily).
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="instance"></param>
@@ -32,6 +33,23 @@ namespace CMUtils
         /// <param name="expression"></param>
         /// <returns></returns>
         public static string GetMemberName<T>(Expression<Func<T, object>> expression)
+        {
+            return MemberName(expression);
+        }
+
+        /// <summary>
+        /// Returns the name of the member the expression reads, for example "GraphView" for
+        /// () => GraphView.
+        /// </summary>
+        /// <typeparam name="T"></typeparam>
+        /// <param name="expression"></param>
+        /// <returns></returns>
+        public static string GetMemberName<T>(Expression<Func<T>> expression)
+        {
+            return MemberName(expression);
+        }
+
+        private static string MemberName(LambdaExpression expression)
         {
             Expression body = expression.Body;
             // A value-typed member is boxed to object, which wraps it in a Convert node.
@@ -103,7 +121,7 @@ namespace CMUtils
         /// <param name="target"></param>
         /// <param name="source"></param>
         /// <param name="propertyName"></param>
-        public static void CopyProperty(object target, object source, string propertyName)
+        public static void CopyProperty(this object target, object source, string propertyName)
         {
             if (target == null || source == null || string.IsNullOrEmpty(propertyName))
                 return;
