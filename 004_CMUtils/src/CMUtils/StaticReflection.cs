@@ -63,15 +63,6 @@ namespace CMUtils
         }
 
         /// <summary>
-        /// Returns the name of the member a parameterless lambda reads, for example "CellChoice"
-        /// for () => CellChoice.
-        /// </summary>
-        public static string GetMemberName<T>(Expression<Func<T>> expression)
-        {
-            return ((MemberExpression)expression.Body).Member.Name;
-        }
-
-        /// <summary>
         /// Returns the value of the public property or field with that name.
         /// </summary>
         /// <param name="obj"></param>
