@@ -429,6 +429,21 @@ namespace AlreDor.ViewModel
 			Toolbar.CommitDefaultToolbar();
 		}
 		
+		/// <summary>
+		/// Rescales the plotted frequencies from one unit to the other; equal units give factor 0
+		/// and leave them.
+		/// </summary>
+		private void ConvertModeFrequenciesFrom(CMFrequencyUnits oldUnits, CMFrequencyUnits newUnits)
+		{
+			double factor = VMVibrationExplorer.FactorToConvertFrequencyFromUnits(oldUnits, newUnits);
+			if (factor > 0.0)
+			{
+				foreach (var plot in PlotView.Plots)
+					plot.Points = plot.Points.Select(p => new Point(p.X, p.Y * factor)).ToList();
+				PlotView.InvalidateVisual();
+			}
+		}
+
 		private void UpdateDispersionsYAxisLabel()
 		{
 			string units	= VMVibrationExplorer.StringForFrequencyUnits(FrequencyUnits);
@@ -440,7 +455,7 @@ namespace AlreDor.ViewModel
 		/// frequency multiplied by a wavenumber-to-terahertz factor. Nothing is replaced when no
 		/// curves exist, so the previous plots remain.
 		/// </summary>
-		private void LoadData()
+		private void PlotDispersionCurves()
 		{
 			if (SourceCrystal.DispersionCurves == null || SourceCrystal.DispersionCurves.Count == 0)
 				return;
@@ -614,6 +629,43 @@ namespace AlreDor.ViewModel
 					
 				GraphView.StartAnimation(null);
 			}
+		}
+
+		/// <summary>
+		/// Builds the NumFrames frames of one cycle of the phonon in place of the old ones: each is
+		/// a copy of the symmetry-free crystal whose atoms are moved along the eigenvector of the
+		/// cell atom they repeat, by ScaleFactor times the real part of e^(iθ), where θ is the step
+		/// round the cycle plus the atom's initial phase and 2π q·R for the lattice translation R.
+		/// Only the first frame starts visible.
+		/// </summary>
+		private void GenerateStructuresForVibration(CMCrystalVibration vibration, CMMatrix oriMatrix, double scale)
+		{
+			var positions = SourceCrystal.DispersionCurvesAtomPositions ?? new List<CMVector>();
+			Func<double, bool> isWhole = d => Math.Abs(d - Math.Round(d)) < 1e-3;
+			Structures = new List<CMStructure>();
+			for (int i = 0; i < NumFrames; i++)
+			{
+				double phi = 2.0 * Math.PI * i / NumFrames;
+				var frame = (CMCrystal)SourceCrystalNoSymmetry.Clone();
+				foreach (CMAtom atom in frame.Atoms)
+				{
+					int k = positions.FindIndex(p => { var r = atom.FracCoordinates.SubtractVector(p); return isWhole(r.X) && isWhole(r.Y) && isWhole(r.Z); });
+					if (k < 0 || k >= vibration.Eigenvectors.Count)
+						continue;
+					var cell = atom.FracCoordinates.SubtractVector(positions[k]);
+					double theta = phi + 2.0 * Math.PI * CMVectorMath.Dot(vibration.WaveVector, cell)
+						+ (vibration.InitialPhases != null && k < vibration.InitialPhases.Count ? vibration.InitialPhases[k] : 0.0);
+					var e = vibration.Eigenvectors[k];
+					var displacement = e.Real.CopyWithScale(Math.Cos(theta)).SubtractVector(e.Imag.CopyWithScale(Math.Sin(theta)));
+					atom.FracCoordinates = atom.FracCoordinates.Add(displacement.CopyWithScale(ScaleFactor));
+				}
+				frame.ApplyOrientationMatrix((CMMatrix)oriMatrix.Clone(), true, false);
+				frame.PlotSpecs.Scale = scale;
+				frame.Visible = i == 0;
+				Structures.Add(frame);
+			}
+			GraphView.SetStructures(Structures);
+			GraphView.PrimarySelection = Structures[0];
 		}
 
 		/// <summary>
@@ -873,7 +925,7 @@ namespace AlreDor.ViewModel
 							var visible	= s.Visible;
 							s.Visible	= true;
 							
-							var img = GraphView.GraphicsEngine.ImageForExport(new[] { s }, s.PlotSpecs);
+							var img = GraphView.GraphicsEngine.ImageForExport(new[] { s }, s.PlotSpecs, 1, false);
 							
 							s.Visible	= visible;
 							movieWriter.WriteFrame(img);
@@ -937,14 +989,13 @@ namespace AlreDor.ViewModel
 		}
 
 		/// <summary>
-		/// All frames get the same orientation so the animation does not jump between views. The
-		/// onlyIfDifferent flag skips structures that already match.
+		/// All frames get the same orientation so the animation does not jump between views.
 		/// </summary>
 		private void SynchronizeOrientationMatrix(CMMatrix newOriMat)
 		{
 			foreach (var structure in Structures)
 			{
-				structure.ApplyOrientationMatrix(newOriMat, onlyIfDifferent: true, update: true);
+				structure.ApplyOrientationMatrix(newOriMat, true, true);
 			}
 
 			GraphView.Draw(false);

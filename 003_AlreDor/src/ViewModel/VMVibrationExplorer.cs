@@ -1624,6 +1624,34 @@ namespace AlreDor.ViewModel
 				GraphView.StartAnimation();
 			}
 		}
+		/// <summary>
+		/// Builds the NumFrames frames of one cycle of the vibration in place of the old ones: each
+		/// is a copy of the source molecule whose atoms are moved along their eigenvectors by
+		/// ScaleFactor times the real part of e^(iφ), φ stepping round the cycle, shown with the
+		/// given orientation and scale. Only the first frame starts visible.
+		/// </summary>
+		void GenerateStructuresForVibration( CMVibration vibration, CMMatrix oriMatrix, double scale )
+		{
+			Structures = new List<CMStructure>();
+			for( int i = 0; i < NumFrames; i++ )
+			{
+				double phi = 2.0 * Math.PI * i / NumFrames;
+				var frame = (CMMolecule)SourceMolecule.Clone();
+				for( int j = 0; j < frame.Atoms.Count && j < vibration.Eigenvectors.Count; j++ )
+				{
+					var e = vibration.Eigenvectors[j];
+					var displacement = e.Real.CopyWithScale( Math.Cos( phi ) ).SubtractVector( e.Imag.CopyWithScale( Math.Sin( phi ) ) );
+					frame.Atoms[j].FracCoordinates = frame.Atoms[j].FracCoordinates.Add( displacement.CopyWithScale( ScaleFactor ) );
+				}
+				frame.ApplyOrientationMatrix( (CMMatrix)oriMatrix.Clone(), true, false );
+				frame.PlotSpecs.Scale = scale;
+				frame.Visible = i == 0;
+				Structures.Add( frame );
+			}
+			GraphView.SetStructures( Structures );
+			GraphView.PrimarySelection = Structures[0];
+		}
+
 		void OnModelCommand( CMModelType? model )
 		{
 			if (PrimarySelection == null)
