@@ -201,6 +201,96 @@ namespace AlreDor.Files
 		}
 
 		/// <summary>
+		/// Reads the numbers of a lattice block up to its %endblock line: an optional units line
+		/// first, then whitespace-separated values, which are scaled to Angstroms when scaleLengths
+		/// holds for them. Returns null on a bad value or when the block does not close.
+		/// </summary>
+		private List<double> ReadLatticeBlockValues(string endBlock, Func<int, bool> scaleLengths)
+		{
+			double scaleFactor = 1.0;	// Angstroms
+			var values = new List<double>();
+
+			while (LineIndex < NumLines)
+			{
+				string line = Lines[LineIndex++].TrimStart(TrimCharacters);
+
+				if (line.Length < 1 || line.StartsWith("!") || line.StartsWith("#"))
+				{
+					continue;
+				}
+
+				if (line.StartsWith("%"))
+				{
+					return line.ToLower().StartsWith(endBlock) ? values : null;
+				}
+
+				string linetrimmed = StringUtils.ToUTF8(line, stripAccents:true);
+				string[] items = linetrimmed.Split(new char[] {' ', '\t'}, StringSplitOptions.RemoveEmptyEntries);
+
+				if (values.Count == 0 && items.Length == 1 && !char.IsDigit(items[0][0]))
+				{
+					scaleFactor = ScaleFactorFromUnits(items[0].ToLower());
+					continue;
+				}
+
+				foreach (string item in items)
+				{
+					double value;
+					if (!double.TryParse(item, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+					{
+						return null;
+					}
+					values.Add(scaleLengths(values.Count) ? value * scaleFactor : value);
+				}
+			}
+
+			return null;
+		}
+
+		// %block lattice_cart: the three cell vectors a, b and c, one per line
+		private bool ReadUnitCellMatrix()
+		{
+			List<double> values = ReadLatticeBlockValues("%endblock lattice_cart", index => true);
+
+			if (values == null || values.Count != 9)
+			{
+				return false;
+			}
+
+			var lattice = new CMVector[] {
+				new CMVector(values[0], values[1], values[2]),
+				new CMVector(values[3], values[4], values[5]),
+				new CMVector(values[6], values[7], values[8])
+			};
+
+			return ApplyLatticeVectors(lattice, Crystal);
+		}
+
+		// %block lattice_abc: the lengths a b c on one line, the angles alpha beta gamma on the next
+		private bool ReadUnitCellABC()
+		{
+			List<double> values = ReadLatticeBlockValues("%endblock lattice_abc", index => index < 3);
+
+			if (values == null || values.Count != 6)
+			{
+				return false;
+			}
+
+			Crystal.A = values[0];
+			Crystal.B = values[1];
+			Crystal.C = values[2];
+			Crystal.Alpha = values[3];
+			Crystal.Beta = values[4];
+			Crystal.Gamma = values[5];
+			Crystal.CalculateReciprocalCell();
+			Crystal.CalculateMetricTensor();
+			// positions_abs, if it follows, reads its coordinates through this orientation
+			Crystal.OriMat = CMMatrixMath.OrientationMatrixWithMetricTensor(new CMMatrix(Crystal.DirectMetricTensor));
+
+			return true;
+		}
+
+		/// <summary>
 		/// Each operator spans four data lines: three rotation rows, then a translation row;
 		/// comment and label lines do not count.
 		/// </summary>
