@@ -152,6 +152,68 @@ namespace AlreDor.Files
 		//
 
 
+		//
+		// The three lines after the title: the lattice type with the number of inequivalent
+		// atoms after the colon ("F   LATTICE,NONEQUIV.ATOMS:  2 225_Fm-3m"), the calculation mode
+		// with the length unit, then a b c alpha beta gamma in six 10-character columns (lengths in
+		// bohr unless the unit says ang).
+		//
+		private bool ReadLatticeInfo()
+		{
+			string lineString = DataFile.ReadLine();
+			if (string.IsNullOrEmpty(lineString))
+				return false;
+
+			string utf8String = StringUtils.ToUTF8(lineString, true);
+			string latticeName = utf8String.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0].ToUpperInvariant();
+			// WIEN2k names the centrings B (body), CXY, CYZ, CXZ (base), F, R and H (hexagonal, primitive)
+			switch (latticeName)
+			{
+				case "B": Crystal.LatticeType = 'I'; break;
+				case "CXY": Crystal.LatticeType = 'C'; break;
+				case "CYZ": Crystal.LatticeType = 'A'; break;
+				case "CXZ": Crystal.LatticeType = 'B'; break;
+				case "F": Crystal.LatticeType = 'F'; break;
+				case "R": Crystal.LatticeType = 'R'; break;
+				default: Crystal.LatticeType = 'P'; break;
+			}
+
+			int colon = utf8String.IndexOf(':');
+			if (colon < 0)
+				return false;
+			string[] afterColon = utf8String.Substring(colon + 1).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+			if (afterColon.Length < 1 || !int.TryParse(afterColon[0], out NumAtomTypes) || NumAtomTypes < 1)
+				return false;
+
+			lineString = DataFile.ReadLine();
+			if (lineString == null)
+				return false;
+			double lengthScale = lineString.ToLowerInvariant().Contains("unit=ang") ? 1.0 : CMMath.BohrToAngstrom;
+
+			lineString = DataFile.ReadLine();
+			if (string.IsNullOrEmpty(lineString))
+				return false;
+			utf8String = StringUtils.ToUTF8(lineString, true);
+			var values = new double[6];
+			for (int i = 0; i < 6; i++)
+			{
+				if (utf8String.Length < 10 * (i + 1))
+					return false;
+				if (!double.TryParse(utf8String.Substring(10 * i, 10), NumberStyles.Float, CultureInfo.InvariantCulture, out values[i]))
+					return false;
+			}
+
+			Crystal.A = values[0] * lengthScale;
+			Crystal.B = values[1] * lengthScale;
+			Crystal.C = values[2] * lengthScale;
+			Crystal.Alpha = values[3];
+			Crystal.Beta = values[4];
+			Crystal.Gamma = values[5];
+
+			return true;
+		}
+
+
 		private CMSite ReadSite()
 		{
 			string lineString = DataFile.ReadLine();
