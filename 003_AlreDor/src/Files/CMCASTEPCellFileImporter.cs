@@ -375,13 +375,13 @@ namespace AlreDor.Files
 
 					CMSymmetryOperator	op = new CMSymmetryOperator();
 
-					// The same R instance is stored in every operator and is then overwritten by
-					// the next operator's rows, so all operators end up sharing the last rotation
-					// read.
 					op.Rotation = R;
 					op.Transformation = T;
 					
 					sym.Add(op);
+
+					// the next operator's rows go into a matrix of its own
+					R = new CMUtils.CMIntMatrix();
 				}
 				else
 				{
