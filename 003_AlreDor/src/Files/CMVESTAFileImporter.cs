@@ -826,6 +826,42 @@ namespace AlreDor.Files
         }
 
 
+        /// <summary>
+        /// SYMOP: one operator per line, the translation t1 t2 t3 and then the rotation matrix row
+        /// by row (and a multiplicity that is not needed); the line "-1.0 -1.0 -1.0 0 0 0 ..." ends
+        /// the list.
+        /// </summary>
+        bool ReadSymmetry(string aline)
+        {
+            var geps = new List<CMSymmetryOperator>();
+            while (LineIndex < NumLines) {
+                string line = Lines[LineIndex++];
+                if (line.Length == 0) continue;
+
+                string uline = StringUtils.ToUTF8(line, true);
+                var words = uline.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length < 12) return false;
+
+                var translation = new CMVector();
+                var rotation = new CMIntMatrix();
+                try {
+                    for (int i = 0; i < 3; i++)
+                        translation[i] = Convert.ToDouble(words[i], CultureInfo.InvariantCulture);
+                    for (int i = 0; i < 9; i++)
+                        rotation.Matrix[i / 3, i % 3] = Convert.ToInt32(words[3 + i], CultureInfo.InvariantCulture);
+                } catch {
+                    return false;
+                }
+                if (translation.X == -1.0 && translation.Y == -1.0 && translation.Z == -1.0) break;
+
+                geps.Add(new CMSymmetryOperator { Rotation = rotation, Transformation = translation });
+            }
+
+            if (Crystal != null && geps.Count > 0) Crystal.Geps = geps;
+            return true;
+        }
+
+
         bool ReadIsotropicTemperatureFactors(string line)
         {
             string uline = StringUtils.ToUTF8(line, true);
