@@ -1640,6 +1640,76 @@ namespace AlreDor.Files {
         }
 
 
+        // BMAX FROM TO MAX, or BRNG (or BOND) FROM TO MIN MAX: a bond specification between two
+        // element symbols, added to the structure read so far
+        private bool ReadBondSpecification(string line) {
+            if (Structure == null) return false;
+
+            string[] aLines = line.Split(LineSeparators, StringSplitOptions.RemoveEmptyEntries);
+            if (aLines.Length < 4) {
+                return false;
+            }
+
+            double minimum = 0.0;
+            double maximum;
+            try {
+                if (aLines.Length >= 5) {
+                    minimum = Convert.ToDouble(aLines[3], CultureInfo.InvariantCulture);
+                    maximum = Convert.ToDouble(aLines[4], CultureInfo.InvariantCulture);
+                } else {
+                    maximum = Convert.ToDouble(aLines[3], CultureInfo.InvariantCulture);
+                }
+            }
+            catch {
+                return false;
+            }
+
+            if (Structure.BondSpecs == null) Structure.BondSpecs = new List<CMBondSpecification>();
+            Structure.BondSpecs.Add(new CMBondSpecification(StringUtils.FromUTF8(aLines[1]), StringUtils.FromUTF8(aLines[2]), minimum, maximum));
+            return true;
+        }
+
+        // An orientation matrix suits the cell when its columns, the lattice vectors a, b and c in
+        // orthogonal space, have the cell's lengths and angles (to within 0.1%)
+        private bool VerifyOrientationMatrix(CMMatrix matrix) {
+            if (Crystal == null) return false;
+
+            var axes = new CMVector[3];
+            for (int i = 0; i < 3; i++) {
+                axes[i] = new CMVector(matrix[0, i], matrix[1, i], matrix[2, i]);
+            }
+            double[] lengths = { Crystal.A, Crystal.B, Crystal.C };
+            double[] cosines = { Math.Cos(Crystal.Alpha * Math.PI / 180.0), Math.Cos(Crystal.Beta * Math.PI / 180.0), Math.Cos(Crystal.Gamma * Math.PI / 180.0) };
+            const double tolerance = 1.0e-3;
+            for (int i = 0; i < 3; i++) {
+                double length = Math.Sqrt(CMVectorMath.Dot(axes[i], axes[i]));
+                if (Math.Abs(length - lengths[i]) > tolerance * lengths[i]) return false;
+            }
+            for (int i = 0; i < 3; i++) {
+                // the angle opposite axis i lies between the other two
+                int j = (i + 1) % 3, k = (i + 2) % 3;
+                double cosine = CMVectorMath.Dot(axes[j], axes[k]) / (lengths[j] * lengths[k]);
+                if (Math.Abs(cosine - cosines[i]) > tolerance) return false;
+            }
+            return true;
+        }
+
+        // Hangs each AVEC vector on the atom of its site at the vector's fractional position
+        private void ApplyAtomVectors() {
+            CMMatrix oriMat = Structure.OriMat;
+            CMMatrixMath.Invert(oriMat, out CMMatrix invOriMat);
+            var hosted = new List<CMAtomVector>();
+            foreach (var vector in AtomVectors) {
+                if (!AtomVectorToSiteLabel.TryGetValue(vector, out string label)) continue;
+                vector.HostAtom = Structure.Atoms.FirstOrDefault(atom => atom.LabelForAtomOrSite() == label
+                                                                 && CMVectorMath.AreWithinTolerance(atom.FracCoordinates, vector.FracCoordinates, 1.0e-3));
+                if (vector.HostAtom == null) continue;
+                vector.UpdateCoordinatesWithOrientationMatrix(oriMat, invOriMat);
+                hosted.Add(vector);
+            }
+            Structure.AtomVectors = (Structure.AtomVectors ?? new List<CMAtomVector>()).Concat(hosted).ToList();
+        }
+
         private bool ReadBondColor(string line) {
             string szAtom = string.Empty;
             double Red;
