@@ -426,6 +426,31 @@ namespace AlreDor.Files
 			return true;
 		}
 
+		// "a 5.431 b 5.431 c 5.431 al 90 be 90 ga 90": keyword and value pairs, any number on a line
+		bool ReadCellParameterWithComponents(List<string> components)
+		{
+			int numComponents = components.Count;
+			int i = 0;
+			while (i + 1 < numComponents)
+			{
+				string component = components[i++];
+				double value;
+				if (!ConvertString(components[i++], out value))
+					continue;
+
+				switch (component)
+				{
+					case "a": Crystal.A = value; HasA = true; break;
+					case "b": Crystal.B = value; HasB = true; break;
+					case "c": Crystal.C = value; HasC = true; break;
+					case "al": Crystal.Alpha = value; HasAlpha = true; break;
+					case "be": Crystal.Beta = value; HasBeta = true; break;
+					case "ga": Crystal.Gamma = value; HasGamma = true; break;
+				}
+			}
+			return true;
+		}
+
 		bool ReadThermalEllipsoidWithComponents(List<string> components)
 		{
 			if (CurrentSite == null)
