@@ -359,6 +359,40 @@ namespace AlreDor.Files
         #endregion
 
         /// <summary>
+        /// Turns SHELX site occupation factors into occupancies. A factor sof = 10m + p means p
+        /// itself for m = 1, p times free variable m for m > 1, or p times (free variable m - 1)
+        /// when sof is negative; a factor below 5 in size is the value itself. SHELX also scales
+        /// the factor by the site symmetry, so a site on a special position is scaled back by the
+        /// number of general positions over its own multiplicity.
+        /// </summary>
+        private void ConvertSiteOccupancies(IList<CMSite> sites)
+        {
+            int numGeneralPositions = Crystal.Geps.Count;
+            foreach (var site in sites)
+            {
+                int multiplicity = Crystal.MultiplicityForPoint(site.FracCoordinates);
+                double symmetryFactor = (multiplicity > 0 && numGeneralPositions > 0) ? (double)numGeneralPositions / multiplicity : 1.0;
+
+                foreach (var occupant in site.Occupants)
+                {
+                    double sof = occupant.Occupancy;
+                    double value = sof;
+                    if (Math.Abs(sof) >= 5.0)
+                    {
+                        int m = (int)Math.Floor((Math.Abs(sof) + 5.0) / 10.0);
+                        double p = sof > 0 ? sof - 10.0 * m : sof + 10.0 * m;
+                        double freeVariable = (m - 1 < NumFreeVars) ? FreeVars[m - 1] : 1.0;
+                        if (m == 1)
+                            value = Math.Abs(p);
+                        else
+                            value = sof > 0 ? p * freeVariable : p * (freeVariable - 1.0);
+                    }
+                    occupant.Occupancy = value * symmetryFactor;
+                }
+            }
+        }
+
+        /// <summary>
         /// Occupancies are converted before duplicate sites are merged, and merging happens before
         /// Generate expands the sites by symmetry. Bonds and autoscale rely on the generated atoms,
         /// so they come last.
