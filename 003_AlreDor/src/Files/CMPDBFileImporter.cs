@@ -456,6 +456,114 @@ namespace AlreDor.Files
 
         }
 
+        // http://www.wwpdb.org/documentation/format33/sect8.html#CRYST1
+        /// <summary>
+        /// Columns 7-15, 16-24 and 25-33 hold a, b and c, 34-40, 41-47 and 48-54 the angles, and
+        /// 56-66 the space group. The cell's standard PDB orthogonalization (a along x, b in the
+        /// xy plane) serves until SCALE records replace it.
+        /// </summary>
+        private bool ReadCrystalLine(string line)
+        {
+            var values = new double[6];
+            int[] starts = { 6, 15, 24, 33, 40, 47 };
+            int[] widths = { 9, 9, 9, 7, 7, 7 };
+            for (int i = 0; i < 6; i++)
+            {
+                string field = SubstringFromLine(line, starts[i], widths[i]);
+                if (field == null || !double.TryParse(StringUtils.ToUTF8(field, true), NumberStyles.Float, CultureInfo.InvariantCulture, out values[i]))
+                    return false;
+            }
+            A = values[0];
+            B = values[1];
+            C = values[2];
+            Alpha = values[3];
+            Beta = values[4];
+            Gamma = values[5];
+            if (A <= 0 || B <= 0 || C <= 0)
+                return false;
+
+            string group = SubstringFromLine(line, 55, 11);
+            Spacegroup = group != null ? StringUtils.ToUTF8(group, true).Trim().FromUTF8() : string.Empty;
+
+            double ca = Math.Cos(Alpha * Math.PI / 180.0), cb = Math.Cos(Beta * Math.PI / 180.0), cg = Math.Cos(Gamma * Math.PI / 180.0);
+            double sa = Math.Sin(Alpha * Math.PI / 180.0), sb = Math.Sin(Beta * Math.PI / 180.0), sg = Math.Sin(Gamma * Math.PI / 180.0);
+            double volume = A * B * C * Math.Sqrt(1.0 - ca * ca - cb * cb - cg * cg + 2.0 * ca * cb * cg);
+            AStar = B * C * sa / volume;
+            BStar = A * C * sb / volume;
+            CStar = A * B * sg / volume;
+
+            OriMat = new CMMatrix();
+            OriMat[0, 0] = A;
+            OriMat[0, 1] = B * cg;
+            OriMat[0, 2] = C * cb;
+            OriMat[1, 1] = B * sg;
+            OriMat[1, 2] = C * (ca - cb * cg) / sg;
+            OriMat[2, 2] = volume / (A * B * sg);
+            CMMatrixMath.Invert(OriMat, out InvOriMat);
+            return true;
+        }
+
+        // http://www.wwpdb.org/documentation/format33/sect9.html#ATOM
+        /// <summary>
+        /// Columns 7-11 hold the serial number, 13-16 the atom name, 31-38, 39-46 and 47-54 the
+        /// orthogonal x, y and z, 55-60 the occupancy and 77-78 the element; without an element
+        /// column the element comes from the first two columns of the name. The label is the
+        /// element and the serial number, as ANISOU records find it. A crystal takes the position
+        /// through the SCALE matrix and offset into fractional coordinates.
+        /// </summary>
+        private bool ReadAtomLine(string line)
+        {
+            int serial;
+            string serialField = SubstringFromLine(line, 6, 5);
+            if (serialField == null || !int.TryParse(StringUtils.ToUTF8(serialField, true).Trim(), out serial))
+                return false;
+
+            var position = new CMVector();
+            for (int i = 0; i < 3; i++)
+            {
+                string field = SubstringFromLine(line, 30 + 8 * i, 8);
+                double value;
+                if (field == null || !double.TryParse(StringUtils.ToUTF8(field, true), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                    return false;
+                position[i] = value;
+            }
+
+            double occupancy;
+            string occupancyField = SubstringFromLine(line, 54, 6);
+            if (occupancyField == null || !double.TryParse(StringUtils.ToUTF8(occupancyField, true), NumberStyles.Float, CultureInfo.InvariantCulture, out occupancy))
+                occupancy = 1.0;
+
+            string element = SubstringFromLine(line, 76, 2);
+            element = element != null ? StringUtils.ToUTF8(element, true).Trim() : string.Empty;
+            if (element.Length == 0)
+            {
+                string name = SubstringFromLine(line, 12, 2) ?? string.Empty;
+                name = StringUtils.ToUTF8(name, true);
+                element = (name.Length > 1 && char.IsLetter(name[0])) ? name : name.Trim().TrimStart('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
+            }
+            if (element.Length == 0)
+                return false;
+            element = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(element.ToLower()).FromUTF8();
+
+            string label = string.Format(CultureInfo.InvariantCulture, "{0}{1}", element, serial);
+            if (IsMolecule)
+            {
+                var atom = new CMAtom(element, occupancy);
+                atom.Label = label;
+                atom.OrthoCoordinates = position;
+                atom.FracCoordinates = position.Clone();
+                Atoms.Add(atom);
+            }
+            else
+            {
+                var site = new CMSite(element, occupancy);
+                site.Label = label;
+                site.FracCoordinates = CMVectorMath.Add(CMMatrixMath.MultiplyVector(InvOriMat, position), OffsetVec);
+                Atoms.Add(site);
+            }
+            return true;
+        }
+
         // http://www.wwpdb.org/documentation/format33/sect8.html#SCALEn
         private bool ReadScaleLine(string line)
         {
