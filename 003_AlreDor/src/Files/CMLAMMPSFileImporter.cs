@@ -152,7 +152,7 @@ namespace AlreDor.Files
 
           string notes = string.Format(CultureInfo.InvariantCulture, "Imported from LAMMPS file\\nTime step: {0}\\n", timeStep);
           Crystal = NewCrystal();
-          if (stepCount == 1) Crystal.Visible = false; else Crystal.Visible = false;
+          if (stepCount == 1) Crystal.Visible = true; else Crystal.Visible = false;
           Crystal.Name = $"{FileName} {stepCount}";
           Crystal.Notes = notes;
 
@@ -263,6 +263,45 @@ namespace AlreDor.Files
      *（distance units) or scaled（between 0.0 and 1.0) as a group.
      
      */
+
+    /// <summary>
+    /// Reads the three lines after the BOX BOUNDS header, "lo hi" per axis, with the tilt factors
+    /// xy, xz and yz as a third value when the header names them (a triclinic box, whose bounds
+    /// then enclose the tilted box). The cell gets the box's edge lengths and angles; RangeMin is
+    /// the box origin.
+    /// </summary>
+    private void ReadLAMMPSBounds()
+    {
+      IsTriclinic = Lines[LineIndex - 1].Contains("xy");
+      var lo = new CMVector();
+      var hi = new CMVector();
+      for (int i = 0; i < 3 && LineIndex < NumLines; i++)
+      {
+        string[] values = Lines[LineIndex++].ToUTF8().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (values.Length < 2)
+          return;
+        lo[i] = Convert.ToDouble(values[0], CultureInfo.InvariantCulture);
+        hi[i] = Convert.ToDouble(values[1], CultureInfo.InvariantCulture);
+        TiltAngles[i] = (IsTriclinic && values.Length > 2) ? Convert.ToDouble(values[2], CultureInfo.InvariantCulture) : 0.0;
+      }
+
+      // the bounds of a tilted box are widened by the tilts: xlo_bound = xlo + min(0, xy, xz, xy + xz) and so on
+      double xy = TiltAngles.X, xz = TiltAngles.Y, yz = TiltAngles.Z;
+      lo.X -= Math.Min(Math.Min(0.0, xy), Math.Min(xz, xy + xz));
+      hi.X -= Math.Max(Math.Max(0.0, xy), Math.Max(xz, xy + xz));
+      lo.Y -= Math.Min(0.0, yz);
+      hi.Y -= Math.Max(0.0, yz);
+      RangeMin = lo;
+      RangeMax = hi;
+
+      double lx = hi.X - lo.X, ly = hi.Y - lo.Y, lz = hi.Z - lo.Z;
+      Crystal.A = lx;
+      Crystal.B = Math.Sqrt(ly * ly + xy * xy);
+      Crystal.C = Math.Sqrt(lz * lz + xz * xz + yz * yz);
+      Crystal.Alpha = Math.Acos((xy * xz + ly * yz) / (Crystal.B * Crystal.C)) * 180.0 / Math.PI;
+      Crystal.Beta = Math.Acos(xz / Crystal.C) * 180.0 / Math.PI;
+      Crystal.Gamma = Math.Acos(xy / Crystal.B) * 180.0 / Math.PI;
+    }
 
     private bool ReadLAMMPSAtomsHeader(string line)
     {
