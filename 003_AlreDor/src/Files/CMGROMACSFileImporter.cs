@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using AlreDor.Model;
 using AlreDor.Utils;
 using CMUtils;
@@ -152,6 +153,33 @@ namespace AlreDor.Files
 			}
 
 			return false;
+		}
+
+		/// <summary>
+		/// The box line after the atoms, in nm: v1(x) v2(y) v3(z), then optionally v1(y) v1(z)
+		/// v2(x) v2(z) v3(x) v3(y) for a triclinic box. The box vectors, in Angstroms, become the
+		/// cell.
+		/// </summary>
+		bool ReadCellParameters()
+		{
+			if (DataFile.EndOfStream) return false;
+			var s8 = StringUtils.ToUTF8(DataFile.ReadLine(), true);
+			var bits = s8.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			if (bits.Length < 3) return false;
+
+			var values = new double[9];
+			for (var i = 0; i < bits.Length && i < 9; i++)
+			{
+				if (!double.TryParse(bits[i], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i])) return false;
+			}
+
+			var lattice = new CMVector[]
+			{
+				new CMVector(values[0], values[3], values[4]).CopyWithScale(10.0),
+				new CMVector(values[5], values[1], values[6]).CopyWithScale(10.0),
+				new CMVector(values[7], values[8], values[2]).CopyWithScale(10.0)
+			};
+			return ApplyLatticeVectors(lattice, Crystal);
 		}
 
 		bool ReadAtoms()
