@@ -1438,19 +1438,19 @@ namespace AlreDor.CMGraphics
 			CMVector v6 = new (1, 1, 0);
 			double max;
 
-			max	= GetBoundaryEllipseRadius(v1, v2, v3, v4);
+			max	= CMGraphicsAtomsManager.GetBoundaryEllipseRadius(new CMMatrix(v1, v2, v3), v4);
 			double magnitude = v4.Magnitude();
 			v4.X *= max / magnitude;
 			v4.Y *= max / magnitude;
 			v4.Z *= max / magnitude;
 
-			max	= GetBoundaryEllipseRadius(v1, v2, v3, v5);
+			max	= CMGraphicsAtomsManager.GetBoundaryEllipseRadius(new CMMatrix(v1, v2, v3), v5);
 			magnitude = v5.Magnitude();
 			v5.X *= max / magnitude;
 			v5.Y *= max / magnitude;
 			v5.Z *= max / magnitude;
 
-			max	= GetBoundaryEllipseRadius(v1, v2, v3, v6);
+			max	= CMGraphicsAtomsManager.GetBoundaryEllipseRadius(new CMMatrix(v1, v2, v3), v6);
 			magnitude = v6.Magnitude();
 			v6.X *= max / magnitude;
 			v6.Y *= max / magnitude;
@@ -2631,16 +2631,7 @@ namespace AlreDor.CMGraphics
 		// Whether or not a given polystyle renders a polyhedron.
 		protected bool PolyStyleHasPoly(CMPolyStyle style)
 		{
-			switch(style)
-			{
-			case CMPolyStyle.kPolyStyleAtomAndPolytope:
-			case CMPolyStyle.kPolyStyleTranslucentPolytope:
-			case CMPolyStyle.kPolyStyleTranslucentAtomAndPolytope:
-			case CMPolyStyle.kPolyStyleTranslucentAtomSticksAndPolytope:
-			case CMPolyStyle.kPolyStyleTranslucentSticksAndPolytope:
-				return true;
-			}
-			return false;
+			return CMGraphicsPolyhedraManager.PolyStyleHasPoly(style);
 		}
 
 		protected bool BondUsesAtomColors(CMBond bond)

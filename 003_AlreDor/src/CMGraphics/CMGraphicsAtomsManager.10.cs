@@ -232,7 +232,7 @@ namespace AlreDor.CMGraphics
 		/// directions swept from the view axis toward uvw and keeps the widest component
 		/// perpendicular to the sweep, then refines around the best sample.
 		/// </summary>
-		private float GetBoundaryEllipseRadius(CMUtils.CMMatrix axes, CMVector uvw)
+		internal static float GetBoundaryEllipseRadius(CMUtils.CMMatrix axes, CMVector uvw)
 		{
 			//each ellipsoid has its centre at the origin
 			//each ellipsoid is aligned along a,b,c which are unit vectors along the corresponding axes

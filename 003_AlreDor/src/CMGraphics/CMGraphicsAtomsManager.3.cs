@@ -129,19 +129,73 @@ namespace AlreDor.CMGraphics
         }
 
         /// <summary>
-        /// Only axis-coloured and hybridisation-coloured spheres need per-vertex multi-colour
-        /// buffers.
+        /// Only axis-coloured and hybridisation-coloured spheres would need per-vertex
+        /// multi-colour buffers.
         /// </summary>
         public static bool SphereStyleIsMultiColored(CMModel.CMSphereStyle style)
         {
-            switch (style)
+            // CMSphereStyle holds neither of those styles, so no style is multi-coloured.
+            return false;
+        }
+
+        /// <summary>
+        /// Rebuilds the atom buffers of each visible structure whose cards, or sphere
+        /// translucency, changed since the last pass; the others keep theirs. Atoms of a
+        /// multi-coloured style go to the multi-colour buffers, the rest to the single-colour
+        /// ones, and the All lists end up holding the buffers of visible structures only.
+        /// </summary>
+        private void ProcessAtomLists()
+        {
+            List<CMGraphicsAtomBuffers> singleColorBuffers = new List<CMGraphicsAtomBuffers>();
+            List<CMGraphicsMultiColoredAtomBuffers> multiColorBuffers = new List<CMGraphicsMultiColoredAtomBuffers>();
+
+            foreach (CMModel.CMStructure structure in AtomsToDraw.Keys)
             {
-                case CMModel.CMSphereStyle.kSphereStyleAxisColored:
-                case CMModel.CMSphereStyle.kSphereStyleHybridisationColored:
-                    return true;
-                default:
-                    return false;
+                if (structure.Visible == false) continue;
+                List<CMGraphicsAtomCard> cards = AtomsToDraw[structure];
+
+                bool isCurrent = CurrentAtoms.TryGetValue(structure, out List<CMGraphicsAtomCard> currentCards) &&
+                    currentCards.SequenceEqual(cards, AtomCardComparer) &&
+                    TranslucencyForStructures.TryGetValue(structure, out double translucency) && translucency == structure.SphereTranslucency;
+
+                if (!isCurrent)
+                {
+                    List<CMModel.CMAtom> singleColorAtoms = cards.Where(c => !SphereStyleIsMultiColored(c.SphereStyle)).Select(c => c.Atom).ToList();
+                    List<CMModel.CMAtom> multiColorAtoms = cards.Where(c => SphereStyleIsMultiColored(c.SphereStyle)).Select(c => c.Atom).ToList();
+
+                    SingleColorAtomBuffersByStructure.TryGetValue(structure, out CMGraphicsAtomBuffers oldSingle);
+                    oldSingle?.Clear();
+                    SingleColorAtomBuffersByStructure.Remove(structure);
+                    MultiColorAtomBuffersByStructure.TryGetValue(structure, out CMGraphicsMultiColoredAtomBuffers oldMulti);
+                    oldMulti?.Clear();
+                    MultiColorAtomBuffersByStructure.Remove(structure);
+
+                    if (singleColorAtoms.Count > 0)
+                    {
+                        CMGraphicsAtomBuffers buffers = new CMGraphicsAtomBuffers() { Structure = structure, Total = singleColorAtoms.Count, Visible = 0 };
+                        ProcessSingleColorAtoms(singleColorAtoms, structure, buffers, false);
+                        SingleColorAtomBuffersByStructure[structure] = buffers;
+                    }
+                    if (multiColorAtoms.Count > 0)
+                    {
+                        CMGraphicsMultiColoredAtomBuffers buffers = new CMGraphicsMultiColoredAtomBuffers() { Structure = structure, Total = multiColorAtoms.Count, Visible = 0 };
+                        ProcessMultiColoredAtoms(multiColorAtoms, structure, buffers);
+                        MultiColorAtomBuffersByStructure[structure] = buffers;
+                    }
+
+                    // A copy, so later edits to the cards to draw show up as a difference.
+                    CurrentAtoms[structure] = new List<CMGraphicsAtomCard>(cards);
+                    TranslucencyForStructures[structure] = structure.SphereTranslucency;
+                }
+
+                if (SingleColorAtomBuffersByStructure.TryGetValue(structure, out CMGraphicsAtomBuffers single))
+                    singleColorBuffers.Add(single);
+                if (MultiColorAtomBuffersByStructure.TryGetValue(structure, out CMGraphicsMultiColoredAtomBuffers multi))
+                    multiColorBuffers.Add(multi);
             }
+
+            AllSingleColorAtomBuffers = singleColorBuffers;
+            AllMultiColorAtomBuffers = multiColorBuffers;
         }
 
         /// <summary>

@@ -51,8 +51,8 @@ namespace AlreDor.CMGraphics {
                 if (shaderTable == null) continue;
 
                 foreach (CMGraphicsAtomRenderRec renderRec in shaderTable) {
-                    if (renderRec.Style == CMSphereStyle.kSphereStyleUndefined) continue;
-                    // Negative styles and the Undefined style have no shader, so they are skipped
+                    if (renderRec.Style == CMSphereStyle.kSphereStyleBlank) continue;
+                    // Negative styles and the Blank style have no shader, so they are skipped
                     // before the lookup.
                     if (renderRec.Style < 0) continue;
 
@@ -226,7 +226,7 @@ namespace AlreDor.CMGraphics {
                 if (shaderTable == null) continue;
 
                 foreach (CMGraphicsAtomRenderRec renderRec in shaderTable) {
-                    if (renderRec.Style == CMSphereStyle.kSphereStyleUndefined) continue;
+                    if (renderRec.Style == CMSphereStyle.kSphereStyleBlank) continue;
                     if (renderRec.Style < 0) continue;
 
                     CMGraphicsAtomShader atomShader = null;
@@ -411,9 +411,9 @@ namespace AlreDor.CMGraphics {
 
                     var pixelScale_loc = gl.GetUniformLocation(shaderProgram, "pixelScale");
 
-                    // Styles with a cutout need the EquatorsPlus detail level. All other styles
-                    // use the Equators level.
-                    var detailLevel = DoesEllipsoidStyleHaveCutout(ellipsoidShader.EllipsoidStyle) ? CMGraphicsSphere.DetailLevel.EquatorsPlus : CMGraphicsSphere.DetailLevel.Equators;
+                    // Styles with a cutout need the Cutout detail level. All other styles use the
+                    // Equators level.
+                    var detailLevel = DoesEllipsoidStyleHaveCutout(ellipsoidShader.EllipsoidStyle) ? CMGraphicsSphere.DetailLevel.Cutout : CMGraphicsSphere.DetailLevel.Equators;
 
                     SpherePrefab.BindAtDetail(detailLevel);
                     // The shader's attributes must be bound to the prefab selected by

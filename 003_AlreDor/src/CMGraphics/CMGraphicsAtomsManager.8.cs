@@ -544,7 +544,7 @@ namespace AlreDor.CMGraphics
         }
 
         // Regular
-        private void BufferAtomsForShader(uint shader, long offset, CMGraphicsAtomBuffers buffers, bool ellipsoids)
+        private void BufferAtomsForShader(uint shader, long offset, CMGraphicsAtomBuffers buffers, bool ellipsoids = false)
         {
             // aAtomPos_objSpace
             gl.VertexAttribPointer(0, 3, gl.FLOAT, false, 0, IntPtr.Zero);
@@ -625,7 +625,7 @@ namespace AlreDor.CMGraphics
         }
         
         // For Compatibility Shaders
-        private void BufferAtomsForCompatibilityShader(uint shader, long offset, CMGraphicsAtomBuffers buffers, bool ellipsoids)
+        private void BufferAtomsForCompatibilityShader(uint shader, long offset, CMGraphicsAtomBuffers buffers, bool ellipsoids = false)
         {
             // aAtomPos_objSpace
             gl.VertexAttribPointer(0, 3, gl.FLOAT, false, 0, IntPtr.Zero);

@@ -198,11 +198,7 @@ namespace AlreDor.CMGraphics
         {
             if (atom->depthFadingAlpha < 1.0f)
                 return true;
-            return atom->sphereStyle1 == (int)CMSphereStyle.Other_ShapeOrientedPolyhedralFilled ||
-                   atom->sphereStyle1 == (int)CMSphereStyle.Other_VesicaShell ||
-                   atom->sphereStyle1 == (int)CMSphereStyle.Other_PeanutShell ||
-                   atom->sphereStyle1 == (int)CMSphereStyle.Other_TorusShell ||
-                   atom->sphereStyle1 == (int)CMSphereStyle.Other_ShapeOrientedPolyhedralOutlined;
+            return atom->sphereStyle1 == (int)CMSphereStyle.kSphereStyleRenderedTranslucent;
         }
         
         /// <summary>
@@ -406,8 +402,8 @@ namespace AlreDor.CMGraphics
         {
             var atomA = (CMGraphicsAtom *) a;
             var atomB = (CMGraphicsAtom *) b;
-            bool trA = atomA->ellipsoidStyle1 >= (int)CMEllipsoidStyle.UserDrawn_Transparent && atomA->ellipsoidStyle1 <= (int)CMEllipsoidStyle.UserDrawn_TransparentOutlined;
-            bool trB = atomB->ellipsoidStyle1 >= (int)CMEllipsoidStyle.UserDrawn_Transparent && atomB->ellipsoidStyle1 <= (int)CMEllipsoidStyle.UserDrawn_TransparentOutlined;
+            bool trA = CMGraphicsAtomsManager.IsEllipsoidStyleTransparent((CMEllipsoidStyle)atomA->ellipsoidStyle1);
+            bool trB = CMGraphicsAtomsManager.IsEllipsoidStyleTransparent((CMEllipsoidStyle)atomB->ellipsoidStyle1);
             int styleA = atomA->ellipsoidStyle1;
             int styleB = atomB->ellipsoidStyle1;
             
@@ -434,11 +430,9 @@ namespace AlreDor.CMGraphics
             var atomA = (CMGraphicsAtom *) a;
             var atomB = (CMGraphicsAtom *) b;
             float alphaA = atomA->depthFadingAlpha;
-            bool trA = alphaA < 1.0f  || (atomA->ellipsoidStyle1 >= (int)CMEllipsoidStyle.UserDrawn_Transparent &&
-                                          atomA->ellipsoidStyle1 <= (int)CMEllipsoidStyle.UserDrawn_TransparentOutlined);
+            bool trA = alphaA < 1.0f  || CMGraphicsAtomsManager.IsEllipsoidStyleTransparent((CMEllipsoidStyle)atomA->ellipsoidStyle1);
             float alphaB = atomB->depthFadingAlpha;
-            bool trB = alphaB < 1.0f || (atomB->ellipsoidStyle1 >= (int)CMEllipsoidStyle.UserDrawn_Transparent &&
-                                         atomB->ellipsoidStyle1 <= (int)CMEllipsoidStyle.UserDrawn_TransparentOutlined);
+            bool trB = alphaB < 1.0f || CMGraphicsAtomsManager.IsEllipsoidStyleTransparent((CMEllipsoidStyle)atomB->ellipsoidStyle1);
             int styleA = atomA->ellipsoidStyle1;
             int styleB = atomB->ellipsoidStyle1;
             
@@ -634,6 +628,20 @@ namespace AlreDor.CMGraphics
             ColorBuffers = tab2;
         }
         
+        /// <summary>
+        /// Multi-coloured atoms are drawn in the order of their data buffer, so their tables are
+        /// rebuilt from it as it stands, without sorting.
+        /// </summary>
+        public void RebuildShaderTables()
+        {
+            if (Total == 0)
+                return;
+            gl.BindBuffer(gl.ARRAY_BUFFER, DataBufferOne);
+            IntPtr atomPtr = gl.MapBuffer(gl.ARRAY_BUFFER, gl.READ_WRITE);
+            RebuildShaderTablesForAtoms(atomPtr);
+            gl.UnmapBuffer(gl.ARRAY_BUFFER);
+        }
+
         ~CMGraphicsMultiColoredAtomBuffers()
         {
             Clear();

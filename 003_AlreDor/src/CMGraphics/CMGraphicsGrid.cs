@@ -157,6 +157,73 @@ namespace AlreDor.CMGraphics {
             }
         }
 
+        /// <summary>
+        /// Vertex attribute locations the grid shaders read.
+        /// </summary>
+        private enum AttribIndex {
+            kGraphicsAttributePosition = 0,
+            kGraphicsAttributeColor = 1
+        }
+
+        /// <summary>
+        /// Perspective grid: lines in model units on the plane through the plot centre, out to
+        /// twice maxDim and drawn through the projection, and a room of five lit walls in clip
+        /// space (back wall, floor, ceiling, left and right) behind them.
+        /// </summary>
+        private void UpdatePerspectiveGrid(CMGraphicsEngine graphicsEngine, float maxDim) {
+            CMPlotSpecs plotSpecs = graphicsEngine.ActivePlotSpecs;
+            double interval = plotSpecs.TickLabelInterval;
+            if (interval <= 0 || maxDim <= 0) return;
+            double extent = Math.Ceiling(2.0 * maxDim / interval) * interval;
+
+            float[] LinesEvery(double step) {
+                List<float> lines = new List<float>();
+                for (double pos = -extent; pos <= extent + step * 0.5; pos += step) {
+                    lines.AddRange(new float[] { (float)pos, (float)-extent, (float)pos, (float)extent });
+                    lines.AddRange(new float[] { (float)-extent, (float)pos, (float)extent, (float)pos });
+                }
+                return lines.ToArray();
+            }
+
+            float[] major = LinesEvery(interval);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, PerspectiveGridMajorVertices);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, 4 * major.Length, major, gl.GL_STATIC_DRAW);
+            NumPerspectiveGridMajorVertices = major.Length / 2;
+
+            float[] minor = plotSpecs.NumMinorTicks > 0 ? LinesEvery(interval / plotSpecs.NumMinorTicks) : new float[0];
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, PerspectiveGridMinorVertices);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, 4 * minor.Length, minor, gl.GL_STATIC_DRAW);
+            NumPerspectiveGridMinorVertices = minor.Length / 2;
+
+            // Back wall corners at half size, the other walls join them to the view's corners.
+            const float b = 0.5f;
+            float[] walls = {
+                -b, -b,   b, -b,   b,  b,  -b,  b,      // back
+                -1, -1,   1, -1,   b, -b,  -b, -b,      // floor
+                -b,  b,   b,  b,   1,  1,  -1,  1,      // ceiling
+                -1, -1,  -b, -b,  -b,  b,  -1,  1,      // left
+                 b, -b,   1, -1,   1,  1,   b,  b };    // right
+            CMVector[] normals = { new CMVector(0, 0, 1), new CMVector(0, 1, 0), new CMVector(0, -1, 0), new CMVector(1, 0, 0), new CMVector(-1, 0, 0) };
+            List<float> colors = new List<float>();
+            for (int wall = 0; wall < 5; wall++) {
+                for (int corner = 0; corner < 4; corner++) {
+                    int i = 2 * (4 * wall + corner);
+                    CMVector location = new CMVector(walls[i], walls[i + 1], wall == 0 ? -1.0 : 0.0);
+                    colors.AddRange(ffb(ColorAtLocation(location, plotSpecs.LightDirection1, plotSpecs.LightDirection2, normals[wall], wall == 1, plotSpecs)));
+                }
+            }
+            float[] wallColors = colors.ToArray();
+            uint[] wallElements = Enumerable.Range(0, 20).Select(i => (uint)i).ToArray();
+
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, PerspectiveGridWallVertices);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, 4 * walls.Length, walls, gl.GL_STATIC_DRAW);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, PerspectiveGridWallColors);
+            gl.BufferData(gl.GL_ARRAY_BUFFER, 4 * wallColors.Length, wallColors, gl.GL_STATIC_DRAW);
+            gl.BindBuffer(gl.GL_ELEMENT_ARRAY_BUFFER, PerspectiveGridWallElements);
+            gl.BufferData(gl.GL_ELEMENT_ARRAY_BUFFER, 4 * wallElements.Length, wallElements, gl.GL_STATIC_DRAW);
+            gl.BindBuffer(gl.GL_ARRAY_BUFFER, 0);
+        }
+
         private CMColor ColorAtLocation(CMVector location, CMVector lightDirOne, CMVector lightDirTwo, CMVector normal, bool darken, CMPlotSpecs plotSpecs) {
             CMVector dir1 = CMVectorMath.SubtractVector(location, lightDirOne);
             CMVectorMath.NormalizeInPlace(dir1);
@@ -194,7 +261,7 @@ namespace AlreDor.CMGraphics {
             // With ideal spacing defined this way, numDivisions always rounds to 75, the minimum
             // pixel distance between labels.
             idealSpacing = 1.0 * viewportWidth / CMRulerMinLabelDistance;
-            numDivisions = MathExtension.NearestInteger(1.0 * viewportWidth / idealSpacing);
+            numDivisions = (int)Math.Round(1.0 * viewportWidth / idealSpacing);
 
             if (numDivisions <= 0) return;
 

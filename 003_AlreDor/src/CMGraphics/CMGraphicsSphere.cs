@@ -1282,6 +1282,79 @@ namespace AlreDor.CMGraphics
             DrawSingleEllipsoid(shader, style, color, material, radius, offset, previewSize, oAxes, EllipsoidPreviewMatrix, true, true, true);
         }
 
+        public void DrawSingleEllipsoidAxes(uint shader, CMEllipsoidStyle style, bool plotSphere, float radius, vec3 offset, Size previewSize)
+        {
+            DrawSingleEllipsoidPart(shader, DetailLevel.Axes, style, plotSphere, new CMColor(0, 0, 0, 1), radius, previewSize);
+        }
+
+        public void DrawSingleEllipsoidEquators(uint shader, CMEllipsoidStyle style, bool plotSphere, CMColor color, float radius, vec3 offset, Size previewSize)
+        {
+            DrawSingleEllipsoidPart(shader, DetailLevel.Equators, style, plotSphere, color, radius, previewSize);
+        }
+
+        public void DrawSingleEllipsoidOutline(uint shader, CMColor color, CMEllipsoidStyle style, bool plotSphere, float radius, vec3 offset, Size previewSize)
+        {
+            DrawSingleEllipsoidPart(shader, DetailLevel.Outline, style, plotSphere, color, radius, previewSize);
+        }
+
+        /// <summary>
+        /// One preview ellipsoid's axes, equators or outline: the constant attributes and preview
+        /// projection that DrawSingleEllipsoid sets, then one instance at that detail level.
+        /// </summary>
+        private void DrawSingleEllipsoidPart(uint shader, DetailLevel detailLevel, CMEllipsoidStyle style, bool plotSphere, CMColor color, float radius, Size previewSize)
+        {
+            if (!BindAtDetail(detailLevel)) return;
+            mat3 axes = plotSphere ? PlainSphereOrthoAxes : (radius == kPolyhedralPreviewEllipsoidRadius ? PolyOrthoAxes : EllipsoidOrthoAxes);
+
+            gl.VertexAttribPointer(0, 3, gl.GL_FLOAT, false, 0, IntPtr.Zero);
+            gl.EnableVertexAttribArray(0);
+            gl.VertexAttrib4f(1, 0, 0, 0, 1);
+            gl.VertexAttrib3f(2, (float)color.Red, (float)color.Green, (float)color.Blue);
+            gl.VertexAttribI2i(3, 2, (int)style);
+            gl.VertexAttrib1f(4, radius);
+            gl.VertexAttribI1i(5, 0);
+            gl.VertexAttrib3f(6, axes[0, 0], axes[0, 1], axes[0, 2]);
+            gl.VertexAttrib3f(7, axes[1, 0], axes[1, 1], axes[1, 2]);
+            gl.VertexAttrib3f(8, axes[2, 0], axes[2, 1], axes[2, 2]);
+            gl.VertexAttrib1f(9, 1.0f);
+
+            int o = gl.GetUniformLocation(shader, "orientationMatrix");
+            if (o != -1) gl.UniformMatrix4fv(o, 1, 0, mat4.identity().to_array());
+            o = gl.GetUniformLocation(shader, "rotationMatrix");
+            if (o != -1) gl.UniformMatrix4fv(o, 1, 0, mat4.identity().to_array());
+            o = gl.GetUniformLocation(shader, "structureCentre");
+            if (o != -1) gl.Uniform4f(o, 0, 0, 0, 0);
+            o = gl.GetUniformLocation(shader, "projectionMatrix");
+            if (o != -1)
+            {
+                float projAdjust = (float)previewSize.Width / (float)previewSize.Height;
+                mat4 projection = previewSize.Width > previewSize.Height
+                    ? glm.ortho(-2 * projAdjust, 2 * projAdjust, -2, 2, -2, 2)
+                    : glm.ortho(-2, 2, -2 / projAdjust, 2 / projAdjust, -2, 2);
+                gl.UniformMatrix4fv(o, 1, 0, (projection * EllipsoidPreviewRotationMatrix).to_array());
+            }
+            o = gl.GetUniformLocation(shader, "isTransparent");
+            if (o != -1) gl.Uniform1i(o, 0);
+            o = gl.GetUniformLocation(shader, "isDepthFading");
+            if (o != -1) gl.Uniform1i(o, 0);
+
+            switch (detailLevel)
+            {
+                case DetailLevel.Axes:
+                    DrawEllipsoidAxesInstances(1, shader);
+                    break;
+                case DetailLevel.Equators:
+                    if (gl.ContextVersion == GLContextVersion.Default) DrawEllipsoidEquatorInstances(1, shader);
+                    else DrawCompatibilityEllipsoidEquatorOrOutlineInstances(1, shader);
+                    break;
+                default:
+                    if (gl.ContextVersion == GLContextVersion.Default) DrawEllipsoidOutlineInstances(1, shader);
+                    else DrawCompatibilityEllipsoidEquatorOrOutlineInstances(1, shader);
+                    break;
+            }
+            gl.BindVertexArray(0);
+        }
+
         //variant with custom orthographic axes
         public void DrawSingleEllipsoid(uint shader, CMEllipsoidStyle style, CMColor color, CMReflectivity material, float radius, vec3 offset, Size previewSize, mat3 axes, mat4 rotationMatrix, bool projectionOverride, bool rotationOverride, bool orientationOverride)
         {

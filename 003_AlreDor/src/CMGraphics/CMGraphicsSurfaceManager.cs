@@ -119,5 +119,71 @@ namespace AlreDor.CMGraphics
         }
 
         #endregion
+
+        #region Drawing
+
+        /// <summary>
+        /// Draws the loaded surface of each visible structure that shows one, with the surface
+        /// shader: points, lines or triangles as the structure's surface style asks.
+        /// </summary>
+        public void DrawSurfaces(CMGraphicsEngine graphicsEngine)
+        {
+            CMPlotSpecs plotSpecs = graphicsEngine.ActivePlotSpecs;
+            if (plotSpecs == null) return;
+
+            foreach (CMGraphicsSurfaceBuffers buffers in AllBuffers)
+            {
+                CMStructure structure = buffers.Structure;
+                if (structure == null || !structure.Visible || !structure.ShowSurface || buffers.NumberOfVertices == 0) continue;
+
+                uint shader = graphicsEngine.SetActiveShaderProgram("surfaceShader");
+                if (shader == 0) continue;
+
+                gl.BindVertexArray(buffers.VertexArray);
+                gl.BindBuffer(gl.ARRAY_BUFFER, buffers.VertexBuffer);
+                gl.VertexAttribPointer(0, 3, gl.FLOAT, false, 0, System.IntPtr.Zero);
+                gl.EnableVertexAttribArray(0);
+                gl.BindBuffer(gl.ARRAY_BUFFER, buffers.NormalBuffer);
+                gl.VertexAttribPointer(1, 3, gl.FLOAT, false, 0, System.IntPtr.Zero);
+                gl.EnableVertexAttribArray(1);
+                gl.BindBuffer(gl.ARRAY_BUFFER, buffers.ColorBuffer);
+                gl.VertexAttribPointer(2, 3, gl.FLOAT, false, 0, System.IntPtr.Zero);
+                gl.EnableVertexAttribArray(2);
+
+                int location = gl.GetUniformLocation(shader, "projectionMatrix");
+                if (location != -1) gl.UniformMatrix4fv(location, 1, 0, plotSpecs.ProjectionMatrix.to_array());
+                location = gl.GetUniformLocation(shader, "orientationMatrix");
+                if (location != -1) gl.UniformMatrix4fv(location, 1, 1, structure.OriMat.ToMat4().to_array());
+                location = gl.GetUniformLocation(shader, "rotationMatrix");
+                if (location != -1) gl.UniformMatrix4fv(location, 1, 1, structure.GLRotationMatrix.to_array());
+                location = gl.GetUniformLocation(shader, "structureCentre");
+                if (location != -1) gl.Uniform4f(location, (float)structure.PlotCentre.X, (float)structure.PlotCentre.Y, (float)structure.PlotCentre.Z, 0);
+                location = gl.GetUniformLocation(shader, "useSurfaceColor");
+                if (location != -1) gl.Uniform1i(location, structure.UseSurfaceColor ? 1 : 0);
+                location = gl.GetUniformLocation(shader, "surfaceColor");
+                if (location != -1 && structure.SurfaceColor != null)
+                    gl.Uniform4f(location, (float)structure.SurfaceColor.Red, (float)structure.SurfaceColor.Green, (float)structure.SurfaceColor.Blue, (float)structure.SurfaceOpacity);
+                location = gl.GetUniformLocation(shader, "isTransparent");
+                if (location != -1) gl.Uniform1i(location, plotSpecs.Transparent ? 1 : 0);
+
+                switch (structure.SurfaceStyle)
+                {
+                    case CMSurfaceStyle.kSurfaceStyleDots:
+                        gl.DrawArrays(gl.POINTS, 0, buffers.NumberOfVertices / 3);
+                        break;
+                    case CMSurfaceStyle.kSurfaceStyleLines:
+                        gl.BindBuffer(gl.ELEMENT_ARRAY_BUFFER, buffers.LineBuffer);
+                        gl.DrawElements(gl.LINES, buffers.NumberOfLines, gl.UNSIGNED_INT, System.IntPtr.Zero);
+                        break;
+                    default:
+                        gl.BindBuffer(gl.ELEMENT_ARRAY_BUFFER, buffers.TriangleBuffer);
+                        gl.DrawElements(gl.TRIANGLES, buffers.NumberOfTriangles, gl.UNSIGNED_INT, System.IntPtr.Zero);
+                        break;
+                }
+                gl.BindVertexArray(0);
+            }
+        }
+
+        #endregion
     }
 }

@@ -151,7 +151,7 @@ namespace AlreDor.CMGraphics
             }
 
             Spheres = new CMGraphicsSphere();
-            Cylinders = new CMGraphicsCylinder(isPreview:true);
+            Cylinders = new CMGraphicsCylinder(forBonds: true);
             Tetrahedra = new CMGraphicsTetrahedron();
 
             // Fully transparent black background with no gradient, so previews composite over any

@@ -221,6 +221,7 @@ namespace AlreDor.CMGraphics
 		[DllImport(Lib, EntryPoint = "glReadPixels")] public static extern void ReadPixels(int x, int y, int width, int height, uint format, uint type, IntPtr pixels);
 		[DllImport(Lib, EntryPoint = "glTexImage2D")] public static extern void TexImage2D(uint target, int level, uint internalformat, uint width, uint height, int border, uint format, uint type, IntPtr pixels);
 		[DllImport(Lib, EntryPoint = "glTexParameteri")] public static extern void TexParameteri(uint target, uint pname, int param);
+		public static void TexParameteri(uint target, uint pname, uint param) => TexParameteri(target, pname, (int)param);
 		[DllImport(Lib, EntryPoint = "glViewport")] public static extern void Viewport(int x, int y, int width, int height);
 
 		public static string GetString(uint name)
@@ -303,7 +304,7 @@ namespace AlreDor.CMGraphics
 		delegate IntPtr glMapBuffer(uint target, uint access);
 		delegate void glPatchParameteri(uint pname, int value);
 		delegate void glPrimitiveRestartIndex(uint index);
-		delegate void glRenderbufferStorage(uint target, uint internalformat, int width, int height);
+		delegate void glRenderbufferStorage(uint target, uint internalformat, uint width, uint height);
 		delegate void glShaderSource(uint shader, int count, string[] source, int[] length);
 		delegate void glTexBuffer(uint target, uint internalformat, uint buffer);
 		delegate void glTexImage3D(uint target, int level, uint internalformat, uint width, uint height, uint depth, int border, uint format, uint type, IntPtr pixels);
@@ -383,13 +384,14 @@ namespace AlreDor.CMGraphics
 		public static IntPtr MapBuffer(uint target, uint access) => Entry<glMapBuffer>()(target, access);
 		public static void PatchParameteri(uint pname, int value) => Entry<glPatchParameteri>()(pname, value);
 		public static void PrimitiveRestartIndex(uint index) => Entry<glPrimitiveRestartIndex>()(index);
-		public static void RenderbufferStorage(uint target, uint internalformat, int width, int height) => Entry<glRenderbufferStorage>()(target, internalformat, width, height);
+		public static void RenderbufferStorage(uint target, uint internalformat, uint width, uint height) => Entry<glRenderbufferStorage>()(target, internalformat, width, height);
 		public static void ShaderSource(uint shader, int count, string[] source, int[] length) => Entry<glShaderSource>()(shader, count, source, length);
 		public static void TexBuffer(uint target, uint internalformat, uint buffer) => Entry<glTexBuffer>()(target, internalformat, buffer);
 		public static void TexImage3D(uint target, int level, uint internalformat, uint width, uint height, uint depth, int border, uint format, uint type, IntPtr pixels) => Entry<glTexImage3D>()(target, level, internalformat, width, height, depth, border, format, type, pixels);
 		public static void TransformFeedbackVaryings(uint program, uint count, string[] varyings, uint bufferMode) => Entry<glTransformFeedbackVaryings>()(program, count, varyings, bufferMode);
 		public static void Uniform1f(int location, float v0) => Entry<glUniform1f>()(location, v0);
 		public static void Uniform1i(int location, int v0) => Entry<glUniform1i>()(location, v0);
+		public static void Uniform1i(int location, long v0) => Uniform1i(location, (int)v0);
 		public static void Uniform1iv(int location, int count, int[] value) => Entry<glUniform1iv>()(location, count, value);
 		public static void Uniform2f(int location, float v0, float v1) => Entry<glUniform2f>()(location, v0, v1);
 		public static void Uniform2fv(int location, int count, float[] value) => Entry<glUniform2fv>()(location, count, value);
@@ -399,8 +401,8 @@ namespace AlreDor.CMGraphics
 		public static void Uniform3i(int location, int v0, int v1, int v2) => Entry<glUniform3i>()(location, v0, v1, v2);
 		public static void Uniform4f(int location, float v0, float v1, float v2, float v3) => Entry<glUniform4f>()(location, v0, v1, v2, v3);
 		public static void Uniform4fv(int location, int count, float[] value) => Entry<glUniform4fv>()(location, count, value);
-		public static void UniformMatrix3fv(int location, int count, byte transpose, float[] value) => Entry<glUniformMatrix3fv>()(location, count, transpose, value);
-		public static void UniformMatrix4fv(int location, int count, byte transpose, float[] value) => Entry<glUniformMatrix4fv>()(location, count, transpose, value);
+		public static void UniformMatrix3fv(int location, int count, uint transpose, float[] value) => Entry<glUniformMatrix3fv>()(location, count, (byte)transpose, value);
+		public static void UniformMatrix4fv(int location, int count, uint transpose, float[] value) => Entry<glUniformMatrix4fv>()(location, count, (byte)transpose, value);
 		public static bool UnmapBuffer(uint target) => Entry<glUnmapBuffer>()(target);
 		public static void UseProgram(uint program) => Entry<glUseProgram>()(program);
 		public static void VertexAttrib1f(uint index, float x) => Entry<glVertexAttrib1f>()(index, x);

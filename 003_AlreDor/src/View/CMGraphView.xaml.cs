@@ -53,7 +53,7 @@ namespace AlreDor.View
 		{
 			get
 			{
-				return this.ViewModel is not null && this.ViewModel.ToolStrip is not null ? this.ViewModel.ToolStrip.DockChoice : CMDockChoice.kDockNone;
+				return this.ViewModel is not null && this.ViewModel.ToolStrip is not null ? this.ViewModel.ToolStrip.DockChoice : default(CMDockChoice);
 			}
 		}
 
@@ -2087,6 +2087,16 @@ namespace AlreDor.View
 				CMWin32.DeleteDC(DeviceContextHandle);
 				CMWin32.DeleteObject(BitmapHandle);
 			}
+		}
+
+		/// <summary>
+		/// A view model that arrives after the control has its size initialises the GL window
+		/// at once; before that, the first SizeChanged does it.
+		/// </summary>
+		private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		{
+			if (ViewModel != null && ActualWidth > 0 && ActualHeight > 0)
+				Resize(new Size(ActualWidth, ActualHeight), new Size(0, 0));
 		}
 
 		private void OnSizeChanged(object sender, SizeChangedEventArgs args)

@@ -39,6 +39,15 @@ namespace AlreDor.View.Overlays
         }
 
         /// <summary>
+        /// Draws the annotation's two selection handles where OnRender last placed them.
+        /// </summary>
+        protected void DrawSelectionHandles(DrawingContext drawingContext)
+        {
+            DrawSelectionHandle(drawingContext, Annotation.SelectionHandleA);
+            DrawSelectionHandle(drawingContext, Annotation.SelectionHandleB);
+        }
+
+        /// <summary>
         /// No-op; overlays that subscribe to events override this to detach them.
         /// </summary>
         public virtual void Dispose()
@@ -127,6 +136,37 @@ namespace AlreDor.View.Overlays
                 Annotation.SelectionHandleB = SelectionHandleCentredAtPoint(pt_b);
                 DrawSelectionHandles(drawingContext);
             }
+        }
+
+        /// <summary>
+        /// A closed arrow from arrowBase to tip: a shaft as wide as the line and a head three line
+        /// widths across and four long, ending at the tip.
+        /// </summary>
+        private StreamGeometry ArrowFromPoint(Point arrowBase, Point tip)
+        {
+            Vector direction = Point.Subtract(tip, arrowBase);
+            double length = direction.Length;
+            StreamGeometry geometry = new StreamGeometry();
+            if (length == 0) return geometry;
+            direction /= length;
+            Vector across = new Vector(-direction.Y, direction.X);
+            double width = AnnotationLine.LineWidth;
+            double headLength = Math.Min(4.0 * width, length);
+            Point neck = tip - direction * headLength;
+
+            using (StreamGeometryContext ctx = geometry.Open())
+            {
+                ctx.BeginFigure(arrowBase + across * (width / 2), true, true);
+                ctx.PolyLineTo(new Point[] {
+                    neck + across * (width / 2),
+                    neck + across * (1.5 * width),
+                    tip,
+                    neck - across * (1.5 * width),
+                    neck - across * (width / 2),
+                    arrowBase - across * (width / 2) }, true, true);
+            }
+            geometry.Freeze();
+            return geometry;
         }
 
         private Point ScreenPointForFractionalPoint(Point pt, Rect viewFrame)

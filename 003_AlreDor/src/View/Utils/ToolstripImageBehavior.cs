@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using MelteVan;
 using VelriRia;
+using CMDragDrop.Wpf.Utilities;
 
 namespace AlreDor.View.Utils {
     /// <summary>
@@ -94,10 +95,10 @@ namespace AlreDor.View.Utils {
             if (AssociatedButton.IsChecked == true) {
                 // Image.ToString() gives the source's path, which ChangeImageColor uses to load
                 // it; Image must not be null here.
-                image.Source = Image.ToString().ChangeImageColor(TargetColor);
+                image.Source = ImageUtils.ChangeImageColor(Image.ToString(), TargetColor);
             }
             else {
-                image.Source = Image.ToString().ChangeImageColor(DefaultColor);
+                image.Source = ImageUtils.ChangeImageColor(Image.ToString(), DefaultColor);
             }
         }
 
