@@ -284,8 +284,8 @@ namespace AlreDor.View
 				PuffSoundPlayer = new SoundPlayer(streamReader.BaseStream);
 				PuffSoundPlayer.Load();
 
-				RotateCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMRotateCursor.cur")).Stream, true);
-				RotateFistCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMRotateFistCursor.cur")).Stream, true);
+				RotateCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;component/Resources/Cursors/CMRotateCursor.cur")).Stream, true);
+				RotateFistCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;component/Resources/Cursors/CMRotateFistCursor.cur")).Stream, true);
 			}
 
 			DraggingObject = false;

@@ -27,7 +27,7 @@ namespace AlreDor.View.Overlays
 				for (int i = 0; i < kNumberOfFrames; i++)
 				{
 					// Frame images are numbered 0 to 4 in the application resources.
-					PuffImages[i] = new BitmapImage(new Uri(String.Format("pack://application:,,,/WinCM;component/Resources/CMZapperPuff{0}.png", i)));
+					PuffImages[i] = new BitmapImage(new Uri(String.Format("pack://application:,,,/AlreDor;component/Resources/CMZapperPuff{0}.png", i)));
 				}
 				IsHitTestVisible = false;
 				Frame = kNumberOfFrames;
