@@ -919,6 +919,88 @@ namespace AlreDor.View
 			}
 		}
 
+		/// <summary>
+		/// Drags with the left button pressed: Rotate and RotateSelection turn the view (a drag
+		/// across the whole control is a full turn, as a touch drag), Move moves the structures or
+		/// the selection by the pointer's travel, Arrow drags the object clicked or spans the
+		/// rubber-band rectangle from where the press began, and Lasso traces its outline. With no
+		/// button pressed the add-atom tool follows the pointer.
+		/// </summary>
+		protected override void OnMouseMove(MouseEventArgs e)
+		{
+			base.OnMouseMove(e);
+
+			VMMainGraphView VM = ViewModel as VMMainGraphView;
+			if (VM == null || VM.ToolStrip == null || GraphicsEngine?.ActivePlotSpecs == null)
+				return;
+
+			Point pt = e.GetPosition(this);
+
+			if (e.LeftButton != MouseButtonState.Pressed || !LastMousePosition.HasValue)
+			{
+				if (VM.ToolStrip.CurrentTool == CMWindowTool.AddAtom)
+					VM.MouseMovedWithAddAtomTool(new Point(pt.X, ActualHeight - pt.Y));
+				return;
+			}
+
+			Vector delta = Point.Subtract(pt, LastMousePosition.Value);
+			if (delta.Length == 0)
+				return;
+
+			switch (VM.ToolStrip.CurrentTool)
+			{
+				case CMWindowTool.Rotate:
+				case CMWindowTool.RotateSelection:
+					VM.Rotate(delta.Y / ActualWidth * 360.0, delta.X / ActualHeight * 360.0, 0, false);
+					break;
+
+				case CMWindowTool.Move:
+					VM.Move(new Vector(delta.X, -delta.Y));
+					break;
+
+				case CMWindowTool.Arrow:
+					if (DraggingObject)
+					{
+						IsDraggingObject = true;
+						VM.MoveSelection(new Vector(delta.X, -delta.Y), delta);
+						Vector dragged = Point.Subtract(pt, SaveClick);
+						double scale = GraphicsEngine.ActivePlotSpecs.Scale;
+						VM.ShowDraggingDistance(dragged.X / scale, -dragged.Y / scale);
+					}
+					else
+					{
+						SelectionOverlay.Points.Clear();
+						SelectionOverlay.Points.Add(SelectionRectStart);
+						SelectionOverlay.Points.Add(new Point(pt.X, SelectionRectStart.Y));
+						SelectionOverlay.Points.Add(pt);
+						SelectionOverlay.Points.Add(new Point(SelectionRectStart.X, pt.Y));
+						SelectionOverlay.DrawStarterSquare = false;
+						double scale = PixelLengthToScreenLength(GraphicsEngine.ActivePlotSpecs.Scale);
+						VM.ShowRectangleSelectionSize(Math.Abs(pt.X - SelectionRectStart.X) / scale, Math.Abs(pt.Y - SelectionRectStart.Y) / scale);
+						AdornerLayer?.Update();
+					}
+					break;
+
+				case CMWindowTool.Lasso:
+					SelectionOverlay.Points.Add(pt);
+					SelectionOverlay.DrawStarterSquare = false;
+					AdornerLayer?.Update();
+					break;
+
+				default:
+					break;
+			}
+
+			LastMousePosition = pt;
+
+			// As for touch gestures, redraws come at most once per DrawTime milliseconds.
+			if (VM.ToolStrip.CurrentTool != CMWindowTool.Lasso && System.DateTime.Now.Subtract(LastManipulationTime).TotalMilliseconds >= VM.DrawTime)
+			{
+				VM.Draw(false);
+				LastManipulationTime = System.DateTime.Now;
+			}
+		}
+
 		protected override void OnMouseDown(MouseButtonEventArgs e)
 		{
 			if (e.ChangedButton == MouseButton.Middle)
