@@ -19,6 +19,10 @@ namespace CMUtils
         public const uint PFD_SUPPORT_OPENGL = 0x00000020;
         public const uint PFD_GENERIC_FORMAT = 0x00000040;
         public const uint PFD_GENERIC_ACCELERATED = 0x00001000;
+        // BITMAPINFO.biCompression of an uncompressed bitmap, and CreateDIBSection's usage for
+        // literal RGB colours.
+        public const uint BI_RGB = 0;
+        public const uint DIB_RGB_COLORS = 0;
 
         private const uint GW_HWNDPREV = 3;
 
