@@ -7,9 +7,7 @@ using System.Windows.Media.Media3D;
 using System.Windows;
 
 using CMUtils;
-using CMUtils.FileUtils;
 using AlreDor.Model;
-using AlreDor.Data;
 using AlreDor.Utils;
 
 namespace AlreDor.Files

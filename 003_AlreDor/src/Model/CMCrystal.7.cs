@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-using CMDataGraphics;
 using CMUtils;
 
 namespace AlreDor.Model
@@ -47,6 +46,23 @@ namespace AlreDor.Model
 			// For (0,0,0) the reciprocal spacing is zero, and double division then returns
 			// infinity rather than throwing.
 			return 1.0 / ReciprocalDSpacing(h, k, l);
+		}
+		// Lattice points per unit cell for the centring type: P 1; A, B, C and I 2; R (hexagonal
+		// axes, as FindMissingLatticeType finds it) 3; F 4.
+		public int NumLatticePoints() {
+			switch (LatticeType) {
+				case 'A':
+				case 'B':
+				case 'C':
+				case 'I':
+					return 2;
+				case 'R':
+					return 3;
+				case 'F':
+					return 4;
+				default:
+					return 1;
+			}
 		}
 		public int NumReciprocalLatticePointsInRadius(double dStarMax, out int hMax, out int kMax, out int lMax)
 		{

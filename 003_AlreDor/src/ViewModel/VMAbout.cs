@@ -15,9 +15,7 @@ using Prism.Events;
 
 using DryIoc;
 
-using CMMaths = CMUtils.CMMaths;
 using Prism.Ioc;
-using AlreDor.Commands;
 using System.Windows.Input;
 
 namespace AlreDor.ViewModel {

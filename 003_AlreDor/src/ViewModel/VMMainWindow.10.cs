@@ -1,10 +1,8 @@
 using AutoMapper;
 using AlreDor.Model;
 using AlreDor.Services;
-using AlreDor.ViewModel.Services;
 using CMDragDrop.Wpf;
 using CMUtils;
-using CMUtils.ZalsaTor;
 using Microsoft.Win32;
 using Prism.Commands;
 using Prism.Events;

@@ -16,11 +16,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MelteVan;
-using AlreDor.Command;
-using AlreDor.Commands;
 using AlreDor.Model;
 using AlreDor.Properties;
-using AlreDor.Service.Interfaces;
 using AlreDor.Services;
 using AlreDor.Utils;
 using AlreDor.View;
@@ -37,42 +34,14 @@ namespace AlreDor.ViewModel
 {
     public partial class VMMainWindow : DefaultDropHandler, INotifyPropertyChanged
     {
-        Preferences<CMPreferences> preferences;
-        ObservableCollection<VMStructure> structures;
         VMMainGraphView graphView;
         VMStructure primarySelection;
-        CMToolbar toolbar;
         bool showClusterPopover;
         bool showRangePopover;
         bool showRotatorPopover;
         bool showViewDirectionPopover;
         IList<VMRecentFile> recentFiles;
         bool useFastList;
-        ICommand openEmptyWindowCommand;
-        ICommand newWindowWithStructureCommand;
-        ICommand openFileCommand;
-        ICommand loadFileNewWindowCommand;
-        ICommand loadFileCommand;
-        ICommand clearRecentFilesCommand;
-        ICommand takeSnapshotCommand;
-        string takeSnapshotCommandHeader;
-        ICommand saveCommand;
-        ICommand saveAsCommand;
-        string saveCommandHeader;
-        ICommand editStructureCommand;
-        ICommand newCrystalCommand;
-        ICommand newMoleculeCommand;
-        ICommand newEmptyMoleculeCommand;
-        ICommand showSymmetryExplorerCommand;
-        ICommand showRelaxationEnergyGraphCommand;
-        ICommand sidebarCommand;
-        ICommand inspectorCommand;
-        ICommand logCommand;
-        ICommand layoutCommand;
-        ICommand utilitiesCommand;
-        ICommand utilitiesToolbarCommand;
-        ICommand structuresLibraryCommand;
-        ICommand galleryCommand;
 
         public Guid LiveRotationSessionId { get; set; }
         public bool LiveSingleCrystalRotation { get; set; }

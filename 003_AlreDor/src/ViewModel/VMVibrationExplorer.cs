@@ -18,7 +18,6 @@ using System.Globalization;
 
 
 using Xceed.Wpf.Toolkit;
-using Microsoft.Xaml.Behaviors.Media;
 
 using SharpAvi;
 using CMUtils;
@@ -26,7 +25,6 @@ using CMUtils.Internal;
 
 using AlreDor.Model;
 using AlreDor.Utils;
-using AlriNor;
 
 using Prism.Ioc;
 using Prism.Commands;
@@ -1103,7 +1101,7 @@ namespace AlreDor.ViewModel
 			PlotView.ShowGrid = true;
 			PlotView.PlotTitle = string.Format( CultureInfo.InvariantCulture, "Vibrational Spectrum for {0}", SourceMolecule.Name );
 			PlotView.ShowPlotTitle = false;
-			PlotView.PlotType = CMPlotType.kPlotTypeXY;
+			PlotView.PlotType = CMPlotType.kPlotTypeArea;
 			PlotView.ShowXAxisLabels = true;
 			
 			CMRange rng = FrequencyRange();
@@ -1199,7 +1197,7 @@ namespace AlreDor.ViewModel
 					// labels sit on the plotted line.
 					lab.DataPoint = new DataPoint( vib.Frequency, infrared.YValueAtX( vib.Frequency ) );
 					lab.ShowArrowHead = false;
-					lab.Alignment = CMLabelAlignment.kAlignLeft;
+					lab.Alignment = CMLabelAlignment.Float;
 					lab.Color = GraphColour.Clone();
 					labels.Add( lab );
 				}
@@ -1250,7 +1248,7 @@ namespace AlreDor.ViewModel
 				lab.DataPoint = new DataPoint( vib.Frequency, threshold.YValueAtX( vib.Frequency ) );
 				lab.Text = string.Format( CultureInfo.InvariantCulture, "{0:F1} {1}", vib.Frequency, FrequencyUnitsString );
 				lab.ShowArrowHead = true;
-				lab.Alignment = CMLabelAlignment.kAlignTop;
+				lab.Alignment = CMLabelAlignment.Top;
 				if( InvertSpectrumYAxis )
 				{
 					// The label's Y was read from the uninverted threshold points, so it is mapped
@@ -1258,11 +1256,11 @@ namespace AlreDor.ViewModel
 					// only after the labels are built.
 					var relative = ( lab.DataPoint.Y - yminn ) / ( ymaxx - yminn );
 					lab.DataPoint.Y = 1.0 - relative;
-					lab.Alignment = CMLabelAlignment.kAlignBottom;
+					lab.Alignment = CMLabelAlignment.Bottom;
 				}
 				else
 				{
-					lab.Alignment = CMLabelAlignment.kAlignTop;
+					lab.Alignment = CMLabelAlignment.Top;
 				}
 				labels.Add( lab );
 			}
@@ -1677,7 +1675,7 @@ namespace AlreDor.ViewModel
 		void OnWriteVibrationsCommand()
 		{
 			// Although this is a secondary window, the save file doesn't need a parent
-			string fileName = DisplayMessage.SaveFile( new FileInformation( "Export file", "txt" ), SourceMolecule.Name );
+			string fileName = DisplayMessage.SaveFile( new[] { new FileInformation( "Export file", "txt" ) }, SourceMolecule.Name );
 			if( string.IsNullOrEmpty( fileName ) )
 				return;
 
@@ -1767,7 +1765,7 @@ namespace AlreDor.ViewModel
 			string type = "avi";
 			// Although this is a secondary window, the save file doesn't need a parent
 			string initialFileName = string.Format( "Vibrations Explorer ({0})", PrimarySelection.Name );
-			string fileName = DisplayMessage.SaveFile( new FileInformation( String.Format( "{0} Files", type.ToString().ToUpper() ), type.ToString().ToLower() ), initialFileName );
+			string fileName = DisplayMessage.SaveFile( new[] { new FileInformation( String.Format( "{0} Files", type.ToString().ToUpper() ), type.ToString().ToLower() ) }, initialFileName );
 			if( string.IsNullOrEmpty( fileName ) )
 				return;
 
