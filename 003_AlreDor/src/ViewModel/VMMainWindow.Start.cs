@@ -1,0 +1,742 @@
+using AlreDor.Files;
+using AlreDor.Model;
+using AlreDor.Services;
+using AlreDor.Utils;
+using CMDragDrop.Wpf;
+using CMUtils;
+using Microsoft.Win32;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Regions;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+
+namespace AlreDor.ViewModel
+{
+    /// <summary>
+    /// The main window's start and end (construction, Load, closing), its document (opening files,
+    /// adding and replacing structures, the window state it saves) and the handlers that the
+    /// commands built in BuildCommands name.
+    /// </summary>
+    public partial class VMMainWindow : DefaultDropHandler, INotifyPropertyChanged
+    {
+        private const double MinLogWidth = 200;
+        private const double MinLogHeight = 100;
+        /// <summary>
+        /// The smallest graph area the window keeps when it works out its minimum size.
+        /// </summary>
+        private const double MinGraphWidth = 300;
+        private const double MinGraphHeight = 200;
+
+        // Synchronize settings, kept from the last run so a speedy (Shift) sync can reuse them.
+        private bool IsSpeedySync;
+        private bool SynchronizeAtoms = true;
+        private bool SynchronizeBonding = true;
+        private double SyncDistance = 0.5;
+
+        /// <summary>
+        /// Set after a replot; the previews thread then renders the structures list thumbnails.
+        /// </summary>
+        private readonly AutoResetEvent PreviewsEvent = new AutoResetEvent(false);
+
+        /// <summary>
+        /// While set, selection changes and replots that come from restoring a state (undo, a
+        /// replaced structure list) are not handled one by one.
+        /// </summary>
+        public bool RestoringState { get; set; }
+
+        public VMMainWindow()
+        {
+            if (DesignerProperties.GetIsInDesignMode(new DependencyObject()))
+                return;
+
+            EventAggregator = ContainerLocator.Container.Resolve<IEventAggregator>();
+            NavigationService = ContainerLocator.Container.Resolve<INavigationService>();
+            DisplayMessage = ContainerLocator.Container.Resolve<IDisplayMessage>();
+            MessageSender = ContainerLocator.Container.Resolve<IProgressBarService>();
+            LegendEvent = EventAggregator.GetEvent<LegendEvent>();
+            ActiveSelectionEvent = EventAggregator.GetEvent<ActiveSelectionEvent>();
+            AtomChangeEvent = EventAggregator.GetEvent<AtomChangeEvent>();
+            AtomHighlightEvent = EventAggregator.GetEvent<AtomHighlightEvent>();
+
+            Preferences = Preferences<CMPreferences>.Load();
+            LoadAssemblyData();
+
+            GraphView = new VMMainGraphView();
+            Structures = new ObservableCollection<VMStructure>();
+            Structures.CollectionChanged += Structures_CollectionChanged;
+
+            // Inspector view models
+            VMSelection = new VMSelection(GraphView);
+            VMBackground = new VMBackground(GraphView);
+            VMLighting = new VMLighting();
+            VMReflectance = new VMReflectance();
+            VMDepthFading = new VMDepthFading();
+            VMPerspective = new VMPerspective();
+            VMStereo = new VMStereo();
+            VMAxes = new VMAxes();
+            VMSurface = new VMSurface();
+            VMLabels = new VMLabels();
+            VMUnitCell = new VMUnitCell();
+            VMRadii = new VMRadii();
+            VMPolyhedral = new VMPolyhedral();
+            VMLatticePlanes = new VMLatticePlanes();
+            VMLine = new VMLine();
+            VMRange = new VMRange();
+            VMRotator = new VMRotator(GraphView);
+            VMCluster = new VMCluster(GraphView);
+            VMSpin = new VMSpin(GraphView);
+            VMAnnotation = new VMAnnotation(GraphView);
+            VMViewDirection = new VMCrystalViewDirection(GraphView);
+
+            BuildCommands();
+            VMVolumetricData = new VMVolumetricData(MolecularSurfaceCommand, FilledSpaceCommand, VoidSpaceCommand, AtomDensityMapCommand, DistanceMapCommand, ElectronDensityMapCommand);
+
+            InspectorViewModels = new List<VMInspectorPanelBase>()
+            {
+                VMRadii, VMPolyhedral, VMUnitCell, VMLabels, VMAxes, VMSurface, VMLine,
+                VMBackground, VMLighting, VMReflectance, VMDepthFading, VMPerspective, VMStereo,
+            };
+            ViewModelsByInspectorGroup = new Dictionary<string, List<VMInspectorPanelBase>>()
+            {
+                { CMWindowState.LegacyModelInspectorTitle, new List<VMInspectorPanelBase>() { VMRadii, VMPolyhedral, VMUnitCell, VMLabels, VMAxes, VMSurface, VMLine } },
+                { CMWindowState.LegacyRenderingInspectorTitle, new List<VMInspectorPanelBase>() { VMBackground, VMLighting, VMReflectance, VMDepthFading, VMPerspective, VMStereo } },
+            };
+
+            BuildToolbar();
+            InitUndo();
+
+            EventAggregator.GetEvent<SelectionEvent>().Subscribe(OnUpdateSelection, ThreadOption.UIThread);
+            EventAggregator.GetEvent<LatticePlanesSelectionEvent>().Subscribe(OnUpdateLatticePlanesSelection, ThreadOption.UIThread);
+            EventAggregator.GetEvent<OpenFileEvent>().Subscribe(files => { foreach (var f in files) OnLoadFileCommand(f); }, ThreadOption.UIThread);
+            AppData.IsDemoVersionChanged += (s, e) => OnPropertyChanged(nameof(IsDemoVersion));
+
+            DocumentName = "Untitled";
+            DocumentPath = null;
+            Saved = true;
+            SetDocumentTitle();
+        }
+
+        /// <summary>
+        /// Called by the window once it has this view model: the layout from the preferences, the
+        /// recent files, the licence and the structure previews.
+        /// </summary>
+        public void Load()
+        {
+            Updating = true;
+            CMPreferences prefs = UserPreferences;
+            SidebarVisible = prefs.ShowStructuresList;
+            InspectorVisible = prefs.ShowInspector;
+            LogVisible = prefs.ShowLog;
+            UseVerticalLayout = prefs.UseVerticalLayout;
+            ToolstripVisible = prefs.ShowToolstrip;
+            LegendVisible = prefs.ShowLegend;
+            ScaleBarVisible = prefs.ShowScaleBar;
+            Updating = false;
+            SetInspectorTabChoice(string.IsNullOrEmpty(prefs.InspectorTabChoice) ? CMWindowState.InfoInspectorTitle : prefs.InspectorTabChoice);
+
+            RecentFilesManager.Load();
+            RecentFiles = RecentFilesManager.Files.Select(r => new VMRecentFile() { Path = r, Name = Path.GetFileName(r) }).ToList();
+
+            AppData.VerifyLicense(true);
+            if (AppData.IsDemoVersion)
+                ShowDemo();
+
+            StartPreviewsThread();
+            CalculateMinimumWindowSize();
+        }
+
+        /// <summary>
+        /// null when the user cancels, true to save first, false to close without saving. A saved
+        /// document closes without asking.
+        /// </summary>
+        public bool? AskUserToClose()
+        {
+            if (Saved || Structures.Count == 0)
+                return false;
+            return DisplayMessage.ShowThreeOptionAlert(DocumentName,
+                string.Format("Do you want to save the changes you made to \"{0}\"?", DocumentName),
+                "Save", "Don't Save", "Cancel");
+        }
+
+        /// <summary>
+        /// The window is closing: stop the work that runs on other threads and keep the layout.
+        /// </summary>
+        public void OnClose()
+        {
+            if (GraphView.IsAnimating)
+                GraphView.StopAnimation();
+            if (GraphView.IsAutoRotating)
+                GraphView.StopAutoRotation();
+            if (LiveRotationSessionId != Guid.Empty)
+                StopLiveRotationMode();
+            PreviewsThread?.Abort();
+            PreviewsThread = null;
+            NavigationService.HideSimulationEnergy(true);
+
+            CMPreferences prefs = UserPreferences;
+            prefs.ShowStructuresList = SidebarVisible;
+            prefs.ShowInspector = InspectorVisible;
+            prefs.ShowLog = LogVisible;
+            prefs.UseVerticalLayout = UseVerticalLayout;
+            prefs.ShowToolstrip = ToolstripVisible;
+            prefs.ShowLegend = LegendVisible;
+            prefs.ShowScaleBar = ScaleBarVisible;
+            prefs.InspectorTabChoice = GetInspectorTabChoice();
+            Preferences.Save();
+        }
+
+        #region Document
+
+        private void SetDocumentTitle()
+        {
+            DocumentTitle = string.Format("{0} - {1}", DocumentName, AppData.ProductName);
+        }
+
+        /// <summary>
+        /// A document that cannot be written back where it came from: any file that is not the
+        /// program's own document, or one of the documents installed with the program.
+        /// </summary>
+        private bool IsBundleFile(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+                return false;
+            return !string.Equals(Path.GetExtension(path), ".cmdx", StringComparison.OrdinalIgnoreCase)
+                || path.StartsWith(VMUtils.GetExecutingPath(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        public CMWindowState ToWindowState()
+        {
+            var state = new CMWindowState()
+            {
+                ShowLegend = LegendVisible,
+                ShowScaleBar = ScaleBarVisible,
+                ShowStructuresList = SidebarVisible,
+                ShowInspector = InspectorVisible,
+                ShowLog = LogVisible,
+                UseVerticalLayout = UseVerticalLayout,
+                ShowToolstrip = ToolstripVisible,
+                ShowRuler = RulerVisible,
+                StructuresListWidth = StructuresListWidth.Value,
+                LogRelativeHeight = LogRelativeHeight,
+                InspectorTabChoice = GetInspectorTabChoice(),
+                WindowFrame = new Rect(Left, Top, Width, Height),
+                IsMaximized = WindowState == WindowState.Maximized,
+                PrimarySelectionIndex = PrimarySelection == null ? -1 : Structures.IndexOf(PrimarySelection),
+            };
+            return state;
+        }
+
+        private void ApplyWindowState(CMWindowState state)
+        {
+            Updating = true;
+            LegendVisible = state.ShowLegend;
+            ScaleBarVisible = state.ShowScaleBar;
+            SidebarVisible = state.ShowStructuresList;
+            InspectorVisible = state.ShowInspector;
+            LogVisible = state.ShowLog;
+            UseVerticalLayout = state.UseVerticalLayout;
+            ToolstripVisible = state.ShowToolstrip;
+            RulerVisible = state.ShowRuler;
+            StructuresListWidth = new GridLength(state.StructuresListWidth);
+            LogRelativeHeight = state.LogRelativeHeight;
+            Updating = false;
+            SetInspectorTabChoice(state.InspectorTabChoice);
+            if (state.IsMaximized)
+                WindowState = WindowState.Maximized;
+        }
+
+        /// <summary>
+        /// Adds the structure to the window, at index or at the end. select marks it selected;
+        /// makePrimary makes it the primary selection.
+        /// </summary>
+        private VMStructure AddStructure(CMStructure structure, bool select = true, bool makePrimary = true, int? index = null)
+        {
+            var vs = new VMStructure(structure);
+            if (index.HasValue && index.Value >= 0 && index.Value <= Structures.Count)
+                Structures.Insert(index.Value, vs);
+            else
+                Structures.Add(vs);
+
+            if (select)
+                vs.Selected = true;
+            if (makePrimary)
+            {
+                vs.Selected = true;
+                PrimarySelection = vs;
+                GraphView.PrimarySelection = structure;
+            }
+            Saved = false;
+            return vs;
+        }
+
+        /// <summary>
+        /// Puts these structures in place of the window's, in the same order.
+        /// </summary>
+        public void ReplaceStructures(IEnumerable<CMStructure> structures)
+        {
+            bool restoring = RestoringState;
+            RestoringState = true;
+            PrimarySelection = null;
+            Structures.Clear();
+            foreach (CMStructure structure in structures.ToList())
+            {
+                Structures.Add(new VMStructure(structure));
+            }
+            RestoringState = restoring;
+        }
+
+        /// <summary>
+        /// Opens the file in this window when it holds nothing yet, otherwise in a new one.
+        /// </summary>
+        private void OnLoadFileNewWindowCommand(object parameter)
+        {
+            string path = parameter as string;
+            if (string.IsNullOrEmpty(path))
+                return;
+
+            if (Structures.Count == 0)
+                OpenFile(path, null, true);
+            else
+                Process.Start(VMUtils.GetExecutingAssembly().Location, string.Format("\"{0}\"", path));
+        }
+
+        /// <summary>
+        /// Adds the structures of a file (the one given, or one chosen now) to this window.
+        /// </summary>
+        private void OnLoadFileCommand(object parameter)
+        {
+            foreach (string path in PathsFromParameter(parameter))
+            {
+                OpenFile(path, null, Structures.Count == 0);
+            }
+        }
+
+        /// <summary>
+        /// Opens a file (the one given, or ones chosen now): in this window when it is empty,
+        /// each further one in a new window.
+        /// </summary>
+        private void OnOpenFileCommand(object parameter)
+        {
+            foreach (string path in PathsFromParameter(parameter))
+            {
+                OnLoadFileNewWindowCommand(path);
+            }
+        }
+
+        private IEnumerable<string> PathsFromParameter(object parameter)
+        {
+            if (parameter is string path)
+                return new[] { path };
+            if (parameter is VMRecentFile recent)
+                return new[] { recent.Path };
+            if (parameter is IEnumerable<string> paths)
+                return paths;
+
+            var open = new OpenFileDialog()
+            {
+                Filter = "All Files (*.*)|*.*",
+                Multiselect = true,
+                RestoreDirectory = true,
+            };
+            return open.ShowDialog() == true ? open.FileNames : Enumerable.Empty<string>();
+        }
+
+        /// <summary>
+        /// Opens a file with the importer of a format that the command line names (the header of
+        /// one of AppData.FileWithFormats, in lower case), whatever its extension.
+        /// </summary>
+        public void OpenFileWithFormat(string format, string path)
+        {
+            var fileWithFormat = AppData.FileWithFormats.FirstOrDefault(f => string.Equals(f.Header, format, StringComparison.OrdinalIgnoreCase));
+            if (fileWithFormat == null)
+            {
+                DisplayMessage.ShowAlert("Unknown format", string.Format("There is no importer for the format \"{0}\".", format));
+                return;
+            }
+            OpenFile(path, fileWithFormat.Extension, true);
+        }
+
+        /// <summary>
+        /// Reads the file with the importer for its extension (or for the one given) and adds its
+        /// structures. A document opened into an empty window becomes this window's document.
+        /// </summary>
+        private bool OpenFile(string path, string extension, bool asDocument)
+        {
+            if (!File.Exists(path))
+                return false;
+
+            FileImporter importer = FileImporter.GetFileImporter(extension == null ? path : Path.ChangeExtension(path, extension), true, true);
+            if (importer == null)
+            {
+                DisplayMessage.ShowAlert("Cannot open file", string.Format("The file \"{0}\" is not in a format that can be read.", Path.GetFileName(path)));
+                return false;
+            }
+
+            bool success = false;
+            try
+            {
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    success = importer.Import(stream, Path.GetFileNameWithoutExtension(path));
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Instance.ErrorFormat("Error opening {0}: {1}", path, e.ToString());
+            }
+
+            if (!success || importer.Structures == null || importer.Structures.Count == 0)
+            {
+                DisplayMessage.ShowAlert("Cannot open file", string.Format("The file \"{0}\" could not be read, check the log for more information.", Path.GetFileName(path)));
+                return false;
+            }
+
+            RestoringState = true;
+            VMStructure last = null;
+            foreach (CMStructure structure in importer.Structures)
+            {
+                PrepareStructureForDisplayInEmptyWindow(structure);
+                last = AddStructure(structure, true, false);
+            }
+            RestoringState = false;
+
+            int primary = importer.WindowState != null ? importer.WindowState.PrimarySelectionIndex : -1;
+            PrimarySelection = primary >= 0 && primary < Structures.Count ? Structures[primary] : last;
+            GraphView.PrimarySelection = PrimarySelection.Structure;
+
+            if (asDocument)
+            {
+                if (importer.WindowState != null)
+                    ApplyWindowState(importer.WindowState);
+                DocumentPath = path;
+                DocumentName = Path.GetFileNameWithoutExtension(path);
+                SetDocumentTitle();
+                Saved = true;
+                InitUndo();
+            }
+            RecentFilesManager.AddEntry(path);
+            RecentFiles = RecentFilesManager.Files.Select(r => new VMRecentFile() { Path = r, Name = Path.GetFileName(r) }).ToList();
+
+            AutoScale();
+            ReplotAndUpdatePreview();
+            return true;
+        }
+
+        #endregion
+
+        #region Structure previews
+
+        /// <summary>
+        /// Renders the structures list thumbnails off the UI thread whenever PreviewsEvent is set.
+        /// </summary>
+        private void StartPreviewsThread()
+        {
+            if (PreviewsThread != null)
+                return;
+            PreviewsThread = new Thread(() =>
+            {
+                while (true)
+                {
+                    PreviewsEvent.WaitOne();
+                    Application.Current?.Dispatcher.Invoke(UpdatePreviews);
+                }
+            })
+            {
+                IsBackground = true,
+                Name = "PreviewsThread",
+            };
+            PreviewsThread.Start();
+        }
+
+        private void UpdatePreviews()
+        {
+            foreach (VMStructure structure in Structures)
+            {
+                structure.UpdatePreview();
+            }
+        }
+
+        #endregion
+
+        #region Layout
+
+        /// <summary>
+        /// The title of the inspector tab that is showing.
+        /// </summary>
+        private string GetInspectorTabChoice()
+        {
+            if (AtomsInspectorVisible) return CMWindowState.AtomsInspectorTitle;
+            if (BondsInspectorVisible) return CMWindowState.BondsInspectorTitle;
+            if (PlanesInspectorVisible) return CMWindowState.PlanesInspectorTitle;
+            if (VolumeInspectorVisible) return CMWindowState.VolumeInspectorTitle;
+            if (ModelInspectorVisible) return CMWindowState.LegacyModelInspectorTitle;
+            if (RenderInspectorVisible) return CMWindowState.LegacyRenderingInspectorTitle;
+            if (SelectionInspectorVisible) return CMWindowState.SelectionInspectorTitle;
+            return CMWindowState.InfoInspectorTitle;
+        }
+
+        /// <summary>
+        /// Shows the inspector tab with this title; an unknown or empty one shows Info.
+        /// </summary>
+        private void SetInspectorTabChoice(string tab)
+        {
+            switch (tab)
+            {
+                case CMWindowState.AtomsInspectorTitle: AtomsInspectorVisible = true; break;
+                case CMWindowState.BondsInspectorTitle: BondsInspectorVisible = true; break;
+                case CMWindowState.PlanesInspectorTitle: PlanesInspectorVisible = true; break;
+                case CMWindowState.VolumeInspectorTitle: VolumeInspectorVisible = true; break;
+                case CMWindowState.ExtrasInspectorTitle:
+                case CMWindowState.LegacyModelInspectorTitle: ModelInspectorVisible = true; break;
+                case CMWindowState.LegacyRenderingInspectorTitle: RenderInspectorVisible = true; break;
+                case CMWindowState.SelectionInspectorTitle: SelectionInspectorVisible = true; break;
+                default: InfoInspectorVisible = true; break;
+            }
+        }
+
+        /// <summary>
+        /// Hides every inspector tab but the one named.
+        /// </summary>
+        private void ShowOnlyInspectorTab(string tab)
+        {
+            if (Updating)
+                return;
+            Updating = true;
+            InfoInspectorVisible = tab == CMWindowState.InfoInspectorTitle;
+            AtomsInspectorVisible = tab == CMWindowState.AtomsInspectorTitle;
+            BondsInspectorVisible = tab == CMWindowState.BondsInspectorTitle;
+            PlanesInspectorVisible = tab == CMWindowState.PlanesInspectorTitle;
+            VolumeInspectorVisible = tab == CMWindowState.VolumeInspectorTitle;
+            ModelInspectorVisible = tab == CMWindowState.LegacyModelInspectorTitle;
+            RenderInspectorVisible = tab == CMWindowState.LegacyRenderingInspectorTitle;
+            SelectionInspectorVisible = tab == CMWindowState.SelectionInspectorTitle;
+            StructureInspectorVisible = AtomsInspectorVisible || BondsInspectorVisible;
+            ExtrasInspectorVisible = ModelInspectorVisible;
+            Updating = false;
+            SelectedInspectorTab = tab;
+        }
+
+        private void OnStructureInspectorVisibleChanged()
+        {
+            if (StructureInspectorVisible && !AtomsInspectorVisible && !BondsInspectorVisible)
+                ShowOnlyInspectorTab(CMWindowState.AtomsInspectorTitle);
+        }
+
+        private void OnExtrasInspectorVisibleChanged()
+        {
+            if (ExtrasInspectorVisible && !ModelInspectorVisible)
+                ShowOnlyInspectorTab(CMWindowState.LegacyModelInspectorTitle);
+        }
+
+        private void OnVolumeInspectorVisibleChanged()
+        {
+            if (VolumeInspectorVisible)
+                ShowOnlyInspectorTab(CMWindowState.VolumeInspectorTitle);
+        }
+
+        private void OnPlanesInspectorVisibleChanged()
+        {
+            if (PlanesInspectorVisible)
+                ShowOnlyInspectorTab(CMWindowState.PlanesInspectorTitle);
+        }
+
+        private void OnRenderInspectorVisibleChanged()
+        {
+            if (RenderInspectorVisible)
+                ShowOnlyInspectorTab(CMWindowState.LegacyRenderingInspectorTitle);
+        }
+
+        private void OnSelectionInspectorVisibleChanged()
+        {
+            if (SelectionInspectorVisible)
+                ShowOnlyInspectorTab(CMWindowState.SelectionInspectorTitle);
+        }
+
+        private void OnStructuresListWidthChanged()
+        {
+            CalculateMinimumWindowSize();
+        }
+
+        private void OnWindowStateChanged()
+        {
+            GraphView.Resize();
+        }
+
+        /// <summary>
+        /// Whether the window is wide enough for the structures list, the inspector and the
+        /// smallest graph area side by side.
+        /// </summary>
+        private bool CheckWindowSize()
+        {
+            double needed = MinGraphWidth + BorderWidth;
+            if (SidebarVisible) needed += StructuresListWidth.Value;
+            if (InspectorVisible) needed += CMWindowState.kInspectorWidth;
+            return Width >= needed;
+        }
+
+        /// <summary>
+        /// The window's minimum size: the panels that show, around the smallest graph area.
+        /// </summary>
+        private void CalculateMinimumWindowSize()
+        {
+            double width = MinGraphWidth + BorderWidth;
+            if (SidebarVisible) width += StructuresListWidth.Value;
+            if (InspectorVisible) width += CMWindowState.kInspectorWidth;
+            double height = MinGraphHeight + BorderHeight + CMWindowState.kToolbarHeight;
+            if (RulerVisible) height += CMWindowState.kRulerHeight;
+            MinWidth = width;
+            MinHeight = height;
+        }
+
+        #endregion
+
+        #region Command handlers
+
+        private void ForStructuresAndRedraw(Action<CMStructure> action)
+        {
+            foreach (CMStructure structure in VMUtils.VisibleStructures(GetStructures()))
+            {
+                action(structure);
+            }
+            EventAggregator.GetEvent<SelectionEvent>().Publish(true);
+            GraphView.Draw();
+        }
+
+        private void OnSelectAllCommand() => ForStructuresAndRedraw(s => s.SelectAll());
+        private void OnSelectAllAtomsCommand() => ForStructuresAndRedraw(s => s.SelectAllAtoms());
+        private void OnSelectAllBondsCommand() => ForStructuresAndRedraw(s => s.SelectAllBonds());
+        private void OnSelectAllVectorsCommand() => ForStructuresAndRedraw(s => s.SelectAllVectors());
+        private void OnSelectAllAnnotationsCommand() => ForStructuresAndRedraw(s => s.SelectAllAnnotations());
+        private void OnInvertAtomSelectionCommand() => ForStructuresAndRedraw(s => s.InvertAtomSelection());
+
+        private void OnDeselectAllCommand()
+        {
+            foreach (CMStructure structure in GetStructures())
+            {
+                structure.DeselectAll();
+            }
+            EventAggregator.GetEvent<SelectionEvent>().Publish(false);
+            GraphView.Draw();
+        }
+
+        private void OnPreferencesCommand()
+        {
+            NavigationService.ShowPreferencesWindow(false);
+        }
+
+        /// <summary>
+        /// The default colours and radii are the element table, which the preferences window's
+        /// elements page edits.
+        /// </summary>
+        private void OnEditDefaultColoursCommand()
+        {
+            NavigationService.ShowPreferencesWindow(true);
+        }
+
+        private void OnFindAtomCommand()
+        {
+            NavigationParameters parameters = new NavigationParameters();
+            NavigationParameters result = new NavigationParameters();
+            parameters.Add("SiteLabels", CurrentStructure.AtomsOrSites().Select(a => a.Label).Distinct().ToList());
+            parameters.Add("NumAtoms", CurrentStructure.AtomsOrSites().Count());
+            if (NavigationService.ShowFindAtom(parameters, result) == true)
+            {
+                string label = result["Label"] as string;
+                CurrentStructure.DeselectAll();
+                foreach (CMAtomDescriptor atom in CurrentStructure.AtomsOrSites().Where(a => a.Label == label))
+                {
+                    atom.Selected = true;
+                }
+                EventAggregator.GetEvent<SelectionEvent>().Publish(true);
+                GraphView.Draw();
+            }
+        }
+
+        private void OnApplyAtomColorsToAllStructuresCommand()
+        {
+            foreach (CMStructure structure in GetStructures().Where(s => s != CurrentStructure))
+                structure.ApplyAtomColors(CurrentStructure);
+            ReplotAndUpdatePreview(null, false);
+        }
+
+        private void OnApplyDefaultAtomColorsToAllStructuresCommand()
+        {
+            foreach (CMStructure structure in GetStructures())
+                structure.ApplyDefaultAtomColors();
+            ReplotAndUpdatePreview(null, false);
+        }
+
+        private void OnApplyAtomRadiiToAllStructuresCommand()
+        {
+            foreach (CMStructure structure in GetStructures().Where(s => s != CurrentStructure))
+                structure.ApplyAtomRadii(CurrentStructure);
+            ReplotAndUpdatePreview(null, false);
+        }
+
+        private void OnApplyDefaultAtomRadiiToAllStructuresCommand()
+        {
+            foreach (CMStructure structure in GetStructures())
+                structure.ApplyDefaultAtomRadii();
+            ReplotAndUpdatePreview(null, false);
+        }
+
+        private void OnAddTitleCommand()
+        {
+            PrimarySelection.Structure.AddTitle();
+            GraphView.DrawAnnotations();
+        }
+
+        private void OnAddAllTitlesCommand()
+        {
+            foreach (CMStructure structure in GetStructures())
+                structure.AddTitle();
+            GraphView.DrawAnnotations();
+        }
+
+        private void OnBendSelectionCommand()
+        {
+            NavigationParameters parameters = new NavigationParameters();
+            NavigationParameters result = new NavigationParameters();
+            parameters.Add("Radius", 10.0);
+            if (NavigationService.ShowBendSelection(parameters, result) == true)
+            {
+                PrimarySelection.Structure.BendSelection(Convert.ToDouble(result["Radius"]), Convert.ToDouble(result["Offset"]),
+                    Convert.ToBoolean(result["DeleteOverlaps"]), Convert.ToDouble(result["MaxOverlapDistance"]));
+                ReplotAndUpdatePreview(PrimarySelection);
+            }
+        }
+
+        /// <summary>
+        /// A crystal's molecular commands need its visible atoms to form separate molecules.
+        /// </summary>
+        private bool VerifyMolecularCrystal()
+        {
+            if (CurrentCrystal == null)
+                return true;
+            if (CurrentCrystal.VisibleAtomsAreInterconnected())
+            {
+                DisplayMessage.ShowFrameworkAlert();
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The scattering factors of an element, or null when none are known for it.
+        /// </summary>
+        public static CMAtomicScatteringFactor AtomicScatteringFactorForElement(string symbol)
+        {
+            return ScatteringFactors?.FirstOrDefault(f => string.Equals(f.Symbol, symbol, StringComparison.OrdinalIgnoreCase));
+        }
+
+        #endregion
+    }
+}
