@@ -460,7 +460,7 @@ namespace AlreDor.ViewModel
         {
             foreach (VMStructure structure in Structures)
             {
-                structure.UpdatePreview();
+                structure.UpdateAtomPreviews();
             }
         }
 
@@ -663,41 +663,50 @@ namespace AlreDor.ViewModel
         private void OnApplyAtomColorsToAllStructuresCommand()
         {
             foreach (CMStructure structure in GetStructures().Where(s => s != CurrentStructure))
-                structure.ApplyAtomColors(CurrentStructure);
+                structure.SynchronizeAtomColors(CurrentStructure);
             ReplotAndUpdatePreview(null, false);
         }
 
         private void OnApplyDefaultAtomColorsToAllStructuresCommand()
         {
             foreach (CMStructure structure in GetStructures())
-                structure.ApplyDefaultAtomColors();
+                structure.SynchronizeAtomColorsWithDefaults();
             ReplotAndUpdatePreview(null, false);
         }
 
         private void OnApplyAtomRadiiToAllStructuresCommand()
         {
             foreach (CMStructure structure in GetStructures().Where(s => s != CurrentStructure))
-                structure.ApplyAtomRadii(CurrentStructure);
+                structure.SynchronizeAtomRadii(CurrentStructure);
             ReplotAndUpdatePreview(null, false);
         }
 
         private void OnApplyDefaultAtomRadiiToAllStructuresCommand()
         {
             foreach (CMStructure structure in GetStructures())
-                structure.ApplyDefaultAtomRadii();
+                structure.SynchronizeAtomRadiiWithDefaults();
             ReplotAndUpdatePreview(null, false);
+        }
+
+        /// <summary>
+        /// A text annotation holding the structure's name.
+        /// </summary>
+        private void AddTitle(CMStructure structure)
+        {
+            CMAnnotationText title = structure.AddTextAnnotation(new CMColor(0, 0, 0));
+            title.Text = structure.Name;
         }
 
         private void OnAddTitleCommand()
         {
-            PrimarySelection.Structure.AddTitle();
+            AddTitle(PrimarySelection.Structure);
             GraphView.DrawAnnotations();
         }
 
         private void OnAddAllTitlesCommand()
         {
             foreach (CMStructure structure in GetStructures())
-                structure.AddTitle();
+                AddTitle(structure);
             GraphView.DrawAnnotations();
         }
 
@@ -705,13 +714,32 @@ namespace AlreDor.ViewModel
         {
             NavigationParameters parameters = new NavigationParameters();
             NavigationParameters result = new NavigationParameters();
-            parameters.Add("Radius", 10.0);
+            parameters.Add("Radius", PrimarySelection.Structure.BendRadiusForSelection());
             if (NavigationService.ShowBendSelection(parameters, result) == true)
             {
-                PrimarySelection.Structure.BendSelection(Convert.ToDouble(result["Radius"]), Convert.ToDouble(result["Offset"]),
-                    Convert.ToBoolean(result["DeleteOverlaps"]), Convert.ToDouble(result["MaxOverlapDistance"]));
+                BendSelection(PrimarySelection.Structure, Convert.ToDouble(result["Radius"]), Convert.ToDouble(result["Offset"]));
                 ReplotAndUpdatePreview(PrimarySelection);
             }
+        }
+
+        /// <summary>
+        /// Wraps the selected atoms round an arc of the given radius: each atom's x distance from
+        /// the selection's centre becomes an angle on the arc, in the x-z plane, shifted by offset.
+        /// </summary>
+        private void BendSelection(CMStructure structure, double radius, double offset)
+        {
+            List<CMAtom> atoms = structure.SelectedAtoms.ToList();
+            if (atoms.Count < 2 || radius == 0)
+                return;
+            double centreX = atoms.Average(a => a.OrthoCoordinates.X);
+            foreach (CMAtom atom in atoms)
+            {
+                CMVector p = atom.OrthoCoordinates;
+                double theta = (p.X - centreX) / radius;
+                double r = radius + offset - p.Z;
+                atom.OrthoCoordinates = new CMVector(centreX + r * Math.Sin(theta), p.Y, radius - r * Math.Cos(theta));
+            }
+            structure.UpdateFractionalFromOrthogonalCoordinates();
         }
 
         /// <summary>
