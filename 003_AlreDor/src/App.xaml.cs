@@ -412,7 +412,14 @@ namespace AlreDor
             }
             else
             {
-                if (getGallery || AlreDor.ViewModel.AppData.ShowGalleryAtStartup)
+                if (getLibrary)
+                {
+                    // The library browser stands on its own; the program ends when it is closed.
+                    new AlreDor.View.LibraryBrowserWindow().ShowDialog();
+                    Shutdown();
+                    return;
+                }
+                else if (getGallery || AlreDor.ViewModel.AppData.ShowGalleryAtStartup)
                 {
                     var navService = ContainerLocator.Container.Resolve<INavigationService>();
                     AppData.VerifyLicense(true);

@@ -406,7 +406,7 @@ namespace AlreDor.Services
             {
                 bool isGalleryVisible = false;
 
-                var processes = Process.GetProcesses().Where(p => p.ProcessName.Contains("AlriNor"));
+                var processes = Process.GetProcesses().Where(p => p.ProcessName.Contains(Process.GetCurrentProcess().ProcessName));
                 if (processes != null)
                 {
                     foreach (var p in processes)
@@ -538,7 +538,7 @@ namespace AlreDor.Services
 
         public void ShowPreferencesWindow(bool showElements = false)
         {
-            var processes = Process.GetProcesses().Where(p => p.ProcessName.Contains("AlriNor"));
+            var processes = Process.GetProcesses().Where(p => p.ProcessName.Contains(Process.GetCurrentProcess().ProcessName));
             if (processes != null)
             {
                 foreach (var p in processes)

@@ -165,12 +165,12 @@ namespace AlreDor.ViewModel {
                     parametersRegistration.Add("Version", Version);
                     NavigationService.ShowRegistration(parametersRegistration);
                     DisplayMessage.ShowAlert("Thank you for using licensed software!", "This program needs to be restarted to run in full-feature mode.");
-                    // Other processes whose name contains "WinCM" are killed and the current one
+                    // Other processes of this program are killed and the current one
                     // is kept. A new instance is then started from the resource assembly and this
                     // one shuts down, as the alert above says a restart is needed.
                     var currentProcess = Process.GetCurrentProcess();
                     var processList = from p in Process.GetProcesses()
-                                      where p.ProcessName.Contains("WinCM")
+                                      where p.ProcessName.Contains(currentProcess.ProcessName)
                                       select p;
                     if (processList != null)
                     {
