@@ -26,7 +26,7 @@ namespace AlreDor
             CreateMap<AlreDor.Model.CMAtomDescriptor, AlreDor.Model.CMAtom>()
                 .ForMember(s => s.FracCoordinates, opt => opt.MapFrom(st => st.FracCoordinates.Clone()))
                 .ForMember(s => s.Color, opt => opt.MapFrom(st => st.Color.Clone()))
-                .ForMember(s => s.Occupants, opt => opt.ResolveUsing(st => st.Occupants.Clone()))
+                .ForMember(s => s.Occupants, opt => opt.MapFrom(st => st.Occupants.Clone()))
                 .ForMember(s => s.Site, opt => opt.Ignore())
                 .ForMember(s => s.OrthoCoordinates, opt => opt.Ignore())
                 .ForMember(s => s.XPA, opt => opt.Ignore())
@@ -42,7 +42,7 @@ namespace AlreDor
             CreateMap<AlreDor.Model.CMAtomDescriptor, AlreDor.Model.CMSite>()
                 .ForMember(s => s.Color, opt => opt.MapFrom(st => st.Color.Clone()))
                 .ForMember(s => s.FracCoordinates, opt => opt.MapFrom(st => st.FracCoordinates.Clone()))
-                .ForMember(s => s.Occupants, opt => opt.ResolveUsing(st => st.Occupants.Clone()))
+                .ForMember(s => s.Occupants, opt => opt.MapFrom(st => st.Occupants.Clone()))
                 .ForMember(s => s.SigmaFrac, opt => opt.Ignore())
                 .ForMember(s => s.NumInCell, opt => opt.Ignore())
                 .ForMember(s => s.CoordNum, opt => opt.Ignore())
@@ -59,7 +59,7 @@ namespace AlreDor
                 .ForMember(s => s.Parent, opt => opt.Ignore())
                 .ForMember(s => s.Level, opt => opt.Ignore())
                 .ForMember(s => s.CoordinationString, opt => opt.Ignore())
-                .ForMember(s => s.Multiplicity, opt => opt.ResolveUsing((AlreDor.Model.CMAtomDescriptor descriptor, VMAtom atomRow) =>
+                .ForMember(s => s.Multiplicity, opt => opt.MapFrom((AlreDor.Model.CMAtomDescriptor descriptor, VMAtom atomRow) =>
                 {
                     // Resolved descriptor: the mapped one, else the first child's, else null.
                     AlreDor.Model.CMAtomDescriptor d = null;
@@ -77,7 +77,7 @@ namespace AlreDor
                         atomRow.Multiplicity = s.NumInCell;
                     return atomRow.Multiplicity;
                 }))
-                .ForMember(s => s.OccupancyString, opt => opt.ResolveUsing((AlreDor.Model.CMAtomDescriptor descriptor, VMAtom atomRow) =>
+                .ForMember(s => s.OccupancyString, opt => opt.MapFrom((AlreDor.Model.CMAtomDescriptor descriptor, VMAtom atomRow) =>
                 {
                     // Same descriptor fallback as for Multiplicity.
                     AlreDor.Model.CMAtomDescriptor d = null;
@@ -98,7 +98,7 @@ namespace AlreDor
                         atomRow.OccupancyString = d.SymbolOrOccupancyString();
                     return atomRow.OccupancyString;
                 }))
-                .ForMember(s => s.UisoString, opt => opt.ResolveUsing((AlreDor.Model.CMAtomDescriptor descriptor, VMAtom atomRow) =>
+                .ForMember(s => s.UisoString, opt => opt.MapFrom((AlreDor.Model.CMAtomDescriptor descriptor, VMAtom atomRow) =>
                 {
                     // Same descriptor fallback as for Multiplicity.
                     AlreDor.Model.CMAtomDescriptor d = null;

@@ -18,9 +18,12 @@ namespace AlreDor.Services
             Container = container;
         }
 
+        /// <summary>
+        /// The program registers its services without names, so the key plays no part.
+        /// </summary>
         protected override object DoGetInstance(Type serviceType, string key)
         {
-            return key == null ? Container.Resolve(serviceType) : Container.Resolve(serviceType, key);
+            return Container.Resolve(serviceType);
         }
 
         protected override IEnumerable<object> DoGetAllInstances(Type serviceType)

@@ -69,7 +69,7 @@ namespace AlreDor.Services
         bool? ShowLicenceAgreement();
         bool? ShowDemo();
         bool? ShowPersonalize();
-        void ShowAbout(NavigationParameters inputParameters, NavigationParameters outParameters);
+        void ShowAbout(NavigationParameters inputParameters, NavigationParameters outParameters = null);
         bool? ShowExportVectorGraphicsWarning(NavigationParameters parameters, NavigationParameters outParameters);
         bool? ShowExportGraphics(NavigationParameters parameters, NavigationParameters outParameters);
         bool? ShowExportRotationMovie(NavigationParameters parameters, NavigationParameters outParameters);
