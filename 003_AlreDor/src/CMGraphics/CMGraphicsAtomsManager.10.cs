@@ -211,7 +211,7 @@ namespace AlreDor.CMGraphics
 		/// of the matrix as the three semi-axes; each term is a direction cosine over an axis
 		/// length, assuming the rows are mutually perpendicular.
 		/// </summary>
-		private float EllipsoidRadiusInDirection(CMUtils.CMMatrix ellipsoidAxes, CMVector direction)
+		internal static float EllipsoidRadiusInDirection(CMUtils.CMMatrix ellipsoidAxes, CMVector direction)
 		{
 			CMVector axisA = new CMVector(ellipsoidAxes.Matrix[0, 0], ellipsoidAxes.Matrix[0, 1], ellipsoidAxes.Matrix[0, 2]);
 			CMVector axisB = new CMVector(ellipsoidAxes.Matrix[1, 0], ellipsoidAxes.Matrix[1, 1], ellipsoidAxes.Matrix[1, 2]);
@@ -232,7 +232,7 @@ namespace AlreDor.CMGraphics
 		/// directions swept from the view axis toward uvw and keeps the widest component
 		/// perpendicular to the sweep, then refines around the best sample.
 		/// </summary>
-		private float GetBoundaryEllipseRadius(CMUtils.CMMatrix axes, CMVector uvw)
+		internal static float GetBoundaryEllipseRadius(CMUtils.CMMatrix axes, CMVector uvw)
 		{
 			//each ellipsoid has its centre at the origin
 			//each ellipsoid is aligned along a,b,c which are unit vectors along the corresponding axes

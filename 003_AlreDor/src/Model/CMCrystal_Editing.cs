@@ -5,14 +5,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using AlreDor.Dialogs;
-using AlreDor.Helpers;
 using AlreDor.Utils;
-using AlreDor.Views;
-using AlreDor.Views.Command_Sheets;
 using CMUtils;
-using CMUtils.Base;
-using CMUtils.CrossPlatform;
 
 namespace AlreDor.Model
 {

@@ -9,8 +9,6 @@ using System.Windows.Documents;
 using CMUtils;
 using VelriRia;
 using AlreDor.Utils;
-using AlreDor.Commands;
-using AlreDor.GL;
 using AlreDor.CMGraphics.SurfaceReconstruction;
 
 namespace AlreDor.Model
@@ -455,6 +453,26 @@ namespace AlreDor.Model
 
         public double AtomZMax { get; set; }
         public double AtomZMin { get; set; }
+
+        /// <summary>
+        /// Sets AtomZMin and AtomZMax, the depth range that depth fading and the renderer's furthest
+        /// z read, to the orthogonal z extent of the visible atoms, their plotted radii included.
+        /// With no visible atom the range is left as it is.
+        /// </summary>
+        public void UpdateDepthFadingRange()
+        {
+            double zMin = double.MaxValue;
+            double zMax = double.MinValue;
+            foreach (CMAtom atom in _Atoms)
+            {
+                if (!atom.Visible) continue;
+                zMin = Math.Min(zMin, atom.OrthoCoordinates.Z - atom.PlotRadius);
+                zMax = Math.Max(zMax, atom.OrthoCoordinates.Z + atom.PlotRadius);
+            }
+            if (zMin > zMax) return;
+            AtomZMin = zMin;
+            AtomZMax = zMax;
+        }
         public double MaxDim { get; set; }
         public CMVector PlotCentre { get; set; }
 
@@ -659,6 +677,10 @@ namespace AlreDor.Model
         public virtual double A { get => 1.0; set { } }
         public virtual double B { get => 1.0; set { } }
         public virtual double C { get => 1.0; set { } }
+
+        // Factors that turn a distance over an axis length into the fractional half-width of a
+        // sphere along that axis: 1 for orthogonal axes.
+        public virtual CMVector RangeExtensionFactors() => new CMVector(1.0, 1.0, 1.0);
         public virtual double Alpha { get => 90.0; set { } }
         public virtual double Beta { get => 90.0; set { } }
         public virtual double Gamma { get => 90.0; set { } }

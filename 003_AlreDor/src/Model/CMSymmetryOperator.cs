@@ -301,6 +301,21 @@ namespace AlreDor.Model
 
 		#region **** Symmetry operators operations ****
 
+		// Return true if this symmetry operator is the identity: unit rotation, no translation (modulo whole cells)
+		public bool IsIdentityOperator()
+		{
+			return IsEqualTo(new CMSymmetryOperator("x y z"));
+		}
+
+		// Return true if this symmetry operator and 'op' differ only by 'translation' (a centring translation):
+		// the same rotation, with this translation equal to that of 'op' plus 'translation' modulo whole cells.
+		public bool IsRelatedTo(CMSymmetryOperator op, CMVector translation)
+		{
+			CMSymmetryOperator shifted = (CMSymmetryOperator)op.Clone();
+			shifted.Transformation = CMVectorMath.Add(op.Transformation, translation);
+			return IsEqualTo(shifted);
+		}
+
 		// Return true if this symmetry operator is an inversion operator
 		public bool IsInversionOperator()
 		{
@@ -480,8 +495,9 @@ namespace AlreDor.Model
 			int sgn = 0;
 
 			// A '+' goes before a positive term only when something precedes it. Row (1, -1, 0)
-			// with no translation gives "x-y". Translation 1/2 with row (0, 0, 1) gives "1/2+z".
-			// An empty row with no translation gives an empty string.
+			// with no translation gives "x-y". Translation 1/2 with row (0, 0, 1) gives "½+z", as
+			// StringForFraction writes a fraction as one character. An empty row with no
+			// translation gives an empty string.
 			if (Mi.Matrix[iAxis, 0] > 0)
 			{
 				if (hadTranslation)

@@ -19,6 +19,10 @@ namespace CMUtils
         public const uint PFD_SUPPORT_OPENGL = 0x00000020;
         public const uint PFD_GENERIC_FORMAT = 0x00000040;
         public const uint PFD_GENERIC_ACCELERATED = 0x00001000;
+        // BITMAPINFO.biCompression of an uncompressed bitmap, and CreateDIBSection's usage for
+        // literal RGB colours.
+        public const uint BI_RGB = 0;
+        public const uint DIB_RGB_COLORS = 0;
 
         private const uint GW_HWNDPREV = 3;
 
@@ -239,7 +243,7 @@ namespace CMUtils
         /// </summary>
         /// <param name="process"></param>
         /// <returns></returns>
-        public static int GetZOrder(Process process)
+        public static int GetZOrder(this Process process)
         {
             int z = 0;
             for (IntPtr h = process.MainWindowHandle; h != IntPtr.Zero; h = GetWindow(h, GW_HWNDPREV))
