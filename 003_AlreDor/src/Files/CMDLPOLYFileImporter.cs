@@ -632,7 +632,7 @@ namespace AlreDor.Files
 
 					var nz = new CMVector(nz1, nz2, nz3);
 
-					if (!CalculateCellParameters(nx, ny, nz, crystal))
+					if (!ApplyLatticeVectors(new[] { nx, ny, nz }, crystal))
 					{
 						return null;
 					}
