@@ -11,10 +11,7 @@ using GlmNet;
 using AlreDor.Model;
 using AlreDor.Utils;
 using CMUtils;
-using CMUtils.ColorMap;
 using CMUtils.Internal;
-using CMUtils.Plotting;
-using CMUtils.TypesInterop;
 using System.Text;
 
 using Size = System.Drawing.Size;
@@ -154,7 +151,7 @@ namespace AlreDor.CMGraphics
             }
 
             Spheres = new CMGraphicsSphere();
-            Cylinders = new CMGraphicsCylinder(isPreview:true);
+            Cylinders = new CMGraphicsCylinder(forBonds: true);
             Tetrahedra = new CMGraphicsTetrahedron();
 
             // Fully transparent black background with no gradient, so previews composite over any
@@ -505,7 +502,7 @@ namespace AlreDor.CMGraphics
             // A positive height gives a bottom-up DIB, with the first row in memory being the
             // bottom of the image.
             bitmapinfo.biHeight = height;
-            bitmapinfo.biCompression = Macros.BI_RGB;
+            bitmapinfo.biCompression = CMWin32.BI_RGB;
             bitmapinfo.biBitCount = 32;
             bitmapinfo.biPlanes = 1;
             

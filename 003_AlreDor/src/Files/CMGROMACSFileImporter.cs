@@ -6,7 +6,6 @@ using System.Globalization;
 using AlreDor.Model;
 using AlreDor.Utils;
 using CMUtils;
-using CMUtils.Extensions;
 
 namespace AlreDor.Files
 {

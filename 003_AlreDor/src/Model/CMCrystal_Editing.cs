@@ -7,8 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using AlreDor.Utils;
 using CMUtils;
-using CMUtils.Base;
-using CMUtils.CrossPlatform;
 
 namespace AlreDor.Model
 {

@@ -1,6 +1,5 @@
 using AlreDor.Utils;
 using CMUtils;
-using CMUtils.Interfaces;
 using log4net;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using CMUtils;
-using CMUtils.CMVolData;
 using CMUtils.Geometry;
 using VelriRia;
 using log4net;

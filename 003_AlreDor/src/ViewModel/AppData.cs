@@ -2,9 +2,6 @@ using MelteVan;
 using AlreDor.Model;
 using AlreDor.Services;
 using AlreDor.Utils;
-using AlreDor.Views;
-using AlreDor.Views.Dialog;
-using AlreDor.Views.ViewWindows;
 using CMUtils;
 using Microsoft.Win32;
 using Prism.Commands;
@@ -329,7 +326,7 @@ namespace AlreDor.ViewModel
 
             // Authentication is tied to the product, the 64-bit Windows platform and the running
             // major version. A licence for another major version does not validate.
-            AuthenticateResult result = license.Authenticate(ProductCode.ZALSATOR,
+            AuthenticateResult result = license.Authenticate(ProductCode.ZalsaTor,
                                                              PlatformType.WIN64,
                                                              AppData.MajorVersion,
                                                              Preferences.BlackList);

@@ -1,14 +1,11 @@
 using MelteVan;
 using AlreDor.Model;
-using CMDragDrop;
 using CMUtils;
 using VelriRia;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
-using Prism.Services.Dialogs;
 using PropertyChanged;
 using System;
 using System.Collections;
@@ -1673,7 +1670,7 @@ namespace AlreDor.ViewModel
             Updating = true;
             if (DisplayMode == CMDistanceExplorerDisplayMode.kDisplayModePDF)
             {
-                PlotView.PlotType = CMPlotType.kPlotTypeLine;
+                PlotView.PlotType = CMPlotType.kPlotTypeArea;
             }
             else
             {

@@ -15,16 +15,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using CMControlsLibrary;
 using AlreDor.CMGraphics;
-using AlreDor.Commands;
-using AlreDor.Dialogs;
 using AlreDor.Model;
-using AlreDor.Options;
-using AlreDor.PDBTools;
 using AlreDor.Services;
 using AlreDor.Utils;
-using CMDragDrop;
 using CMUtils;
 using GlmNet;
 using Prism.Commands;
@@ -737,6 +731,15 @@ namespace AlreDor.ViewModel
 		public void ClearPolyHighlights()
 		{
 			GraphicsEngine.ClearPolyHighlights();
+		}
+
+		/// <summary>
+		/// Query the graphic engine to draw the visible structures with the plot settings of
+		/// the selected structure.
+		/// </summary>
+		public virtual void Draw(bool onlyRedraw = false)
+		{
+			GraphicsEngine.DrawWithPlotSpecs(PlotSpecs, VisibleStructures, IsAnimating, onlyRedraw);
 		}
 
 		/// <summary>

@@ -7,21 +7,16 @@ using System.Windows.Documents;
 using System.Windows.Media.Media3D;
 using System.Windows.Ink;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Ioc;
-using Prism.Modularity;
 using Prism.Events;
 using AlreDor.View;
 using AlreDor.Model;
 using MelteVan;
 using CMUtils;
-using CMUtils.Controls;
 using VelriRia;
-using CMUtils.Concurrency;
 using System.Runtime.CompilerServices;
-using Microsoft.Xaml.Behaviors.Core;
 using System.Windows.Controls.Primitives;
 
 namespace AlreDor.ViewModel

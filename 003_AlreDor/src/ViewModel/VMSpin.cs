@@ -5,18 +5,15 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Ioc;
-using Prism.Modularity;
 using Prism.Events;
 using MelteVan;
 using CMUtils;
 using VelriRia;
 using AlreDor.View;
 using AlreDor.Model;
-using CMUtils.Controls;
 using System.Windows.Ink;
 
 namespace AlreDor.ViewModel

@@ -1,0 +1,83 @@
+using System;
+using System.Linq;
+using CMUtils;
+using Xunit;
+
+namespace Tests
+{
+    public class CMUtilsMathTests
+    {
+        static void AssertMatrix(CMMatrix expected, CMMatrix actual)
+        {
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                    Assert.Equal(expected[i, j], actual[i, j], 9);
+        }
+
+        [Fact]
+        public void InverseOfACellMatrixTimesTheMatrixIsIdentityAndASingularMatrixIsRefused()
+        {
+            CMMatrix cell = CMMatrixMath.TransformDirectToOrtho(5.1, 6.2, 7.3, 81, 95, 103);
+            Assert.True(CMMatrixMath.Invert(cell, out CMMatrix inverse));
+            AssertMatrix(CMMatrixMath.Identity(), CMMatrixMath.MultiplyMatrix(cell, inverse));
+
+            var singular = new CMMatrix(1, 2, 3, 2, 4, 6, 0, 1, 1);
+            Assert.False(CMMatrixMath.Invert(singular, out CMMatrix none));
+            Assert.True(CMMatrixMath.IsEmpty(none));
+        }
+
+        [Fact]
+        public void OrientationMatrixLooksAlongTheViewWithTheVerticalUp()
+        {
+            CMMatrix cell = CMMatrixMath.TransformDirectToOrtho(4, 5, 6, 90, 100, 90);
+            CMMatrix metric = CMMatrixMath.MultiplyMatrix(CMMatrixMath.Transpose(cell), cell);
+            CMVector view = new CMVector(1, 0, 0), vertical = new CMVector(0, 1, 0);
+
+            CMMatrix ori = CMMatrixMath.OrientationMatrixWithVertical(metric, view, vertical);
+
+            CMVector screenView = CMVectorMath.Normalize(CMMatrixMath.MultiplyVector(ori, view));
+            CMVector screenUp = CMVectorMath.Normalize(CMMatrixMath.MultiplyVector(ori, vertical));
+            Assert.True(CMVectorMath.AreWithinTolerance(new CMVector(0, 0, -1), screenView, 1e-9));
+            Assert.True(CMVectorMath.AreWithinTolerance(new CMVector(0, 1, 0), screenUp, 1e-9));
+            // A rotation keeps lengths: the lattice vector a is still 4 long on screen.
+            Assert.Equal(4.0, CMMatrixMath.MultiplyVector(ori, view).Magnitude(), 9);
+        }
+
+        [Fact]
+        public void GepsOfASymbolAreNamedBackAsThatSymbol()
+        {
+            char lattice = 'P';
+            int count = 0;
+            var cards = new char[48][];
+            CMSpaceGroups.SpaceG("P 21/n", 0, 90, 97, 90, ref lattice, ref count, ref cards);
+            Assert.Equal(4, count);
+
+            string[] geps = cards.Take(count).Select(c => new string(c)).ToArray();
+            string symbol = "";
+            int origin = -1;
+            char detected = '?';
+            Assert.True(CMSpaceGroups.GetSpacegroupFromGEPs(geps, count, ref detected, ref symbol, ref origin));
+            Assert.Equal("P 21/n", symbol);
+            Assert.Equal(14, CMSpaceGroups.GetSpacegroupNumber(symbol, origin, CMSpaceGroups.CellChoiceNone));
+        }
+
+        [Fact]
+        public void CifSymbolWithOriginSuffixGivesThatSettingAndItsCentring()
+        {
+            string symbol = "Fd-3m:2";
+            int origin = 0;
+            Assert.True(CMSpaceGroups.ConvertSpacegroupSymbol(ref symbol, ref origin));
+            Assert.Equal(("F d -3 m", 2), (symbol, origin));
+
+            char lattice = 'P';
+            int count = 0;
+            var cards = new char[48][];
+            CMSpaceGroups.SpaceG(symbol, origin, 90, 90, 90, ref lattice, ref count, ref cards);
+            int centrings = 0;
+            CMSpaceGroups.Bravais(lattice, ref centrings, new double[4, 3]);
+            Assert.Equal(192, count * centrings);
+            // Origin choice 2 lies on a centre of symmetry.
+            Assert.Contains("-x,-y,-z", cards.Take(count).Select(c => new string(c)));
+        }
+    }
+}
