@@ -9,12 +9,10 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using CMUtils;
-using CMUtils.Geometry;
 using VelriRia;
 using log4net;
 using Microsoft.Win32;
 using Table = System.Windows.Documents.Table;
-using static AlreDor.Model.StructureUtils;
 namespace AlreDor.Model
 {
     public abstract partial class CMStructure : CMIRedBlueStereo, ICloneable
