@@ -1189,16 +1189,24 @@ namespace AlreDor.Model
         // ----------------------------------------------------------------------------------------
 
         /// <summary>
-        /// Perspective projection onto the plane through the plot centre, seen from the renderer's
-        /// eye distance (viewDistance plus half the structure's size); a view distance of zero
-        /// means no perspective, and the point is returned as it is.
+        /// How much perspective enlarges a point at depth z, seen from the renderer's eye distance
+        /// (viewDistance plus half the structure's size in front of the plot centre); a view
+        /// distance of zero means no perspective, a factor of 1.
+        /// </summary>
+        public double RelativeScaleAtHeight(double z, double viewDistance)
+        {
+            if (viewDistance <= 0)
+                return 1.0;
+            double eye = viewDistance + MaxDim / 2;
+            return eye / (eye - (z - PlotCentre.Z));
+        }
+
+        /// <summary>
+        /// Perspective projection onto the plane through the plot centre.
         /// </summary>
         public Point ScreenPointForCoordinates(CMVector orthoCoordinates, double viewDistance)
         {
-            if (viewDistance <= 0)
-                return new Point(orthoCoordinates.X, orthoCoordinates.Y);
-            double eye = viewDistance + MaxDim / 2;
-            double scale = eye / (eye - (orthoCoordinates.Z - PlotCentre.Z));
+            double scale = RelativeScaleAtHeight(orthoCoordinates.Z, viewDistance);
             return new Point(PlotCentre.X + (orthoCoordinates.X - PlotCentre.X) * scale, PlotCentre.Y + (orthoCoordinates.Y - PlotCentre.Y) * scale);
         }
 
@@ -1207,10 +1215,7 @@ namespace AlreDor.Model
         /// </summary>
         public CMVector CoordinatesForScreenPoint(Point pt, double z, double viewDistance)
         {
-            if (viewDistance <= 0)
-                return new CMVector(pt.X, pt.Y, z);
-            double eye = viewDistance + MaxDim / 2;
-            double scale = eye / (eye - (z - PlotCentre.Z));
+            double scale = RelativeScaleAtHeight(z, viewDistance);
             return new CMVector(PlotCentre.X + (pt.X - PlotCentre.X) / scale, PlotCentre.Y + (pt.Y - PlotCentre.Y) / scale, z);
         }
 
