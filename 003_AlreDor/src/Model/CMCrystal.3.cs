@@ -8,7 +8,6 @@ using AlreDor.Utils;
 using System.Xml.Serialization;
 using System.Windows.Media.Media3D;
 using System.Xml.Schema;
-using AlreDor.View;
 
 namespace AlreDor.Model
 {
