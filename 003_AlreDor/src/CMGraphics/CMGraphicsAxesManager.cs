@@ -893,7 +893,7 @@ namespace AlreDor.CMGraphics
 						//  If rotating, we are supposed to rotate and aim at a location intersection of infinity plane
 						//  This works out to translating leftwards i.e. -ve x by a distance, which is what it does
 					
-						float translation = (float) plotSpecs.StereoStandout / 2.54f * (72 / (float) plotSpecs.Scale) * (float) Math.Tan(plotSpecs.StereoSeparation * 0.5 * CMMath.DegToRad) * Math.Sign(plotSpecs.StereoRotation);
+						float translation = (float) plotSpecs.StereoStandout / 2.54f * (72 / (float) plotSpecs.Scale) * (float) MathExtension.Tand(plotSpecs.StereoSeparation * 0.5) * Math.Sign(plotSpecs.StereoRotation);
                     	if (graphicsEngine.DrawHiQ)
                     	    {
                     	    translation *= 2;

@@ -261,7 +261,7 @@ namespace AlreDor.CMGraphics {
             // With ideal spacing defined this way, numDivisions always rounds to 75, the minimum
             // pixel distance between labels.
             idealSpacing = 1.0 * viewportWidth / CMRulerMinLabelDistance;
-            numDivisions = (int)Math.Round(1.0 * viewportWidth / idealSpacing);
+            numDivisions = MathExtension.NearestInteger(1.0 * viewportWidth / idealSpacing);
 
             if (numDivisions <= 0) return;
 
