@@ -1754,10 +1754,11 @@ namespace AlreDor.CMGraphics {
         /// <summary>
         /// Draws the structures with the given plot specs: the draw lists are rebuilt from the
         /// model unless onlyRedraw, then a fast frame is drawn at once and, unless animating, a
-        /// high-quality frame once the timer runs out.
+        /// high-quality frame once the timer runs out. Before the engine is initialised with its
+        /// view there is nothing to draw into, and nothing is drawn.
         /// </summary>
         public void DrawWithPlotSpecs(CMPlotSpecs plotSpecs, IEnumerable<CMStructure> structures, bool isAnimating, bool onlyRedraw) {
-            if (plotSpecs == null || structures == null) return;
+            if (plotSpecs == null || structures == null || graphView == null) return;
             HiQTimer?.Stop();
 
             GetBusyLock();

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -233,25 +232,29 @@ namespace AlreDor.CMGraphics
 
 		#region Later entry points (wglGetProcAddress)
 
-		static readonly Dictionary<Type, Delegate> EntryPoints = new Dictionary<Type, Delegate>();
+		/// <summary>
+		/// One cached delegate per entry point type.
+		/// </summary>
+		static class EntryPoint<T> where T : Delegate
+		{
+			internal static T Value;
+		}
 
 		/// <summary>
 		/// The delegate type's name is the entry point's name; each is looked up once.
 		/// </summary>
 		static T Entry<T>() where T : Delegate
 		{
-			lock (EntryPoints)
+			T entry = EntryPoint<T>.Value;
+			if (entry == null)
 			{
-				if (!EntryPoints.TryGetValue(typeof(T), out Delegate entry))
-				{
-					IntPtr address = wgl.GetProcAddress(typeof(T).Name);
-					if (address == IntPtr.Zero)
-						throw new OpenGLException(typeof(T).Name + " is not available in this OpenGL context");
-					entry = Marshal.GetDelegateForFunctionPointer(address, typeof(T));
-					EntryPoints[typeof(T)] = entry;
-				}
-				return (T)entry;
+				IntPtr address = wgl.GetProcAddress(typeof(T).Name);
+				if (address == IntPtr.Zero)
+					throw new OpenGLException(typeof(T).Name + " is not available in this OpenGL context");
+				entry = (T)Marshal.GetDelegateForFunctionPointer(address, typeof(T));
+				EntryPoint<T>.Value = entry;
 			}
+			return entry;
 		}
 
 		delegate void glActiveTexture(uint texture);
