@@ -95,10 +95,10 @@ namespace AlreDor.View.Utils {
             if (AssociatedButton.IsChecked == true) {
                 // Image.ToString() gives the source's path, which ChangeImageColor uses to load
                 // it; Image must not be null here.
-                image.Source = ImageUtils.ChangeImageColor(Image.ToString(), TargetColor);
+                image.Source = Image.ToString().ChangeImageColor(TargetColor);
             }
             else {
-                image.Source = ImageUtils.ChangeImageColor(Image.ToString(), DefaultColor);
+                image.Source = Image.ToString().ChangeImageColor(DefaultColor);
             }
         }
 
