@@ -245,4 +245,54 @@ namespace VelriRia
             return nValue;
         }
     }
+    /// <summary>
+    /// Row that collapses to zero Height and MinHeight while Visible is false, as
+    /// ColumnDefinitionExtended does for a column. Coercion keeps the set values, so showing the
+    /// row again restores them.
+    /// </summary>
+    public class RowDefinitionExtended : RowDefinition
+    {
+        public static System.Windows.DependencyProperty VisibleProperty;
+
+        static RowDefinitionExtended()
+        {
+            VisibleProperty = System.Windows.DependencyProperty.Register("Visible",
+                                                                typeof(bool),
+                                                                typeof(RowDefinitionExtended),
+                                                                new System.Windows.PropertyMetadata(true, OnVisibleChanged));
+
+            HeightProperty.OverrideMetadata(typeof(RowDefinitionExtended), new System.Windows.FrameworkPropertyMetadata(new GridLength(1, GridUnitType.Star), null, CoerceHeight));
+            MinHeightProperty.OverrideMetadata(typeof(RowDefinitionExtended), new System.Windows.FrameworkPropertyMetadata(default(double), null, CoerceMinHeight));
+        }
+
+        public bool Visible
+        {
+            get { return (bool)this.GetValue(VisibleProperty); }
+            set { this.SetValue(VisibleProperty, value); }
+        }
+
+        private static void OnVisibleChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
+        {
+            obj.CoerceValue(HeightProperty);
+            obj.CoerceValue(MinHeightProperty);
+        }
+
+        private static object CoerceHeight(DependencyObject obj, object nValue)
+        {
+            if (!((RowDefinitionExtended)obj).Visible)
+            {
+                return new GridLength(0);
+            }
+            return nValue;
+        }
+
+        private static object CoerceMinHeight(DependencyObject obj, object nValue)
+        {
+            if (!((RowDefinitionExtended)obj).Visible)
+            {
+                return default(double);
+            }
+            return nValue;
+        }
+    }
 }

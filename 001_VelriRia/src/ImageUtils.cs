@@ -122,7 +122,7 @@ namespace VelriRia
         /// bytes. Every pixel with non-zero alpha becomes fully opaque in that colour, and fully
         /// transparent pixels stay as they are. For example, {255, 0, 0} turns the shape red.
         /// </summary>
-        public static WriteableBitmap ChangeImageColor(string image, byte[] targetColor)
+        public static WriteableBitmap ChangeImageColor(this string image, byte[] targetColor)
         {
             BitmapSource bmSource = BitmapDecoder.Create(Application.GetResourceStream(new Uri(image))
                             .Stream, BitmapCreateOptions.IgnoreImageCache, BitmapCacheOption.OnLoad).Frames[0];

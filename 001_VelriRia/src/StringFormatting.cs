@@ -30,7 +30,7 @@ namespace VelriRia
             return ConvertTags(new List<Inline>() { new Run(text) }, infoFont, color);
         }
 
-        public static IEnumerable<Inline> ConvertTags(IEnumerable<Inline> inputInlines, CMFont infoFont, Color? color = null)
+        public static IEnumerable<Inline> ConvertTags(this IEnumerable<Inline> inputInlines, CMFont infoFont, Color? color = null)
         {
             // The order here only matters for ties. The tag chosen is the one found at the
             // earliest position in the text, and none of these tags is a prefix of another.
