@@ -1,6 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Documents;
@@ -8,63 +7,59 @@ using System.Windows.Media;
 
 namespace VelriRia
 {
+    /// <summary>
+    /// Lays a rich text document out as one FormattedText, as an annotation draws it: its
+    /// paragraphs one to a line, each run keeping its family, size, weight, style and brush.
+    /// </summary>
     public static class FlowDocumentExtensions
     {
-        /// <summary>
-        /// The document's text as one FormattedText, each run keeping its own font, size, style,
-        /// weight, colour and decorations, so an annotation can be measured and drawn as it is
-        /// edited. Paragraphs and line breaks start new lines. A finite positive maxWidth wraps the
-        /// text at that width.
-        /// </summary>
-        public static FormattedText GetFormattedText(this FlowDocument document, double maxWidth = double.PositiveInfinity)
+        public static FormattedText GetFormattedText(this FlowDocument document)
         {
-            var text = new StringBuilder();
-            var runs = new List<(Run run, int start)>();
-            bool firstBlock = true;
-            foreach (Block block in document.Blocks)
-            {
-                if (!firstBlock)
-                    text.Append(Environment.NewLine);
-                firstBlock = false;
-                if (block is Paragraph paragraph)
-                    AppendInlines(paragraph.Inlines, text, runs);
-            }
-
-            var formattedText = new FormattedText(text.ToString(), CultureInfo.CurrentUICulture, document.FlowDirection,
-                new Typeface(document.FontFamily, document.FontStyle, document.FontWeight, document.FontStretch),
-                document.FontSize, document.Foreground, 1.0);
-            foreach (var (run, start) in runs)
-            {
-                int count = run.Text.Length;
-                if (count == 0)
-                    continue;
-                formattedText.SetFontFamily(run.FontFamily, start, count);
-                formattedText.SetFontSize(run.FontSize, start, count);
-                formattedText.SetFontStyle(run.FontStyle, start, count);
-                formattedText.SetFontWeight(run.FontWeight, start, count);
-                formattedText.SetFontStretch(run.FontStretch, start, count);
-                formattedText.SetForegroundBrush(run.Foreground, start, count);
-                formattedText.SetTextDecorations(run.TextDecorations, start, count);
-            }
-            if (maxWidth > 0 && !double.IsInfinity(maxWidth))
-                formattedText.MaxTextWidth = maxWidth;
-            return formattedText;
+            return GetFormattedText(document, double.NaN);
         }
 
-        private static void AppendInlines(InlineCollection inlines, StringBuilder text, List<(Run run, int start)> runs)
+        /// <summary>
+        /// With a maximum width, lines wrap at it; NaN leaves them unwrapped.
+        /// </summary>
+        public static FormattedText GetFormattedText(this FlowDocument document, double maxWidth)
         {
-            foreach (Inline inline in inlines)
+            var paragraphs = document.Blocks.OfType<Paragraph>().ToList();
+            var text = new StringBuilder();
+            foreach (Paragraph paragraph in paragraphs)
             {
-                if (inline is Run run)
-                {
-                    runs.Add((run, text.Length));
+                if (text.Length > 0) text.Append('\n');
+                foreach (Run run in paragraph.Inlines.OfType<Run>())
                     text.Append(run.Text);
-                }
-                else if (inline is LineBreak)
-                    text.Append(Environment.NewLine);
-                else if (inline is Span span)
-                    AppendInlines(span.Inlines, text, runs);
             }
+
+            var formattedText = new FormattedText(text.ToString(), CultureInfo.CurrentCulture, document.FlowDirection,
+                new Typeface(document.FontFamily, document.FontStyle, document.FontWeight, document.FontStretch),
+                document.FontSize, document.Foreground ?? Brushes.Black);
+            if (!double.IsNaN(maxWidth) && maxWidth > 0)
+                formattedText.MaxTextWidth = maxWidth;
+            if (paragraphs.Count > 0)
+                formattedText.TextAlignment = paragraphs[0].TextAlignment;
+
+            int start = 0;
+            foreach (Paragraph paragraph in paragraphs)
+            {
+                foreach (Run run in paragraph.Inlines.OfType<Run>())
+                {
+                    int length = run.Text.Length;
+                    if (length > 0)
+                    {
+                        formattedText.SetFontFamily(run.FontFamily, start, length);
+                        formattedText.SetFontSize(run.FontSize, start, length);
+                        formattedText.SetFontWeight(run.FontWeight, start, length);
+                        formattedText.SetFontStyle(run.FontStyle, start, length);
+                        if (run.Foreground != null)
+                            formattedText.SetForegroundBrush(run.Foreground, start, length);
+                    }
+                    start += length;
+                }
+                start++;
+            }
+            return formattedText;
         }
     }
 }
