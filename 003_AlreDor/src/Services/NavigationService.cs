@@ -321,7 +321,7 @@ namespace AlreDor.Services
 
         public bool? ShowAutoGenerateBonds(NavigationParameters parameters, NavigationParameters outParameters)
         {
-            return ShowMenuWindow<VMAutoGenerateBonds>(parameters, outParameters, new string[] { "ShowAutoGenerateBondsSheet" }, new string[] { "ShowAutoGenerateBondsSheet" });
+            return ShowMenuWindow<VMAutoGenerateBonds>(parameters, outParameters, new string[] { "ShowAutoGenerateBondsSheet", "AutoBondingIgnoreAnionAnionBonds", "AutoBondingIgnoreCationCationBonds" }, new string[] { "ShowAutoGenerateBondsSheet", "AutoBondingIgnoreAnionAnionBonds", "AutoBondingIgnoreCationCationBonds" });
         }
         public bool? ShowExportVectorGraphicsWarning(NavigationParameters parameters, NavigationParameters outParameters)
         {
