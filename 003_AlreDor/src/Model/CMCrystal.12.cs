@@ -983,14 +983,17 @@ namespace AlreDor.Model
                                               AlreDor.Services.CMIProgressManager progressManager)
         {
             progressManager?.ShowMessage("Generating structure factors...");
-            List<CMAtomDescriptor> scatterers = useSymmetry ? GetAtomsInZerothCell().Cast<CMAtomDescriptor>().ToList() : Sites.Cast<CMAtomDescriptor>().ToList();
+            // each scatterer as its fractional position and its occupants (an atom's are its site's)
+            var scatterers = useSymmetry
+                ? GetAtomsInZerothCell().Select(atom => Tuple.Create(atom.FracCoordinates, atom.OccupantsForAtomOrSite())).ToList()
+                : Sites.Select(site => Tuple.Create(site.FracCoordinates, site.Occupants)).ToList();
 
             double dStarMax = 1.0 / resolution;
             NumReciprocalLatticePointsInRadius(dStarMax, out int hMax, out int kMax, out int lMax);
             var reflexions = new List<CMReflexion>();
             double fZero = 0.0;
             foreach (var scatterer in scatterers)
-                foreach (var occupant in scatterer.Occupants)
+                foreach (var occupant in scatterer.Item2)
                     if (scatteringFactors.TryGetValue(occupant.Symbol, out var factor)) fZero += occupant.Occupancy * ScatteringFactorAt(factor, 0.0);
             for (int h = -hMax; h <= hMax; h++)
             {
@@ -1005,8 +1008,8 @@ namespace AlreDor.Model
                         var reflexion = new CMReflexion { H = h, K = k, L = l, DSpacing = 1.0 / dStar };
                         foreach (var scatterer in scatterers)
                         {
-                            double phase = 2.0 * Math.PI * (h * scatterer.FracCoordinates.X + k * scatterer.FracCoordinates.Y + l * scatterer.FracCoordinates.Z);
-                            foreach (var occupant in scatterer.Occupants)
+                            double phase = 2.0 * Math.PI * (h * scatterer.Item1.X + k * scatterer.Item1.Y + l * scatterer.Item1.Z);
+                            foreach (var occupant in scatterer.Item2)
                             {
                                 if (!scatteringFactors.TryGetValue(occupant.Symbol, out var factor)) continue;
                                 double f = occupant.Occupancy * ScatteringFactorAt(factor, sSquared);

@@ -607,7 +607,7 @@ namespace AlreDor.Model
 		{
 			Dictionary<string, double> dict = new Dictionary<string, double>();
 			foreach (CMAtom atom in theAtoms) {
-				foreach (CMSiteOccupant occupant in atom.Occupants) {
+				foreach (CMSiteOccupant occupant in atom.OccupantsForAtomOrSite()) {
 					dict.TryGetValue(occupant.Symbol, out double amount);
 					dict[occupant.Symbol] = amount + occupant.Occupancy;
 				}
