@@ -545,7 +545,7 @@ namespace AlreDor.ViewModel
         /// Fits a round length in ångströms into the available space, then sizes the label and
         /// frame around it.
         /// </summary>
-        private void Update() {
+        public void Update() {
 
             // Start: Current scale bar spacing
             var l = (IsVerticalOrientation ? MaxHeight : MaxWidth) - (InsetAmount + 20d);
