@@ -622,6 +622,11 @@ namespace AlreDor
             return this.Inspector.Margin.Equals(this.InspectorMargin);
         }
 
+        private bool InspectorIsOpen()
+        {
+            return this.Inspector.Margin.Equals(new Thickness(0));
+        }
+
         private void SlideInspector()
         {
             if (Grid.GetColumn(Inspector) == 3)
@@ -659,6 +664,11 @@ namespace AlreDor
         private bool StructuresListIsClose()
         {
             return this.StructuresList.Margin.Equals(this.StructuresListMargin);
+        }
+
+        private bool StructuresListIsOpen()
+        {
+            return this.StructuresList.Margin.Equals(new Thickness(0));
         }
 
         private void SlideStructuresList()
@@ -704,6 +714,20 @@ namespace AlreDor
                 }
                 ViewModel.MiddleViewSize = e.NewSize;
             }
+        }
+
+        /// <summary>
+        /// Tells the view model the space the window takes round its panels (frame, menu and
+        /// toolbar), and takes back the minimum window size it works out from it.
+        /// </summary>
+        private void CalculateWindowSizeRestrictions()
+        {
+            if (ViewModel == null)
+                return;
+            ViewModel.BorderWidth = ActualWidth - Grid.ActualWidth;
+            ViewModel.BorderHeight = ActualHeight - Grid.ActualHeight;
+            MinWidth = ViewModel.MinWidth;
+            MinHeight = ViewModel.MinHeight;
         }
 
         private void UpdateMiddleViewLayout()

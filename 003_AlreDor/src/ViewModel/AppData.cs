@@ -145,6 +145,8 @@ namespace AlreDor.ViewModel
 
         public static ICommand UsersGuideCommand { get; private set; }
         public static ICommand VideoTutorialsCommand { get; private set; }
+        public static ICommand QuickTourCommand { get; private set; }
+        public static ICommand HelpCommand { get; private set; }
         public static ICommand TutorialCommand { get; private set; }
         public static ICommand NewsletterCommand { get; private set; }
         public static ICommand NewsCommand { get; private set; }
@@ -237,6 +239,9 @@ namespace AlreDor.ViewModel
 
             UsersGuideCommand = new DelegateCommand(OnUsersGuideCommand);
             VideoTutorialsCommand = new DelegateCommand(OnVideoTutorialsCommand);
+            // The video tour is among the video tutorials.
+            QuickTourCommand = new DelegateCommand(OnVideoTutorialsCommand);
+            HelpCommand = new DelegateCommand(() => NavigationService.ShowHelp(CMHelpUtils.OpenHelpPage("index.html")));
             TutorialCommand = new DelegateCommand(OnTutorialCommand);
             ReleaseNotesCommand = new DelegateCommand(OnReleaseNotesCommand);
             UpdatesCommand = new DelegateCommand(OnUpdatesCommand);

@@ -132,9 +132,9 @@ namespace AlreDor.ViewModel {
             // Reuses the app-wide command instances rather than creating new ones.
             LogFileCommand = AppData.LogFileCommand;
             GraphicsInformationCommand = AppData.GraphicsCardCommand;
-            // Preview takes precedence over every edition flag. Education is checked before
+            // The demo takes precedence over every edition flag. Education is checked before
             // Student, so Education wins when both are set.
-            if (AppData.PreviewVersion) {
+            if (AppData.IsDemoVersion) {
                 Title = "Demonstration Version";
             } else {
                 if (AppData.IsEducationVersion) {

@@ -485,6 +485,11 @@ namespace AlreDor.ViewModel
 		public double BackingScaleFactor => (ActualWidth / ActualWidthResolutionIndependent);
 
 		/// <summary>
+		/// Screen units per ortho unit: the plot scale, in the units of the view's own size.
+		/// </summary>
+		public double ScreenScale() => CurrentScale / BackingScaleFactor;
+
+		/// <summary>
 		/// Highlight color - use value from active plot specs.
 		/// </summary>
 		public CMColor HiliteColor => PlotSpecs.HiliteColor;

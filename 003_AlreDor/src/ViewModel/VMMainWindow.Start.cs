@@ -583,14 +583,15 @@ namespace AlreDor.ViewModel
         }
 
         /// <summary>
-        /// The window's minimum size: the panels that show, around the smallest graph area.
+        /// The window's minimum size: the panels that show, around the smallest graph area, inside
+        /// the frame, menu and toolbar (BorderWidth and BorderHeight, which the window reports).
         /// </summary>
         private void CalculateMinimumWindowSize()
         {
             double width = MinGraphWidth + BorderWidth;
             if (SidebarVisible) width += StructuresListWidth.Value;
             if (InspectorVisible) width += CMWindowState.kInspectorWidth;
-            double height = MinGraphHeight + BorderHeight + CMWindowState.kToolbarHeight;
+            double height = MinGraphHeight + BorderHeight;
             if (RulerVisible) height += CMWindowState.kRulerHeight;
             MinWidth = width;
             MinHeight = height;

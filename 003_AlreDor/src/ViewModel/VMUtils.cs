@@ -470,7 +470,7 @@ namespace AlreDor.ViewModel
         /// A null result means the chosen style is blank and there is nothing to draw. If no size
         /// is given, the default atom preview size is used.
         /// </summary>
-        public static object PreviewImageForAtom(CMStructure structure, CMIGraphicsEngine graphics, CMAtomDescriptor atomDescriptor, System.Drawing.Size? size = null)
+        public static object PreviewImageForAtom(this CMStructure structure, CMIGraphicsEngine graphics, CMAtomDescriptor atomDescriptor, System.Drawing.Size? size = null)
         {
             object image = null;
             var previewSize = size ?? CMGraphicsEngine.kAtomPreviewSize;
@@ -535,7 +535,7 @@ namespace AlreDor.ViewModel
         /// Returns null when the bond is not one of this structure's bonds, when either end atom is
         /// null, or when the style is blank.
         /// </summary>
-        public static object PreviewImageForBond(CMStructure structure, CMIGraphicsEngine graphics, CMBond bond, System.Drawing.Size? size = null)
+        public static object PreviewImageForBond(this CMStructure structure, CMIGraphicsEngine graphics, CMBond bond, System.Drawing.Size? size = null)
         {
             // The structure's bonds are copied into a set on every call so that the membership
             // test is a hash lookup.
