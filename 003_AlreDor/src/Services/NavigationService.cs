@@ -54,7 +54,7 @@ namespace AlreDor.Services
 
         public bool? ShowCrystalEditor(NavigationParameters parameters, NavigationParameters outParameters)
         {
-            return ShowMenuWindow<VMEditCrystal>(parameters, outParameters, new string[] { "Molecule" }, new string[] { "Atoms" });
+            return ShowMenuWindow(new VMEditCrystal(parameters["Crystal"] as CMCrystal), parameters, outParameters, null, new string[] { "A", "B", "C", "Alpha", "Beta", "Gamma", "SpacegroupSymbol", "OriginChoice", "OriginShift", "GEPS", "Sites" });
         }
 
         public bool? ShowMoleculeEditor(NavigationParameters parameters, NavigationParameters outParameters)

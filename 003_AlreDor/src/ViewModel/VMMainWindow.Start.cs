@@ -744,6 +744,57 @@ namespace AlreDor.ViewModel
         }
 
         /// <summary>
+        /// Opens the crystal editor on the given structure's crystal, or on a new one (null), and
+        /// builds the crystal from what the editor returns: cell, space group and sites.
+        /// </summary>
+        private void OnEditCrystalCommand(object s)
+        {
+            VMStructure vs = s as VMStructure;
+            CMCrystal crystal = vs?.Structure as CMCrystal;
+
+            NavigationParameters parameters = new NavigationParameters();
+            NavigationParameters result = new NavigationParameters();
+            parameters.Add("Crystal", crystal);
+            if (NavigationService.ShowCrystalEditor(parameters, result) != true)
+                return;
+
+            bool isNew = crystal == null;
+            if (isNew)
+                crystal = FactoryService.NewCrystal();
+
+            crystal.A = Convert.ToDouble(result["A"]);
+            crystal.B = Convert.ToDouble(result["B"]);
+            crystal.C = Convert.ToDouble(result["C"]);
+            crystal.Alpha = Convert.ToDouble(result["Alpha"]);
+            crystal.Beta = Convert.ToDouble(result["Beta"]);
+            crystal.Gamma = Convert.ToDouble(result["Gamma"]);
+            crystal.SpaceGroupSymbol = result["SpacegroupSymbol"] as string;
+            crystal.OriginChoice = Convert.ToInt32(result["OriginChoice"]);
+            crystal.OriginShift = result["OriginShift"] as CMVector;
+            if (result["GEPS"] is IEnumerable<CMSymmetryOperator> geps)
+                crystal.Geps = geps.ToList();
+            crystal.SetSites((result["Sites"] as IEnumerable<VMSite>).Select(site => site.Site).ToList());
+            crystal.CalculateReciprocalCell();
+            crystal.CalculateMetricTensor();
+            crystal.Generate();
+
+            if (isNew)
+            {
+                PrepareStructureForDisplayInEmptyWindow(crystal);
+                InitUndo();
+                AddStructure(crystal);
+            }
+            else
+            {
+                AtomChangeEvent.Publish(PrimarySelection);
+                PrimarySelection.Structure.VerifyBondSpecifications();
+                PrimarySelection.UpdateInfo(true);
+                PrimarySelection.UpdateBonds();
+                ReplotAndUpdatePreview(crystal, false);
+            }
+        }
+
+        /// <summary>
         /// A crystal's molecular commands need its visible atoms to form separate molecules.
         /// </summary>
         private bool VerifyMolecularCrystal()
