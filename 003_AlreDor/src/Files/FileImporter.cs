@@ -458,7 +458,7 @@ namespace AlreDor.Files {
 		}
 
 		private static MemoryStream IconNameToMemoryStream(string icon) {
-			string uri = "pack://application:,,/Resources/FileIcons/" + icon + ".png";
+			string uri = "pack://application:,,,/AlreDor;component/Resources/FileIcons/" + icon + ".png";
 			var resource = Application.GetResourceStream(new Uri(uri));
 			var stream = new MemoryStream();
 			resource.Stream.CopyTo(stream);
