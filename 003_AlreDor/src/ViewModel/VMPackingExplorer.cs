@@ -665,8 +665,9 @@ namespace AlreDor.ViewModel
 			crystal.Axes.Show = ShowAxes;
 
 			UpdateInfoFields();
-			// The molecule's volume is worked out once, away from the UI thread.
-			if (MolecularVolume == 0.0)
+			// The molecule's volume is worked out once, for the first crystal, away from the UI
+			// thread.
+			if (current == null)
 				System.Threading.Tasks.Task.Run(() => CalculateMolecularVolumeForCrystal(crystal));
 
 			if (ShowPreview)

@@ -231,7 +231,7 @@ namespace AlreDor.ViewModel
             SetAnglesForZAxisRotationCommand = new DelegateCommand(OnSetAnglesForZAxisRotationCommand);
             SpinCommand = new DelegateCommand(OnSpinCommand);
             // These starting angles of (1, 1, 1) are local only. Graphics.SpinAngles is not
-            // written here, so the next angle change on Graphics overwrites them.
+            // written here, and Update below replaces them with the angles Graphics holds.
             RotationAngleY = RotationAngleZ = 1;
             RotationAngleX = 1;
 
@@ -463,12 +463,14 @@ namespace AlreDor.ViewModel
             UpdateSpinCommandHeader();
         }
         /// <summary>
-        /// Copies the spin settings that Graphics holds into the panel without writing them back;
-        /// the angles follow Graphics through Graphics_PropertyChanged.
+        /// Copies the spin settings that Graphics holds into the panel without writing them back.
         /// </summary>
         public void Update()
         {
             Updating = true;
+            RotationAngleX = Graphics.SpinAngleX;
+            RotationAngleY = Graphics.SpinAngleY;
+            RotationAngleZ = Graphics.SpinAngleZ;
             OscillationPeriod = Graphics.SpinOscillationPeriod;
             OscillationMode = Graphics.SpinOscillationMode;
             SpinOneRevolution = Graphics.SpinOneRevolution;
