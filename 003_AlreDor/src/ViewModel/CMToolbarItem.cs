@@ -15,14 +15,14 @@ namespace AlreDor.ViewModel
         string mItemName;
         /// <summary>
         /// Image is built from Name, so renaming also raises Image, e.g. Name "Select" gives
-        /// "/WinCM;component/Resources/ToolStrip/CMSelectTool.png".
+        /// "/AlreDor;component/Resources/ToolStrip/CMSelectTool.png".
         /// </summary>
         public string Name { get => mItemName; protected set { if (string.Equals(mItemName, value)) return; mItemName = value; RaisePropertyChanged(nameof(Image)); RaisePropertyChanged(nameof(Name)); } }
 
         Model.CMWindowTool mTool;
         public Model.CMWindowTool Tool { get => mTool; protected set { if (mTool == value) return; mTool = value; RaisePropertyChanged(nameof(Tool)); } }
 
-        static string ImagePath = "/WinCM;component/Resources/ToolStrip/CM{0}Tool.png";
+        static string ImagePath = "/AlreDor;component/Resources/ToolStrip/CM{0}Tool.png";
         public string Image { get { return string.Format(ImagePath, Name); } }
 
         bool isChecked;

@@ -486,7 +486,7 @@ namespace AlreDor.ViewModel
         void BuildToolbar()
         {
             Toolbar = new CMToolbar(); // builds default toolbar
-            CMToolbarItem.ImageRoot = "/AlriNor;component";
+            CMToolbarItem.ImageRoot = "/AlreDor;component";
             CMToolbarItem.ImagePrefix = "CM";
 
             Toolbar.AddItem(new CMToolbarItem() { Text = "Search", ImagePath = "Sidebar", Alignment = System.Windows.HorizontalAlignment.Left,

@@ -35,7 +35,7 @@ public class VMInspectorPanelBase : CMInspectorPanel {
 
 	public IList<CMStructure> Structures { get; set; }
 
-	private static string ImageRoot = "pack://application:,,,/WinCM;component";
+	private static string ImageRoot = "pack://application:,,,/AlreDor;component";
 	private static string ImagePrefix = "Inspector/CM";
 	/// <summary>
 	/// Icon is built from ImagePath, so both get a change notice.

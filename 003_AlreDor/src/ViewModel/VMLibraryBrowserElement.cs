@@ -425,7 +425,7 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return "pack://application:,,,/WinCM;component";
+                return "pack://application:,,,/AlreDor;component";
             }
         }
 

@@ -21,7 +21,7 @@ namespace AlreDor.ViewModel
         {
             // Toolbar
             Toolbar = new CMToolbar();
-            CMToolbarItem.ImageRoot = "pack://application:,,,/WinCM;component";
+            CMToolbarItem.ImageRoot = "pack://application:,,,/AlreDor;component";
 
             CMToolbarItem.ImagePrefix = "CM";
             Toolbar.AddItem

@@ -410,7 +410,7 @@ namespace AlreDor.ViewModel
         private void BuildToolbar()
         {
             Toolbar = new CMToolbar();
-            CMToolbarItem.ImageRoot = "/AlriNor;component";
+            CMToolbarItem.ImageRoot = "/AlreDor;component";
             CMToolbarItem.ImagePrefix = "CM";
 
             Toolbar.AddItem(new CMToolbarItem() { Text = "Preview", ImagePath = "Sidebar View Menu", Alignment = HorizontalAlignment.Left, ExecuteCommand = new DelegateCommand(() => ShowPreview = !ShowPreview) });

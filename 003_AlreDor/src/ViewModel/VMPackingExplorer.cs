@@ -2228,7 +2228,7 @@ namespace AlreDor.ViewModel
 			Toolbar = new CMToolbar();
 			// Toolbar image paths are static, so setting them here affects every toolbar item that
 			// is created afterwards.
-			CMToolbarItem.ImageRoot = "/WinCM;component";
+			CMToolbarItem.ImageRoot = "/AlreDor;component";
 			CMToolbarItem.ImagePrefix = "CM";
 
 			Toolbar.AddItem(new CMToolbarOrientationItemMoleculeToCrystal(SpinCommand)

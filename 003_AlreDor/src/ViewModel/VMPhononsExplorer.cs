@@ -395,7 +395,7 @@ namespace AlreDor.ViewModel
 		{
 			Toolbar = new CMToolbar();
 			
-			CMToolbarItem.ImageRoot	= "/WinCM;component";
+			CMToolbarItem.ImageRoot	= "/AlreDor;component";
 			CMToolbarItem.ImagePrefix	= "CM";
 			
 			var dispersion = new CMToolbarDoubleItem

@@ -1555,7 +1555,7 @@ namespace AlreDor.ViewModel
             // ImageRoot and ImagePrefix are static, so they are set before any item is created and
             // apply to every toolbar item.
             Toolbar = new CMToolbar();
-            CMToolbarItem.ImageRoot = "/WinCM;component";
+            CMToolbarItem.ImageRoot = "/AlreDor;component";
             CMToolbarItem.ImagePrefix = "CM";
 
             // Adding  View contextual item

@@ -79,25 +79,25 @@ namespace AlreDor.ViewModel
         /// All cursors are loaded from pack resources when the object is constructed, so a missing
         /// cursor file makes constructing the tool strip fail.
         /// </summary>
-        private readonly Cursor AddAtomCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMAddAtomCursor.cur")).Stream, true);
-        private readonly Cursor AddBondCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMAddBondCursor.cur")).Stream, true);
-        private readonly Cursor AngleCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMAngleCursor.cur")).Stream, true);
-        private readonly Cursor BondAngleCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMBondAngleCursor.cur")).Stream, true);
-        private readonly Cursor BondDistanceCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMBondDistanceCursor.cur")).Stream, true);
-        private readonly Cursor DistanceCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMDistanceCursor.cur")).Stream, true);
-        private readonly Cursor LassoCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMLassoCursor.cur")).Stream, true);
-        private readonly Cursor MagnifyMinusCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMMagnifyMinusCursor.cur")).Stream, true);
-        private readonly Cursor MagnifyPlusCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMMagnifyPlusCursor.cur")).Stream, true);
-        private readonly Cursor MoveCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMMoveCursor.cur")).Stream, true);
-        private readonly Cursor PolygonCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMPolygonCursor.cur")).Stream, true);
-        private readonly Cursor RotateCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMRotateCursor.cur")).Stream, true);
-        private readonly Cursor TorsionAngleCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMTorsionAngleCursor.cur")).Stream, true);
-        private readonly Cursor ZapperCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMZapperCursor.cur")).Stream, true);
+        private readonly Cursor AddAtomCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMAddAtomCursor.cur")).Stream, true);
+        private readonly Cursor AddBondCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMAddBondCursor.cur")).Stream, true);
+        private readonly Cursor AngleCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMAngleCursor.cur")).Stream, true);
+        private readonly Cursor BondAngleCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMBondAngleCursor.cur")).Stream, true);
+        private readonly Cursor BondDistanceCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMBondDistanceCursor.cur")).Stream, true);
+        private readonly Cursor DistanceCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMDistanceCursor.cur")).Stream, true);
+        private readonly Cursor LassoCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMLassoCursor.cur")).Stream, true);
+        private readonly Cursor MagnifyMinusCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMMagnifyMinusCursor.cur")).Stream, true);
+        private readonly Cursor MagnifyPlusCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMMagnifyPlusCursor.cur")).Stream, true);
+        private readonly Cursor MoveCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMMoveCursor.cur")).Stream, true);
+        private readonly Cursor PolygonCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMPolygonCursor.cur")).Stream, true);
+        private readonly Cursor RotateCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMRotateCursor.cur")).Stream, true);
+        private readonly Cursor TorsionAngleCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMTorsionAngleCursor.cur")).Stream, true);
+        private readonly Cursor ZapperCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMZapperCursor.cur")).Stream, true);
 
         /// <summary>
         /// The fist cursor is used only while rotating with the left button held down.
         /// </summary>
-        private readonly Cursor RotateFistCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlriNor;Component/Resources/Cursors/CMRotateFistCursor.cur")).Stream, true);
+        private readonly Cursor RotateFistCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/AlreDor;Component/Resources/Cursors/CMRotateFistCursor.cur")).Stream, true);
 
 
 
@@ -113,22 +113,22 @@ namespace AlreDor.ViewModel
             {
                 switch (CurrentTool)
                 {
-                    case CMWindowTool.Rotate: return @"/AlriNor;component/Resources/ToolStrip/CMRotateTool.png";
-                    case CMWindowTool.RotateSelection: return @"/AlriNor;component/Resources/ToolStrip/CMRotateSelectionTool.png";
-                    case CMWindowTool.Arrow: return @"/AlriNor;component/Resources/ToolStrip/CMArrowTool.png";
-                    case CMWindowTool.Move: return @"/AlriNor;component/Resources/ToolStrip/CMMoveTool.png";
-                    case CMWindowTool.Magnifier: return @"/AlriNor;component/Resources/ToolStrip/CMMagnifyTool.png";
-                    case CMWindowTool.Lasso: return @"/AlriNor;component/Resources/ToolStrip/CMLassoTool.png";
-                    case CMWindowTool.Polygon: return @"/AlriNor;component/Resources/ToolStrip/CMPolygonTool.png";
-                    case CMWindowTool.Zapper: return @"/AlriNor;component/Resources/ToolStrip/CMZapperTool.png";
-                    case CMWindowTool.BondDistance: return @"/AlriNor;component/Resources/ToolStrip/CMBondDistanceTool.png";
-                    case CMWindowTool.ScreenDistance: return @"/AlriNor;component/Resources/ToolStrip/CMDistanceTool.png";
-                    case CMWindowTool.AddDeleteBond: return @"/AlriNor;component/Resources/ToolStrip/CMAddDeleteBondTool.png";
-                    case CMWindowTool.BondAngle: return @"/AlriNor;component/Resources/ToolStrip/CMBondAngleTool.png";
-                    case CMWindowTool.TorsionAngle: return @"/AlriNor;component/Resources/ToolStrip/CMTorsionAngleTool.png";
-                    case CMWindowTool.ScreenAngle: return @"/AlriNor;component/Resources/ToolStrip/CMAngleTool.png";
-                    case CMWindowTool.AddAtom: return @"/AlriNor;component/Resources/ToolStrip/CMAddAtomTool.png";
-                    default: return @"/AlriNor;component/Resources/CMTools.png";
+                    case CMWindowTool.Rotate: return @"/AlreDor;component/Resources/ToolStrip/CMRotateTool.png";
+                    case CMWindowTool.RotateSelection: return @"/AlreDor;component/Resources/ToolStrip/CMRotateSelectionTool.png";
+                    case CMWindowTool.Arrow: return @"/AlreDor;component/Resources/ToolStrip/CMArrowTool.png";
+                    case CMWindowTool.Move: return @"/AlreDor;component/Resources/ToolStrip/CMMoveTool.png";
+                    case CMWindowTool.Magnifier: return @"/AlreDor;component/Resources/ToolStrip/CMMagnifyTool.png";
+                    case CMWindowTool.Lasso: return @"/AlreDor;component/Resources/ToolStrip/CMLassoTool.png";
+                    case CMWindowTool.Polygon: return @"/AlreDor;component/Resources/ToolStrip/CMPolygonTool.png";
+                    case CMWindowTool.Zapper: return @"/AlreDor;component/Resources/ToolStrip/CMZapperTool.png";
+                    case CMWindowTool.BondDistance: return @"/AlreDor;component/Resources/ToolStrip/CMBondDistanceTool.png";
+                    case CMWindowTool.ScreenDistance: return @"/AlreDor;component/Resources/ToolStrip/CMDistanceTool.png";
+                    case CMWindowTool.AddDeleteBond: return @"/AlreDor;component/Resources/ToolStrip/CMAddDeleteBondTool.png";
+                    case CMWindowTool.BondAngle: return @"/AlreDor;component/Resources/ToolStrip/CMBondAngleTool.png";
+                    case CMWindowTool.TorsionAngle: return @"/AlreDor;component/Resources/ToolStrip/CMTorsionAngleTool.png";
+                    case CMWindowTool.ScreenAngle: return @"/AlreDor;component/Resources/ToolStrip/CMAngleTool.png";
+                    case CMWindowTool.AddAtom: return @"/AlreDor;component/Resources/ToolStrip/CMAddAtomTool.png";
+                    default: return @"/AlreDor;component/Resources/CMTools.png";
                 }
             }
         }

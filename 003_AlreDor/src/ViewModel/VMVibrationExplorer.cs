@@ -1038,7 +1038,7 @@ namespace AlreDor.ViewModel
 		void BuildToolbar()
 		{
 			Toolbar = new MelteVan.CMToolbar();
-			MelteVan.CMToolbarItem.ImageRoot = "/AlriNor;component";
+			MelteVan.CMToolbarItem.ImageRoot = "/AlreDor;component";
 			MelteVan.CMToolbarItem.ImagePrefix = "CM";
 			
 			Toolbar.AddItem( new MelteVan.CMToolbarItem() { Text = "Modes", ImagePath = "Sidebar",
