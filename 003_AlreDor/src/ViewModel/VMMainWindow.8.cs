@@ -182,7 +182,7 @@ namespace AlreDor.ViewModel
             // PropertyChanged from the item sets the real value.
             ShowClusterPopover = true; // force this so popover open links are visible.
 
-            Toolbar.AddItem(new CMToolbarTidyItem());
+            Toolbar.AddItem(new CMToolbarTidyItem() { ExecuteCommand = TidyCommand });
 
             Toolbar.AddItem(ToolbarViewDirectionItem = new CMToolbarViewDirectionItem() { IsGrouped = false });
             ShowViewDirectionPopover = true; // force this so popover open links are visible.
@@ -192,7 +192,7 @@ namespace AlreDor.ViewModel
 
             Toolbar.AddItem(new CMToolbarSpinItem() { IsGrouped = false });
 
-            Toolbar.AddItem(new CMToolbarAnnotationItem() { Visible = false });
+            Toolbar.AddItem(new CMToolbarAnnotationItem() { Visible = false, ExecuteCommand = AnnotationCommand });
 
             Toolbar.AddItem(new CMSpaceToolbarItem());
 

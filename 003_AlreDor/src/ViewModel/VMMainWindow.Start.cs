@@ -5,6 +5,7 @@ using AlreDor.Utils;
 using CMDragDrop.Wpf;
 using CMUtils;
 using Microsoft.Win32;
+using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
@@ -97,6 +98,16 @@ namespace AlreDor.ViewModel
             VMViewDirection = new VMCrystalViewDirection(GraphView);
 
             BuildCommands();
+            // The commands that BuildCommands leaves unset: the inspector tabs they name, and the
+            // commands that stand under a second name.
+            InfoCommand = new DelegateCommand(() => { InspectorVisible = true; InfoInspectorVisible = true; });
+            StructureCommand = new DelegateCommand(() => { InspectorVisible = true; AtomsInspectorVisible = true; });
+            SelectionCommand = new DelegateCommand(() => { InspectorVisible = true; SelectionInspectorVisible = true; SelectionInspector = VMSelection; });
+            AnnotationCommand = VMAnnotation.TextAnnotationCommand;
+            TidyCommand = AutoRangeCommand;
+            DeleteOthersStructuresCommand = DeleteHiddenStructuresCommand;
+            PolyhedralDistorsionIndicesCommand = PrintPolyhedralDistortionIndicesCommand;
+            ExportXYZCurrentCommand = new DelegateCommand(() => VMUtils.CheckCommandDemoVersion(OnExportXYZCurrentCommand, false), () => PrimarySelection != null).ObservesProperty(() => PrimarySelection);
             VMVolumetricData = new VMVolumetricData(MolecularSurfaceCommand, FilledSpaceCommand, VoidSpaceCommand, AtomDensityMapCommand, DistanceMapCommand, ElectronDensityMapCommand);
 
             InspectorViewModels = new List<VMInspectorPanelBase>()
@@ -792,6 +803,17 @@ namespace AlreDor.ViewModel
                 PrimarySelection.UpdateBonds();
                 ReplotAndUpdatePreview(crystal, false);
             }
+        }
+
+        private void OnExportXYZCurrentCommand()
+        {
+            ExportData("xyz", "XYZ", path =>
+            {
+                using (var writer = new StreamWriter(new FileStream(path, FileMode.Create)))
+                {
+                    CurrentStructure.WriteXYZ(writer);
+                }
+            }, PrimarySelection.Name);
         }
 
         /// <summary>
