@@ -154,7 +154,7 @@ namespace AlreDor.Files
 
 		//
 		// The three lines after the title: the lattice type with the number of inequivalent
-		// atoms after the colon ("F   LATTICE,NONEQUIV.ATOMS:  2 225_Fm-3m"), the calculation mode
+		// atoms ("F   LATTICE,NONEQUIV.ATOMS:  2 225_Fm-3m"), the calculation mode
 		// with the length unit, then a b c alpha beta gamma in six 10-character columns (lengths in
 		// bohr unless the unit says ang).
 		//
@@ -178,10 +178,12 @@ namespace AlreDor.Files
 				default: Crystal.LatticeType = 'P'; break;
 			}
 
+			// the count follows the colon, or else sits in the fixed columns 28-30 (format A4,23X,I3)
 			int colon = utf8String.IndexOf(':');
-			if (colon < 0)
+			int countStart = colon >= 0 ? colon + 1 : 27;
+			if (utf8String.Length <= countStart)
 				return false;
-			string[] afterColon = utf8String.Substring(colon + 1).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] afterColon = utf8String.Substring(countStart).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 			if (afterColon.Length < 1 || !int.TryParse(afterColon[0], out NumAtomTypes) || NumAtomTypes < 1)
 				return false;
 
