@@ -65,11 +65,15 @@ namespace AlreDor.Services
         /// </summary>
         bool? ShowGallery(bool startup = false);
         bool? ShowLibraryBrowser();
+        /// <summary>
+        /// Opens a page of the local help, given by its full path.
+        /// </summary>
+        void ShowHelp(string path);
         void ShowPreferencesWindow(bool showElements = false);
         bool? ShowLicenceAgreement();
         bool? ShowDemo();
         bool? ShowPersonalize();
-        void ShowAbout(NavigationParameters inputParameters, NavigationParameters outParameters);
+        void ShowAbout(NavigationParameters inputParameters, NavigationParameters outParameters = null);
         bool? ShowExportVectorGraphicsWarning(NavigationParameters parameters, NavigationParameters outParameters);
         bool? ShowExportGraphics(NavigationParameters parameters, NavigationParameters outParameters);
         bool? ShowExportRotationMovie(NavigationParameters parameters, NavigationParameters outParameters);

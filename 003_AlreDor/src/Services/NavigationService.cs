@@ -406,7 +406,7 @@ namespace AlreDor.Services
             {
                 bool isGalleryVisible = false;
 
-                var processes = Process.GetProcesses().Where(p => p.ProcessName.Contains("AlriNor"));
+                var processes = Process.GetProcesses().Where(p => p.ProcessName.Contains(Process.GetCurrentProcess().ProcessName));
                 if (processes != null)
                 {
                     foreach (var p in processes)
@@ -525,6 +525,11 @@ namespace AlreDor.Services
             }
         }
 
+        public void ShowHelp(string path)
+        {
+            Process.Start(path);
+        }
+
         public void ShowBackgroundColorWindow(object dataContext)
         {
             var window = System.Windows.Application.Current.Windows.Cast<Window>().FirstOrDefault(w => w is BackgroundColorWindow);
@@ -538,7 +543,7 @@ namespace AlreDor.Services
 
         public void ShowPreferencesWindow(bool showElements = false)
         {
-            var processes = Process.GetProcesses().Where(p => p.ProcessName.Contains("AlriNor"));
+            var processes = Process.GetProcesses().Where(p => p.ProcessName.Contains(Process.GetCurrentProcess().ProcessName));
             if (processes != null)
             {
                 foreach (var p in processes)
