@@ -103,7 +103,7 @@ namespace AlreDor.CMGraphics
         /// Renders all structures at scale times the viewport size; useTransparency asks for a
         /// transparent background instead of the plot background.
         /// </summary>
-        Bitmap ImageForExport(IEnumerable<CMStructure> allStructures, AlreDor.Model.CMPlotSpecs plotSpecs, Double scale, Boolean useTransparency);
+        Bitmap ImageForExport(IEnumerable<CMStructure> allStructures, AlreDor.Model.CMPlotSpecs plotSpecs, Double scale = 1, Boolean useTransparency = false);
         Bitmap ImageForStructures(List<CMStructure> structure, AlreDor.Model.CMPlotSpecs plotSpecs, Size screenSize);
 
         #endregion
