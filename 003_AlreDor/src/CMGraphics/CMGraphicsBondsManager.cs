@@ -414,7 +414,6 @@ namespace AlreDor.CMGraphics
                     gl.BindVertexArray(0);
                 }
             }
-            gl.Enable(gl.CULL_FACE);
         }
 
         /// <summary>
