@@ -157,7 +157,7 @@ namespace AlreDor.ViewModel
 
         private void OnExportDataCommand()
         {
-
+            PlotView.ExportData();
         }  
 
 
