@@ -452,8 +452,8 @@ namespace AlreDor.ViewModel
 		
 		/// <summary>
 		/// Each curve becomes one plot. X is the normalised position along the path and Y is the
-		/// frequency multiplied by a wavenumber-to-terahertz factor. Nothing is replaced when no
-		/// curves exist, so the previous plots remain.
+		/// frequency multiplied by a wavenumber-to-terahertz factor, then converted to the units on
+		/// show. Nothing is replaced when no curves exist, so the previous plots remain.
 		/// </summary>
 		private void PlotDispersionCurves()
 		{
@@ -496,6 +496,7 @@ namespace AlreDor.ViewModel
 			}
 			
 			PlotView.Plots	= plots;
+			ConvertModeFrequenciesFrom(CMFrequencyUnits.kFrequencyUnitsTerahertz, FrequencyUnits);
 			PlotView.InvalidateVisual();
 		}
 		

@@ -449,9 +449,21 @@ namespace AlreDor.ViewModel
 
             var rangeMax = structure.RangeMax;
             var rangeMin = structure.RangeMin;
-            if (rangeMax.X + delta > rangeMin.X - delta) { XMax = rangeMax.X + delta; XMin = rangeMin.X - delta; }
-            if (rangeMax.Y + delta > rangeMin.Y - delta) { YMax = rangeMax.Y + delta; YMin = rangeMin.Y - delta; }
-            if (rangeMax.Z + delta > rangeMin.Z - delta) { ZMax = rangeMax.Z + delta; ZMin = rangeMin.Z - delta; }
+            if (rangeMax.X + delta > rangeMin.X - delta)
+            {
+                XMax = rangeMax.X + delta;
+                XMin = rangeMin.X - delta;
+            }
+            if (rangeMax.Y + delta > rangeMin.Y - delta)
+            {
+                YMax = rangeMax.Y + delta;
+                YMin = rangeMin.Y - delta;
+            }
+            if (rangeMax.Z + delta > rangeMin.Z - delta)
+            {
+                ZMax = rangeMax.Z + delta;
+                ZMin = rangeMin.Z - delta;
+            }
         }
 
         #endregion   
