@@ -49,18 +49,24 @@ namespace AlreDor.ViewModel
 
 		//-------------------------------------------------------
 
-		double PressureBars()
+		/// <summary>
+		/// A property, as the temperature-and-pressure sheet hands it back by name.
+		/// </summary>
+		public double PressureBars
 		{
-			switch (PressureUnits)
+			get
 			{
-				case CMPressureUnits.kPressureUnitsBars:
-					return Pressure;
-				case CMPressureUnits.kPressureUnitsMegaPascals:
-					// One megapascal is 10 bar, so 0.1 MPa gives 1 bar.
-					return 10.0 * Pressure;
+				switch (PressureUnits)
+				{
+					case CMPressureUnits.kPressureUnitsBars:
+						return Pressure;
+					case CMPressureUnits.kPressureUnitsMegaPascals:
+						// One megapascal is 10 bar, so 0.1 MPa gives 1 bar.
+						return 10.0 * Pressure;
+				}
+				// Any unit not listed here reads as 0 bar.
+				return 0.0;
 			}
-			// Any unit not listed here reads as 0 bar.
-			return 0.0;
 		}
 
 		//-------------------------------------------------------
