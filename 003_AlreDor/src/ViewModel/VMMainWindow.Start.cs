@@ -1,3 +1,4 @@
+using AlreDor.CMGraphics;
 using AlreDor.Files;
 using AlreDor.Model;
 using AlreDor.Services;
@@ -446,7 +447,8 @@ namespace AlreDor.ViewModel
         #region Structure previews
 
         /// <summary>
-        /// Renders the structures list thumbnails off the UI thread whenever PreviewsEvent is set.
+        /// Waits off the UI thread for PreviewsEvent, then has the UI thread render the structures
+        /// list thumbnails.
         /// </summary>
         private void StartPreviewsThread()
         {
@@ -467,11 +469,15 @@ namespace AlreDor.ViewModel
             PreviewsThread.Start();
         }
 
+        /// <summary>
+        /// Renders each structure's thumbnail for the structures list with the preview engine.
+        /// </summary>
         private void UpdatePreviews()
         {
             foreach (VMStructure structure in Structures)
             {
-                structure.UpdateAtomPreviews();
+                structure.Preview = new CMImage(CMPreviewGraphicsEngine.Instance.PreviewImageForStructure(
+                    structure.Structure, structure.Structure.PlotSpecs, CMGraphicsEngine.kPreviewImageSize));
             }
         }
 
