@@ -1,3 +1,4 @@
+using AlreDor.CMGraphics;
 using AlreDor.Files;
 using AlreDor.Model;
 using AlreDor.Services;
@@ -5,6 +6,7 @@ using AlreDor.Utils;
 using CMDragDrop.Wpf;
 using CMUtils;
 using Microsoft.Win32;
+using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
@@ -97,6 +99,16 @@ namespace AlreDor.ViewModel
             VMViewDirection = new VMCrystalViewDirection(GraphView);
 
             BuildCommands();
+            // The commands that BuildCommands leaves unset: the inspector tabs they name, and the
+            // commands that stand under a second name.
+            InfoCommand = new DelegateCommand(() => { InspectorVisible = true; InfoInspectorVisible = true; });
+            StructureCommand = new DelegateCommand(() => { InspectorVisible = true; AtomsInspectorVisible = true; });
+            SelectionCommand = new DelegateCommand(() => { InspectorVisible = true; SelectionInspectorVisible = true; SelectionInspector = VMSelection; });
+            AnnotationCommand = VMAnnotation.TextAnnotationCommand;
+            TidyCommand = AutoRangeCommand;
+            DeleteOthersStructuresCommand = DeleteHiddenStructuresCommand;
+            PolyhedralDistorsionIndicesCommand = PrintPolyhedralDistortionIndicesCommand;
+            ExportXYZCurrentCommand = new DelegateCommand(() => VMUtils.CheckCommandDemoVersion(OnExportXYZCurrentCommand, false), () => PrimarySelection != null).ObservesProperty(() => PrimarySelection);
             VMVolumetricData = new VMVolumetricData(MolecularSurfaceCommand, FilledSpaceCommand, VoidSpaceCommand, AtomDensityMapCommand, DistanceMapCommand, ElectronDensityMapCommand);
 
             InspectorViewModels = new List<VMInspectorPanelBase>()
@@ -435,7 +447,8 @@ namespace AlreDor.ViewModel
         #region Structure previews
 
         /// <summary>
-        /// Renders the structures list thumbnails off the UI thread whenever PreviewsEvent is set.
+        /// Waits off the UI thread for PreviewsEvent, then has the UI thread render the structures
+        /// list thumbnails.
         /// </summary>
         private void StartPreviewsThread()
         {
@@ -456,11 +469,15 @@ namespace AlreDor.ViewModel
             PreviewsThread.Start();
         }
 
+        /// <summary>
+        /// Renders each structure's thumbnail for the structures list with the preview engine.
+        /// </summary>
         private void UpdatePreviews()
         {
             foreach (VMStructure structure in Structures)
             {
-                structure.UpdateAtomPreviews();
+                structure.Preview = new CMImage(CMPreviewGraphicsEngine.Instance.PreviewImageForStructure(
+                    structure.Structure, structure.Structure.PlotSpecs, CMGraphicsEngine.kPreviewImageSize));
             }
         }
 
@@ -583,14 +600,15 @@ namespace AlreDor.ViewModel
         }
 
         /// <summary>
-        /// The window's minimum size: the panels that show, around the smallest graph area.
+        /// The window's minimum size: the panels that show, around the smallest graph area, inside
+        /// the frame, menu and toolbar (BorderWidth and BorderHeight, which the window reports).
         /// </summary>
         private void CalculateMinimumWindowSize()
         {
             double width = MinGraphWidth + BorderWidth;
             if (SidebarVisible) width += StructuresListWidth.Value;
             if (InspectorVisible) width += CMWindowState.kInspectorWidth;
-            double height = MinGraphHeight + BorderHeight + CMWindowState.kToolbarHeight;
+            double height = MinGraphHeight + BorderHeight;
             if (RulerVisible) height += CMWindowState.kRulerHeight;
             MinWidth = width;
             MinHeight = height;
@@ -740,6 +758,68 @@ namespace AlreDor.ViewModel
                 atom.OrthoCoordinates = new CMVector(centreX + r * Math.Sin(theta), p.Y, radius - r * Math.Cos(theta));
             }
             structure.UpdateFractionalFromOrthogonalCoordinates();
+        }
+
+        /// <summary>
+        /// Opens the crystal editor on the given structure's crystal, or on a new one (null), and
+        /// builds the crystal from what the editor returns: cell, space group and sites.
+        /// </summary>
+        private void OnEditCrystalCommand(object s)
+        {
+            VMStructure vs = s as VMStructure;
+            CMCrystal crystal = vs?.Structure as CMCrystal;
+
+            NavigationParameters parameters = new NavigationParameters();
+            NavigationParameters result = new NavigationParameters();
+            parameters.Add("Crystal", crystal);
+            if (NavigationService.ShowCrystalEditor(parameters, result) != true)
+                return;
+
+            bool isNew = crystal == null;
+            if (isNew)
+                crystal = FactoryService.NewCrystal();
+
+            crystal.A = Convert.ToDouble(result["A"]);
+            crystal.B = Convert.ToDouble(result["B"]);
+            crystal.C = Convert.ToDouble(result["C"]);
+            crystal.Alpha = Convert.ToDouble(result["Alpha"]);
+            crystal.Beta = Convert.ToDouble(result["Beta"]);
+            crystal.Gamma = Convert.ToDouble(result["Gamma"]);
+            crystal.SpaceGroupSymbol = result["SpacegroupSymbol"] as string;
+            crystal.OriginChoice = Convert.ToInt32(result["OriginChoice"]);
+            crystal.OriginShift = result["OriginShift"] as CMVector;
+            if (result["GEPS"] is IEnumerable<CMSymmetryOperator> geps)
+                crystal.Geps = geps.ToList();
+            crystal.SetSites((result["Sites"] as IEnumerable<VMSite>).Select(site => site.Site).ToList());
+            crystal.CalculateReciprocalCell();
+            crystal.CalculateMetricTensor();
+            crystal.Generate();
+
+            if (isNew)
+            {
+                PrepareStructureForDisplayInEmptyWindow(crystal);
+                InitUndo();
+                AddStructure(crystal);
+            }
+            else
+            {
+                AtomChangeEvent.Publish(PrimarySelection);
+                PrimarySelection.Structure.VerifyBondSpecifications();
+                PrimarySelection.UpdateInfo(true);
+                PrimarySelection.UpdateBonds();
+                ReplotAndUpdatePreview(crystal, false);
+            }
+        }
+
+        private void OnExportXYZCurrentCommand()
+        {
+            ExportData("xyz", "XYZ", path =>
+            {
+                using (var writer = new StreamWriter(new FileStream(path, FileMode.Create)))
+                {
+                    CurrentStructure.WriteXYZ(writer);
+                }
+            }, PrimarySelection.Name);
         }
 
         /// <summary>
