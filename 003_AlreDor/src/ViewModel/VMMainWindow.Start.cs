@@ -138,7 +138,8 @@ namespace AlreDor.ViewModel
 
         /// <summary>
         /// Called by the window once it has this view model: the layout from the preferences, the
-        /// recent files, the licence and the structure previews.
+        /// recent files, the licence (and the update check it schedules) and the structure
+        /// previews.
         /// </summary>
         public void Load()
         {
@@ -157,9 +158,15 @@ namespace AlreDor.ViewModel
             RecentFilesManager.Load();
             RecentFiles = RecentFilesManager.Files.Select(r => new VMRecentFile() { Path = r, Name = Path.GetFileName(r) }).ToList();
 
-            AppData.VerifyLicense(true);
-            if (AppData.IsDemoVersion)
+            // The licence check sets AppData.IsDemoVersion; the agreement is asked for once per
+            // version; the demo notice shows in demo mode, a full licence is checked again.
+            AppData.ScheduleUpdateCheck();
+            if (Preferences.LastProgramVersion != Version)
+                ShowLicenceAgreement(true);
+            if (IsDemoVersion)
                 ShowDemo();
+            else
+                CheckForStructurePreviews();
 
             StartPreviewsThread();
             CalculateMinimumWindowSize();
