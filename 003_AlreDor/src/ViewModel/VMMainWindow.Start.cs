@@ -128,6 +128,20 @@ namespace AlreDor.ViewModel
             EventAggregator.GetEvent<SelectionEvent>().Subscribe(OnUpdateSelection, ThreadOption.UIThread);
             EventAggregator.GetEvent<LatticePlanesSelectionEvent>().Subscribe(OnUpdateLatticePlanesSelection, ThreadOption.UIThread);
             EventAggregator.GetEvent<OpenFileEvent>().Subscribe(files => { foreach (var f in files) OnLoadFileCommand(f); }, ThreadOption.UIThread);
+            EventAggregator.GetEvent<NewStructureEvent>().Subscribe(vs => { Structures.Add(vs); vs.Selected = true; PrimarySelection = vs; }, ThreadOption.UIThread);
+            EventAggregator.GetEvent<ReplotStructureEvent>().Subscribe(args => ReplotAndUpdatePreview(args.Structure, args.OnlyRedraw), ThreadOption.UIThread);
+            EventAggregator.GetEvent<AutoCentreEvent>().Subscribe(_ => AutoCentre(), ThreadOption.UIThread);
+            EventAggregator.GetEvent<LiveDiffractionEvent>().Subscribe(NoteStructureChangedForLivePowderDiffraction, ThreadOption.UIThread);
+            EventAggregator.GetEvent<WindowLogEvent>().Subscribe(text => WindowLogger.Instance.Info(text), ThreadOption.UIThread);
+            // A structure shown or hidden in the list: the primary selection follows the shown ones.
+            EventAggregator.GetEvent<StructureSelectedEvent>().Subscribe(vs =>
+            {
+                if (RestoringState) return;
+                if (vs.Selected && PrimarySelection == null)
+                    PrimarySelection = vs;
+                else if (!vs.Selected && PrimarySelection == vs)
+                    PrimarySelection = SelectedStructures().FirstOrDefault();
+            }, ThreadOption.UIThread);
             AppData.IsDemoVersionChanged += (s, e) => OnPropertyChanged(nameof(IsDemoVersion));
 
             DocumentName = "Untitled";
