@@ -28,7 +28,6 @@ namespace CMDragDrop.Wpf
     {
         public DropInfo(UIElement visualTarget, DragEventArgs e, IDragInfo dragInfo)
         {
-            VisualTarget = visualTarget;
             DragInfo = dragInfo;
             Data = dragInfo.Data;
 
@@ -63,8 +62,6 @@ namespace CMDragDrop.Wpf
         public DragDropEffects Effects { get; set; } = DragDropEffects.None;
 
         public Type DropTargetAdorner { get; set; }
-
-        public UIElement VisualTarget { get; }
 
         /// <summary>The item container under the mouse, or null.</summary>
         public FrameworkElement TargetContainer { get; }

@@ -28,8 +28,6 @@ namespace Microsoft.Xaml.Behaviors
             this.associatedType = associatedType;
         }
 
-        protected Type AssociatedType => associatedType;
-
         protected DependencyObject AssociatedObject
         {
             get { ReadPreamble(); return associatedObject; }
