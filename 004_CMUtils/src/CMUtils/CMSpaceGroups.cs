@@ -691,7 +691,6 @@ namespace CMUtils
 
             public string Key => string.Join(",", R) + ";" + string.Join(",", T);
             public string RotationKey => string.Join(",", R);
-            public bool IsIdentityRotation => RotationKey == "1,0,0,0,1,0,0,0,1";
         }
 
         private static int Mod24(int v) => ((v % 24) + 24) % 24;

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Windows;
-using Color = System.Windows.Media.Color;
 
 namespace CMUtils.CustomExtensions
 {
@@ -112,20 +111,6 @@ namespace CMUtils.CustomExtensions
                 double blue = r.ReadSingle();
                 return new CMColor(red, green, blue, r.ReadSingle());
             }, defaultValue);
-        }
-
-        /// <summary>
-        /// Reads a WPF colour of four scRGB singles, red, green, blue and alpha.
-        /// </summary>
-        public static Color ReadSCColor(this CMDataDictionary dictionary, string key, Color? defaultValue)
-        {
-            return Read(dictionary, key, r =>
-            {
-                float red = r.ReadSingle();
-                float green = r.ReadSingle();
-                float blue = r.ReadSingle();
-                return Color.FromScRgb(r.ReadSingle(), red, green, blue);
-            }, defaultValue ?? default(Color));
         }
 
         /// <summary>
