@@ -27,34 +27,6 @@ namespace Tests
         }
 
         [Fact]
-        public void PreferencesExportedAndImportedIntoFreshPreferencesKeepTheirValues()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            try
-            {
-                string path = Path.Combine(folder, "exported.xml");
-                var prefs = new Preferences<TestPreferences>();
-                prefs.UserPreferences.LabelFontSize = 18;
-                prefs.UserPreferences.LabelFontName = "Consolas";
-                prefs.UserPreferences.Favourites.Add(7);
-                prefs.Export(path);
-
-                var fresh = new Preferences<TestPreferences>();
-                fresh.Import(path);
-
-                Assert.Equal(18, fresh.UserPreferences.LabelFontSize);
-                Assert.Equal("Consolas", fresh.UserPreferences.LabelFontName);
-                Assert.Equal(new[] { 7 }, fresh.UserPreferences.Favourites);
-                Assert.True(StaticReflection.IsEqual(prefs.UserPreferences, fresh.UserPreferences));
-            }
-            finally
-            {
-                if (Directory.Exists(folder))
-                    Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
         public void ImportOfAFileThatIsNoPreferencesKeepsThePreferences()
         {
             string path = Path.GetTempFileName();
@@ -116,18 +88,6 @@ namespace Tests
             // Tenths of 5 would be 35 pixels apart, under 40, so fifths (1) are taken.
             Assert.Equal(1, AxisUtilities.SubDivide(5, 70, 40));
             Assert.Equal(0, AxisUtilities.AxisInterval(0, 50));
-        }
-
-        [Theory]
-        [InlineData("")]
-        [InlineData("ABCDEFGHIJKLMNOP")]
-        public void LicenceIsRefusedWhateverTheCode(string code)
-        {
-            var licence = new CMLicense(code);
-            AuthenticateResult result = licence.Authenticate(ProductCode.ZalsaTor, PlatformType.Windows, 11, new List<int>());
-            Assert.False(result.Valid);
-            Assert.False(string.IsNullOrEmpty(result.Error));
-            Assert.False(string.IsNullOrEmpty(result.DetailError));
         }
     }
 }

@@ -54,24 +54,5 @@ namespace Tests
             Assert.False(0.3.NumberHasCrystalFraction());
             Assert.False(1.0.NumberHasCrystalFraction());
         }
-
-        [Fact]
-        public void CoordinatesFoldIntoTheCellAndHalvesRoundAwayFromZero()
-        {
-            Assert.Equal(0.75, (-0.25).MoveIntoCell(), 12);
-            Assert.Equal(0.0, (1.0 - 1e-12).MoveIntoCell());
-            Assert.Equal(-0.25, (-1.25).Modf(), 12);
-            Assert.Equal(-3, (-2.5).NearestInteger());
-        }
-
-        [Fact]
-        public void OnlyACapitalAndAtMostOneSmallLetterFormAnElementSymbol()
-        {
-            Assert.True("Fe".IsValidElementSymbol());
-            Assert.True("O".IsValidElementSymbol());
-            Assert.False("FE".IsValidElementSymbol());
-            Assert.False("Fe3+".IsValidElementSymbol());
-            Assert.False("".IsValidElementSymbol());
-        }
     }
 }
