@@ -415,6 +415,7 @@ namespace AlreDor
                 if (getLibrary)
                 {
                     // The library browser stands on its own; the program ends when it is closed.
+                    AppData.VerifyLicense(true);
                     new AlreDor.View.LibraryBrowserWindow().ShowDialog();
                     Shutdown();
                     return;
