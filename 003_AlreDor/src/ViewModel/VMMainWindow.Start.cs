@@ -455,9 +455,6 @@ namespace AlreDor.ViewModel
                 Saved = true;
                 InitUndo();
             }
-            RecentFilesManager.AddEntry(path);
-            RecentFiles = RecentFilesManager.Files.Select(r => new VMRecentFile() { Path = r, Name = Path.GetFileName(r) }).ToList();
-
             AutoScale();
             ReplotAndUpdatePreview();
             return true;
