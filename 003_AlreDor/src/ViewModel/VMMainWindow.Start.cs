@@ -685,9 +685,14 @@ namespace AlreDor.ViewModel
             parameters.Add("NumAtoms", CurrentStructure.AtomsOrSites().Count());
             if (NavigationService.ShowFindAtom(parameters, result) == true)
             {
+                // The label is a site label, or else a 1-based atom number.
                 string label = result["Label"] as string;
+                List<CMAtomDescriptor> atoms = CurrentStructure.AtomsOrSites().ToList();
+                List<CMAtomDescriptor> found = atoms.Where(a => a.Label == label).ToList();
+                if (found.Count == 0 && int.TryParse(label, out int number) && number > 0 && number <= atoms.Count)
+                    found.Add(atoms[number - 1]);
                 CurrentStructure.DeselectAll();
-                foreach (CMAtomDescriptor atom in CurrentStructure.AtomsOrSites().Where(a => a.Label == label))
+                foreach (CMAtomDescriptor atom in found)
                 {
                     atom.Selected = true;
                 }
