@@ -758,7 +758,8 @@ namespace AlreDor.ViewModel
             parameters.Add("Radius", PrimarySelection.Structure.BendRadiusForSelection());
             if (NavigationService.ShowBendSelection(parameters, result) == true)
             {
-                BendSelection(PrimarySelection.Structure, Convert.ToDouble(result["Radius"]), Convert.ToDouble(result["Offset"]));
+                BendSelection(PrimarySelection.Structure, Convert.ToDouble(result["Radius"]), Convert.ToDouble(result["Offset"]),
+                    Convert.ToBoolean(result["DeleteOverlaps"]), Convert.ToDouble(result["MaxOverlapDistance"]));
                 ReplotAndUpdatePreview(PrimarySelection);
             }
         }
@@ -766,8 +767,10 @@ namespace AlreDor.ViewModel
         /// <summary>
         /// Wraps the selected atoms round an arc of the given radius: each atom's x distance from
         /// the selection's centre becomes an angle on the arc, in the x-z plane, shifted by offset.
+        /// With deleteOverlaps, a bent atom that comes within maxOverlapDistance of another atom
+        /// is deleted.
         /// </summary>
-        private void BendSelection(CMStructure structure, double radius, double offset)
+        private void BendSelection(CMStructure structure, double radius, double offset, bool deleteOverlaps, double maxOverlapDistance)
         {
             List<CMAtom> atoms = structure.SelectedAtoms.ToList();
             if (atoms.Count < 2 || radius == 0)
@@ -781,6 +784,16 @@ namespace AlreDor.ViewModel
                 atom.OrthoCoordinates = new CMVector(centreX + r * Math.Sin(theta), p.Y, radius - r * Math.Cos(theta));
             }
             structure.UpdateFractionalFromOrthogonalCoordinates();
+
+            if (deleteOverlaps)
+            {
+                List<CMAtom> others = structure.Atoms.Except(atoms).ToList();
+                List<CMAtomDescriptor> overlapping = atoms
+                    .Where(a => others.Any(o => a.OrthoCoordinates.VectorDistance(o.OrthoCoordinates) < maxOverlapDistance))
+                    .Cast<CMAtomDescriptor>().ToList();
+                if (overlapping.Count > 0)
+                    structure.DeleteAtomsOrSites(overlapping);
+            }
         }
 
         /// <summary>
