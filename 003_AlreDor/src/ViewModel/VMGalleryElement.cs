@@ -73,7 +73,7 @@ namespace AlreDor.ViewModel
         {
             if (!DesignerProperties.GetIsInDesignMode(new DependencyObject()))
             {
-                System.Windows.Resources.StreamResourceInfo imageStreamInfo = Application.GetResourceStream(new Uri("pack://application:,,/Resources/Gallery/CMLoading.png"));
+                System.Windows.Resources.StreamResourceInfo imageStreamInfo = Application.GetResourceStream(new Uri("pack://application:,,,/Resources/Gallery/CMLoading.png"));
 
                 // Copied into a MemoryStream so every element can share one stream instance, which
                 // CreatePreview compares by reference.
@@ -387,7 +387,7 @@ namespace AlreDor.ViewModel
 
             BitmapImage image   = new BitmapImage();
             image.BeginInit();
-            image.UriSource     = new Uri(String.Format("pack://application:,,/Resources/Gallery/CM{0}.png", iconPath));
+            image.UriSource     = new Uri(String.Format("pack://application:,,,/Resources/Gallery/CM{0}.png", iconPath));
             image.EndInit();
 
             Rect imgSize        = new Rect(0.0, 0.0, image.Width, image.Height);

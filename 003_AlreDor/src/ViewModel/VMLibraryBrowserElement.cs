@@ -462,7 +462,7 @@ namespace AlreDor.ViewModel
         {
             if (!DesignerProperties.GetIsInDesignMode(new DependencyObject()))
             {
-                var res = Application.GetResourceStream(new Uri(@"pack://application:,,/Resources/CMLoading.png"));
+                var res = Application.GetResourceStream(new Uri(@"pack://application:,,,/Resources/CMLoading.png"));
                 DefaultPreviewStream = new MemoryStream(); res.Stream.CopyTo(DefaultPreviewStream);
                 DocumentationFolderPreview = CreateFolderImage(GetIcon(AlreDor.ViewModel.BrowserCollection.Documentation));
                 RecentFolderPreview = CreateFolderImage(GetIcon(AlreDor.ViewModel.BrowserCollection.Recent));
@@ -896,12 +896,12 @@ namespace AlreDor.ViewModel
 
             var folder = new BitmapImage();
             folder.BeginInit();
-            folder.UriSource = new Uri(@"pack://application:,,/Resources/FileBrowser/CMFolderIcon.png");
+            folder.UriSource = new Uri(@"pack://application:,,,/Resources/FileBrowser/CMFolderIcon.png");
             folder.EndInit();
 
             var icon = new BitmapImage();
             icon.BeginInit();
-            icon.UriSource = new Uri(string.Format(@"pack://application:,,/Resources/FileBrowser/CM{0}File.png", iconPath));
+            icon.UriSource = new Uri(string.Format(@"pack://application:,,,/Resources/FileBrowser/CM{0}File.png", iconPath));
             icon.EndInit();
 
             //~ SubMol.1 = bounding box of folder icon
@@ -938,7 +938,7 @@ namespace AlreDor.ViewModel
 
             var icon = new BitmapImage();
             icon.BeginInit();
-            icon.UriSource = new Uri(string.Format(@"pack://application:,,/Resources/FileBrowser/CM{0}.png", iconPath));
+            icon.UriSource = new Uri(string.Format(@"pack://application:,,,/Resources/FileBrowser/CM{0}.png", iconPath));
             icon.EndInit();
 
             //~ SubMol.1 = bounding box of icon

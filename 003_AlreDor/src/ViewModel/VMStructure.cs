@@ -1362,11 +1362,11 @@ namespace AlreDor.ViewModel
 
 			if (!DesignerProperties.GetIsInDesignMode(new DependencyObject()))
 			{
-				string resource = "pack://application:,,/Resources/FileIcons/doc-cmmf.png";
+				string resource = "pack://application:,,,/Resources/FileIcons/doc-cmmf.png";
 				var stream = ImageUtils.ResourceToMemoryStream(resource);
 				MoleculeImage = new CMImage(stream);
 
-				resource = "pack://application:,,/Resources/FileIcons/doc-cmdf.png";
+				resource = "pack://application:,,,/Resources/FileIcons/doc-cmdf.png";
 				stream = ImageUtils.ResourceToMemoryStream(resource);
 				CrystalImage = new CMImage(stream);
 			}
