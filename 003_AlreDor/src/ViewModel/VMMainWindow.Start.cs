@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -70,6 +71,8 @@ namespace AlreDor.ViewModel
 
             Preferences = Preferences<CMPreferences>.Load();
             LoadAssemblyData();
+            if (ScatteringFactors == null)
+                ScatteringFactors = LoadScatteringFactors();
 
             GraphView = new VMMainGraphView();
             Structures = new ObservableCollection<VMStructure>();
@@ -879,6 +882,33 @@ namespace AlreDor.ViewModel
         public static CMAtomicScatteringFactor AtomicScatteringFactorForElement(string symbol)
         {
             return ScatteringFactors?.FirstOrDefault(f => string.Equals(f.Symbol, symbol, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The scattering factor table shipped in the program: lines starting with '!' are
+        /// comments, every other line holds an element's symbol, atomic number, atomic weight,
+        /// F1..F9 and B.
+        /// </summary>
+        private static List<CMAtomicScatteringFactor> LoadScatteringFactors()
+        {
+            var factors = new List<CMAtomicScatteringFactor>();
+            using (var reader = new StreamReader(VMUtils.GetExecutingAssembly().GetManifestResourceStream("AlreDor.Resources.AtomicScatteringFactors.txt")))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (words.Length < 13 || words[0].StartsWith("!"))
+                        continue;
+                    double[] v = words.Skip(2).Take(11).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+                    factors.Add(new CMAtomicScatteringFactor
+                    {
+                        Symbol = words[0], AtomicNumber = int.Parse(words[1], CultureInfo.InvariantCulture), AtomicWeight = v[0],
+                        F1 = v[1], F2 = v[2], F3 = v[3], F4 = v[4], F5 = v[5], F6 = v[6], F7 = v[7], F8 = v[8], F9 = v[9], B = v[10],
+                    });
+                }
+            }
+            return factors;
         }
 
         #endregion
