@@ -963,13 +963,12 @@ namespace AlreDor.Model
         }
 
         // f(s) = a1 exp(-b1 s²) + ... + a4 exp(-b4 s²) + c, with s = sin(theta)/lambda and the
-        // coefficients held as F1..F9 = a1, b1, a2, b2, a3, b3, a4, b4, c; B damps it as a
-        // temperature factor exp(-B s²)
+        // coefficients held as F1..F9 = a1, b1, a2, b2, a3, b3, a4, b4, c (B is the neutron
+        // scattering length, which the distance explorer reads)
         private static double ScatteringFactorAt(CMAtomicScatteringFactor factor, double sSquared)
         {
-            double f = factor.F1 * Math.Exp(-factor.F2 * sSquared) + factor.F3 * Math.Exp(-factor.F4 * sSquared)
-                     + factor.F5 * Math.Exp(-factor.F6 * sSquared) + factor.F7 * Math.Exp(-factor.F8 * sSquared) + factor.F9;
-            return f * Math.Exp(-factor.B * sSquared);
+            return factor.F1 * Math.Exp(-factor.F2 * sSquared) + factor.F3 * Math.Exp(-factor.F4 * sSquared)
+                 + factor.F5 * Math.Exp(-factor.F6 * sSquared) + factor.F7 * Math.Exp(-factor.F8 * sSquared) + factor.F9;
         }
 
         /// <summary>
