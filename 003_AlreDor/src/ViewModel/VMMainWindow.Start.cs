@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -70,6 +71,8 @@ namespace AlreDor.ViewModel
 
             Preferences = Preferences<CMPreferences>.Load();
             LoadAssemblyData();
+            if (ScatteringFactors == null)
+                ScatteringFactors = LoadScatteringFactors();
 
             GraphView = new VMMainGraphView();
             Structures = new ObservableCollection<VMStructure>();
@@ -455,9 +458,6 @@ namespace AlreDor.ViewModel
                 Saved = true;
                 InitUndo();
             }
-            RecentFilesManager.AddEntry(path);
-            RecentFiles = RecentFilesManager.Files.Select(r => new VMRecentFile() { Path = r, Name = Path.GetFileName(r) }).ToList();
-
             AutoScale();
             ReplotAndUpdatePreview();
             return true;
@@ -688,9 +688,14 @@ namespace AlreDor.ViewModel
             parameters.Add("NumAtoms", CurrentStructure.AtomsOrSites().Count());
             if (NavigationService.ShowFindAtom(parameters, result) == true)
             {
+                // The label is a site label, or else a 1-based atom number.
                 string label = result["Label"] as string;
+                List<CMAtomDescriptor> atoms = CurrentStructure.AtomsOrSites().ToList();
+                List<CMAtomDescriptor> found = atoms.Where(a => a.Label == label).ToList();
+                if (found.Count == 0 && int.TryParse(label, out int number) && number > 0 && number <= atoms.Count)
+                    found.Add(atoms[number - 1]);
                 CurrentStructure.DeselectAll();
-                foreach (CMAtomDescriptor atom in CurrentStructure.AtomsOrSites().Where(a => a.Label == label))
+                foreach (CMAtomDescriptor atom in found)
                 {
                     atom.Selected = true;
                 }
@@ -756,7 +761,8 @@ namespace AlreDor.ViewModel
             parameters.Add("Radius", PrimarySelection.Structure.BendRadiusForSelection());
             if (NavigationService.ShowBendSelection(parameters, result) == true)
             {
-                BendSelection(PrimarySelection.Structure, Convert.ToDouble(result["Radius"]), Convert.ToDouble(result["Offset"]));
+                BendSelection(PrimarySelection.Structure, Convert.ToDouble(result["Radius"]), Convert.ToDouble(result["Offset"]),
+                    Convert.ToBoolean(result["DeleteOverlaps"]), Convert.ToDouble(result["MaxOverlapDistance"]));
                 ReplotAndUpdatePreview(PrimarySelection);
             }
         }
@@ -764,8 +770,10 @@ namespace AlreDor.ViewModel
         /// <summary>
         /// Wraps the selected atoms round an arc of the given radius: each atom's x distance from
         /// the selection's centre becomes an angle on the arc, in the x-z plane, shifted by offset.
+        /// With deleteOverlaps, a bent atom that comes within maxOverlapDistance of another atom
+        /// is deleted.
         /// </summary>
-        private void BendSelection(CMStructure structure, double radius, double offset)
+        private void BendSelection(CMStructure structure, double radius, double offset, bool deleteOverlaps, double maxOverlapDistance)
         {
             List<CMAtom> atoms = structure.SelectedAtoms.ToList();
             if (atoms.Count < 2 || radius == 0)
@@ -779,6 +787,16 @@ namespace AlreDor.ViewModel
                 atom.OrthoCoordinates = new CMVector(centreX + r * Math.Sin(theta), p.Y, radius - r * Math.Cos(theta));
             }
             structure.UpdateFractionalFromOrthogonalCoordinates();
+
+            if (deleteOverlaps)
+            {
+                List<CMAtom> others = structure.Atoms.Except(atoms).ToList();
+                List<CMAtomDescriptor> overlapping = atoms
+                    .Where(a => others.Any(o => a.OrthoCoordinates.VectorDistance(o.OrthoCoordinates) < maxOverlapDistance))
+                    .Cast<CMAtomDescriptor>().ToList();
+                if (overlapping.Count > 0)
+                    structure.DeleteAtomsOrSites(overlapping);
+            }
         }
 
         /// <summary>
@@ -864,6 +882,33 @@ namespace AlreDor.ViewModel
         public static CMAtomicScatteringFactor AtomicScatteringFactorForElement(string symbol)
         {
             return ScatteringFactors?.FirstOrDefault(f => string.Equals(f.Symbol, symbol, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The scattering factor table shipped in the program: lines starting with '!' are
+        /// comments, every other line holds an element's symbol, atomic number, atomic weight,
+        /// F1..F9 and B.
+        /// </summary>
+        private static List<CMAtomicScatteringFactor> LoadScatteringFactors()
+        {
+            var factors = new List<CMAtomicScatteringFactor>();
+            using (var reader = new StreamReader(VMUtils.GetExecutingAssembly().GetManifestResourceStream("AlreDor.Resources.AtomicScatteringFactors.txt")))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (words.Length < 13 || words[0].StartsWith("!"))
+                        continue;
+                    double[] v = words.Skip(2).Take(11).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+                    factors.Add(new CMAtomicScatteringFactor
+                    {
+                        Symbol = words[0], AtomicNumber = int.Parse(words[1], CultureInfo.InvariantCulture), AtomicWeight = v[0],
+                        F1 = v[1], F2 = v[2], F3 = v[3], F4 = v[4], F5 = v[5], F6 = v[6], F7 = v[7], F8 = v[8], F9 = v[9], B = v[10],
+                    });
+                }
+            }
+            return factors;
         }
 
         #endregion
