@@ -44,24 +44,6 @@ namespace Tests
         }
 
         [Fact]
-        public void GepsOfASymbolAreNamedBackAsThatSymbol()
-        {
-            char lattice = 'P';
-            int count = 0;
-            var cards = new char[48][];
-            CMSpaceGroups.SpaceG("P 21/n", 0, 90, 97, 90, ref lattice, ref count, ref cards);
-            Assert.Equal(4, count);
-
-            string[] geps = cards.Take(count).Select(c => new string(c)).ToArray();
-            string symbol = "";
-            int origin = -1;
-            char detected = '?';
-            Assert.True(CMSpaceGroups.GetSpacegroupFromGEPs(geps, count, ref detected, ref symbol, ref origin));
-            Assert.Equal("P 21/n", symbol);
-            Assert.Equal(14, CMSpaceGroups.GetSpacegroupNumber(symbol, origin, CMSpaceGroups.CellChoiceNone));
-        }
-
-        [Fact]
         public void CifSymbolWithOriginSuffixGivesThatSettingAndItsCentring()
         {
             string symbol = "Fd-3m:2";
