@@ -61,5 +61,14 @@ namespace Tests
             // Origin choice 2 lies on a centre of symmetry.
             Assert.Contains("-x,-y,-z", cards.Take(count).Select(c => new string(c)));
         }
+
+        [Fact]
+        public void ClampKeepsAValueWithinItsRangeAndMovesOneOutsideToTheNearerLimit()
+        {
+            // The volume renderer limits each voxel displacement to half a voxel this way.
+            Assert.Equal(-0.5f, CMMath.Clamp(-0.75f, -0.5f, 0.5f));
+            Assert.Equal(0.25f, CMMath.Clamp(0.25f, -0.5f, 0.5f));
+            Assert.Equal(0.5f, CMMath.Clamp(2f, -0.5f, 0.5f));
+        }
     }
 }
