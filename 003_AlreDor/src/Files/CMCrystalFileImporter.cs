@@ -675,7 +675,7 @@ namespace AlreDor.Files
             {
                 CMMatrix o = theStructure.OriMat;
                 CMMatrix io = new CMMatrix();
-                CMMatrixMath.MatrixInvert(o, ref io);
+                CMMatrixMath.Invert(o, out io);
 
                 List<CMAtomVector> vectors = [];
                 for (uint i = 0; i < nVectors; ++i)

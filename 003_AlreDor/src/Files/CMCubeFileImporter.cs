@@ -118,7 +118,7 @@ namespace AlreDor.Files
                 hTransform[i, 2] = incC[i];
             }
             var hTransformInverted = new CMMatrix();
-            CMMatrixMath.MatrixInvert(hTransform, ref hTransformInverted);
+            CMMatrixMath.Invert(hTransform, out hTransformInverted);
 
             // next numAtoms number of lines contain atoms!
             var sites = new List<CMSite>();

@@ -113,7 +113,7 @@ namespace AlreDor.Model
       else
       {
         CMMatrix unitCellRotMat = new CMMatrix();
-        CMMatrixMath.MatrixInvert( OriMat, ref unitCellRotMat );
+        CMMatrixMath.Invert( OriMat, out unitCellRotMat );
 
         // A site can host several selected atoms. This set makes sure each site is re-based and
         // its unselected equivalents are shifted only once.
@@ -311,7 +311,7 @@ namespace AlreDor.Model
 
       CMMatrix latticeToOrtho = OriMat;
       CMMatrix orthoToLattice = new CMMatrix();
-      if ( !CMMatrixMath.MatrixInvert( latticeToOrtho, ref orthoToLattice ) )
+      if ( !CMMatrixMath.Invert( latticeToOrtho, out orthoToLattice ) )
       {
         return;
       }
@@ -467,7 +467,7 @@ namespace AlreDor.Model
       latticeToOrtho = CMMatrixMath.OrientationMatrixWithVertical( DirectMetricTensor, newOrthoUp, newOrthoVert );
       OriMat = latticeToOrtho;
 
-      if ( !CMMatrixMath.MatrixInvert( latticeToOrtho, ref orthoToLattice ) )
+      if ( !CMMatrixMath.Invert( latticeToOrtho, out orthoToLattice ) )
       {
         return;
       }

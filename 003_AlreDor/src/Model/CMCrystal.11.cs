@@ -368,7 +368,7 @@ namespace AlreDor.Model
         {
             // Looks along the normal of plane (hkl), then turns 90 degrees about x, so the plane
             // appears edge-on and horizontal.
-            var planeNormal = CMVectorMath.CMLatticeVectorFromPlane(indices, DirectMetricTensor);
+            var planeNormal = CMVectorMath.LatticeVectorFromPlane(indices, DirectMetricTensor);
             ViewDn = planeNormal;
             var newMat = CMMatrixMath.OrientationMatrixWithViewDirection(DirectMetricTensor, planeNormal);
             ApplyOrientationMatrix(newMat, false, true);

@@ -532,7 +532,7 @@ namespace AlreDor.Model
                             continue;
                         }
                         normvec3 = CMUtils.CMVectorMath.Normalize(pt);
-                        double dot = CMUtils.CMVectorMath.VectorDotProduct(normvec3, plane2);
+                        double dot = CMUtils.CMVectorMath.Dot(normvec3, plane2);
                         if (dot <= 0.0)
                         {
                             continue;

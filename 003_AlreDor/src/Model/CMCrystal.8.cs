@@ -222,7 +222,7 @@ public partial class CMCrystal : CMStructure, CMIRedBlueStereo
 
         //axis perpendicular to the layer = (0,0,1)
         CMVector zOrthoAxis = new CMVector(0.0, 0.0, 1.0);
-        CMVector recipZ = CMVectorMath.CMLatticeVectorFromPlane(zOrthoAxis, this.DirectMetricTensor);
+        CMVector recipZ = CMVectorMath.LatticeVectorFromPlane(zOrthoAxis, this.DirectMetricTensor);
         CMVector northZ = new CMVector(0.0, 1.0, 0.0);
         this.SetViewDirectionWithLatticeVector(northZ, recipZ);
         return this;
@@ -298,7 +298,7 @@ public partial class CMCrystal : CMStructure, CMIRedBlueStereo
         this.DispersionCurvesEndVec = new CMVector(0.0, 0.0, 0.5);
         this.DispersionCurves = null;
 
-        this.ViewDn = CMVectorMath.CMLatticeVectorFromHKL(0, 0, -1, this.DirectMetricTensor);
+        this.ViewDn = CMVectorMath.LatticeVectorFromHKL(0, 0, -1, this.DirectMetricTensor);
 
         CMVector axis1 = this.ViewDn;
         CMMatrix N = CMMatrixMath.OrientationMatrixWithViewDirection(this.DirectMetricTensor, axis1);
@@ -333,7 +333,7 @@ public partial class CMCrystal : CMStructure, CMIRedBlueStereo
             // orientation, then moved to the requested centroid to become the site coordinates.
             CMVector mOrthoCoords = CMVectorMath.SubtractVector( atom.OrthoCoordinates, molCentroid );
             CMVector mTempCrd = CMMatrixMath.MultiplyVector( inverseOrient, mOrthoCoords );
-            mTempCrd = CMVectorMath.AddVector( mTempCrd, molecularCentroid );
+            mTempCrd = CMVectorMath.Add( mTempCrd, molecularCentroid );
 
             // Make the site match the atom.
             CMSite mNewSite = AutoMapper.Mapper.Map<CMSite>(atom);

@@ -555,7 +555,7 @@ namespace AlreDor.Model
                 {
                     CMVector step = CMVectorMath.CopyWithScale(this.OrthoNormal, DSpacing);
                     CMVector temp = CMVectorMath.SubtractVector(this.OrthoNormalMax, this.OrthoNormalMin);
-                    if (CMVectorMath.VectorDotProduct(temp, step) < 0.0)
+                    if (CMVectorMath.Dot(temp, step) < 0.0)
                         step = CMVectorMath.CopyWithScale(step, -1);
 
                     double dist1 = CMVectorMath.VectorDistance(this.OrthoNormalMax, onPlanePoint);

@@ -322,14 +322,14 @@ namespace AlreDor.ViewModel
                     // A plane normal is converted to a lattice vector through the direct metric
                     // tensor before the angle is taken. The two kinds can then be mixed freely.
                     if (!this.Vector1IsLatticeVector)
-                        v1 = CMVectorMath.CMLatticeVectorFromPlane(v1, metricTensor);
+                        v1 = CMVectorMath.LatticeVectorFromPlane(v1, metricTensor);
 
                     CMVector v2 = new CMVector(Vector2IndexH, Vector2IndexK, Vector2IndexL);
                     // Vector not empty
                     if (!CMVectorMath.IsEmpty(v2))
                     {
                         if (!this.Vector2IsLatticeVector)
-                            v2 = CMVectorMath.CMLatticeVectorFromPlane(v2, metricTensor);
+                            v2 = CMVectorMath.LatticeVectorFromPlane(v2, metricTensor);
 
                         // Vectors to angle
                         Angle = CMVectorMath.LatticeVectorsIncludedAngle(

@@ -195,7 +195,7 @@ namespace AlreDor.ViewModel
                 // For a crystal, the fitted vector is turned into a lattice-plane normal through
                 // the reciprocal metric tensor. It is reduced to small components and truncated to
                 // integer hkl for the Miller indices.
-                CMVector latticeNormal = CMVectorMath.CMLatticeVectorFromPlane(latticeVector, reciprocalMetricTensor);
+                CMVector latticeNormal = CMVectorMath.LatticeVectorFromPlane(latticeVector, reciprocalMetricTensor);
                 latticeNormal = CMVectorMath.SimplifyComponents(latticeNormal);
                 string strHKL = VMUtils.FormatHKL((int)latticeNormal.H, (int)latticeNormal.K, (int)latticeNormal.L);
                 str += string.Format(CultureInfo.InvariantCulture, "          Miller Indices: ({0})\n", strHKL);

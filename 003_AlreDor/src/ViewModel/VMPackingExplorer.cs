@@ -622,7 +622,7 @@ namespace AlreDor.ViewModel
 				var orthoPos = CMMatrixMath.MultiplyVector(oriMat, relativePos);
 				var rotatedPos = CMMatrixMath.MultiplyVector(rotationMatrix, orthoPos);
 				var rotatedFracPos = CMMatrixMath.MultiplyVector(invOriMat, rotatedPos);
-				var newFracPos = CMVectorMath.AddVector(rotatedFracPos, centroid);
+				var newFracPos = CMVectorMath.Add(rotatedFracPos, centroid);
 				var atom = SourceMolecule.Atoms[atomIndex++];
 				// The new position is stored as Cartesian coordinates, using an orientation that
 				// looks down -z with +y up.

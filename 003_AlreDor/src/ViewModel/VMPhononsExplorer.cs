@@ -1030,7 +1030,7 @@ namespace AlreDor.ViewModel
 			
 			var v1 = CMVectorMath.CopyWithScale(arrStart, 1 - x);
 			var v2 = CMVectorMath.CopyWithScale(arrEnd, x);
-			return CMVectorMath.AddVector(v1, v2);
+			return CMVectorMath.Add(v1, v2);
 		}
 	}
 }

@@ -1866,7 +1866,7 @@ namespace AlreDor.ViewModel
             CMMatrix mat = StructureForSelectedAtom.OriMat;
             CMMatrix inverseMat = new CMMatrix();
 
-            CMMatrixMath.MatrixInvert(mat, ref inverseMat);
+            CMMatrixMath.Invert(mat, out inverseMat);
             editCoords.OriMat = (CMMatrix)mat.Clone();
             editCoords.InvOriMat = inverseMat;
             editCoords.PlotCentre = StructureForSelectedAtom.PlotCentre.Clone();
@@ -1946,7 +1946,7 @@ namespace AlreDor.ViewModel
             CMMatrix mat = StructureForSelectedAtom.OriMat;
             CMMatrix inverseMat = new CMMatrix();
 
-            CMMatrixMath.MatrixInvert(mat, ref inverseMat);
+            CMMatrixMath.Invert(mat, out inverseMat);
             copyCoords.OriMat = (CMMatrix)mat.Clone();
             copyCoords.InvOriMat = inverseMat;
             double delta = 0.1;
@@ -2273,7 +2273,7 @@ namespace AlreDor.ViewModel
 
                 CMMatrix mat = structure.OriMat;
                 CMMatrix inverseMat = new CMMatrix();
-                CMMatrixMath.MatrixInvert(mat, ref inverseMat);
+                CMMatrixMath.Invert(mat, out inverseMat);
 
                 foreach (CMAtomVector vector in vectors)
                 {
@@ -2915,7 +2915,7 @@ namespace AlreDor.ViewModel
 
                     CMMatrix mat = structure.OriMat;
                     CMMatrix inverseMat = new CMMatrix();
-                    CMMatrixMath.MatrixInvert(mat, ref inverseMat);
+                    CMMatrixMath.Invert(mat, out inverseMat);
 
                     foreach (CMAtomVector vector in vectors)
                     {

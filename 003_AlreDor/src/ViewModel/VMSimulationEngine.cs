@@ -1374,7 +1374,7 @@ namespace AlreDor.ViewModel
 			// Moves the start by one tenth of a step. Example: with 50 points per curve, the
 			// offset is 0.1/49 of the full path.
 			var	nudge = CMVectorMath.CopyWithScale(deltaPoint, 0.1); // to avoid the minus modes in a twin pair
-			var nudgedStartingPoint = CMVectorMath.AddVector(startPointFrac, nudge);
+			var nudgedStartingPoint = CMVectorMath.Add(startPointFrac, nudge);
 
 			// A start point of exactly zero never leaves this loop, because multiplying zero by
 			// ten keeps it at zero. Any nonzero point is scaled up by factors of ten until some

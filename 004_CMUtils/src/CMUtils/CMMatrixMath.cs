@@ -91,14 +91,6 @@ namespace CMUtils
         }
 
         /// <summary>
-        /// Inverts m into inverse, as Invert does.
-        /// </summary>
-        public static bool MatrixInvert(CMMatrix m, ref CMMatrix inverse)
-        {
-            return Invert(m, out inverse);
-        }
-
-        /// <summary>
         /// Returns m1 * m2.
         /// </summary>
         public static CMMatrix MultiplyMatrix(CMMatrix m1, CMMatrix m2)
