@@ -38,7 +38,7 @@ namespace AlreDor
                 .ForMember(s => s.Y, opt => opt.Ignore())
                 .ForMember(s => s.Z, opt => opt.Ignore());
             // Site-specific values (sigma, count in cell, coordination number, thermal ellipsoid,
-            // ID) are not taken from the descriptor and must be set by the caller.
+            // ID, charge, notes) are not taken from the descriptor and must be set by the caller.
             CreateMap<AlreDor.Model.CMAtomDescriptor, AlreDor.Model.CMSite>()
                 .ForMember(s => s.Color, opt => opt.MapFrom(st => st.Color.Clone()))
                 .ForMember(s => s.FracCoordinates, opt => opt.MapFrom(st => st.FracCoordinates.Clone()))
@@ -47,7 +47,9 @@ namespace AlreDor
                 .ForMember(s => s.NumInCell, opt => opt.Ignore())
                 .ForMember(s => s.CoordNum, opt => opt.Ignore())
                 .ForMember(s => s.ThermalEllipsoid, opt => opt.Ignore())
-                .ForMember(s => s.SiteID, opt => opt.Ignore());
+                .ForMember(s => s.SiteID, opt => opt.Ignore())
+                .ForMember(s => s.Charge, opt => opt.Ignore())
+                .ForMember(s => s.Notes, opt => opt.Ignore());
             // Maps a descriptor onto a table row. The three resolvers below also cover group rows:
             // with no descriptor, a row falls back to its first child's descriptor. Each resolver
             // writes its result onto the destination row as well as returning it.
