@@ -18,5 +18,17 @@ namespace AlreDor.View
         {
             (DataContext as VMSymmetryExplorer)?.OnClose();
         }
+
+        /// <summary>
+        /// OK exists only while the window is a dialog (OkCommand is set then): it applies and closes with a true result.
+        /// </summary>
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            var ok = (DataContext as VMSymmetryExplorer)?.OkCommand;
+            if (ok == null)
+                return;
+            ok.Execute(null);
+            DialogResult = true;
+        }
     }
 }
