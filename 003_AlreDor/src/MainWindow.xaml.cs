@@ -814,9 +814,7 @@ namespace AlreDor
 
         private void AdjustSpin_Click(object sender, RoutedEventArgs e)
         {
-            CMToggleDelayButton tbtn = FindChild<CMToggleDelayButton>(Application.Current.MainWindow, "spinButton");
-            if (tbtn != null)
-                tbtn.ShowPopup();
+            ViewModel.AdjustSpinCommand.Execute(null);
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)

@@ -742,8 +742,8 @@ namespace AlreDor.ViewModel
         }
 
         /// <summary>
-        /// Opens the chosen file in a new process of this executable, passing /FORMAT=&lt;name&gt;
-        /// "&lt;path&gt;". A null format leaves just "/FORMAT=".
+        /// Opens the chosen file in a new process of this executable, passing "/FORMAT=&lt;name&gt;"
+        /// "&lt;path&gt;", each quoted so that App reads them as two arguments. A null format leaves just "/FORMAT=".
         /// </summary>
         private static void OnOpenFileWithFormatCommand(object format)
         {
@@ -757,7 +757,7 @@ namespace AlreDor.ViewModel
 
             if (openFileDialog.ShowDialog() == true)
             {
-                var argument = string.Format("{0}{1} \"{2}\"", FormatArgument, formatName, openFileDialog.FileName);
+                var argument = string.Format("\"{0}{1}\" \"{2}\"", FormatArgument, formatName, openFileDialog.FileName);
                 ProcessStartInfo Info = new ProcessStartInfo();
                 Info.FileName = VMUtils.GetExecutingAssembly().Location;
                 Info.Arguments = argument;

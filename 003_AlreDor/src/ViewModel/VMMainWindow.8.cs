@@ -57,7 +57,7 @@ namespace AlreDor.ViewModel
             ViewToolbarItem.AddItem("Hide Ruler", RulerCommand);
             ViewToolbarItem.AddSeparator();
 
-            ViewToolbarItem.AddItem("Hide Tools", LegendCommand);
+            ViewToolbarItem.AddItem("Hide Tools", ToolstripCommand);
             ViewToolbarItem.AddItem("Hide Legend", LegendCommand);
             ViewToolbarItem.AddItem("Hide Grid", GridCommand);
 
