@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace MelteVan
 {
@@ -10,6 +12,13 @@ namespace MelteVan
 		public ToolbarCustomization()
 		{
 			InitializeComponent();
+			// Both lists drag and drop their items; the window's view model handles the drops.
+			foreach (ListBox list in new[] { AllItemsList, VisibleItemsList })
+			{
+				list.SetValue(CMDragDrop.Wpf.DragDrop.IsDragSourceProperty, true);
+				list.SetValue(CMDragDrop.Wpf.DragDrop.IsDropTargetProperty, true);
+				list.SetBinding(CMDragDrop.Wpf.DragDrop.DropHandlerProperty, new Binding());
+			}
 		}
 
 		// OK button
