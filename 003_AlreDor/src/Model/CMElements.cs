@@ -202,14 +202,17 @@ namespace AlreDor.Model
         private static readonly List<CMElementsCollection> Presets = new List<CMElementsCollection>();
 
         /// <summary>
-        /// The factory element table, read from the default resource at start-up.
-        /// </summary>
-        public static IEnumerable<CMElement> kDefaultElements = Enumerable.Empty<CMElement>();
-
-        /// <summary>
         /// The note that came with the factory table.
         /// </summary>
-        public static string kDefaultNote = string.Empty;
+        public static string kDefaultNote;
+
+        /// <summary>
+        /// The factory element table, read from the default resource when the class is first used,
+        /// so the preferences' factory values, made before AppData.Init, hold it.
+        /// </summary>
+        public static IEnumerable<CMElement> kDefaultElements = LoadFactorsFromFile(new StreamReader(
+            typeof(CMElements).Assembly.GetManifestResourceStream("AlreDor.Element_Tables.S&P Ionic Crystal Radii.txt")),
+            "S&P Ionic Crystal Radii.txt", out kDefaultNote);
 
         /// <summary>
         /// The element table in use. Call RebuildElementMapTables after replacing it.
