@@ -177,14 +177,14 @@ namespace AlreDor.ViewModel
         }
 
         /// <summary>
-        /// The toggle target comes from CurrentStructure on every pass. Each structure therefore
-        /// gets the same visibility, not its own inverse.
+        /// The toggle target is taken from CurrentStructure once, before the loop. Each structure
+        /// therefore gets the same visibility, not its own inverse.
         /// </summary>
         private void OnLabelCommand()
         {
+            VMLabels.IsEnabled = !(CurrentStructure.AreAtomLabelsVisible());
             foreach (CMStructure structure in GetStructures())
             {
-                VMLabels.IsEnabled = !(CurrentStructure.AreAtomLabelsVisible());
                 UpdateForAnimation(s => { structure.ShowAtomLabels(VMLabels.IsEnabled); });
             }
             UpdateLabelCommandHeader();

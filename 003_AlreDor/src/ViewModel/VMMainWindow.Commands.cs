@@ -35,13 +35,19 @@ namespace AlreDor.ViewModel
 				navigationParams.Add("ShowAutoGenerateBondsSheet", showAutoGenBonding);
 				navigationParams.Add("AutoBondingIgnoreAnionAnionBonds", ignoreAnionAnionBonds);
 				navigationParams.Add("AutoBondingIgnoreCationCationBonds", ignoreCationCationBonds);
-				// Only the returned flags are saved; AutoGenerateBonds is called without them, so
-				// any effect they have comes from the stored preferences.
+				// AutoGenerateBonds reads the flags from the stored preferences, so the returned
+				// flags are saved before it runs; on cancel the stored ones stay.
 				if (NavigationService.ShowAutoGenerateBonds(navigationParams, returnParams) == true)
 				{
 					showAutoGenBonding = Convert.ToBoolean(returnParams["ShowAutoGenerateBondsSheet"]);
 					ignoreAnionAnionBonds = Convert.ToBoolean(returnParams["AutoBondingIgnoreAnionAnionBonds"]);
 					ignoreCationCationBonds = Convert.ToBoolean(returnParams["AutoBondingIgnoreCationCationBonds"]);
+					Preferences.UpdateUserPreference(StaticReflection.GetMemberName<CMPreferences>(UserPreferences,
+					    p => p.ShowAutoGenerateBondsSheet), showAutoGenBonding);
+					Preferences.UpdateUserPreference(StaticReflection.GetMemberName<CMPreferences>(UserPreferences,
+					    p => p.AutoBondingIgnoreAnionAnionBonds), ignoreAnionAnionBonds);
+					Preferences.UpdateUserPreference(StaticReflection.GetMemberName<CMPreferences>(UserPreferences,
+					    p => p.AutoBondingIgnoreCationCationBonds), ignoreCationCationBonds);
 
 					PrimarySelection.Structure.AutoGenerateBonds();
 					PrimarySelection.Update();
@@ -52,15 +58,6 @@ namespace AlreDor.ViewModel
                 {
                     // User canceled
                 }
-                // Runs on both OK and cancel, so unticking "show this sheet" takes effect even if
-                // the user cancels; afterwards the sheet is skipped and bonds are generated
-                // directly.
-                Preferences.UpdateUserPreference(StaticReflection.GetMemberName<CMPreferences>(UserPreferences,
-                    p => p.ShowAutoGenerateBondsSheet), showAutoGenBonding);
-                Preferences.UpdateUserPreference(StaticReflection.GetMemberName<CMPreferences>(UserPreferences,
-                    p => p.AutoBondingIgnoreAnionAnionBonds), ignoreAnionAnionBonds);
-                Preferences.UpdateUserPreference(StaticReflection.GetMemberName<CMPreferences>(UserPreferences,
-                    p => p.AutoBondingIgnoreCationCationBonds), ignoreCationCationBonds);
 			}
 			else
 			{

@@ -124,6 +124,10 @@ namespace AlreDor.ViewModel
                         // made while the surface is hidden requests nothing either.
                         if(e.PropertyName == StaticReflection.GetMemberName<VMSurface>(this, vm => vm.SurfaceType) || e.PropertyName == StaticReflection.GetMemberName<VMSurface>(this, vm => vm.ProbeRadius))
                             Structure.RequestNewSurface();
+                        // The engine draws the surface from its points: they are computed when the
+                        // surface is shown and none exist (first shown, or requested anew).
+                        if (Structure.SurfacePoints == null)
+                            Structure.ReconstructSurface(CMElements.VanDerWaalsRadiusForElement, ProgressBarService);
                     }
                 }
 
