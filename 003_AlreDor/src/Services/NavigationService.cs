@@ -183,7 +183,7 @@ namespace AlreDor.Services
 
         public bool? ShowAddCentroid(NavigationParameters parameters, NavigationParameters outParameters)
         {
-            return ShowMenuWindow<VMAddCentroid>(parameters, outParameters, null, new string[] { "Label", "ElementSymbol", "GenerationChoice" });
+            return ShowMenuWindow<VMAddCentroid>(parameters, outParameters, null, new string[] { "Label", "ElementSymbol", "Occupancy", "GenerationChoice" });
         }
 
         public bool? ShowDuplicateSelection(NavigationParameters parameters, NavigationParameters outParameters)
@@ -249,17 +249,17 @@ namespace AlreDor.Services
 
         public bool? ShowVisualizeMolecularSurface(NavigationParameters parameters, NavigationParameters outParameters)
         {
-            return ShowMenuWindow<VMVisualizeMolecularSurface>(parameters, outParameters, new string[] { "Crystal" }, new string[] { "VoxelSize", "TreatHiddenAtomsAsVoids", "SurfaceType", "ProbeRadius", "MakePeriodic" });
+            return ShowMenuWindow<VMVisualizeMolecularSurface>(parameters, outParameters, new string[] { "Crystal" }, new string[] { "VoxelSize", "TreatHiddenAtomsAsVoids", "SurfaceType", "ProbeRadius", "MakePeriodic", "ShowVoids", "SelectedAtomsOnly" });
         }
 
         public bool? ShowVisualizeFilledSpace(NavigationParameters parameters, NavigationParameters outParameters)
         {
-            return ShowMenuWindow<VMVisualizeFilledSpace>(parameters, outParameters, new string[] { "Crystal" }, new string[] { "VoxelSize", "TreatHiddenAtomsAsVoids", "SurfaceType", "ProbeRadius", "MakePeriodic" });
+            return ShowMenuWindow<VMVisualizeFilledSpace>(parameters, outParameters, new string[] { "Crystal" }, new string[] { "VoxelSize", "TreatHiddenAtomsAsVoids", "SurfaceType", "ProbeRadius", "MakePeriodic", "ShowVoids", "SelectedAtomsOnly" });
         }
 
         public bool? ShowVisualizeVoidSpace(NavigationParameters parameters, NavigationParameters outParameters)
         {
-            return ShowMenuWindow<VMVisualizeVoidSpace>(parameters, outParameters, new string[] { "Crystal" }, new string[] { "VoxelSize", "TreatHiddenAtomsAsVoids", "SurfaceType", "ProbeRadius", "MakePeriodic" });
+            return ShowMenuWindow<VMVisualizeVoidSpace>(parameters, outParameters, new string[] { "Crystal" }, new string[] { "VoxelSize", "TreatHiddenAtomsAsVoids", "SurfaceType", "ProbeRadius", "MakePeriodic", "ShowVoids", "SelectedAtomsOnly" });
         }
 
         public bool? ShowVisualizeCavities(NavigationParameters parameters, NavigationParameters outParameters)
