@@ -7,9 +7,9 @@ namespace AlreDor.ViewModel
 	{
 		public CMEnsembleType EnsembleType { get; set; }
 		/// <summary>
-		/// Pressure has a private setter, so it is only ever set inside this class.
+		/// Pressure is entered on the sheet, in the constant-pressure ensemble.
 		/// </summary>
-		public double Pressure { get; private set; }
+		public double Pressure { get; set; }
 		public CMPressureUnits PressureUnits { get; set; }
 
 		[DependsOn("EnsembleType")]
