@@ -184,10 +184,10 @@ namespace AlreDor.ViewModel
 
             Toolbar.AddItem(new CMToolbarTidyItem() { ExecuteCommand = TidyCommand });
 
-            Toolbar.AddItem(ToolbarViewDirectionItem = new CMToolbarViewDirectionItem() { IsGrouped = false });
+            Toolbar.AddItem(ToolbarViewDirectionItem = new CMToolbarViewDirectionItem() { IsGrouped = false, ExecuteCommand = SetViewDirectionCommand });
             ShowViewDirectionPopover = true; // force this so popover open links are visible.
 
-            Toolbar.AddItem(ToolbarRotatorItem = new CMToolbarRotatorItem() { IsGrouped = false });
+            Toolbar.AddItem(ToolbarRotatorItem = new CMToolbarRotatorItem() { IsGrouped = false, ExecuteCommand = SetRotationAngleCommand });
             ShowRotatorPopover = true;
 
             Toolbar.AddItem(new CMToolbarSpinItem() { IsGrouped = false });

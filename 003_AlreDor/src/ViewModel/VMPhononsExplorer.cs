@@ -86,7 +86,7 @@ namespace AlreDor.ViewModel
 		private VMStructure SourceStructure;
 		private VMLegend Legend;
 		
-		public CMDispersionPlotView PlotView { private get; set; }
+		public CMDispersionPlotView PlotView { get; set; }
 		
 		public IList				SelectedVibrations { get; set; }
 		public CMCrystalVibration	SelectedVibration { get; set; }
@@ -413,8 +413,8 @@ namespace AlreDor.ViewModel
 			
 			Toolbar.AddItem(dispersion);
 			Toolbar.AddItem(new CMToolbarUnitsItem());
-			Toolbar.AddItem(new CMToolbarViewDirectionItem	{ Text	= "Axis",			IsGrouped = false });
-			Toolbar.AddItem(new CMToolbarRotatorItem		{ Text	= "Rotator",		IsGrouped = false });
+			Toolbar.AddItem(new CMToolbarViewDirectionItem	{ Text	= "Axis",			IsGrouped = false, ExecuteCommand = new DelegateCommand(() => ShowViewDirection = !ShowViewDirection) });
+			Toolbar.AddItem(new CMToolbarRotatorItem		{ Text	= "Rotator",		IsGrouped = false, ExecuteCommand = new DelegateCommand(() => ShowRotator = !ShowRotator) });
 			Toolbar.AddItem(new CMToolbarSpinItem			{ IsGrouped = false });
 			Toolbar.AddItem(new CMToolbarAnimationItem());
 

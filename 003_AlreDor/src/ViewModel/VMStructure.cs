@@ -303,8 +303,6 @@ namespace AlreDor.ViewModel
 			{
 				VMSimulationEnergy.Instance.StartDataCollection(Name);
 
-				if (UserPreferences.AutoShowSimulationEnergyWindow) NavigationService.ShowSimulationEnergy(false);
-
 				SimulationEngine = new VMSimulationEngine(this);
 
 				bool started;
@@ -331,6 +329,7 @@ namespace AlreDor.ViewModel
 				{
 					// The end handler is attached only after a successful start.
 					SimulationEngine.RelaxationEndEvent += SimulationEngine_RelaxationEndEvent;
+					if (UserPreferences.AutoShowSimulationEnergyWindow) NavigationService.ShowSimulationEnergy(false);
 				}
 			}
 

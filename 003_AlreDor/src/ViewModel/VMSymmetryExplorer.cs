@@ -1582,7 +1582,7 @@ namespace AlreDor.ViewModel
             Toolbar.AddItem(ViewToolbarItem);
 
             // Adding a Motif item
-            Toolbar.AddItem(new CMToolbarMotifItem());
+            Toolbar.AddItem(new CMToolbarMotifItem() { ExecuteCommand = new DelegateCommand(() => { OnResetXMotifCommand(); OnResetYMotifCommand(); OnResetZMotifCommand(); }) });
 
             // Adding an Orientation item
             Toolbar.AddItem(new CMToolbarOrientationItemMoleculeToCrystal(SpinCommand));

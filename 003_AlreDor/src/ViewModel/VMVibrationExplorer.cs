@@ -1047,8 +1047,8 @@ namespace AlreDor.ViewModel
 			Toolbar.AddItem( new MelteVan.CMToolbarItem() { Text = "Spectrum", ImagePath = "Log", Alignment = HorizontalAlignment.Left,
 				ExecuteCommand = new DelegateCommand( () => ShowSpectrum = !ShowSpectrum ) } );
 			
-			Toolbar.AddItem( new CMToolbarViewDirectionItem() { IsGrouped = false } );
-			Toolbar.AddItem( new CMToolbarRotatorItem() { IsGrouped = false } );
+			Toolbar.AddItem( new CMToolbarViewDirectionItem() { IsGrouped = false, ExecuteCommand = new DelegateCommand( () => ShowViewDirection = !ShowViewDirection ) } );
+			Toolbar.AddItem( new CMToolbarRotatorItem() { IsGrouped = false, ExecuteCommand = new DelegateCommand( () => ShowRotator = !ShowRotator ) } );
 			Toolbar.AddItem( new CMToolbarSpinItem() { IsGrouped = false } );			
 			
 			var mo = new MelteVan.CMToolbarContextualItem() { Text = "Output", Alignment = HorizontalAlignment.Right };
