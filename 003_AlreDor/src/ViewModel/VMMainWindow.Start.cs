@@ -697,7 +697,18 @@ namespace AlreDor.ViewModel
                 CurrentStructure.DeselectAll();
                 foreach (CMAtomDescriptor atom in found)
                 {
-                    atom.Selected = true;
+                    // A crystal's descriptors are sites: the selection is the site's visible atoms.
+                    if (CurrentStructure is CMCrystal crystal)
+                    {
+                        foreach (CMAtom siteAtom in crystal.AtomsForSite((CMSite)atom))
+                        {
+                            if (siteAtom.Visible) siteAtom.Selected = true;
+                        }
+                    }
+                    else
+                    {
+                        atom.Selected = true;
+                    }
                 }
                 EventAggregator.GetEvent<SelectionEvent>().Publish(true);
                 GraphView.Draw();
