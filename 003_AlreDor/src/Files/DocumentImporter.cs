@@ -1594,10 +1594,10 @@ namespace AlreDor.Files
 			double B11 = reader.ReadDouble();
 			double B22 = reader.ReadDouble();
 			double B33 = reader.ReadDouble();
-			double B12 = reader.ReadDouble();
-			double B13 = reader.ReadDouble();
 			double B23 = reader.ReadDouble();
-			CMMatrix resultTensor = CMMatrixMath.CMTensorFromComponents(B11, B22, B33, B12, B13, B23);
+			double B13 = reader.ReadDouble();
+			double B12 = reader.ReadDouble();
+			CMMatrix resultTensor = CMMatrixMath.CMTensorFromComponents(B11, B22, B33, B23, B13, B12);
 			CMAnisotropicThermalEllipsoid ani = CMAnisotropicThermalEllipsoid.Create(resultTensor);
 			return ani;
 		}

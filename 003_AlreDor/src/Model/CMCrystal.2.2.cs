@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 
@@ -172,6 +173,116 @@ namespace AlreDor.Model
 			}
 
 			WindowLogger.Instance.Info("------------------------------------------------------------------------------------------");
+		}
+
+		/// <summary>
+		/// The coordinates export: the visible atoms of visible sites in the table that
+		/// PrintVisibleCoordinates logs.
+		/// </summary>
+		public override string CoordinatesString()
+		{
+			using (var writer = new StringWriter(CultureInfo.InvariantCulture))
+			{
+				writer.WriteLine("Coordinates for \"{0}\"", Name);
+				writer.WriteLine();
+				writer.WriteLine("------------------------------------------------------------------------------------------");
+				writer.WriteLine("                                Fractional Coordinates          Orthogonal Coordinates  ");
+				writer.WriteLine(" No.     Label   Occupancy      x         y         z           xo [Å]   yo [Å]   zo [Å]   ");
+				writer.WriteLine("------------------------------------------------------------------------------------------");
+				foreach (CMAtom atom in Atoms.Where(a => a.Visible && a.Site.Visible))
+					writer.WriteLine(" {0,5}.  {1,-6}  {2,-12} {3,10:F6}{4,10:F6}{5,10:F6} {6,9:F4}{7,9:F4}{8,9:F4}", Atoms.IndexOf(atom) + 1, StringUtils.ToUTF8(atom.Site.Label), StringUtils.ToUTF8(atom.Site.OccupancyString()), atom.FracCoordinates.X, atom.FracCoordinates.Y, atom.FracCoordinates.Z, atom.OrthoCoordinates.X, atom.OrthoCoordinates.Y, atom.OrthoCoordinates.Z);
+				writer.WriteLine("------------------------------------------------------------------------------------------");
+				return writer.ToString();
+			}
+		}
+
+		/// <summary>
+		/// The visible coordination export: the bond specifications, then each visible atom with
+		/// its coordination number and its visible neighbours, in the columns of
+		/// CrystalCoordinationString.
+		/// </summary>
+		public override string VisibleCoordinationString()
+		{
+			CMAtom[] visibleAtoms = VisibleAtoms.ToArray();
+			using (var writer = new StringWriter(CultureInfo.InvariantCulture))
+			{
+				writer.WriteLine("Visible coordination data for \"{0}\"", Name);
+				writer.WriteLine();
+				writer.WriteLine("1. Summary of bond specifications:");
+				int i = 0;
+				foreach (CMBondSpecification bondSpec in BondSpecs)
+					writer.WriteLine("{0,-2}. {1,2} -- {2,2}  {3,5:F2} to {4,5:F2} Å", ++i, bondSpec.FromSymbol.ToUTF8(), bondSpec.ToSymbol.ToUTF8(), bondSpec.MinDistance, bondSpec.MaxDistance);
+				writer.WriteLine();
+				writer.WriteLine();
+				writer.WriteLine("2. Listing of all {0} visible atoms, each with its visible bonded neighbours:", visibleAtoms.Length);
+				writer.WriteLine("---------------------------------------------------------------------------------------------------------");
+				writer.WriteLine("                     Fractional Coordinates                 Orthogonal Coordinates [Å]                 ");
+				writer.WriteLine("CN   Elmt Label      x           y           z              xor         yor         zor           d [Å]  ");
+				writer.WriteLine("---------------------------------------------------------------------------------------------------------");
+				foreach (CMAtom atom in visibleAtoms)
+				{
+					// CN counts every primary bonded neighbour; only the visible ones are listed.
+					List<CMAtom> neighbours = PrimaryBondedNeighbours(atom);
+					writer.WriteLine("[{0}] {1,2}   {2,6} {3,12:F6}{4,12:F6}{5,12:F6}  {6,12:F5}{7,12:F5}{8,12:F5}", neighbours.Count, atom.PrincipalElementSymbol().ToUTF8(), atom.LabelForAtomOrSite().ToUTF8(),
+						atom.FracCoordinates.X, atom.FracCoordinates.Y, atom.FracCoordinates.Z, atom.OrthoCoordinates.X, atom.OrthoCoordinates.Y, atom.OrthoCoordinates.Z);
+					foreach (CMAtom neighbour in neighbours.Where(b => b.Visible))
+						writer.WriteLine("     {0,2}   {1,6} {2,12:F6}{3,12:F6}{4,12:F6}  {5,12:F5}{6,12:F5}{7,12:F5}  {8,12:F5}", neighbour.PrincipalElementSymbol().ToUTF8(), neighbour.LabelForAtomOrSite().ToUTF8(),
+							neighbour.FracCoordinates.X, neighbour.FracCoordinates.Y, neighbour.FracCoordinates.Z, neighbour.OrthoCoordinates.X, neighbour.OrthoCoordinates.Y, neighbour.OrthoCoordinates.Z,
+							CMVectorMath.VectorDistance(atom.OrthoCoordinates, neighbour.OrthoCoordinates));
+					writer.WriteLine();
+				}
+				writer.WriteLine("---------------------------------------------------------------------------------------------------------");
+				return writer.ToString();
+			}
+		}
+
+		/// <summary>
+		/// The distances and angles export: for each visible atom with neighbours, the crystal's
+		/// bond table (with standard deviations when the crystal has errors) and its angle table.
+		/// </summary>
+		public override string DistancesAndAnglesString()
+		{
+			using (var writer = new StringWriter(CultureInfo.InvariantCulture))
+			{
+				writer.WriteLine("Distance and angle data for \"{0}\"", Name);
+				writer.WriteLine();
+				writer.WriteLine("Calculated formula: {0}", StringUtils.ToUTF8(FormulaStringForDisplayedAtomsIncludingHidden(true)));
+				writer.WriteLine("Unit cell: a = {0:F5} Å, b = {1:F5} Å, c = {2:F5} Å, alpha = {3:F4}°, beta = {4:F4}°, gamma = {5:F4}°", A, B, C, Alpha, Beta, Gamma);
+				writer.WriteLine();
+				CMAtom[] sortedAtoms = VisibleAtoms.ToArray();
+				Array.Sort(sortedAtoms, CMAtom.CompareByAdjustedAtomOrSiteLabel);
+				foreach (CMAtom atom in sortedAtoms)
+				{
+					List<CMAtom> neighbours = PrimaryBondedNeighbours(atom);
+					if (neighbours == null || neighbours.Count == 0)
+						continue;
+					writer.Write("{0}", BondInfoForAtom(atom));
+					if (neighbours.Count > 1)
+						writer.Write("{0}", AngleInfoForAtom(atom, false));
+				}
+				return writer.ToString();
+			}
+		}
+
+		/// <summary>
+		/// The HTML export's body: the cell, the space group and the fractional coordinates of
+		/// the sites.
+		/// </summary>
+		protected override void WriteHTML(StreamWriter writer)
+		{
+			writer.WriteLine("\t\t\t<TABLE WIDTH=\"{0}\" BORDER=\"0\" CELLSPACING=\"0\" CELLPADDING=\"0\"><TR><TD>", kHTMLTableWidth);
+			writer.WriteLine("\t\t\t\t<CENTER><H3>Crystal Data</H3></CENTER>");
+			writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "\t\t\t\t<P>a = {0:F5} &Aring;, b = {1:F5} &Aring;, c = {2:F5} &Aring;, &alpha; = {3:F4}&deg;, &beta; = {4:F4}&deg;, &gamma; = {5:F4}&deg;</P>", A, B, C, Alpha, Beta, Gamma));
+			writer.WriteLine("\t\t\t\t<P>Space group: {0}</P>", StringUtils.ToUTF8(SpaceGroupSymbol ?? string.Empty));
+			writer.WriteLine("\t\t\t\t<H4>Fractional Coordinates of the Sites</H4>");
+			writer.WriteLine("\t\t\t\t<TABLE WIDTH=\"100%\" BGCOLOR=\"{0}\" BORDER=\"{1}\" CELLSPACING=\"{2}\" CELLPADDING=\"{3}\">", kHTMLTableBorderColor, 0, 1, 3);
+			writer.WriteLine("\t\t\t\t\t<TR><TD BGCOLOR=\"#EEEEEE\"></TD><TD BGCOLOR=\"#EEEEEE\">Label</TD><TD BGCOLOR=\"#EEEEEE\">Occupancy</TD><TD BGCOLOR=\"#EEEEEE\">x</TD><TD BGCOLOR=\"#EEEEEE\">y</TD><TD BGCOLOR=\"#EEEEEE\">z</TD></TR>");
+			int i = 0;
+			foreach (CMSite site in Sites)
+				writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "\t\t\t\t\t<TR><TD BGCOLOR=\"#EEEEEE\" ALIGN=\"RIGHT\"><TT>{0}</TT></TD><TD BGCOLOR=\"#FFFFFF\"><TT>{1}</TT></TD><TD BGCOLOR=\"#FFFFFF\"><TT>{2}</TT></TD><TD BGCOLOR=\"#FFFFFF\" ALIGN=\"RIGHT\"><TT>{3:F5}</TT></TD><TD BGCOLOR=\"#FFFFFF\" ALIGN=\"RIGHT\"><TT>{4:F5}</TT></TD><TD BGCOLOR=\"#FFFFFF\" ALIGN=\"RIGHT\"><TT>{5:F5}</TT></TD></TR>",
+					++i, StringUtils.ToUTF8(site.Label), StringUtils.ToUTF8(site.OccupancyString()), site.FracCoordinates.X, site.FracCoordinates.Y, site.FracCoordinates.Z));
+			writer.WriteLine("\t\t\t\t</TABLE>");
+			writer.WriteLine("\t\t\t</TD></TR></TABLE>");
 		}
 
 		/// <summary>

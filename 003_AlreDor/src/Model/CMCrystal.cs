@@ -324,7 +324,7 @@ namespace AlreDor.Model
             writer.WriteLine("LATC  {0}", LatticeType);
             writer.WriteLine("SPGR  {0}", StringUtils.ToUTF8(SpaceGroupSymbol ?? string.Empty));
             foreach (CMSymmetryOperator gep in Geps)
-                writer.WriteLine("SYMM  {0}", gep);
+                writer.WriteLine("SYMM  {0}", gep.ConvertToString(true));
 
             writer.WriteLine("\n! Plot range");
             writer.WriteLine("XYZR  {0:F5} {1:F5} {2:F5} {3:F5} {4:F5} {5:F5}", RangeMin.X, RangeMax.X, RangeMin.Y, RangeMax.Y, RangeMin.Z, RangeMax.Z);

@@ -435,17 +435,21 @@ namespace AlreDor.ViewModel
                 return false;
             }
 
+            CMStructure primaryStructure = importer.StructureWithPrimarySelection;
             RestoringState = true;
-            VMStructure last = null;
+            VMStructure primary = null;
             foreach (CMStructure structure in importer.Structures)
             {
+                bool visible = structure.Visible;
                 PrepareStructureForDisplayInEmptyWindow(structure);
-                last = AddStructure(structure, true, false);
+                structure.Visible = visible;
+                VMStructure added = AddStructure(structure, visible, false);
+                if (structure == primaryStructure || primary == null)
+                    primary = added;
             }
             RestoringState = false;
 
-            int primary = importer.WindowState != null ? importer.WindowState.PrimarySelectionIndex : -1;
-            PrimarySelection = primary >= 0 && primary < Structures.Count ? Structures[primary] : last;
+            PrimarySelection = primary;
             GraphView.PrimarySelection = PrimarySelection.Structure;
 
             if (asDocument)

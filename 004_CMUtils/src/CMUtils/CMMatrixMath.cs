@@ -161,9 +161,9 @@ namespace CMUtils
         }
 
         /// <summary>
-        /// Builds the symmetric tensor from its six components in the order 11, 22, 33, 12, 13, 23.
+        /// Builds the symmetric tensor from its six components in the order 11, 22, 33, 23, 13, 12.
         /// </summary>
-        public static CMMatrix CMTensorFromComponents(double t11, double t22, double t33, double t12, double t13, double t23)
+        public static CMMatrix CMTensorFromComponents(double t11, double t22, double t33, double t23, double t13, double t12)
         {
             return new CMMatrix(t11, t12, t13,
                                 t12, t22, t23,
