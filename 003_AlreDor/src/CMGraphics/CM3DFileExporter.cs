@@ -2177,7 +2177,8 @@ namespace AlreDor.CMGraphics
 				finVertices[i] = CMMatrixMath.MultiplyVector(matrix, finVertices[i]);
 				finVertices[i] = CMVectorMath.SubtractVector(finVertices[i], zero);
 			}
-			//Connections - two triangles for each side, to form the outer faces.
+			//Connections - two triangles for each side, to form the outer faces. Each corner is
+			// listed as a vertex/normal index pair, as the exporters' mesh writing reads them.
 			vertices = finVertices.SelectMany(v => (float[])[(float)v.X, (float)v.Y, (float)v.Z]).ToList();
 			int[][] connects 	= [
 								[3, 1, 5],
@@ -2204,8 +2205,11 @@ namespace AlreDor.CMGraphics
 				normals.Add((float)swap2.Y);
 				normals.Add((float)swap2.Z);
 				indices.Add(connects[i][0]);
+				indices.Add(i);
 				indices.Add(connects[i][1]);
+				indices.Add(i);
 				indices.Add(connects[i][2]);
+				indices.Add(i);
 			}
 			mesh.Vertices 	= vertices;
 			mesh.Normals	= normals;

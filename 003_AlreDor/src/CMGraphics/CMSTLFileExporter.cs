@@ -254,7 +254,8 @@ namespace AlreDor.CMGraphics
 
         protected override void ExportUnitCellFaces(CMCrystal crystal)
         {
-            throw new NotSupportedException();
+            // The face mesh is already placed around the plot centre.
+            ExportMesh(GenerateUnitCellFaceMesh(crystal), mat4.identity());
         }
 
         protected override void ExportUnitCellSegment(mat4 transformationMatrix, CMCrystal crystal)

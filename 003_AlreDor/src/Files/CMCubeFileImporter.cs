@@ -178,7 +178,6 @@ namespace AlreDor.Files
                             // we encounter in a single line, so we have to manually go through
                             // each line to make sure we don't miss any...
                             lineIndex++;
-                            lineIndex++;
                             // When the lines run out, only the innermost loop ends; the remaining
                             // slots stay at zero.
                             if (lineIndex >= numLines)
