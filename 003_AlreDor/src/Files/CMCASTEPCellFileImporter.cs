@@ -423,6 +423,7 @@ namespace AlreDor.Files
 				}
 			}
 
+			Crystal.Geps = sym;
 			return true;
 		}
 		
