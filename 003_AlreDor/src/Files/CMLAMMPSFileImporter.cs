@@ -405,13 +405,14 @@ namespace AlreDor.Files
         return null;
       }
 
-      // The conversion divides by the crystal's A, B and C, so those must already be set for the
-      // step.
+      // The conversion uses the step's box bounds and tilts, so those must already be read. The
+      // box vectors are a = (lx, 0, 0), b = (xy, ly, 0) and c = (xz, yz, lz), so the fractions
+      // are solved from z back to x.
       if (!CoordinatesAreScaled)
       {
-        position.X = (position.X - RangeMin.X) / Crystal.A;
-        position.Y = (position.Y - RangeMin.Y) / Crystal.B;
-        position.Z = (position.Z - RangeMin.Z) / Crystal.C;
+        position.Z = (position.Z - RangeMin.Z) / (RangeMax.Z - RangeMin.Z);
+        position.Y = (position.Y - RangeMin.Y - TiltAngles.Z * position.Z) / (RangeMax.Y - RangeMin.Y);
+        position.X = (position.X - RangeMin.X - TiltAngles.X * position.Y - TiltAngles.Y * position.Z) / (RangeMax.X - RangeMin.X);
       }
 
       /* Can't use the atomSymbols values, because they could be another type. Eg you an have N types of hydrogen! */
