@@ -326,9 +326,9 @@ namespace AlreDor.ViewModel
 						Mouse.OverrideCursor = Cursors.Wait;
 						GraphView.GraphicsEngine.UseFastRotationMode = false;
 
-                        // This recorder uses the unscaled viewport size while frames are rendered
-                        // with the dialog scale, so the two only agree when scale is 1.
-                        using (var recorder = new SharpAviRecorder(filePath, encoder.Value, quality, GraphView.GraphicsEngine.ViewportWidth, GraphView.GraphicsEngine.ViewportHeight, Convert.ToDecimal(fps)))
+                        // The recorder's frame size is the viewport scaled by the dialog scale, as
+                        // the frames are rendered.
+                        using (var recorder = new SharpAviRecorder(filePath, encoder.Value, quality, (int)(GraphView.GraphicsEngine.ViewportWidth * scale), (int)(GraphView.GraphicsEngine.ViewportHeight * scale), Convert.ToDecimal(fps)))
 						{
 							GraphView.PauseAnimation();
 
