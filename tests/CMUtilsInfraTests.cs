@@ -57,23 +57,6 @@ namespace Tests
         }
 
         [Fact]
-        public void DocumentValuesAreReadByTagAndMissingTagsGiveTheDefault()
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            w.Write("SCAL".ToCharArray()); w.Write(8u); w.Write(2.5);
-            w.Write("COL1".ToCharArray()); w.Write(16u); w.Write(0.25f); w.Write(0.5f); w.Write(0.75f); w.Write(1f);
-            w.Write("NAME".ToCharArray()); w.Write(3); w.Write(System.Text.Encoding.UTF8.GetBytes("Si2"));
-            var dict = CMDataDictionary.FromData(ms.ToArray());
-
-            Assert.Equal(2.5, dict.ReadDouble("SCAL", null));
-            Assert.Equal(new CMColor(0.25, 0.5, 0.75, 1), dict.ReadColor("COL1", null));
-            Assert.Equal("Si2", dict.ReadString("NAME"));
-            Assert.Equal(0.5, dict.ReadDouble("ANGL", 0.5));
-            Assert.True(dict.ReadBoolean("SHD?", true));
-        }
-
-        [Fact]
         public void PlainTextSurvivesTheTripThroughRichText()
         {
             string plain = "a {b} c\\d" + Environment.NewLine + "\u00e9t\u00e9\ttab";

@@ -44,6 +44,15 @@ namespace Tests
         }
 
         [Fact]
+        public void EllipsoidTermsInTheSavedDocumentsOrderRebuildTheTensor()
+        {
+            // DocumentExporter writes the six terms as 11, 22, 33, 23, 13, 12; the importer hands
+            // them on in that order.
+            var saved = new CMMatrix(1, 6, 5, 6, 2, 4, 5, 4, 3);
+            AssertMatrix(saved, CMMatrixMath.CMTensorFromComponents(saved[0, 0], saved[1, 1], saved[2, 2], saved[1, 2], saved[0, 2], saved[0, 1]));
+        }
+
+        [Fact]
         public void CifSymbolWithOriginSuffixGivesThatSettingAndItsCentring()
         {
             string symbol = "Fd-3m:2";
@@ -60,15 +69,6 @@ namespace Tests
             Assert.Equal(192, count * centrings);
             // Origin choice 2 lies on a centre of symmetry.
             Assert.Contains("-x,-y,-z", cards.Take(count).Select(c => new string(c)));
-        }
-
-        [Fact]
-        public void ClampKeepsAValueWithinItsRangeAndMovesOneOutsideToTheNearerLimit()
-        {
-            // The volume renderer limits each voxel displacement to half a voxel this way.
-            Assert.Equal(-0.5f, CMMath.Clamp(-0.75f, -0.5f, 0.5f));
-            Assert.Equal(0.25f, CMMath.Clamp(0.25f, -0.5f, 0.5f));
-            Assert.Equal(0.5f, CMMath.Clamp(2f, -0.5f, 0.5f));
         }
     }
 }

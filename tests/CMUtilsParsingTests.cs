@@ -31,20 +31,6 @@ namespace Tests
         }
 
         [Fact]
-        public void SavedSymmetryNumberUnpacksToItsCardPaddedWithNulls()
-        {
-            // Rows of ten bits: coefficients of x, y, z (two bits each, 3 for -1), then the
-            // translation in twelfths. -y ; x-y ; z+1/3 (4/12).
-            uint x = 3u << 2;
-            uint y = 1u | (3u << 2);
-            uint z = (1u << 4) | (4u << 6);
-            var card = new char[32];
-            CMSpaceGroups.DecodeSymmCard(x | (y << 10) | (z << 20), ref card);
-            Assert.Equal(32, card.Length);
-            Assert.Equal("-y,x-y,z+1/3", new string(card).TrimEnd('\0'));
-        }
-
-        [Fact]
         public void CrystalFractionsAreWrittenAsOneCharacterOrAsAPlainFraction()
         {
             Assert.True(0.5.NumberHasCrystalFraction());

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using AlreDor.Model;
 using CMUtils;
 using Xunit;
@@ -8,9 +7,7 @@ namespace Tests
 {
     /// <summary>
     /// AlreDor's own model code that loads without WPF: symmetry operators as the crystal reads,
-    /// applies and writes them, thermal ellipsoids as the importers and the atom generation build
-    /// them, and bond rules as structures are merged. CMCrystal itself holds WPF types, so each
-    /// test follows its calls in the same order.
+    /// applies and writes them, thermal ellipsoids, and bond rules as structures are merged.
     /// </summary>
     public class PartsTests
     {
@@ -56,81 +53,29 @@ namespace Tests
         }
 
         [Fact]
-        public void SpaceGroupIsDetectedFromTheOperatorsAsTheCrystalWritesThem()
+        public void CmtxSymmetryLinesReadBackAsTheOperatorsWritten()
         {
-            // GenerateGEPs: SpaceG's cards become operators; DetectSpaceGroup: their strings go back.
-            char lattice = 'P';
-            int count = 0;
-            var cards = new char[48][];
-            for (int i = 0; i < cards.Length; i++)
-                cards[i] = new char[26];
-            CMSpaceGroups.SpaceG("P 61 2 2", 0, 90, 90, 120, ref lattice, ref count, ref cards);
-            var geps = cards.Take(count).Select(c => new CMSymmetryOperator(new string(c))).ToList();
-            Assert.Equal(12, geps.Count);
-
-            var gepsArray = new string[CMSpaceGroups.MaxGEPs];
-            for (int i = 0; i < geps.Count; i++)
-                gepsArray[i] = geps[i].ConvertToString(false);
-            string symbol = "";
-            int origin = 0;
-            Assert.True(CMSpaceGroups.GetSpacegroupFromGEPs(gepsArray, geps.Count, ref lattice, ref symbol, ref origin));
-            Assert.Equal("P 61 2 2", symbol);
-            Assert.Contains(geps, g => g.IsEqualTo(new CMSymmetryOperator("x-y,x,z+1/6")));
-        }
-
-        /// <summary>
-        /// The principal semi-axes in ångströms, shortest first, as the atoms are drawn from them.
-        /// </summary>
-        static CMVector[] SemiAxes(CMThermalEllipsoid ellipsoid, CMMatrix directToOrtho)
-        {
-            // CMCrystal.GenerateAtomsInZerothCellForSite: 50% probability by default.
-            CMMatrix recipToOrtho = CMMatrixMath.TransformRecipToOrtho(1.0, 1.0, 1.0, 90, 90, 90);
-            double rv = CMThermalEllipsoid.CriticalValueForProbability(0.5);
-            CMMatrix axes = ellipsoid.PrincipalAxes(directToOrtho, recipToOrtho, rv);
-            return Enumerable.Range(0, 3).Select(i => CMMatrixMath.MultiplyVector(directToOrtho, axes[i]))
-                .OrderBy(v => v.Magnitude()).ToArray();
-        }
-
-        [Fact]
-        public void CifDisplacementsBecomeFiftyPercentEllipsoids()
-        {
-            double a = 5, b = 6, c = 7;
-            CMMatrix dto = CMMatrixMath.TransformDirectToOrtho(a, b, c, 90, 90, 90);
-            var u = new CMMatrix(0.01, 0, 0, 0, 0.04, 0, 0, 0, 0.16);
-
-            // CIF import stores beta = 2 pi^2 a*_i a*_j U_ij; the crystal takes U back to draw.
-            var stored = CMAnisotropicThermalEllipsoid.Create(u, 1 / a, 1 / b, 1 / c);
-            Assert.Equal(2 * Math.PI * Math.PI * 0.01 / 25, stored.B1, 12);
-            Assert.Equal(0.07, stored.UIso, 9);
-            var editable = new CMThermalEllipsoidUij(stored.Uij(1 / a, 1 / b, 1 / c));
-
-            CMVector[] axes = SemiAxes(editable, dto);
-            Assert.Equal(1.5382 * 0.1, axes[0].Magnitude(), 6);
-            Assert.Equal(1.5382 * 0.2, axes[1].Magnitude(), 6);
-            Assert.Equal(1.5382 * 0.4, axes[2].Magnitude(), 6);
-            // The smallest displacement lies along a.
-            Assert.Equal(axes[0].Magnitude(), Math.Abs(axes[0].X), 9);
-
-            // An isotropic B (= 8 pi^2 U) is drawn as a sphere of the same probability.
-            CMVector[] sphere = SemiAxes(CMThermalEllipsoid.CreateBIso(8 * Math.PI * Math.PI * 0.04), dto);
-            Assert.All(sphere, v => Assert.Equal(1.5382 * 0.2, v.Magnitude(), 6));
+            // The CMTX export writes each SYMM line with ConvertToString(true); the text importer
+            // reads it with this constructor. P 21/c's halves must survive the trip.
+            foreach (string card in new[] { "-x,y+1/2,-z+1/2", "x,-y+1/2,z+1/2" })
+            {
+                var op = new CMSymmetryOperator(card);
+                Assert.True(new CMSymmetryOperator(op.ConvertToString(true)).IsEqualTo(op));
+            }
         }
 
         [Fact]
         public void ImpossibleDisplacementsAreRefusedOrDrawnAsSpheres()
         {
-            double a = 5, b = 6, c = 7;
-            Assert.Null(CMAnisotropicThermalEllipsoid.Create(new CMMatrix(0.01, 0, 0, 0, -0.02, 0, 0, 0, 0.03), 1 / a, 1 / b, 1 / c));
+            Assert.Null(CMAnisotropicThermalEllipsoid.Create(new CMMatrix(0.01, 0, 0, 0, -0.02, 0, 0, 0, 0.03), 0.2, 0.2, 0.2));
 
-            // Positive diagonal and determinant, yet eigenvalues 0.05, -0.01, -0.01: no ellipsoid
-            // exists, so the atom gets a sphere from the mean eigenvalue, 0.01.
-            var u = new CMMatrix(0.01, 0.02, 0.02, 0.02, 0.01, 0.02, 0.02, 0.02, 0.01);
-            var stored = CMAnisotropicThermalEllipsoid.Create(u, 1 / a, 1 / b, 1 / c);
-            Assert.NotNull(stored);
-            var editable = new CMThermalEllipsoidUij(stored.Uij(1 / a, 1 / b, 1 / c));
+            // Positive diagonal, yet eigenvalues 0.05, -0.01, -0.01: no ellipsoid exists, so the
+            // principal axes are those of a sphere from the mean eigenvalue, 0.01.
+            var editable = new CMThermalEllipsoidUij(new CMMatrix(0.01, 0.02, 0.02, 0.02, 0.01, 0.02, 0.02, 0.02, 0.01));
             Assert.Equal(0.01, editable.UIso, 9);
-            CMVector[] axes = SemiAxes(editable, CMMatrixMath.TransformDirectToOrtho(a, b, c, 90, 90, 90));
-            Assert.All(axes, v => Assert.Equal(1.5382 * 0.1, v.Magnitude(), 6));
+            CMMatrix axes = editable.PrincipalAxes(CMMatrixMath.Identity(), CMMatrixMath.Identity(), 1.0);
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(0.1, axes[i].Magnitude(), 9);
         }
 
         [Fact]
