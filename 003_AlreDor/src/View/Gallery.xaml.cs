@@ -66,6 +66,12 @@ namespace AlreDor.View
 				treeView.Focus();
 			}
 		}
+		private void treeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+		{
+			// A collection chosen in the tree becomes the view model's.
+			if (e.NewValue is VMGalleryElement collection)
+				ViewModel.SelectedCollection = collection;
+		}
 		private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
 		{
 			// ValueChanged can fire while the XAML is still loading, before browser or the panel
@@ -158,7 +164,7 @@ namespace AlreDor.View
 	}
 
 	/// <summary>
-	/// Gives VMGalleryElement items the LibraryBrowserItemControl template and returns null for any
+	/// Gives VMGalleryElement items the GalleryItemControl template and returns null for any
 	/// other item. FindResource throws if that key cannot be found.
 	/// </summary>
 	public class GalleryItemDataTemplateSelector : DataTemplateSelector
@@ -168,7 +174,7 @@ namespace AlreDor.View
 			var element = container as FrameworkElement;
 			if (element != null && item != null)
 			{
-				if (item is VMGalleryElement) return element.FindResource("LibraryBrowserItemControl") as DataTemplate;
+				if (item is VMGalleryElement) return element.FindResource("GalleryItemControl") as DataTemplate;
 			}
 
 			return null;

@@ -96,6 +96,23 @@ namespace AlreDor.View
 			}
 		}
 
+		private void treeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+		{
+			// A collection chosen in the tree becomes the view model's; the null of a cleared
+			// selection is left out, as the view model clears its own selection when it moves.
+			if (e.NewValue is VMLibraryBrowserElement collection)
+				ViewModel.SelectedCollection = collection;
+		}
+
+		private void browser_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			// The view model reads the chosen items from SelectedBrowserElements.
+			foreach (VMLibraryBrowserElement element in e.RemovedItems)
+				ViewModel.SelectedBrowserElements.Remove(element);
+			foreach (VMLibraryBrowserElement element in e.AddedItems)
+				ViewModel.SelectedBrowserElements.Add(element);
+		}
+
 		/// <summary>
 		/// Panel sizes are pulled from the view model rather than the slider value, which assumes
 		/// the binding has already updated ItemHeight and ItemWidth.

@@ -99,6 +99,11 @@ namespace AlreDor.ViewModel
             MessageText = string.Empty;
 
             CloseCommand = new DelegateCommand(() => Close = true);
+            // The same preferences and symmetry explorer as the main window and the library browser.
+            PreferencesCommand = new DelegateCommand(() => VMUtils.CheckCommandDemoVersion(() => ContainerLocator.Container.Resolve<INavigationService>().ShowPreferencesWindow(false), false));
+            ShowSymmetryExplorerCommand = new DelegateCommand(() => ContainerLocator.Container.Resolve<INavigationService>().ShowSymmetryExplorer(false, null, null));
+            // As in the library browser, only a favourite collection can be removed.
+            RemoveSelectedCollectionCommand = new DelegateCommand(OnRemoveSelectedCollectionCommand, () => SelectedCollection != null && SelectedCollection.IsFavourite).ObservesProperty(() => SelectedCollection);
 
             WindowState = WindowState.Normal;
             OpenInWindow = false;
@@ -625,6 +630,12 @@ namespace AlreDor.ViewModel
                     OpenInNewWindow(element.Path);
                 }
             }
+        }
+
+        private void OnRemoveSelectedCollectionCommand()
+        {
+            SelectedCollection.Parent.RemoveChildren(SelectedCollection);
+            BrowserElements = SetBrowserElements(FlatView);
         }
 
         private void OnNewDocumentCommand()
