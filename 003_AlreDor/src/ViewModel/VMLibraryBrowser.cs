@@ -1272,6 +1272,9 @@ namespace AlreDor.ViewModel
 					AddNotesToBrowserElements(browserElements, SelectedCollection.Notes, SelectedCollection.Title);
 					FindTitle(SelectedCollection);
 				}
+				// With no collection yet (in the constructor) the list is the empty one, which the
+				// commands' CanExecute reads before the first collection is chosen.
+				else BrowserElements = browserElements;
 			}
 			else
 			{
