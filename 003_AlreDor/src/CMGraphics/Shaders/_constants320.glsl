@@ -1,1 +1,3 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+#version 330 core
+// Pasted before every stage in Compatibility (3.3) mode.
+const int kLightCount = 4;

@@ -1,1 +1,3 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+#version 410 core
+// Pasted before every stage in Default (4.1 core) mode.
+const int kLightCount = 4;

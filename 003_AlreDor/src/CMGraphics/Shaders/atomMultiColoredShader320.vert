@@ -1,1 +1,49 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+// Compatibility mode: fractional location, transformed here.
+layout(location = 0) in vec3 prefab;
+layout(location = 1) in vec3 location;
+layout(location = 2) in vec4 color;
+layout(location = 3) in ivec2 style;
+layout(location = 4) in float radius;
+layout(location = 5) in float selected;
+layout(location = 8) in vec4 color0;
+layout(location = 9) in vec4 color1;
+layout(location = 10) in vec4 color2;
+layout(location = 11) in vec4 color3;
+layout(location = 12) in vec4 color4;
+layout(location = 13) in vec4 color5;
+layout(location = 14) in vec4 color6;
+layout(location = 15) in vec4 color7;
+uniform mat4 orientationMatrix;
+uniform vec4 structureCentre;
+uniform int isDepthFading;
+uniform vec2 depthProfile[6];
+uniform float furthestZ;
+uniform float maxDim;
+// opacity at orthogonal depth z along the six (depth, opacity) knots of the fading profile
+float depthAlpha(float z) {
+    if (isDepthFading != 1) return 1.0;
+    float d = clamp((z - furthestZ) / maxDim, 0.0, 1.0);
+    for (int i = 1; i < 6; i++)
+        if (d <= depthProfile[i].x)
+            return mix(depthProfile[i - 1].y, depthProfile[i].y, clamp((d - depthProfile[i - 1].x) / max(depthProfile[i].x - depthProfile[i - 1].x, 1e-6), 0.0, 1.0));
+    return depthProfile[5].y;
+}
+out vec3 vCentre;
+out vec4 vColor;
+out float vRadius;
+out float vSelected;
+out float vAlpha;
+flat out int vFirst;
+out PieColors { vec4 colors[8]; } vPie;
+
+void main() {
+    vec4 o = orientationMatrix * vec4(location, 1.0);
+    vCentre = o.xyz - structureCentre.xyz;
+    vColor = color;
+    vRadius = radius;
+    vSelected = selected;
+    vAlpha = depthAlpha(o.z);
+    vFirst = gl_VertexID == 0 ? 1 : 0;
+    vPie.colors = vec4[8](color0, color1, color2, color3, color4, color5, color6, color7);
+    gl_Position = vec4(vCentre, 1.0);
+}

@@ -1,1 +1,7 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+uniform sampler2D tex;
+uniform int textureSize;
+in vec2 uv;
+out vec4 fragColor;
+void main() {
+    fragColor = texture(tex, uv);
+}
