@@ -1,1 +1,33 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+layout(location = 0) in vec3 location;
+layout(location = 1) in vec3 axisOne;
+layout(location = 2) in vec3 axisTwo;
+layout(location = 3) in vec3 axisThree;
+uniform mat3 oriMat;
+uniform mat4 orientationMatrix;
+uniform vec4 structureCentre;
+uniform int isDepthFading;
+uniform vec2 depthProfile[6];
+uniform float furthestZ;
+uniform float maxDim;
+// opacity at orthogonal depth z along the six (depth, opacity) knots of the fading profile
+float depthAlpha(float z) {
+    if (isDepthFading != 1) return 1.0;
+    float d = clamp((z - furthestZ) / maxDim, 0.0, 1.0);
+    for (int i = 1; i < 6; i++)
+        if (d <= depthProfile[i].x)
+            return mix(depthProfile[i - 1].y, depthProfile[i].y, clamp((d - depthProfile[i - 1].x) / max(depthProfile[i].x - depthProfile[i - 1].x, 1e-6), 0.0, 1.0));
+    return depthProfile[5].y;
+}
+out float tfAlpha;
+out vec3 tfLocation;
+flat out int tfStyle;
+out mat3 tfAxes;
+void main() {
+    vec4 o = orientationMatrix * vec4(location, 1.0);
+    tfLocation = o.xyz - structureCentre.xyz;
+    tfAlpha = depthAlpha(o.z);
+    tfStyle = tfAlpha < 1.0 ? 1 : 0;
+    // the axes are stored as the fractional end points of the ellipsoid's semi-axes
+    tfAxes = mat3(oriMat * (axisOne - location), oriMat * (axisTwo - location), oriMat * (axisThree - location));
+    gl_Position = vec4(tfLocation, 1.0);
+}

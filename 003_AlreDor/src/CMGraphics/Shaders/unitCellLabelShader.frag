@@ -1,1 +1,12 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+uniform sampler2D labelTexture;
+uniform vec4 textInnerColor;
+uniform vec4 textOuterColor;
+in vec2 fUV;
+flat in float fAlpha;
+out vec4 fragColor;
+void main() {
+    // the atlas holds a dark fill with a light outline; its alpha is the glyph's coverage
+    vec4 s = texture(labelTexture, fUV);
+    if (s.a < 0.05) discard;
+    fragColor = vec4(mix(textInnerColor.rgb, textOuterColor.rgb, s.r), s.a * fAlpha);
+}
