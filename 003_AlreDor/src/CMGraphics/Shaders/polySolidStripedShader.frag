@@ -1,1 +1,23 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+uniform vec4 polyMaterial;
+uniform float polyAlpha;
+uniform ivec2 polyStyle;
+uniform vec4 lightPositions[4];
+uniform int lightEnabled[4];
+uniform float ambientIntensity;
+uniform int isTransparent;
+uniform sampler2D depthMinima;
+in vec3 fNormal;
+in vec3 fColor;
+in float fAlpha;
+flat in float fSelected;
+out vec4 fragColor;
+void main() {
+    if (isTransparent == 1 && gl_FragCoord.z <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
+    vec3 n = normalize(fNormal);
+    if (n.z < 0.0) n = -n;
+    vec3 c = fColor;
+    float a = fAlpha;
+    if (mod(gl_FragCoord.x + gl_FragCoord.y, 8.0) < 2.0) c *= 0.5;
+    if (fSelected > 0.5) c = mix(c, vec3(1.0, 1.0, 0.0), 0.5);
+    fragColor = vec4(c, a);
+}
