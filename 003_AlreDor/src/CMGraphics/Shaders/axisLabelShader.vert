@@ -1,1 +1,10 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+layout(location = 0) in vec3 axis;
+layout(location = 1) in vec4 texCoords;
+uniform mat4 orientationMatrix;
+out vec3 vDirection;
+out vec4 vTex;
+void main() {
+    vDirection = mat3(orientationMatrix) * axis;
+    vTex = texCoords;
+    gl_Position = vec4(vDirection, 1.0);
+}

@@ -13,7 +13,7 @@ flat out float fAlpha;
 void main() {
     // the glyph rectangle (left, top, right, bottom in the atlas) at its own pixel size
     vec4 r = vTex[0];
-    vec2 halfSize = abs(vec2(r.z - r.x, r.w - r.y)) * vec2(textureSize(labelTexture, 0)) * 0.5 * scale * pixelSize;
+    vec2 halfSize = abs(vec2(r.z - r.x, r.w - r.y)) * vec2(textureSize(labelTexture, 0)) * scale * pixelSize;
     vec4 c = projectionMatrix * vec4(vView[0], 1.0);
     c.xy += vOffset[0] * halfSize * 2.0 * c.w;
     vec2 corners[4] = vec2[4](vec2(-1.0, -1.0), vec2(1.0, -1.0), vec2(-1.0, 1.0), vec2(1.0, 1.0));
