@@ -1,1 +1,17 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+layout(location = 0) in vec3 prefab;
+layout(location = 1) in vec3 transformedLocation;
+layout(location = 2) in vec4 color;
+layout(location = 3) in ivec2 style;
+layout(location = 4) in float radius;
+layout(location = 5) in float selected;
+layout(location = 6) in vec3 axisOne;
+layout(location = 7) in vec3 axisTwo;
+layout(location = 8) in vec3 axisThree;
+layout(location = 14) in float depthFadingAlpha;
+out vec3 vView;
+out float vAlpha;
+void main() {
+    vView = transformedLocation + mat3(axisOne, axisTwo, axisThree) * prefab;
+    vAlpha = depthFadingAlpha;
+    gl_Position = vec4(vView, 1.0);
+}
