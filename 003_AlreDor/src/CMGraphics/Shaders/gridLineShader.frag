@@ -1,1 +1,5 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+uniform vec4 gridColor;
+out vec4 fragColor;
+void main() {
+    fragColor = gridColor;
+}

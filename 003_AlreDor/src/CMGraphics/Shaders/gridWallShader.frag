@@ -1,1 +1,5 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+in vec4 vColor;
+out vec4 fragColor;
+void main() {
+    fragColor = vColor;
+}

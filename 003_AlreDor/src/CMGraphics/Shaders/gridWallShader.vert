@@ -1,1 +1,7 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+layout(location = 0) in vec2 position;
+layout(location = 1) in vec4 color;
+out vec4 vColor;
+void main() {
+    vColor = color;
+    gl_Position = vec4(position, 0.0, 1.0);
+}

@@ -1,1 +1,12 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+uniform int isTransparent;
+uniform sampler2D depthMinima;
+in vec3 fColor;
+in float fAlpha;
+flat in float fSelected;
+out vec4 fragColor;
+void main() {
+    if (isTransparent == 1 && gl_FragCoord.z <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
+    vec3 c = fColor;
+    if (fSelected > 0.5) c = mix(c, vec3(1.0, 1.0, 0.0), 0.5);
+    fragColor = vec4(c, fAlpha);
+}
