@@ -1,1 +1,5 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+// Compiled by CMGraphicsEngine but never drawn with: the least form that links.
+layout(location = 0) in vec3 position;
+void main() {
+    gl_Position = vec4(position, 1.0);
+}

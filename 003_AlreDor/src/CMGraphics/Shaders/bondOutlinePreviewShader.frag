@@ -1,1 +1,4 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+out vec4 fragColor;
+void main() {
+    fragColor = vec4(0.0, 0.0, 0.0, 1.0);
+}

@@ -1,1 +1,5 @@
-// Placeholder: the source of this shader stage is not part of the repository.
+// Compiled by CMGraphicsEngine but never drawn with: the least form that links.
+out vec4 fragColor;
+void main() {
+    fragColor = vec4(0.0);
+}

@@ -1,5 +1,5 @@
 layout(location = 0) in vec3 position;
-in vec3 vNormal;
+layout(location = 1) in vec3 vNormal;
 in vec3 color;
 in float selected;
 in vec3 atomOrigin;
