@@ -5,6 +5,7 @@ flat in float fAlpha;
 out vec4 fragColor;
 void main() {
     vec4 s = texture(labelTexture, fUV);
-    if (s.a < 0.05) discard;
-    fragColor = vec4(textInnerColor.rgb, s.a * fAlpha);
+    // drawn over the finished image without blending: the glyph is kept where it covers half the pixel
+    if (s.a < 0.5) discard;
+    fragColor = vec4(textInnerColor.rgb, fAlpha);
 }

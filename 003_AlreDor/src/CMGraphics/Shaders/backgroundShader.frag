@@ -11,7 +11,7 @@ uniform vec2 screenSize;
 in vec2 uv;
 out vec4 fragColor;
 void main() {
-    vec2 s = gl_FragCoord.xy / screenSize;
+    vec2 s = vec2(uv.x, 1.0 - uv.y);
     // gradient position: screen position (-1..1) through the gradient's scale, rotation and tile offset
     vec2 g = (backgroundMatrix * vec4(s * 2.0 - 1.0, 0.0, 1.0)).xy;
     float t = 0.0;

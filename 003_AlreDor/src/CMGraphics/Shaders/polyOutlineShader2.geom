@@ -15,7 +15,7 @@ void main() {
     vec4 b = projectionMatrix * vec4(vView[1], 1.0);
     vec2 d = (b.xy / b.w - a.xy / a.w) / pixelSize;
     if (dot(d, d) == 0.0) d = vec2(1.0, 0.0);
-    vec2 side = normalize(vec2(-d.y, d.x)) * max(edgeWidth, 1.0) * 0.5 * pixelSize;
+    vec2 side = normalize(vec2(-d.y, d.x)) * max(edgeWidth, 1.0) * pixelSize;
     for (int i = 0; i < 4; i++) {
         int k = i < 2 ? 0 : 1;
         vec4 p = k == 0 ? a : b;

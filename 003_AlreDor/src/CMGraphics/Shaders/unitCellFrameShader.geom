@@ -17,7 +17,7 @@ void main() {
     vec2 d = (b.xy / b.w - a.xy / a.w) / pixelSize;
     if (dot(d, d) == 0.0) d = vec2(1.0, 0.0);
     float width = max(lineWidth, 1.0) * (emphasizeFront == 1 && max(vFront[0], vFront[1]) > 0.0 ? 2.0 : 1.0);
-    vec2 side = normalize(vec2(-d.y, d.x)) * width * 0.5 * pixelSize;
+    vec2 side = normalize(vec2(-d.y, d.x)) * width * pixelSize;
     for (int i = 0; i < 4; i++) {
         vec4 p = i < 2 ? a : b;
         float s = i % 2 == 0 ? -1.0 : 1.0;

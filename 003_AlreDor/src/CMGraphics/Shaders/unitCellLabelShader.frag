@@ -7,6 +7,6 @@ out vec4 fragColor;
 void main() {
     // the atlas holds a dark fill with a light outline; its alpha is the glyph's coverage
     vec4 s = texture(labelTexture, fUV);
-    if (s.a < 0.05) discard;
-    fragColor = vec4(mix(textInnerColor.rgb, textOuterColor.rgb, s.r), s.a * fAlpha);
+    if (s.a < 0.5) discard;
+    fragColor = vec4(mix(textInnerColor.rgb, textOuterColor.rgb, s.r), fAlpha);
 }
