@@ -27,7 +27,7 @@ for line in body.splitlines():
         vs = re.search(n.group(2) + r" = \{(.*?)\};", body, re.S).group(1)
         progs += [(md, n.group(1), [n.group(1) + ".vert"] + [None] * 4, re.findall(r'"(tf\w+)"', vs)) for md in here]
     depth += line.count("{") - line.count("}")
-fails = 0
+fails = 0 if progs else 1
 with tempfile.TemporaryDirectory() as tmp:
     for md, name, stages, tf in progs:
         consts = open(os.path.join(root, "Shaders", "_constants410.glsl" if md == "D" else "_constants320.glsl")).read()
