@@ -1,6 +1,6 @@
 // a row of small spheres between the two atoms, drawn by the atom sphere fragment stages
 layout(points) in;
-layout(triangle_strip, max_vertices = 64) out;
+layout(triangle_strip, max_vertices = 40) out;
 uniform mat4 projectionMatrix;
 uniform vec2 screenSize;
 uniform vec4 bondMaterial;
@@ -21,7 +21,7 @@ flat out float gAlpha;
 flat out vec4 gMaterial;
 void main() {
     float r = vRadius[0];
-    int count = clamp(int(length(vTwo[0] - vOne[0]) / (3.0 * max(r, 1e-3))), 1, 16);
+    int count = clamp(int(length(vTwo[0] - vOne[0]) / (3.0 * max(r, 1e-3))), 1, 10);
     vec2 corners[4] = vec2[4](vec2(-1.0, -1.0), vec2(1.0, -1.0), vec2(-1.0, 1.0), vec2(1.0, 1.0));
     for (int k = 0; k < count; k++) {
         float t = (float(k) + 0.5) / float(count);
