@@ -92,5 +92,12 @@ namespace Tests
             Assert.True(new CMBondSpecification("O", "Ti", 1.50005, 1.7).IsEqualTo(tiO));
             Assert.False(new CMBondSpecification("Ti", "O", 1.5, 1.7002).IsEqualTo(tiO));
         }
+
+        [Fact]
+        public void FactoryElementTableIsThereBeforeTheFirstPreferencesAreMade()
+        {
+            // CMPreferences.Init copies it at the first Preferences load, before AppData.Init runs.
+            Assert.Contains(CMElements.kDefaultElements, e => e.Symbol == "Na" && e.Radius > 0);
+        }
     }
 }
