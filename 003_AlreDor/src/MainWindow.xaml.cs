@@ -233,6 +233,24 @@ namespace AlreDor
                 VMUndo.Instance.Pause(false);
             }
         }
+
+        // The inspector's lists hand their selected rows to the view model's selection lists, as
+        // copies, since removing rows changes the grid's own SelectedItems.
+        private void Bonds_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((VMStructure)((FrameworkElement)sender).DataContext).SelectedBonds = new System.Collections.ArrayList(((DataGrid)sender).SelectedItems);
+        }
+
+        private void LatticePlanes_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((VMLatticePlanes)((FrameworkElement)sender).DataContext).SelectedLatticePlanes = new System.Collections.ArrayList(((DataGrid)sender).SelectedItems);
+        }
+
+        private void VolumetricDatasets_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((VMVolumetricData)((FrameworkElement)sender).DataContext).SelectedVolumetricDatasets =
+                new System.Collections.ObjectModel.ObservableCollection<VMVolumetricDataset>(System.Linq.Enumerable.OfType<VMVolumetricDataset>(((DataGrid)sender).SelectedItems));
+        }
         static MainWindow()
         {
             //fix for MenuItem_SubmenuOpened event, it seems that the WPF framework has changed in .Net 3.5 SP1 and the 
