@@ -435,17 +435,21 @@ namespace AlreDor.ViewModel
                 return false;
             }
 
+            CMStructure primaryStructure = importer.StructureWithPrimarySelection;
             RestoringState = true;
-            VMStructure last = null;
+            VMStructure primary = null;
             foreach (CMStructure structure in importer.Structures)
             {
+                bool visible = structure.Visible;
                 PrepareStructureForDisplayInEmptyWindow(structure);
-                last = AddStructure(structure, true, false);
+                structure.Visible = visible;
+                VMStructure added = AddStructure(structure, visible, false);
+                if (structure == primaryStructure || primary == null)
+                    primary = added;
             }
             RestoringState = false;
 
-            int primary = importer.WindowState != null ? importer.WindowState.PrimarySelectionIndex : -1;
-            PrimarySelection = primary >= 0 && primary < Structures.Count ? Structures[primary] : last;
+            PrimarySelection = primary;
             GraphView.PrimarySelection = PrimarySelection.Structure;
 
             if (asDocument)
@@ -697,7 +701,18 @@ namespace AlreDor.ViewModel
                 CurrentStructure.DeselectAll();
                 foreach (CMAtomDescriptor atom in found)
                 {
-                    atom.Selected = true;
+                    // A crystal's descriptors are sites: the selection is the site's visible atoms.
+                    if (CurrentStructure is CMCrystal crystal)
+                    {
+                        foreach (CMAtom siteAtom in crystal.AtomsForSite((CMSite)atom))
+                        {
+                            if (siteAtom.Visible) siteAtom.Selected = true;
+                        }
+                    }
+                    else
+                    {
+                        atom.Selected = true;
+                    }
                 }
                 EventAggregator.GetEvent<SelectionEvent>().Publish(true);
                 GraphView.Draw();
