@@ -439,6 +439,8 @@ namespace AlreDor.ViewModel
             {
                 if (chs == (value)) return;
                 chs = value;
+                // The graph view's tool strip shows by its own flag.
+                GraphView.ToolStrip.ShowToolstrip = value;
                 OnPropertyChanged(nameof(ToolstripVisible));
             }
         }
