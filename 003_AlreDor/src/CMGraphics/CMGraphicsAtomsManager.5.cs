@@ -412,8 +412,8 @@ namespace AlreDor.CMGraphics {
                     var pixelScale_loc = gl.GetUniformLocation(shaderProgram, "pixelScale");
 
                     // Styles with a cutout need the Cutout detail level. All other styles use the
-                    // Equators level.
-                    var detailLevel = DoesEllipsoidStyleHaveCutout(ellipsoidShader.EllipsoidStyle) ? CMGraphicsSphere.DetailLevel.Cutout : CMGraphicsSphere.DetailLevel.Equators;
+                    // full ellipsoid mesh, whose triangles are the 3-vertex patches DrawEllipsoids draws.
+                    var detailLevel = DoesEllipsoidStyleHaveCutout(ellipsoidShader.EllipsoidStyle) ? CMGraphicsSphere.DetailLevel.Cutout : CMGraphicsSphere.DetailLevel.Ellipsoid;
 
                     SpherePrefab.BindAtDetail(detailLevel);
                     // The shader's attributes must be bound to the prefab selected by
