@@ -236,7 +236,7 @@ namespace AlreDor.ViewModel
 		MelteVan.CMDistancePlotView plotView;
 		public MelteVan.CMDistancePlotView PlotView
 		{
-			private get { return plotView; }
+			get { return plotView; }
 			set
 			{
 				if( Object.Equals( plotView, value ) )
