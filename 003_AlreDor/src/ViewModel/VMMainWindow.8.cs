@@ -251,6 +251,19 @@ namespace AlreDor.ViewModel
             };
             Toolbar.AddItem(ii);
 
+            // Shows or hides the inspector, log, sidebar and ruler together; not in the default
+            // toolbar, it is added from the Customize Toolbar window.
+            Toolbar.AddItem(UtilitiesToolbarItem = new CMToolbarTwoStatesItem
+            {
+                Text = "Utilities",
+                CheckedText = "Utilities",
+                ImagePath = "Inspector",
+                CheckedImagePath = "Inspector",
+                Alignment = HorizontalAlignment.Right,
+                ExecuteCommand = UtilitiesToolbarCommand,
+                Visible = false,
+            });
+
             // Everything added before this call forms the default toolbar layout, so any new item
             // must be added above it.
             Toolbar.CommitDefaultToolbar();
