@@ -165,7 +165,7 @@ namespace AlreDor.View
 
 	/// <summary>
 	/// Gives VMGalleryElement items the GalleryItemControl template and returns null for any
-	/// other item. FindResource throws if that key cannot be found.
+	/// other item.
 	/// </summary>
 	public class GalleryItemDataTemplateSelector : DataTemplateSelector
 	{
