@@ -17,18 +17,6 @@ flat in float gSelected;
 flat in float gAlpha;
 flat in vec4 gMaterial;
 out vec4 fragColor;
-// material: ambient, diffuse, specular, focus; lights are view-space directions with intensity in w
-vec3 shade(vec3 color, vec3 n) {
-    vec3 c = color * gMaterial.x * ambientIntensity;
-    for (int i = 0; i < kLightCount; i++) {
-        if (lightEnabled[i] != 1 || dot(lightPositions[i].xyz, lightPositions[i].xyz) == 0.0) continue;
-        vec3 l = normalize(lightPositions[i].xyz);
-        float s = pow(max(dot(reflect(-l, n), vec3(0.0, 0.0, 1.0)), 0.0), max(gMaterial.w, 1.0));
-        c += (color * gMaterial.y * max(dot(n, l), 0.0) + vec3(gMaterial.z * s)) * lightPositions[i].w;
-    }
-    return c;
-}
-float hash(vec2 p) { return fract(sin(dot(p, vec2(12.9898, 78.233))) * 43758.5453); }
 void main() {
     float d2 = dot(gUV, gUV);
     if (d2 > 1.0) discard;
@@ -36,10 +24,9 @@ void main() {
     vec4 clip = projectionMatrix * vec4(gCentre + gRadius * n, 1.0);
     gl_FragDepth = clip.z / clip.w * 0.5 + 0.5;
     if (isTransparent == 1 && gl_FragDepth <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
-    // distance in pixels from the outline, and the background behind this pixel
+    // distance in pixels from the outline
     float edge = (1.0 - sqrt(d2)) * gPixRadius;
     bool rim = edge < lineWidth;
-    vec3 background = texelFetch(backgroundTexture, ivec2(gl_FragCoord.xy), 0).rgb;
     vec4 c = gColor;
     bool vacancy = min(abs(gUV.x - gUV.y), abs(gUV.x + gUV.y)) * gPixRadius < lineWidth;
     if (rim || vacancy) c.rgb = vec3(0.0);

@@ -17,18 +17,6 @@ flat in float gSelected;
 flat in float gAlpha;
 flat in vec4 gMaterial;
 out vec4 fragColor;
-// material: ambient, diffuse, specular, focus; lights are view-space directions with intensity in w
-vec3 shade(vec3 color, vec3 n) {
-    vec3 c = color * gMaterial.x * ambientIntensity;
-    for (int i = 0; i < kLightCount; i++) {
-        if (lightEnabled[i] != 1 || dot(lightPositions[i].xyz, lightPositions[i].xyz) == 0.0) continue;
-        vec3 l = normalize(lightPositions[i].xyz);
-        float s = pow(max(dot(reflect(-l, n), vec3(0.0, 0.0, 1.0)), 0.0), max(gMaterial.w, 1.0));
-        c += (color * gMaterial.y * max(dot(n, l), 0.0) + vec3(gMaterial.z * s)) * lightPositions[i].w;
-    }
-    return c;
-}
-float hash(vec2 p) { return fract(sin(dot(p, vec2(12.9898, 78.233))) * 43758.5453); }
 void main() {
     float d2 = dot(gUV, gUV);
     if (d2 > 1.0) discard;

@@ -29,7 +29,6 @@ vec3 shade(vec3 color, vec3 n) {
     }
     return c;
 }
-float hash(vec2 p) { return fract(sin(dot(p, vec2(12.9898, 78.233))) * 43758.5453); }
 void main() {
     float d2 = dot(gUV, gUV);
     if (d2 > 1.0) discard;
@@ -37,10 +36,9 @@ void main() {
     vec4 clip = projectionMatrix * vec4(gCentre + gRadius * n, 1.0);
     gl_FragDepth = clip.z / clip.w * 0.5 + 0.5;
     if (isTransparent == 1 && gl_FragDepth <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
-    // distance in pixels from the outline, and the background behind this pixel
+    // distance in pixels from the outline
     float edge = (1.0 - sqrt(d2)) * gPixRadius;
     bool rim = edge < lineWidth;
-    vec3 background = texelFetch(backgroundTexture, ivec2(gl_FragCoord.xy), 0).rgb;
     vec4 c = gColor;
     float f = (atan(gUV.y, gUV.x) + 3.14159265) / 6.2831853;
     c = vec4(1.0);

@@ -28,7 +28,6 @@ vec3 shade(vec3 color, vec3 n) {
     }
     return c;
 }
-float hash(vec2 p) { return fract(sin(dot(p, vec2(12.9898, 78.233))) * 43758.5453); }
 void main() {
     float d2 = dot(gUV, gUV);
     if (d2 > 1.0) discard;
@@ -36,10 +35,9 @@ void main() {
     vec4 clip = projectionMatrix * vec4(gCentre + gRadius * n, 1.0);
     gl_FragDepth = clip.z / clip.w * 0.5 + 0.5;
     if (isTransparent == 1 && gl_FragDepth <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
-    // distance in pixels from the outline, and the background behind this pixel
+    // distance in pixels from the outline
     float edge = (1.0 - sqrt(d2)) * gPixRadius;
     bool rim = edge < lineWidth;
-    vec3 background = texelFetch(backgroundTexture, ivec2(gl_FragCoord.xy), 0).rgb;
     vec4 c = gColor;
     c.rgb = shade(c.rgb, n);
     if (gSelected > 0.5) c.rgb = mix(c.rgb, vec3(1.0, 1.0, 0.0), 0.5);

@@ -20,10 +20,6 @@ out float vSelected;
 vec3 toView(vec3 frac) {
     return (orientationMatrix * vec4(frac, 1.0)).xyz - structureCentre.xyz;
 }
-// double and triple cylinders: 2 or 3 strands side by side
-int strandCount(int style) {
-    return style == 16 || style == 25 ? 3 : style == 15 || style == 24 ? 2 : 1;
-}
 void main() {
     vOne = toView(vAtomOnePosition);
     vTwo = toView(vAtomTwoPosition);
