@@ -35,9 +35,6 @@ void main() {
     vec4 clip = projectionMatrix * vec4(gCentre + gRadius * n, 1.0);
     gl_FragDepth = clip.z / clip.w * 0.5 + 0.5;
     if (isTransparent == 1 && gl_FragDepth <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
-    // distance in pixels from the outline
-    float edge = (1.0 - sqrt(d2)) * gPixRadius;
-    bool rim = edge < lineWidth;
     vec4 c = gColor;
     bool white = int(floor((atan(n.x, n.y) + 3.14159265) / 1.0471976)) % 2 == 1;
     c.rgb = shade(white ? vec3(1.0) : c.rgb, n);

@@ -35,9 +35,6 @@ void main() {
     vec4 clip = projectionMatrix * vec4(gCentre + gRadius * n, 1.0);
     gl_FragDepth = clip.z / clip.w * 0.5 + 0.5;
     if (isTransparent == 1 && gl_FragDepth <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
-    // distance in pixels from the outline
-    float edge = (1.0 - sqrt(d2)) * gPixRadius;
-    bool rim = edge < lineWidth;
     vec4 c = gColor;
     c.rgb = shade(c.rgb, n);
     if (gSelected > 0.5) c.rgb = mix(c.rgb, vec3(1.0, 1.0, 0.0), 0.5);

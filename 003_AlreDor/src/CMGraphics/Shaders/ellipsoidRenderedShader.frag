@@ -24,8 +24,6 @@ void main() {
     if (isTransparent == 1 && gl_FragCoord.z <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
     vec3 n = normalize(fNormal);
     if (n.z < 0.0) n = -n;
-    // near the silhouette the surface turns away from the viewer: that is the outline
-    bool rim = n.z < 0.25;
     vec3 c = fColor.rgb;
     c = shade(c, n, atomMaterial);
     if (fSelected > 0.5) c = mix(c, vec3(1.0, 1.0, 0.0), 0.5);

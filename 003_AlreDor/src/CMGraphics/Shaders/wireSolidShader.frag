@@ -11,7 +11,6 @@ flat in float fSelected;
 out vec4 fragColor;
 void main() {
     if (isTransparent == 1 && gl_FragCoord.z <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
-    float w = max(lineWidth, 1.0);
     vec3 c = fT < 0.5 ? fColorOne : fColorTwo;
     if (fSelected > 0.5) c = mix(c, vec3(1.0, 1.0, 0.0), 0.5);
     fragColor = vec4(c, fAlpha);
