@@ -15,7 +15,8 @@ out vec2 vOffset;
 out float vAlpha;
 void main() {
     vec3 centre = transformedLocation;
-    float r = max(radius * atomScale, minimumRadius);
+    // models that send no atom scale (thermal ellipsoids) offset by the label's own radius
+    float r = atomScale > 0.0 ? max(radius * atomScale, minimumRadius) : labelPlace.z;
     vec2 dir = manualPosition == 1 ? labelPosition : labelPlace.xy;
     vView = centre + vec3(dir * r, r);
     vTex = texCoords;

@@ -29,7 +29,8 @@ out float vAlpha;
 void main() {
     vec4 o = orientationMatrix * vec4(location, 1.0);
     vec3 centre = o.xyz - structureCentre.xyz;
-    float r = max(radius * atomScale, minimumRadius);
+    // models that send no atom scale (thermal ellipsoids) offset by the label's own radius
+    float r = atomScale > 0.0 ? max(radius * atomScale, minimumRadius) : labelPlace.z;
     vec2 dir = manualPosition == 1 ? labelPosition : labelPlace.xy;
     vView = centre + vec3(dir * r, r);
     vTex = texCoords;

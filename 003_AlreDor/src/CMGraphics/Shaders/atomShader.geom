@@ -29,7 +29,7 @@ void sphereQuad(vec3 c, float r, vec4 color, float selected, float alpha) {
         gColor = color;
         gCentre = c;
         gRadius = r;
-        gPixRadius = r * projectionMatrix[0][0] * screenSize.x * 0.5;
+        gPixRadius = r * projectionMatrix[0][0] * screenSize.x * 0.5 / (projectionMatrix * vec4(c, 1.0)).w;
         gSelected = selected;
         gAlpha = alpha;
         gMaterial = atomMaterial;

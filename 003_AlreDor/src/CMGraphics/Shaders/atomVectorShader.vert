@@ -16,11 +16,12 @@ out vec3 fNormal;
 out vec3 fColor;
 out float fAlpha;
 flat out float fSelected;
-// the arrow along the vector's direction: shaft up to the head, head 6 radii long
+// the arrow along the vector's direction, centred on its location and vectorLength either side:
+// shaft up to the head, head 6 radii long
 vec3 arrowPoint(vec3 centre, out vec3 normal) {
     float r = vectorRadius;
-    float shaft = max(vectorLength - 6.0 * r, 0.0);
-    float along = prefab.y <= 1.0 ? (prefab.y + 1.0) * 0.5 * shaft : shaft + (prefab.y - 1.0) * r;
+    float shaft = max(2.0 * vectorLength - 6.0 * r, 0.0);
+    float along = (prefab.y <= 1.0 ? (prefab.y + 1.0) * 0.5 * shaft : shaft + (prefab.y - 1.0) * r) - vectorLength;
     vec3 local = vec3(prefab.x * r, along, prefab.z * r);
     vec3 n = vectorSection == 1 ? vec3(prefab.x, 0.0, prefab.z) : vectorSection == 2 ? vec3(0.0, -1.0, 0.0) : vec3(prefab.x, 0.5, prefab.z);
     mat3 turn = mat3(rotationMatrix) * mat3(rotationColumn0.xyz, rotationColumn1.xyz, rotationColumn2.xyz);

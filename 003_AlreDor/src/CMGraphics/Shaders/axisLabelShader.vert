@@ -4,7 +4,8 @@ uniform mat4 orientationMatrix;
 out vec3 vDirection;
 out vec4 vTex;
 void main() {
-    vDirection = mat3(orientationMatrix) * axis;
+    // the atlas cells hold the letters in reverse (c, b, a), so cell i labels axis 2 - i
+    vDirection = mat3(orientationMatrix) * axis.zyx;
     vTex = texCoords;
     gl_Position = vec4(vDirection, 1.0);
 }

@@ -31,7 +31,7 @@ void main() {
             gColor = vec4(t < 0.5 ? vColorOne[0] : vColorTwo[0], 1.0);
             gCentre = c;
             gRadius = r;
-            gPixRadius = r * projectionMatrix[0][0] * screenSize.x * 0.5;
+            gPixRadius = r * projectionMatrix[0][0] * screenSize.x * 0.5 / (projectionMatrix * vec4(c, 1.0)).w;
             gSelected = vSelected[0];
             gAlpha = mix(vAlpha[0].x, vAlpha[0].y, t);
             gMaterial = bondMaterial;

@@ -1,4 +1,5 @@
 uniform int isTransparent;
+uniform int edgeHiliteStyle;
 uniform sampler2D depthMinima;
 in vec3 fColor;
 in float fAlpha;
@@ -7,6 +8,11 @@ out vec4 fragColor;
 void main() {
     if (isTransparent == 1 && gl_FragCoord.z <= texelFetch(depthMinima, ivec2(gl_FragCoord.xy), 0).r) discard;
     vec3 c = fColor;
+    // edgeHiliteStyle is CMPolyFrameStyle: 1 none, 2 subtle (the face colour darkened, a faint
+    // inverse for near-black), 3 light (halfway to white), 4 dark (black)
+    if (edgeHiliteStyle == 2) c = c.r + c.g + c.b > 0.5 ? 0.85 * c : 0.15 * (1.0 - c);
+    else if (edgeHiliteStyle == 3) c = 0.5 + 0.5 * c;
+    else if (edgeHiliteStyle == 4) c = vec3(0.0);
     if (fSelected > 0.5) c = mix(c, vec3(1.0, 1.0, 0.0), 0.5);
     fragColor = vec4(c, fAlpha);
 }

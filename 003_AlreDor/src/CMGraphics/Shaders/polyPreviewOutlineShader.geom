@@ -2,6 +2,8 @@
 layout(triangles) in;
 layout(triangle_strip, max_vertices = 12) out;
 uniform vec2 pixelSize;
+in vec4 vColor[];
+out vec4 gColor;
 void main() {
     for (int e = 0; e < 3; e++) {
         vec4 a = gl_in[e].gl_Position;
@@ -9,6 +11,7 @@ void main() {
         vec2 d = (b.xy / b.w - a.xy / a.w) / pixelSize;
         if (dot(d, d) == 0.0) d = vec2(1.0, 0.0);
         vec2 side = normalize(vec2(-d.y, d.x)) * pixelSize;
+        gColor = vColor[0];
         gl_Position = a - vec4(side * a.w, 0.0, 0.0); EmitVertex();
         gl_Position = a + vec4(side * a.w, 0.0, 0.0); EmitVertex();
         gl_Position = b - vec4(side * b.w, 0.0, 0.0); EmitVertex();
