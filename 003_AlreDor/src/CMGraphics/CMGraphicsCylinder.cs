@@ -930,9 +930,6 @@ namespace AlreDor.CMGraphics
                 param = gl.GetAttribLocation(shader, "vDepthFadingStyle");
                 if (param != -1)
                     gl.VertexAttrib2f((uint)param, 0, 0);
-                param = gl.GetAttribLocation(shader, "vDepthFadingAlpha");
-                if (param != -1)
-                    gl.VertexAttrib2f((uint)param, 1, 1);
             } else {
                 // Other contexts use fixed attribute slots: 1 and 2 for the end points, 10, 9 and
                 // 4 for the rest. These must match the layout of the shader in use.
@@ -947,6 +944,17 @@ namespace AlreDor.CMGraphics
                 param = 4;
                 gl.VertexAttrib3f((uint)param, 0.0f, 0.0f, 0.0f);
             }
+            // The bond shaders of both contexts read the two ends and the fading alpha by name;
+            // these follow the fixed slots above so they win over them.
+            param = gl.GetAttribLocation(shader, "vAtomOnePosition");
+            if (param != -1)
+                gl.VertexAttrib3fv((uint)param, pointA.to_array());
+            param = gl.GetAttribLocation(shader, "vAtomTwoPosition");
+            if (param != -1)
+                gl.VertexAttrib3fv((uint)param, pointB.to_array());
+            param = gl.GetAttribLocation(shader, "vDepthFadingAlpha");
+            if (param != -1)
+                gl.VertexAttrib2f((uint)param, 1, 1);
             param = gl.GetAttribLocation(shader, "vBondRadius");
             if (param != -1)
                 gl.VertexAttrib1f((uint)param, radius);
@@ -1006,7 +1014,7 @@ namespace AlreDor.CMGraphics
         /// level must already have been generated, since the indexer throws on a missing key.
         /// </summary>
         public void DrawPolyPreviewBonds(uint shader, CMBondStyle style, CMUtils.CMColor colorOne, CMUtils.CMColor colorTwo, CMUtils.CMReflectivity material, Size previewSize) {
-            int param = gl.GetAttribLocation(shader, "vPosition");
+            int param = gl.GetAttribLocation(shader, "prefab");
             CMCylinderDetail detail = IsLineStyle(style) ? CMCylinderDetail.kDetailLevelLine : (gl.ContextVersion == GLContextVersion.Default ? CMCylinderDetail.kDetailLevelPatch : CMCylinderDetail.kDetailLevelCylinder);
             var prefab = Prefabs[detail];
 
@@ -1060,8 +1068,9 @@ namespace AlreDor.CMGraphics
         }
 
         /// <summary>
-        /// Points the current preview bond at position. Slots 5 to 8 take the rotation matrix one
-        /// row at a time, and the remaining slots depend on the context as in SetParamsForPreview.
+        /// Points the current preview bond at position. The rotation (one row a slot), length and
+        /// centre go to the attributes of those names when the shader has them, as in
+        /// SetParamsForPreview; the far end goes to vAtomTwoPosition, which the bond shaders read.
         /// </summary>
         private void UpdateBondAtomTwoPosition(vec3 position, uint shader) {
             var difference = kVectorPolyOrigin - position;
@@ -1073,18 +1082,27 @@ namespace AlreDor.CMGraphics
             if (glm.length(cross) > 0) {
                 rotation = glm.rotate(rotation, 3.1415927f + angle, cross);
             }
-            for (int offset = 0; offset < 4; offset++) {
-                gl.VertexAttrib4f((uint)(5 + offset), rotation[offset, 0], rotation[offset, 1], rotation[offset, 2], rotation[offset, 3]);
+            int param = gl.GetAttribLocation(shader, "vBondRotationMatrix");
+            for (int offset = 0; param != -1 && offset < 4; offset++) {
+                gl.VertexAttrib4f((uint)(param + offset), rotation[offset, 0], rotation[offset, 1], rotation[offset, 2], rotation[offset, 3]);
             }
 
             if (gl.ContextVersion == GLContextVersion.Default) {
-                // The default context takes a length (slot 10) and a centre (slot 3), both
-                // measured from the central atom position.
+                // The default context also takes a length and a centre, both measured from the
+                // central atom position.
                 vec3 lengthVector = position - kCentralAtomPosition;
-                gl.VertexAttrib1f(10, glm.length(lengthVector));
+                param = gl.GetAttribLocation(shader, "vBondLength");
+                if (param != -1)
+                    gl.VertexAttrib1f((uint)param, glm.length(lengthVector));
 
                 var central = kCentralAtomPosition + position * 0.5f;
-                gl.VertexAttrib4f(3, central.x, central.y, central.z, 1.0f);
+                param = gl.GetAttribLocation(shader, "vBondPosition");
+                if (param != -1)
+                    gl.VertexAttrib4f((uint)param, central.x, central.y, central.z, 1.0f);
+
+                param = gl.GetAttribLocation(shader, "vAtomTwoPosition");
+                if (param != -1)
+                    gl.VertexAttrib3f((uint)param, position.x, position.y, position.z);
             } else {
                 // Other contexts take the far end point directly in slot 2.
                 gl.VertexAttrib3f(2, position.x, position.y, position.z);

@@ -337,6 +337,9 @@ namespace AlreDor.CMGraphics {
             gl.BindVertexArray(GridVertexArray);
 
             uint shaderProgram = graphicsEngine.SetActiveShaderProgram("gridLineShader");
+            // The flat grid is in clip coordinates: an identity projection replaces whatever a
+            // perspective frame left in the programme.
+            gl.UniformMatrix4fv(gl.GetUniformLocation(shaderProgram, "projectionMatrix"), 1, 0, GlmNet.mat4.identity().to_array());
 
             int gridColorUniform = gl.GetUniformLocation(shaderProgram, "gridColor");
 

@@ -363,7 +363,9 @@ namespace AlreDor.CMGraphics
             gl.Uniform2f(uCel_screenSize, graphicsEngine.ViewportWidth, graphicsEngine.ViewportHeight);
             gl.Uniform1i(uCel_isDepthFading, plot_specs.UseDepthFading ? 1 : 0);
             gl.Uniform1i(uCel_depthMinima, 7);
-            gl.Uniform1i(uCel_isTransparent, plot_specs.Transparent ? 1 : 0);
+            // Frames without overlap correction are drawn after the composite, outside the peel
+            // passes, so they take no depth-peel test.
+            gl.Uniform1i(uCel_isTransparent, plot_specs.Transparent && overlapCorrection ? 1 : 0);
 
             foreach (CMGraphicsUnitCellBuffers buffers in AllBuffers)
             {
