@@ -559,7 +559,8 @@ namespace AlreDor.CMGraphics
             int uFace_isTransparent = gl.GetUniformLocation(uFaceShader, "isTransparent");
             int uFace_depthMinima = gl.GetUniformLocation(uFaceShader, "depthMinima");
 
-            gl.Uniform1i(uFace_isTransparent, 1);
+            // As for the frames, faces drawn after the composite take no depth-peel test.
+            gl.Uniform1i(uFace_isTransparent, overlapCorrection ? 1 : 0);
             gl.Uniform1i(uFace_depthMinima, 7);
 
             gl.UniformMatrix4fv(uFace_projectionMatrix, 1, gl.GL_FALSE, plot_specs.ProjectionMatrix.to_array());
