@@ -745,6 +745,10 @@ namespace AlreDor.ViewModel
 		public virtual void Draw(bool onlyRedraw = false)
 		{
 			GraphicsEngine.DrawWithPlotSpecs(PlotSpecs, VisibleStructures, IsAnimating, onlyRedraw);
+			// Every change of scale ends in a draw: the ruler reads the scale and ticks again.
+			OnPropertyChanged(nameof(CurrentScale));
+			OnPropertyChanged(nameof(NumMinorTicks));
+			OnPropertyChanged(nameof(TickLabelInterval));
 		}
 
 		/// <summary>

@@ -181,7 +181,7 @@ namespace AlreDor.ViewModel
 
 			ExportPDBCrystalCommand = new DelegateCommand(() => VMUtils.CheckCommandDemoVersion(OnExportPDBCrystalCommand, false), () => PrimarySelection != null && !PrimarySelection.IsMolecule).ObservesProperty(() => PrimarySelection);
 
-			ExportXYZVisibleCommand = new DelegateCommand(() => VMUtils.CheckCommandDemoVersion(OnExportXYZVisibleCommand, false), () => SelectedStructures().Count() > 0);
+			ExportXYZVisibleCommand = new DelegateCommand(() => VMUtils.CheckCommandDemoVersion(OnExportXYZVisibleCommand, false), () => SelectedStructures().Count() > 0).ObservesProperty(() => PrimarySelection);
 
 			ExportXYZAllCommand = new DelegateCommand(() => VMUtils.CheckCommandDemoVersion(OnExportXYZAllCommand, false),
 				() =>
@@ -256,9 +256,9 @@ namespace AlreDor.ViewModel
 
 			PerspectiveCommand = new DelegateCommand(OnPerspectiveCommand, () => PrimarySelection != null).ObservesProperty(() => PrimarySelection);
 
-			// The stereo mode can run only with stereo enabled and a selection; neither is
-			// observed, so the enabled state refreshes only on an explicit requery.
-			StereoModeCommand = new DelegateCommand<CMStereoMode?>(OnStereoModeCommand, _ => PrimarySelection != null && VMStereo.IsEnabled);
+			// The stereo mode can run only with stereo enabled and a selection; both are observed,
+			// so the enabled state follows the selection and stereo being switched on or off.
+			StereoModeCommand = new DelegateCommand<CMStereoMode?>(OnStereoModeCommand, _ => PrimarySelection != null && VMStereo.IsEnabled).ObservesProperty(() => PrimarySelection).ObservesProperty(() => VMStereo.IsEnabled);
 
 			StereoCommand = new DelegateCommand(OnStereoCommand, () => PrimarySelection != null).ObservesProperty(() => PrimarySelection);
 
@@ -619,11 +619,11 @@ namespace AlreDor.ViewModel
 
 			PrintDistancesAndAnglesCommand = new DelegateCommand(OnPrintDistancesAndAnglesCommand, () => PrimarySelection != null).ObservesProperty(() => PrimarySelection);
 
-			PrintVisibleCoordinationCommand = new DelegateCommand(OnPrintVisibleCoordinationCommand, () => PrimarySelection != null);
+			PrintVisibleCoordinationCommand = new DelegateCommand(OnPrintVisibleCoordinationCommand, () => PrimarySelection != null).ObservesProperty(() => PrimarySelection);
 
-			PrintCrystalCoordinationCommand = new DelegateCommand(OnPrintCrystalCoordinationCommand, () => PrimarySelection != null && !PrimarySelection.IsMolecule);
+			PrintCrystalCoordinationCommand = new DelegateCommand(OnPrintCrystalCoordinationCommand, () => PrimarySelection != null && !PrimarySelection.IsMolecule).ObservesProperty(() => PrimarySelection);
 
-			PrintPolyhedralDistortionIndicesCommand = new DelegateCommand(OnPrintPolyhedralDistortionIndicesCommand, () => PrimarySelection != null && !PrimarySelection.IsMolecule);
+			PrintPolyhedralDistortionIndicesCommand = new DelegateCommand(OnPrintPolyhedralDistortionIndicesCommand, () => PrimarySelection != null && !PrimarySelection.IsMolecule).ObservesProperty(() => PrimarySelection);
 
 			PrintVisibleMoleculesCommand = new DelegateCommand(OnPrintVisibleMoleculesCommand, () => PrimarySelection != null && !PrimarySelection.IsMolecule).ObservesProperty(() => PrimarySelection);
 

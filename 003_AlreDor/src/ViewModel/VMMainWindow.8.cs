@@ -394,6 +394,7 @@ namespace AlreDor.ViewModel
             VMUtils.RaiseCanExecuteChanged(AnimateCommand);
             VMUtils.RaiseCanExecuteChanged(ExportAnimationMovieCommand);
             VMUtils.RaiseCanExecuteChanged(ExportXYZAllCommand);
+            VMUtils.RaiseCanExecuteChanged(ExportXYZVisibleCommand);
 
             // Only Remove, Reset and Add are mirrored into the graph view. Replace and Move change
             // the inspector lists above but leave the graph view's structure list untouched.

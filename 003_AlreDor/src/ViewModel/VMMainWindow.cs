@@ -410,7 +410,8 @@ namespace AlreDor.ViewModel
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chp;
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chq;
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chr;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chs;
+		// Starts true, as the tool strip starts shown, so a false loaded from the preferences reaches it.
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chs = true;
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cht;
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chu;
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string chv;
