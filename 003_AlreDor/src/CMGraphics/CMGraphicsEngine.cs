@@ -1784,6 +1784,8 @@ namespace AlreDor.CMGraphics {
                 gl.Viewport(0, 0, ViewportWidth, ViewportHeight);
                 AtomsManager.ClearDrawLists();
                 BondsManager.ClearDrawLists();
+                // The grid and the ruler's ticks follow the current scale and view size.
+                GridManager.UpdateGrid(this, StructuresToDraw == null ? 0 : StructuresToDraw.Select(s => (float)s.MaxDim).DefaultIfEmpty().Max());
 
                 DrawAllObjects(ScreenBuffers, ViewportWidth, ViewportHeight);
             }
