@@ -1318,6 +1318,9 @@ namespace AlreDor.CMGraphics {
         /// stereo. The watermark is drawn last.
         /// </summary>
         protected void DrawAllObjects(CMGraphicsScreenBuffers buffers, int viewportWidth, int viewportHeight) {
+            // Normals and directions are turned by the structure's rotation from its standard
+            // orientation, read with transpose = true like the orientation matrix.
+            foreach (CMStructure structure in StructuresToDraw) structure.GLRotationMatrix = structure.StandardRotationMatrix().ToMat4();
             if (ActivePlotSpecs.UseDepthFading) {
                 GenerateDepthProfile(ActivePlotSpecs);
             }
@@ -3821,6 +3824,7 @@ namespace AlreDor.CMGraphics {
         /// </summary>
         protected void DrawStructureWithEngine(CMGraphicsEngine graphicsEngine, CMStructure structure) {
             if (!structure.DrawingPreview) structure.VisibleObjects.Clear();
+            structure.GLRotationMatrix = structure.StandardRotationMatrix().ToMat4();
 
             switch (structure.ModelType) {
             case CMModelType.kModelTypeBallAndStick: DrawBallAndStickModel(graphicsEngine, structure); break;
