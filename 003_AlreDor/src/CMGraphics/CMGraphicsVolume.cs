@@ -1255,7 +1255,7 @@ namespace AlreDor.CMGraphics
             CMGraphicsPointCloud pointCloud;
             if (preview) pointCloud = PreviewPointCloud;
             else pointCloud = PointCloud;
-            if (Dimensions.X == 0 || Dimensions.Y == 0 || Dimensions.Z == 0) return;
+            if (pointCloud == null || Dimensions.X == 0 || Dimensions.Y == 0 || Dimensions.Z == 0) return;
             gl.BindVertexArray(pointCloud.VertexArray);
             gl.BindBuffer(GL_ARRAY_BUFFER, pointCloud.VertexBuffer);
             // Attribute 0 holds the position (3 floats) and attribute 1 the intensity (1 float),

@@ -66,6 +66,10 @@ namespace AlreDor.CMGraphics
                 if (!structure.Visible) continue;
                 foreach (CMVolumetricDataset dataset in pair.Value)
                 {
+                    // Builds the point cloud and isosurface once, then uploads them to this view's
+                    // context; each step is skipped while its completion flag holds.
+                    dataset.CompleteVolume();
+                    if (preview) dataset.CompletePreviewVolume(); else dataset.CompleteMainViewVolume();
                     CMGraphicsVolume volume = dataset.GraphicsVolume;
                     if (volume == null) continue;
 
