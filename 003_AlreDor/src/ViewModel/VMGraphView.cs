@@ -744,6 +744,10 @@ namespace AlreDor.ViewModel
 		/// </summary>
 		public virtual void Draw(bool onlyRedraw = false)
 		{
+			// A shown surface whose points were cleared (RequestNewSurface) is rebuilt once, as
+			// switching it on does.
+			foreach (var structure in VisibleStructures.Where(s => s.ShowSurface && s.SurfacePoints == null).ToList())
+				structure.ReconstructSurface(CMElements.VanDerWaalsRadiusForElement, ContainerLocator.Container.Resolve<IProgressBarService>());
 			GraphicsEngine.DrawWithPlotSpecs(PlotSpecs, VisibleStructures, IsAnimating, onlyRedraw);
 		}
 
