@@ -1226,6 +1226,7 @@ namespace AlreDor.Model
                 }
                 point.X += voxelSize.X;
             }
+            CreateGraphicsSurface();
         }
 
         public void ShowVoxelsAroundPoint(CMVector orthoCenPt, double rMin, double rMax, CMMatrix oriMat)
