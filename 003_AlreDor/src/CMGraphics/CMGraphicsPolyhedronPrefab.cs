@@ -81,7 +81,7 @@ namespace AlreDor.CMGraphics {
 			var vertexArray = Vertices.SelectMany(vertex => vertex.to_array()).ToArray();
 			var offsetsArray = Offsets.Select(offset => (uint)offset).ToArray(); // Convert to uint if necessary
 			var colorArray = Colors.SelectMany(color => new[] { (float)color.Red, (float)color.Green, (float)color.Blue }).ToArray();
-			var selectionArray = Selections.ToArray();
+			var selectionArray = Selections.Select(selection => (float)selection).ToArray();
 			var originArray = AtomOrigins.SelectMany(vector => new[] { (float)vector.X, (float)vector.Y, (float)vector.Z }).ToArray(); // Convert to float if necessary
 			var convexNormalsArray = ConvexNormals.SelectMany(vector => new[] { (float)vector.X, (float)vector.Y, (float)vector.Z }).ToArray(); // Convert to float if necessary
 			var concaveNormalsArray = ConcaveNormals.SelectMany(vector => new[] { (float)vector.X, (float)vector.Y, (float)vector.Z }).ToArray(); // Convert to float if necessary
@@ -661,7 +661,7 @@ namespace AlreDor.CMGraphics {
 			// the float offsets scale by 6 and the selection offsets by 2.
 			var applicableVertices = new float[totalBuffered * 6];
 			var faceColorArray = new float[totalBuffered * 6];
-			var faceSelectionArray = new int[totalBuffered * 2];
+			var faceSelectionArray = new float[totalBuffered * 2];
 			var faceAtomOriginsArray = new float[totalBuffered * 6];
 			var edgeNormalArray = new float[totalBuffered * 6];
 
