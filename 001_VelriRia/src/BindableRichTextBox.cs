@@ -72,8 +72,12 @@ namespace VelriRia
             {
                 BindableRichTextBox box = (BindableRichTextBox)sender;
                 string str = e.NewValue as string;
-                // Null or empty text leaves the existing document untouched rather than clearing
-                // it.
+                // Empty text clears the document, and text that is not RTF (some importers write
+                // plain notes) is loaded as plain text.
+                if (string.IsNullOrEmpty(str))
+                    box.Document.Blocks.Clear();
+                else if (!str.TrimStart().StartsWith(@"{\rtf", System.StringComparison.Ordinal))
+                    str = CMUtils.StringUtils.PlainTextToRtf(str);
                 if (!string.IsNullOrEmpty(str))
                 {
                     MemoryStream stream = new MemoryStream(Encoding.ASCII.GetBytes(str));

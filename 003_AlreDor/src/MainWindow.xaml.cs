@@ -241,6 +241,25 @@ namespace AlreDor
             ((VMStructure)((FrameworkElement)sender).DataContext).SelectedBonds = new System.Collections.ArrayList(((DataGrid)sender).SelectedItems);
         }
 
+        private void Atoms_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The grid's rows go with its structure: with none (the structure closed) there is no atom list to hand them to.
+            if (((FrameworkElement)sender).DataContext is VMStructure structure)
+                structure.AtomList.SelectedAtoms = new System.Collections.ArrayList(((DataGrid)sender).SelectedItems);
+        }
+
+        // The Info tab's notes box hands its document back to the structure's notes, as rich text.
+        private void Notes_LostFocus(object sender, RoutedEventArgs e)
+        {
+            RichTextBox box = (RichTextBox)sender;
+            if (!(box.DataContext is VMStructure structure)) return;
+            using (MemoryStream stream = new MemoryStream())
+            {
+                new TextRange(box.Document.ContentStart, box.Document.ContentEnd).Save(stream, DataFormats.Rtf);
+                structure.Notes = System.Text.Encoding.ASCII.GetString(stream.ToArray());
+            }
+        }
+
         private void LatticePlanes_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ((VMLatticePlanes)((FrameworkElement)sender).DataContext).SelectedLatticePlanes = new System.Collections.ArrayList(((DataGrid)sender).SelectedItems);
