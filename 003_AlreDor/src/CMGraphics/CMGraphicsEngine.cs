@@ -2800,6 +2800,9 @@ namespace AlreDor.CMGraphics {
         /// written, so "size" must be at least that large.
         /// </summary>
         public virtual Bitmap PreviewImageForStructure(CMStructure structure, CMPlotSpecs plotSpecs, Size size) {
+            // As every draw, a preview runs under the busy lock, which makes this engine's context
+            // current and lets the buffers it creates find their engine.
+            GetBusyLock();
             int[] viewportSize = new int[2] { ViewportWidth, ViewportHeight };
 
             ViewportWidth = kPreviewImageSize.Width;
@@ -2888,6 +2891,7 @@ namespace AlreDor.CMGraphics {
             gl.BindFramebuffer(gl.FRAMEBUFFER, 0);
 
             ActivePlotSpecs.Scale = tempScale;
+            ReleaseBusyLock();
 
             return newBitmap;
         }
@@ -2897,6 +2901,7 @@ namespace AlreDor.CMGraphics {
         /// screen of screenSize.
         /// </summary>
         public virtual Bitmap ImageForStructures(List<CMStructure> structures, CMPlotSpecs plotSpecs, Size screenSize) {
+            GetBusyLock();
             Size viewportSize = new Size(ViewportWidth, ViewportHeight);
 
             ViewportWidth = kPreviewImageSize.Width;
@@ -2999,6 +3004,7 @@ namespace AlreDor.CMGraphics {
             gl.BindFramebuffer(gl.FRAMEBUFFER, 0);
 
             ActivePlotSpecs.Scale = tempScale;
+            ReleaseBusyLock();
 
             return newBitmap;
         }
