@@ -19,6 +19,7 @@ namespace AlreDor.Files
         int NumLines;
         string[] TemplateSiteCounts;
         string[] TemplateSymbols;
+        double Scale;
 
         const string kVASPAugmentationOccupancyString = "augmentation occupancies";
 
@@ -364,7 +365,7 @@ namespace AlreDor.Files
                     }
                     else
                     {
-                        atom.FracCoordinates = CMMatrixMath.MultiplyVector(inverse, coord);
+                        atom.FracCoordinates = CMMatrixMath.MultiplyVector(inverse, CMVectorMath.CopyWithScale(coord, Scale));
                     }
                     newAtoms.Add(atom);
                 }
@@ -401,6 +402,7 @@ namespace AlreDor.Files
             }
             // A scale of zero or below falls back to 1.0, so the vectors are used unscaled.
             if (scale <= 0.0) scale = 1.0;
+            Scale = scale;
 
             // Line 3: lattice vector a
             line = Lines[this.LineIndex++];
@@ -426,7 +428,7 @@ namespace AlreDor.Files
                 Logger.Instance.ErrorFormat("Invalid lattice vector at line 3");
                 return null;
             }
-            // The vectors are scaled once here. The scale factor is not stored anywhere else.
+            // The vectors are scaled here; Cartesian positions are scaled by Scale as they are read.
             a = CMVectorMath.CopyWithScale(a, scale);
 
             // Line 4: lattice vector b
