@@ -424,6 +424,8 @@ namespace AlreDor.Files
 			}
 
 			Crystal.Geps = sym;
+			Crystal.SpaceGroupSymbol = "";  // the group comes from the operators read, not the default P 1
+			Crystal.DetectSpaceGroup();
 			return true;
 		}
 		
