@@ -719,9 +719,9 @@ namespace AlreDor.Files
                 ux = Convert.ToDouble(array[6], CultureInfo.InvariantCulture);
                 uy = Convert.ToDouble(array[7], CultureInfo.InvariantCulture);
                 uz = Convert.ToDouble(array[8], CultureInfo.InvariantCulture);
-                uxy = Convert.ToDouble(array[9], CultureInfo.InvariantCulture);
-                uyz = Convert.ToDouble(array[10], CultureInfo.InvariantCulture);
-                uzx = Convert.ToDouble(array[11], CultureInfo.InvariantCulture);
+                uyz = Convert.ToDouble(array[9], CultureInfo.InvariantCulture);
+                uzx = Convert.ToDouble(array[10], CultureInfo.InvariantCulture);
+                uxy = Convert.ToDouble(array[11], CultureInfo.InvariantCulture);
             }
             catch
             {
