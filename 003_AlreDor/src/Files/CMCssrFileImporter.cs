@@ -263,9 +263,8 @@ namespace AlreDor.Files
 
 
 				string elementType = string.Empty;
-				// Element type is built from the label's first one or two characters, e.g. "Si1"
-				// gives "Si" and "O1" gives "O1"-style two characters lowered, "o1" appended after
-				// "O".
+				// Element type is built from the label's first one or two letters, e.g. "Si1" and
+				// "SI2" give "Si" and "O1" gives "O".
 				elementType += symbol[0];
 
 				if (symbol.Length > 1)
@@ -275,8 +274,8 @@ namespace AlreDor.Files
 
 					if (symbol[1] >= 'A' && symbol[1] <= 'Z')
 						elementType += char.ToLower(symbol[1]);
-
-					elementType += char.ToLower(symbol[1]);
+					else if (symbol[1] >= 'a' && symbol[1] <= 'z')
+						elementType += symbol[1];
 				}
 
 
