@@ -135,7 +135,7 @@ namespace AlreDor.Files
             while (LineIndex < NumLines)
             {
                 line = Lines[LineIndex++];
-                line = StringUtils.ToUTF8(line, true);
+                line = StringUtils.ToUTF8(line, true).Trim();
                 if (line.StartsWith("#"))
                     continue; // comment
 
@@ -608,7 +608,7 @@ namespace AlreDor.Files
                         // the invariant culture.
                         if (double.TryParse(compLineCleaned, out value))
                         {
-                            CMIntVector indices = CMVolumetricDataset.IndicesForVoxelNumber(voxelIndex++, numVoxelsInData);
+                            CMIntVector indices = CMVolumetricDataset.IndicesForVoxelNumber(voxelIndex++, numVoxelsInData, false); // XSF writes x fastest
                             // Values on the repeated last layer of each axis are counted but not
                             // stored.
                             if (voxelBlockIsCuboid)
@@ -621,7 +621,7 @@ namespace AlreDor.Files
                             // are packed out.
                             int offsetFromOriginalData =
                                 indices.X * (numVoxels.Y * numVoxels.Z) +
-                                indices.Y * numVoxels.Z + indices.Z; // assuming that the + Z direction corresponds to a one-voxel offset, + Y a row, + X a plane -- this is too biased to ZalsaTor's preferred ordering
+                                indices.Y * numVoxels.Z + indices.Z; // the dataset's order: + Z a one-voxel offset, + Y a row, + X a plane
 
                             voxels[offsetFromOriginalData] = value;
 
