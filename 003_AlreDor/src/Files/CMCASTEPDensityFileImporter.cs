@@ -158,10 +158,10 @@ namespace AlreDor.Files
             line = DataFile.ReadLine();
             text = StringUtils.ToUTF8(line, true);
             {
-                // Only the leading digits count, so a line such as "2  ! number of spins" yields
-                // 2. A line that starts with a space or a label yields an empty string, and the
-                // import fails.
-                string lineFinal = new string(text.TakeWhile(car => Char.IsDigit(car)).ToArray()); 
+                // Only the leading digits after any indent count, so a line such as
+                // "   1   ! nspins" yields 1. A line that starts with a label yields an empty
+                // string, and the import fails.
+                string lineFinal = new string(text.Trim().TakeWhile(car => Char.IsDigit(car)).ToArray()); 
 
                 if (!int.TryParse(lineFinal, out nchannels))
                 {
