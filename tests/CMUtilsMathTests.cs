@@ -70,5 +70,19 @@ namespace Tests
             // Origin choice 2 lies on a centre of symmetry.
             Assert.Contains("-x,-y,-z", cards.Take(count).Select(c => new string(c)));
         }
+
+        [Fact]
+        public void GulpCubicSymbolsWithoutTheBarGiveTheirGroup()
+        {
+            // The GULP importer converts the symbol of its output, written as "F M 3 M"; a
+            // trigonal 3 after the lattice letter keeps its meaning.
+            foreach (var (gulp, table) in new[] { ("F M 3 M", "F m -3 m"), ("I A 3 D", "I a -3 d"), ("P 3 M 1", "P 3 m 1") })
+            {
+                string symbol = gulp;
+                int origin = 0;
+                Assert.True(CMSpaceGroups.ConvertSpacegroupSymbol(ref symbol, ref origin));
+                Assert.Equal(table, symbol);
+            }
+        }
     }
 }

@@ -365,9 +365,9 @@ namespace AlreDor.Files
                 var crystals = new List<CMCrystal> { inputCrystal, finalCrystal };
                 foreach (var crystal in crystals)
                 {
-                    // Crystals with null sites were marked unusable earlier and are left out of
-                    // Structures completely.
-                    if (crystal.Sites == null)
+                    // Crystals with no sites (such as a single-point run's final crystal) are left
+                    // out of Structures completely.
+                    if (crystal.Sites.Count == 0)
                         continue;
 
                     // Merging runs before styles are set, because merged sites can gain extra
@@ -407,7 +407,7 @@ namespace AlreDor.Files
 
             foreach (var fc in FinalCrystals)
             {
-                if (fc.Sites != null)
+                if (fc.Sites.Count > 0)
                 {
                     fc.Visible = true;
                     visibleStructure = true;
@@ -419,7 +419,7 @@ namespace AlreDor.Files
             {
                 foreach (var ic in InputCrystals)
                 {
-                    if (ic.Sites != null)
+                    if (ic.Sites.Count > 0)
                     {
                         ic.Visible = true;
                         visibleStructure = true;

@@ -1098,6 +1098,9 @@ namespace CMUtils
             string key = Compact(symbol);
             if (kOldSymbols.TryGetValue(key, out string newKey))
                 key = newKey;
+            // Cubic symbols written without the bar, as GULP writes them: "F M 3 M" is F m -3 m.
+            if (key.Length > 2 && key[2] == '3' && "MNAD".IndexOf(key[1]) >= 0)
+                key = key.Insert(2, "-");
             List<int> candidates;
             if (int.TryParse(key, out int number))
             {
