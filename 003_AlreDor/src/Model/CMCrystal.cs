@@ -426,14 +426,21 @@ namespace AlreDor.Model
                     if (HasErrors)
                     {
                         // A standard uncertainty is written in brackets in units of the last
-                        // printed decimals. This assumes four digits: for example, sigma 0.0012
-                        // becomes (12). Note that the value itself is printed with six decimals.
-                        str.WriteLine(@"_cell_length_a               {0,12:F6}({1})", A, (10000 * SigmaA).NearestInteger());
-                        str.WriteLine(@"_cell_length_b               {0,12:F6}({1})", B, (10000 * SigmaB).NearestInteger());
-                        str.WriteLine(@"_cell_length_c               {0,12:F6}({1})", C, (10000 * SigmaC).NearestInteger());
-                        str.WriteLine(@"_cell_angle_alpha            {0,12:F6}({1})", Alpha, (10000 * SigmaAlpha).NearestInteger());
-                        str.WriteLine(@"_cell_angle_beta             {0,12:F6}({1})", Beta, (10000 * SigmaBeta).NearestInteger());
-                        str.WriteLine(@"_cell_angle_gamma            {0,12:F6}({1})", Gamma, (10000 * SigmaGamma).NearestInteger());
+                        // decimal written, with the decimals that give it one or two digits:
+                        // sigma 0.0003 gives 5.4000(3), 0.02 gives 101.50(2), 0.0012 gives (12).
+                        // A value with no sigma is written with six decimals alone.
+                        string WithSigma(double value, double sigma)
+                        {
+                            if (sigma <= 0.0) return value.ToString("F6");
+                            int decimals = Math.Max(0, (int)Math.Ceiling(Math.Log10(1.95 / sigma)));
+                            return string.Format("{0}({1})", value.ToString("F" + decimals), (sigma * Math.Pow(10, decimals)).NearestInteger());
+                        }
+                        str.WriteLine(@"_cell_length_a               {0,12}", WithSigma(A, SigmaA));
+                        str.WriteLine(@"_cell_length_b               {0,12}", WithSigma(B, SigmaB));
+                        str.WriteLine(@"_cell_length_c               {0,12}", WithSigma(C, SigmaC));
+                        str.WriteLine(@"_cell_angle_alpha            {0,12}", WithSigma(Alpha, SigmaAlpha));
+                        str.WriteLine(@"_cell_angle_beta             {0,12}", WithSigma(Beta, SigmaBeta));
+                        str.WriteLine(@"_cell_angle_gamma            {0,12}", WithSigma(Gamma, SigmaGamma));
                     }
                     else
                     {
