@@ -235,12 +235,12 @@ namespace AlreDor.Files
                 if (!hasAsymmetricUnit)
                     Logger.Instance.WarnFormat("No asymmetric unit found for input crystal {0}", i);
 
-                // Without a cell or atoms the structure cannot be generated. Null sites make the
+                // Without a cell or atoms the structure cannot be generated. No sites make the
                 // generation pass skip this crystal and keep it from being chosen as the visible
                 // one.
                 if ((!hasCellParam) || (!hasAsymmetricUnit))
                 {
-                    Crystal.SetSites(null);
+                    Crystal.SetSites(new List<CMSite>());
                 }
             }
 
