@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using AlreDor.Model;
 using CMUtils;
 using Xunit;
@@ -91,6 +92,38 @@ namespace Tests
 
             Assert.True(new CMBondSpecification("O", "Ti", 1.50005, 1.7).IsEqualTo(tiO));
             Assert.False(new CMBondSpecification("Ti", "O", 1.5, 1.7002).IsEqualTo(tiO));
+        }
+
+        static List<CMAtom> Ligands(string symbol, CMVector centre, params CMVector[] offsets)
+        {
+            var ligands = new List<CMAtom>();
+            foreach (CMVector d in offsets)
+                ligands.Add(new CMAtom(symbol) { OrthoCoordinates = centre.Add(d) });
+            return ligands;
+        }
+
+        [Fact]
+        public void OctahedraGetTheirEightFacesAndVolume()
+        {
+            // GeneratePolyhedra hands each host its bonded neighbours: the Cl of rock salt
+            // (a = 5.64) has six Na at a/2, an octahedron of a³/6.
+            double h = 5.64 / 2;
+            var cl = new CMAtom("Cl") { OrthoCoordinates = new CMVector(h, h, h) };
+            var poly = CMPolyhedron.Create(cl);
+            Assert.True(poly.GenerateFacesWithVertices(Ligands("Na", cl.OrthoCoordinates, new CMVector(h, 0, 0), new CMVector(-h, 0, 0),
+                new CMVector(0, h, 0), new CMVector(0, -h, 0), new CMVector(0, 0, h), new CMVector(0, 0, -h)), false, 0.025));
+            Assert.Equal(8, poly.Faces.Count);
+            Assert.Equal(6, poly.Vertices.Count);
+            Assert.Equal(Math.Pow(5.64, 3) / 6, poly.Volume(), 9);
+
+            // Unequal bonds send the ligands through the hull test, which measures them against
+            // tetrahedra on the host; an off-centre host must still keep all six.
+            var ti = new CMAtom("Ti") { OrthoCoordinates = new CMVector(0.1, -0.05, 0.15) };
+            poly = CMPolyhedron.Create(ti);
+            Assert.True(poly.GenerateFacesWithVertices(Ligands("O", new CMVector(), new CMVector(2, 0, 0), new CMVector(-2, 0, 0),
+                new CMVector(0, 2, 0), new CMVector(0, -2, 0), new CMVector(0, 0, 2.2), new CMVector(0, 0, -2.2)), false, 0.025));
+            Assert.Equal(8, poly.Faces.Count);
+            Assert.Equal(4 * 4 * 4.4 / 6, poly.Volume(), 9);
         }
 
         [Fact]
