@@ -3854,7 +3854,10 @@ namespace AlreDor.CMGraphics {
             }
 
             if (structure.ShowSurface && structure.SurfacePoints != null) {
-                graphicsEngine.DrawSurface(structure);
+                // With no atom shown the point list is empty and there is no mesh to load: the
+                // structure's old buffers are dropped instead, so the next points are loaded anew.
+                if (structure.SurfacePoints.Count > 0) graphicsEngine.DrawSurface(structure);
+                else graphicsEngine.SurfaceManager.ClearSurfacesForStructure(structure);
             }
         }
 
