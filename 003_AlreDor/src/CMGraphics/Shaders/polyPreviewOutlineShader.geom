@@ -11,11 +11,10 @@ void main() {
         vec2 d = (b.xy / b.w - a.xy / a.w) / pixelSize;
         if (dot(d, d) == 0.0) d = vec2(1.0, 0.0);
         vec2 side = normalize(vec2(-d.y, d.x)) * pixelSize;
-        gColor = vColor[0];
-        gl_Position = a - vec4(side * a.w, 0.0, 0.0); EmitVertex();
-        gl_Position = a + vec4(side * a.w, 0.0, 0.0); EmitVertex();
-        gl_Position = b - vec4(side * b.w, 0.0, 0.0); EmitVertex();
-        gl_Position = b + vec4(side * b.w, 0.0, 0.0); EmitVertex();
+        gColor = vColor[0]; gl_Position = a - vec4(side * a.w, 0.0, 0.0); EmitVertex();
+        gColor = vColor[0]; gl_Position = a + vec4(side * a.w, 0.0, 0.0); EmitVertex();
+        gColor = vColor[0]; gl_Position = b - vec4(side * b.w, 0.0, 0.0); EmitVertex();
+        gColor = vColor[0]; gl_Position = b + vec4(side * b.w, 0.0, 0.0); EmitVertex();
         EndPrimitive();
     }
 }
