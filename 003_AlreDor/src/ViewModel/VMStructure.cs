@@ -1867,6 +1867,7 @@ namespace AlreDor.ViewModel
 			if (e.PropertyName == AtomList.GetMemberName(l => l.SelectedAtoms))
 			{
 				VMUtils.RaiseCanExecuteChanged(SelectAtomsCommand);
+				VMUtils.RaiseCanExecuteChanged(DeselectAtomsCommand);
 				VMUtils.RaiseCanExecuteChanged(ToggleVisibilityCommand);
 				VMUtils.RaiseCanExecuteChanged(ToggleAtomLabelsCommand);
 				VMUtils.RaiseCanExecuteChanged(DeleteAtomCommand);
