@@ -1268,14 +1268,15 @@ namespace AlreDor.Model
 
                 CMVector originVector = OriginShift.Clone();
 
-                // Origin-shift detection runs only after the direct lookup fails. SpaceG then
-                // rebuilds the operators for the detected setting, and the rebuilt set replaces
-                // Geps even when this second lookup also fails.
+                // Origin-shift detection runs only after the direct lookup fails. When it finds a
+                // setting, SpaceG rebuilds the operators for it; when it does not, the operators
+                // handed in are kept.
                 if (!res)
                 {
                     // try again with shifted origin
                     res = CMSpaceGroups.GetSpacegroupAndOriginOffsetFromGEPs(gepsArray, nGeps, ref latticeType,
                         ref spaceGroupSymbol, ref originChoice, ref originVector);
+                    if (!res) return false;
 
                     // Amend the GEPs to match the new origin
                     // Amend the xyz GEPS
@@ -1308,8 +1309,7 @@ namespace AlreDor.Model
                     AppendLatticeCentringGeps();
                 }
 
-                // Symbol, origin choice, lattice and shift are written only on success; on failure
-                // Geps may already have been replaced.
+                // Symbol, origin choice, lattice and shift are written only on success.
                 if (res)
                 {
                     SpaceGroupSymbol = spaceGroupSymbol;
