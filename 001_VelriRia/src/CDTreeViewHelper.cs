@@ -135,6 +135,11 @@ namespace VelriRia
             {
                 // Rebuilds the visual set from SelectedItems. Items without a realised container
                 // are skipped until they appear.
+                foreach (var shown in SelectedTreeViewItems)
+                {
+                    shown.Background = Brushes.Transparent;
+                    shown.Foreground = Brushes.Black;
+                }
                 SelectedTreeViewItems.Clear();
                 foreach (var item in SelectedItems)
                 {
@@ -226,7 +231,7 @@ namespace VelriRia
         /// Returns the item container 
         public static TreeViewItem GetViewItem(TreeView view, object item)
         {
-            // this is only the top-level items, don't know how I can get the children 
+            // top-level items first, then the nested levels below them
             var tvItem = (TreeViewItem)view.ItemContainerGenerator.ContainerFromItem(item);
             if (tvItem == null)
             {
@@ -235,13 +240,31 @@ namespace VelriRia
                     var tvi = view.ItemContainerGenerator.ContainerFromIndex(i) as TreeViewItem;
                     if (tvi != null)
                     {
-                        tvItem = (TreeViewItem)tvi.ItemContainerGenerator.ContainerFromItem(item);
+                        tvItem = FindContainer(tvi, item);
                         if (tvItem != null)
                             break;
                     }
                 }
             }
             return tvItem;
+        }
+
+        private static TreeViewItem FindContainer(ItemsControl parent, object item)
+        {
+            var found = parent.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
+            if (found != null)
+                return found;
+            for (int i = 0; i < parent.Items.Count; i++)
+            {
+                var child = parent.ItemContainerGenerator.ContainerFromIndex(i) as TreeViewItem;
+                if (child != null)
+                {
+                    found = FindContainer(child, item);
+                    if (found != null)
+                        return found;
+                }
+            }
+            return null;
         }
     }
 }
