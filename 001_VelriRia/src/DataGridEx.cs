@@ -207,7 +207,7 @@ namespace VelriRia
             {
                 // Runs at ApplicationIdle priority so pending layout work is processed first, and
                 // the last container is the new placeholder when its template is reset.
-                Dispatcher.Invoke(new DispatcherOperationCallback(ResetNewItemTemplate), System.Windows.Threading.DispatcherPriority.ApplicationIdle, this);
+                Dispatcher.BeginInvoke(new DispatcherOperationCallback(ResetNewItemTemplate), System.Windows.Threading.DispatcherPriority.ApplicationIdle, this);
             }
         }
         /// <summary>
