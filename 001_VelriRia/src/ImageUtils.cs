@@ -160,6 +160,7 @@ namespace VelriRia
                         }
                     }
                 }
+                wb.AddDirtyRect(new Int32Rect(0, 0, width, height));
                 wb.Unlock();
             }
 
@@ -179,9 +180,12 @@ namespace VelriRia
                     BitmapEncoder enc = new PngBitmapEncoder();
                     enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmapImage));
                     enc.Save(outStream);
-                    System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream);
+                    using (System.Drawing.Bitmap streamBitmap = new System.Drawing.Bitmap(outStream))
+                    {
+                        System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(streamBitmap);
 
-                    return bitmap;
+                        return bitmap;
+                    }
                 }
             }
             catch (Exception e)
