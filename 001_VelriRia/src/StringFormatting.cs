@@ -283,15 +283,15 @@ namespace VelriRia
                 return -1;
             }
 
-            // Bold is looked for before glyph, so the first bold label in the text is processed
-            // first. Everything before it is added as one plain run.
+            // Whichever label occurs first in the text is processed first. Everything before it
+            // is added as one plain run.
             var indexBold = text.IndexOf(BoldLabel);
-            if (indexBold != -1)
+            var indexGlyph = text.IndexOf(GlyphLabel);
+            if (indexBold != -1 && (indexGlyph == -1 || indexBold < indexGlyph))
             {
                 return ProcessLabel(text, indexBold, BoldLabel, BoldEndLabel, ProcessBold);
             }
 
-            var indexGlyph = text.IndexOf(GlyphLabel);
             if (indexGlyph != -1)
             {
                 return ProcessLabel(text, indexGlyph, GlyphLabel, GlyphEndLabel, ProcessGlyph);
