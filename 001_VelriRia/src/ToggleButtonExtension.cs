@@ -119,12 +119,21 @@ namespace VelriRia {
         }
         #endregion
         /// <summary>
-        /// Looks up the ancestor once, when the value becomes true, preferring an Expander to a
+        /// Looks up the ancestor once, when the value becomes true and the button is loaded, preferring an Expander to a
         /// Border. The ancestor's menu instance is shared, so its DataContext is overwritten for
         /// both.
         /// </summary>
         public static void SearchContextMenuInAncestorPropertyChanged(DependencyObject o, DependencyPropertyChangedEventArgs e) {
             if ((o is ToggleButton tb) && GetSearchContextMenuInAncestor(tb)) {
+                if (!tb.IsLoaded) {
+                    RoutedEventHandler onLoaded = null;
+                    onLoaded = (object s, RoutedEventArgs ev) => {
+                        tb.Loaded -= onLoaded;
+                        SearchContextMenuInAncestorPropertyChanged(tb, e);
+                    };
+                    tb.Loaded += onLoaded;
+                    return;
+                }
                 FrameworkElement expander = tb.GetVisualAncestor<Expander>();
                 if (expander == null)
                     expander = tb.GetVisualAncestor<Border>();
