@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -18,7 +19,7 @@ namespace VelriRia {
         /// One behaviour per TreeView, created the first time SelectedItems is set on it, so its
         /// mouse and focus handlers are attached only once.
         /// </summary>
-        static Dictionary<DependencyObject, TreeViewSelectedItemBehavior> behaviors = new Dictionary<DependencyObject, TreeViewSelectedItemBehavior>();
+        static ConditionalWeakTable<DependencyObject, TreeViewSelectedItemBehavior> behaviors = new ConditionalWeakTable<DependencyObject, TreeViewSelectedItemBehavior>();
         public static readonly DependencyProperty SelectedItemsProperty =
             DependencyProperty.RegisterAttached(
                 "SelectedItems",
@@ -44,10 +45,7 @@ namespace VelriRia {
             if (!(obj is TreeView))
                 return;
 
-            if (!behaviors.ContainsKey(obj))
-                behaviors.Add(obj, new TreeViewSelectedItemBehavior(obj as TreeView));
-
-            var view = behaviors[obj];
+            var view = behaviors.GetValue(obj, o => new TreeViewSelectedItemBehavior(o as TreeView));
             // The new list's contents decide what is selected; the old selection on screen is
             // cleared first.
             view.SynchronizeItems((IList)e.NewValue);
@@ -158,8 +156,10 @@ namespace VelriRia {
                 var selectedTreeViewItemsClone = new List<Object>();
                 // Copied first because DeSelectAllItems fires the change callback, which removes
                 // headers from this same list while it would be enumerated.
-                foreach (Object item in SelectedItems) {
-                    selectedTreeViewItemsClone.Add(item);
+                if (SelectedItems != null) {
+                    foreach (Object item in SelectedItems) {
+                        selectedTreeViewItemsClone.Add(item);
+                    }
                 }
                 DeSelectAllItems(View, null);
 
@@ -198,6 +198,7 @@ namespace VelriRia {
                 // Pressing on an already selected item without Ctrl keeps the current selection
                 // for now; it is applied only if the button is released over the same item.
                 if (Mouse.LeftButton == MouseButtonState.Pressed
+                    && focusItem != null
                     && GetIsItemSelected(focusItem) // focusItem is currently selected
                     && Keyboard.Modifiers != ModifierKeys.Control) {
                     // do not select the foccus item now, wait until mouse is up.
