@@ -114,9 +114,9 @@ namespace VelriRia
         Process[] processes = Process.GetProcessesByName(me.ProcessName);
 
         CurrentWindowNumber = 1;
-        // Except relies on Process equality, so `me` is removed only if it equals the object that
+        // Processes are matched by Id, so `me` is skipped here whatever object
         // GetProcessesByName returned.
-        foreach (Process process in processes.Except(new[] { me }))
+        foreach (Process process in processes.Where(p => p.Id != me.Id))
         {
             StackWindow(process);
             CurrentWindowNumber++;
