@@ -67,6 +67,8 @@ namespace MelteVan
                     ctx.LineTo(pt, true /* is stroked */, true /* is smooth join */);
                 }
             };
+            var b = new SolidColorBrush(Color.FromScRgb(1f, 0f,0f,0f));
+            context.DrawGeometry(null, new Pen(b, 0.5), rgn);
         }
         /// <summary>
         /// Builds one closed step outline over the bins and clips to it, so the background image
