@@ -194,13 +194,22 @@ namespace MelteVan
       // SelectedPoint is only overwritten on a hit. A miss leaves the old index but clears
       // IsPointSelected.
       IsPointSelected = MouseMoved(e, ref SelectedPoint);
+      if (IsPointSelected)
+        CaptureMouse();
       e.Handled = true;
     }
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
     {
       if (!IsEnabled) return;
       IsPointSelected = false; // Mark as not selected
+      ReleaseMouseCapture();
       e.Handled = true;
+    }
+    protected override void OnMouseLeave(MouseEventArgs e)
+    {
+      base.OnMouseLeave(e);
+      if (!IsPointSelected)
+        Mouse.OverrideCursor = null;
     }
     protected override void OnMouseMove(MouseEventArgs e)
     {
@@ -378,6 +387,8 @@ namespace MelteVan
       // Control key -- move the left, right lines up and down -- this changes opacity
       else if (ctrlDown)
       {
+        if (PlotView.Plots.Count == 0)
+          return;
         // Get the current mouse position
         var pos = e.GetPosition(this);
 
@@ -426,6 +437,8 @@ namespace MelteVan
       }
       else if (shiftDown)
       {
+        if (PlotView.Plots.Count == 0)
+          return;
         // Get the current points
         var pts = new Point[PlotView.Plots.First().Points.Count];
         PlotView.Plots.First().Points.CopyTo(pts);
