@@ -954,6 +954,10 @@ namespace MelteVan
 						}
 					}
 				}
+				if (firstPoint)
+				{
+					return;
+				}
 				// Retrace the base
 				for (var j = baseCount - 1; j >= 0; j--)
 				{
@@ -1248,12 +1252,16 @@ namespace MelteVan
 						ctx.LineTo(pt1, true, true);
 					}
 				}
+				if (firstPoint)
+				{
+					return;
+				}
 				// Retrace the base
 				for (var j = baseCount - 1; j >= 0; j--)
 				{
 					var base_data = HistogramBase[j];
 					// Draw only within plot range
-					if (base_data.X < XMax && base_data.X > XMin - HistogramInterval)
+					if (base_data.X < xmax && base_data.X > xmin)
 					{
 						pt1 = PointForXValue(base_data.X, base_data.Y);
 						// The base is retraced right to left, so each step adds its right end
@@ -2653,7 +2661,8 @@ namespace MelteVan
 			{
 				if (label.Rotate)
 				{
-					labelPoint.X = 0;
+					labelPoint.X -= 0.5 * plotLabelText.Height;
+					labelPoint.Y += textSize.Width;
 				}
 				else
 				{
@@ -2663,6 +2672,10 @@ namespace MelteVan
 				// frame. The PushClip at the end of this block restores that level for the
 				// caller's Pop.
 				context.Pop();
+				if (label.Rotate)
+				{
+					context.PushTransform(new RotateTransform(270, labelPoint.X, labelPoint.Y));
+				}
 				if (label.ShowOutline)
 				{
 					var geometry = plotLabelText.BuildGeometry(labelPoint);
@@ -2676,6 +2689,10 @@ namespace MelteVan
 					context.Pop();
 				}
 				context.DrawText(plotLabelText, labelPoint);
+				if (label.Rotate)
+				{
+					context.Pop();
+				}
 				// This re-pushes the clip taken off before the text, keeping the push and pop
 				// count balanced. It only happens when the label has text, the same condition as
 				// the Pop.
@@ -3175,7 +3192,7 @@ namespace MelteVan
 				DragCursor = false;
 				// A drag can only start when the stored cursor lies within the current limits.
 				// Otherwise a click just moves the cursor.
-				var inBounds = XCursor >= XMin && XCursor <= XMax;
+				var inBounds = XCursor >= Math.Min(XMin, XMax) && XCursor <= Math.Max(XMin, XMax);
 				if (ShowCursor && inBounds)
 				{
 					if (CursorHotRect().Contains(mousePos))
