@@ -16,8 +16,8 @@ namespace MelteVan
 	public partial class CMPlotViewControlBase : UserControl
 	{
 		/// <summary>
-		/// The default CMPlotView is created once in the metadata, and every control that never
-		/// sets PlotView shares that one instance.
+		/// The metadata default CMPlotView is a single shared instance, so each control gives
+		/// itself its own CMPlotView in the constructor.
 		/// </summary>
 		public static readonly DependencyProperty PlotViewProperty = DependencyProperty.Register(nameof(PlotView), typeof(CMPlotView), typeof(CMPlotViewControlBase), new FrameworkPropertyMetadata(new CMPlotView(), OnPlotViewPropertyChangedCallback));
 
@@ -138,6 +138,7 @@ namespace MelteVan
 
 		public CMPlotViewControlBase()
 		{
+			SetCurrentValue(PlotViewProperty, new CMPlotView());
 			Init();
 
 			IsEnabledChanged += (s, e) => { InvalidateVisual(); };
@@ -847,9 +848,9 @@ namespace MelteVan
 				for (int i = count - 1; i >= 0; i--)
 				{
 					Point b = HistogramBase[i];
-					// This bottom-edge test uses XMin and XMax rather than the plot limits used by
-					// the top edge, so the two edges can keep different sets of bars.
-					if (b.X < XMax && b.X > (XMin - HistogramInterval))
+					// This bottom-edge test uses the same plot limits as the top edge, so both
+					// edges keep the same set of bars.
+					if (b.X < xClipHigh && b.X > xClipLow)
 					{
 						p0 = PointForXValue(b.X, b.Y);
 						p = PointForXValue(b.X + HistogramInterval, b.Y);
@@ -2056,7 +2057,8 @@ namespace MelteVan
 			{
 				if (label.Rotate)
 				{
-					ptTip.X = 0.0;
+					ptTip.X -= 0.5 * attributedString.Height;
+					ptTip.Y += textSize.Width;
 				}
 				else
 				{
@@ -2069,6 +2071,11 @@ namespace MelteVan
 				// DrawLabels draws inside a PushClip.
 				context.Pop();
 
+				if (label.Rotate)
+				{
+					context.PushTransform(new RotateTransform(270, ptTip.X, ptTip.Y));
+				}
+
 				if (label.ShowOutline)
 				{
 					Geometry t = attributedString.BuildGeometry(ptTip);
@@ -2078,6 +2085,10 @@ namespace MelteVan
 					context.Pop();
 				}
 				context.DrawText(attributedString, ptTip);
+				if (label.Rotate)
+				{
+					context.Pop();
+				}
 				context.PushClip(new RectangleGeometry(GraphBounds));
 			}
 		}
