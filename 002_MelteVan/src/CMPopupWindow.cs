@@ -119,6 +119,7 @@ namespace MelteVan
 
         protected override void OnOpened(System.EventArgs e)
         {
+            base.OnOpened(e);
             if (CanDetach)
             {
                 this.AddThumb();
@@ -279,7 +280,7 @@ namespace MelteVan
                 this.MouseLeftButtonDown += (s, ev) =>
                     {
                         // Forwarding the press lets a drag start anywhere on the panel.
-                        this.Thumb.RaiseEvent(ev);
+                        this.Thumb?.RaiseEvent(ev);
                     };
                 this.Thumb.DragDelta += (s, ev) =>
                     {
