@@ -348,6 +348,7 @@ namespace MelteVan
             if (visibleItems != null)
             {
                 this.VisibleItems.Clear();
+                this.Items.OfType<CMToolbarMenuItem>().All(i => { i.ToolbarItem.Visible = false; return true; });
                 foreach (Item item in visibleItems)
                 {
                     if (item.IsSpace)
