@@ -36,8 +36,8 @@ namespace MelteVan
 
 		/// <summary>
 		/// Sorting relies on the enum order Left &lt; Center &lt; Right. LEFT goes after the last
-		/// left item, or first if there is none. RIGHT goes after the last centre item, or last if
-		/// there is none. [L1,C1,R1] becomes [L1,LEFT,C1,RIGHT,R1]. visibleItems must not be null.
+		/// left item, or first if there is none. RIGHT goes after the last centre item, or straight
+		/// after LEFT if there is none. [L1,C1,R1] becomes [L1,LEFT,C1,RIGHT,R1]. visibleItems must not be null.
 		/// </summary>
 		public void BuildVisibleItems(IEnumerable<CMToolbarItem> visibleItems)
 		{
@@ -48,7 +48,7 @@ namespace MelteVan
 			var insertRightBefore = visibleItems.LastOrDefault(i => i.Alignment == System.Windows.HorizontalAlignment.Center);
 			// IndexOf runs on visibleList after LEFT was inserted, so the shifted position is
 			// used.
-			visibleList.Insert(insertRightBefore != null ? visibleList.IndexOf(insertRightBefore) + 1 : visibleList.Count, new CMAlignmentToolbarItem { Text = "RIGHT" });
+			visibleList.Insert(insertRightBefore != null ? visibleList.IndexOf(insertRightBefore) + 1 : visibleList.FindIndex(i => i is CMAlignmentToolbarItem) + 1, new CMAlignmentToolbarItem { Text = "RIGHT" });
 			VisibleItems = new ObservableCollection<CMToolbarItem>(visibleList);
 		}
 
