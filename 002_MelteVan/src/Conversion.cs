@@ -540,7 +540,7 @@ namespace MelteVan
             {
                 return (CMInspectorPanel)obj.GetValue(InspectorPanelProperty);
             }
-            public static void SetInspectorPanel(DependencyObject obj, Brush value)
+            public static void SetInspectorPanel(DependencyObject obj, CMInspectorPanel value)
             {
                 obj.SetValue(InspectorPanelProperty, value);
             }
@@ -599,7 +599,7 @@ namespace MelteVan
             {
                 return (CMInspectorPanel)obj.GetValue(InspectorPanelNoHeaderProperty);
             }
-            public static void SetInspectorPanelNoHeader(DependencyObject obj, Brush value)
+            public static void SetInspectorPanelNoHeader(DependencyObject obj, CMInspectorPanel value)
             {
                 obj.SetValue(InspectorPanelNoHeaderProperty, value);
             }
@@ -673,6 +673,7 @@ namespace MelteVan
                 // Freezing makes the BitmapSource read-only and usable from other threads.
                 bs.Freeze();
                 CMWin32.DeleteObject(hBitmap);
+                bm.Dispose();
                 return bs;
             }
 
