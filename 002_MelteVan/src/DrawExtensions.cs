@@ -30,7 +30,7 @@ namespace MelteVan
             var geo = new StreamGeometry();
             using (var context = geo.Open())
             {
-                var isLargeArc = Math.Abs(sweepDegrees - startDegrees) > 180;
+                var isLargeArc = Math.Abs(sweepDegrees) > 180;
                 var drawingDirection = sweepDegrees < 0 ? SweepDirection.Counterclockwise : SweepDirection.Clockwise;
 
                 context.BeginFigure(new Point(startX, startY), false/* is filled */, false/* is closed */);
