@@ -27,7 +27,7 @@ namespace MelteVan.Toolbar
         public MultiToolbarItem()
         {
             InitializeComponent();
-            // Buttons are built once on Loaded; setting ToolbarItems later does not rebuild them.
+            // Buttons are built on each Loaded; setting ToolbarItems later does not rebuild them.
             Loaded += MultiToolbarItem_Loaded;
         }
 
@@ -46,6 +46,8 @@ namespace MelteVan.Toolbar
                 return;
             }
             int i = 0;
+            Grid.Children.Clear();
+            Grid.ColumnDefinitions.Clear();
             //Add buttons
             foreach (DaltaLix item in ToolbarItems)
             {
