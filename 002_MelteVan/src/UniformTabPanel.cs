@@ -61,7 +61,7 @@ namespace MelteVan
 			Point currentLocation = new Point( ) ;
 
 			// An even share of the given width, for example 300 over 3 children gives 100 each.
-			double itemWidth = arrangeSize.Width / VisibleChildren.Count ;
+			double itemWidth = VisibleChildren.Count > 0 ? arrangeSize.Width / VisibleChildren.Count : 0 ;
 
 			foreach( UIElement child in VisibleChildren )
 			{
