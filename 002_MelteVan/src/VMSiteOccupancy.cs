@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
@@ -228,6 +229,14 @@ namespace MelteVan
             {
                 (o as INotifyPropertyChanged).PropertyChanged += SiteOccupancy_PropertyChanged;
             }
+            Occupancy.CollectionChanged += Occupancy_CollectionChanged;
+        }
+
+        private void Occupancy_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            ((DelegateCommandBase)EqualizeOccupanciesCommand).RaiseCanExecuteChanged();
+            ((DelegateCommandBase)ZeroOccupanciesCommand).RaiseCanExecuteChanged();
+            ((DelegateCommandBase)DeleteOccupantCommand).RaiseCanExecuteChanged();
         }
 
         private void SiteOccupancy_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -341,7 +350,7 @@ namespace MelteVan
 
         private void DeleteOccupant()
         {
-            if (Occupancy.Count() > 1)
+            if (Occupancy.Count() > 1 && SelectedOccupancy != null)
             {
                 (SelectedOccupancy as INotifyPropertyChanged).PropertyChanged -= SiteOccupancy_PropertyChanged;
                 Occupancy.Remove(SelectedOccupancy);
