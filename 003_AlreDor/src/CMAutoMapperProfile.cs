@@ -205,8 +205,10 @@ namespace AlreDor
             CreateMap<CMAnnotation, CMAnnotation>()
                 .ForMember(s => s.StrokeColor, opt => opt.MapFrom(st => st.StrokeColor.Clone()))
                 .ForMember(s => s.FillColor, opt => opt.MapFrom(st => st.FillColor.Clone()));
-            // Line annotations rely on the mapping configuration only, with no extra cloning here.
-            CreateMap<CMAnnotationLine, CMAnnotationLine>();
+            // Line annotations clone their colours as the base annotation map does.
+            CreateMap<CMAnnotationLine, CMAnnotationLine>()
+                .ForMember(s => s.StrokeColor, opt => opt.MapFrom(st => st.StrokeColor.Clone()))
+                .ForMember(s => s.FillColor, opt => opt.MapFrom(st => st.FillColor.Clone()));
             // Text annotations clone their colours as the base annotation map does.
             CreateMap<CMAnnotationText, CMAnnotationText>()
                 .ForMember(s => s.StrokeColor, opt => opt.MapFrom(st => st.StrokeColor.Clone()))
