@@ -122,7 +122,7 @@ namespace AlreDor.CMGraphics
 								{
 									// For radii 1 and 1 at distance 1 the cosine is 0.5, so 60
 									// degrees either side of the bond bearing are blocked.
-									distance = (float)(CMMath.RadToDeg * Math.Acos((testB * testB + testC * testC - testA * testA) / (2 * testB * testC)));
+									distance = (float)(CMMath.RadToDeg * Math.Acos(Math.Max(-1.0, Math.Min(1.0, (double)(testA * testA + testC * testC - testB * testB) / (2 * testA * testC)))));
 								}
 								else
 								{
