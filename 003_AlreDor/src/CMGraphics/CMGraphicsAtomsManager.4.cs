@@ -360,7 +360,14 @@ namespace AlreDor.CMGraphics
                 // angle between origVect and newVector
                 float angle = -(float)Math.Acos(normedDelta.Y);
 
-                mat4 rotationMatrix = glm.rotate(angle, new vec3((float)rotationAxis.X, (float)rotationAxis.Y, (float)rotationAxis.Z));
+                var axis = new vec3((float)rotationAxis.X, (float)rotationAxis.Y, (float)rotationAxis.Z);
+                // Any axis perpendicular to up serves then, so the x axis is used.
+                if (axis.x * axis.x + axis.y * axis.y + axis.z * axis.z == 0.0f)
+                {
+                    axis = new vec3(1.0f, 0.0f, 0.0f);
+                }
+
+                mat4 rotationMatrix = glm.rotate(angle, axis);
 
                 data[atomVectorNum].rotationMatrix00 = rotationMatrix[0, 0];
                 data[atomVectorNum].rotationMatrix01 = rotationMatrix[0, 1];
