@@ -492,6 +492,9 @@ namespace AlreDor.CMGraphics
 
                 renderTable = plotSpecs.Transparent ? buffers.TransparentEllipsoidShaderTable : buffers.OpaqueEllipsoidShaderTable;
 
+                if (renderTable == null)
+                    continue;
+
                 foreach (CMGraphicsEllipsoidRenderRec rec in renderTable)
                 {
                     total = rec.Total;
@@ -594,6 +597,9 @@ namespace AlreDor.CMGraphics
                 int total = 0;
 
                 List<CMGraphicsEllipsoidRenderRec> renderTable = plotSpecs.Transparent ? buffers.TransparentEllipsoidShaderTable : buffers.OpaqueEllipsoidShaderTable;
+
+                if (renderTable == null)
+                    continue;
 
                 foreach (CMGraphicsEllipsoidRenderRec rec in renderTable)
                 {
