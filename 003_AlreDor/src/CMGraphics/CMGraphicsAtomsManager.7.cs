@@ -148,14 +148,13 @@ namespace AlreDor.CMGraphics {
 						}
 
 						if (gl.ContextVersion == GLContextVersion.Compatibility) {
-							BufferAtomsForCompatibilityShader(P, 0, atomBuffers, false);
+							BufferAtomsForCompatibilityShader(P, offset, atomBuffers, false);
 						} else {
-							BufferAtomsForShader(P, 0, atomBuffers, false);
+							BufferAtomsForShader(P, offset, atomBuffers, false);
 						}
-						// Each draw issues one point per instance, atomBuffers.Total instances, so
-						// the shader expands every point into a joint; rec.Total only decides
-						// whether the draw happens at all.
-						gl.DrawArraysInstanced(gl.GL_POINTS, 0, 1, atomBuffers.Total);
+						// Each draw issues one point per instance, rec.Total instances from the
+						// record's offset, so the shader expands every point into a joint.
+						gl.DrawArraysInstanced(gl.GL_POINTS, 0, 1, total);
 					}
 				}
 
