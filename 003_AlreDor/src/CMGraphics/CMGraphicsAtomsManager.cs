@@ -610,6 +610,7 @@ namespace AlreDor.CMGraphics
         public CMGraphicsMultiColoredAtomBuffers()
         {
             Creator = CMGraphicsEngine.BusyGraphicsEngine;
+            base.Clear();
             
             uint []tab = new uint[5];
             Creator.GenBuffers(5, tab);
