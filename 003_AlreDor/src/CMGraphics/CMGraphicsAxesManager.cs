@@ -149,7 +149,7 @@ namespace AlreDor.CMGraphics
             
             if (isExportingGraphics)
             {
-	            if (current.Axes.Position != CMAxialVectorPosition.kAxialVectorPositionCentre)
+	            if (current != null && current.Axes.Position != CMAxialVectorPosition.kAxialVectorPositionCentre)
 		            return;
             }
            
@@ -746,9 +746,9 @@ namespace AlreDor.CMGraphics
 			gfx.InterpolationMode = InterpolationMode.HighQualityBicubic;
 			gfx.PixelOffsetMode = PixelOffsetMode.HighQuality;
 			
-			gfx.DrawString(z, labelFont, blackBrush, new System.Drawing.PointF(abcRects[0], abcRects[1]));
+			gfx.DrawString(x, labelFont, blackBrush, new System.Drawing.PointF(abcRects[0], abcRects[1]));
 			gfx.DrawString(y, labelFont, blackBrush, new System.Drawing.PointF(abcRects[4], abcRects[5]));
-			gfx.DrawString(x, labelFont, blackBrush, new System.Drawing.PointF(abcRects[8], abcRects[9]));
+			gfx.DrawString(z, labelFont, blackBrush, new System.Drawing.PointF(abcRects[8], abcRects[9]));
 
 
             //  Generate OpenGL texture
