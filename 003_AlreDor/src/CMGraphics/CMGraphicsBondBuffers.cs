@@ -218,11 +218,10 @@ namespace AlreDor.CMGraphics
 				int transparent = 0;
 				int combinedOffset;
 
-				// The prefix ends at the first record whose first fade alpha is exactly 1. The
-				// sort, by contrast, uses the lower of both alphas, so a record with alpha1 of 1
-				// and alpha2 below 1 ends the prefix early.
+				// The prefix ends at the first record whose lower fade alpha is not below 1,
+				// matching the test used by the sort.
 				for (int i = 0; i < total; i++) {
-					if (bonds [i].depthFadingAlpha1 == 1.0f) {
+					if (Math.Min (bonds [i].depthFadingAlpha1, bonds [i].depthFadingAlpha2) >= 1.0f) {
 						break;
 					}
 					transparent++;
@@ -400,9 +399,9 @@ namespace AlreDor.CMGraphics
 				CMGraphicsBondOutline* ba = (CMGraphicsBondOutline*)a;
 				CMGraphicsBondOutline* bb = (CMGraphicsBondOutline*)b;
 				float fadeAlphaA = Math.Min (ba->depthFadingAlpha1, ba->depthFadingAlpha2);
-				int aIsTransparent = fadeAlphaA < 1.0f ? 1 : 0;
+				int aIsTransparent = fadeAlphaA < 1.0f ? (Math.Max (ba->depthFadingAlpha1, ba->depthFadingAlpha2) == 0.0f ? 2 : 1) : 0;
 				float fadeAlphaB = Math.Min (bb->depthFadingAlpha1, bb->depthFadingAlpha2);
-				int bIsTransparent = fadeAlphaB < 1.0f ? 1 : 0;
+				int bIsTransparent = fadeAlphaB < 1.0f ? (Math.Max (bb->depthFadingAlpha1, bb->depthFadingAlpha2) == 0.0f ? 2 : 1) : 0;
 
 				sort = bIsTransparent - aIsTransparent;
 
@@ -455,9 +454,8 @@ namespace AlreDor.CMGraphics
 
 						for (i = zeroAlpha + transparent; i < TotalOutlines; i++) {
 
-							// This loop tests the fade-style fields, not the alphas, so the opaque
-							// count depends on depthFadingStyle1/2.
-							if (Math.Min (outlines [i].depthFadingStyle1, outlines [i].depthFadingStyle2) < 1.0f) {
+							// This loop counts outlines whose lower fade alpha is not below 1.
+							if (Math.Min (outlines [i].depthFadingAlpha1, outlines [i].depthFadingAlpha2) >= 1.0f) {
 								opaque++;
 							} else {
 								break;
