@@ -1363,7 +1363,7 @@ namespace AlreDor.CMGraphics {
                     DrawUncorrectedUnitCells();
                     ReleaseAllTextureUnits();
 
-                    ActivePlotSpecs.StereoRotation = -(float)ActivePlotSpecs.StereoSeparation;
+                    ActivePlotSpecs.StereoRotation = -(float)ActivePlotSpecs.StereoSeparation / 2f;
 
                     //Second half of viewport
                     gl.Viewport(viewportWidth / 2, 0, viewportWidth / 2, viewportHeight); //side-by-side viewports;
@@ -1816,7 +1816,7 @@ namespace AlreDor.CMGraphics {
             // If OpenGL is not doing multisample antialiasing,
             // use supersampling by drawing to a larger offscreen buffer
             // and then resizing it when we're done.
-            if (UseAntialiasing) {
+            if (UseAntialiasing && ActivePlotSpecs != null) {
                 ViewportWidth = BufferWidth;
                 ViewportHeight = BufferHeight;
                 ImageWidth = BufferWidth;
@@ -1844,7 +1844,7 @@ namespace AlreDor.CMGraphics {
                 DrawAllObjects(ScreenBuffers, ViewportWidth, ViewportHeight);
             }
 
-            if (UseAntialiasing) {
+            if (UseAntialiasing && ActivePlotSpecs != null) {
                 ViewportWidth = viewportSize[0];
                 ViewportHeight = viewportSize[1];
                 ImageWidth = viewportSize[0];
@@ -2843,10 +2843,10 @@ namespace AlreDor.CMGraphics {
             gl.Viewport(0, 0, kPreviewImageSize.Width, kPreviewImageSize.Height);
 
             if (size.Height > size.Width) {
-                LabelScale = (float)(kPreviewImageSize.Height / size.Height);
+                LabelScale = (float)kPreviewImageSize.Height / size.Height;
             }
             else {
-                LabelScale = (float)(kPreviewImageSize.Width / size.Width);
+                LabelScale = (float)kPreviewImageSize.Width / size.Width;
             }
             GridManager.UpdateGrid(this, (float)previewStructure.MaxDim);
 
@@ -2880,7 +2880,9 @@ namespace AlreDor.CMGraphics {
                 Array.Copy(byteData, rowOffset, newByteData, j * rowLength, rowLength);
             }
 
-            Marshal.Copy(newByteData, 0, bmpData.Scan0, newByteData.Length);
+            for (int r = 0; r < kPreviewImageSize.Height; r++) {
+                Marshal.Copy(newByteData, r * rowLength, IntPtr.Add(bmpData.Scan0, r * bmpData.Stride), rowLength);
+            }
 
             newBitmap.UnlockBits(bmpData);
 
@@ -2960,11 +2962,11 @@ namespace AlreDor.CMGraphics {
             gl.Viewport(0, 0, kPreviewImageSize.Width, kPreviewImageSize.Height);
 
             if (screenSize.Height > screenSize.Width) {
-                // Integer division: any screen larger than 640x480 gives a label scale of 0.
-                LabelScale = kPreviewImageSize.Height / screenSize.Height;
+                // Ratio of the preview size to the screen size along the longer axis.
+                LabelScale = (float)kPreviewImageSize.Height / screenSize.Height;
             }
             else {
-                LabelScale = kPreviewImageSize.Width / screenSize.Width;
+                LabelScale = (float)kPreviewImageSize.Width / screenSize.Width;
             }
 
             if (previewStructure != null)
@@ -3290,6 +3292,10 @@ namespace AlreDor.CMGraphics {
                 BackgroundImageHeight = (float)CurrentBackgroundImage.Image.Height;
                 Bitmap backgroundBitmap = CurrentBackgroundImage.Image;
 
+                if (BackgroundTexture != 0) {
+                    gl.DeleteTextures(1, new uint[] { BackgroundTexture });
+                    TexturesInUse.Remove(BackgroundTexture);
+                }
                 uint[] p1 = new uint[1];
                 GenTextures(1, p1);
                 BackgroundTexture = p1[0];
@@ -3336,6 +3342,10 @@ namespace AlreDor.CMGraphics {
             string shaderName = AtomsManager.ShaderForSphereStyle(style);
 
             if (shaderName == null) {
+                ViewportWidth = (int)previousViewport.Width;
+                ViewportHeight = (int)previousViewport.Height;
+                gl.Viewport(0, 0, ViewportWidth, ViewportHeight);
+                ActivePlotSpecs = previousPlotSpecs;
                 ReleaseBusyLock();
                 return null;
             }
