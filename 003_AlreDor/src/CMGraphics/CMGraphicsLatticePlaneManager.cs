@@ -153,6 +153,7 @@ namespace AlreDor.CMGraphics
 
             //First processing - fill in buffers from plane lists
             if (alreadyProcessed) return;
+            buffers.Clear();
             // Once anything has changed, every queued structure is rebuilt, not only the changed
             // ones.
             foreach (var structure in PlanesToDraw.Keys)
@@ -163,7 +164,7 @@ namespace AlreDor.CMGraphics
                 var planes =  PlanesToDraw[structure].Select(p => p.Plane).ToList<Model.CMLatticePlane>();
 
                 ProcessPlanes(planes, structure, currentBuffers);
-                buffers.Add(currentBuffers);
+                if (structure.Visible) buffers.Add(currentBuffers);
                 BuffersByStructure[structure] = currentBuffers;
             }
 
@@ -351,7 +352,7 @@ namespace AlreDor.CMGraphics
                 (float)ps.LightDirection3.X, (float)ps.LightDirection3.Y, (float)ps.LightDirection3.Z, (float)ps.PointIntensity3,
                 (float)ps.LightDirection4.X, (float)ps.LightDirection4.Y, (float)ps.LightDirection4.Z, (float)ps.PointIntensity4 };
 
-                gl.Uniform4fv(position_uniform, 3, lightPositions);
+                gl.Uniform4fv(position_uniform, 4, lightPositions);
                 gl.Uniform1i(enabled_uniform, ps.UseSpotlight1 ? 1 : 0);
                 // The enable flags are written at consecutive locations from the first one. This
                 // relies on lightEnabled being an array in the shader.
