@@ -175,8 +175,8 @@ namespace AlreDor.CMGraphics
 
 		public int GetHashCode(CMGraphicsLabelFontCard card)
 		{
-			// Every comparer here hashes the card object itself, not the fields it compares.
-			return card.GetHashCode();
+			// The hash uses the font name, which Equals also compares.
+			return card.FontName == null ? 0 : card.FontName.GetHashCode();
 		}
 	}
 
@@ -473,9 +473,8 @@ namespace AlreDor.CMGraphics
 
 		public override int GetHashCode()
 		{
-			// The hash comes from the base object, so two cards that Equals calls equal can still
-			// hash differently.
-			return base.GetHashCode();
+			// The hash comes from the cell counts, which Equals also compares.
+			return unchecked((NumCells.X.GetHashCode() * 31 + NumCells.Y.GetHashCode()) * 31 + NumCells.Z.GetHashCode());
 		}
 
 	}
