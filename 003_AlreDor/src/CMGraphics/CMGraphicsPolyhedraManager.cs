@@ -156,6 +156,8 @@ namespace AlreDor.CMGraphics
                         }
                     }
                 }
+                // A structure drawn last time but missing from this list also counts as a change.
+                if (CurrentPolys.Keys.Any(s => !PolysToDraw.ContainsKey(s))) differentPolysDetected = true;
                 // Nothing changed, so AllBuffers stays as it is and no buffers are built.
                 if (!differentPolysDetected) return; // lists are the same - no need to rebuffer polys
             }
@@ -322,7 +324,7 @@ namespace AlreDor.CMGraphics
                 if (lightPositionsLocation != -1)
                 {
                     // Four lights are packed as x, y, z and intensity each, 16 floats in total.
-                    // Only the first three are sent.
+                    // All four are sent.
                     var lightPoitions = new float[]    {
                         (float)plotSpecs.LightDirection1.X ,(float) plotSpecs.LightDirection1.Y,(float) plotSpecs.LightDirection1.Z,(float) plotSpecs.PointIntensity1,
                         (float)plotSpecs.LightDirection2.X, (float)plotSpecs.LightDirection2.Y, (float)plotSpecs.LightDirection2.Z, (float)plotSpecs.PointIntensity2,
@@ -330,7 +332,7 @@ namespace AlreDor.CMGraphics
                         (float) plotSpecs.LightDirection4.X,  (float)plotSpecs.LightDirection4.Y, (float)plotSpecs.LightDirection4.Z, (float)plotSpecs.PointIntensity4,
                     };
 
-                    gl.Uniform4fv(lightPositionsLocation, 3, lightPoitions);
+                    gl.Uniform4fv(lightPositionsLocation, 4, lightPoitions);
                     gl.Uniform1i(lightEnabledLocation, plotSpecs.UseSpotlight1 ? 1 : 0);
                     // Consecutive locations are assumed for the elements of the lightEnabled
                     // array.
