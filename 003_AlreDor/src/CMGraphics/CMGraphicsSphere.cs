@@ -1199,6 +1199,7 @@ namespace AlreDor.CMGraphics
 
                 float cumulativeOccupancy = 0;
                 uint index = 0;
+                if (occupants != null)
                 foreach (CMSiteOccupant occupant in occupants)
                 {
 
