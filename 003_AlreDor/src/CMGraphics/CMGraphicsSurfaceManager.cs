@@ -112,7 +112,7 @@ namespace AlreDor.CMGraphics
                 CMMatrix v = CMMatrixMath.Invert(s.StandardRotationMatrix());
 
                 surface.LoadSurface(buffers,ViC,v);
-                CurrentSurfaces[s] = draw;
+                CurrentSurfaces[s] = new CMGraphicsSurfaceCard { NumberOfPoints = draw.NumberOfPoints, Points = draw.Points };
                 AllBuffers.Add(buffers);
                 BuffersByStructure[s] = buffers;
             }
