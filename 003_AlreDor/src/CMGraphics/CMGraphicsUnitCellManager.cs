@@ -570,7 +570,7 @@ namespace AlreDor.CMGraphics
                 CMStructure structure = buffers.Structure;
                 CMCrystal crystal = (CMCrystal)structure;
                 CMUnitCellFrame frame = crystal.CellFrame;
-                if (frame.FillFaces == false)
+                if ((frame.FillFaces == false) || (frame.Show == false) || (structure.Visible == false))
                     continue;
                 if (frame.UseOverlapCorrection != overlapCorrection)
                     continue;
@@ -685,10 +685,10 @@ namespace AlreDor.CMGraphics
             graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
             graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 
-            graphics.DrawString(O_letter, drawFont, drawBrush, new System.Drawing.PointF(frameCoords[0], frameCoords[1]));
-            graphics.DrawString(C_letter, drawFont, drawBrush, new System.Drawing.PointF(frameCoords[4], frameCoords[5]));
-            graphics.DrawString(B_letter, drawFont, drawBrush, new System.Drawing.PointF(frameCoords[8], frameCoords[9]));
-            graphics.DrawString(A_letter, drawFont, drawBrush, new System.Drawing.PointF(frameCoords[12], frameCoords[13]));
+            graphics.DrawString(A_letter, drawFont, drawBrush, new System.Drawing.PointF(frameCoords[0], frameCoords[1]));
+            graphics.DrawString(B_letter, drawFont, drawBrush, new System.Drawing.PointF(frameCoords[4], frameCoords[5]));
+            graphics.DrawString(C_letter, drawFont, drawBrush, new System.Drawing.PointF(frameCoords[8], frameCoords[9]));
+            graphics.DrawString(O_letter, drawFont, drawBrush, new System.Drawing.PointF(frameCoords[12], frameCoords[13]));
 
             gl.BindTexture(gl.GL_TEXTURE_2D, LabelTextureABC);
 
