@@ -171,7 +171,7 @@ namespace AlreDor.CMGraphics
                 // volume grows. With an integer average of 25 the factor is 200/25 = 8, with 50 it
                 // is 4, and with 99 it is 2. An average of 100 or more keeps 1x.
                 var averageDim = (Dimensions.X + Dimensions.Y + Dimensions.Z)/3;
-                if (averageDim > 0 && averageDim < 100)
+                if (averageDim > 0 && averageDim < 100 && Dimensions.X >= 4 && Dimensions.Y >= 4 && Dimensions.Z >= 4)
                 {
                     OversampleAmount = 200/averageDim;
                     // Clamps the factor to 1..8. This bounds the mesh size, which grows with the
@@ -1113,7 +1113,7 @@ namespace AlreDor.CMGraphics
             //Prepare to populate buffers
             gl.BindVertexArray(PreviewIsosurface.VertexArray);
             gl.BindBuffer(GL_ARRAY_BUFFER, PreviewIsosurface.VertexNormalBuffer);
-            gl.BufferData(GL_ARRAY_BUFFER, 4 * vertexNormals.Length*3, vertexNormals, GL_STATIC_DRAW);
+            gl.BufferData(GL_ARRAY_BUFFER, 4 * vertexNormals.Length, vertexNormals, GL_STATIC_DRAW);
 
             gl.BindBuffer(GL_ARRAY_BUFFER, PreviewIsosurface.VertexBuffer);
             gl.BufferData(GL_ARRAY_BUFFER, vertexDataFront.Length*4, vertexDataFront, GL_STATIC_DRAW);
@@ -1145,7 +1145,7 @@ namespace AlreDor.CMGraphics
             gl.BindVertexArray(Isosurface.VertexArray);
 
             gl.BindBuffer(GL_ARRAY_BUFFER, Isosurface.VertexNormalBuffer);
-            gl.BufferData(GL_ARRAY_BUFFER, 4 * vertexNormals.Length * 3, vertexNormals, GL_STATIC_DRAW);
+            gl.BufferData(GL_ARRAY_BUFFER, 4 * vertexNormals.Length, vertexNormals, GL_STATIC_DRAW);
 
             gl.BindBuffer(GL_ARRAY_BUFFER, Isosurface.VertexBuffer);
             gl.BufferData(GL_ARRAY_BUFFER, vertexDataFront.Length * 4, vertexDataFront, GL_STATIC_DRAW);
@@ -1748,18 +1748,15 @@ namespace AlreDor.CMGraphics
                 // Same position mapping as in the other AddVertex: a half-sample offset, scaled
                 // into the visible range.
                 var newVertex = new CMVector(
-                    VisibleVoxelRangeMin.X + (VisibleVoxelRangeMax.X - VisibleVoxelRangeMin.X)*
+                    VisibleVoxelRangeMin.X + VoxelSize.X*
                     ((float)
-                        (1.0*(ix - 0.5)/(1.0*OversampleAmount) - MinIndices.X)/
-                         (MaxIndices.X - MinIndices.X)),
-                    VisibleVoxelRangeMin.Y + (VisibleVoxelRangeMax.Y - VisibleVoxelRangeMin.Y)*
+                        (1.0*(ix - 0.5)/(1.0*OversampleAmount) - MinIndices.X)),
+                    VisibleVoxelRangeMin.Y + VoxelSize.Y*
                     ((float)
-                        (1.0*(iy - 0.5)/(1.0*OversampleAmount) - MinIndices.Y)/
-                         (MaxIndices.Y - MinIndices.Y)),
-                    VisibleVoxelRangeMin.Z + (VisibleVoxelRangeMax.Z - VisibleVoxelRangeMin.Z)*
+                        (1.0*(iy - 0.5)/(1.0*OversampleAmount) - MinIndices.Y)),
+                    VisibleVoxelRangeMin.Z + VoxelSize.Z*
                                          ((float)
-                                             (1.0*(iz - 0.5)/(1.0*OversampleAmount) - MinIndices.Z)/
-                                              (MaxIndices.Z - MinIndices.Z)));
+                                             (1.0*(iz - 0.5)/(1.0*OversampleAmount) - MinIndices.Z)));
                 vertices.Add((float) newVertex.X);
                 vertices.Add((float) newVertex.Y);
                 vertices.Add((float) newVertex.Z);
