@@ -554,8 +554,8 @@ namespace AlreDor.CMGraphics
 
         public override float DPIScaleFactor()
         {
-            // Integer division: 144 DPI gives 1, not 1.5, and anything under 96 DPI gives 0.
-            return DPI.Width / 96;
+            // Scale relative to the 96 DPI baseline, so 144 DPI gives 1.5.
+            return DPI.Width / 96f;
         }
     }
 }
