@@ -303,7 +303,7 @@ namespace AlreDor.CMGraphics
                 ExportVectorsForStructure(structure);
                 if (!structure.IsMolecule) { ExportUnitCellForCrystal(structure as CMCrystal); }
                 // Cancelling during the build phase returns before the document is created.
-                if (ExportCancelled) return;
+                if (ExportCancelled) { AllPrimitives.Clear(); return; }
             }
 
             // Primitives are painted in ascending centroid z, so lower z lands first and higher z
@@ -351,7 +351,7 @@ namespace AlreDor.CMGraphics
                 f = null;
                 writer = null;
                 printTicket = null;
-                AllPrimitives = null;
+                AllPrimitives = new List<CMXPSExportPrimitive>();
                 sortedPrimitives = null;
             }
         }
@@ -390,9 +390,9 @@ namespace AlreDor.CMGraphics
                         break;
                     case CMGradientStyle.kGradientStyleLinear:
                         Point edge;
-                        if (maxAngle < grad.Angle)
+                        if (maxAngle < CMMath.DegToRad * grad.Angle)
                         {
-                            edge = new Point(0, PageSize.Height - ((PageSize.Height / 2f) * Math.Sin(grad.Angle)));
+                            edge = new Point(0, PageSize.Height - ((PageSize.Height / 2f) * Math.Sin(CMMath.DegToRad * grad.Angle)));
                         }
                         else
                         {
