@@ -541,7 +541,7 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
 					// sanitise order of points in triangle hash
 					int n2idx = n2.index;
 					int n3idx = n3.index;
-					int pidx = unusedPoints;
+					int pidx = (int) point.idx;
 					
 					// insertion sort to min/max
 					if( n2idx > n3idx)
@@ -1514,8 +1514,11 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
 					// both are dropped.
 					if (point.next == point.prev)
 					{
-						finalSurface.pointsInOrder.Remove(point.next);
-						finalSurface.pointsInOrder.Remove(point);
+						lock (finalSurface.pointsInOrder)
+						{
+							finalSurface.pointsInOrder.Remove(point.next);
+							finalSurface.pointsInOrder.Remove(point);
+						}
 
 						point.angle = 0;
 						point.next.angle = 0;
@@ -1770,9 +1773,9 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
 		{
 			// The triangle is refused if an endpoint is finished or an edge is longer than the
 			// limit. The start point is then marked 10 and -1 is returned.
-			if( (A != startPoint.next && A != startPoint.prev && A.SquareDistanceToPoint( startPoint) > maxEdgeLength) ||
-			   (B != startPoint.next && B != startPoint.prev && B.SquareDistanceToPoint( startPoint) > maxEdgeLength) ||
-			   B.SquareDistanceToPoint( A) > maxEdgeLength ||
+			if( (A != startPoint.next && A != startPoint.prev && A.DistanceToPoint( startPoint) > maxEdgeLength) ||
+			   (B != startPoint.next && B != startPoint.prev && B.DistanceToPoint( startPoint) > maxEdgeLength) ||
+			   B.DistanceToPoint( A) > maxEdgeLength ||
 			   A.ptType == PointType.Finished ||
 			   B.ptType == PointType.Finished)
 			{
