@@ -843,6 +843,7 @@ namespace AlreDor.Files
             // entries.
             while (kjl < type.Length && type[kjl] > 0)
             {
+                neighborSymbol = null;
                 for (i = 0; i < NumAtomsOrSites; i++)
                 {
                     if (AtomsSpheres[i].AtomType == type[kjl])
