@@ -275,6 +275,7 @@ namespace AlreDor.Files
             if (text.Contains("GRUP") || text.Contains("GROU"))
             {
                 text = text.Replace("GRUP", "");
+                text = text.Replace("GROUP", "");
                 text = text.Replace("GROU", "");
                 // Removes the leading 'S' after the keyword is gone. For example, "SGRUP P 21/c"
                 // gives "P 21/c".
