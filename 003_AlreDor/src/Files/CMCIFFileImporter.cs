@@ -516,9 +516,13 @@ namespace AlreDor.Files
                             }
                             else if (stringType == DoubleQuotedString)
                             {
-                                // The closing double quote is checked by the whitespace before it,
-                                // which is not the same rule as for single quotes.
-                                if (IsWhiteSpaceBefore())
+                                // A closing double quote counts only when followed by whitespace
+                                // or end of file, the same rule as for single quotes.
+                                char nextChar;
+                                bool gotNext = GetChar(out nextChar);
+                                if (gotNext)
+                                    PutChar();
+                                if (!gotNext || Char.IsWhiteSpace(nextChar) || IsEndOfLineCharacter(nextChar))
                                 {
                                     done = true;
                                     break;
@@ -646,7 +650,7 @@ namespace AlreDor.Files
 
             // Convert some special character combinations into their Unicode equivalents
 
-            if (s.Contains(@"\\"))
+            if (s.Contains(@"\"))
             {
                 // This runs before the \%A and \%a rules, so those two never match.
                 s = s.Replace(@"\%", "°");
