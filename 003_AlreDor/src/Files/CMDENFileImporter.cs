@@ -114,6 +114,7 @@ namespace AlreDor.Files
             {
                 Error = "Error reading DEN file";
                 ErrorDetail = $@"Missing or invalid data line number at line 3";
+                return false;
             }
 
             // This reads ahead without moving LineIndex, so the next read continues from the line
@@ -132,6 +133,7 @@ namespace AlreDor.Files
             {
                 Error = "Error reading DEN file";
                 ErrorDetail = $@"Missing cell parameter(s) in file";
+                return false;
             }
 
             // This line holds three integer values, then one or more numeric columns, one column
@@ -194,6 +196,7 @@ namespace AlreDor.Files
             {
                 Error = "Error reading DEN file";
                 ErrorDetail = "Unable to create volumetric data for this file - please check the file for syntax errors";
+                return false;
             }
 
             var crystal = NewCrystal();
