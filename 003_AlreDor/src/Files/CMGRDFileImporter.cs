@@ -100,6 +100,7 @@ namespace AlreDor.Files
             {
                 Error = "Error reading GRD file";
                 ErrorDetail = $@"Missing cell parameter(s) at line 2";
+                return false;
             }
 
             var v = new CMVolumetricDataset();
