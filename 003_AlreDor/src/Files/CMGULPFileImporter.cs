@@ -541,8 +541,9 @@ namespace AlreDor.Files
             //       a =       5.10968
 
             string line = Lines[LineIndex++];
+            line = line.Replace("=", "");
             line = line.Replace("a", "");
-            string str = StringUtils.ToUTF8(line);
+            string str = StringUtils.ToUTF8(line).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             if (!double.TryParse(str, out double a))
             {
                 return false;
@@ -551,8 +552,9 @@ namespace AlreDor.Files
             //       b =       5.10968
 
             line = Lines[LineIndex++];
+            line = line.Replace("=", "");
             line = line.Replace("b", "");
-            str = StringUtils.ToUTF8(line);
+            str = StringUtils.ToUTF8(line).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             if (!double.TryParse(str, out double b))
             {
                 return false;
@@ -561,8 +563,9 @@ namespace AlreDor.Files
             //       c =       5.10968
 
             line = Lines[LineIndex++];
+            line = line.Replace("=", "");
             line = line.Replace("c", "");
-            str = StringUtils.ToUTF8(line);
+            str = StringUtils.ToUTF8(line).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             if (!double.TryParse(str, out double c))
             {
                 return false;
@@ -571,8 +574,9 @@ namespace AlreDor.Files
             //   alpha =      90.00000
 
             line = Lines[LineIndex++];
+            line = line.Replace("=", "");
             line = line.Replace("alpha", "");
-            str = StringUtils.ToUTF8(line);
+            str = StringUtils.ToUTF8(line).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             if (!double.TryParse(str, out double alpha))
             {
                 return false;
@@ -581,8 +585,9 @@ namespace AlreDor.Files
             //   beta  =      90.00000
 
             line = Lines[LineIndex++];
+            line = line.Replace("=", "");
             line = line.Replace("beta", "");
-            str = StringUtils.ToUTF8(line);
+            str = StringUtils.ToUTF8(line).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             if (!double.TryParse(str, out double beta))
             {
                 return false;
@@ -591,8 +596,9 @@ namespace AlreDor.Files
             //   gamma =      90.00000
 
             line = Lines[LineIndex++];
+            line = line.Replace("=", "");
             line = line.Replace("gamma", "");
-            str = StringUtils.ToUTF8(line);
+            str = StringUtils.ToUTF8(line).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             if (!double.TryParse(str, out double gamma))
             {
                 return false;
