@@ -136,7 +136,7 @@ namespace AlreDor.Files
 
         //Remove the left offset so we can always read the control cards at the left most col. 
         if (offset > 0)
-          buffer = buffer.Substring(offset);
+          buffer = buffer.Substring(Math.Min(offset, buffer.Length));
 
         string controlCard = string.Empty;
 
@@ -153,11 +153,11 @@ namespace AlreDor.Files
             !buffer.StartsWith(kControlCardParameters) &&
             !buffer.StartsWith(kControlCardScatteringFactor))
         {
-          while (!DataFile.EndOfStream)
+          while (LineIndex < NumLines)
           {
             buffer = Lines[LineIndex++];
 
-            if (string.IsNullOrEmpty(buffer) || buffer.Length < offset)
+            if (string.IsNullOrEmpty(buffer) || buffer.Length <= offset)
               continue;
 
             if (offset > 0 && buffer.Length > (offset + 4))
@@ -421,7 +421,7 @@ namespace AlreDor.Files
         // Otherwise the symbol starts at the first capital letter, whose character is used as the
         // lattice type, and ends at the first pair of blanks.
         start = 0;
-        endofline = 0;
+        endofline = str.Length;
         I = 0;
         while (I < 80 && I < str.Length)
         {
@@ -437,7 +437,7 @@ namespace AlreDor.Files
         I = start;
         while (I < 80 && I < str.Length)
         {
-          if (str[I] <= ' ' && str[I + 1] <= ' ')
+          if (str[I] <= ' ' && (I + 1 >= str.Length || str[I + 1] <= ' '))
           {
             endofline = I;
             break;
@@ -450,7 +450,7 @@ namespace AlreDor.Files
 
         J = 0;
         I = start;
-        while (I <= endofline && I < str.Length)
+        while (I < endofline && I < str.Length)
         {
           spaceGroupName = spaceGroupName + str[I];
           if (J >= 20)
