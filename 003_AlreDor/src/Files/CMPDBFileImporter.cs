@@ -113,13 +113,13 @@ namespace AlreDor.Files
                 else if (Line.StartsWith("MODEL")) // NMR structures & the ensemble of NMR models
                 {
                     // A MODEL line closes the previous model, so atoms read so far are saved
-                    // before the state is reset. SavePDBStructure does nothing when no atoms were
+                    // before a new atom list is started. SavePDBStructure does nothing when no atoms were
                     // read yet, so a leading MODEL line produces no empty structure.
                     SavePDBStructure();
                     if (UserCancelledImport()) {
                         break;
                     }
-                    InitNewStructure();
+                    Atoms = new List<CMAtomDescriptor>();
                     // The number is one more than the count of saved structures, which is the
                     // index of the model now starting.
                     SetProgressMessage(string.Format(CultureInfo.InvariantCulture, "Loading structure {0}", Structures.Count + 1));
