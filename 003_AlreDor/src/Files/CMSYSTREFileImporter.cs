@@ -547,7 +547,8 @@ namespace AlreDor.Files
                     x2 = Convert.ToDouble(tokens[1], CultureInfo.InvariantCulture);
                     y2 = Convert.ToDouble(tokens[2], CultureInfo.InvariantCulture);
                     z2 = Convert.ToDouble(tokens[3], CultureInfo.InvariantCulture);
-                    edge = new CMSYSTREEdge() { FromIndex = fromIndex, ToPoint = new CMVector(x2, y2, z2) };
+                    if (fromIndex > 0)
+                        edge = new CMSYSTREEdge() { FromIndex = fromIndex, ToPoint = new CMVector(x2, y2, z2) };
                 }
                 catch
                 {
