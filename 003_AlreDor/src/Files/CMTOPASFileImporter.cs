@@ -94,7 +94,7 @@ namespace AlreDor.Files
 				nextLine = nextLine.Trim();
 				if (nextLine.StartsWith("/*"))
 				{
-					isInHashComment = true;
+					isInHashComment = nextLine.IndexOf("*/", 2) == -1;
 					continue;
 				}
 				if (nextLine.StartsWith("*/"))
@@ -730,9 +730,9 @@ namespace AlreDor.Files
 				if (originChar == '2')
 					Crystal.OriginChoice = 2;
 
-				// The symbol keeps the text before the colon minus one more character. For
+				// The symbol keeps the text before the colon, trimmed. For
 				// example, "Fd-3m :2" becomes "Fd-3m".
-				Crystal.SpaceGroupSymbol = inputString.Substring(0, ic - 1);
+				Crystal.SpaceGroupSymbol = inputString.Substring(0, ic).Trim();
 			}
 			else
 			{
@@ -845,7 +845,7 @@ namespace AlreDor.Files
 					nextLine = nextLine.Trim();
 					if (nextLine.StartsWith("/*"))
 					{
-						isInHashComment = true;
+						isInHashComment = nextLine.IndexOf("*/", 2) == -1;
 						continue;
 					}
 					if (nextLine.StartsWith("*/"))
