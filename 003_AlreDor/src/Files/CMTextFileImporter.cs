@@ -244,10 +244,10 @@ namespace AlreDor.Files {
 
                             CurrentControlCard = scCard.TrimEnd();
                             if (CurrentControlCard == "FORM") {
-                                // The title starts after the first six characters, which are the
+                                // The title starts after the first five characters, which are the
                                 // card and its separator, plus any further leading whitespace. It
                                 // is taken from the raw line, so trailing spaces are kept.
-                                int index = 6;
+                                int index = Math.Min(5, cd.Length);
                                 while (index < cd.Length) {
                                     if (cd[index] > ' ') {
                                         break;
@@ -258,7 +258,7 @@ namespace AlreDor.Files {
 
                                 // If the line holds only the card and whitespace, index equals
                                 // cd.Length and the title is an empty string.
-                                title = cs.Substring(index);
+                                title = cs.Substring(Math.Min(index, cs.Length));
                                 NumMetadataFieldsFound++;
                             } else if (CurrentControlCard == "SPGR") {
                                 // Origin choice tags are removed here only for the preview text.
@@ -1162,10 +1162,9 @@ namespace AlreDor.Files {
                     }
 
                     if (IsControlCard(cs)) {
-                        // Substring(0, 4) is safe because IsControlCard only accepts strings of at
-                        // least three characters, and "END" lines never reach this branch. Any
+                        // A card shorter than four characters, such as "END", ends the note. Any
                         // card other than NOTE ends the note and is rewound.
-                        if (cs.Substring(0, 4) != "NOTE") {
+                        if (cs.Length < 4 || cs.Substring(0, 4) != "NOTE") {
                             SetPosition(lastPos, DataFile);
                             break;
                         }
