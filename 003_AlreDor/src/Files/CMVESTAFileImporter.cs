@@ -342,10 +342,10 @@ namespace AlreDor.Files
                 // Automatically detect hexagonal lattices:
                 if (!string.IsNullOrEmpty(Crystal.SpaceGroupSymbol)) {
                     string sg = StringUtils.FromUTF8(Crystal.SpaceGroupSymbol);
-                    // This overwrites the lattice letter set from GROUP with the first character
-                    // of the symbol. ReadSpacegroup stores the numeric group there, so for example
-                    // group 225 gives '2'.
-                    Crystal.LatticeType = sg[0];
+                    // The first character of the symbol is used as the lattice letter only when it
+                    // is a letter. ReadSpacegroup stores the numeric group there, so the letter set
+                    // from GROUP is kept.
+                    if (Char.IsLetter(sg[0])) Crystal.LatticeType = sg[0];
                 }
 
                 // Attempt to match spacegroup symbol/number to the symmetry ops, ignore errors:
