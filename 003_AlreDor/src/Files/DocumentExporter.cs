@@ -915,7 +915,10 @@ namespace AlreDor.Files
       // The empty container was already opened, so a skipped bond still takes a slot; bond lists
       // are filtered beforehand so that this case stays rare.
       if (AtomToAtomID == null || !AtomToAtomID.ContainsKey(bond.Atom1) || !AtomToAtomID.ContainsKey(bond.Atom2))
+      {
+        CloseContainer(saveData, null);
         return;  // don't export undefined bonds
+      }
       var id1 = AtomToAtomID[bond.Atom1];
       var id2 = AtomToAtomID[bond.Atom2];
       uint[] ids = new uint[] { id1, id2 };
