@@ -34,7 +34,7 @@ namespace AlreDor.Files
 		public override bool IsNativeFormat
 		{ get { return true; } }
 		public override int PrimarySelectionIndex
-		{ get { return this.WindowState.PrimarySelectionIndex; } }
+		{ get { return this.WindowState != null ? this.WindowState.PrimarySelectionIndex : -1; } }
 		public override CMStructure StructureWithPrimarySelection
 		{
 			get
@@ -1312,7 +1312,13 @@ namespace AlreDor.Files
 			{
 				volume.VoxelType = CMVolumeVoxelType.kVolumeVoxelTypeFloat;
 				volume.InputData = new double[bdSize];
-				Buffer.BlockCopy(rawData, 0, volume.InputData, 0, volume.InputData.Length * sizeof(double));
+				if (rawStride == sizeof(float))
+				{
+					for (int n = 0; n < bdSize; n++)
+						volume.InputData[n] = (double)BitConverter.ToSingle(rawData, n * sizeof(float));
+				}
+				else
+					Buffer.BlockCopy(rawData, 0, volume.InputData, 0, volume.InputData.Length * sizeof(double));
 			}
 
 			int totV = volume.NumVoxels.X * volume.NumVoxels.Y * volume.NumVoxels.Z;
