@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Input;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Runtime.ExceptionServices;
 
 using Prism.Commands;
 using Prism.Ioc;
@@ -556,13 +557,20 @@ namespace AlreDor.Files {
 			bool imported = false;
 			if (Progress != null) {
 				var task = Task.Delay(100);
+				ExceptionDispatchInfo importError = null;
 				task.ContinueWith(_ => {
-					imported = import(stream, name);
-					Progress.Hide();
+					try {
+						imported = import(stream, name);
+					} catch (Exception e) {
+						importError = ExceptionDispatchInfo.Capture(e);
+					} finally {
+						Progress.Hide();
+					}
 				});
 				// The empty string sets no message yet; SetProgressMessage updates it during the
 				// import.
 				Progress.ShowSync(string.Empty, CancelCommand);
+				importError?.Throw();
 			} else imported = import(stream, name);
 			return imported;
 		}
