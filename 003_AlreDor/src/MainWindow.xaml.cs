@@ -408,6 +408,8 @@ namespace AlreDor
                         this.ViewModel.SidebarVisible = true;
                         this.AttachStructuresList();
                     }
+                    InspectorVisibleBackup = false;
+                    StructuresListVisibleBackup = false;
                 }
             }
         }
