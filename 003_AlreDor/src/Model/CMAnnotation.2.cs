@@ -102,7 +102,7 @@ namespace AlreDor.Model
         /// Members without a Description are skipped by description-based lists even though they
         /// are valid values.
         /// </summary>
-        [System.ComponentModel.Description("Line")]		                    kBondStyleDualBandLine = 7,
+        [System.ComponentModel.Description("Dual-Band Line")]		        kBondStyleDualBandLine = 7,
 		                                                                    kBondStyleMultiBandLine = 8,
         [System.ComponentModel.Description("Cylinder")]						kBondStyleCylinder = 9,
         [System.ComponentModel.Description("Dual-Band Cylinder")]			kBondStyleDualBandCylinder = 10,
@@ -418,7 +418,7 @@ namespace AlreDor.Model
         [System.ComponentModel.Description("Green Pink")]					kVolumeColorScaleGreenPink = 14,
 
         [EnumOrder(Order = 3)]
-        [System.ComponentModel.Description("Green Pink")]					kVolumeColorScaleHeat = 15,
+        [System.ComponentModel.Description("Heat")]							kVolumeColorScaleHeat = 15,
 
         [EnumOrder(Order = 4)]
         [System.ComponentModel.Description("Spectrum")]						kVolumeColorScaleSpectrum = 2,
