@@ -234,7 +234,7 @@ namespace AlreDor.Model
 
             // Font is rebuilt so the clone does not share the CMFont object.
             clone.Font = new CMFont(Font.FamilyName) { Color = this.Font.Color, Size = this.Font.Size, FamilyTypeface = this.Font.FamilyTypeface };
-            clone.Text = this.Text.ToString();
+            clone.Text = this.Text;
             clone.IsEditing = false;
             // The editing control is never carried over; the clone starts out of edit mode.
             clone.View = null;
