@@ -401,7 +401,7 @@ namespace AlreDor.Model
 
         public void ResetColorAndRadius()
         {
-            CMSiteOccupant theOccupant = Occupants.First();
+            CMSiteOccupant theOccupant = Occupants.FirstOrDefault();
             if (theOccupant != null)
             {
                 ResetColorAndRadiusForElement(theOccupant.Symbol);
@@ -753,8 +753,8 @@ namespace AlreDor.Model
                 return true;
             }
 
-            CMSiteOccupant anOccupant = Occupants.First();
-            if (anOccupant.Occupancy > 0 && anOccupant.Occupancy < 1.0)
+            CMSiteOccupant anOccupant = Occupants.FirstOrDefault();
+            if (anOccupant != null && anOccupant.Occupancy > 0 && anOccupant.Occupancy < 1.0)
                 return true;
             return false;
         }
@@ -826,9 +826,9 @@ namespace AlreDor.Model
             if (anAtom == null)
                 return -1;
 
-            // If either label is null, the result is -1 whichever side is null.
+            // A null label sorts before any other label, and two null labels compare equal.
             if (atom1.Label == null || anAtom.Label == null)
-                return -1;
+                return string.Compare(atom1.Label, anAtom.Label);
 
             return (atom1.Label.CompareTo(anAtom.Label));
         }
