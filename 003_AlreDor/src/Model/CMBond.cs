@@ -152,16 +152,16 @@ namespace AlreDor.Model
         }
 
         /// <summary>
-        /// For single-colour styles Color1 and Color2 are swapped along with the atoms so each
-        /// colour stays with the same end. Dual-band styles take their colours from the atoms, so
-        /// only the atoms need swapping.
+        /// For two-colour styles Color1 and Color2 are swapped along with the atoms so each
+        /// colour stays with the same end. Single-colour styles draw with Color1 only and dual-band
+        /// styles take their colours from the atoms, so only the atoms need swapping.
         /// </summary>
         public void SwapAtoms() // remember to fix up atom colors if appropriate
         {
             CMAtom theAtom = Atom1;
             Atom1 = Atom2;
             Atom2 = theAtom;
-            if (UseSingleColorForStyle(this.Style))
+            if (!UseSingleColorForStyle(this.Style) && !UseAtomColorsForStyle(this.Style))
             {
                 CMColor theColor = Color1.Clone();
                 Color1 = Color2.Clone();
