@@ -171,7 +171,7 @@ namespace AlreDor.Model
         }
 
         // The vectors can't be moved with the atoms as they might reach an equivalency over many cells - complicated!
-        foreach ( CMAtomVector vector in selAtomVectors )
+        foreach ( CMAtomVector vector in selAtomVectors ?? Enumerable.Empty<CMAtomVector>() )
         {
           // A vector whose host atom is selected is not moved here.
           if ( vector.HostAtom.Selected == true )
@@ -266,7 +266,7 @@ namespace AlreDor.Model
       {
         foreach ( CMAtom atom in Atoms )
         {
-          atom.Selected = !atom.Selected;
+          atom.Selected = atom.Visible && !atom.Selected;
         }
       }
 
@@ -804,7 +804,7 @@ namespace AlreDor.Model
         return null;
 
       // Only bother with the primary ones!
-      List<CMBondSpecification> coordBondSpecs = BondSpecs.Where(b => b.IsPrimaryBond).ToList();
+      List<CMBondSpecification> coordBondSpecs = BondSpecs.Where(b => b.IsPrimaryBond).Select(b => (CMBondSpecification)b.Clone()).ToList();
 
       // Unify bond specs that overlap:
       int i = 0, j = 1;
