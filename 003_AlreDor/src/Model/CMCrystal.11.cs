@@ -640,9 +640,9 @@ namespace AlreDor.Model
 
         public override string FirstSiteLabel()
         {
-            // FirstOrDefault returns null when Sites is empty, and reading Label from null then
-            // throws.
-            return Sites.FirstOrDefault().Label;
+            // FirstOrDefault returns null when Sites is empty, and null is then returned as the
+            // label.
+            return Sites.FirstOrDefault()?.Label;
         }
 
         /// <summary>
