@@ -580,9 +580,9 @@ namespace AlreDor.Model
             foreach (CMAtom atom in sortedAtoms)
             {
                 double z = atom.Site.FracCoordinates.Z;
-                // This test compares fractional z with a tolerance, while the in-plane test below
-                // compares Å distances with the same tolerance.
-                if (Math.Abs(z - lastPlaneZ) > outOfPlaneTolerance)
+                // This test compares the Å distance between planes with the tolerance, as the
+                // in-plane test below does with the same tolerance.
+                if (dSpacing * Math.Abs(z - lastPlaneZ) > outOfPlaneTolerance)
                 {
                     // a new plane: sum the cross-sections of all atoms lying in it
                     double filledArea = 0;
