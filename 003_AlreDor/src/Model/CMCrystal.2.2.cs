@@ -166,7 +166,7 @@ namespace AlreDor.Model
 			foreach (CMAtom atom in Atoms.Where(a => a.Visible))
 			{
 				CMSite s = atom.Site;
-				if (s != null && !s.Visible)
+				if (s == null || !s.Visible)
 					continue;
 
 				WindowLogger.Instance.InfoFormat(CultureInfo.InvariantCulture, " {0,5}.  {1,-6}  {2,-12} {3,10:F6}{4,10:F6}{5,10:F6} {6,9:F4}{7,9:F4}{8,9:F4}", Atoms.IndexOf(atom) + 1, StringUtils.ToUTF8(s.Label), StringUtils.ToUTF8(s.OccupancyString()), atom.FracCoordinates.X, atom.FracCoordinates.Y, atom.FracCoordinates.Z, atom.OrthoCoordinates.X, atom.OrthoCoordinates.Y, atom.OrthoCoordinates.Z);
