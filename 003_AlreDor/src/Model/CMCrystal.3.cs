@@ -344,6 +344,9 @@ namespace AlreDor.Model
 
         for (int jj = 1; jj < numSymPlanes; jj++) {
           CMIntVector symPlane = symPlanes[jj];
+          if (Math.Abs(symPlane.H) > maxIndex || Math.Abs(symPlane.K) > maxIndex || Math.Abs(symPlane.L) > maxIndex) {
+            continue;
+          }
           int i2 = symPlane.H + maxIndex, j2 = symPlane.K + maxIndex, k2 = symPlane.L + maxIndex;
           int index = i2*width*width + j2*width + k2;
           intensePlanes[index].H = 0;
