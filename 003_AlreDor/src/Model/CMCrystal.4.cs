@@ -299,12 +299,11 @@ namespace AlreDor.Model
             if (numSites < 2)
                 return false;
             Dictionary<CMSite, string> occupantsCache = new Dictionary<CMSite, string>();
-            // Occupancy strings are cached from Sites, which is this crystal's current list and
-            // not the sites argument. Sites that are missing from the cache get null and never
-            // match.
-            foreach (CMSite site in Sites)
+            // Occupancy strings are cached from the sites argument. Sites that are missing from
+            // the cache get null and never match.
+            foreach (CMSite site in sites)
             {
-                occupantsCache.Add(site, site.OccupancyString());
+                occupantsCache[site] = site.OccupancyString();
             }
             bool[] used = new bool[sites.Count];
             for (int scanCnt = 0; scanCnt < num; scanCnt++)
