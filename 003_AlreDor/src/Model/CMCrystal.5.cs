@@ -76,11 +76,10 @@ namespace AlreDor.Model
 			// Starts at UInt32.MaxValue, so a crystal with no sites returns that value.
 			double countOfLeastPopulatedSiteOccupant = UInt32.MaxValue;
 
-			// The normalization factor is never reset, so each later site is divided by the
-			// running total over all earlier sites.
-			double normalizationFactor = 0.0; //sum of occupancy fractions across all occupants of all sites
 			foreach (CMSite site in Sites)
 			{
+				// The normalization factor starts again at each site.
+				double normalizationFactor = 0.0; //sum of occupancy fractions across all occupants of this site
 				//factor is the occupancy of the least populated occupant at this site
 				double occupancyFactorForLeastPopulatedOccupant = 1.0;
 
@@ -583,10 +582,6 @@ namespace AlreDor.Model
 			double matchDelta = MinMarchRValue;
 			foreach (CMAtom atomNew in Atoms)
 			{
-				//skip invisible new atoms as they're in the right state
-				if (!atomNew.Visible)
-					continue;
-
 				bool visibilityOverride = false;
 				foreach (CMAtom atom0 in visibleAtoms)
 				{
@@ -610,8 +605,7 @@ namespace AlreDor.Model
 				}
 
 				//we have to set the visibility AFTER the loop, because these atoms were in the same array and we can't change that while iterating over that array
-				if (!visibilityOverride)
-					atomNew.Visible = false;
+				atomNew.Visible = visibilityOverride;
 			}
 
 
