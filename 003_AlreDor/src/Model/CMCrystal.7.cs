@@ -129,13 +129,12 @@ namespace AlreDor.Model
 					// only look at datasets visible at centre
 					CMVector priorityCentre = new CMVector();
 					// The centre becomes the priority centre only when a visible dataset supplies
-					// one. Otherwise it falls back to the origin and discards the averaged range
-					// centre.
+					// one. Otherwise it stays at the averaged range centre.
 					bool foundPriorityCentre = HasVisibleDatasetsCentredAt(ref priorityCentre);
 					if (foundPriorityCentre) {
 						centre = priorityCentre;
 					} else {
-						centre = new CMVector(0.0, 0.0, 0.0);
+						centre = CMMatrixMath.MultiplyVector(ori, CMVectorMath.Average(RangeMin, RangeMax));
 					}
 				}
 			}
