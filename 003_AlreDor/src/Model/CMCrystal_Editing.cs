@@ -607,7 +607,7 @@ namespace AlreDor.Model
                 {
                     if (!atom.Visible)
                     {
-                        found = false; // Will add more to the structure as part of the repair
+                        found = true; // Will add more to the structure as part of the repair
                         atom.Visible = true;
                     }
                 }
