@@ -854,9 +854,8 @@ namespace AlreDor.Model
             string[] values = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (values.Length >= 3)
             {
-                temp1 = Int32.Parse(values[0]);
-                temp2 = Int32.Parse(values[1]);
-                temp3 = Int32.Parse(values[2]);
+                if (!Int32.TryParse(values[0], out temp1) || !Int32.TryParse(values[1], out temp2) || !Int32.TryParse(values[2], out temp3))
+                    return false;
             }
             else
             {
@@ -865,9 +864,8 @@ namespace AlreDor.Model
                 // 1,2,3.
                 if (length == 3)
                 {
-                    temp1 = Convert.ToInt32(temp[0].ToString());
-                    temp2 = Convert.ToInt32(temp[1].ToString());
-                    temp3 = Convert.ToInt32(temp[2].ToString());
+                    if (!Int32.TryParse(temp[0].ToString(), out temp1) || !Int32.TryParse(temp[1].ToString(), out temp2) || !Int32.TryParse(temp[2].ToString(), out temp3))
+                        return false;
 
                     if (temp1 > 9 || temp2 > 9 || temp3 > 9)
                         return false;
