@@ -274,7 +274,7 @@ namespace AlreDor.Model {
 
 					// bond specifications
 					if (BondSpecs != null && BondSpecs.Count > 0) writer.WriteLine("\n! Bond Specifications");
-					foreach (CMBondSpecification spec in BondSpecs) {
+					if (BondSpecs != null) foreach (CMBondSpecification spec in BondSpecs) {
 						// A positive minimum writes a range record, BRNG from to min max;
 						// otherwise only the maximum is stored, BMAX from to max.
 						if (spec.MinDistance > 0.0) writer.WriteLine("BRNG {0} {1} {2:F4}  {3:F4}", StringUtils.ToUTF8(spec.FromSymbol), StringUtils.ToUTF8(spec.ToSymbol),
@@ -860,6 +860,8 @@ namespace AlreDor.Model {
 						continue; // no matching atom, probably an artificial cell
 					}
 				}
+
+				if (structStartIndex < 0) continue;
 
 				// find first matching atom
 				CMAtom match = FindMatchingAtom(atomStructure, templateAtomStructures, structStartIndex);
