@@ -115,6 +115,10 @@ namespace AlreDor.Model
 				faces.Add(newFace);
 				}
 			Faces = faces;
+			// A clone shares its concave lists with the source, so they follow the faces to the new atoms.
+			ConvexFaces = ConvexFaces?.Select(face => face.Select(atom => oldToNewAtoms[atom]).ToList()).ToList();
+			ConcaveFaceGroups = ConcaveFaceGroups?.Select(group => group.Select(face => face.Select(atom => oldToNewAtoms[atom]).ToList()).ToList()).ToList();
+			ConcaveFaceEdges = ConcaveFaceEdges?.Select(group => group.Select(edge => edge.Select(atom => oldToNewAtoms[atom]).ToList()).ToList()).ToList();
 				CalculateVerticesAndEdges();
 			return true;
 		}
@@ -444,9 +448,9 @@ namespace AlreDor.Model
 							// test if a valid plane
 							var faceNormals = new CMVector[4];
 							var point = new CMVector[4];
-							// The first point of the tetrahedron is orthoCentre. In
-							// CreateWithVertices this is null.
-							point[0] = orthoCentre;
+							// The first point of the tetrahedron is orthoCentre, or the
+							// ligand centroid when none is given.
+							point[0] = orthoCentre ?? centroidCoordinates;
 							point[1] = atom_i.OrthoCoordinates;
 							point[2] = atom_j.OrthoCoordinates;
 							point[3] = atom_k.OrthoCoordinates;
@@ -480,9 +484,8 @@ namespace AlreDor.Model
 									var atomToTest = ligandAtoms[ligands[l].AtomIndex];
 									if (m < 3) {
 										// The three faces through the first point are measured
-										// from HostAtom, and the opposite face from atom_k. In
-										// CreateWithVertices HostAtom is null.
-										distance = CMVectorMath.DistanceFromPointToPlane(atomToTest.OrthoCoordinates,HostAtom.OrthoCoordinates,normal);
+										// from that point, and the opposite face from atom_k.
+										distance = CMVectorMath.DistanceFromPointToPlane(atomToTest.OrthoCoordinates,point[0],normal);
 									}
 									else {
 										distance = CMVectorMath.DistanceFromPointToPlane(atomToTest.OrthoCoordinates,atom_k.OrthoCoordinates,normal);
@@ -1865,6 +1868,11 @@ namespace AlreDor.Model
 			newInst.Translucency = Translucency;
 			newInst.Color = Color.Clone();
 			newInst.Reflectivity = Reflectivity;
+			newInst.FrameWidth = FrameWidth;
+			newInst.PlotAtomAsEllipsoid = PlotAtomAsEllipsoid;
+			newInst.ConcaveFaceGroups = ConcaveFaceGroups;
+			newInst.ConcaveFaceEdges = ConcaveFaceEdges;
+			newInst.ConvexFaces = ConvexFaces;
 			newInst.CalculateVerticesAndEdges();
 			return newInst;
 		}
