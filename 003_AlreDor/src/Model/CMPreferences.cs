@@ -510,19 +510,19 @@ namespace AlreDor.Model
         public void ApplyLighting(CMStructure structure)
         {
             structure.PlotSpecs.UseSpotlight1 = UseSpotlight1;
-            structure.PlotSpecs.LightDirection1 = LightDirection1;
+            structure.PlotSpecs.LightDirection1 = LightDirection1.Clone();
             structure.PlotSpecs.PointIntensity1 = PointIntensity1;
 
             structure.PlotSpecs.UseSpotlight2 = UseSpotlight2;
-            structure.PlotSpecs.LightDirection2 = LightDirection2;
+            structure.PlotSpecs.LightDirection2 = LightDirection2.Clone();
             structure.PlotSpecs.PointIntensity2 = PointIntensity2;
 
             structure.PlotSpecs.UseSpotlight3 = UseSpotlight3;
-            structure.PlotSpecs.LightDirection3 = LightDirection3;
+            structure.PlotSpecs.LightDirection3 = LightDirection3.Clone();
             structure.PlotSpecs.PointIntensity3 = PointIntensity3;
 
             structure.PlotSpecs.UseSpotlight4 = UseSpotlight4;
-            structure.PlotSpecs.LightDirection4 = LightDirection4;
+            structure.PlotSpecs.LightDirection4 = LightDirection4.Clone();
             structure.PlotSpecs.PointIntensity4 = PointIntensity4;
 
             structure.PlotSpecs.AmbientIntensity = AmbientIntensity;
