@@ -30,10 +30,11 @@ namespace AlreDor.Model
 		public string Notes { get; set; }
 		public long SiteID { get; private set; }
 		/// <summary>
-		/// Guards the shared static ObjectIDGenerator, whose GetId is not safe to call from several
+		/// Guards the shared static ID counter, whose increment is not safe to run from several
 		/// threads at once. Each site instance gets its own SiteID from it.
 		/// </summary>
 		private static readonly object IDGeneratorLocking = new object();
+		private static long LastSiteID = 0;
 		private static ObjectIDGenerator IDGenerator = new ObjectIDGenerator();
 
 		#region **** Lifecycle ****
@@ -197,7 +198,7 @@ namespace AlreDor.Model
 		{
 			lock (IDGeneratorLocking)
 			{
-				SiteID = IDGenerator.GetId(this, out bool _);
+				SiteID = ++LastSiteID;
 			}
 
 			SigmaFrac = new CMVector();
@@ -289,7 +290,7 @@ namespace AlreDor.Model
 			// AutoMapper copies the CMAtomDescriptor members; the members declared here are set by
 			// hand. The clone keeps its own SiteID from Init.
 			Mapper.Map<CMAtomDescriptor, CMSite>(this, aSite);
-			aSite.SigmaFrac = SigmaFrac;
+			aSite.SigmaFrac = new CMVector(SigmaFrac.X, SigmaFrac.Y, SigmaFrac.Z);
 			aSite.NumInCell = NumInCell;
 			aSite.CoordNum = CoordNum;
 			if (ThermalEllipsoid != null)
