@@ -987,13 +987,13 @@ namespace AlreDor.Model
                 foreach (var theAtom2 in theNeighbours)
                 {
                     var bonds = PrimaryBondedNeighbours(theAtom2);
-                    // A null neighbour list would make AddRange throw; this can happen when the
+                    // A null neighbour list is skipped; this can happen when the
                     // structure has no bonds at all.
-                    newAtomsToCheck.AddRange(bonds);  // so we want the ones immediately around the atom
+                    if (bonds != null) newAtomsToCheck.AddRange(bonds);  // so we want the ones immediately around the atom
                 }
                 foreach (var theAtom3 in theCachedFrameworkAtoms)
                 {
-                    newAtomsToCheck.Remove(theAtom3);
+                    newAtomsToCheck.RemoveAll(a => a == theAtom3);
                 }
                 theNeighbours = newAtomsToCheck.ToList() ;
             }
