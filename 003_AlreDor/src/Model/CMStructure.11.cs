@@ -669,9 +669,9 @@ namespace AlreDor.Model
         {
             // Attempt to synchronize the bonding specifications by looking for a matching element-pair
             // we don't synchronize the 'real' bonding yet, because we use bondspecs to generate those later
-            foreach (var destBondSpec in BondSpecs)
+            foreach (var destBondSpec in BondSpecs ?? Enumerable.Empty<CMBondSpecification>())
             {
-                foreach (var srcBondSpec in templateStructure.BondSpecs)
+                foreach (var srcBondSpec in templateStructure.BondSpecs ?? Enumerable.Empty<CMBondSpecification>())
                 {
                     if (destBondSpec.OverlapsBondSpecification(srcBondSpec))
                     {
