@@ -166,7 +166,7 @@ namespace AlreDor.Model
 
             Double angleProbeSep = angCentre - angA;
 
-            Double chordLength = 2.0 * additionalScaleAtomB * Math.Sin(0.5 * angleProbeSep);
+            Double chordLength = 2.0 * side2 * Math.Sin(0.5 * angleProbeSep);
             Double angleAbet = chordLength / Math.Sin(angCentre);
 
             Double fracAtomSep = Math.Sin(Math.PI / 2 - 0.5 * angleProbeSep) * angleAbet / atomDist;
