@@ -57,7 +57,7 @@ namespace AlreDor.Model
 
             if (cleanFormula[0] >= 'a' && cleanFormula[0] <= 'z')
             {
-                StringUtils.ChangeCharacter(cleanFormula, 0, char.ToUpper(cleanFormula[0]));
+                cleanFormula = char.ToUpper(cleanFormula[0]) + cleanFormula.Substring(1);
             }
 
             charIndex = 0;
@@ -286,11 +286,11 @@ namespace AlreDor.Model
 				const string RIGHT_SINGLE_QUOTE = "’";
 				const string LEFT_DOUBLE_QUOTE = "“";
 				const string RIGHT_DOUBLE_QUOTE = "”";
-				strNote = strNote.Replace(DEGREE_SYM, "&deg;");
-				strNote = strNote.Replace(ANGSTROM_SYM, "&Aring;");
 				strNote = strNote.Replace(EN_DASH, "--");
 				strNote = strNote.Replace(EM_DASH, "--");
 				strNote = strNote.Replace(AMPERSAND, "&amp;");
+				strNote = strNote.Replace(DEGREE_SYM, "&deg;");
+				strNote = strNote.Replace(ANGSTROM_SYM, "&Aring;");
 				strNote = strNote.Replace(QUOTE, "&quot;");
 				strNote = strNote.Replace(SINGLE_QUOTE, "&#x27;");
 				strNote = strNote.Replace(MORE_THAN, "&gt;");
