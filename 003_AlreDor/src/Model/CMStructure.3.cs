@@ -947,7 +947,8 @@ namespace AlreDor.Model
             string symbol1 = atom1.PrincipalElementSymbol();
             string symbol2 = atom2.PrincipalElementSymbol();
             bool selfBonded = symbol1.Equals(symbol2);
-            double distance = 1.15 * CMVectorMath.VectorDistance(atom1.OrthoCoordinates, atom2.OrthoCoordinates);
+            double actualDistance = CMVectorMath.VectorDistance(atom1.OrthoCoordinates, atom2.OrthoCoordinates);
+            double distance = 1.15 * actualDistance;
             CMBondSpecification foundSpec = null;
             foreach (CMBondSpecification spec in BondSpecs)
             {
@@ -978,10 +979,10 @@ namespace AlreDor.Model
                 {
                     foundSpec.MaxDistance = distance;
                 }
-                if (foundSpec.MinDistance > distance)
+                if (foundSpec.MinDistance > actualDistance)
                 {
                     // The 0.001 margin keeps the pair above the lower limit of the range.
-                    foundSpec.MinDistance = distance - 0.001;
+                    foundSpec.MinDistance = actualDistance - 0.001;
                 }
                 UpdateBondSpecification(foundSpec);
             }
