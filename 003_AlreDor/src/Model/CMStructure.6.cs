@@ -608,7 +608,7 @@ namespace AlreDor.Model
                 if (host == null || host.Visible == false)
                     continue;
 
-                if (polyhedron.Selected == true)
+                if (polyhedron.Selected == selected)
                     polyhedra.Add(polyhedron);
             }
 
