@@ -309,7 +309,7 @@ namespace AlreDor.Model
             Table table = CreateInfoAtomTable(2);
             CMAtom a = selBond.Atom1, b = selBond.Atom2;
             string symbolString = TaggedStringForFormulaString(a.SymbolOrOccupancyStringForAtomOrSite());
-            string systemString = $"<b>{a.LabelForAtomOrSite()}</b> ({symbolString})  <grey>№ {Atoms.IndexOf(a)}</grey>";
+            string systemString = $"<b>{a.LabelForAtomOrSite()}</b> ({symbolString})  <grey>№ {1 + Atoms.IndexOf(a)}</grey>";
             // 134 is passed to SplitFormulaString together with InfoFont when splitting the tagged
             // label text.
             IEnumerable<Inline> inlines = StringFormatting.ConvertTags(SplitFormulaString(systemString, InfoFont, 134), InfoFont);
@@ -319,7 +319,7 @@ namespace AlreDor.Model
             var paragraph = DataParagraph(inlines);
             aRow.Cells.Add(DataTableCell(paragraph));
             symbolString = TaggedStringForFormulaString(b.SymbolOrOccupancyStringForAtomOrSite());
-            systemString = $"<b>{b.LabelForAtomOrSite()}</b> ({symbolString})  <grey>№ {Atoms.IndexOf(b)}</grey>";
+            systemString = $"<b>{b.LabelForAtomOrSite()}</b> ({symbolString})  <grey>№ {1 + Atoms.IndexOf(b)}</grey>";
             inlines = StringFormatting.ConvertTags(SplitFormulaString(systemString, InfoFont, 134), InfoFont);
             TableRow bRow = new TableRow();
             table.RowGroups[0].Rows.Add(bRow);
@@ -399,8 +399,8 @@ namespace AlreDor.Model
                 a.LabelForAtomOrSite(), b.LabelForAtomOrSite(), length, vect.U, vect.V, vect.W);
         }
         /// <summary>
-        /// Builds rows in a fixed order: direction, magnitude, the host atom when it is set, then
-        /// coordinates and screen position.
+        /// Builds rows in a fixed order: direction, magnitude, then, when the host atom is set, the
+        /// host atom, its coordinates and screen position.
         /// </summary>
         public IEnumerable<Block> InfoForAtomVector(CMAtomVector selVector)
         {
@@ -441,7 +441,6 @@ namespace AlreDor.Model
                 aRow.Cells.Add(AtomLabelTableCell(new Paragraph(new Run("From Atom:"))));
                 systemString = String.Format(CultureInfo.InvariantCulture, "<b>{0}</b> ({1}) <grey>№ {2}</grey>", atom.LabelForAtomOrSite(), atom.SymbolOrOccupancyStringForAtomOrSite(), 1 + atomIndex);
                 aRow.Cells.Add(DataTableCell(DataParagraph(StringFormatting.ConvertTags(new List<Inline>() { new Run(systemString) }, InfoFont))));
-            }
             TableRow coordRow = new TableRow();
             table.RowGroups[0].Rows.Add(coordRow);
             if (IsMolecule)
@@ -463,6 +462,7 @@ namespace AlreDor.Model
             // 0, 0.
             systemString = String.Format(CultureInfo.InvariantCulture, "{0:F3}, {1:F3}, {2:F3} Å", atom.OrthoCoordinates.X - PlotCentre.X, atom.OrthoCoordinates.Y - PlotCentre.Y, atom.OrthoCoordinates.Z - PlotCentre.Z);
             screenCoordRow.Cells.Add(DataTableCell(DataParagraph(StringFormatting.ConvertTags(new List<Inline>() { new Run(systemString) }, InfoFont))));
+            }
             return new List<Block>() { (Block)table };
         }
         /// <summary>
