@@ -296,6 +296,7 @@ namespace AlreDor.Model
 				centres[i] = centre;
 				i++;
 			}
+			if (i == 0) return null;
 
 			CMVolumetricDataset vd = this.Dataset(showFilledSpace, probeRadius, samplingIntervalAngstroms, min, max, centres, progressManager);
 			if (vd != null) {
@@ -460,10 +461,9 @@ namespace AlreDor.Model
 			// loop over each atom to get a list of atoms with which it overlaps; this method does not do a periodic calculation at present (unlike space+VdW surfaces)
 			foreach (CMAtom t in thisAtom) {
 				List<CMAtom> overlapsWithAtoms = this.PrimaryBondedNeighbours(t);
-				// A selected atom with no bonded neighbours ends the whole calculation here,
-				// before anything is written to the log.
+				// A selected atom with no bonded neighbours is counted as a full sphere.
 				if (overlapsWithAtoms == null || overlapsWithAtoms.Count == 0) {
-					return;
+					overlapsWithAtoms = new List<CMAtom>();
 				}
 
 				double r0 = RadiusForAtom(t, dict);
@@ -960,7 +960,7 @@ namespace AlreDor.Model
 						if (!string.IsNullOrEmpty(remainder))
 						{
 							double number = 0;
-							// Parsing uses the current culture. Text that does not parse leaves
+							// Parsing uses the invariant culture. Text that does not parse leaves
 							// the element pending, so it later gets 1.
 							if (double.TryParse(remainder, out number))
 							{
