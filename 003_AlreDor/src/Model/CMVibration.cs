@@ -41,9 +41,9 @@ namespace AlreDor.Model
         {
             CMVibration vibration = new CMVibration(Frequency, InfraredIntensity);
 
-            // Throws when Eigenvectors is null, which is what the parameterless constructor and
-            // the two-argument constructor leave behind.
-            vibration.Eigenvectors = Eigenvectors.CMClone().ToList();
+            // Eigenvectors stays null in the copy when it is null here, which is what the
+            // parameterless constructor and the two-argument constructor leave behind.
+            vibration.Eigenvectors = Eigenvectors == null ? null : Eigenvectors.CMClone().ToList();
 
             return vibration;
         }
@@ -64,7 +64,7 @@ namespace AlreDor.Model
         public override string ToString()
         {
             String str = String.Format("CMCrystalVibration Frequency: {0:F3}; intensity: {1:F3}; waveVector: {{{2:F3}, {3:F3}, {4:F3}}}\neigenvectors: {5}",
-                Frequency, InfraredIntensity, WaveVector.X, WaveVector.Y, WaveVector.Z, Eigenvectors.ToString());
+                Frequency, InfraredIntensity, WaveVector.X, WaveVector.Y, WaveVector.Z, Eigenvectors);
             return str;
         }
     }
