@@ -1427,11 +1427,14 @@ namespace AlreDor.Model
             // Count visible voxels within the threshold
             int total = NumVoxels.X * NumVoxels.Y * NumVoxels.Z;
             int numVoxelsVisible = 0;
+            CMRange dataRange = AdjustedInputDataRange();
+            double isoMin = dataRange.Min + Threshold.Min * (dataRange.Max - dataRange.Min);
+            double isoMax = dataRange.Min + Threshold.Max * (dataRange.Max - dataRange.Min);
             for (int iVoxel = 0; iVoxel < total; iVoxel++)
             {
                 if (Voxels[iVoxel].Visible)
                 {
-                    if (Voxels[iVoxel].Value >= Threshold.Min && Voxels[iVoxel].Value <= Threshold.Max)
+                    if (Voxels[iVoxel].Value >= isoMin && Voxels[iVoxel].Value <= isoMax)
                     {
                         numVoxelsVisible++;
                     }
@@ -1458,6 +1461,9 @@ namespace AlreDor.Model
             new CMIntVector(0, -1, 0), new CMIntVector(0, 1, 0),
             new CMIntVector(-1, 0, 0), new CMIntVector(1, 0, 0) };
             int[] histogram = new int[7];
+            CMRange dataRange = AdjustedInputDataRange();
+            double isoMin = dataRange.Min + Threshold.Min * (dataRange.Max - dataRange.Min);
+            double isoMax = dataRange.Min + Threshold.Max * (dataRange.Max - dataRange.Min);
 
             for (int ix = 0; ix < NumVoxels.X; ix++)
             {
@@ -1471,7 +1477,7 @@ namespace AlreDor.Model
                         int pointNum = VoxelNumberForIndices(point);
                         if (!Voxels[pointNum].Visible) continue;
                         // If this point is outside the threshold, move on
-                        if (Voxels[pointNum].Value < Threshold.Min || Voxels[pointNum].Value > Threshold.Max) continue;
+                        if (Voxels[pointNum].Value < isoMin || Voxels[pointNum].Value > isoMax) continue;
 
                         // See how many nearest neighbours are not in this volume
                         int numExposedFaces = 0;
@@ -1484,7 +1490,7 @@ namespace AlreDor.Model
                             int adjacentPointNum = VoxelNumberForIndices(adjacentPoint);
                             if (Voxels[adjacentPointNum].Visible)
                             {
-                                if (Voxels[adjacentPointNum].Value < Threshold.Min || Voxels[adjacentPointNum].Value > Threshold.Max) numExposedFaces++;
+                                if (Voxels[adjacentPointNum].Value < isoMin || Voxels[adjacentPointNum].Value > isoMax) numExposedFaces++;
                             }
                             else
                             {
