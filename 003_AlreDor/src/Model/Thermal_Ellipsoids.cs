@@ -148,9 +148,11 @@ namespace AlreDor.Model
 		//----------------------------------------------------------------------------------
 		public virtual object Clone()
 		{
-			// This is a shallow copy, so a Uij clone shares its UAni matrix with the source until
-			// one of them replaces it.
-			return this.MemberwiseClone();
+			// This is a member-wise copy; a Uij clone gets its own copy of the UAni matrix.
+			var clone = this.MemberwiseClone();
+			var uij = clone as CMThermalEllipsoidUij;
+			if ((uij != null) && (uij.UAni != null)) uij.UAni = (CMMatrix)uij.UAni.Clone();
+			return clone;
 		}
 		
 		//----------------------------------------------------------------------------------
@@ -224,15 +226,15 @@ namespace AlreDor.Model
 		
 		/// <summary>
 		/// Every component setter recomputes UIso, so UIso always tracks the tensor's mean
-		/// eigenvalue. U4, U5 and U6 write only the upper triangle, so the lower mirror is not
-		/// updated here.
+		/// eigenvalue. U4, U5 and U6 write both the upper triangle and its lower mirror, so the
+		/// tensor stays symmetric.
 		/// </summary>
 		public double U1 { get { return UAni.Matrix[0, 0]; } set { UAni.Matrix[0, 0] = value; UIso = UIsoEquivalent(); } }
 		public double U2 { get { return UAni.Matrix[1, 1]; } set { UAni.Matrix[1, 1] = value; UIso = UIsoEquivalent(); } }
 		public double U3 { get { return UAni.Matrix[2, 2]; } set { UAni.Matrix[2, 2] = value; UIso = UIsoEquivalent(); } }
-		public double U4 { get { return UAni.Matrix[1, 2]; } set { UAni.Matrix[1, 2] = value; UIso = UIsoEquivalent(); } }
-		public double U5 { get { return UAni.Matrix[0, 2]; } set { UAni.Matrix[0, 2] = value; UIso = UIsoEquivalent(); } }
-		public double U6 { get { return UAni.Matrix[0, 1]; } set { UAni.Matrix[0, 1] = value; UIso = UIsoEquivalent(); } }
+		public double U4 { get { return UAni.Matrix[1, 2]; } set { UAni.Matrix[1, 2] = UAni.Matrix[2, 1] = value; UIso = UIsoEquivalent(); } }
+		public double U5 { get { return UAni.Matrix[0, 2]; } set { UAni.Matrix[0, 2] = UAni.Matrix[2, 0] = value; UIso = UIsoEquivalent(); } }
+		public double U6 { get { return UAni.Matrix[0, 1]; } set { UAni.Matrix[0, 1] = UAni.Matrix[1, 0] = value; UIso = UIsoEquivalent(); } }
 		
 		//----------------------------------------------------------------------------------
 		public CMThermalEllipsoidUij()
