@@ -53,8 +53,9 @@ namespace AlreDor.View
 		protected override void OnMouseDown(MouseButtonEventArgs e)
 			{
 			base.OnMouseDown(e);
-			// A mouse-down anywhere on the window that reaches here starts moving the window.
-			this.DragMove();
+			// A left-button press anywhere on the window that reaches here starts moving the window.
+			if (e.ChangedButton == MouseButton.Left)
+				this.DragMove();
 			e.Handled=true;
 			}
 
