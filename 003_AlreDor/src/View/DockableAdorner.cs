@@ -153,7 +153,7 @@ namespace AlreDor.View {
         /// </summary>
         private CMDockChoice? NearestCorner() {
             CMDockChoice? dockChoice = null;
-            Rect boundsArea = new Rect(_AdornedElement.DesiredSize);
+            Rect boundsArea = new Rect(new Size(_AdornedElement.ActualWidth, _AdornedElement.ActualHeight));
             Rect LegendRect = new Rect(CurrentPosition.Value, Child.DesiredSize);
             double distLeft = LegendRect.Left;
             double distCenX = Math.Abs(boundsArea.Width * 0.5 - (LegendRect.Left + LegendRect.Width * 0.5));
