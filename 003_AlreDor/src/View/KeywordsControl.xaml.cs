@@ -102,7 +102,7 @@ namespace AlreDor.View {
                 if (Keywords == null) Keywords = new List<string>();
 
                 // Check for duplicate tag (not case sensitive)
-                if (!Keywords.Select(k => k.ToLower()).Contains(keyword.ToLower())) {
+                if (keyword.Length > 0 && !Keywords.Select(k => k.ToLower()).Contains(keyword.ToLower())) {
                     // Update UI
                     Keywords.Add(keyword);
                     keywordsList.Items.Refresh();
