@@ -128,7 +128,7 @@ namespace AlreDor.View.Overlays
             CMVector v2 = CMVectorMath.SubtractVector(AtomThree.OrthoCoordinates, AtomTwo.OrthoCoordinates);
             CMVectorMath.NormalizeInPlace(v2);
 
-            Angle = Math.Acos(CMVectorMath.Dot(v1, v2));
+            Angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, CMVectorMath.Dot(v1, v2))));
 
             AngleLabel = new FormattedText(string.Format("{0:F3}°", Angle * CMMath.RadToDeg),
                 System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, CMOverlayUtils.LabelTypeface, 16, CMOverlayUtils.LabelBrush);
