@@ -66,7 +66,7 @@ namespace AlreDor.View.Utils {
             // nothing to recolour.
             if (DesignerProperties.GetIsInDesignMode(this)) return null;
 
-            if (this.AssociatedObject.Content == null) return null;
+            if (this.AssociatedObject == null || this.AssociatedObject.Content == null) return null;
 
             var image = this.AssociatedObject.Content as Image;
             if (image == null) {
@@ -92,6 +92,7 @@ namespace AlreDor.View.Utils {
         }
 
         private void UpdateImage(Image image) {
+            if (Image == null) return;
             if (AssociatedButton.IsChecked == true) {
                 // Image.ToString() gives the source's path, which ChangeImageColor uses to load
                 // it; Image must not be null here.
