@@ -11,9 +11,10 @@ namespace AlreDor.View
 		{
 		public VideoBrowser()
 			{
+			VideoBrowser_Loaded(this, null);
+
 			InitializeComponent();
 
-			Loaded += VideoBrowser_Loaded;
 			Closed += VideoBrowser_Closed;
 			}
 
