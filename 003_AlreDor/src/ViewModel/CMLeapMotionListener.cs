@@ -57,9 +57,9 @@ namespace AlreDor.ViewModel
                     case Gesture.GestureType.TYPE_CIRCLE:
                         CircleGesture circle = new CircleGesture(gesture);
                         bool clockwise = false;
-                        // A finger direction within 45 degrees of the circle normal counts as
+                        // A finger direction within 90 degrees of the circle normal counts as
                         // clockwise, which rotates about the view's z axis with a negative sign.
-                        if (circle.Pointable.Direction.AngleTo(circle.Normal) <= Math.PI / 4)
+                        if (circle.Pointable.Direction.AngleTo(circle.Normal) <= Math.PI / 2)
                         {
                             clockwise = true;
                         }
@@ -103,7 +103,7 @@ namespace AlreDor.ViewModel
                     if (hand.Fingers.Count > 1) numFingers++;
                 }
 
-                if (numFingers == 0)
+                if (numFingers == 0 && !needsUpdate)
                 {
                     return;
                 }
