@@ -370,9 +370,19 @@ namespace AlreDor.ViewModel
 			this.DistanceExplorer.Init(this.Structure, false);
 			Task task = Task.Delay(100).ContinueWith(delegate (Task _)
 			{
-				this.DistanceExplorer.ShowDistances(this.FromSymbol, this.ToSymbol);
-				this.LoadingDistances = false;
-			});
+				try
+				{
+					this.DistanceExplorer.ShowDistances(this.FromSymbol, this.ToSymbol);
+				}
+				catch (Exception ex)
+				{
+					Logger.Instance.DebugFormat("ShowDistances failed: {0}", ex);
+				}
+				finally
+				{
+					this.LoadingDistances = false;
+				}
+			}, TaskScheduler.FromCurrentSynchronizationContext());
 		}
         public event PropertyChangedEventHandler PropertyChanged;
 
