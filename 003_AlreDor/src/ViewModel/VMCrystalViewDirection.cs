@@ -362,8 +362,7 @@ namespace AlreDor.ViewModel
       /// <summary>
       /// Sets the default view to [0 0 1] with [0 1 0] as the vertical direction, both shown as
       /// lattice vectors and with the vertical direction not constrained. Graphics defaults to
-      /// null, yet OnOkCommand reads Graphics.IsAnimating, so applying a direction needs a graph
-      /// view.
+      /// null, in which case OnOkCommand treats the view as not animating.
       /// </summary>
       public VMCrystalViewDirection(VMGraphView graphics = null) : base("View Direction")
       {
@@ -471,10 +470,10 @@ namespace AlreDor.ViewModel
          if (Structure is not CMCrystal)
             return;
 
-         VMUtils.SetViewDirection(Structure, Structures.ToList(), Graphics.IsAnimating, ViewDirection, ShowViewDirectionAsLatticeVector, VertDirection, ShowVertDirectionAsLatticeVector, ConstrainVerticalDirection);
+         VMUtils.SetViewDirection(Structure, Structures.ToList(), Graphics != null && Graphics.IsAnimating, ViewDirection, ShowViewDirectionAsLatticeVector, VertDirection, ShowVertDirectionAsLatticeVector, ConstrainVerticalDirection);
          // While an animation is running there is no explicit replot here, because the animation
          // is expected to redraw the view itself.
-         if (!Graphics.IsAnimating)
+         if (Graphics == null || !Graphics.IsAnimating)
             ReplotAndUpdatePreview(null);
          OnActiveSelectionEventHandler();
       }
