@@ -37,6 +37,7 @@ namespace AlreDor.ViewModel
         /// saved values.
         /// </summary>
         double SaveDepthBaseUpper, SaveDepthOpacityUpper, SaveDepthBaseLower, SaveDepthOpacityLower;
+        bool isZooming;
 
         /// <summary>
         /// The zoom value is computed from the current plateaus, not stored, so it stays consistent
@@ -156,7 +157,8 @@ namespace AlreDor.ViewModel
                 SelectedDepthParameters = dp;
             }
 
-            SaveDepthProfile();
+            if (!isZooming)
+                SaveDepthProfile();
             // The plateaus may have moved, so the computed zoom is re-announced even though its
             // setter was not used.
             OnPropertyChanged(nameof(DepthZoom));
@@ -249,6 +251,7 @@ namespace AlreDor.ViewModel
 
             // A new "Custom" object is assigned so that the Equals check passes and the change
             // reaches the plot settings.
+            isZooming = true;
             DepthParameters = new DepthParameters
             {
                 DepthBaseLower = DepthBaseLower,
@@ -259,6 +262,7 @@ namespace AlreDor.ViewModel
                 DepthPlateauUpper = DepthPlateauUpper,
                 Name = "Custom"
             };
+            isZooming = false;
         }
     }
 }
