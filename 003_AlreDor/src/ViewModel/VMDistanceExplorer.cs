@@ -2036,15 +2036,21 @@ namespace AlreDor.ViewModel
 
             int numberOfFromElement = 0;
 
-            // The from count is read from the grouped parent row's children, so this relies on the
-            // from list being grouped by element. With no parent row for the symbol the count
-            // stays 0.
+            // The from count is read from the grouped parent row's children, or, in the ungrouped
+            // list, from the atom rows whose first occupant has the symbol.
             foreach (VMSearchListRow row in FromListRows)
             {
-                if (row.Label.Equals(fromElement))
+                if (row.Children != null)
                 {
-                    numberOfFromElement = row.Children.Count;
-                    break;
+                    if (row.Label.Equals(fromElement))
+                    {
+                        numberOfFromElement = row.Children.Count;
+                        break;
+                    }
+                }
+                else if ((row.Descriptor != null) && row.Descriptor.Occupants.First().Symbol.Equals(fromElement))
+                {
+                    numberOfFromElement++;
                 }
             }
 
