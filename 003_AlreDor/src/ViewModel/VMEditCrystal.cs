@@ -1052,8 +1052,8 @@ namespace AlreDor.ViewModel
                     GEPS = new List<CMSymmetryOperator>(geps);
                 }
 
-                // The shift is taken as returned, which can be null.
-                OriginShift = originShift;
+                // The shift is taken as returned; a missing shift is treated as zero.
+                OriginShift = originShift ?? new CMVector(0, 0, 0);
                 ValidateSpacegroupAndUpdate(spacegroupSymbol, true);
                 Updating = false;
             }
