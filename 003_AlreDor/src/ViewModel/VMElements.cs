@@ -619,11 +619,22 @@ namespace AlreDor.ViewModel
                 CurrentElements.Clear();
                 foreach (var e in elements)
                 {
-                    CurrentElements.Add(new VMElement(e));
+                    var vm = new VMElement(e);
+                    CurrentElements.Add(vm);
+                    (vm as INotifyPropertyChanged).PropertyChanged += Element_PropertyChanged;
                 }
                 CurrentElements.CollectionChanged += CurrentElements_CollectionChanged;
 
                 PeriodicTable = CurrentElements.ToList();
+
+                // Store the imported list and note under Custom and select it without a rebuild.
+                var custom = Elements.First(c => c.Name == "Custom");
+                custom.Elements = CurrentElements.ToList();
+                custom.Note = note;
+                UpdateCollection = false;
+                SelectedElementsCollection = custom;
+                UpdateCollection = true;
+                UpdateStatus();
 
                 return true;
             }
