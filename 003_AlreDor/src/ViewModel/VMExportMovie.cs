@@ -175,6 +175,11 @@ namespace AlreDor.ViewModel
             FramesPerSecond = CalculateFramesPerSecond();
         }
 
+        protected override void OnNumberOfFramesChanged()
+        {
+            FramesPerSecond = CalculateFramesPerSecond();
+        }
+
         /// <summary>
         /// Looping changes the effective frame count, so the duration is recomputed while the frame
         /// rate is kept.
@@ -286,6 +291,7 @@ namespace AlreDor.ViewModel
                 if (Equals(m_SpinAngles, value))
                     return;
                 m_SpinAngles = value;
+                CalculateAngularIncrements();
                 OnPropertyChanged(nameof(SpinAngles));
             }
         }
