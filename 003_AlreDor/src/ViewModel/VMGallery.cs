@@ -178,6 +178,7 @@ namespace AlreDor.ViewModel
         /// </summary>
         public void OnOpen()
         {
+            ClosePreviewsThread = false;
             PreviewsThread = new Thread(DoPreviewsThread) { IsBackground = true, Name = "GalleryPreviewsThread" };
             PreviewsThread.Start();
 
@@ -378,8 +379,11 @@ namespace AlreDor.ViewModel
                 while (!ClosePreviewsThread)
                 {
                     // Several Set calls made while a pass is running collapse into a single later
-                    // pass, because the event is auto-reset and Reset runs again after each pass.
+                    // pass, because the event is auto-reset.
                     PreviewsEvent.WaitOne();
+                    // Reset runs before the pass, so a Set that arrives during the pass is kept
+                    // and starts the next pass.
+                    PreviewsEvent.Reset();
                     // OnClose signals the event to wake this wait, so the flag is checked again
                     // before any work is done. Without this check, closing would start one more
                     // full preview pass before Join could return.
@@ -401,9 +405,6 @@ namespace AlreDor.ViewModel
                             Logger.Instance.WarnFormat("Generate previews exception: {0}", e.ToString());
                         }
                     }
-                    // A Set that arrives while a pass is running is cleared here, so its change is
-                    // only picked up by the next signal.
-                    PreviewsEvent.Reset();
                 }
             }
             catch (Exception e)
