@@ -2253,8 +2253,8 @@ namespace AlreDor.ViewModel
 			// and force all structures to that value
 			if (AnimationSyncScale)
 			{
-				// First() throws when no structure was visible at the start.
-				CMStructure firstStructure = SaveStartStructures.First();
+				// Falls back to the first frame when no structure was visible at the start.
+				CMStructure firstStructure = SaveStartStructures.FirstOrDefault() ?? Structures.First();
 
 				double scale = firstStructure.PlotSpecs.Scale;
 
@@ -2280,7 +2280,11 @@ namespace AlreDor.ViewModel
 				// hack to avoid main thread collision between next frame and spin autorotation
 				var timer = Task.Delay(100).ContinueWith((task) =>
 				{
-					StartAutoRotation();
+					Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+					{
+						if (IsAnimating && AnimationAutoRotate && !IsAutoRotating)
+							StartAutoRotation();
+					}));
 				});
 			}
         }
@@ -2300,7 +2304,7 @@ namespace AlreDor.ViewModel
 			}
 			else if (AnimationPaused)
 			{
-                StartAnimation();
+                StartAnimation(ShowNextFrameAction);
 				AnimationPaused = false;
 			}
         }
