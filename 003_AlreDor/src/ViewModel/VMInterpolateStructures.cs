@@ -42,6 +42,7 @@ namespace AlreDor.ViewModel
                     return;
                 m_NumSourceStructures = value;
                 OnPropertyChanged(nameof(NumStructuresToAdd));
+                OnNumInterpolationsChanged();
                 OnPropertyChanged(nameof(NumSourceStructures));
             }
         }
@@ -78,8 +79,7 @@ namespace AlreDor.ViewModel
         {
             NumInterpolations = 1;
             NumSourceStructures = 2;
-            // The NumSourceStructures setter does not refresh the text, so it is rebuilt here
-            // after both values are set, giving "1 structures to add".
+            // The text is rebuilt here after both values are set, giving "1 structures to add".
             OnNumInterpolationsChanged();
         }
 
