@@ -117,13 +117,13 @@ namespace AlreDor.ViewModel {
         }
         public string TaggedLabelInBrackets {
             get {
-                var a = LatticePlane.TaggedLabel();
+                var a = LatticePlane?.TaggedLabel();
                 return "( " + a + " )";
             }
             set {
                 if (string.Equals(TaggedLabelInBrackets, value, StringComparison.Ordinal)) { return; }
                 var newValue = value;
-                if (LatticePlane.UseFourIndexNotation) {
+                if (LatticePlane?.UseFourIndexNotation == true) {
 
                 }
                 else {
