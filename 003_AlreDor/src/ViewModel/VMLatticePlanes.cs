@@ -279,7 +279,7 @@ namespace AlreDor.ViewModel
 			// Reads the model's plane list rather than the LatticePlanes collection, so it is
 			// false when the structure is not a crystal even if the view-model list is briefly
 			// populated.
-			get { return (Structure != null && (Structure as CMCrystal).LatticePlanes != null && (Structure as CMCrystal).LatticePlanes.Any()); }
+			get { return (Structure is CMCrystal && (Structure as CMCrystal).LatticePlanes != null && (Structure as CMCrystal).LatticePlanes.Any()); }
 		}
 
 		#endregion
