@@ -168,7 +168,7 @@ namespace AlreDor.ViewModel
 
             // A fresh CMLegend means the copy does not take the source's font or selection state.
             Legend = new CMLegend();
-            Rows = legend.Rows.ToList();
+            Rows = legend.Rows?.ToList();
             ShowFrame = legend.ShowFrame;
             FillBackground = legend.FillBackground;
             DockChoice = legend.DockChoice;
@@ -961,7 +961,12 @@ namespace AlreDor.ViewModel
                                     // The last real row is replaced by the "....." marker so the
                                     // marker fits in the space the check just found to be full.
                                     // The break stops scanning all remaining sites.
-                                    rows.RemoveAt(rows.Count - 1);
+                                    if (rows.Count > 0)
+                                    {
+                                        rows.RemoveAt(rows.Count - 1);
+                                        labels.RemoveAt(labels.Count - 1);
+                                        counts.RemoveAt(counts.Count - 1);
+                                    }
 
                                     var overflowRow = new VMLegendRow();
                                     overflowRow.Label = kOverflowRow;
@@ -1312,9 +1317,10 @@ namespace AlreDor.ViewModel
                 }
                 if (listRows.Count > availableRows && !OverflowLegend)
                 {
-                    // With 10 rows and 4 available, this removes 6 rows starting at index 3. That
+                    // With 10 rows and 4 available, this removes 7 rows starting at index 3. That
                     // leaves 3 real rows, and the overflow marker brings the total back to 4.
-                    listRows.RemoveRange(availableRows - 1, listRows.Count - availableRows);
+                    var keepRows = Math.Max(availableRows - 1, 0);
+                    listRows.RemoveRange(keepRows, listRows.Count - keepRows);
                     var overflowRow = new VMLegendRow();
                     overflowRow.Label = kOverflowRow;
                     listRows.Add(overflowRow);
