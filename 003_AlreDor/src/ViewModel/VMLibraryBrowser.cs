@@ -1228,6 +1228,7 @@ namespace AlreDor.ViewModel
 		{
 			OnSelectedBrowserElementsChanged();
 			// A new preview thread starts on each OnOpen, and OnClose stops it.
+			ClosePreviewsThread = false;
 			PreviewsThread = new Thread(DoPreviewsThread) { IsBackground = true, Name = "LibraryBrowserPreviewsThread" };
 			PreviewsThread.Start();
 
@@ -2350,6 +2351,8 @@ namespace AlreDor.ViewModel
 			if (parent == null) return;
 			parent.RemoveChildren(SelectedCollection);
 			if (favourite) SaveFavourites();
+			SelectedCollection = parent;
+			SelectedCollection.IsSelected = true;
 			var browserElements = SetBrowserElements(FlatView);
 			AddNotesToBrowserElements(browserElements, SelectedCollection.Notes, SelectedCollection.Title);
 		}
@@ -2360,7 +2363,7 @@ namespace AlreDor.ViewModel
 				SelectedCollection.RemoveChildren(element);
 			}
 
-			if (SelectedCollection == Favourites) SaveFavourites();
+			if (SelectedCollection == Favourites || SelectedCollection.IsFavourite) SaveFavourites();
 			var browserElements = SetBrowserElements(FlatView);
 			AddNotesToBrowserElements(browserElements, SelectedCollection.Notes, SelectedCollection.Title);
 		}
