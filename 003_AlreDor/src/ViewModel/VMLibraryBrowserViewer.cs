@@ -334,8 +334,9 @@ namespace AlreDor.ViewModel
 			GraphView.ClearScreen();
 
 			var thePath = element.Path;
-			// A missing file or a failed import leaves the view cleared while the current element
-			// stays unchanged. Navigation then moves relative to the previous file.
+			ViewerLibraryBrowserObject = element;
+			// A missing file or a failed import leaves the view cleared with this element recorded
+			// as current. Navigation then moves on from this file.
 			if (!File.Exists(thePath))
 				return;
 
@@ -676,9 +677,9 @@ namespace AlreDor.ViewModel
 
 		private void OnAtomLabelsCommand()
 		{
-			// The new label state is taken from the first loaded structure and then applied only
-			// to the visible structures. This throws if no structures are loaded.
-			var enable = !ViewerStructures.First().AreAtomLabelsVisible();
+			// The new label state is taken from the first visible structure (or the first loaded
+			// one) and then applied only to the visible structures. This throws if no structures are loaded.
+			var enable = !(GraphView.VisibleStructures.FirstOrDefault() ?? ViewerStructures.First()).AreAtomLabelsVisible();
 			foreach (var s in GraphView.VisibleStructures)
 			{
                 s.ShowAtomLabels(enable);
