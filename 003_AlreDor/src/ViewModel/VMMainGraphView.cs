@@ -1036,9 +1036,9 @@ namespace AlreDor.ViewModel
 
 			if (hitAtom != null)
 			{
-				// Bonding and retyping only happen when the previous click was in the target
+				// Bonding and retyping only happen when the previous click was in the hit
 				// structure.
-				if (LastAtomClicked != null && LastStructureClicked == structure)
+				if (LastAtomClicked != null && LastStructureClicked == theStructure)
 				{
 					if (shiftIsDown)
 					{
@@ -1105,7 +1105,7 @@ namespace AlreDor.ViewModel
 				var newCoords = new CMVector(currentPoint.X, currentPoint.Y, 0);
 
 				// In crystals a new atom is placed at the highest Z of the visible atoms, so it
-				// lies in front. With no visible atoms this stays at double.MinValue.
+				// lies in front. With no visible atoms Z stays at zero.
 				if (!structure.IsMolecule)
 				{
 					// work out the maximum height for the atoms
@@ -1118,7 +1118,8 @@ namespace AlreDor.ViewModel
 							maxHeight = atom.OrthoCoordinates.Z;
 					}
 
-					newCoords.Z = maxHeight;
+					if (maxHeight > double.MinValue)
+						newCoords.Z = maxHeight;
 				}
 
 				// add new atoms of whatever type is the current selection
