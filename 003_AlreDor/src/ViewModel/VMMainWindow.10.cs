@@ -392,6 +392,7 @@ namespace AlreDor.ViewModel
             }
             else
             {
+                MessageSender.Hide();
                 DisplayMessage.ShowSubtitle("Search cancelled", true);
             }
             // The crystal is replotted whether the search finished or was cancelled.
@@ -554,7 +555,8 @@ namespace AlreDor.ViewModel
 
         private void SurfaceThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            VMVolumetricData.AddDataset(CurrentCrystal.Datasets.Last(), false);
+            if (!e.Cancelled)
+                VMVolumetricData.AddDataset(CurrentCrystal.Datasets.Last(), false);
             CurrentCrystal.ReplotAndUpdatePreview();
             ReplotAndUpdatePreview(CurrentCrystal, false);
             MessageSender.Hide();
@@ -605,7 +607,8 @@ namespace AlreDor.ViewModel
 
         private void DistanceThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            VMVolumetricData.AddDataset(CurrentCrystal.Datasets.Last(), false);
+            if (!e.Cancelled)
+                VMVolumetricData.AddDataset(CurrentCrystal.Datasets.Last(), false);
             CurrentCrystal.ReplotAndUpdatePreview();
             ReplotAndUpdatePreview(CurrentCrystal, false);
             MessageSender.Hide();
