@@ -337,7 +337,7 @@ namespace AlreDor.ViewModel
       // with it instead of being sent by message.
       if (singleCrystalProcesses.Length == 0)
       {
-        SingleCrystalDiffractionPattern(crystal);
+        Application.Current.Dispatcher.Invoke(() => SingleCrystalDiffractionPattern(crystal));
         return;
       }
 
@@ -393,9 +393,12 @@ namespace AlreDor.ViewModel
         // branch.
         if (!replace && LiveRotationSessionId != Guid.Empty)
         {
-          StopLiveRotationMode();
-          LiveRotationSessionId = Guid.Empty;
-          OnLiveRotationDiffractionPatternCommand();
+          Application.Current.Dispatcher.Invoke(() =>
+          {
+            StopLiveRotationMode();
+            LiveRotationSessionId = Guid.Empty;
+            OnLiveRotationDiffractionPatternCommand();
+          });
         }
 
       }
@@ -809,8 +812,8 @@ namespace AlreDor.ViewModel
       var dpi = WindowsUtil.GetDPI();
       if (dpi.HasValue) dpiMultiplier = UserPreferences.ExportGraphicsResolution / dpi.Value.Width;
 
-      // This assumes a primary selection exists whenever any structure is visible.
-      System.Drawing.Bitmap bitmap = GraphView.GraphicsEngine.ImageForExport(structures, PrimarySelection.Structure.PlotSpecs, dpiMultiplier, false);
+      // Without a primary selection, the plot settings of the first visible structure are used.
+      System.Drawing.Bitmap bitmap = GraphView.GraphicsEngine.ImageForExport(structures, (PrimarySelection?.Structure ?? structures.First()).PlotSpecs, dpiMultiplier, false);
       Clipboard.SetImage(ImageUtils.BitmapToBitmapSource(bitmap));
     }
 
