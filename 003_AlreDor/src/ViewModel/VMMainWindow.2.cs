@@ -146,9 +146,10 @@ namespace AlreDor.ViewModel
                             Logger.Instance.DebugFormat("Connected {0}", connectCount);
                             connectCount++;
                             // The peer gets the current absolute orientation as soon as both pipes
-                            // are up, before any message is read. This needs CurrentCrystal to be
-                            // non-null.
-                            SendOrientationMatrix(CurrentCrystal.OriMat);
+                            // are up, before any message is read, when a crystal is selected.
+                            var crystal = CurrentCrystal;
+                            if (crystal != null)
+                                SendOrientationMatrix(crystal.OriMat);
                             resultRead = LiveRotationSCPipeServer.BeginRead(buffer, 0, 72, null, null);
                             // OrientationChanged sends nothing until this flag is set, so no
                             // rotation goes out before the starting orientation.
@@ -186,9 +187,10 @@ namespace AlreDor.ViewModel
                                             orientationMatrix[1, 0] = reader.ReadSingle(); orientationMatrix[1, 1] = reader.ReadSingle(); orientationMatrix[1, 2] = reader.ReadSingle();
                                             orientationMatrix[2, 0] = reader.ReadSingle(); orientationMatrix[2, 1] = reader.ReadSingle(); orientationMatrix[2, 2] = reader.ReadSingle();
                                             // Structures and the view may be changed only on the
-                                            // UI thread. Invoke blocks this thread, so the next
-                                            // read waits until the update is done.
-                                            Application.Current.Dispatcher.Invoke(() =>
+                                            // UI thread. This thread waits for the update, so the
+                                            // next read waits until it is done, unless the session
+                                            // is stopped meanwhile.
+                                            var op = Application.Current.Dispatcher.InvokeAsync(() =>
                                             {
                                                 // The flag is clear while the session is shutting
                                                 // down or still setting up, and the message is then
@@ -209,6 +211,12 @@ namespace AlreDor.ViewModel
                                                 GraphView.Draw(false);
                                                 LiveSingleCrystalRotation = true;
                                             });
+                                            if (WaitHandle.WaitAny(new WaitHandle[] { ((IAsyncResult)op.Task).AsyncWaitHandle, LiveRotationEvent }) == 1)
+                                            {
+                                                done = true;
+                                                break;
+                                            }
+                                            op.Task.Wait();
                                         }
                                     }
                                 }
@@ -236,7 +244,7 @@ namespace AlreDor.ViewModel
                                             matrix[0, 0] = reader.ReadDouble(); matrix[0, 1] = reader.ReadDouble(); matrix[0, 2] = reader.ReadDouble();
                                             matrix[1, 0] = reader.ReadDouble(); matrix[1, 1] = reader.ReadDouble(); matrix[1, 2] = reader.ReadDouble();
                                             matrix[2, 0] = reader.ReadDouble(); matrix[2, 1] = reader.ReadDouble(); matrix[2, 2] = reader.ReadDouble();
-                                            Application.Current.Dispatcher.Invoke(() =>
+                                            var op = Application.Current.Dispatcher.InvokeAsync(() =>
                                             {
                                                 if (!LiveSingleCrystalRotation) return;
                                                 LiveSingleCrystalRotation = false;
@@ -254,6 +262,12 @@ namespace AlreDor.ViewModel
                                                 GraphView.Draw(false);
                                                 LiveSingleCrystalRotation = true;
                                             });
+                                            if (WaitHandle.WaitAny(new WaitHandle[] { ((IAsyncResult)op.Task).AsyncWaitHandle, LiveRotationEvent }) == 1)
+                                            {
+                                                done = true;
+                                                break;
+                                            }
+                                            op.Task.Wait();
                                         }
                                     }
                                 }
