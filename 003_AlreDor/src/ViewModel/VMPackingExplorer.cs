@@ -159,8 +159,9 @@ namespace AlreDor.ViewModel
 									 (int)OriginChoice,
 									 centroid,
 									 RangeMin, RangeMax);
-			// Assigning Volume runs OnVolumeChanged, which is skipped while Updating is true.
-			Volume = crystal.Volume;
+			// The field is written directly, so OnVolumeChanged does not rescale the cell here.
+			_volume = crystal.Volume;
+			OnPropertyChanged(nameof(Volume));
 
 			crystal.Name = $"{SourceMolecule.Name} crystal";
 			crystal.ModelType = modelType;
@@ -2487,6 +2488,8 @@ namespace AlreDor.ViewModel
 		{
 			PreviewThreadTermHandle.Set();
 			PreviewThread.Join();  // wait til finished
+			// Let any preview already queued for the UI thread reach the view before copying.
+			Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() => { }));
 			CopyCrystalToMainWindowCallback((CMCrystal)CurrentCrystal.Clone());
 			Close = true;
 		}
