@@ -29,11 +29,12 @@ namespace AlreDor.ViewModel
 			// ToList snapshots the visible structures before any rotation runs.
 			foreach (var structure in VMUtils.VisibleStructures(Structures).ToList())
 			{
-				// In molecule mode the explorer rotates the molecule once per visible structure,
-				// so two visible structures apply the same rotation twice.
+				// In molecule mode the explorer rotates the molecule once, however many
+				// structures are visible.
 				if (RotateMolecule)
 				{
 					PackingExplorer.RotateMolecule(xAmount, yAmount, zAmount);
+					break;
 				}
 				else
 				{
