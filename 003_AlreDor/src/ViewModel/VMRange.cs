@@ -278,6 +278,16 @@ namespace AlreDor.ViewModel
             if (crystal != null)
             {
                 crystal.AutoSetPlotRange();
+
+                // Maxima first, for the same reason as in CentreRangeForAxis.
+                var rangeMin = crystal.RangeMin;
+                var rangeMax = crystal.RangeMax;
+                XMax = rangeMax.X;
+                YMax = rangeMax.Y;
+                ZMax = rangeMax.Z;
+                XMin = rangeMin.X;
+                YMin = rangeMin.Y;
+                ZMin = rangeMin.Z;
             }
         }
 
