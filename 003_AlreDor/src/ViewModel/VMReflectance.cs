@@ -560,7 +560,10 @@ namespace AlreDor.ViewModel
             var match = ReflectancePresets.FirstOrDefault(p => p.Name == preset);
             if (match != null)
             {
-                SelectedReflectivity = match;
+                if (Equals(SelectedReflectivity, match))
+                    OnSelectedReflectivityChanged();
+                else
+                    SelectedReflectivity = match;
             }
 
         }
