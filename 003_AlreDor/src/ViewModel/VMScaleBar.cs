@@ -526,8 +526,15 @@ namespace AlreDor.ViewModel
             RaisePropertyChanged(nameof(UseOutline));
             RaisePropertyChanged(nameof(Thickness));
             RaisePropertyChanged(nameof(BarThickness));
-            // Colours live on ScaleBar, so a notification for ScaleBar refreshes those bindings.
+            // Colours live on ScaleBar and are raised through their wrapper properties.
             RaisePropertyChanged(nameof(ScaleBar)); // Colors
+            RaisePropertyChanged(nameof(Color));
+            RaisePropertyChanged(nameof(UseShadow));
+            RaisePropertyChanged(nameof(GuideLength));
+            RaisePropertyChanged(nameof(FontSize));
+            RaisePropertyChanged(nameof(LabelFontDescription));
+            RaisePropertyChanged(nameof(FontFamily));
+            RaisePropertyChanged(nameof(Inset));
         }
 
         public Size Size
