@@ -250,7 +250,7 @@ namespace AlreDor.ViewModel
            // Subscribes only once. Later runs reuse the same subscription.
            if (SimulationEnergyEventToken == null)
            {
-              // Events are delivered on a background thread. The subscriber reference is kept
+              // Events are delivered on the UI thread. The subscriber reference is kept
               // alive, so the subscription lasts until the token is disposed.
               SimulationEnergyEventToken = SimulationEnergyEvent.Subscribe(o =>
               {
@@ -260,7 +260,7 @@ namespace AlreDor.ViewModel
                  {
                     AddEnergyValue(o);
                  }
-              }, ThreadOption.BackgroundThread, true);
+              }, ThreadOption.UIThread, true);
            }
         }
 
