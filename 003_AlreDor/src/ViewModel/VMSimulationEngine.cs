@@ -1025,7 +1025,7 @@ namespace AlreDor.ViewModel
 							// average number of phonons
 							var x = kHcOverBoltzmann * frequencies[iPoint][iMode] / temperature;
 							var y = Math.Exp(x);
-							freqV += (1.0 / numPoints) * (0.5 + frequencies[iPoint][iMode] * 1 / (y - 1.0));
+							freqV += (1.0 / numPoints) * (frequencies[iPoint][iMode] * 1 / (y - 1.0));
 							freqU += (1.0 / numPoints) * (Math.Log(1.0 - Math.Exp(-x)));
 							Cvib += (1.0 / numPoints) * (Math.Pow(x, 2.0) * y / Math.Pow(y - 1.0, 2.0));
 
@@ -1528,8 +1528,9 @@ namespace AlreDor.ViewModel
 						break;
 					case 6: // Orthorhombic
 						cell.crystalFamily = 3;
-						cell.constraints[0] = cell.constraints[1] = cell.constraints[2] = i = 1;
-						cell.constraints[3] = cell.constraints[4] = cell.constraints[5] = i = 4;
+						cell.constraints[0] = 1;
+						cell.constraints[1] = 2;
+						cell.constraints[2] = 3;
 						break;
 					case 3: // Monoclinic
 						cell.crystalFamily = 4;
@@ -1542,7 +1543,9 @@ namespace AlreDor.ViewModel
 						cell.constraints[0] = 1;
 						cell.constraints[1] = 2;
 						cell.constraints[2] = 3;
+						cell.constraints[3] = 4;
 						cell.constraints[4] = 5;
+						cell.constraints[5] = 6;
 						break;
 					case 1: // Super Cell
 						cell.crystalFamily = 6;
@@ -1655,9 +1658,9 @@ namespace AlreDor.ViewModel
 						continue;
 					}
 					var gepIndex = cp.Geps.IndexOf (gep);
-					// Every atom that has an operator also writes its index into slot 0, so slot 0
-					// ends up holding the index of the last such atom visited.
-					retAtoms [0].gepIndex = gepIndex; // the index to be applied to the first (non-existent) atom, rec[numAtomsToRed]... added above for indices starting at 1 (for the matrix stuff fortran) 
+					// Slot 0 is written only for the first atom, so it keeps that atom's own index.
+					if (index == 0)
+						retAtoms [0].gepIndex = gepIndex; // the index to be applied to the first (non-existent) atom, rec[numAtomsToRed]... added above for indices starting at 1 (for the matrix stuff fortran) 
 					retAtoms [index].gepIndex = gepIndex;
 				}
 			}
@@ -1895,9 +1898,8 @@ namespace AlreDor.ViewModel
 
 			for(int i = 0; i < 3; i++){
 				for(int j = 0; j < 3; j++){
-					// The flat index is i+j, so different (i, j) pairs write to the same slot:
-					// (0,1) and (1,0) both land in slot 1, and only slots 0 to 4 are ever written.
-					retSymmetryOperator.rot[i+j] = (symmetryOperator.Rotation[i])[j];
+					// The flat index is i*3+j, so the nine elements are stored row by row.
+					retSymmetryOperator.rot[i*3+j] = (symmetryOperator.Rotation[i])[j];
 				}
 				retSymmetryOperator.trans[i] = symmetryOperator.Transformation[i];
 			}
@@ -1970,8 +1972,8 @@ namespace AlreDor.ViewModel
 							Logger.Instance.Warn ("Failed to match atom in molecule with crystals array!");
 							return null;
 						}
-						// atomToRelax is a struct copy and is not written back into atomsToRelax,
-						// so the rings assigned to it are lost.
+						// atomToRelax is a struct copy, so it is written back into atomsToRelax
+						// once its rings are assigned.
 						var atomToRelax = atomsToRelax[index];
 						atomToRelax.numRings = 0;
 						var rings = RingsForAtom(atom,theCrystal);
@@ -1987,6 +1989,7 @@ namespace AlreDor.ViewModel
 							}
 							atomToRelax.rings = ringsPtr;
 						}
+						atomsToRelax[index] = atomToRelax;
 					}
 				}
 				moleculesToRelax[i] = rec;
