@@ -259,7 +259,7 @@ namespace AlreDor.ViewModel
                 if (symbolfound)
                 {
                     var Spacegroup = CMSpaceGroups.Spacegroups[spacegroupIndex];
-                    if (Spacegroup.schoenflies.Length == 0)
+                    if (Spacegroup.schoenflies.Length == 0 || Spacegroup.cellChoice == CMSpaceGroups.CellChoiceRhombohedral)
                     {
                         if (!this.ShowUnconventional)
                         {
