@@ -1891,7 +1891,7 @@ namespace AlreDor.ViewModel
 						// An interconnected framework cannot be split into molecules, so the
 						// method returns before rebuilding rows.
 						DisplayMessage.ShowFrameworkAlert();
-						GroupAtomsByElement = false;
+						GroupAtomsByMolecule = false;
 						return;
 					}
 				}
@@ -3434,7 +3434,8 @@ namespace AlreDor.ViewModel
             if (byDesc == null) return;
 
 			numBonds = Structure.CoordNumForAtomDescriptor(byDesc);
-			double hue = 0.66667 + ((numBonds - minNumBonds) * -0.66667) / (1.0 * maxNumBonds - minNumBonds);
+			double bondRange = 1.0 * maxNumBonds - minNumBonds;
+			double hue = bondRange > 0 ? 0.66667 + ((numBonds - minNumBonds) * -0.66667) / bondRange : 0.66667;
 			row.Color = CMColor.FromHSV(hue * 360, 1, 0.5, 1);
 			SetColor(row);
 		}
