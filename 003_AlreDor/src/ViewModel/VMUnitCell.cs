@@ -59,6 +59,7 @@ namespace AlreDor.ViewModel
             {
                 var unitCell = (Structure as CMCrystal).CellFrame;
                 IsEnabled = unitCell.Show;
+                OnIsEnabledChanged();
                 Style = unitCell.Style;
                 LineColor = unitCell.LineColor;
                 LineWidth = unitCell.LineWidth;
