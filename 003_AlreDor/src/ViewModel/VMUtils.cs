@@ -491,7 +491,10 @@ namespace AlreDor.ViewModel
                     break;
                 case CMModelType.kModelTypeThermalEllipsoid:
                     if (atomDescriptor.EllipsoidStyle == CMEllipsoidStyle.kEllipsoidStyleBlank)
+                    {
                         image = null;
+                        break;
+                    }
                     CMSite site = null;
                     // A descriptor that is not a CMSite is treated as a CMAtom, and its site is
                     // used to decide between an ellipsoid image and a sphere image.
