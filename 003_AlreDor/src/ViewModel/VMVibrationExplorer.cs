@@ -1213,7 +1213,7 @@ namespace AlreDor.ViewModel
 			var vibs = new List<CMVibration>(){ SelectedVibration };
 			foreach( CMVibration vib in vibs )
 			{
-				if( vib.Frequency > 0.0001 )
+				if( vib != null && vib.Frequency > 0.0001 )
 				{
 					show = true;
 					break;
