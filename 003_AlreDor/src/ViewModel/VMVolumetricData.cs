@@ -380,9 +380,9 @@ namespace AlreDor.ViewModel
         /// <summary>
         /// Whether the document has any volumetric datasets
         /// </summary>
-        public bool HasDatasets => Structure != null &&
-                                      ((Structure as CMCrystal).Datasets != null) &&
-                                      (Structure as CMCrystal).Datasets.Any();
+        public bool HasDatasets => Structure is CMCrystal crystal &&
+                                      (crystal.Datasets != null) &&
+                                      crystal.Datasets.Any();
 
 
         #endregion ===================== Public properties ==============
