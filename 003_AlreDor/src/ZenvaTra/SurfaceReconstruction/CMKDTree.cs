@@ -365,7 +365,7 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
             }
 
             // Checking whether the point is greater than the point on the same dimension as the split dimension
-            else if (splitComponent < 0) // If value is greater than node's value along the split axis, check the right node
+            else // If value is greater than or equal to node's value along the split axis, check the right node
             {
                 // If the right node exists, then add the point as a leaf to the children
                 if (node.right != null)
@@ -374,8 +374,8 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
                 // Otherwise, we've just come across a leaf, so let's create one before returning
                 else
                 {
-                    // A point equal to the node on the split axis (splitComponent == 0) matches
-                    // neither branch and is not inserted anywhere.
+                    // A point equal to the node on the split axis (splitComponent == 0) goes to
+                    // the right, matching the order the searches follow.
                     KDNode leaf = new KDNode(point.x, point.y, point.z);
                     leaf.KDPoints.Add(point);
                     leaf.isLeaf = true;
