@@ -332,7 +332,7 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
                 return 2 * Math.PI;
 
             // Check whether the nexts are on the same side in the first basis
-            if (Math.Sign(v.x) == Math.Sign(w.x))
+            if (Math.Sign(b.x) == Math.Sign(d.x))
             {
                 // Neighbours on the same side: the plain angle between the projections, in [0, π].
                 return Math.Acos(glm.dot(b, d) / (bLength * dLength));
@@ -380,7 +380,7 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
                 return 2 * Math.PI;
 
             // Check whether the nexts are on the same side in the first basis
-            if (Math.Sign(v.x) == Math.Sign(w.x))
+            if (Math.Sign(b.x) == Math.Sign(d.x))
             {
                 // Acos can return NaN when rounding pushes the ratio just past ±1.
                 return Math.Acos(glm.dot(b, d) / (bLength * dLength));
