@@ -28,12 +28,12 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
 
 
         /// <summary>
-        /// This constructor links the triangle into a ring but leaves pointsInOrder empty, so the
-        /// first AddTriangle sees none of its points.
+        /// This constructor links the triangle into a ring and records its points in pointsInOrder
+        /// in walking order.
         /// </summary>
         public KDSurface(KDTriangle firstTriangle)
         {
-            pointsInOrder = new List<KDPoint>();
+            pointsInOrder = new List<KDPoint> { firstTriangle.A, firstTriangle.B, firstTriangle.C };
             // The ring runs A→B→C→A forward and the reverse way through prev.
             firstTriangle.A.next = firstTriangle.B;
             firstTriangle.B.next = firstTriangle.C;
@@ -400,6 +400,7 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
         {
             // The clone keeps point's old next, so the ring runs point → pt → old next.
             KDPoint pt = point.Clone();
+            pt.next.prev = pt;
             point.next = pt;
             pt.prev = point;
             int hix = pointsInOrder.IndexOf(point);
