@@ -333,8 +333,8 @@ namespace CMUtils
             // Alpha is taken on a 0..1 scale and turned into a byte, then clamped to 0..255 so
             // that out-of-range inputs cannot wrap around when cast.
             int a = (int)(alpha * 255.0);
-            // The hue is clamped rather than wrapped, so 360 gives j = 6, which no case matches;
-            // r, g and b then keep their zero start values and the result is black.
+            // The hue is clamped rather than wrapped, so 360 gives j = 6, which is handled
+            // together with sector 0 and gives the same colour as a hue of 0.
             double h = Math.Max(0.0, Math.Min(360.0, hue));
             double s = Math.Max(0.0, Math.Min(1.0, saturation));
             double i = Math.Max(0.0, Math.Min(1.0, brightness));
@@ -358,6 +358,7 @@ namespace CMUtils
                 switch (j)
                 {
                     case 0:
+                    case 6:
                         r = i; g = t; b = p;
                         break;
                     case 1:
@@ -583,8 +584,8 @@ namespace CMUtils
             CMColor color = obj as CMColor;
             if (color == null)
                 return false;
-            // RGB is compared with a 0.001 tolerance but alpha must match exactly; because the
-            // hash is by reference, equal colours can still hash differently in dictionaries.
+            // RGB is compared with a 0.001 tolerance but alpha must match exactly, so the
+            // hash is taken from alpha alone.
             if (Math.Abs(Red - color.Red) < 1E-3 &&
                 Math.Abs(Green - color.Green) < 1E-3 &&
                 Math.Abs(Blue - color.Blue) < 1E-3 &&
@@ -598,7 +599,7 @@ namespace CMUtils
         /// <returns></returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Alpha.GetHashCode();
         }
     }
 }
