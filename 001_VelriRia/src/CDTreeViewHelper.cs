@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -206,8 +207,8 @@ namespace VelriRia
             }
         }
 
-        // making a map of treeviews to treeviewbehaviors is necessary, but it prevents treeviews from releasing their reference 
-        static Dictionary<DependencyObject, TreeViewSelectedItemBehavior> behaviors = new Dictionary<DependencyObject, TreeViewSelectedItemBehavior>();
+        // making a map of treeviews to treeviewbehaviors is necessary; a weak one lets treeviews be released
+        static ConditionalWeakTable<DependencyObject, TreeViewSelectedItemBehavior> behaviors = new ConditionalWeakTable<DependencyObject, TreeViewSelectedItemBehavior>();
         public static readonly DependencyProperty SelectedItemsProperty =
         DependencyProperty.RegisterAttached("SelectedItems", typeof(object), typeof(CDTreeViewHelper), new UIPropertyMetadata(null, SelectedItemsChanged));
         public static object GetSelectedItems(DependencyObject obj)
@@ -224,8 +225,7 @@ namespace VelriRia
                 return;
             // Only the first bound value is used; binding a different list later has no effect.
             // The list must implement both IList and INotifyCollectionChanged, or the casts throw.
-            if (!behaviors.ContainsKey(obj))
-                behaviors.Add(obj, new TreeViewSelectedItemBehavior(obj as TreeView, (IList)e.NewValue));
+            behaviors.GetValue(obj, o => new TreeViewSelectedItemBehavior(o as TreeView, (IList)e.NewValue));
         }
 
         /// Returns the item container 
