@@ -73,6 +73,7 @@ namespace AlreDor.View.Utils {
                         yCounter += stride;
                     }
                 }
+                writableBitmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
                 writableBitmap.Unlock();
 
                 // Frozen so the bitmap can be shared and used from other threads.
