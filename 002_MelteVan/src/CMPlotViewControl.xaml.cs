@@ -437,6 +437,7 @@ namespace MelteVan
 		public CMPlotViewControl()
 		{
 			InitializeComponent();
+			SetCurrentValue(PlotViewProperty, new CMPlotView());
 			Init();
 			IsEnabledChanged += (s, e) =>
 			{
