@@ -3199,6 +3199,7 @@ namespace MelteVan
 					if (CursorHotRect().Contains(mousePos))
 					{
 						DragCursor = true;
+						CaptureMouse();
 					}
 					else
 					{
@@ -3227,6 +3228,7 @@ namespace MelteVan
 				return;
 			}
 			DragCursor = false;
+			ReleaseMouseCapture();
 			InvalidateVisual();
 			e.Handled = true;
 		}
