@@ -3233,6 +3233,13 @@ namespace MelteVan
 			e.Handled = true;
 		}
 
+		protected override void OnMouseLeave(MouseEventArgs e)
+		{
+			base.OnMouseLeave(e);
+			if (!DragCursor)
+				Mouse.OverrideCursor = null;
+		}
+
 		/// <summary>
 		/// Mouse move
 		/// </summary>
