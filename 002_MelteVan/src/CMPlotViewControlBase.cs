@@ -563,6 +563,10 @@ namespace MelteVan
 					}
 				}
 
+				if (isFirst)
+				{
+					return;
+				}
 				// reverse pass for bottom edge of polygon
 				for (int i = count - 1; i >= 0; i--)
 				{
@@ -843,6 +847,10 @@ namespace MelteVan
 						p = PointForXValue(dp.X + HistogramInterval, dp.Y);
 						geometryContext.LineTo(p, true, true);
 					}
+				}
+				if (firstPoint)
+				{
+					return;
 				}
 				// reverse pass for bottom edge of polygon
 				for (int i = count - 1; i >= 0; i--)
