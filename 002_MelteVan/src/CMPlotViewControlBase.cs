@@ -2495,7 +2495,7 @@ namespace MelteVan
 			{
 				DragCursor = false;
 				// A cursor outside the XMin to XMax range cannot be grabbed.
-				bool cursorIsValid = XCursor >= XMin && XCursor <= XMax;
+				bool cursorIsValid = XCursor >= Math.Min(XMin, XMax) && XCursor <= Math.Max(XMin, XMax);
 				if (ShowCursor && cursorIsValid)
 				{
 					if (CursorHotRect().Contains(pos))
