@@ -2501,6 +2501,7 @@ namespace MelteVan
 					if (CursorHotRect().Contains(pos))
 					{
 						DragCursor = true;
+						CaptureMouse();
 					}
 					else
 					{
@@ -2526,6 +2527,7 @@ namespace MelteVan
 			}
 
 			DragCursor = false;
+			ReleaseMouseCapture();
 			InvalidateVisual();
 			e.Handled = true;
 		}
