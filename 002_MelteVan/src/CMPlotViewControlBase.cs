@@ -2532,6 +2532,13 @@ namespace MelteVan
 			e.Handled = true;
 		}
 
+		protected override void OnMouseLeave(MouseEventArgs e)
+		{
+			base.OnMouseLeave(e);
+			if (!DragCursor)
+				Mouse.OverrideCursor = null;
+		}
+
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
 			if (!PlotView.Enabled)
