@@ -52,7 +52,7 @@ namespace AlreDor.View {
                 DragCursor = false;
                 // A cursor outside the visible x range can neither be dragged nor cleared by a
                 // click.
-                bool cursorPresent = (XCursor >= XMin && XCursor <= XMax);
+                bool cursorPresent = (XCursor >= Math.Min(XMin, XMax) && XCursor <= Math.Max(XMin, XMax));
                 var plot = PlotAtPoint(mousePos);
 
 
