@@ -67,6 +67,7 @@ namespace AlreDor.View {
                     // selection.
                     if (CursorHotRect().Contains(mousePos)) {
                         DragCursor = true;
+                        CaptureMouse();
                     } else {
                         DispersionPlotView.SelectedPlot = null;
                         ShowCursor = false;
