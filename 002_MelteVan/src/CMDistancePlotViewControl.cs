@@ -40,6 +40,7 @@ namespace MelteVan
       if (!DragCursor)
       {
           Dragging = true;
+          CaptureMouse();
           DragStartPosition = e.GetPosition(this).X;
           DragDeltaX = 0;
           DragTime = DateTime.Now;
