@@ -84,5 +84,12 @@ namespace Tests
                 Assert.Equal(table, symbol);
             }
         }
+
+        [Fact]
+        public void HsiHueOf360GivesRedLikeHue0()
+        {
+            CMColor red = CMColor.FromHSI(360, 1, 1);
+            Assert.Equal((1.0, 0.0, 0.0), (red.Red, red.Green, red.Blue));
+        }
     }
 }
