@@ -296,7 +296,7 @@ namespace AlreDor.CMGraphics
 				CMGraphicsBond* bonds = (CMGraphicsBond*)bondPtr.ToPointer ();
 
 				for (int i = 0; i < total; i++) {
-					if (bonds [i].depthFadingAlpha1 == 1.0f) {
+					if (Math.Min (bonds [i].depthFadingAlpha1, bonds [i].depthFadingAlpha2) >= 1.0f) {
 						break;
 					}
 					transparent++;
