@@ -1672,11 +1672,10 @@ namespace AlreDor.CMGraphics
                 
                 // The corner sits half a sample before the sample index. It is converted to
                 // original-voxel units and mapped linearly onto the visible range. At 2x, ix = 3
-                // gives 2.5/2 = 1.25 voxel units. Each axis needs MaxIndices greater than
-                // MinIndices, or the divisor is zero.
-                vertexArray[verNum] = (float) (VisibleVoxelRangeMin.X + (VisibleVoxelRangeMax.X - VisibleVoxelRangeMin.X)*((float)(1.0*(ix - 0.5)/(1.0*OversampleAmount) - MinIndices.X)/(MaxIndices.X - MinIndices.X)));
-                vertexArray[verNum + 1] = (float) (VisibleVoxelRangeMin.Y + (VisibleVoxelRangeMax.Y - VisibleVoxelRangeMin.Y) * ((float)(1.0 * (iy - 0.5) / (1.0 * OversampleAmount) - MinIndices.Y) / (MaxIndices.Y - MinIndices.Y)));
-                vertexArray[verNum + 2] = (float) (VisibleVoxelRangeMin.Z + (VisibleVoxelRangeMax.Z - VisibleVoxelRangeMin.Z) * ((float)(1.0 * (iz - 0.5) / (1.0 * OversampleAmount) - MinIndices.Z) / (MaxIndices.Z - MinIndices.Z)));
+                // gives 2.5/2 = 1.25 voxel units, one voxel size each.
+                vertexArray[verNum] = (float) (VisibleVoxelRangeMin.X + VoxelSize.X*((float)(1.0*(ix - 0.5)/(1.0*OversampleAmount) - MinIndices.X)));
+                vertexArray[verNum + 1] = (float) (VisibleVoxelRangeMin.Y + VoxelSize.Y * ((float)(1.0 * (iy - 0.5) / (1.0 * OversampleAmount) - MinIndices.Y)));
+                vertexArray[verNum + 2] = (float) (VisibleVoxelRangeMin.Z + VoxelSize.Z * ((float)(1.0 * (iz - 0.5) / (1.0 * OversampleAmount) - MinIndices.Z)));
             }
             return newIndex;
         }
