@@ -409,7 +409,7 @@ namespace AlreDor.CMGraphics
                         Point centerPoint;
                         Point backMovePoint;
                         double ratio = PageSize.Height / PageSize.Width;
-                        movePoint = new Point(Math.Cos(grad.Angle), ratio * Math.Sin(grad.Angle));
+                        movePoint = new Point(Math.Cos(CMMath.DegToRad * grad.Angle), ratio * Math.Sin(CMMath.DegToRad * grad.Angle));
                         centerPoint = new Point(0.5, 0.5);
                         backMovePoint = new Point(1 - movePoint.X, 1 - movePoint.Y);
                         // The stops are spread evenly around the centre: a scale of 0.5 gives
