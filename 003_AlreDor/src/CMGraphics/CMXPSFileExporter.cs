@@ -343,7 +343,7 @@ namespace AlreDor.CMGraphics
                     p.Draw(f, PageSize, (float)(816 / scale.Width), projectionMatrix);
                     // Cancelling here leaves the using block, which closes the document without
                     // writing the page.
-                    if (ExportCancelled) return;
+                    if (ExportCancelled) { AllPrimitives.Clear(); return; }
                 }
                 progress.Show("Writing file " + fileName);
                 writer.Write(f, printTicket);
