@@ -132,5 +132,19 @@ namespace Tests
             // CMPreferences.Init copies it at the first Preferences load, before AppData.Init runs.
             Assert.Contains(CMElements.kDefaultElements, e => e.Symbol == "Na" && e.Radius > 0);
         }
+
+        [Fact]
+        public void AVolumeThreeVoxelsWideBuildsItsSurface()
+        {
+            // Oversampling reads four voxels along each axis; a 3 x 3 x 3 volume with one bright
+            // voxel in the middle must still give its surface.
+            var voxels = new CMVoxelRec[27];
+            for (int i = 0; i < 27; i++)
+                voxels[i] = new CMVoxelRec { Value = i == 13 ? 1 : 0, Visible = true };
+            var volume = new AlreDor.CMGraphics.CMGraphicsVolume(voxels, new CMIntVector(3, 3, 3), new CMRange(0, 1),
+                new CMVector(1, 1, 1), new CMVector(0, 0, 0), new CMVector(2, 2, 2), false, false, true);
+            volume.GenerateSurface(0.5f, 1.0f);
+            Assert.False(volume.NeedsRegen);
+        }
     }
 }
