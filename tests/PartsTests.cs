@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using AlreDor.CMGraphics.SurfaceReconstruction;
 using AlreDor.Model;
 using CMUtils;
 using Xunit;
@@ -145,6 +146,16 @@ namespace Tests
                 new CMVector(1, 1, 1), new CMVector(0, 0, 0), new CMVector(2, 2, 2), false, false, true);
             volume.GenerateSurface(0.5f, 1.0f);
             Assert.False(volume.NeedsRegen);
+        }
+
+        [Fact]
+        public void APointInsertedOnANodesSplitValueIsFoundByTheSearch()
+        {
+            // The root splits x at the median, 1; a point added later with x = 1 must be found.
+            var tree = new CMKDTree(new List<KDPoint> { new KDPoint { x = 0 }, new KDPoint { x = 1 }, new KDPoint { x = 2 } });
+            var added = new KDPoint { x = 1, y = 1 };
+            tree.Insert(added);
+            Assert.Contains(added, tree.FindNearestNeighboursToPoint(new KDPoint { x = 1, y = 1.1f }, 0.5));
         }
     }
 }
