@@ -157,5 +157,16 @@ namespace Tests
             tree.Insert(added);
             Assert.Contains(added, tree.FindNearestNeighboursToPoint(new KDPoint { x = 1, y = 1.1f }, 0.5));
         }
+
+        [Fact]
+        public void PlanarAngleIsTakenInThePointsOwnTangentPlane()
+        {
+            // Normal along x, surface below in -z: the tangent frame is y then z. The neighbours
+            // sit 45 degrees below the tangent on either side, leaving 270 degrees open above.
+            var point = new KDPoint { nx = 1, pointInSurface = new KDPoint { z = -1 } };
+            point.prev = new KDPoint { x = 0.1f, y = 1, z = -1 };
+            point.next = new KDPoint { x = 0.1f, y = -1, z = -1 };
+            Assert.Equal(1.5 * Math.PI, point.PlanarAngle(), 5);
+        }
     }
 }
