@@ -98,8 +98,7 @@ namespace AlreDor.Files
 
             if (strings.Length >= 6)
             {
-                // A parse failure only records an error; loading carries on with any value that
-                // failed to parse left at 0.
+                // A parse failure records an error and stops the import.
                 if (!double.TryParse(strings[0], out a) ||
                     !double.TryParse(strings[1], out b) ||
                     !double.TryParse(strings[2], out c) ||
@@ -109,6 +108,7 @@ namespace AlreDor.Files
                 {
                     Error = "Error reading 3ED file";
                     ErrorDetail = "Missing cell parameter(s) at line 2";
+                    return false;
                 }
             }
 
