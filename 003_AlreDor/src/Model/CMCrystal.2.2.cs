@@ -189,7 +189,7 @@ namespace AlreDor.Model
 				writer.WriteLine("                                Fractional Coordinates          Orthogonal Coordinates  ");
 				writer.WriteLine(" No.     Label   Occupancy      x         y         z           xo [Å]   yo [Å]   zo [Å]   ");
 				writer.WriteLine("------------------------------------------------------------------------------------------");
-				foreach (CMAtom atom in Atoms.Where(a => a.Visible && a.Site.Visible))
+				foreach (CMAtom atom in Atoms.Where(a => a.Visible && a.Site != null && a.Site.Visible))
 					writer.WriteLine(" {0,5}.  {1,-6}  {2,-12} {3,10:F6}{4,10:F6}{5,10:F6} {6,9:F4}{7,9:F4}{8,9:F4}", Atoms.IndexOf(atom) + 1, StringUtils.ToUTF8(atom.Site.Label), StringUtils.ToUTF8(atom.Site.OccupancyString()), atom.FracCoordinates.X, atom.FracCoordinates.Y, atom.FracCoordinates.Z, atom.OrthoCoordinates.X, atom.OrthoCoordinates.Y, atom.OrthoCoordinates.Z);
 				writer.WriteLine("------------------------------------------------------------------------------------------");
 				return writer.ToString();
