@@ -1072,7 +1072,8 @@ namespace AlreDor.Model
             int total = NumVoxels.X * NumVoxels.Y * NumVoxels.Z;
             for (int iVoxel = 0; iVoxel < total; iVoxel++)
             {
-                Voxels[iVoxel].Selected = !Voxels[iVoxel].Selected;
+                if (Voxels[iVoxel].Visible)
+                    Voxels[iVoxel].Selected = !Voxels[iVoxel].Selected;
             }
         }
 
