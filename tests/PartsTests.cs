@@ -81,6 +81,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AnOffDiagonalUijEditKeepsTheTensorSymmetric()
+        {
+            // The site inspector sets U6 on an isotropic 0.02 tensor: the ellipsoid's principal
+            // values become 0.03, 0.02 and 0.01.
+            var editable = new CMThermalEllipsoidUij(new CMMatrix(0.02, 0, 0, 0, 0.02, 0, 0, 0, 0.02));
+            editable.U6 = 0.01;
+            CMMatrix axes = editable.PrincipalAxes(CMMatrixMath.Identity(), CMMatrixMath.Identity(), 1.0);
+            var lengths = new List<double> { axes[0].Magnitude(), axes[1].Magnitude(), axes[2].Magnitude() };
+            lengths.Sort();
+            Assert.Equal(Math.Sqrt(0.01), lengths[0], 9);
+            Assert.Equal(Math.Sqrt(0.03), lengths[2], 9);
+        }
+
+        [Fact]
         public void BondRulesOverlapOnlyForTheSamePairAndTouchingRanges()
         {
             // CMStructure merges an incoming rule into an existing one when they overlap.
