@@ -142,6 +142,20 @@ namespace Tests
         }
 
         [Fact]
+        public void FilledVolumeCountsTheVoxelsInsideTheThresholdOfTheDataRange()
+        {
+            // Eight voxels from 5 to 40 in a cell of 80: the upper half of the range (20 to 40)
+            // holds five of them, 5/8 of the cell.
+            var data = new CMVolumetricDataset(new double[] { 5, 10, 15, 20, 25, 30, 35, 40 }, new CMIntVector(2, 2, 2), new CMRange(0, 40));
+            data.Threshold = new CMRange(0.5, 1.0);
+            data.NumVoxels = new CMIntVector(2, 2, 2);
+            data.Voxels = new CMVoxelRec[8];
+            for (int i = 0; i < 8; i++)
+                data.Voxels[i] = new CMVoxelRec { Value = (float)data.InputData[i], Visible = true };
+            Assert.Equal(50.0, data.FilledVolumeForCellVolume(80.0), 9);
+        }
+
+        [Fact]
         public void FactoryElementTableIsThereBeforeTheFirstPreferencesAreMade()
         {
             // CMPreferences.Init copies it at the first Preferences load, before AppData.Init runs.
