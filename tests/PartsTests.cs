@@ -142,6 +142,28 @@ namespace Tests
         }
 
         [Fact]
+        public void ACopiedPolyhedronKeepsItsFrameAndConcaveFacesOnTheCopiedAtoms()
+        {
+            // A structure copy clones each polyhedron and then relinks it to the copied atoms.
+            var host = new CMAtom("Si");
+            var o = new[] { new CMAtom("O"), new CMAtom("O"), new CMAtom("O"), new CMAtom("O") };
+            var faces = new List<List<CMAtom>> { new List<CMAtom> { o[0], o[1], o[2] }, new List<CMAtom> { o[0], o[1], o[3] },
+                new List<CMAtom> { o[0], o[2], o[3] }, new List<CMAtom> { o[1], o[2], o[3] } };
+            var poly = CMPolyhedron.Create(host, faces);
+            poly.FrameWidth = 2.5;
+            poly.ConcaveFaceGroups = new List<List<List<CMAtom>>> { faces };
+            var copies = new Dictionary<CMAtom, CMAtom> { [host] = new CMAtom("Si") };
+            foreach (CMAtom atom in o)
+                copies[atom] = new CMAtom("O");
+
+            CMPolyhedron copy = poly.Clone();
+            Assert.True(copy.UpdateAtomReferencesWithMapTable(copies));
+            Assert.Equal(2.5, copy.FrameWidth);
+            Assert.True(copy.IsConcave());
+            Assert.Same(copies[o[3]], copy.ConcaveFaceGroups[0][3][2]);
+        }
+
+        [Fact]
         public void FilledVolumeCountsTheVoxelsInsideTheThresholdOfTheDataRange()
         {
             // Eight voxels from 5 to 40 in a cell of 80: the upper half of the range (20 to 40)
