@@ -1834,10 +1834,6 @@ namespace AlreDor.ViewModel
 							Logger.Instance.WarnFormat("Generate previews exception: {0}", e.ToString());
 						}
 					}
-					// A signal raised while the pass above was running is cleared here, so only a
-					// GeneratePreviews call after this line starts another pass. Several signals
-					// that arrive before the wait collapse into a single pass.
-					PreviewsEvent.Reset();
 				}
 			}
 			catch(Exception e)
