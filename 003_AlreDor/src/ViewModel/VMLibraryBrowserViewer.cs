@@ -696,9 +696,9 @@ namespace AlreDor.ViewModel
 
 		private void UpdateAtomLabelsCommandHeader()
 		{
-			// The header reflects the first structure only. ViewerStructures must be non-null and
-			// non-empty here.
-			var enable = ViewerStructures.First().AreAtomLabelsVisible();
+			// The header reflects the first visible structure (or the first loaded one).
+			// ViewerStructures must be non-null and non-empty here.
+			var enable = (GraphView.VisibleStructures.FirstOrDefault() ?? ViewerStructures.First()).AreAtomLabelsVisible();
 			AtomLabelsCommandHeader = enable ? "Hide Atom Labels" : "Show Atom Labels";
 		}
 
