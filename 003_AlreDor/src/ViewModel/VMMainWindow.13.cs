@@ -100,7 +100,7 @@ namespace AlreDor.ViewModel
 
 					float resolution = (float)Math.Max(UserPreferences.ExportGraphicsResolution, 72D);
 
-					System.Drawing.Bitmap bitmap = GraphView.GraphicsEngine.ImageForExport(structures, PrimarySelection.Structure.PlotSpecs, magnification, transparentBackground);
+					System.Drawing.Bitmap bitmap = GraphView.GraphicsEngine.ImageForExport(structures, (PrimarySelection?.Structure ?? structures.First()).PlotSpecs, magnification, transparentBackground);
 
 					try
 					{
@@ -242,7 +242,7 @@ namespace AlreDor.ViewModel
 								System.Drawing.Bitmap bitmap = GraphView.GraphicsEngine.ImageForExport
 								   (
 									   Structures.Select(s => s.Structure),
-									   PrimarySelection.Structure.PlotSpecs,
+									   (PrimarySelection?.Structure ?? VMUtils.VisibleStructures(GetStructures()).First()).PlotSpecs,
 									   scale,
 									   false
 								   );
