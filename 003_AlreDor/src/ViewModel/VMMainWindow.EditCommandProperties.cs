@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Input;
 using CMDragDrop.Wpf;
-using CmdArgs = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel
 {
@@ -36,7 +36,7 @@ namespace AlreDor.ViewModel
 				// The name passed here must match the property name exactly. WPF bindings look up
 				// the changed property by this string, and a mismatched name leaves the menu item
 				// bound to the old command.
-				OnPropertyChanged(CmdArgs.ShowAtomsInRangeCommand);
+				OnPropertyChanged(PropertyNames.ShowAtomsInRangeCommand);
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_HideMinimallyBondedAtomsCommand = value;
-				OnPropertyChanged(CmdArgs.HideMinimallyBondedAtomsCommand);
+				OnPropertyChanged(PropertyNames.HideMinimallyBondedAtomsCommand);
 			}
 		}
 
@@ -70,7 +70,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_TrimRangeToSelectionCommand = value;
-				OnPropertyChanged(CmdArgs.TrimRangeToSelectionCommand);
+				OnPropertyChanged(PropertyNames.TrimRangeToSelectionCommand);
 			}
 		}
 
@@ -87,7 +87,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AutoRangeCommand = value;
-				OnPropertyChanged(CmdArgs.AutoRangeCommand);
+				OnPropertyChanged(PropertyNames.AutoRangeCommand);
 			}
 		}
 
@@ -104,7 +104,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowRepairedCellCommand = value;
-				OnPropertyChanged(CmdArgs.ShowRepairedCellCommand);
+				OnPropertyChanged(PropertyNames.ShowRepairedCellCommand);
 			}
 		}
 
@@ -121,7 +121,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RepairEdgesCommand = value;
-				OnPropertyChanged(CmdArgs.RepairEdgesCommand);
+				OnPropertyChanged(PropertyNames.RepairEdgesCommand);
 			}
 		}
 
@@ -150,7 +150,7 @@ namespace AlreDor.ViewModel
 				_SpinCommandHeader = value;
 				// This raises the notice only after the field is stored. A handler that reads
 				// SpinCommandHeader during the notice therefore sees the new text.
-				OnPropertyChanged(CmdArgs.SpinCommandHeader);
+				OnPropertyChanged(PropertyNames.SpinCommandHeader);
 			}
 		}
 
@@ -167,7 +167,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AnimateCommandHeader = value;
-				OnPropertyChanged(CmdArgs.AnimateCommandHeader);
+				OnPropertyChanged(PropertyNames.AnimateCommandHeader);
 			}
 		}
 
@@ -184,7 +184,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ViewAlongSelectionCommandHeader = value;
-				OnPropertyChanged(CmdArgs.ViewAlongSelectionCommandHeader);
+				OnPropertyChanged(PropertyNames.ViewAlongSelectionCommandHeader);
 			}
 		}
 
@@ -201,7 +201,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ViewPerpendicularToSelectionCommandHeader = value;
-				OnPropertyChanged(CmdArgs.ViewPerpendicularToSelectionCommandHeader);
+				OnPropertyChanged(PropertyNames.ViewPerpendicularToSelectionCommandHeader);
 			}
 		}
 
@@ -227,7 +227,7 @@ namespace AlreDor.ViewModel
 				// The field is stored before the notice goes out. Handlers therefore see the new
 				// value when they read ShowViewDirection back.
 				_ShowViewDirection = value;
-				OnPropertyChanged(CmdArgs.ShowViewDirection);
+				OnPropertyChanged(PropertyNames.ShowViewDirection);
 			}
 		}
 
@@ -248,7 +248,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowRange = value;
-				OnPropertyChanged(CmdArgs.ShowRange);
+				OnPropertyChanged(PropertyNames.ShowRange);
 			}
 		}
 
@@ -269,7 +269,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowCluster = value;
-				OnPropertyChanged(CmdArgs.ShowCluster);
+				OnPropertyChanged(PropertyNames.ShowCluster);
 			}
 		}
 
@@ -290,7 +290,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowRotator = value;
-				OnPropertyChanged(CmdArgs.ShowRotator);
+				OnPropertyChanged(PropertyNames.ShowRotator);
 			}
 		}
 
@@ -311,7 +311,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowMolecularCellCommand = value;
-				OnPropertyChanged(CmdArgs.ShowMolecularCellCommand);
+				OnPropertyChanged(PropertyNames.ShowMolecularCellCommand);
 			}
 		}
 
@@ -328,7 +328,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ShowMolecularUnitCommand = value;
-				OnPropertyChanged(CmdArgs.ShowMolecularUnitCommand);
+				OnPropertyChanged(PropertyNames.ShowMolecularUnitCommand);
 			}
 		}
 
@@ -345,7 +345,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_HideMolecularFragmentsCommand = value;
-				OnPropertyChanged(CmdArgs.HideMolecularFragmentsCommand);
+				OnPropertyChanged(PropertyNames.HideMolecularFragmentsCommand);
 			}
 		}
 
@@ -362,7 +362,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RepairMolecularFragmentsCommand = value;
-				OnPropertyChanged(CmdArgs.RepairMolecularFragmentsCommand);
+				OnPropertyChanged(PropertyNames.RepairMolecularFragmentsCommand);
 			}
 		}
 
@@ -379,7 +379,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ColourByMoleculeCommand = value;
-				OnPropertyChanged(CmdArgs.ColourByMoleculeCommand);
+				OnPropertyChanged(PropertyNames.ColourByMoleculeCommand);
 			}
 		}
 
@@ -396,7 +396,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AddMolecularCentroidsCommand = value;
-				OnPropertyChanged(CmdArgs.AddMolecularCentroidsCommand);
+				OnPropertyChanged(PropertyNames.AddMolecularCentroidsCommand);
 			}
 		}
 
@@ -413,7 +413,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SilicateFrameworkCommand = value;
-				OnPropertyChanged(CmdArgs.SilicateFrameworkCommand);
+				OnPropertyChanged(PropertyNames.SilicateFrameworkCommand);
 			}
 		}
 
@@ -434,7 +434,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DetachSelectionCommand = value;
-				OnPropertyChanged(CmdArgs.DetachSelectionCommand);
+				OnPropertyChanged(PropertyNames.DetachSelectionCommand);
 			}
 		}
 
@@ -451,7 +451,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MergeSelectionCommand = value;
-				OnPropertyChanged(CmdArgs.MergeSelectionCommand);
+				OnPropertyChanged(PropertyNames.MergeSelectionCommand);
 			}
 		}
 
@@ -468,7 +468,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DuplicateSelectionCommand = value;
-				OnPropertyChanged(CmdArgs.DuplicateSelectionCommand);
+				OnPropertyChanged(PropertyNames.DuplicateSelectionCommand);
 			}
 		}
 
@@ -485,7 +485,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_BendSelectionCommand = value;
-				OnPropertyChanged(CmdArgs.BendSelectionCommand);
+				OnPropertyChanged(PropertyNames.BendSelectionCommand);
 			}
 		}
 
@@ -502,7 +502,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AddCentroidAtomCommand = value;
-				OnPropertyChanged(CmdArgs.AddCentroidAtomCommand);
+				OnPropertyChanged(PropertyNames.AddCentroidAtomCommand);
 			}
 		}
 
@@ -523,7 +523,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ToggleAtomLabelsForSelectionCommand = value;
-				OnPropertyChanged(CmdArgs.ToggleAtomLabelsForSelectionCommand);
+				OnPropertyChanged(PropertyNames.ToggleAtomLabelsForSelectionCommand);
 			}
 		}
 
@@ -544,7 +544,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ToggleAtomLabelsForSelectionCommandHeader = value;
-				OnPropertyChanged(CmdArgs.ToggleAtomLabelsForSelectionCommandHeader);
+				OnPropertyChanged(PropertyNames.ToggleAtomLabelsForSelectionCommandHeader);
 			}
 		}
 
@@ -561,7 +561,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RingCommand = value;
-				OnPropertyChanged(CmdArgs.RingCommand);
+				OnPropertyChanged(PropertyNames.RingCommand);
 			}
 		}
 
@@ -578,7 +578,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_LabelsToTextboxesCommand = value;
-				OnPropertyChanged(CmdArgs.LabelsToTextboxesCommand);
+				OnPropertyChanged(PropertyNames.LabelsToTextboxesCommand);
 			}
 		}
 
@@ -595,13 +595,13 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MoveOriginCommand = value;
-				OnPropertyChanged(CmdArgs.MoveOriginCommand);
+				OnPropertyChanged(PropertyNames.MoveOriginCommand);
 			}
 		}
 
 		/// <summary>
 		/// The cell-transform commands are independent properties. Each raises its own notice under
-		/// its own name from CmdArgs.
+		/// its own name from PropertyNames.
 		/// </summary>
 		public ICommand SupercellCommand
 		{
@@ -616,7 +616,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SupercellCommand = value;
-				OnPropertyChanged(CmdArgs.SupercellCommand);
+				OnPropertyChanged(PropertyNames.SupercellCommand);
 			}
 		}
 
@@ -633,7 +633,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SubcellCommand = value;
-				OnPropertyChanged(CmdArgs.SubcellCommand);
+				OnPropertyChanged(PropertyNames.SubcellCommand);
 			}
 		}
 
@@ -650,7 +650,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SurfaceCellCommand = value;
-				OnPropertyChanged(CmdArgs.SurfaceCellCommand);
+				OnPropertyChanged(PropertyNames.SurfaceCellCommand);
 			}
 		}
 
@@ -667,7 +667,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MakeMirrorImageCommand = value;
-				OnPropertyChanged(CmdArgs.MakeMirrorImageCommand);
+				OnPropertyChanged(PropertyNames.MakeMirrorImageCommand);
 			}
 		}
 
@@ -684,7 +684,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_TransformCellCommand = value;
-				OnPropertyChanged(CmdArgs.TransformCellCommand);
+				OnPropertyChanged(PropertyNames.TransformCellCommand);
 			}
 		}
 
@@ -701,7 +701,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SliceCommand = value;
-				OnPropertyChanged(CmdArgs.SliceCommand);
+				OnPropertyChanged(PropertyNames.SliceCommand);
 			}
 		}
 
@@ -718,7 +718,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MakeSlabCommand = value;
-				OnPropertyChanged(CmdArgs.MakeSlabCommand);
+				OnPropertyChanged(PropertyNames.MakeSlabCommand);
 			}
 		}
 
@@ -735,7 +735,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_InsertSpaceCommand = value;
-				OnPropertyChanged(CmdArgs.InsertSpaceCommand);
+				OnPropertyChanged(PropertyNames.InsertSpaceCommand);
 			}
 		}
 
@@ -756,7 +756,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AutoGenerateBondsCommand = value;
-				OnPropertyChanged(CmdArgs.AutoGenerateBondsCommand);
+				OnPropertyChanged(PropertyNames.AutoGenerateBondsCommand);
 			}
 		}
 
@@ -773,7 +773,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AutoGenerateHydrogenBondsCommand = value;
-				OnPropertyChanged(CmdArgs.AutoGenerateHydrogenBondsCommand);
+				OnPropertyChanged(PropertyNames.AutoGenerateHydrogenBondsCommand);
 			}
 		}
 
@@ -790,7 +790,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DiscardSymmetryCommand = value;
-				OnPropertyChanged(CmdArgs.DiscardSymmetryCommand);
+				OnPropertyChanged(PropertyNames.DiscardSymmetryCommand);
 			}
 		}
 
@@ -807,7 +807,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_VisualizeDisorderedSitesCommand = value;
-				OnPropertyChanged(CmdArgs.VisualizeDisorderedSitesCommand);
+				OnPropertyChanged(PropertyNames.VisualizeDisorderedSitesCommand);
 			}
 		}
 
@@ -824,7 +824,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_CrystalToMoleculeCommand = value;
-				OnPropertyChanged(CmdArgs.CrystalToMoleculeCommand);
+				OnPropertyChanged(PropertyNames.CrystalToMoleculeCommand);
 			}
 		}
 
@@ -841,7 +841,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_MoleculeToCrystalCommand = value;
-				OnPropertyChanged(CmdArgs.MoleculeToCrystalCommand);
+				OnPropertyChanged(PropertyNames.MoleculeToCrystalCommand);
 			}
 		}
 
@@ -858,7 +858,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_ResetMolecularCoordinatesCommand = value;
-				OnPropertyChanged(CmdArgs.ResetMolecularCoordinatesCommand);
+				OnPropertyChanged(PropertyNames.ResetMolecularCoordinatesCommand);
 			}
 		}
 
@@ -879,7 +879,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RelaxStructureCommand = value;
-				OnPropertyChanged(CmdArgs.RelaxStructureCommand);
+				OnPropertyChanged(PropertyNames.RelaxStructureCommand);
 			}
 		}
 
@@ -900,7 +900,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RelaxStructureCommandHeader = value;
-				OnPropertyChanged(CmdArgs.RelaxStructureCommandHeader);
+				OnPropertyChanged(PropertyNames.RelaxStructureCommandHeader);
 			}
 		}
 
@@ -917,7 +917,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RelaxAllStructuresCommand = value;
-				OnPropertyChanged(CmdArgs.RelaxAllStructuresCommand);
+				OnPropertyChanged(PropertyNames.RelaxAllStructuresCommand);
 			}
 		}
 
@@ -934,7 +934,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RelaxSlabCommand = value;
-				OnPropertyChanged(CmdArgs.RelaxSlabCommand);
+				OnPropertyChanged(PropertyNames.RelaxSlabCommand);
 			}
 		}
 
@@ -951,7 +951,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SimulateTemperatureAndPressureCommand = value;
-				OnPropertyChanged(CmdArgs.SimulateTemperatureAndPressureCommand);
+				OnPropertyChanged(PropertyNames.SimulateTemperatureAndPressureCommand);
 			}
 		}
 
@@ -972,7 +972,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AddHydrogensCommand = value;
-				OnPropertyChanged(CmdArgs.AddHydrogensCommand);
+				OnPropertyChanged(PropertyNames.AddHydrogensCommand);
 			}
 		}
 
@@ -993,13 +993,13 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AddHydrogensCommandHeader = value;
-				OnPropertyChanged(CmdArgs.AddHydrogensCommandHeader);
+				OnPropertyChanged(PropertyNames.AddHydrogensCommandHeader);
 			}
 		}
 
 		/// <summary>
 		/// The structure-navigation commands (first, last, next, previous, index) are separate
-		/// properties. Each notifies only under its own CmdArgs name.
+		/// properties. Each notifies only under its own PropertyNames name.
 		/// </summary>
 		public ICommand SelectFirstStructureCommand
 		{
@@ -1014,7 +1014,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectFirstStructureCommand = value;
-				OnPropertyChanged(CmdArgs.SelectFirstStructureCommand);
+				OnPropertyChanged(PropertyNames.SelectFirstStructureCommand);
 			}
 		}
 
@@ -1031,7 +1031,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectLastStructureCommand = value;
-				OnPropertyChanged(CmdArgs.SelectLastStructureCommand);
+				OnPropertyChanged(PropertyNames.SelectLastStructureCommand);
 			}
 		}
 
@@ -1048,7 +1048,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectNextStructureCommand = value;
-				OnPropertyChanged(CmdArgs.SelectNextStructureCommand);
+				OnPropertyChanged(PropertyNames.SelectNextStructureCommand);
 			}
 		}
 
@@ -1065,7 +1065,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectPreviousStructureCommand = value;
-				OnPropertyChanged(CmdArgs.SelectPreviousStructureCommand);
+				OnPropertyChanged(PropertyNames.SelectPreviousStructureCommand);
 			}
 		}
 
@@ -1082,13 +1082,13 @@ namespace AlreDor.ViewModel
 					return;
 
 				_SelectIndexStructureCommand = value;
-				OnPropertyChanged(CmdArgs.SelectIndexStructureCommand);
+				OnPropertyChanged(PropertyNames.SelectIndexStructureCommand);
 			}
 		}
 
 		/// <summary>
 		/// The measurement and print commands below are held the same way. The view binds to them
-		/// by property name, so renaming a property also means updating its CmdArgs entry.
+		/// by property name, so renaming a property also means updating its PropertyNames entry.
 		/// </summary>
 		public ICommand AngleCommand
 		{
@@ -1103,7 +1103,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AngleCommand = value;
-				OnPropertyChanged(CmdArgs.AngleCommand);
+				OnPropertyChanged(PropertyNames.AngleCommand);
 			}
 		}
 
@@ -1120,7 +1120,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DSpacingCalculatorCommand = value;
-				OnPropertyChanged(CmdArgs.DSpacingCalculatorCommand);
+				OnPropertyChanged(PropertyNames.DSpacingCalculatorCommand);
 			}
 		}
 
@@ -1141,7 +1141,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleCoordinatesCommand = value;
-				OnPropertyChanged(CmdArgs.PrintVisibleCoordinatesCommand);
+				OnPropertyChanged(PropertyNames.PrintVisibleCoordinatesCommand);
 			}
 		}
 
@@ -1158,7 +1158,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleBondsCommand = value;
-				OnPropertyChanged(CmdArgs.PrintVisibleBondsCommand);
+				OnPropertyChanged(PropertyNames.PrintVisibleBondsCommand);
 			}
 		}
 
@@ -1175,7 +1175,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleAnglesCommand = value;
-				OnPropertyChanged(CmdArgs.PrintVisibleAnglesCommand);
+				OnPropertyChanged(PropertyNames.PrintVisibleAnglesCommand);
 			}
 		}
 
@@ -1192,7 +1192,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintDistancesAndAnglesCommand = value;
-				OnPropertyChanged(CmdArgs.PrintDistancesAndAnglesCommand);
+				OnPropertyChanged(PropertyNames.PrintDistancesAndAnglesCommand);
 			}
 		}
 
@@ -1209,7 +1209,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleCoordinationCommand = value;
-				OnPropertyChanged(CmdArgs.PrintVisibleCoordinationCommand);
+				OnPropertyChanged(PropertyNames.PrintVisibleCoordinationCommand);
 			}
 		}
 
@@ -1226,7 +1226,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintCrystalCoordinationCommand = value;
-				OnPropertyChanged(CmdArgs.PrintCrystalCoordinationCommand);
+				OnPropertyChanged(PropertyNames.PrintCrystalCoordinationCommand);
 			}
 		}
 
@@ -1243,7 +1243,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintPolyhedralDistortionIndicesCommand = value;
-				OnPropertyChanged(CmdArgs.PrintPolyhedralDistortionIndicesCommand);
+				OnPropertyChanged(PropertyNames.PrintPolyhedralDistortionIndicesCommand);
 			}
 		}
 
@@ -1260,7 +1260,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PrintVisibleMoleculesCommand = value;
-				OnPropertyChanged(CmdArgs.PrintVisibleMoleculesCommand);
+				OnPropertyChanged(PropertyNames.PrintVisibleMoleculesCommand);
 			}
 		}
 
@@ -1281,7 +1281,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DistancesCommand = value;
-				OnPropertyChanged(CmdArgs.DistancesCommand);
+				OnPropertyChanged(PropertyNames.DistancesCommand);
 			}
 		}
 
@@ -1298,7 +1298,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_CentroidCoordinatesCommand = value;
-				OnPropertyChanged(CmdArgs.CentroidCoordinatesCommand);
+				OnPropertyChanged(PropertyNames.CentroidCoordinatesCommand);
 			}
 		}
 
@@ -1315,7 +1315,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_RingsThroughAtomCommand = value;
-				OnPropertyChanged(CmdArgs.RingsThroughAtomCommand);
+				OnPropertyChanged(PropertyNames.RingsThroughAtomCommand);
 			}
 		}
 
@@ -1332,7 +1332,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_LineThroughPointsCommand = value;
-				OnPropertyChanged(CmdArgs.LineThroughPointsCommand);
+				OnPropertyChanged(PropertyNames.LineThroughPointsCommand);
 			}
 		}
 
@@ -1349,7 +1349,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_PlaneThroughPointsCommand = value;
-				OnPropertyChanged(CmdArgs.PlaneThroughPointsCommand);
+				OnPropertyChanged(PropertyNames.PlaneThroughPointsCommand);
 			}
 		}
 
@@ -1366,7 +1366,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DistanceFromPlaneCommand = value;
-				OnPropertyChanged(CmdArgs.DistanceFromPlaneCommand);
+				OnPropertyChanged(PropertyNames.DistanceFromPlaneCommand);
 			}
 		}
 
@@ -1383,7 +1383,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_DistanceBetweenPlanesCommand = value;
-				OnPropertyChanged(CmdArgs.DistanceBetweenPlanesCommand);
+				OnPropertyChanged(PropertyNames.DistanceBetweenPlanesCommand);
 			}
 		}
 
@@ -1400,7 +1400,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AngleBetweenPlanesCommand = value;
-				OnPropertyChanged(CmdArgs.AngleBetweenPlanesCommand);
+				OnPropertyChanged(PropertyNames.AngleBetweenPlanesCommand);
 			}
 		}
 
@@ -1421,7 +1421,7 @@ namespace AlreDor.ViewModel
 					return;
 
 				_AngleBetweenMoleculesCommand = value;
-				OnPropertyChanged(CmdArgs.AngleBetweenMoleculesCommand);
+				OnPropertyChanged(PropertyNames.AngleBetweenMoleculesCommand);
 			}
 		}
 
