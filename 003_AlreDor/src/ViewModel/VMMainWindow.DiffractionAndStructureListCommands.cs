@@ -218,7 +218,7 @@ namespace AlreDor.ViewModel
         Marshal.StructureToPtr(rec, pZ, false);
 
         CopyDataStruct cds = new CopyDataStruct();
-        cds.cbData = (int)Marshal.SizeOf(rec);
+        cds.cbData = Marshal.SizeOf(rec);
         cds.dwData = IntPtr.Zero;
         cds.lpData = pZ;
 

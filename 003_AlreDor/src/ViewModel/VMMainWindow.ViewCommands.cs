@@ -475,7 +475,7 @@ namespace AlreDor.ViewModel
             if (count == 0) return;
             // Average offset of all selected atoms. For example, with two atoms at offsets (2,0,0)
             // and (0,0,0), every visible structure's centre shifts by (1,0,0).
-            CMVector average = CMUtils.CMVectorMath.CopyWithScale(sum, 1.0 / ((double)count));
+            CMVector average = CMUtils.CMVectorMath.CopyWithScale(sum, 1.0 / count);
             foreach (var s in visible)
             {
                 CMVector currCen = s.PlotCentre;
