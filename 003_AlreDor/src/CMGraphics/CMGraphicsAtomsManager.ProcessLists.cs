@@ -709,7 +709,7 @@ namespace AlreDor.CMGraphics
                     CMVector coord = atom.OrthoCoordinates;
                     // Cloned because the sphere branch overwrites rows of axes, and atom.OrthoAxes
                     // must not change.
-                    CMMatrix axes = (CMMatrix)atom.OrthoAxes.Clone();
+                    CMMatrix axes = atom.OrthoAxes.Clone();
                     // Plotting as a sphere replaces each axis with one of length
                     // EllipsoidSphereRadius along the same direction. The fractional axes come
                     // from the inverse orientation matrix, so they stay consistent with the
