@@ -235,7 +235,7 @@ namespace AlreDor.CMGraphics
                             {
                                 // Fixed positioning uses the single structure-wide label direction
                                 // for every atom.
-                                var labelDirection2 = new CMVector((double)labelDirection.x, (double)labelDirection.y, 0.0);
+                                var labelDirection2 = new CMVector(labelDirection.x, (double)labelDirection.y, 0.0);
 
                                 var origAxes = at.OrthoAxes;
                                 CMVector atomPos = at.OrthoCoordinates;
@@ -268,10 +268,10 @@ namespace AlreDor.CMGraphics
                 // Each atom in labelAtoms must have an entry in the structure's label data, or the
                 // indexer throws.
                 CMGraphicsLabel label = labelData[at];
-                data[numLabelsDrawn].labelTexCoordsL = (float)label.TexCoordTopLeft.X;
-                data[numLabelsDrawn].labelTexCoordsT = (float)label.TexCoordTopLeft.Y;
-                data[numLabelsDrawn].labelTexCoordsR = (float)label.TexCoordBottomRight.X;
-                data[numLabelsDrawn].labelTexCoordsB = (float)label.TexCoordBottomRight.Y;
+                data[numLabelsDrawn].labelTexCoordsL = label.TexCoordTopLeft.X;
+                data[numLabelsDrawn].labelTexCoordsT = label.TexCoordTopLeft.Y;
+                data[numLabelsDrawn].labelTexCoordsR = label.TexCoordBottomRight.X;
+                data[numLabelsDrawn].labelTexCoordsB = label.TexCoordBottomRight.Y;
 
                 data[numLabelsDrawn].depthFadingAlpha = 1.0f;
                 data[numLabelsDrawn].depthFadingStyle = 0;
@@ -462,7 +462,7 @@ namespace AlreDor.CMGraphics
                 data[numElbowsDrawn].locationZ = (float)fracCoordinates.Z;
                 // sphereStyle0 is 0 for thin bond styles and 1 otherwise.
                 data[numElbowsDrawn].sphereStyle0 = CMGraphicsBondsManager.IsBondStyleThin(bond.Style) ? 0 : 1;
-                data[numElbowsDrawn].radius = (float)elbowJointCard.Radius;
+                data[numElbowsDrawn].radius = elbowJointCard.Radius;
                 data[numElbowsDrawn].depthFadingAlpha = 1.0f;
                 data[numElbowsDrawn].depthFadingStyle = 0;
                 numElbowsDrawn++;
