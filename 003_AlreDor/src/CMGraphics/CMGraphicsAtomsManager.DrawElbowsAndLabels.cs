@@ -254,7 +254,7 @@ namespace AlreDor.CMGraphics {
 				switch (structure.ModelType) {
 					case CMModelType.kModelTypeSpaceFilling:
 						gl.Uniform1f(idx_scl, 1f);
-						gl.Uniform1f(idx_brad, (float)kMinSphereRadius);
+						gl.Uniform1f(idx_brad, kMinSphereRadius);
 						break;
 					case CMModelType.kModelTypeThermalEllipsoid:
 						gl.Uniform1f(idx_scl, 0f);
@@ -365,7 +365,7 @@ namespace AlreDor.CMGraphics {
 				switch (structure.ModelType) {
 					case CMModelType.kModelTypeSpaceFilling:
 						gl.Uniform1f(idx_scl, 1f);
-						gl.Uniform1f(idx_brad, (float)kMinSphereRadius);
+						gl.Uniform1f(idx_brad, kMinSphereRadius);
 						break;
 					case CMModelType.kModelTypeThermalEllipsoid:
 						gl.Uniform1f(idx_scl, 0f);
