@@ -698,7 +698,7 @@ namespace AlreDor.CMGraphics
 
                 // Pointer arithmetic for the ByteOffset (2nd) parameter below
                 const uint atomColorSize = 4 * sizeof(float); // Four floats
-                long ptr = offset * (long)atomColorSize;
+                long ptr = offset * atomColorSize;
 
                 var stride = 0; // no interleaving
                 gl.VertexAttribPointer(8 + i, 4, gl.FLOAT, false, stride, (IntPtr)ptr);
