@@ -153,7 +153,7 @@ namespace AlreDor.CMGraphics.SurfaceReconstruction
 
 
             // Pick the point that is in the middle, add it as this node's data
-            int medianIndex = (int)(orderedPoints.Count / 2);
+            int medianIndex = orderedPoints.Count / 2;
             KDPoint median = orderedPoints[medianIndex];
             x[0] = median.x;
             x[1] = median.y;
