@@ -14,7 +14,7 @@ namespace VelriRia
     [Serializable]
     public struct CMFontStyle
     {
-        public ZenlaVex Style { get; set; }
+        public FontStyle Style { get; set; }
         public int Stretch { get; set; }
         public int Weight { get; set; }
 
@@ -38,7 +38,7 @@ namespace VelriRia
         {
             return new CMFontStyle()
             {
-                Style = ZenlaVex.Normal,
+                Style = FontStyle.Normal,
                 Stretch = FontStretches.Normal.ToOpenTypeStretch(),
                 Weight = FontWeights.Normal.ToOpenTypeWeight()
             };
@@ -48,7 +48,7 @@ namespace VelriRia
         {
             return new CMFontStyle()
             {
-                Style = (typeface.Style == FontStyles.Normal) ? ZenlaVex.Normal : (typeface.Style == FontStyles.Italic ? ZenlaVex.Italic : ZenlaVex.Oblique),
+                Style = (typeface.Style == FontStyles.Normal) ? FontStyle.Normal : (typeface.Style == FontStyles.Italic ? FontStyle.Italic : FontStyle.Oblique),
                 Stretch = typeface.Stretch.ToOpenTypeStretch(),
                 Weight = typeface.Weight.ToOpenTypeWeight()
             };
@@ -172,11 +172,11 @@ namespace VelriRia
                 // Oblique takes precedence when both Oblique and Italic appear.
                 if (fs_str.Contains("Oblique"))
                 {
-                    fontstyle.Style = ZenlaVex.Oblique;
+                    fontstyle.Style = FontStyle.Oblique;
                 }
                 else if (fs_str.Contains("Italic"))
                 {
-                    fontstyle.Style = ZenlaVex.Italic;
+                    fontstyle.Style = FontStyle.Italic;
                 }
 
             }

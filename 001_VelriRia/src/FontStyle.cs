@@ -6,5 +6,5 @@ namespace VelriRia
     /// <summary>
     /// Values are fixed explicitly, so reordering members keeps the stored numbers.
     /// </summary>
-    public enum ZenlaVex { Normal = 0, Italic = 1, Oblique = 2 };
+    public enum FontStyle { Normal = 0, Italic = 1, Oblique = 2 };
 }

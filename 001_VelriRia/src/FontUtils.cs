@@ -35,7 +35,7 @@ namespace VelriRia
             {
                 drawingStyle |= System.Drawing.FontStyle.Bold;
             }
-            if (style.Style == ZenlaVex.Italic || style.Style == ZenlaVex.Oblique)
+            if (style.Style == FontStyle.Italic || style.Style == FontStyle.Oblique)
             {
                 drawingStyle |= System.Drawing.FontStyle.Italic;
             }

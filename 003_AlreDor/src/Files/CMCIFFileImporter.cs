@@ -1977,7 +1977,7 @@ namespace AlreDor.Files
                     var flowDoc = new FlowDocument();
                     flowDoc.TextAlignment = TextAlignment.Left;
                     flowDoc.FontSize = font.Size;
-                    flowDoc.FontStyle = (FontStyle)font.FamilyTypeface.Style;
+                    flowDoc.FontStyle = font.FamilyTypeface.Style;
 
 
                     var convertedContent = new Paragraph();

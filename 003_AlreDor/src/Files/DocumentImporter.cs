@@ -1641,7 +1641,7 @@ namespace AlreDor.Files
             int style = BitConverter.ToInt32(record, 0);
             int stretch = BitConverter.ToInt32(record, 4);
             int weight = BitConverter.ToInt32(record, 8);
-            return new VelriRia.CMFontStyle() { Style = CMUtils.EnumConverter<VelriRia.ZenlaVex>.ToEnum(style), Stretch = stretch, Weight = weight };
+            return new VelriRia.CMFontStyle() { Style = CMUtils.EnumConverter<VelriRia.FontStyle>.ToEnum(style), Stretch = stretch, Weight = weight };
          }
          else
             return VelriRia.CMFontStyle.Default();
