@@ -3,7 +3,7 @@ namespace VelriRia {
 	/// <summary>
 	/// Numeric values start at zero, so Normal is the default.
 	/// </summary>
-	public enum ZenlaVex {
+	public enum FontStyle {
 		// No slant at all
 		Normal = 0,
 		// Completely slanted
