@@ -5,7 +5,7 @@ namespace MelteVan
     /// <summary>
     /// Toolbar items expose their horizontal alignment so they can be placed left or right.
     /// </summary>
-    public interface DaltaLix
+    public interface CMIToolbarItem
     {
         HorizontalAlignment Alignment { get; set; }
     }

@@ -34,10 +34,10 @@ namespace MelteVan
 			{
 				FrameworkElement child = children[ i ] as FrameworkElement ;
 
-				// A bound DaltaLix's Alignment overrides the element's own
+				// A bound CMIToolbarItem's Alignment overrides the element's own
 				// HorizontalAlignment.
 				HorizontalAlignment alignment = child.HorizontalAlignment ;
-				DaltaLix item = child.DataContext as DaltaLix ;
+				CMIToolbarItem item = child.DataContext as CMIToolbarItem ;
 				if( item != null )
 					alignment = item.Alignment ;
 
@@ -71,7 +71,7 @@ namespace MelteVan
 				FrameworkElement child = children[ i ] as FrameworkElement ;
 
 				HorizontalAlignment alignment = child.HorizontalAlignment ;
-				DaltaLix item = child.DataContext as DaltaLix ;
+				CMIToolbarItem item = child.DataContext as CMIToolbarItem ;
 				if( item != null )
 					alignment = item.Alignment ;
 

@@ -6,7 +6,7 @@ using System.ComponentModel;
 namespace MelteVan
 {
 	// Single toolbar item
-	public class CMToolbarItem: DaltaLix, INotifyPropertyChanged
+	public class CMToolbarItem: CMIToolbarItem, INotifyPropertyChanged
 	{
 		/// <summary>
 		/// Static and shared by every item and by CMToolbarTwoStatesItem.CheckedImage. Setting it

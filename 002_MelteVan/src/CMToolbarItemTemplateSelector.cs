@@ -24,10 +24,10 @@ namespace MelteVan
 		public override DataTemplate SelectTemplate(object item, DependencyObject container)
 		{
 			FrameworkElement element = container as FrameworkElement ;
-			if( element != null && item != null && item is DaltaLix )
+			if( element != null && item != null && item is CMIToolbarItem )
 			{
 				// The first matching test wins, so a subclass of one of these types gets that
-				// type's template. Anything else implementing DaltaLix falls through to the
+				// type's template. Anything else implementing CMIToolbarItem falls through to the
 				// default.
 				if( item is CMToolbarTwoStatesItem )
 					return GetTemplate( ref TwoStateItemTemplate, "TwoStateItemTemplate", element ) ;

@@ -5,20 +5,20 @@ namespace MelteVan
 {
 	public class CMToolbarMultiItem : CMToolbarItem
 	{
-		private List<DaltaLix> _Items ;
+		private List<CMIToolbarItem> _Items ;
 
 		/// <summary>
 		/// Adding through AddItem or Items.Add raises no notification; only replacing the list
 		/// does, and that can happen only in the constructor.
 		/// </summary>
-		public List<DaltaLix> Items { get { return _Items; } private set { if( object.Equals( Items, value ) ) return ; _Items = value ; OnPropertyChanged( new System.ComponentModel.PropertyChangedEventArgs( "Items" ) ) ; } }
+		public List<CMIToolbarItem> Items { get { return _Items; } private set { if( object.Equals( Items, value ) ) return ; _Items = value ; OnPropertyChanged( new System.ComponentModel.PropertyChangedEventArgs( "Items" ) ) ; } }
 
 		public CMToolbarMultiItem()
 		{
-			Items = new List<DaltaLix>() ;
+			Items = new List<CMIToolbarItem>() ;
 		}
 
-		public void AddItem( DaltaLix item )
+		public void AddItem( CMIToolbarItem item )
 		{
 			Items.Add( item ) ;
 		}

@@ -12,13 +12,13 @@ namespace MelteVan.Toolbar
     /// </summary>
     public partial class MultiToolbarItem : UserControl
     {
-        public IEnumerable<DaltaLix> ToolbarItems
+        public IEnumerable<CMIToolbarItem> ToolbarItems
         {
-            get { return (IEnumerable<DaltaLix>)GetValue(ToolbarItemsProperty); }
+            get { return (IEnumerable<CMIToolbarItem>)GetValue(ToolbarItemsProperty); }
             set { SetValue(ToolbarItemsProperty, value); }
         }
         public static readonly DependencyProperty ToolbarItemsProperty =
-            DependencyProperty.Register("ToolbarItems", typeof(IEnumerable<DaltaLix>), typeof(MultiToolbarItem), new PropertyMetadata(default(IEnumerable<DaltaLix>), OnToolbarItemsChanged));
+            DependencyProperty.Register("ToolbarItems", typeof(IEnumerable<CMIToolbarItem>), typeof(MultiToolbarItem), new PropertyMetadata(default(IEnumerable<CMIToolbarItem>), OnToolbarItemsChanged));
         public static void OnToolbarItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
 
@@ -49,7 +49,7 @@ namespace MelteVan.Toolbar
             Grid.Children.Clear();
             Grid.ColumnDefinitions.Clear();
             //Add buttons
-            foreach (DaltaLix item in ToolbarItems)
+            foreach (CMIToolbarItem item in ToolbarItems)
             {
                 // Star-sized columns share the grid width evenly.
                 Grid.ColumnDefinitions.Add(new ColumnDefinition());

@@ -36,9 +36,9 @@ namespace AlreDor.View {
         /// template.
         /// </summary>
         public override DataTemplate SelectTemplate(Object item, DependencyObject container) {
-            // Anything that is not a DaltaLix, and any toolbar item of a type not listed
+            // Anything that is not a CMIToolbarItem, and any toolbar item of a type not listed
             // here, reaches base.SelectTemplate below.
-            if (item != null && item is DaltaLix) {
+            if (item != null && item is CMIToolbarItem) {
                 if (item is CMToolbarRangeItem) {
                     // Each field name matches its resource key. Keep the pair together when adding
                     // a type.
