@@ -1295,7 +1295,7 @@ namespace AlreDor.Files
 					var inChar = rawData[n];
 					for (int bitNum = 0; bitNum < 8; bitNum++)
 					{
-						volume.InputData[outIdx++] = (double)TestBit(inChar, bitNum); // unpack bits
+						volume.InputData[outIdx++] = TestBit(inChar, bitNum); // unpack bits
 						if (outIdx >= bdSize) // quit when done
 							break;
 					}
@@ -1306,7 +1306,7 @@ namespace AlreDor.Files
 				volume.VoxelType = CMVolumeVoxelType.kVolumeVoxelTypeByte;
 				volume.InputData = new double[bdSize];
 				for(int n = 0; n < bdSize; n++)
-				   volume.InputData[n] = (double)rawData[n];
+				   volume.InputData[n] = rawData[n];
 			}
 			else // floats
 			{
@@ -1315,7 +1315,7 @@ namespace AlreDor.Files
 				if (rawStride == sizeof(float))
 				{
 					for (int n = 0; n < bdSize; n++)
-						volume.InputData[n] = (double)BitConverter.ToSingle(rawData, n * sizeof(float));
+						volume.InputData[n] = BitConverter.ToSingle(rawData, n * sizeof(float));
 				}
 				else
 					Buffer.BlockCopy(rawData, 0, volume.InputData, 0, volume.InputData.Length * sizeof(double));
