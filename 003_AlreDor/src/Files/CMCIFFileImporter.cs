@@ -2556,11 +2556,11 @@ namespace AlreDor.Files
 
                 if (numberOfDecimalPlaces > 0)
                 {
-                    sigma = (double)nsigma / Math.Pow(10.0, (double)numberOfDecimalPlaces);
+                    sigma = (double)nsigma / Math.Pow(10.0, numberOfDecimalPlaces);
                 }
                 else
                 {
-                    sigma = (double)nsigma;
+                    sigma = nsigma;
                 }
             }
 
@@ -2570,7 +2570,7 @@ namespace AlreDor.Files
             {
                 // Value and sigma are scaled together. Example: "1.2E3(4)": one decimal gives
                 // sigma 0.4, and times 10^3 gives value 1200 and sigma 400.
-                double expFactor = Math.Pow(10.0, (double)dsigma);
+                double expFactor = Math.Pow(10.0, dsigma);
 
                 value *= expFactor;
                 sigma *= expFactor;
