@@ -128,8 +128,6 @@ namespace AlreDor.Files {
                                     // is imported (otherwise trailing spaces, in particular, are lost). This
                                     // ensures a direct comparison with the crystal description in the CMTX file.
                                     //
-                                    // See Mantis issue 94629.
-                                    //
                                     if (SpaceGroupString != null) {
                                         // This assignment comes before SetSites and
                                         // DetectSpaceGroup, so detection starts from the symbol
@@ -145,7 +143,7 @@ namespace AlreDor.Files {
 
                                     // If we're not told explicitly that the sites constitute the asymmetric unit in coordinates
                                     // consistent with the space group's stated origin choice, then merge duplicates here. The
-                                    // user can detect duplicates now using the Work With Asymmetric Unit window - bug 43056.
+                                    // user can detect duplicates now using the Work With Asymmetric Unit window.
                                     //
                                     crystalStructure.MergeDuplicateSites(UserPreferences.AutoDetectHexagonalFractions);
                                     crystalStructure.SortSitesByLabel();
@@ -222,7 +220,6 @@ namespace AlreDor.Files {
                     // variants introduced at the start of the file by Windows. Reject
                     // these here, as the user cannot be expected to discover this for themselves,
                     // and we must fix the file to be UTF-8 before attempting to read it properly.
-                    // See Mantis Issues 34539 and 33086 (CM-8143),
                     if (!(DataFile.CurrentEncoding == Encoding.UTF8)) {
                         return false;
                     }
@@ -362,8 +359,6 @@ namespace AlreDor.Files {
             // variants introduced at the start of the file by Windows. Reject
             // these here, as the user cannot be expected to discover this for themselves,
             // and we must fix the file to be UTF-8 before attempting to read it properly.
-            //
-            // See Mantis Issues 34539 and 33086 (CM-8143),
             if (DataFile.BaseStream.Length == 0) return false;
             // Only UTF-8, including the default when no byte order mark is present, is accepted.
             // Other encodings set a user-facing error and stop the import.
@@ -1133,10 +1128,10 @@ namespace AlreDor.Files {
                     List<CMSymmetryOperator> gepList = crystal.Geps.ToList();
                     gepList.Add(geps);
 
-                    // NOTE: CM-8243 Triggers PropertyChanged (force space group / symmetry updates)
+                    // Triggers PropertyChanged (force space group / symmetry updates)
                     crystal.Geps = gepList;
                 } else {
-                    // NOTE: CM-8243 Triggers PropertyChanged (force space group / symmetry updates)
+                    // Triggers PropertyChanged (force space group / symmetry updates)
                     crystal.Geps = new List<CMSymmetryOperator>() { geps };
                 }
             }

@@ -1279,7 +1279,7 @@ namespace AlreDor.ViewModel
 			{
 				sessionDataPrimvPtr = CMModelingCalculationWrapper.CreatePrimitiveSessionDataFromConvCell (sessionDataPtr);
 				sessionDataPrimv = UnmarshalSessionData (sessionDataPrimvPtr);
-				// fix Bug 7189 by taking the cell vectors directly from the primitive conversion
+				// take the cell vectors directly from the primitive conversion
 				var cell = sessionDataPrimv.GetUnitCell();
                 primCellVectors = cell.cellVectors;
                 var primRec = new CMModelingCalculationWrapper.CMMatrixRec();
