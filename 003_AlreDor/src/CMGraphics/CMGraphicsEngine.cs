@@ -1531,7 +1531,7 @@ namespace AlreDor.CMGraphics {
             gl.UniformMatrix4fv(uniformLoc4, 1, gl.FALSE, newMatrix.to_array());
 
             // 0x84C0 is GL_TEXTURE0. Subtracting it turns the unit enum into the sampler index.
-            gl.Uniform1i(uniformLoc, (int)(texUnit - 0x84C0));
+            gl.Uniform1i(uniformLoc, (int)(texUnit - gl.TEXTURE0));
             gl.Uniform1f(uniformLoc2, 0.25f);
 
             gl.BindBuffer(gl.ARRAY_BUFFER, WatermarkArrayBuffers[0]);

@@ -1175,12 +1175,12 @@ namespace AlreDor.CMGraphics
             gl.ActiveTexture(GL_TEXTURE4);
             gl.BindTexture(GL_TEXTURE_3D, textures[0]);
 
-            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_WRAP_R, 33071);
-            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_WRAP_S, 33071);
-            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_WRAP_T, 33071);
+            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_WRAP_R, gl.CLAMP_TO_EDGE);
+            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_WRAP_S, gl.CLAMP_TO_EDGE);
+            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_WRAP_T, gl.CLAMP_TO_EDGE);
 
-            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_MAG_FILTER, 9729);
-            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_MIN_FILTER, 9729);
+            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_MAG_FILTER, gl.LINEAR);
+            gl.TexParameteri(GL_TEXTURE_3D, GL_TEXTURE_MIN_FILTER, gl.LINEAR);
 
             var allNumVoxels = (Int64) Dimensions.X*Dimensions.Y*Dimensions.Z;
 
