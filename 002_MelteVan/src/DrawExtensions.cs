@@ -17,8 +17,8 @@ namespace MelteVan
 		/// </summary>
 		public static StreamGeometry CreateArcDrawingGeometry(Rect rect, double startDegrees, double sweepDegrees)
 		{
-			var startAngle = startDegrees * (Math.PI / 180); // Convert to radians
-            var stopAngle = sweepDegrees * (Math.PI / 180); // Convert to radians
+			var startAngle = startDegrees * CMUtils.CMMath.DegToRad; // Convert to radians
+            var stopAngle = sweepDegrees * CMUtils.CMMath.DegToRad; // Convert to radians
             var xRadius = rect.Width / 2;
             var yRadius = rect.Height / 2;
 
