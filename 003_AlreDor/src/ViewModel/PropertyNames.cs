@@ -2,7 +2,7 @@ namespace WinCM
 {
     /// <summary>
     /// The property names that the view models raise in PropertyChanged, one constant per name,
-    /// each holding its own name. Files that raise them as md.X or CmdArgs.X name this class so.
+    /// each holding its own name. Files that raise them as PropertyNames.X name this class so.
     /// </summary>
     public static class PropertyNames
     {

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using AlreDor.Model;
 using CMUtils.Internal;
 using Microsoft.Win32;
-using md = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel;
 
@@ -13,7 +13,7 @@ namespace AlreDor.ViewModel;
 /// </summary>
 public class VMAddMolecularCentroids : VMMenuBase {
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string symbol;
-	public string Symbol { get => symbol; set { if (string.Equals(symbol, value, StringComparison.Ordinal)) return; symbol = value; OnPropertyChanged(md.Symbol); } }
+	public string Symbol { get => symbol; set { if (string.Equals(symbol, value, StringComparison.Ordinal)) return; symbol = value; OnPropertyChanged(PropertyNames.Symbol); } }
 
 	public VMAddMolecularCentroids() : base("Add Molecular Centroids") {
 		Symbol = "Zz";

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using AlreDor.Model;
 using CMUtils.Internal;
 using Microsoft.Win32;
-using md = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel;
 
@@ -16,13 +16,13 @@ public class VMBendSelection : VMMenuBase {
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double maxOverlapDistance;
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool deleteOverlaps;
 
-	public double Radius { get => radius; set { if (radius == value) return; radius = value; OnPropertyChanged(md.Radius); } }
+	public double Radius { get => radius; set { if (radius == value) return; radius = value; OnPropertyChanged(PropertyNames.Radius); } }
 
-	public double Offset { get => offset; set { if (offset == value) return; offset = value; OnPropertyChanged(md.Offset); } }
+	public double Offset { get => offset; set { if (offset == value) return; offset = value; OnPropertyChanged(PropertyNames.Offset); } }
 
-	public double MaxOverlapDistance { get => maxOverlapDistance; set { if (maxOverlapDistance == value) return; maxOverlapDistance = value; OnPropertyChanged(md.MaxOverlapDistance); } }
+	public double MaxOverlapDistance { get => maxOverlapDistance; set { if (maxOverlapDistance == value) return; maxOverlapDistance = value; OnPropertyChanged(PropertyNames.MaxOverlapDistance); } }
 
-	public bool DeleteOverlaps { get => deleteOverlaps; set { if (deleteOverlaps == value) return; deleteOverlaps = value; OnPropertyChanged(md.DeleteOverlaps); } }
+	public bool DeleteOverlaps { get => deleteOverlaps; set { if (deleteOverlaps == value) return; deleteOverlaps = value; OnPropertyChanged(PropertyNames.DeleteOverlaps); } }
 
 	public VMBendSelection() : base("Bend Selection") {
 		// These assignments go through the setters, so each raises a change notice once.

@@ -1,7 +1,7 @@
 using CMUtils;
 using Prism.Commands;
 using Prism.Mvvm;
-using md = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel
 {
@@ -18,19 +18,19 @@ namespace AlreDor.ViewModel
             { 
                 if( _useScreenCoordinates == value ) return; 
                 _useScreenCoordinates = value; 
-                OnPropertyChanged( md.X ); 
-                OnPropertyChanged( md.Y ); 
-                OnPropertyChanged( md.Z ); 
-                OnPropertyChanged( md.DeltaX ); 
-                OnPropertyChanged( md.DeltaY ); 
-                OnPropertyChanged( md.DeltaZ ); 
-                OnPropertyChanged( md.UseScreenCoordinates );
+                OnPropertyChanged( PropertyNames.X ); 
+                OnPropertyChanged( PropertyNames.Y ); 
+                OnPropertyChanged( PropertyNames.Z ); 
+                OnPropertyChanged( PropertyNames.DeltaX ); 
+                OnPropertyChanged( PropertyNames.DeltaY ); 
+                OnPropertyChanged( PropertyNames.DeltaZ ); 
+                OnPropertyChanged( PropertyNames.UseScreenCoordinates );
             } 
         }
     
         private bool _isMolecule;
 
-        public bool IsMolecule { get => _isMolecule; set { if( _isMolecule == value ) return; _isMolecule = value; OnPropertyChanged( md.IsMolecule ); } }
+        public bool IsMolecule { get => _isMolecule; set { if( _isMolecule == value ) return; _isMolecule = value; OnPropertyChanged( PropertyNames.IsMolecule ); } }
         
 
         private CMVector _plotCentre;
@@ -44,21 +44,21 @@ namespace AlreDor.ViewModel
                 // changes the displayed values even when the stored coordinates stay the same.
                 if( Equals( _plotCentre, value ) ) return; 
                 _plotCentre = value; 
-                OnPropertyChanged( md.X ); 
-                OnPropertyChanged( md.Y ); 
-                OnPropertyChanged( md.Z ); 
-                OnPropertyChanged( md.PlotCentre );
+                OnPropertyChanged( PropertyNames.X ); 
+                OnPropertyChanged( PropertyNames.Y ); 
+                OnPropertyChanged( PropertyNames.Z ); 
+                OnPropertyChanged( PropertyNames.PlotCentre );
             } 
         }
     
         private CMMatrix _oriMat;
 
-        public CMMatrix OriMat { get => _oriMat; set { if( Equals( _oriMat, value ) ) return; _oriMat = value; OnPropertyChanged( md.OriMat ); } }
+        public CMMatrix OriMat { get => _oriMat; set { if( Equals( _oriMat, value ) ) return; _oriMat = value; OnPropertyChanged( PropertyNames.OriMat ); } }
         
 
         private CMMatrix _invOriMat;
 
-        public CMMatrix InvOriMat { get => _invOriMat; set { if( Equals( _invOriMat, value ) ) return; _invOriMat = value; OnPropertyChanged( md.InvOriMat ); } }
+        public CMMatrix InvOriMat { get => _invOriMat; set { if( Equals( _invOriMat, value ) ) return; _invOriMat = value; OnPropertyChanged( PropertyNames.InvOriMat ); } }
 
         /// <summary>
         /// Raised to signal that the coordinates have changed
@@ -74,10 +74,10 @@ namespace AlreDor.ViewModel
             { 
                 if( Equals( _fracCoordinates, value ) ) return; 
                 _fracCoordinates = value; 
-                OnPropertyChanged( md.X ); 
-                OnPropertyChanged( md.Y ); 
-                OnPropertyChanged( md.Z ); 
-                OnPropertyChanged( md.FracCoordinates );
+                OnPropertyChanged( PropertyNames.X ); 
+                OnPropertyChanged( PropertyNames.Y ); 
+                OnPropertyChanged( PropertyNames.Z ); 
+                OnPropertyChanged( PropertyNames.FracCoordinates );
             } 
         }
     
@@ -90,10 +90,10 @@ namespace AlreDor.ViewModel
             { 
                 if( Equals( _orthoCoordinates, value ) ) return; 
                 _orthoCoordinates = value; 
-                OnPropertyChanged( md.X ); 
-                OnPropertyChanged( md.Y ); 
-                OnPropertyChanged( md.Z ); 
-                OnPropertyChanged( md.OrthoCoordinates );
+                OnPropertyChanged( PropertyNames.X ); 
+                OnPropertyChanged( PropertyNames.Y ); 
+                OnPropertyChanged( PropertyNames.Z ); 
+                OnPropertyChanged( PropertyNames.OrthoCoordinates );
             } 
         }
 
@@ -107,17 +107,17 @@ namespace AlreDor.ViewModel
             // and adds PlotCentre back, so entering 2 with a centre X of 5 stores 7. The reference
             // never changes, so the vector setter's Equals check and its notifications do not run
             // here.
-            set { if( X == value ) return; if( UseScreenCoordinates ) OrthoCoordinates.X = value + PlotCentre.X; else FracCoordinates.X = value; UpdateCoordinates(); OnPropertyChanged( md.X ); }
+            set { if( X == value ) return; if( UseScreenCoordinates ) OrthoCoordinates.X = value + PlotCentre.X; else FracCoordinates.X = value; UpdateCoordinates(); OnPropertyChanged( PropertyNames.X ); }
         }
         public double Y
         {
             get { if( UseScreenCoordinates ) return OrthoCoordinates.Y - PlotCentre.Y; else return FracCoordinates.Y; }
-            set { if( Y == value ) return; if( UseScreenCoordinates ) OrthoCoordinates.Y = value + PlotCentre.Y; else FracCoordinates.Y = value; UpdateCoordinates(); OnPropertyChanged( md.Y ); }
+            set { if( Y == value ) return; if( UseScreenCoordinates ) OrthoCoordinates.Y = value + PlotCentre.Y; else FracCoordinates.Y = value; UpdateCoordinates(); OnPropertyChanged( PropertyNames.Y ); }
         }
         public double Z
         {
             get { if( UseScreenCoordinates ) return OrthoCoordinates.Z - PlotCentre.Z; else return FracCoordinates.Z; }
-            set { if( Z == value ) return; if( UseScreenCoordinates ) OrthoCoordinates.Z = value + PlotCentre.Z; else FracCoordinates.Z = value; UpdateCoordinates(); OnPropertyChanged( md.Z ); }
+            set { if( Z == value ) return; if( UseScreenCoordinates ) OrthoCoordinates.Z = value + PlotCentre.Z; else FracCoordinates.Z = value; UpdateCoordinates(); OnPropertyChanged( PropertyNames.Z ); }
         }
 
         private bool _allowFracDelta;
@@ -129,7 +129,7 @@ namespace AlreDor.ViewModel
             { 
                 if (_allowFracDelta == value) return; 
                 _allowFracDelta = value; 
-                OnPropertyChanged( md.AllowFracDelta ); 
+                OnPropertyChanged( PropertyNames.AllowFracDelta ); 
             } 
         }
 
@@ -142,10 +142,10 @@ namespace AlreDor.ViewModel
             { 
                 if( Equals( _fracDelta, value ) ) return; 
                 _fracDelta = value; 
-                OnPropertyChanged( md.DeltaX ); 
-                OnPropertyChanged( md.DeltaY ); 
-                OnPropertyChanged( md.DeltaZ ); 
-                OnPropertyChanged( md.FracDelta );
+                OnPropertyChanged( PropertyNames.DeltaX ); 
+                OnPropertyChanged( PropertyNames.DeltaY ); 
+                OnPropertyChanged( PropertyNames.DeltaZ ); 
+                OnPropertyChanged( PropertyNames.FracDelta );
             } 
         }
     
@@ -158,10 +158,10 @@ namespace AlreDor.ViewModel
             { 
                 if( Equals( _orthoDelta, value ) ) return; 
                 _orthoDelta = value; 
-                OnPropertyChanged( md.DeltaX ); 
-                OnPropertyChanged( md.DeltaY ); 
-                OnPropertyChanged( md.DeltaZ ); 
-                OnPropertyChanged( md.OrthoDelta );
+                OnPropertyChanged( PropertyNames.DeltaX ); 
+                OnPropertyChanged( PropertyNames.DeltaY ); 
+                OnPropertyChanged( PropertyNames.DeltaZ ); 
+                OnPropertyChanged( PropertyNames.OrthoDelta );
             } 
         }
 
@@ -170,17 +170,17 @@ namespace AlreDor.ViewModel
             get { if( UseScreenCoordinates ) return OrthoDelta.X; else return FracDelta.X; }
             // The offset is not shifted by the plot centre, unlike the position, because a
             // displacement does not depend on the origin.
-            set { if( DeltaX == value ) return; if( UseScreenCoordinates ) OrthoDelta.X = value; else FracDelta.X = value; UpdateCoordinates(); OnPropertyChanged( md.DeltaX ); }
+            set { if( DeltaX == value ) return; if( UseScreenCoordinates ) OrthoDelta.X = value; else FracDelta.X = value; UpdateCoordinates(); OnPropertyChanged( PropertyNames.DeltaX ); }
         }
         public double DeltaY
         {
             get { if( UseScreenCoordinates ) return OrthoDelta.Y; else return FracDelta.Y; }
-            set { if( DeltaY == value ) return; if( UseScreenCoordinates ) OrthoDelta.Y = value; else FracDelta.Y = value; UpdateCoordinates(); OnPropertyChanged( md.DeltaY ); }
+            set { if( DeltaY == value ) return; if( UseScreenCoordinates ) OrthoDelta.Y = value; else FracDelta.Y = value; UpdateCoordinates(); OnPropertyChanged( PropertyNames.DeltaY ); }
         }
         public double DeltaZ
         {
             get { if( UseScreenCoordinates ) return OrthoDelta.Z; else return FracDelta.Z; }
-            set { if( DeltaZ == value ) return; if( UseScreenCoordinates ) OrthoDelta.Z = value; else FracDelta.Z = value; UpdateCoordinates(); OnPropertyChanged( md.DeltaZ ); }
+            set { if( DeltaZ == value ) return; if( UseScreenCoordinates ) OrthoDelta.Z = value; else FracDelta.Z = value; UpdateCoordinates(); OnPropertyChanged( PropertyNames.DeltaZ ); }
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace AlreDor.ViewModel
             { 
                 if( Equals( _applyOffsetCommand, value ) ) return; 
                 _applyOffsetCommand = value; 
-                OnPropertyChanged( md.ApplyOffsetCommand ); 
+                OnPropertyChanged( PropertyNames.ApplyOffsetCommand ); 
             } 
         }
 

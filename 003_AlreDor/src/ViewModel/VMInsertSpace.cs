@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using CMUtils.Internal;
-using md = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel;
 
@@ -9,10 +9,10 @@ namespace AlreDor.ViewModel;
 /// </summary>
 public class VMInsertSpace : VMMenuBase {
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double minWidth;
-	public double MinWidth { get => minWidth; set { if (minWidth == value) return; minWidth = value; OnPropertyChanged(md.MinWidth); } }
+	public double MinWidth { get => minWidth; set { if (minWidth == value) return; minWidth = value; OnPropertyChanged(PropertyNames.MinWidth); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double width;
-	public double Width { get => width; set { if (width == value) return; width = value; OnPropertyChanged(md.Width); } }
+	public double Width { get => width; set { if (width == value) return; width = value; OnPropertyChanged(PropertyNames.Width); } }
 
 	public VMInsertSpace() : base("Insert space at lattice plane") {
 		Width = 5;

@@ -16,7 +16,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
-using md = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel
 {
@@ -79,169 +79,169 @@ namespace AlreDor.ViewModel
                 // Replacing Settings therefore has to announce each of them, or the view would
                 // keep showing values from the old object. A new wrapper property must be added to
                 // this list.
-                OnPropertyChanged(md.Preferences);
-                OnPropertyChanged(md.ShowGalleryAtStartup);
-                OnPropertyChanged(md.AutoDetectHexagonalFractions);
-                OnPropertyChanged(md.AutoBondingIgnoreAnionAnionBonds);
-                OnPropertyChanged(md.AutoBondingIgnoreCationCationBonds);
-                OnPropertyChanged(md.AutoGenerateBondsOnFileImport);
-                OnPropertyChanged(md.ExtendCloseContactsDistance);
-                OnPropertyChanged(md.MaxUndoBufferSizePerWindow);
-                OnPropertyChanged(md.UseUndoCommand);
-                OnPropertyChanged(md.AutoCentreWindow);
-                OnPropertyChanged(md.HideSidebarsInFullScreenMode);
-                OnPropertyChanged(md.ShowToolstrip);
-                OnPropertyChanged(md.ShowStructuresList);
-                OnPropertyChanged(md.StructuresListMode);
-                OnPropertyChanged(md.ShowInspector);
-                OnPropertyChanged(md.InspectorTabChoice);
-                OnPropertyChanged(md.ShowLog);
-                OnPropertyChanged(md.UseVerticalLayout);
-                OnPropertyChanged(md.ShowGrid);
-                OnPropertyChanged(md.ShowLegend);
-                OnPropertyChanged(md.LegendDockChoice);
-                OnPropertyChanged(md.LegendShowBackground);
-                OnPropertyChanged(md.LegendShowFrame);
-                OnPropertyChanged(md.ShowScaleBar);
-                OnPropertyChanged(md.ScaleBarDockChoice);
-                OnPropertyChanged(md.TitlePosition);
-                OnPropertyChanged(md.UseLatestOpenGL);
-                OnPropertyChanged(md.UseGraphicsSafetyMode);
-                OnPropertyChanged(md.UseFastRotationMode);
-                OnPropertyChanged(md.TurnOffDepthFadingOnFastRotation);
-                OnPropertyChanged(md.ExportGraphicsResolution);
-                OnPropertyChanged(md.SphereStyle);
-                OnPropertyChanged(md.BallAndStickSphereRadiusFrac);
-                OnPropertyChanged(md.MinBallAndStickSphereRadius);
-                OnPropertyChanged(md.SphereTranslucency);
-                OnPropertyChanged(md.EllipsoidStyle);
-                OnPropertyChanged(md.EllipsoidProbability);
-                OnPropertyChanged(md.EllipsoidSphereRadius);
-                OnPropertyChanged(md.BondStyle);
-                OnPropertyChanged(md.BondShowLabel);
-                OnPropertyChanged(md.BondColor1);
-                OnPropertyChanged(md.BondColor2);
-                OnPropertyChanged(md.BondRadiusFrac);
-                OnPropertyChanged(md.StickRadiusFrac);
-                OnPropertyChanged(md.ThinBondRadiusFrac);
-                OnPropertyChanged(md.PolyhedronStyle);
-                OnPropertyChanged(md.AnionPolyhedraStyle);
-                OnPropertyChanged(md.AllowConcavePolyhedra);
-                OnPropertyChanged(md.UseCurvatureShadingForPolyhedra);
-                OnPropertyChanged(md.MaxPolyhedralOutOfPlaneTolerance);
-                OnPropertyChanged(md.PolyhedronFrameStyle);
-                OnPropertyChanged(md.PolyhedronFrameWidth);
-                OnPropertyChanged(md.PolyhedronTranslucency);
-                OnPropertyChanged(md.UseEllipsoidsInPolyhedra);
-                OnPropertyChanged(md.ShowUnitCellFrame);
-                OnPropertyChanged(md.UnitCellFrameStyle);
-                OnPropertyChanged(md.UnitCellFrameColor);
-                OnPropertyChanged(md.UnitCellFrameWidth);
-                OnPropertyChanged(md.UnitCellFrameEmphasizeFrontEdges);
-                OnPropertyChanged(md.UnitCellFillFaces);
-                OnPropertyChanged(md.UnitCellFaceColor);
-                OnPropertyChanged(md.UnitCellFaceOpacity);
-                OnPropertyChanged(md.SingleUnitCellFrame);
-                OnPropertyChanged(md.UnitCellFrameShowLabels);
-                OnPropertyChanged(md.UnitCellFrameOverlapCorrection);
-                OnPropertyChanged(md.ShowAxesLabels);
-                OnPropertyChanged(md.AxialVectorXColor);
-                OnPropertyChanged(md.AxialVectorYColor);
-                OnPropertyChanged(md.AxialVectorZColor);
-                OnPropertyChanged(md.AxialVectorPosition);
-                OnPropertyChanged(md.ShowAxesCones);
-                OnPropertyChanged(md.ShowAxes);
-                OnPropertyChanged(md.FitAxesSnugly);
-                OnPropertyChanged(md.AxesInsetAmount);
-                OnPropertyChanged(md.AxialVectorType);
-                OnPropertyChanged(md.AxesShaftLengthFactor);
-                OnPropertyChanged(md.AxesWidthFactor);
-                OnPropertyChanged(md.AxesFontSize);
-                OnPropertyChanged(md.AxesFontDescription);
-                OnPropertyChanged(md.AxesFontName);
-                OnPropertyChanged(md.AxesFontStyle);
-                OnPropertyChanged(md.LabelFontDescription);
-                OnPropertyChanged(md.AtomLabelType);
-                OnPropertyChanged(md.AtomLabelPosition);
-                OnPropertyChanged(md.AtomLabelAutoPosition);
-                OnPropertyChanged(md.ShowSurface);
-                OnPropertyChanged(md.SurfaceType);
-                OnPropertyChanged(md.SurfaceProbeRadius);
-                OnPropertyChanged(md.SurfaceColor);
-                OnPropertyChanged(md.SurfaceOpacity);
-                OnPropertyChanged(md.LatticePlaneIndices);
-                OnPropertyChanged(md.LatticePlaneColor);
-                OnPropertyChanged(md.LatticePlaneOpacity);
-                OnPropertyChanged(md.ShowMultipleLatticePlanes);
-                OnPropertyChanged(md.LatticePlaneEdgeWidth);
-                OnPropertyChanged(md.VolumeDisplayMode);
-                OnPropertyChanged(md.VolumeColorScale);
-                OnPropertyChanged(md.VolumeMinSurfaceColor);
-                OnPropertyChanged(md.VolumeMaxSurfaceColor);
-                OnPropertyChanged(md.VolumeTruncationColor);
-                OnPropertyChanged(md.VolumeMinThreshold);
-                OnPropertyChanged(md.VolumeMaxThreshold);
-                OnPropertyChanged(md.VolumePointSize);
-                OnPropertyChanged(md.VolumeOpacity);
-                OnPropertyChanged(md.VolumeShowAbsoluteValues);
-                OnPropertyChanged(md.VolumeShowSaturation);
-                OnPropertyChanged(md.AtomBondLineWidth);
-                OnPropertyChanged(md.BackColor);
-                OnPropertyChanged(md.UseBackGradient);
-                OnPropertyChanged(md.BackGradientStartColor);
-                OnPropertyChanged(md.BackGradientStopColor);
-                OnPropertyChanged(md.BackGradientStyle);
-                OnPropertyChanged(md.BackGradientAngle);
-                OnPropertyChanged(md.BackGradientScale);
-                OnPropertyChanged(md.AtomReflectivity);
-                OnPropertyChanged(md.BondReflectivity);
-                OnPropertyChanged(md.PolyhedronReflectivity);
-                OnPropertyChanged(md.LatticePlaneReflectivity);
-                OnPropertyChanged(md.SurfaceReflectivity);
-                OnPropertyChanged(md.AxesReflectivity);
-                OnPropertyChanged(md.UseSpotlight1);
-                OnPropertyChanged(md.PointIntensity1);
-                OnPropertyChanged(md.LightDirection1);
-                OnPropertyChanged(md.UseSpotlight2);
-                OnPropertyChanged(md.PointIntensity2);
-                OnPropertyChanged(md.LightDirection2);
-                OnPropertyChanged(md.UseSpotlight3);
-                OnPropertyChanged(md.PointIntensity3);
-                OnPropertyChanged(md.LightDirection3);
-                OnPropertyChanged(md.UseSpotlight4);
-                OnPropertyChanged(md.LightDirection4);
-                OnPropertyChanged(md.PointIntensity4);
-                OnPropertyChanged(md.AmbientIntensity);
-                OnPropertyChanged(md.UseAmbientLighting);
-                OnPropertyChanged(md.UseDepthFading);
-                OnPropertyChanged(md.DepthOpacityLower);
-                OnPropertyChanged(md.DepthOpacityUpper);
-                OnPropertyChanged(md.DepthBaseLower);
-                OnPropertyChanged(md.DepthBaseUpper);
-                OnPropertyChanged(md.DepthPlateauLower);
-                OnPropertyChanged(md.DepthPlateauUpper);
-                OnPropertyChanged(md.UsePerspective);
-                OnPropertyChanged(md.ViewDistance);
-                OnPropertyChanged(md.AutoCalculateViewDistance);
-                OnPropertyChanged(md.UserViewDistance);
-                OnPropertyChanged(md.UseStereo);
-                OnPropertyChanged(md.StereoMode);
-                OnPropertyChanged(md.UseRedBlueGreyscale);
-                OnPropertyChanged(md.StereoSeparation);
-                OnPropertyChanged(md.StereoStandout);
-                OnPropertyChanged(md.AutoShowSimulationEnergyWindow);
-                OnPropertyChanged(md.VibrationalSpectraInvertXAxis);
-                OnPropertyChanged(md.VibrationalSpectraInvertYAxis);
-                OnPropertyChanged(md.VibrationalSpectraPeakType);
-                OnPropertyChanged(md.VibrationalSpectraPeakWidth);
+                OnPropertyChanged(PropertyNames.Preferences);
+                OnPropertyChanged(PropertyNames.ShowGalleryAtStartup);
+                OnPropertyChanged(PropertyNames.AutoDetectHexagonalFractions);
+                OnPropertyChanged(PropertyNames.AutoBondingIgnoreAnionAnionBonds);
+                OnPropertyChanged(PropertyNames.AutoBondingIgnoreCationCationBonds);
+                OnPropertyChanged(PropertyNames.AutoGenerateBondsOnFileImport);
+                OnPropertyChanged(PropertyNames.ExtendCloseContactsDistance);
+                OnPropertyChanged(PropertyNames.MaxUndoBufferSizePerWindow);
+                OnPropertyChanged(PropertyNames.UseUndoCommand);
+                OnPropertyChanged(PropertyNames.AutoCentreWindow);
+                OnPropertyChanged(PropertyNames.HideSidebarsInFullScreenMode);
+                OnPropertyChanged(PropertyNames.ShowToolstrip);
+                OnPropertyChanged(PropertyNames.ShowStructuresList);
+                OnPropertyChanged(PropertyNames.StructuresListMode);
+                OnPropertyChanged(PropertyNames.ShowInspector);
+                OnPropertyChanged(PropertyNames.InspectorTabChoice);
+                OnPropertyChanged(PropertyNames.ShowLog);
+                OnPropertyChanged(PropertyNames.UseVerticalLayout);
+                OnPropertyChanged(PropertyNames.ShowGrid);
+                OnPropertyChanged(PropertyNames.ShowLegend);
+                OnPropertyChanged(PropertyNames.LegendDockChoice);
+                OnPropertyChanged(PropertyNames.LegendShowBackground);
+                OnPropertyChanged(PropertyNames.LegendShowFrame);
+                OnPropertyChanged(PropertyNames.ShowScaleBar);
+                OnPropertyChanged(PropertyNames.ScaleBarDockChoice);
+                OnPropertyChanged(PropertyNames.TitlePosition);
+                OnPropertyChanged(PropertyNames.UseLatestOpenGL);
+                OnPropertyChanged(PropertyNames.UseGraphicsSafetyMode);
+                OnPropertyChanged(PropertyNames.UseFastRotationMode);
+                OnPropertyChanged(PropertyNames.TurnOffDepthFadingOnFastRotation);
+                OnPropertyChanged(PropertyNames.ExportGraphicsResolution);
+                OnPropertyChanged(PropertyNames.SphereStyle);
+                OnPropertyChanged(PropertyNames.BallAndStickSphereRadiusFrac);
+                OnPropertyChanged(PropertyNames.MinBallAndStickSphereRadius);
+                OnPropertyChanged(PropertyNames.SphereTranslucency);
+                OnPropertyChanged(PropertyNames.EllipsoidStyle);
+                OnPropertyChanged(PropertyNames.EllipsoidProbability);
+                OnPropertyChanged(PropertyNames.EllipsoidSphereRadius);
+                OnPropertyChanged(PropertyNames.BondStyle);
+                OnPropertyChanged(PropertyNames.BondShowLabel);
+                OnPropertyChanged(PropertyNames.BondColor1);
+                OnPropertyChanged(PropertyNames.BondColor2);
+                OnPropertyChanged(PropertyNames.BondRadiusFrac);
+                OnPropertyChanged(PropertyNames.StickRadiusFrac);
+                OnPropertyChanged(PropertyNames.ThinBondRadiusFrac);
+                OnPropertyChanged(PropertyNames.PolyhedronStyle);
+                OnPropertyChanged(PropertyNames.AnionPolyhedraStyle);
+                OnPropertyChanged(PropertyNames.AllowConcavePolyhedra);
+                OnPropertyChanged(PropertyNames.UseCurvatureShadingForPolyhedra);
+                OnPropertyChanged(PropertyNames.MaxPolyhedralOutOfPlaneTolerance);
+                OnPropertyChanged(PropertyNames.PolyhedronFrameStyle);
+                OnPropertyChanged(PropertyNames.PolyhedronFrameWidth);
+                OnPropertyChanged(PropertyNames.PolyhedronTranslucency);
+                OnPropertyChanged(PropertyNames.UseEllipsoidsInPolyhedra);
+                OnPropertyChanged(PropertyNames.ShowUnitCellFrame);
+                OnPropertyChanged(PropertyNames.UnitCellFrameStyle);
+                OnPropertyChanged(PropertyNames.UnitCellFrameColor);
+                OnPropertyChanged(PropertyNames.UnitCellFrameWidth);
+                OnPropertyChanged(PropertyNames.UnitCellFrameEmphasizeFrontEdges);
+                OnPropertyChanged(PropertyNames.UnitCellFillFaces);
+                OnPropertyChanged(PropertyNames.UnitCellFaceColor);
+                OnPropertyChanged(PropertyNames.UnitCellFaceOpacity);
+                OnPropertyChanged(PropertyNames.SingleUnitCellFrame);
+                OnPropertyChanged(PropertyNames.UnitCellFrameShowLabels);
+                OnPropertyChanged(PropertyNames.UnitCellFrameOverlapCorrection);
+                OnPropertyChanged(PropertyNames.ShowAxesLabels);
+                OnPropertyChanged(PropertyNames.AxialVectorXColor);
+                OnPropertyChanged(PropertyNames.AxialVectorYColor);
+                OnPropertyChanged(PropertyNames.AxialVectorZColor);
+                OnPropertyChanged(PropertyNames.AxialVectorPosition);
+                OnPropertyChanged(PropertyNames.ShowAxesCones);
+                OnPropertyChanged(PropertyNames.ShowAxes);
+                OnPropertyChanged(PropertyNames.FitAxesSnugly);
+                OnPropertyChanged(PropertyNames.AxesInsetAmount);
+                OnPropertyChanged(PropertyNames.AxialVectorType);
+                OnPropertyChanged(PropertyNames.AxesShaftLengthFactor);
+                OnPropertyChanged(PropertyNames.AxesWidthFactor);
+                OnPropertyChanged(PropertyNames.AxesFontSize);
+                OnPropertyChanged(PropertyNames.AxesFontDescription);
+                OnPropertyChanged(PropertyNames.AxesFontName);
+                OnPropertyChanged(PropertyNames.AxesFontStyle);
+                OnPropertyChanged(PropertyNames.LabelFontDescription);
+                OnPropertyChanged(PropertyNames.AtomLabelType);
+                OnPropertyChanged(PropertyNames.AtomLabelPosition);
+                OnPropertyChanged(PropertyNames.AtomLabelAutoPosition);
+                OnPropertyChanged(PropertyNames.ShowSurface);
+                OnPropertyChanged(PropertyNames.SurfaceType);
+                OnPropertyChanged(PropertyNames.SurfaceProbeRadius);
+                OnPropertyChanged(PropertyNames.SurfaceColor);
+                OnPropertyChanged(PropertyNames.SurfaceOpacity);
+                OnPropertyChanged(PropertyNames.LatticePlaneIndices);
+                OnPropertyChanged(PropertyNames.LatticePlaneColor);
+                OnPropertyChanged(PropertyNames.LatticePlaneOpacity);
+                OnPropertyChanged(PropertyNames.ShowMultipleLatticePlanes);
+                OnPropertyChanged(PropertyNames.LatticePlaneEdgeWidth);
+                OnPropertyChanged(PropertyNames.VolumeDisplayMode);
+                OnPropertyChanged(PropertyNames.VolumeColorScale);
+                OnPropertyChanged(PropertyNames.VolumeMinSurfaceColor);
+                OnPropertyChanged(PropertyNames.VolumeMaxSurfaceColor);
+                OnPropertyChanged(PropertyNames.VolumeTruncationColor);
+                OnPropertyChanged(PropertyNames.VolumeMinThreshold);
+                OnPropertyChanged(PropertyNames.VolumeMaxThreshold);
+                OnPropertyChanged(PropertyNames.VolumePointSize);
+                OnPropertyChanged(PropertyNames.VolumeOpacity);
+                OnPropertyChanged(PropertyNames.VolumeShowAbsoluteValues);
+                OnPropertyChanged(PropertyNames.VolumeShowSaturation);
+                OnPropertyChanged(PropertyNames.AtomBondLineWidth);
+                OnPropertyChanged(PropertyNames.BackColor);
+                OnPropertyChanged(PropertyNames.UseBackGradient);
+                OnPropertyChanged(PropertyNames.BackGradientStartColor);
+                OnPropertyChanged(PropertyNames.BackGradientStopColor);
+                OnPropertyChanged(PropertyNames.BackGradientStyle);
+                OnPropertyChanged(PropertyNames.BackGradientAngle);
+                OnPropertyChanged(PropertyNames.BackGradientScale);
+                OnPropertyChanged(PropertyNames.AtomReflectivity);
+                OnPropertyChanged(PropertyNames.BondReflectivity);
+                OnPropertyChanged(PropertyNames.PolyhedronReflectivity);
+                OnPropertyChanged(PropertyNames.LatticePlaneReflectivity);
+                OnPropertyChanged(PropertyNames.SurfaceReflectivity);
+                OnPropertyChanged(PropertyNames.AxesReflectivity);
+                OnPropertyChanged(PropertyNames.UseSpotlight1);
+                OnPropertyChanged(PropertyNames.PointIntensity1);
+                OnPropertyChanged(PropertyNames.LightDirection1);
+                OnPropertyChanged(PropertyNames.UseSpotlight2);
+                OnPropertyChanged(PropertyNames.PointIntensity2);
+                OnPropertyChanged(PropertyNames.LightDirection2);
+                OnPropertyChanged(PropertyNames.UseSpotlight3);
+                OnPropertyChanged(PropertyNames.PointIntensity3);
+                OnPropertyChanged(PropertyNames.LightDirection3);
+                OnPropertyChanged(PropertyNames.UseSpotlight4);
+                OnPropertyChanged(PropertyNames.LightDirection4);
+                OnPropertyChanged(PropertyNames.PointIntensity4);
+                OnPropertyChanged(PropertyNames.AmbientIntensity);
+                OnPropertyChanged(PropertyNames.UseAmbientLighting);
+                OnPropertyChanged(PropertyNames.UseDepthFading);
+                OnPropertyChanged(PropertyNames.DepthOpacityLower);
+                OnPropertyChanged(PropertyNames.DepthOpacityUpper);
+                OnPropertyChanged(PropertyNames.DepthBaseLower);
+                OnPropertyChanged(PropertyNames.DepthBaseUpper);
+                OnPropertyChanged(PropertyNames.DepthPlateauLower);
+                OnPropertyChanged(PropertyNames.DepthPlateauUpper);
+                OnPropertyChanged(PropertyNames.UsePerspective);
+                OnPropertyChanged(PropertyNames.ViewDistance);
+                OnPropertyChanged(PropertyNames.AutoCalculateViewDistance);
+                OnPropertyChanged(PropertyNames.UserViewDistance);
+                OnPropertyChanged(PropertyNames.UseStereo);
+                OnPropertyChanged(PropertyNames.StereoMode);
+                OnPropertyChanged(PropertyNames.UseRedBlueGreyscale);
+                OnPropertyChanged(PropertyNames.StereoSeparation);
+                OnPropertyChanged(PropertyNames.StereoStandout);
+                OnPropertyChanged(PropertyNames.AutoShowSimulationEnergyWindow);
+                OnPropertyChanged(PropertyNames.VibrationalSpectraInvertXAxis);
+                OnPropertyChanged(PropertyNames.VibrationalSpectraInvertYAxis);
+                OnPropertyChanged(PropertyNames.VibrationalSpectraPeakType);
+                OnPropertyChanged(PropertyNames.VibrationalSpectraPeakWidth);
 
                 // This saves the settings unless Updating is set. In the constructor Updating is
                 // true, so loading does not cause a save.
                 OnCheckForUpdatesChanged();
                 // CheckForUpdates reads Settings directly rather than the user preferences, so it
                 // is announced separately.
-                OnPropertyChanged(md.CheckForUpdates);
-                OnPropertyChanged(md.Settings);
+                OnPropertyChanged(PropertyNames.CheckForUpdates);
+                OnPropertyChanged(PropertyNames.Settings);
             }
         }
 
@@ -329,7 +329,7 @@ namespace AlreDor.ViewModel
                     return;
 
                 _resetPreferencesCommand = value;
-                OnPropertyChanged(md.ResetPreferencesCommand);
+                OnPropertyChanged(PropertyNames.ResetPreferencesCommand);
             }
         }
 
@@ -345,7 +345,7 @@ namespace AlreDor.ViewModel
                     return;
 
                 _closingCommand = value;
-                OnPropertyChanged(md.ClosingCommand);
+                OnPropertyChanged(PropertyNames.ClosingCommand);
             }
         }
 
@@ -418,7 +418,7 @@ namespace AlreDor.ViewModel
                     return;
 
                 _labelFontCommand = value;
-                OnPropertyChanged(md.LabelFontCommand);
+                OnPropertyChanged(PropertyNames.LabelFontCommand);
             }
         }
 
@@ -483,7 +483,7 @@ namespace AlreDor.ViewModel
                     return;
 
                 _axesFontCommand = value;
-                OnPropertyChanged(md.AxesFontCommand);
+                OnPropertyChanged(PropertyNames.AxesFontCommand);
             }
         }
 
@@ -547,7 +547,7 @@ namespace AlreDor.ViewModel
                     return;
 
                 _depthPresets = value;
-                OnPropertyChanged(md.DepthPresets);
+                OnPropertyChanged(PropertyNames.DepthPresets);
             }
         }
 
@@ -565,7 +565,7 @@ namespace AlreDor.ViewModel
 
                 _selectedDepthPresets = value;
                 OnSelectedDepthParametersChanged();
-                OnPropertyChanged(md.SelectedDepthParameters);
+                OnPropertyChanged(PropertyNames.SelectedDepthParameters);
             }
         }
 
@@ -610,7 +610,7 @@ namespace AlreDor.ViewModel
                     return;
 
                 _VMElements = value;
-                OnPropertyChanged(md.VMElements);
+                OnPropertyChanged(PropertyNames.VMElements);
             }
         }
         #endregion
@@ -642,7 +642,7 @@ namespace AlreDor.ViewModel
                     if (ShowGalleryAtStartup == value)
                         return;
                     Preferences.ShowGalleryAtStartup = value;
-                    OnPropertyChanged(md.ShowGalleryAtStartup);
+                    OnPropertyChanged(PropertyNames.ShowGalleryAtStartup);
                 }
         }
 
@@ -658,7 +658,7 @@ namespace AlreDor.ViewModel
                 // instead.
                 Settings.CheckForUpdates = value;
                 OnCheckForUpdatesChanged();
-                OnPropertyChanged(md.CheckForUpdates);
+                OnPropertyChanged(PropertyNames.CheckForUpdates);
             }
         }
         public bool AutoDetectHexagonalFractions 
@@ -668,7 +668,7 @@ namespace AlreDor.ViewModel
                     if (AutoDetectHexagonalFractions == value)
                         return;
                     Preferences.AutoDetectHexagonalFractions = value;
-                    OnPropertyChanged(md.AutoDetectHexagonalFractions);
+                    OnPropertyChanged(PropertyNames.AutoDetectHexagonalFractions);
                 }
         }
         public bool AutoBondingIgnoreAnionAnionBonds 
@@ -678,7 +678,7 @@ namespace AlreDor.ViewModel
                     if (AutoBondingIgnoreAnionAnionBonds == value)
                         return;
                     Preferences.AutoBondingIgnoreAnionAnionBonds = value;
-                    OnPropertyChanged(md.AutoBondingIgnoreAnionAnionBonds);
+                    OnPropertyChanged(PropertyNames.AutoBondingIgnoreAnionAnionBonds);
                 }
         }
         public bool AutoBondingIgnoreCationCationBonds 
@@ -688,7 +688,7 @@ namespace AlreDor.ViewModel
                     if (AutoBondingIgnoreCationCationBonds == value)
                         return;
                     Preferences.AutoBondingIgnoreCationCationBonds = value;
-                    OnPropertyChanged(md.AutoBondingIgnoreCationCationBonds);
+                    OnPropertyChanged(PropertyNames.AutoBondingIgnoreCationCationBonds);
                 }
         }
         public bool AutoGenerateBondsOnFileImport 
@@ -698,7 +698,7 @@ namespace AlreDor.ViewModel
                     if (AutoGenerateBondsOnFileImport == value)
                         return;
                     Preferences.AutoGenerateBondsOnFileImport = value;
-                    OnPropertyChanged(md.AutoGenerateBondsOnFileImport);
+                    OnPropertyChanged(PropertyNames.AutoGenerateBondsOnFileImport);
                 }
         }
         public double ExtendCloseContactsDistance 
@@ -710,7 +710,7 @@ namespace AlreDor.ViewModel
                     if (ExtendCloseContactsDistance == value)
                         return;
                     Preferences.ExtendCloseContactsDistance = value;
-                    OnPropertyChanged(md.ExtendCloseContactsDistance);
+                    OnPropertyChanged(PropertyNames.ExtendCloseContactsDistance);
                 }
         }
         public double MaxUndoBufferSizePerWindow 
@@ -720,7 +720,7 @@ namespace AlreDor.ViewModel
                     if (MaxUndoBufferSizePerWindow == value)
                         return;
                     Preferences.MaxUndoBufferSizePerWindow = value;
-                    OnPropertyChanged(md.MaxUndoBufferSizePerWindow);
+                    OnPropertyChanged(PropertyNames.MaxUndoBufferSizePerWindow);
                 }
         }
         public bool UseUndoCommand 
@@ -730,7 +730,7 @@ namespace AlreDor.ViewModel
                     if (UseUndoCommand == value)
                         return;
                     Preferences.UseUndoCommand = value;
-                    OnPropertyChanged(md.UseUndoCommand);
+                    OnPropertyChanged(PropertyNames.UseUndoCommand);
                 }
         }
         public bool AutoCentreWindow 
@@ -740,7 +740,7 @@ namespace AlreDor.ViewModel
                     if (AutoCentreWindow == value)
                         return;
                     Preferences.AutoCentreWindow = value;
-                    OnPropertyChanged(md.AutoCentreWindow);
+                    OnPropertyChanged(PropertyNames.AutoCentreWindow);
                 }
         }
         public bool HideSidebarsInFullScreenMode 
@@ -750,7 +750,7 @@ namespace AlreDor.ViewModel
                     if (HideSidebarsInFullScreenMode == value)
                         return;
                     Preferences.HideSidebarsInFullScreenMode = value;
-                    OnPropertyChanged(md.HideSidebarsInFullScreenMode);
+                    OnPropertyChanged(PropertyNames.HideSidebarsInFullScreenMode);
                 }
         }
         public bool ShowToolstrip 
@@ -760,7 +760,7 @@ namespace AlreDor.ViewModel
                     if (ShowToolstrip == value)
                         return;
                     Preferences.ShowToolstrip = value;
-                    OnPropertyChanged(md.ShowToolstrip);
+                    OnPropertyChanged(PropertyNames.ShowToolstrip);
                 }
         }
         public bool ShowStructuresList 
@@ -770,7 +770,7 @@ namespace AlreDor.ViewModel
                     if (ShowStructuresList == value)
                         return;
                     Preferences.ShowStructuresList = value;
-                    OnPropertyChanged(md.ShowStructuresList);
+                    OnPropertyChanged(PropertyNames.ShowStructuresList);
                 }
         }
         public CMStructuresListMode StructuresListMode 
@@ -780,7 +780,7 @@ namespace AlreDor.ViewModel
                     if (StructuresListMode == value)
                         return;
                     Preferences.StructuresListMode = value;
-                    OnPropertyChanged(md.StructuresListMode);
+                    OnPropertyChanged(PropertyNames.StructuresListMode);
                 }
         }
         public bool ShowInspector 
@@ -790,7 +790,7 @@ namespace AlreDor.ViewModel
                     if (ShowInspector == value)
                         return;
                     Preferences.ShowInspector = value;
-                    OnPropertyChanged(md.ShowInspector);
+                    OnPropertyChanged(PropertyNames.ShowInspector);
                 }
         }
         public string InspectorTabChoice 
@@ -801,7 +801,7 @@ namespace AlreDor.ViewModel
                     if (string.Equals(InspectorTabChoice, value, StringComparison.Ordinal))
                         return;
                     Preferences.InspectorTabChoice = value;
-                    OnPropertyChanged(md.InspectorTabChoice);
+                    OnPropertyChanged(PropertyNames.InspectorTabChoice);
                 }
         }
         public bool ShowLog 
@@ -811,7 +811,7 @@ namespace AlreDor.ViewModel
                     if (ShowLog == value)
                         return;
                     Preferences.ShowLog = value;
-                    OnPropertyChanged(md.ShowLog);
+                    OnPropertyChanged(PropertyNames.ShowLog);
                 }
         }
         public bool UseVerticalLayout 
@@ -821,7 +821,7 @@ namespace AlreDor.ViewModel
                     if (UseVerticalLayout == value)
                         return;
                     Preferences.UseVerticalLayout = value;
-                    OnPropertyChanged(md.UseVerticalLayout);
+                    OnPropertyChanged(PropertyNames.UseVerticalLayout);
                 }
         }
         public bool ShowGrid 
@@ -831,7 +831,7 @@ namespace AlreDor.ViewModel
                     if (ShowGrid == value)
                         return;
                     Preferences.ShowGrid = value;
-                    OnPropertyChanged(md.ShowGrid);
+                    OnPropertyChanged(PropertyNames.ShowGrid);
                 }
         }
         public bool ShowLegend 
@@ -841,7 +841,7 @@ namespace AlreDor.ViewModel
                     if (ShowLegend == value)
                         return;
                     Preferences.ShowLegend = value;
-                    OnPropertyChanged(md.ShowLegend);
+                    OnPropertyChanged(PropertyNames.ShowLegend);
                 }
         }
         public CMDockChoice LegendDockChoice 
@@ -851,7 +851,7 @@ namespace AlreDor.ViewModel
                     if (LegendDockChoice == value)
                         return;
                     Preferences.LegendDockChoice = value;
-                    OnPropertyChanged(md.LegendDockChoice);
+                    OnPropertyChanged(PropertyNames.LegendDockChoice);
                 }
         }
         public bool LegendShowBackground 
@@ -861,7 +861,7 @@ namespace AlreDor.ViewModel
                     if (LegendShowBackground == value)
                         return;
                     Preferences.LegendShowBackground = value;
-                    OnPropertyChanged(md.LegendShowBackground);
+                    OnPropertyChanged(PropertyNames.LegendShowBackground);
                 }
         }
         public bool LegendShowFrame 
@@ -871,7 +871,7 @@ namespace AlreDor.ViewModel
                     if (LegendShowFrame == value)
                         return;
                     Preferences.LegendShowFrame = value;
-                    OnPropertyChanged(md.LegendShowFrame);
+                    OnPropertyChanged(PropertyNames.LegendShowFrame);
                 }
         }
         public bool ShowScaleBar 
@@ -881,7 +881,7 @@ namespace AlreDor.ViewModel
                     if (ShowScaleBar == value)
                         return;
                     Preferences.ShowScaleBar = value;
-                    OnPropertyChanged(md.ShowScaleBar);
+                    OnPropertyChanged(PropertyNames.ShowScaleBar);
                 }
         }
         public CMDockChoice ScaleBarDockChoice 
@@ -891,7 +891,7 @@ namespace AlreDor.ViewModel
                     if (ScaleBarDockChoice == value)
                         return;
                     Preferences.ScaleBarDockChoice = value;
-                    OnPropertyChanged(md.ScaleBarDockChoice);
+                    OnPropertyChanged(PropertyNames.ScaleBarDockChoice);
                 }
         }
         public CMDockChoice TitlePosition 
@@ -901,7 +901,7 @@ namespace AlreDor.ViewModel
                     if (TitlePosition == value)
                         return;
                     Preferences.TitlePosition = value;
-                    OnPropertyChanged(md.TitlePosition);
+                    OnPropertyChanged(PropertyNames.TitlePosition);
                 }
         }
         public IEnumerable<CMDockChoice> StructureTitleDockChoices
@@ -934,7 +934,7 @@ namespace AlreDor.ViewModel
                     if (UseLatestOpenGL == value)
                         return;
                     Preferences.UseLatestOpenGL = value;
-                    OnPropertyChanged(md.UseLatestOpenGL);
+                    OnPropertyChanged(PropertyNames.UseLatestOpenGL);
                 }
         }
         public bool UseGraphicsSafetyMode 
@@ -944,7 +944,7 @@ namespace AlreDor.ViewModel
                     if (UseGraphicsSafetyMode == value)
                         return;
                     Preferences.UseGraphicsSafetyMode = value;
-                    OnPropertyChanged(md.UseGraphicsSafetyMode);
+                    OnPropertyChanged(PropertyNames.UseGraphicsSafetyMode);
                 }
         }
         public bool UseFastRotationMode 
@@ -954,7 +954,7 @@ namespace AlreDor.ViewModel
                     if (UseFastRotationMode == value)
                         return;
                     Preferences.UseFastRotationMode = value;
-                    OnPropertyChanged(md.UseFastRotationMode);
+                    OnPropertyChanged(PropertyNames.UseFastRotationMode);
                 }
         }
         public bool TurnOffDepthFadingOnFastRotation 
@@ -964,7 +964,7 @@ namespace AlreDor.ViewModel
                     if (TurnOffDepthFadingOnFastRotation == value)
                         return;
                     Preferences.TurnOffDepthFadingOnFastRotation = value;
-                    OnPropertyChanged(md.TurnOffDepthFadingOnFastRotation);
+                    OnPropertyChanged(PropertyNames.TurnOffDepthFadingOnFastRotation);
                 }
         }
         public double ExportGraphicsResolution 
@@ -974,7 +974,7 @@ namespace AlreDor.ViewModel
                     if (ExportGraphicsResolution == value)
                         return;
                     Preferences.ExportGraphicsResolution = value;
-                    OnPropertyChanged(md.ExportGraphicsResolution);
+                    OnPropertyChanged(PropertyNames.ExportGraphicsResolution);
                 }
         }
         public CMSphereStyle SphereStyle 
@@ -984,7 +984,7 @@ namespace AlreDor.ViewModel
                     if (SphereStyle == value)
                         return;
                     Preferences.SphereStyle = value;
-                    OnPropertyChanged(md.SphereStyle);
+                    OnPropertyChanged(PropertyNames.SphereStyle);
                 }
         }
         public double BallAndStickSphereRadiusFrac 
@@ -994,7 +994,7 @@ namespace AlreDor.ViewModel
                     if (BallAndStickSphereRadiusFrac == value)
                         return;
                     Preferences.BallAndStickSphereRadiusFrac = value;
-                    OnPropertyChanged(md.BallAndStickSphereRadiusFrac);
+                    OnPropertyChanged(PropertyNames.BallAndStickSphereRadiusFrac);
                 }
         }
         public double MinBallAndStickSphereRadius 
@@ -1004,7 +1004,7 @@ namespace AlreDor.ViewModel
                     if (MinBallAndStickSphereRadius == value)
                         return;
                     Preferences.MinBallAndStickSphereRadius = value;
-                    OnPropertyChanged(md.MinBallAndStickSphereRadius);
+                    OnPropertyChanged(PropertyNames.MinBallAndStickSphereRadius);
                 }
         }
         public double SphereTranslucency 
@@ -1014,7 +1014,7 @@ namespace AlreDor.ViewModel
                     if (SphereTranslucency == value)
                         return;
                     Preferences.SphereTranslucency = value;
-                    OnPropertyChanged(md.SphereTranslucency);
+                    OnPropertyChanged(PropertyNames.SphereTranslucency);
                 }
         }
         public CMEllipsoidStyle EllipsoidStyle 
@@ -1024,7 +1024,7 @@ namespace AlreDor.ViewModel
                     if (EllipsoidStyle == value)
                         return;
                     Preferences.EllipsoidStyle = value;
-                    OnPropertyChanged(md.EllipsoidStyle);
+                    OnPropertyChanged(PropertyNames.EllipsoidStyle);
                 }
         }
         public double EllipsoidProbability 
@@ -1034,7 +1034,7 @@ namespace AlreDor.ViewModel
                     if (EllipsoidProbability == value)
                         return;
                     Preferences.EllipsoidProbability = value;
-                    OnPropertyChanged(md.EllipsoidProbability);
+                    OnPropertyChanged(PropertyNames.EllipsoidProbability);
                 }
         }
         public double EllipsoidSphereRadius 
@@ -1044,7 +1044,7 @@ namespace AlreDor.ViewModel
                     if (EllipsoidSphereRadius == value)
                         return;
                     Preferences.EllipsoidSphereRadius = value;
-                    OnPropertyChanged(md.EllipsoidSphereRadius);
+                    OnPropertyChanged(PropertyNames.EllipsoidSphereRadius);
                 }
         }
         public CMBondStyle BondStyle 
@@ -1054,7 +1054,7 @@ namespace AlreDor.ViewModel
                     if (BondStyle == value)
                         return;
                     Preferences.BondStyle = value;
-                    OnPropertyChanged(md.BondStyle);
+                    OnPropertyChanged(PropertyNames.BondStyle);
                 }
         }
         public bool BondShowLabel 
@@ -1064,7 +1064,7 @@ namespace AlreDor.ViewModel
                     if (BondShowLabel == value)
                         return;
                     Preferences.BondShowLabel = value;
-                    OnPropertyChanged(md.BondShowLabel);
+                    OnPropertyChanged(PropertyNames.BondShowLabel);
                 }
         }
         public CMColor BondColor1 
@@ -1077,7 +1077,7 @@ namespace AlreDor.ViewModel
                     if (Equals(BondColor1, value))
                         return;
                     Preferences.BondColor1 = value;
-                    OnPropertyChanged(md.BondColor1);
+                    OnPropertyChanged(PropertyNames.BondColor1);
                 }
         }
         public CMColor BondColor2 
@@ -1087,7 +1087,7 @@ namespace AlreDor.ViewModel
                     if (Equals(BondColor2, value))
                         return;
                     Preferences.BondColor2 = value;
-                    OnPropertyChanged(md.BondColor2);
+                    OnPropertyChanged(PropertyNames.BondColor2);
                 }
         }
         public double BondRadiusFrac 
@@ -1097,7 +1097,7 @@ namespace AlreDor.ViewModel
                     if (BondRadiusFrac == value)
                         return;
                     Preferences.BondRadiusFrac = value;
-                    OnPropertyChanged(md.BondRadiusFrac);
+                    OnPropertyChanged(PropertyNames.BondRadiusFrac);
                 }
         }
         public double StickRadiusFrac 
@@ -1107,7 +1107,7 @@ namespace AlreDor.ViewModel
                     if (StickRadiusFrac == value)
                         return;
                     Preferences.StickRadiusFrac = value;
-                    OnPropertyChanged(md.StickRadiusFrac);
+                    OnPropertyChanged(PropertyNames.StickRadiusFrac);
                 }
         }
         public double ThinBondRadiusFrac 
@@ -1117,7 +1117,7 @@ namespace AlreDor.ViewModel
                     if (ThinBondRadiusFrac == value)
                         return;
                     Preferences.ThinBondRadiusFrac = value;
-                    OnPropertyChanged(md.ThinBondRadiusFrac);
+                    OnPropertyChanged(PropertyNames.ThinBondRadiusFrac);
                 }
         }
         public CMPolyStyle PolyhedronStyle 
@@ -1127,7 +1127,7 @@ namespace AlreDor.ViewModel
                     if (PolyhedronStyle == value)
                         return;
                     Preferences.PolyhedronStyle = value;
-                    OnPropertyChanged(md.PolyhedronStyle);
+                    OnPropertyChanged(PropertyNames.PolyhedronStyle);
                 }
         }
         public CMPolyStyle AnionPolyhedraStyle 
@@ -1137,7 +1137,7 @@ namespace AlreDor.ViewModel
                     if (AnionPolyhedraStyle == value)
                         return;
                     Preferences.AnionPolyhedraStyle = value;
-                    OnPropertyChanged(md.AnionPolyhedraStyle);
+                    OnPropertyChanged(PropertyNames.AnionPolyhedraStyle);
                 }
         }
         public bool AllowConcavePolyhedra 
@@ -1147,7 +1147,7 @@ namespace AlreDor.ViewModel
                     if (AllowConcavePolyhedra == value)
                         return;
                     Preferences.AllowConcavePolyhedra = value;
-                    OnPropertyChanged(md.AllowConcavePolyhedra);
+                    OnPropertyChanged(PropertyNames.AllowConcavePolyhedra);
                 }
         }
         public bool UseCurvatureShadingForPolyhedra 
@@ -1157,7 +1157,7 @@ namespace AlreDor.ViewModel
                     if (UseCurvatureShadingForPolyhedra == value)
                         return;
                     Preferences.UseCurvatureShadingForPolyhedra = value;
-                    OnPropertyChanged(md.UseCurvatureShadingForPolyhedra);
+                    OnPropertyChanged(PropertyNames.UseCurvatureShadingForPolyhedra);
                 }
         }
         public double MaxPolyhedralOutOfPlaneTolerance 
@@ -1167,7 +1167,7 @@ namespace AlreDor.ViewModel
                     if (MaxPolyhedralOutOfPlaneTolerance == value)
                         return;
                     Preferences.MaxPolyhedralOutOfPlaneTolerance = value;
-                    OnPropertyChanged(md.MaxPolyhedralOutOfPlaneTolerance);
+                    OnPropertyChanged(PropertyNames.MaxPolyhedralOutOfPlaneTolerance);
                 }
         }
         public CMPolyFrameStyle PolyhedronFrameStyle 
@@ -1177,7 +1177,7 @@ namespace AlreDor.ViewModel
                     if (PolyhedronFrameStyle == value)
                         return;
                     Preferences.PolyhedronFrameStyle = value;
-                    OnPropertyChanged(md.PolyhedronFrameStyle);
+                    OnPropertyChanged(PropertyNames.PolyhedronFrameStyle);
                 }
         }
         public double PolyhedronFrameWidth 
@@ -1187,7 +1187,7 @@ namespace AlreDor.ViewModel
                     if (PolyhedronFrameWidth == value)
                         return;
                     Preferences.PolyhedronFrameWidth = value;
-                    OnPropertyChanged(md.PolyhedronFrameWidth);
+                    OnPropertyChanged(PropertyNames.PolyhedronFrameWidth);
                 }
         }
         public double PolyhedronTranslucency 
@@ -1197,7 +1197,7 @@ namespace AlreDor.ViewModel
                     if (PolyhedronTranslucency == value)
                         return;
                     Preferences.PolyhedronTranslucency = value;
-                    OnPropertyChanged(md.PolyhedronTranslucency);
+                    OnPropertyChanged(PropertyNames.PolyhedronTranslucency);
                 }
         }
         public bool UseEllipsoidsInPolyhedra 
@@ -1207,7 +1207,7 @@ namespace AlreDor.ViewModel
                     if (UseEllipsoidsInPolyhedra == value)
                         return;
                     Preferences.UseEllipsoidsInPolyhedra = value;
-                    OnPropertyChanged(md.UseEllipsoidsInPolyhedra);
+                    OnPropertyChanged(PropertyNames.UseEllipsoidsInPolyhedra);
                 }
         }
         public bool ShowUnitCellFrame 
@@ -1217,7 +1217,7 @@ namespace AlreDor.ViewModel
                     if (ShowUnitCellFrame == value)
                         return;
                     Preferences.ShowUnitCellFrame = value;
-                    OnPropertyChanged(md.ShowUnitCellFrame);
+                    OnPropertyChanged(PropertyNames.ShowUnitCellFrame);
                 }
         }
         public CMCellFrameStyle UnitCellFrameStyle 
@@ -1227,7 +1227,7 @@ namespace AlreDor.ViewModel
                     if (UnitCellFrameStyle == value)
                         return;
                     Preferences.UnitCellFrameStyle = value;
-                    OnPropertyChanged(md.UnitCellFrameStyle);
+                    OnPropertyChanged(PropertyNames.UnitCellFrameStyle);
                 }
         }
         public CMColor UnitCellFrameColor 
@@ -1237,7 +1237,7 @@ namespace AlreDor.ViewModel
                     if (Equals(UnitCellFrameColor, value))
                         return;
                     Preferences.UnitCellFrameColor = value;
-                    OnPropertyChanged(md.UnitCellFrameColor);
+                    OnPropertyChanged(PropertyNames.UnitCellFrameColor);
                 }
         }
         public double UnitCellFrameWidth 
@@ -1247,7 +1247,7 @@ namespace AlreDor.ViewModel
                     if (UnitCellFrameWidth == value)
                         return;
                     Preferences.UnitCellFrameWidth = value;
-                    OnPropertyChanged(md.UnitCellFrameWidth);
+                    OnPropertyChanged(PropertyNames.UnitCellFrameWidth);
                 }
         }
         public bool UnitCellFrameEmphasizeFrontEdges 
@@ -1257,7 +1257,7 @@ namespace AlreDor.ViewModel
                     if (UnitCellFrameEmphasizeFrontEdges == value)
                         return;
                     Preferences.UnitCellFrameEmphasizeFrontEdges = value;
-                    OnPropertyChanged(md.UnitCellFrameEmphasizeFrontEdges);
+                    OnPropertyChanged(PropertyNames.UnitCellFrameEmphasizeFrontEdges);
                 }
         }
         public bool UnitCellFillFaces 
@@ -1267,7 +1267,7 @@ namespace AlreDor.ViewModel
                     if (UnitCellFillFaces == value)
                         return;
                     Preferences.UnitCellFillFaces = value;
-                    OnPropertyChanged(md.UnitCellFillFaces);
+                    OnPropertyChanged(PropertyNames.UnitCellFillFaces);
                 }
         }
         public CMColor UnitCellFaceColor 
@@ -1277,7 +1277,7 @@ namespace AlreDor.ViewModel
                     if (Equals(UnitCellFaceColor, value))
                         return;
                     Preferences.UnitCellFaceColor = value;
-                    OnPropertyChanged(md.UnitCellFaceColor);
+                    OnPropertyChanged(PropertyNames.UnitCellFaceColor);
                 }
         }
         public double UnitCellFaceOpacity 
@@ -1287,7 +1287,7 @@ namespace AlreDor.ViewModel
                     if (UnitCellFaceOpacity == value)
                         return;
                     Preferences.UnitCellFaceOpacity = value;
-                    OnPropertyChanged(md.UnitCellFaceOpacity);
+                    OnPropertyChanged(PropertyNames.UnitCellFaceOpacity);
                 }
         }
         public bool SingleUnitCellFrame 
@@ -1297,7 +1297,7 @@ namespace AlreDor.ViewModel
                     if (SingleUnitCellFrame == value)
                         return;
                     Preferences.SingleUnitCellFrame = value;
-                    OnPropertyChanged(md.SingleUnitCellFrame);
+                    OnPropertyChanged(PropertyNames.SingleUnitCellFrame);
                 }
         }
         public bool UnitCellFrameShowLabels 
@@ -1307,7 +1307,7 @@ namespace AlreDor.ViewModel
                     if (UnitCellFrameShowLabels == value)
                         return;
                     Preferences.UnitCellFrameShowLabels = value;
-                    OnPropertyChanged(md.UnitCellFrameShowLabels);
+                    OnPropertyChanged(PropertyNames.UnitCellFrameShowLabels);
                 }
         }
         public bool UnitCellFrameOverlapCorrection 
@@ -1317,7 +1317,7 @@ namespace AlreDor.ViewModel
                     if (UnitCellFrameOverlapCorrection == value)
                         return;
                     Preferences.UnitCellFrameOverlapCorrection = value;
-                    OnPropertyChanged(md.UnitCellFrameOverlapCorrection);
+                    OnPropertyChanged(PropertyNames.UnitCellFrameOverlapCorrection);
                 }
         }
         public bool ShowAxesLabels 
@@ -1327,7 +1327,7 @@ namespace AlreDor.ViewModel
                     if (ShowAxesLabels == value)
                         return;
                     Preferences.ShowAxesLabels = value;
-                    OnPropertyChanged(md.ShowAxesLabels);
+                    OnPropertyChanged(PropertyNames.ShowAxesLabels);
                 }
         }
         public CMColor AxialVectorXColor 
@@ -1337,7 +1337,7 @@ namespace AlreDor.ViewModel
                     if (Equals(AxialVectorXColor, value))
                         return;
                     Preferences.AxialVectorXColor = value;
-                    OnPropertyChanged(md.AxialVectorXColor);
+                    OnPropertyChanged(PropertyNames.AxialVectorXColor);
                 }
         }
         public CMColor AxialVectorYColor 
@@ -1347,7 +1347,7 @@ namespace AlreDor.ViewModel
                     if (Equals(AxialVectorYColor, value))
                         return;
                     Preferences.AxialVectorYColor = value;
-                    OnPropertyChanged(md.AxialVectorYColor);
+                    OnPropertyChanged(PropertyNames.AxialVectorYColor);
                 }
         }
         public CMColor AxialVectorZColor 
@@ -1357,7 +1357,7 @@ namespace AlreDor.ViewModel
                     if (Equals(AxialVectorZColor, value))
                         return;
                     Preferences.AxialVectorZColor = value;
-                    OnPropertyChanged(md.AxialVectorZColor);
+                    OnPropertyChanged(PropertyNames.AxialVectorZColor);
                 }
         }
         public CMAxialVectorPosition AxialVectorPosition 
@@ -1367,7 +1367,7 @@ namespace AlreDor.ViewModel
                     if (AxialVectorPosition == value)
                         return;
                     Preferences.AxialVectorPosition = value;
-                    OnPropertyChanged(md.AxialVectorPosition);
+                    OnPropertyChanged(PropertyNames.AxialVectorPosition);
                 }
         }
         public bool ShowAxesCones 
@@ -1377,7 +1377,7 @@ namespace AlreDor.ViewModel
                     if (ShowAxesCones == value)
                         return;
                     Preferences.ShowAxesCones = value;
-                    OnPropertyChanged(md.ShowAxesCones);
+                    OnPropertyChanged(PropertyNames.ShowAxesCones);
                 }
         }
         public bool ShowAxes 
@@ -1387,7 +1387,7 @@ namespace AlreDor.ViewModel
                     if (ShowAxes == value)
                         return;
                     Preferences.ShowAxes = value;
-                    OnPropertyChanged(md.ShowAxes);
+                    OnPropertyChanged(PropertyNames.ShowAxes);
                 }
         }
         public bool FitAxesSnugly 
@@ -1397,7 +1397,7 @@ namespace AlreDor.ViewModel
                     if (FitAxesSnugly == value)
                         return;
                     Preferences.FitAxesSnugly = value;
-                    OnPropertyChanged(md.FitAxesSnugly);
+                    OnPropertyChanged(PropertyNames.FitAxesSnugly);
                 }
         }
         public double AxesInsetAmount 
@@ -1407,7 +1407,7 @@ namespace AlreDor.ViewModel
                     if (AxesInsetAmount == value)
                         return;
                     Preferences.AxesInsetAmount = value;
-                    OnPropertyChanged(md.AxesInsetAmount);
+                    OnPropertyChanged(PropertyNames.AxesInsetAmount);
                 }
         }
         public CMAxialVectorType AxialVectorType 
@@ -1417,7 +1417,7 @@ namespace AlreDor.ViewModel
                     if (AxialVectorType == value)
                         return;
                     Preferences.AxialVectorType = value;
-                    OnPropertyChanged(md.AxialVectorType);
+                    OnPropertyChanged(PropertyNames.AxialVectorType);
                 }
         }
         public double AxesShaftLengthFactor 
@@ -1427,7 +1427,7 @@ namespace AlreDor.ViewModel
                     if (AxesShaftLengthFactor == value)
                         return;
                     Preferences.AxesShaftLengthFactor = value;
-                    OnPropertyChanged(md.AxesShaftLengthFactor);
+                    OnPropertyChanged(PropertyNames.AxesShaftLengthFactor);
                 }
         }
         public double AxesWidthFactor 
@@ -1437,7 +1437,7 @@ namespace AlreDor.ViewModel
                     if (AxesWidthFactor == value)
                         return;
                     Preferences.AxesWidthFactor = value;
-                    OnPropertyChanged(md.AxesWidthFactor);
+                    OnPropertyChanged(PropertyNames.AxesWidthFactor);
                 }
         }
         public double AxesFontSize 
@@ -1449,8 +1449,8 @@ namespace AlreDor.ViewModel
                     Preferences.AxesFontSize = value;
                     // The description is built from the name and size, so changing the size must
                     // also refresh it.
-                    OnPropertyChanged(md.AxesFontDescription);
-                    OnPropertyChanged(md.AxesFontSize);
+                    OnPropertyChanged(PropertyNames.AxesFontDescription);
+                    OnPropertyChanged(PropertyNames.AxesFontSize);
                 }
         }
         public string AxesFontName 
@@ -1463,8 +1463,8 @@ namespace AlreDor.ViewModel
                         return;
                     Preferences.AxesFontName = value;
                     // The description includes the name, so it is refreshed too.
-                    OnPropertyChanged(md.AxesFontDescription);
-                    OnPropertyChanged(md.AxesFontName);
+                    OnPropertyChanged(PropertyNames.AxesFontDescription);
+                    OnPropertyChanged(PropertyNames.AxesFontName);
                 }
         }
         public CMFontStyle AxesFontStyle 
@@ -1478,7 +1478,7 @@ namespace AlreDor.ViewModel
                     Preferences.AxesFontStyle = value;
                     // The style is not part of the description, so only this property is
                     // announced.
-                    OnPropertyChanged(md.AxesFontStyle);
+                    OnPropertyChanged(PropertyNames.AxesFontStyle);
                 }
         }
 
@@ -1489,7 +1489,7 @@ namespace AlreDor.ViewModel
                     if (AtomLabelType == value)
                         return;
                     Preferences.AtomLabelType = value;
-                    OnPropertyChanged(md.AtomLabelType);
+                    OnPropertyChanged(PropertyNames.AtomLabelType);
                 }
         }
         public CMAtomLabelPosition AtomLabelPosition 
@@ -1499,7 +1499,7 @@ namespace AlreDor.ViewModel
                     if (AtomLabelPosition == value)
                         return;
                     Preferences.AtomLabelPosition = value;
-                    OnPropertyChanged(md.AtomLabelPosition);
+                    OnPropertyChanged(PropertyNames.AtomLabelPosition);
                 }
         }
         public bool AtomLabelAutoPosition 
@@ -1509,7 +1509,7 @@ namespace AlreDor.ViewModel
                     if (AtomLabelAutoPosition == value)
                         return;
                     Preferences.AtomLabelAutoPosition = value;
-                    OnPropertyChanged(md.AtomLabelAutoPosition);
+                    OnPropertyChanged(PropertyNames.AtomLabelAutoPosition);
                 }
         }
         public bool ShowSurface 
@@ -1519,7 +1519,7 @@ namespace AlreDor.ViewModel
                     if (ShowSurface == value)
                         return;
                     Preferences.ShowSurface = value;
-                    OnPropertyChanged(md.ShowSurface);
+                    OnPropertyChanged(PropertyNames.ShowSurface);
                 }
         }
         public CMSurfaceType SurfaceType 
@@ -1529,7 +1529,7 @@ namespace AlreDor.ViewModel
                     if (SurfaceType == value)
                         return;
                     Preferences.SurfaceType = value;
-                    OnPropertyChanged(md.SurfaceType);
+                    OnPropertyChanged(PropertyNames.SurfaceType);
                 }
         }
         public double SurfaceProbeRadius 
@@ -1539,7 +1539,7 @@ namespace AlreDor.ViewModel
                     if (SurfaceProbeRadius == value)
                         return;
                     Preferences.SurfaceProbeRadius = value;
-                    OnPropertyChanged(md.SurfaceProbeRadius);
+                    OnPropertyChanged(PropertyNames.SurfaceProbeRadius);
                 }
         }
         public CMColor SurfaceColor 
@@ -1549,7 +1549,7 @@ namespace AlreDor.ViewModel
                     if (Equals(SurfaceColor, value))
                         return;
                     Preferences.SurfaceColor = value;
-                    OnPropertyChanged(md.SurfaceColor);
+                    OnPropertyChanged(PropertyNames.SurfaceColor);
                 }
         }
         public double SurfaceOpacity 
@@ -1559,7 +1559,7 @@ namespace AlreDor.ViewModel
                     if (SurfaceOpacity == value)
                         return;
                     Preferences.SurfaceOpacity = value;
-                    OnPropertyChanged(md.SurfaceOpacity);
+                    OnPropertyChanged(PropertyNames.SurfaceOpacity);
                 }
         }
         /// <summary>
@@ -1573,7 +1573,7 @@ namespace AlreDor.ViewModel
                     if (Equals(LatticePlaneColor, value))
                         return;
                     Preferences.LatticePlaneColor = value;
-                    OnPropertyChanged(md.LatticePlaneColor);
+                    OnPropertyChanged(PropertyNames.LatticePlaneColor);
                 }
         }
         public double LatticePlaneOpacity 
@@ -1583,7 +1583,7 @@ namespace AlreDor.ViewModel
                     if (LatticePlaneOpacity == value)
                         return;
                     Preferences.LatticePlaneOpacity = value;
-                    OnPropertyChanged(md.LatticePlaneOpacity);
+                    OnPropertyChanged(PropertyNames.LatticePlaneOpacity);
                 }
         }
         public bool ShowMultipleLatticePlanes 
@@ -1593,7 +1593,7 @@ namespace AlreDor.ViewModel
                     if (ShowMultipleLatticePlanes == value)
                         return;
                     Preferences.ShowMultipleLatticePlanes = value;
-                    OnPropertyChanged(md.ShowMultipleLatticePlanes);
+                    OnPropertyChanged(PropertyNames.ShowMultipleLatticePlanes);
                 }
         }
         public double LatticePlaneEdgeWidth 
@@ -1603,7 +1603,7 @@ namespace AlreDor.ViewModel
                     if (LatticePlaneEdgeWidth == value)
                         return;
                     Preferences.LatticePlaneEdgeWidth = value;
-                    OnPropertyChanged(md.LatticePlaneEdgeWidth);
+                    OnPropertyChanged(PropertyNames.LatticePlaneEdgeWidth);
                 }
         }
         public CMVolumeDisplayMode VolumeDisplayMode 
@@ -1613,7 +1613,7 @@ namespace AlreDor.ViewModel
                     if (VolumeDisplayMode == value)
                         return;
                     Preferences.VolumeDisplayMode = value;
-                    OnPropertyChanged(md.VolumeDisplayMode);
+                    OnPropertyChanged(PropertyNames.VolumeDisplayMode);
                 }
         }
         public CMVolumeColorScale VolumeColorScale 
@@ -1623,7 +1623,7 @@ namespace AlreDor.ViewModel
                     if (VolumeColorScale == value)
                         return;
                     Preferences.VolumeColorScale = value;
-                    OnPropertyChanged(md.VolumeColorScale);
+                    OnPropertyChanged(PropertyNames.VolumeColorScale);
                 }
         }
         public CMColor VolumeMinSurfaceColor 
@@ -1633,7 +1633,7 @@ namespace AlreDor.ViewModel
                     if (Equals(VolumeMinSurfaceColor, value))
                         return;
                     Preferences.VolumeMinSurfaceColor = value;
-                    OnPropertyChanged(md.VolumeMinSurfaceColor);
+                    OnPropertyChanged(PropertyNames.VolumeMinSurfaceColor);
                 }
         }
         public CMColor VolumeMaxSurfaceColor 
@@ -1643,7 +1643,7 @@ namespace AlreDor.ViewModel
                     if (Equals(VolumeMaxSurfaceColor, value))
                         return;
                     Preferences.VolumeMaxSurfaceColor = value;
-                    OnPropertyChanged(md.VolumeMaxSurfaceColor);
+                    OnPropertyChanged(PropertyNames.VolumeMaxSurfaceColor);
                 }
         }
         public CMColor VolumeTruncationColor 
@@ -1653,7 +1653,7 @@ namespace AlreDor.ViewModel
                     if (Equals(VolumeTruncationColor, value))
                         return;
                     Preferences.VolumeTruncationColor = value;
-                    OnPropertyChanged(md.VolumeTruncationColor);
+                    OnPropertyChanged(PropertyNames.VolumeTruncationColor);
                 }
         }
         public double VolumeMinThreshold 
@@ -1663,7 +1663,7 @@ namespace AlreDor.ViewModel
                     if (VolumeMinThreshold == value)
                         return;
                     Preferences.VolumeMinThreshold = value;
-                    OnPropertyChanged(md.VolumeMinThreshold);
+                    OnPropertyChanged(PropertyNames.VolumeMinThreshold);
                 }
         }
         public double VolumeMaxThreshold 
@@ -1673,7 +1673,7 @@ namespace AlreDor.ViewModel
                     if (VolumeMaxThreshold == value)
                         return;
                     Preferences.VolumeMaxThreshold = value;
-                    OnPropertyChanged(md.VolumeMaxThreshold);
+                    OnPropertyChanged(PropertyNames.VolumeMaxThreshold);
                 }
         }
         public double VolumePointSize 
@@ -1683,7 +1683,7 @@ namespace AlreDor.ViewModel
                     if (VolumePointSize == value)
                         return;
                     Preferences.VolumePointSize = value;
-                    OnPropertyChanged(md.VolumePointSize);
+                    OnPropertyChanged(PropertyNames.VolumePointSize);
                 }
         }
         public double VolumeOpacity 
@@ -1693,7 +1693,7 @@ namespace AlreDor.ViewModel
                     if (VolumeOpacity == value)
                         return;
                     Preferences.VolumeOpacity = value;
-                    OnPropertyChanged(md.VolumeOpacity);
+                    OnPropertyChanged(PropertyNames.VolumeOpacity);
                 }
         }
         /// <summary>
@@ -1707,7 +1707,7 @@ namespace AlreDor.ViewModel
                     if (VolumeShowAbsoluteValues == value)
                         return;
                     Preferences.ShowAbsoluteValues = value;
-                    OnPropertyChanged(md.VolumeShowAbsoluteValues);
+                    OnPropertyChanged(PropertyNames.VolumeShowAbsoluteValues);
                 }
         }
         /// <summary>
@@ -1720,7 +1720,7 @@ namespace AlreDor.ViewModel
                     if (VolumeShowSaturation == value)
                         return;
                     Preferences.ShowSaturation = value;
-                    OnPropertyChanged(md.VolumeShowSaturation);
+                    OnPropertyChanged(PropertyNames.VolumeShowSaturation);
                 }
         }
         public double AtomBondLineWidth 
@@ -1730,7 +1730,7 @@ namespace AlreDor.ViewModel
                     if (AtomBondLineWidth == value)
                         return;
                     Preferences.AtomBondLineWidth = value;
-                    OnPropertyChanged(md.AtomBondLineWidth);
+                    OnPropertyChanged(PropertyNames.AtomBondLineWidth);
                 }
         }
         public CMColor BackColor 
@@ -1740,7 +1740,7 @@ namespace AlreDor.ViewModel
                     if (Equals(BackColor, value))
                         return;
                     Preferences.BackColor = value;
-                    OnPropertyChanged(md.BackColor);
+                    OnPropertyChanged(PropertyNames.BackColor);
                 }
         }
         public bool UseBackGradient 
@@ -1750,7 +1750,7 @@ namespace AlreDor.ViewModel
                     if (UseBackGradient == value)
                         return;
                     Preferences.UseBackGradient = value;
-                    OnPropertyChanged(md.UseBackGradient);
+                    OnPropertyChanged(PropertyNames.UseBackGradient);
                 }
         }
         /// <summary>
@@ -1764,7 +1764,7 @@ namespace AlreDor.ViewModel
                     if (Equals(BackGradientStartColor, value))
                         return;
                     Preferences.BackGradient.StartColor = value;
-                    OnPropertyChanged(md.BackGradientStartColor);
+                    OnPropertyChanged(PropertyNames.BackGradientStartColor);
                 }
         }
         public CMColor BackGradientStopColor 
@@ -1774,7 +1774,7 @@ namespace AlreDor.ViewModel
                     if (Equals(BackGradientStopColor, value))
                         return;
                     Preferences.BackGradient.StopColor = value;
-                    OnPropertyChanged(md.BackGradientStopColor);
+                    OnPropertyChanged(PropertyNames.BackGradientStopColor);
                 }
         }
         public CMGradientStyle BackGradientStyle 
@@ -1784,7 +1784,7 @@ namespace AlreDor.ViewModel
                     if (BackGradientStyle == value)
                         return;
                     Preferences.BackGradient.Style = value;
-                    OnPropertyChanged(md.BackGradientStyle);
+                    OnPropertyChanged(PropertyNames.BackGradientStyle);
                 }
         }
         public double BackGradientAngle 
@@ -1794,7 +1794,7 @@ namespace AlreDor.ViewModel
                     if (BackGradientAngle == value)
                         return;
                     Preferences.BackGradient.Angle = value;
-                    OnPropertyChanged(md.BackGradientAngle);
+                    OnPropertyChanged(PropertyNames.BackGradientAngle);
                 }
         }
         public double BackGradientScale 
@@ -1804,7 +1804,7 @@ namespace AlreDor.ViewModel
                     if (BackGradientScale == value)
                         return;
                     Preferences.BackGradient.Scale = value;
-                    OnPropertyChanged(md.BackGradientScale);
+                    OnPropertyChanged(PropertyNames.BackGradientScale);
                 }
         }
         /// <summary>
@@ -1829,7 +1829,7 @@ namespace AlreDor.ViewModel
                     if (UseSpotlight1 == value)
                         return;
                     Preferences.UseSpotlight1 = value;
-                    OnPropertyChanged(md.UseSpotlight1);
+                    OnPropertyChanged(PropertyNames.UseSpotlight1);
                 }
         }
         public double PointIntensity1 
@@ -1839,7 +1839,7 @@ namespace AlreDor.ViewModel
                     if (PointIntensity1 == value)
                         return;
                     Preferences.PointIntensity1 = value;
-                    OnPropertyChanged(md.PointIntensity1);
+                    OnPropertyChanged(PropertyNames.PointIntensity1);
                 }
         }
         /// <summary>
@@ -1853,7 +1853,7 @@ namespace AlreDor.ViewModel
                     if (Equals(LightDirection1, value))
                         return;
                     Preferences.LightDirection1 = value;
-                    OnPropertyChanged(md.LightDirection1);
+                    OnPropertyChanged(PropertyNames.LightDirection1);
                 }
         }
         public bool UseSpotlight2 
@@ -1863,7 +1863,7 @@ namespace AlreDor.ViewModel
                     if (UseSpotlight2 == value)
                         return;
                     Preferences.UseSpotlight2 = value;
-                    OnPropertyChanged(md.UseSpotlight2);
+                    OnPropertyChanged(PropertyNames.UseSpotlight2);
                 }
         }
         public double PointIntensity2 
@@ -1873,7 +1873,7 @@ namespace AlreDor.ViewModel
                     if (PointIntensity2 == value)
                         return;
                     Preferences.PointIntensity2 = value;
-                    OnPropertyChanged(md.PointIntensity2);
+                    OnPropertyChanged(PropertyNames.PointIntensity2);
                 }
         }
         public CMVector LightDirection2 
@@ -1883,7 +1883,7 @@ namespace AlreDor.ViewModel
                     if (Equals(LightDirection2, value))
                         return;
                     Preferences.LightDirection2 = value;
-                    OnPropertyChanged(md.LightDirection2);
+                    OnPropertyChanged(PropertyNames.LightDirection2);
                 }
         }
         public bool UseSpotlight3 
@@ -1893,7 +1893,7 @@ namespace AlreDor.ViewModel
                     if (UseSpotlight3 == value)
                         return;
                     Preferences.UseSpotlight3 = value;
-                    OnPropertyChanged(md.UseSpotlight3);
+                    OnPropertyChanged(PropertyNames.UseSpotlight3);
                 }
         }
         public double PointIntensity3 
@@ -1903,7 +1903,7 @@ namespace AlreDor.ViewModel
                     if (PointIntensity3 == value)
                         return;
                     Preferences.PointIntensity3 = value;
-                    OnPropertyChanged(md.PointIntensity3);
+                    OnPropertyChanged(PropertyNames.PointIntensity3);
                 }
         }
         public CMVector LightDirection3 
@@ -1913,7 +1913,7 @@ namespace AlreDor.ViewModel
                     if (Equals(LightDirection3, value))
                         return;
                     Preferences.LightDirection3 = value;
-                    OnPropertyChanged(md.LightDirection3);
+                    OnPropertyChanged(PropertyNames.LightDirection3);
                 }
         }
         public bool UseSpotlight4 
@@ -1923,7 +1923,7 @@ namespace AlreDor.ViewModel
                     if (UseSpotlight4 == value)
                         return;
                     Preferences.UseSpotlight4 = value;
-                    OnPropertyChanged(md.UseSpotlight4);
+                    OnPropertyChanged(PropertyNames.UseSpotlight4);
                 }
         }
         public CMVector LightDirection4 
@@ -1933,7 +1933,7 @@ namespace AlreDor.ViewModel
                     if (Equals(LightDirection4, value))
                         return;
                     Preferences.LightDirection4 = value;
-                    OnPropertyChanged(md.LightDirection4);
+                    OnPropertyChanged(PropertyNames.LightDirection4);
                 }
         }
         public double PointIntensity4 
@@ -1943,7 +1943,7 @@ namespace AlreDor.ViewModel
                     if (PointIntensity4 == value)
                         return;
                     Preferences.PointIntensity4 = value;
-                    OnPropertyChanged(md.PointIntensity4);
+                    OnPropertyChanged(PropertyNames.PointIntensity4);
                 }
         }
         public double AmbientIntensity 
@@ -1953,7 +1953,7 @@ namespace AlreDor.ViewModel
                     if (AmbientIntensity == value)
                         return;
                     Preferences.AmbientIntensity = value;
-                    OnPropertyChanged(md.AmbientIntensity);
+                    OnPropertyChanged(PropertyNames.AmbientIntensity);
                 }
         }
         public bool UseAmbientLighting 
@@ -1963,7 +1963,7 @@ namespace AlreDor.ViewModel
                     if (UseAmbientLighting == value)
                         return;
                     Preferences.UseAmbientLighting = value;
-                    OnPropertyChanged(md.UseAmbientLighting);
+                    OnPropertyChanged(PropertyNames.UseAmbientLighting);
                 }
         }
         public bool UseDepthFading 
@@ -1973,7 +1973,7 @@ namespace AlreDor.ViewModel
                     if (UseDepthFading == value)
                         return;
                     Preferences.UseDepthFading = value;
-                    OnPropertyChanged(md.UseDepthFading);
+                    OnPropertyChanged(PropertyNames.UseDepthFading);
                 }
         }
         /// <summary>
@@ -1987,7 +1987,7 @@ namespace AlreDor.ViewModel
                     if (DepthOpacityLower == value)
                         return;
                     Preferences.DepthOpacityLower = value;
-                    OnPropertyChanged(md.DepthOpacityLower);
+                    OnPropertyChanged(PropertyNames.DepthOpacityLower);
                 }
         }
         public double DepthOpacityUpper 
@@ -1997,7 +1997,7 @@ namespace AlreDor.ViewModel
                     if (DepthOpacityUpper == value)
                         return;
                     Preferences.DepthOpacityUpper = value;
-                    OnPropertyChanged(md.DepthOpacityUpper);
+                    OnPropertyChanged(PropertyNames.DepthOpacityUpper);
                 }
         }
         public double DepthBaseLower 
@@ -2007,7 +2007,7 @@ namespace AlreDor.ViewModel
                     if (DepthBaseLower == value)
                         return;
                     Preferences.DepthBaseLower = value;
-                    OnPropertyChanged(md.DepthBaseLower);
+                    OnPropertyChanged(PropertyNames.DepthBaseLower);
                 }
         }
         public double DepthBaseUpper 
@@ -2017,7 +2017,7 @@ namespace AlreDor.ViewModel
                     if (DepthBaseUpper == value)
                         return;
                     Preferences.DepthBaseUpper = value;
-                    OnPropertyChanged(md.DepthBaseUpper);
+                    OnPropertyChanged(PropertyNames.DepthBaseUpper);
                 }
         }
         public double DepthPlateauLower 
@@ -2027,7 +2027,7 @@ namespace AlreDor.ViewModel
                     if (DepthPlateauLower == value)
                         return;
                     Preferences.DepthPlateauLower = value;
-                    OnPropertyChanged(md.DepthPlateauLower);
+                    OnPropertyChanged(PropertyNames.DepthPlateauLower);
                 }
         }
         public double DepthPlateauUpper 
@@ -2037,7 +2037,7 @@ namespace AlreDor.ViewModel
                     if (DepthPlateauUpper == value)
                         return;
                     Preferences.DepthPlateauUpper = value;
-                    OnPropertyChanged(md.DepthPlateauUpper);
+                    OnPropertyChanged(PropertyNames.DepthPlateauUpper);
                 }
         }
         public bool UsePerspective 
@@ -2047,7 +2047,7 @@ namespace AlreDor.ViewModel
                     if (UsePerspective == value)
                         return;
                     Preferences.UsePerspective = value;
-                    OnPropertyChanged(md.UsePerspective);
+                    OnPropertyChanged(PropertyNames.UsePerspective);
                 }
         }
         public double ViewDistance 
@@ -2057,7 +2057,7 @@ namespace AlreDor.ViewModel
                     if (ViewDistance == value)
                         return;
                     Preferences.ViewDistance = value;
-                    OnPropertyChanged(md.ViewDistance);
+                    OnPropertyChanged(PropertyNames.ViewDistance);
                 }
         }
         public bool AutoCalculateViewDistance 
@@ -2067,7 +2067,7 @@ namespace AlreDor.ViewModel
                     if (AutoCalculateViewDistance == value)
                         return;
                     Preferences.AutoCalculateViewDistance = value;
-                    OnPropertyChanged(md.AutoCalculateViewDistance);
+                    OnPropertyChanged(PropertyNames.AutoCalculateViewDistance);
                 }
         }
         public double UserViewDistance 
@@ -2077,7 +2077,7 @@ namespace AlreDor.ViewModel
                     if (UserViewDistance == value)
                         return;
                     Preferences.UserViewDistance = value;
-                    OnPropertyChanged(md.UserViewDistance);
+                    OnPropertyChanged(PropertyNames.UserViewDistance);
                 }
         }
         public bool UseStereo 
@@ -2087,7 +2087,7 @@ namespace AlreDor.ViewModel
                     if (UseStereo == value)
                         return;
                     Preferences.UseStereo = value;
-                    OnPropertyChanged(md.UseStereo);
+                    OnPropertyChanged(PropertyNames.UseStereo);
                 }
         }
         public CMStereoMode StereoMode 
@@ -2097,7 +2097,7 @@ namespace AlreDor.ViewModel
                     if (StereoMode == value)
                         return;
                     Preferences.StereoMode = value;
-                    OnPropertyChanged(md.StereoMode);
+                    OnPropertyChanged(PropertyNames.StereoMode);
                 }
         }
         public bool UseRedBlueGreyscale 
@@ -2107,7 +2107,7 @@ namespace AlreDor.ViewModel
                     if (UseRedBlueGreyscale == value)
                         return;
                     Preferences.UseRedBlueGreyscale = value;
-                    OnPropertyChanged(md.UseRedBlueGreyscale);
+                    OnPropertyChanged(PropertyNames.UseRedBlueGreyscale);
                 }
         }
         public double StereoSeparation 
@@ -2117,7 +2117,7 @@ namespace AlreDor.ViewModel
                     if (StereoSeparation == value)
                         return;
                     Preferences.StereoSeparation = value;
-                    OnPropertyChanged(md.StereoSeparation);
+                    OnPropertyChanged(PropertyNames.StereoSeparation);
                 }
         }
         public double StereoStandout 
@@ -2127,7 +2127,7 @@ namespace AlreDor.ViewModel
                     if (StereoStandout == value)
                         return;
                     Preferences.StereoStandout = value;
-                    OnPropertyChanged(md.StereoStandout);
+                    OnPropertyChanged(PropertyNames.StereoStandout);
                 }
         }
         public bool AutoShowSimulationEnergyWindow 
@@ -2137,7 +2137,7 @@ namespace AlreDor.ViewModel
                     if (AutoShowSimulationEnergyWindow == value)
                         return;
                     Preferences.AutoShowSimulationEnergyWindow = value;
-                    OnPropertyChanged(md.AutoShowSimulationEnergyWindow);
+                    OnPropertyChanged(PropertyNames.AutoShowSimulationEnergyWindow);
                 }
         }
         public bool VibrationalSpectraInvertXAxis 
@@ -2147,7 +2147,7 @@ namespace AlreDor.ViewModel
                     if (VibrationalSpectraInvertXAxis == value)
                         return;
                     Preferences.VibrationalSpectraInvertXAxis = value;
-                    OnPropertyChanged(md.VibrationalSpectraInvertXAxis);
+                    OnPropertyChanged(PropertyNames.VibrationalSpectraInvertXAxis);
                 }
         }
         public bool VibrationalSpectraInvertYAxis 
@@ -2157,7 +2157,7 @@ namespace AlreDor.ViewModel
                     if (VibrationalSpectraInvertYAxis == value)
                         return;
                     Preferences.VibrationalSpectraInvertYAxis = value;
-                    OnPropertyChanged(md.VibrationalSpectraInvertYAxis);
+                    OnPropertyChanged(PropertyNames.VibrationalSpectraInvertYAxis);
                 }
         }
         public CMPeakType VibrationalSpectraPeakType 
@@ -2167,7 +2167,7 @@ namespace AlreDor.ViewModel
                     if (VibrationalSpectraPeakType == value)
                         return;
                     Preferences.VibrationalSpectraPeakType = value;
-                    OnPropertyChanged(md.VibrationalSpectraPeakType);
+                    OnPropertyChanged(PropertyNames.VibrationalSpectraPeakType);
                 }
         }
         public double VibrationalSpectraPeakWidth 
@@ -2177,7 +2177,7 @@ namespace AlreDor.ViewModel
                     if (VibrationalSpectraPeakWidth == value)
                         return;
                     Preferences.VibrationalSpectraPeakWidth = value;
-                    OnPropertyChanged(md.VibrationalSpectraPeakWidth);
+                    OnPropertyChanged(PropertyNames.VibrationalSpectraPeakWidth);
                 }
         }
         #endregion Model metadata

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using AlreDor.Model;
 using CMUtils.Internal;
 using Microsoft.Win32;
-using md = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel;
 
@@ -12,13 +12,13 @@ namespace AlreDor.ViewModel;
 /// </summary>
 public class VMScale : VMMenuBase {
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double scale;
-	public double Scale { get => scale; set { if (scale == value) return; scale = value; OnScaleChanged(); OnPropertyChanged(md.Scale); } }
+	public double Scale { get => scale; set { if (scale == value) return; scale = value; OnScaleChanged(); OnPropertyChanged(PropertyNames.Scale); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double scaleFrac;
-	public double ScaleFrac { get => scaleFrac; set { if (scaleFrac == value) return; scaleFrac = value; OnPropertyChanged(md.ScaleFrac); } }
+	public double ScaleFrac { get => scaleFrac; set { if (scaleFrac == value) return; scaleFrac = value; OnPropertyChanged(PropertyNames.ScaleFrac); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool scaleAllViews;
-	public bool ScaleAllViews { get => scaleAllViews; set { if (scaleAllViews == value) return; scaleAllViews = value; OnPropertyChanged(md.ScaleAllViews); } }
+	public bool ScaleAllViews { get => scaleAllViews; set { if (scaleAllViews == value) return; scaleAllViews = value; OnPropertyChanged(PropertyNames.ScaleAllViews); } }
 
 	private double SavedScale;
 

@@ -10,7 +10,7 @@ using Prism.Commands;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
-using md = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel
 {
@@ -71,7 +71,7 @@ namespace AlreDor.ViewModel
             {
                 if (_isVisible == value) return;
                 _isVisible = value;
-                OnPropertyChanged(md.IsVisible);
+                OnPropertyChanged(PropertyNames.IsVisible);
             }
         }
 
@@ -83,7 +83,7 @@ namespace AlreDor.ViewModel
                 if (_scale == value) return;
                 _scale = value;
                 OnScaleChanged();
-                OnPropertyChanged(md.Scale);
+                OnPropertyChanged(PropertyNames.Scale);
             }
         }
 
@@ -98,8 +98,8 @@ namespace AlreDor.ViewModel
                 // Inset is derived from DockChoice, so it is raised together with it.
                 if (DockChoice == value) return;
                 ScaleBar.DockChoice = value;
-                OnPropertyChanged(md.Inset);
-                OnPropertyChanged(md.DockChoice);
+                OnPropertyChanged(PropertyNames.Inset);
+                OnPropertyChanged(PropertyNames.DockChoice);
             }
         }
 
@@ -110,7 +110,7 @@ namespace AlreDor.ViewModel
             {
                 if (_isVerticalOrientation == value) return;
                 _isVerticalOrientation = value;
-                OnPropertyChanged(md.IsVerticalOrientation);
+                OnPropertyChanged(PropertyNames.IsVerticalOrientation);
             }
         }
 
@@ -123,7 +123,7 @@ namespace AlreDor.ViewModel
                 // An ordinal comparison, so only an exact text change raises a notification.
                 if (String.Equals(_scaleText, value, StringComparison.Ordinal)) return;
                 _scaleText = value;
-                OnPropertyChanged(md.ScaleText);
+                OnPropertyChanged(PropertyNames.ScaleText);
             }
         }
 
@@ -135,7 +135,7 @@ namespace AlreDor.ViewModel
                 if (_maxWidth == value) return;
                 _maxWidth = value;
                 OnMaxWidthChanged();
-                OnPropertyChanged(md.MaxWidth);
+                OnPropertyChanged(PropertyNames.MaxWidth);
             }
         }
 
@@ -146,7 +146,7 @@ namespace AlreDor.ViewModel
             {
                 if (_maxHeight == value) return;
                 _maxHeight = value;
-                OnPropertyChanged(md.MaxHeight);
+                OnPropertyChanged(PropertyNames.MaxHeight);
             }
         }
 
@@ -159,7 +159,7 @@ namespace AlreDor.ViewModel
             set
             {
                 ScaleBar.IsSelected = value;
-                OnPropertyChanged(md.IsSelected);
+                OnPropertyChanged(PropertyNames.IsSelected);
             }
         }
 
@@ -173,7 +173,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(Color, value)) return;
                 ScaleBar.Color = value;
-                OnPropertyChanged(md.Color);
+                OnPropertyChanged(PropertyNames.Color);
             }
         }
 
@@ -187,7 +187,7 @@ namespace AlreDor.ViewModel
             {
                 if (UseOutline == value) return;
                 ScaleBar.UseOutline = value;
-                OnPropertyChanged(md.UseOutline);
+                OnPropertyChanged(PropertyNames.UseOutline);
             }
         }
 
@@ -201,7 +201,7 @@ namespace AlreDor.ViewModel
             {
                 if (UseShadow == value) return;
                 ScaleBar.UseShadow = value;
-                OnPropertyChanged(md.UseShadow);
+                OnPropertyChanged(PropertyNames.UseShadow);
             }
         }
 
@@ -216,7 +216,7 @@ namespace AlreDor.ViewModel
                 if (GuideLength == value) return;
                 ScaleBar.GuideLength = value;
                 OnGuideLengthChanged();
-                OnPropertyChanged(md.GuideLength);
+                OnPropertyChanged(PropertyNames.GuideLength);
             }
         }
 
@@ -231,9 +231,9 @@ namespace AlreDor.ViewModel
                 if (InsetAmount == value) return;
                 ScaleBar.InsetAmount = value;
                 // Inset is derived from InsetAmount and is raised before the frame is recomputed.
-                OnPropertyChanged(md.Inset);
+                OnPropertyChanged(PropertyNames.Inset);
                 OnInsetAmountChanged();
-                OnPropertyChanged(md.InsetAmount);
+                OnPropertyChanged(PropertyNames.InsetAmount);
             }
         }
 
@@ -248,9 +248,9 @@ namespace AlreDor.ViewModel
                 if (Thickness == value) return;
                 ScaleBar.Thickness = value;
                 // BarThickness is Thickness + 2, so it changes along with Thickness.
-                OnPropertyChanged(md.BarThickness);
+                OnPropertyChanged(PropertyNames.BarThickness);
                 OnThicknessChanged();
-                OnPropertyChanged(md.Thickness);
+                OnPropertyChanged(PropertyNames.Thickness);
             }
         }
 
@@ -261,7 +261,7 @@ namespace AlreDor.ViewModel
             {
                 if (_scaleBarLength == value) return;
                 _scaleBarLength = value;
-                OnPropertyChanged(md.ScaleBarLength);
+                OnPropertyChanged(PropertyNames.ScaleBarLength);
             }
         }
 
@@ -277,10 +277,10 @@ namespace AlreDor.ViewModel
                 ScaleBar.Font = value;
                 // The font size, description and family all read from Font, so each one is raised
                 // when the font object is replaced.
-                OnPropertyChanged(md.FontSize);
-                OnPropertyChanged(md.LabelFontDescription);
-                OnPropertyChanged(md.FontFamily);
-                OnPropertyChanged(md.Font);
+                OnPropertyChanged(PropertyNames.FontSize);
+                OnPropertyChanged(PropertyNames.LabelFontDescription);
+                OnPropertyChanged(PropertyNames.FontFamily);
+                OnPropertyChanged(PropertyNames.Font);
             }
         }
 
@@ -297,8 +297,8 @@ namespace AlreDor.ViewModel
                 if (FontSize == value) return;
                 Font.Size = value;
                 Update();
-                OnPropertyChanged(md.LabelFontDescription);
-                OnPropertyChanged(md.FontSize);
+                OnPropertyChanged(PropertyNames.LabelFontDescription);
+                OnPropertyChanged(PropertyNames.FontSize);
             }
         }
 
@@ -325,7 +325,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_fontCommand, value)) return;
                 _fontCommand = value;
-                OnPropertyChanged(md.FontCommand);
+                OnPropertyChanged(PropertyNames.FontCommand);
             }
         }
 
@@ -357,7 +357,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_saveAsDefaultsCommand, value)) return;
                 _saveAsDefaultsCommand = value;
-                OnPropertyChanged(md.SaveAsDefaultsCommand);
+                OnPropertyChanged(PropertyNames.SaveAsDefaultsCommand);
             }
         }
 
@@ -368,7 +368,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_revertToDefaultsCommand, value)) return;
                 _revertToDefaultsCommand = value;
-                OnPropertyChanged(md.RevertToDefaultsCommand);
+                OnPropertyChanged(PropertyNames.RevertToDefaultsCommand);
             }
         }
 
@@ -379,7 +379,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_revertToFactorCommand, value)) return;
                 _revertToFactorCommand = value;
-                OnPropertyChanged(md.RevertToFactoryCommand);
+                OnPropertyChanged(PropertyNames.RevertToFactoryCommand);
             }
         }
 
@@ -390,7 +390,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_topLeftCommand, value)) return;
                 _topLeftCommand = value;
-                OnPropertyChanged(md.TopLeftCommand);
+                OnPropertyChanged(PropertyNames.TopLeftCommand);
             }
         }
 
@@ -401,7 +401,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_topRightCommand, value)) return;
                 _topRightCommand = value;
-                OnPropertyChanged(md.TopRightCommand);
+                OnPropertyChanged(PropertyNames.TopRightCommand);
             }
         }
 
@@ -412,7 +412,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_bottomLeftCommand, value)) return;
                 _bottomLeftCommand = value;
-                OnPropertyChanged(md.BottomLeftCommand);
+                OnPropertyChanged(PropertyNames.BottomLeftCommand);
             }
         }
 
@@ -423,7 +423,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_bottomRightCommand, value)) return;
                 _bottomRightCommand = value;
-                OnPropertyChanged(md.BottomRightCommand);
+                OnPropertyChanged(PropertyNames.BottomRightCommand);
             }
         }
 
@@ -434,7 +434,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_leftCommand, value)) return;
                 _leftCommand = value;
-                OnPropertyChanged(md.LeftCommand);
+                OnPropertyChanged(PropertyNames.LeftCommand);
             }
         }
 
@@ -445,7 +445,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_rightCommand, value)) return;
                 _rightCommand = value;
-                OnPropertyChanged(md.RightCommand);
+                OnPropertyChanged(PropertyNames.RightCommand);
             }
         }
 
@@ -456,7 +456,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_topCommand, value)) return;
                 _topCommand = value;
-                OnPropertyChanged(md.TopCommand);
+                OnPropertyChanged(PropertyNames.TopCommand);
             }
         }
 
@@ -467,7 +467,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_bottomCommand, value)) return;
                 _bottomCommand = value;
-                OnPropertyChanged(md.BottomCommand);
+                OnPropertyChanged(PropertyNames.BottomCommand);
             }
         }
 
@@ -478,7 +478,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_scaleBarCommand, value)) return;
                 _scaleBarCommand = value;
-                OnPropertyChanged(md.ScaleBarCommand);
+                OnPropertyChanged(PropertyNames.ScaleBarCommand);
             }
         }
 
@@ -544,7 +544,7 @@ namespace AlreDor.ViewModel
             {
                 if (Equals(_size, value)) return;
                 _size = value;
-                OnPropertyChanged(md.Size);
+                OnPropertyChanged(PropertyNames.Size);
             }
         }
 

@@ -4,7 +4,7 @@ using AlreDor.Model;
 using CMUtils;
 using CMUtils.Internal;
 using Prism.Mvvm;
-using md = WinCM.PropertyNames;
+using PropertyNames = WinCM.PropertyNames;
 
 namespace AlreDor.ViewModel;
 
@@ -14,17 +14,17 @@ namespace AlreDor.ViewModel;
 /// </summary>
 public class VMSite : BindableBase {
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private CMSite sourceSite;
-	public CMSite SourceSite { get => sourceSite; set { if (Equals(sourceSite, value)) return; sourceSite = value; OnPropertyChanged(md.SourceSite); } }
+	public CMSite SourceSite { get => sourceSite; set { if (Equals(sourceSite, value)) return; sourceSite = value; OnPropertyChanged(PropertyNames.SourceSite); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private CMSite site;
 	/// <summary>
 	/// Replacing the site raises change notices for every value read through it, because those
 	/// properties have no fields of their own.
 	/// </summary>
-	public CMSite Site { get => site; set { if (Equals(site, value)) return; site = value; OnPropertyChanged(md.HasAnisotropicEllipsoid); OnPropertyChanged(md.U1); OnPropertyChanged(md.U2); OnPropertyChanged(md.U3); OnPropertyChanged(md.U4); OnPropertyChanged(md.U5); OnPropertyChanged(md.U6); OnPropertyChanged(md.X); OnPropertyChanged(md.Y); OnPropertyChanged(md.Z); OnPropertyChanged(md.UIsoEditable); OnSiteChanged(); OnPropertyChanged(md.Site); } }
+	public CMSite Site { get => site; set { if (Equals(site, value)) return; site = value; OnPropertyChanged(PropertyNames.HasAnisotropicEllipsoid); OnPropertyChanged(PropertyNames.U1); OnPropertyChanged(PropertyNames.U2); OnPropertyChanged(PropertyNames.U3); OnPropertyChanged(PropertyNames.U4); OnPropertyChanged(PropertyNames.U5); OnPropertyChanged(PropertyNames.U6); OnPropertyChanged(PropertyNames.X); OnPropertyChanged(PropertyNames.Y); OnPropertyChanged(PropertyNames.Z); OnPropertyChanged(PropertyNames.UIsoEditable); OnSiteChanged(); OnPropertyChanged(PropertyNames.Site); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private SiteType siteType;
-	public SiteType SiteType { get => siteType; set { if (siteType == value) return; siteType = value; OnSiteTypeChanged(); OnPropertyChanged(md.SiteType); } }
+	public SiteType SiteType { get => siteType; set { if (siteType == value) return; siteType = value; OnSiteTypeChanged(); OnPropertyChanged(PropertyNames.SiteType); } }
 	/// <summary>
 	/// Reads the ellipsoid from Site, not from the ThermalEllipsoid property, so the two must be
 	/// kept the same object (OnSiteTypeChanged sets both).
@@ -35,9 +35,9 @@ public class VMSite : BindableBase {
 	/// Writes straight into the site's coordinate vector and marks CoordinationChanged; the cast
 	/// assumes FracCoordinates is a CDVectorRec&lt;double&gt;.
 	/// </summary>
-	public double X { get => ((CDVectorRec<double>)Site.FracCoordinates).X; set { if (X == value) return; ((CDVectorRec<double>)Site.FracCoordinates).X = value; CoordinationChanged = true; OnPropertyChanged(md.X); } }
-	public double Y { get => ((CDVectorRec<double>)Site.FracCoordinates).Y; set { if (Y == value) return; ((CDVectorRec<double>)Site.FracCoordinates).Y = value; CoordinationChanged = true; OnPropertyChanged(md.Y); } }
-	public double Z { get => ((CDVectorRec<double>)Site.FracCoordinates).Z; set { if (Z == value) return; ((CDVectorRec<double>)Site.FracCoordinates).Z = value; CoordinationChanged = true; OnPropertyChanged(md.Z); } }
+	public double X { get => ((CDVectorRec<double>)Site.FracCoordinates).X; set { if (X == value) return; ((CDVectorRec<double>)Site.FracCoordinates).X = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.X); } }
+	public double Y { get => ((CDVectorRec<double>)Site.FracCoordinates).Y; set { if (Y == value) return; ((CDVectorRec<double>)Site.FracCoordinates).Y = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.Y); } }
+	public double Z { get => ((CDVectorRec<double>)Site.FracCoordinates).Z; set { if (Z == value) return; ((CDVectorRec<double>)Site.FracCoordinates).Z = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.Z); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private CMThermalEllipsoid thermalEllipsoid;
 	public CMThermalEllipsoid ThermalEllipsoid {
@@ -45,7 +45,7 @@ public class VMSite : BindableBase {
 		set {
 			if (Equals(thermalEllipsoid, value)) return;
 			thermalEllipsoid = value;
-			OnPropertyChanged(md.U1); OnPropertyChanged(md.U2); OnPropertyChanged(md.U3); OnPropertyChanged(md.U4); OnPropertyChanged(md.U5); OnPropertyChanged(md.U6); OnPropertyChanged(md.UIso); OnPropertyChanged(md.ThermalEllipsoid);
+			OnPropertyChanged(PropertyNames.U1); OnPropertyChanged(PropertyNames.U2); OnPropertyChanged(PropertyNames.U3); OnPropertyChanged(PropertyNames.U4); OnPropertyChanged(PropertyNames.U5); OnPropertyChanged(PropertyNames.U6); OnPropertyChanged(PropertyNames.UIso); OnPropertyChanged(PropertyNames.ThermalEllipsoid);
 		}
 	}
 
@@ -58,24 +58,24 @@ public class VMSite : BindableBase {
 		private set {
 			if (coordinationChanged == value) return;
 			coordinationChanged = value;
-			OnPropertyChanged(md.CoordinationChanged);
+			OnPropertyChanged(PropertyNames.CoordinationChanged);
 		}
 	}
 	/// <summary>
 	/// Null when the ellipsoid is not anisotropic; setting null or setting on an isotropic site
 	/// changes nothing but still raises the notice.
 	/// </summary>
-	public double? U1 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U1 : (double?)null; set { if (U1 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U1 = value.Value; OnPropertyChanged(md.U1); } }
-	public double? U2 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U2 : (double?)null; set { if (U2 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U2 = value.Value; OnPropertyChanged(md.U2); } }
-	public double? U3 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U3 : (double?)null; set { if (U3 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U3 = value.Value; OnPropertyChanged(md.U3); } }
-	public double? U4 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U4 : (double?)null; set { if (U4 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U4 = value.Value; OnPropertyChanged(md.U4); } }
-	public double? U5 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U5 : (double?)null; set { if (U5 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U5 = value.Value; OnPropertyChanged(md.U5); } }
-	public double? U6 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U6 : (double?)null; set { if (U6 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U6 = value.Value; OnPropertyChanged(md.U6); } }
+	public double? U1 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U1 : (double?)null; set { if (U1 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U1 = value.Value; OnPropertyChanged(PropertyNames.U1); } }
+	public double? U2 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U2 : (double?)null; set { if (U2 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U2 = value.Value; OnPropertyChanged(PropertyNames.U2); } }
+	public double? U3 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U3 : (double?)null; set { if (U3 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U3 = value.Value; OnPropertyChanged(PropertyNames.U3); } }
+	public double? U4 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U4 : (double?)null; set { if (U4 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U4 = value.Value; OnPropertyChanged(PropertyNames.U4); } }
+	public double? U5 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U5 : (double?)null; set { if (U5 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U5 = value.Value; OnPropertyChanged(PropertyNames.U5); } }
+	public double? U6 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U6 : (double?)null; set { if (U6 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U6 = value.Value; OnPropertyChanged(PropertyNames.U6); } }
 
 	/// <summary>
 	/// Null when there is no ellipsoid; a null value is ignored.
 	/// </summary>
-	public double? UIso { get => ThermalEllipsoid?.UIso; set { if (UIso == value) return; if (ThermalEllipsoid != null && value.HasValue) ThermalEllipsoid.UIso = value.Value; OnPropertyChanged(md.UIso); } }
+	public double? UIso { get => ThermalEllipsoid?.UIso; set { if (UIso == value) return; if (ThermalEllipsoid != null && value.HasValue) ThermalEllipsoid.UIso = value.Value; OnPropertyChanged(PropertyNames.UIso); } }
 
 	/// <summary>
 	/// False both for an anisotropic ellipsoid and for no ellipsoid at all.
