@@ -202,7 +202,7 @@ namespace AlreDor.Model
             // MemberwiseClone would share BAni, so the matrix is cloned to keep the two ellipsoids
             // independent.
             CMAnisotropicThermalEllipsoid result = (CMAnisotropicThermalEllipsoid) this.MemberwiseClone();
-            result.BAni = (CMMatrix)BAni.Clone();
+            result.BAni = BAni.Clone();
             return result;
         }
 

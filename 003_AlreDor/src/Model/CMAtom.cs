@@ -379,8 +379,8 @@ namespace AlreDor.Model
             result.LabelBearing = LabelBearing;
             result.Site = Site;
             result.OrthoCoordinates = OrthoCoordinates.Clone();
-            result.XPA = (CMMatrix)XPA.Clone();
-            result.OrthoAxes = (CMMatrix)OrthoAxes.Clone();
+            result.XPA = XPA.Clone();
+            result.OrthoAxes = OrthoAxes.Clone();
             if (Reflectivity != null)
                 result.Reflectivity = Reflectivity.Clone();
             return result;

@@ -151,7 +151,7 @@ namespace AlreDor.Model
 			// This is a member-wise copy; a Uij clone gets its own copy of the UAni matrix.
 			var clone = this.MemberwiseClone();
 			var uij = clone as CMThermalEllipsoidUij;
-			if ((uij != null) && (uij.UAni != null)) uij.UAni = (CMMatrix)uij.UAni.Clone();
+			if ((uij != null) && (uij.UAni != null)) uij.UAni = uij.UAni.Clone();
 			return clone;
 		}
 		
@@ -286,7 +286,7 @@ namespace AlreDor.Model
 			U			= CMMatrixMath.MultiplyMatrix(invRT, transInvRT);
 			
 			// The copy is diagonalised so that U itself is left unchanged.
-			var UValues = (CMMatrix)U.Clone();
+			var UValues = U.Clone();
 			
 			var eigVals = new double[3];
 			eigVec		= CMMatrixMath.Identity();

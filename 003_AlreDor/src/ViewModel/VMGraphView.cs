@@ -1345,7 +1345,7 @@ namespace AlreDor.ViewModel
 			foreach (CMStructure structure in Structures)
 			{
 				// The matrices are cloned because the rotation changes each OriMat as it runs.
-				SaveOrientationsForStructures.Add(structure, (CMMatrix)structure.OriMat.Clone());
+				SaveOrientationsForStructures.Add(structure, structure.OriMat.Clone());
 			}
 		}
 

@@ -539,7 +539,7 @@ namespace AlreDor.ViewModel
 
             // This is a clone, so later changes to the crystal's matrix do not alter the saved
             // copy.
-            SaveOriMat = (CMMatrix)crystal.OriMat.Clone();
+            SaveOriMat = crystal.OriMat.Clone();
             
             GraphView.AddStructure(crystal);
             PrimarySelection = GraphView.PrimarySelection = crystal;

@@ -656,7 +656,7 @@ namespace AlreDor.ViewModel
 
 			CMMatrix ori = CMMatrixMath.OrientationMatrixWithVertical(crystal.DirectMetricTensor, viewDn, vertDn);
 			crystal.ApplyOrientationMatrix(ori);
-			SaveOriMat = (CMMatrix)crystal.OriMat.Clone();
+			SaveOriMat = crystal.OriMat.Clone();
 
 			GraphView.AddStructure(crystal);
 			PrimarySelection = GraphView.PrimarySelection = crystal;

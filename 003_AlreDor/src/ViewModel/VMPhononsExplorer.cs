@@ -597,7 +597,7 @@ namespace AlreDor.ViewModel
 		/// </summary>
 		private void StartAnimation()
 		{
-			var oriMatrix	= (CMMatrix)SourceCrystalNoSymmetry.OriMat.Clone();
+			var oriMatrix	= SourceCrystalNoSymmetry.OriMat.Clone();
 			var scale		= SourceCrystalNoSymmetry.PlotSpecs.Scale;
 			
 			// get rotation matrix and scale from the primary selection
@@ -609,7 +609,7 @@ namespace AlreDor.ViewModel
 				{
 					if (structure.Visible)
 					{
-						oriMatrix	= (CMMatrix)structure.OriMat.Clone();
+						oriMatrix	= structure.OriMat.Clone();
 						scale		= structure.PlotSpecs.Scale;
 						break;
 					}
@@ -660,7 +660,7 @@ namespace AlreDor.ViewModel
 					var displacement = e.Real.CopyWithScale(Math.Cos(theta)).SubtractVector(e.Imag.CopyWithScale(Math.Sin(theta)));
 					atom.FracCoordinates = atom.FracCoordinates.Add(displacement.CopyWithScale(ScaleFactor));
 				}
-				frame.ApplyOrientationMatrix((CMMatrix)oriMatrix.Clone(), true, false);
+				frame.ApplyOrientationMatrix(oriMatrix.Clone(), true, false);
 				frame.PlotSpecs.Scale = scale;
 				frame.Visible = i == 0;
 				Structures.Add(frame);

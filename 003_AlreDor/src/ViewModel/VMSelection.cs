@@ -1867,7 +1867,7 @@ namespace AlreDor.ViewModel
             CMMatrix inverseMat = new CMMatrix();
 
             CMMatrixMath.Invert(mat, out inverseMat);
-            editCoords.OriMat = (CMMatrix)mat.Clone();
+            editCoords.OriMat = mat.Clone();
             editCoords.InvOriMat = inverseMat;
             editCoords.PlotCentre = StructureForSelectedAtom.PlotCentre.Clone();
 
@@ -1947,7 +1947,7 @@ namespace AlreDor.ViewModel
             CMMatrix inverseMat = new CMMatrix();
 
             CMMatrixMath.Invert(mat, out inverseMat);
-            copyCoords.OriMat = (CMMatrix)mat.Clone();
+            copyCoords.OriMat = mat.Clone();
             copyCoords.InvOriMat = inverseMat;
             double delta = 0.1;
 

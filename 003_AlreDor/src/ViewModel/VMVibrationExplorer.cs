@@ -1596,7 +1596,7 @@ namespace AlreDor.ViewModel
 		/// </summary>
 		void StartAnimation()
 		{
-			CMMatrix origMatrix = (CMMatrix)SourceMolecule.OriMat.Clone();
+			CMMatrix origMatrix = SourceMolecule.OriMat.Clone();
 			double defaultScale = SourceMolecule.PlotSpecs.Scale;
 			
 			GraphView.StopAnimation();
@@ -1605,7 +1605,7 @@ namespace AlreDor.ViewModel
 				foreach (CMStructure structure in Structures)
 				{
 					if (structure.Visible) {
-						origMatrix = (CMMatrix)structure.OriMat.Clone ();
+						origMatrix = structure.OriMat.Clone ();
 						defaultScale = structure.PlotSpecs.Scale;
 						break;
 					}
@@ -1643,7 +1643,7 @@ namespace AlreDor.ViewModel
 					var displacement = e.Real.CopyWithScale( Math.Cos( phi ) ).SubtractVector( e.Imag.CopyWithScale( Math.Sin( phi ) ) );
 					frame.Atoms[j].FracCoordinates = frame.Atoms[j].FracCoordinates.Add( displacement.CopyWithScale( ScaleFactor ) );
 				}
-				frame.ApplyOrientationMatrix( (CMMatrix)oriMatrix.Clone(), true, false );
+				frame.ApplyOrientationMatrix( oriMatrix.Clone(), true, false );
 				frame.PlotSpecs.Scale = scale;
 				frame.Visible = i == 0;
 				Structures.Add( frame );
