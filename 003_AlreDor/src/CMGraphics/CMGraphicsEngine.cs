@@ -3288,8 +3288,8 @@ namespace AlreDor.CMGraphics {
             }
             else {
                 UseBackgroundImage = true;
-                BackgroundImageWidth = (float)CurrentBackgroundImage.Image.Width;
-                BackgroundImageHeight = (float)CurrentBackgroundImage.Image.Height;
+                BackgroundImageWidth = CurrentBackgroundImage.Image.Width;
+                BackgroundImageHeight = CurrentBackgroundImage.Image.Height;
                 Bitmap backgroundBitmap = CurrentBackgroundImage.Image;
 
                 if (BackgroundTexture != 0) {
@@ -3334,16 +3334,16 @@ namespace AlreDor.CMGraphics {
             CMPlotSpecs previousPlotSpecs = ActivePlotSpecs;
             ActivePlotSpecs = PreviewPlotSpecs;
 
-            ViewportWidth = (int)size.Width * 2;
-            ViewportHeight = (int)size.Height * 2;
-            gl.Viewport(0, 0, (int)size.Width * 2, (int)size.Height * 2);
+            ViewportWidth = size.Width * 2;
+            ViewportHeight = size.Height * 2;
+            gl.Viewport(0, 0, size.Width * 2, size.Height * 2);
             CMReflectivity previewReflectivity = new CMReflectivity(0.75, 0.25, 1.0, 15);
 
             string shaderName = AtomsManager.ShaderForSphereStyle(style);
 
             if (shaderName == null) {
-                ViewportWidth = (int)previousViewport.Width;
-                ViewportHeight = (int)previousViewport.Height;
+                ViewportWidth = previousViewport.Width;
+                ViewportHeight = previousViewport.Height;
                 gl.Viewport(0, 0, ViewportWidth, ViewportHeight);
                 ActivePlotSpecs = previousPlotSpecs;
                 ReleaseBusyLock();
@@ -3381,8 +3381,8 @@ namespace AlreDor.CMGraphics {
 
             Bitmap image = FinishPreview(size);
 
-            ViewportWidth = (int)previousViewport.Width;
-            ViewportHeight = (int)previousViewport.Height;
+            ViewportWidth = previousViewport.Width;
+            ViewportHeight = previousViewport.Height;
             gl.Viewport(0, 0, ViewportWidth, ViewportHeight);
 
             ActivePlotSpecs = previousPlotSpecs;
@@ -3417,9 +3417,9 @@ namespace AlreDor.CMGraphics {
             CMPlotSpecs previousPlotSpecs = ActivePlotSpecs;
             ActivePlotSpecs = PreviewPlotSpecs;
 
-            ViewportWidth = (int)size.Width * 2;
-            ViewportHeight = (int)size.Height * 2;
-            gl.Viewport(0, 0, (int)size.Width * 2, (int)size.Height * 2);
+            ViewportWidth = size.Width * 2;
+            ViewportHeight = size.Height * 2;
+            gl.Viewport(0, 0, size.Width * 2, size.Height * 2);
 
             BeginPreview(PreviewBuffers);
 
@@ -3473,8 +3473,8 @@ namespace AlreDor.CMGraphics {
             Bitmap image = FinishPreview(size);
 
             ActivePlotSpecs = previousPlotSpecs;
-            ViewportWidth = (int)previousViewport.Width;
-            ViewportHeight = (int)previousViewport.Height;
+            ViewportWidth = previousViewport.Width;
+            ViewportHeight = previousViewport.Height;
             gl.BindVertexArray(0);
             ReleaseBusyLock();
 
@@ -3494,8 +3494,8 @@ namespace AlreDor.CMGraphics {
             ActivePlotSpecs = PreviewPlotSpecs;
             ActivePlotSpecs.UseDepthFading = false;
 
-            ViewportWidth = (int)size.Width * 2;
-            ViewportHeight = (int)size.Height * 2;
+            ViewportWidth = size.Width * 2;
+            ViewportHeight = size.Height * 2;
             gl.Viewport(0, 0, ViewportWidth, ViewportHeight);
 
             BeginPreview(PreviewBuffers);
@@ -3555,8 +3555,8 @@ namespace AlreDor.CMGraphics {
             Bitmap image = FinishPreview(size);
 
             ActivePlotSpecs = previousPlotSpecs;
-            ViewportWidth = (int)previousViewport.Width;
-            ViewportHeight = (int)previousViewport.Height;
+            ViewportWidth = previousViewport.Width;
+            ViewportHeight = previousViewport.Height;
             gl.BindVertexArray(0);
             ReleaseBusyLock();
 
@@ -3674,9 +3674,9 @@ namespace AlreDor.CMGraphics {
             CMPlotSpecs previousPlotSpecs = ActivePlotSpecs;
             ActivePlotSpecs = PreviewPlotSpecs;
 
-            ViewportWidth = (int)size.Width * 2;
-            ViewportHeight = (int)size.Height * 2;
-            gl.Viewport(0, 0, (int)size.Width * 2, (int)size.Height * 2);
+            ViewportWidth = size.Width * 2;
+            ViewportHeight = size.Height * 2;
+            gl.Viewport(0, 0, size.Width * 2, size.Height * 2);
 
             bool styleIsTransparent = EllipsoidStyleIsTransparent(style);
 
@@ -3703,8 +3703,8 @@ namespace AlreDor.CMGraphics {
 
             Bitmap image = FinishPreview(size);
 
-            ViewportWidth = (int)previousViewport.Width;
-            ViewportHeight = (int)previousViewport.Height;
+            ViewportWidth = previousViewport.Width;
+            ViewportHeight = previousViewport.Height;
             gl.Viewport(0, 0, ViewportWidth, ViewportHeight);
 
             ActivePlotSpecs = previousPlotSpecs;
