@@ -1080,7 +1080,7 @@ namespace AlreDor.CMGraphics
                 // The shorter side always spans -2..2, and the longer side is widened by the
                 // aspect ratio. For a 300x150 preview, projAdjust is 2, so x spans -4..4 and y
                 // spans -2..2.
-                float projAdjust = (float)previewSize.Width / (float)(previewSize.Height);
+                float projAdjust = (float)previewSize.Width / previewSize.Height;
                 if (previewSize.Width > previewSize.Height)
                 {
                     temp = glm.ortho(-1 * 2 * projAdjust, 2 * projAdjust, -1 * 2, 2, -1 * 2, 2);
@@ -1328,7 +1328,7 @@ namespace AlreDor.CMGraphics
             o = gl.GetUniformLocation(shader, "projectionMatrix");
             if (o != -1)
             {
-                float projAdjust = (float)previewSize.Width / (float)previewSize.Height;
+                float projAdjust = (float)previewSize.Width / previewSize.Height;
                 mat4 projection = previewSize.Width > previewSize.Height
                     ? glm.ortho(-2 * projAdjust, 2 * projAdjust, -2, 2, -2, 2)
                     : glm.ortho(-2, 2, -2 / projAdjust, 2 / projAdjust, -2, 2);
@@ -1432,7 +1432,7 @@ namespace AlreDor.CMGraphics
             if (projectionOverride)
             {
                 o = gl.GetUniformLocation(shader, "projectionMatrix");
-                float projAdjust = (float)previewSize.Width / (float)previewSize.Height;
+                float projAdjust = (float)previewSize.Width / previewSize.Height;
                 mat4 temp;
                 if (previewSize.Width > previewSize.Height)
                 {
