@@ -2037,17 +2037,17 @@ namespace AlreDor.ViewModel
 			var fname = Path.Combine(VMUtils.GetExecutingPath(), "Structures\\Documentation\\folder.txt");
 			if (File.Exists(fname)) Documentation.Notes = File.ReadAllText(fname);
 
-			var userguide = new VMLibraryBrowserElement("User's Guide", BrowserCollection.Documentation, (string)null, "UsersGuide", AppData.UsersGuideCommand);
-			var tutorial = new VMLibraryBrowserElement("Self-Guided Tutorials", BrowserCollection.Documentation, (string)null, "SelfGuidedTutorials", AppData.TutorialCommand);
-			var films = new VMLibraryBrowserElement("Video Tour", BrowserCollection.Documentation, (string)null, "FilmStripVertical", AppData.QuickTourCommand);
-            var videoTutorials = new VMLibraryBrowserElement("Video Tutorials", BrowserCollection.Documentation, (string)null, "FilmStripVertical", AppData.VideoTutorialsCommand);
-            var help = new VMLibraryBrowserElement("Help Index", BrowserCollection.Documentation, (string)null, "HelpIcon", AppData.HelpCommand);
-			var releaseNotes = new VMLibraryBrowserElement("Release Notes", BrowserCollection.Documentation, (string)null, "ReleaseNotes", AppData.ReleaseNotesCommand);
-			var news = new VMLibraryBrowserElement("News", BrowserCollection.Documentation, (string)null, "News", AppData.NewsCommand);
-			var updates = new VMLibraryBrowserElement("Updates", BrowserCollection.Documentation, (string)null, "Download", AppData.UpdatesCommand);
-			var register = new VMLibraryBrowserElement("Register", BrowserCollection.Documentation, (string)null, "Registration", AppData.RegisterCommand);
-			var newsletter = new VMLibraryBrowserElement("Subscribe to Newsletter", BrowserCollection.Documentation, (string)null, "Newsletter", AppData.NewsletterCommand);
-			var requestSupport = new VMLibraryBrowserElement("Request Support", BrowserCollection.Documentation, (string)null, "QuestionBubble", AppData.RequestTechnicalSupportCommand);
+			var userguide = new VMLibraryBrowserElement("User's Guide", BrowserCollection.Documentation, null, "UsersGuide", AppData.UsersGuideCommand);
+			var tutorial = new VMLibraryBrowserElement("Self-Guided Tutorials", BrowserCollection.Documentation, null, "SelfGuidedTutorials", AppData.TutorialCommand);
+			var films = new VMLibraryBrowserElement("Video Tour", BrowserCollection.Documentation, null, "FilmStripVertical", AppData.QuickTourCommand);
+            var videoTutorials = new VMLibraryBrowserElement("Video Tutorials", BrowserCollection.Documentation, null, "FilmStripVertical", AppData.VideoTutorialsCommand);
+            var help = new VMLibraryBrowserElement("Help Index", BrowserCollection.Documentation, null, "HelpIcon", AppData.HelpCommand);
+			var releaseNotes = new VMLibraryBrowserElement("Release Notes", BrowserCollection.Documentation, null, "ReleaseNotes", AppData.ReleaseNotesCommand);
+			var news = new VMLibraryBrowserElement("News", BrowserCollection.Documentation, null, "News", AppData.NewsCommand);
+			var updates = new VMLibraryBrowserElement("Updates", BrowserCollection.Documentation, null, "Download", AppData.UpdatesCommand);
+			var register = new VMLibraryBrowserElement("Register", BrowserCollection.Documentation, null, "Registration", AppData.RegisterCommand);
+			var newsletter = new VMLibraryBrowserElement("Subscribe to Newsletter", BrowserCollection.Documentation, null, "Newsletter", AppData.NewsletterCommand);
+			var requestSupport = new VMLibraryBrowserElement("Request Support", BrowserCollection.Documentation, null, "QuestionBubble", AppData.RequestTechnicalSupportCommand);
 
 			// Documentation is not sorted, so this order is the display order.
 			Documentation.AddChildren(userguide);
