@@ -859,14 +859,14 @@ namespace MelteVan
                     // The parameter is parsed with the binding culture, so a string such as "0,5"
                     // depends on the locale.
                     double v = System.Convert.ToDouble(parameter, culture);
-                    double oa = (double)oldColor.A;
-                    double na = (double)newColor.A;
-                    double or = (double)oldColor.R;
-                    double nr = (double)newColor.R;
-                    double og = (double)oldColor.G;
-                    double ng = (double)newColor.G;
-                    double ob = (double)oldColor.B;
-                    double nb = (double)newColor.B;
+                    double oa = oldColor.A;
+                    double na = newColor.A;
+                    double or = oldColor.R;
+                    double nr = newColor.R;
+                    double og = oldColor.G;
+                    double ng = newColor.G;
+                    double ob = oldColor.B;
+                    double nb = newColor.B;
                     double ca = oa * (1.0 - v) + na * v;
                     double cr = or * (1.0 - v) + nr * v;
                     double cg = og * (1.0 - v) + ng * v;
