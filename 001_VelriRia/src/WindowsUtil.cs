@@ -166,8 +166,7 @@ namespace VelriRia
     public static Screen GetScreen(Window window)
     {
         IntPtr windowHandle = new WindowInteropHelper(window).Handle;
-        Screen screen = Screen.FromHandle(windowHandle);
-        return screen;
+        return Screen.FromHandle(windowHandle);
     }    
 
     // I need to take the resolution of the display and use the inverse of the dpi scaling to get the resolution independant

@@ -1732,14 +1732,12 @@ namespace AlreDor.Model
                     else if (indices[i] >= numVoxels[i]) indices[i] = numVoxels[i] - 1;
                 }
             }
-            int index = indices.X * numVoxels.Y * numVoxels.Z + indices.Y * numVoxels.Z + indices.Z;
-            return index;
+            return indices.X * numVoxels.Y * numVoxels.Z + indices.Y * numVoxels.Z + indices.Z;
         }
 
         private int VoxelNumberForIndices(CMIntVector indices)
         {
-            var index = indices.X * (NumVoxels.Y * NumVoxels.Z) + indices.Y * NumVoxels.Z + indices.Z;
-            return index;
+            return indices.X * (NumVoxels.Y * NumVoxels.Z) + indices.Y * NumVoxels.Z + indices.Z;
         }
 
         private CMIntVector IndicesForVoxelNumber(int num)

@@ -402,8 +402,7 @@ namespace AlreDor.ViewModel
         private double RotationStep()
         {
             var angles = Graphics.SpinAngles;
-            var delta = angles.Magnitude();
-            return delta;
+            return angles.Magnitude();
         }
 
         /// <summary>
@@ -441,8 +440,7 @@ namespace AlreDor.ViewModel
             var xRot = deltaTheta * MathExtension.Cosd(angleXAxis);
             var yRot = deltaTheta * MathExtension.Cosd(angleYAxis);
             var zRot = deltaTheta * MathExtension.Cosd(angleZAxis);
-            var result = new CMVector(xRot, yRot, zRot);
-            return result;
+            return new CMVector(xRot, yRot, zRot);
         }
 
         private void StopAutoRotating()
