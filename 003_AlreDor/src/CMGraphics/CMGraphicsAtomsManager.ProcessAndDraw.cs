@@ -235,7 +235,7 @@ namespace AlreDor.CMGraphics
                             {
                                 // Fixed positioning uses the single structure-wide label direction
                                 // for every atom.
-                                var labelDirection2 = new CMVector(labelDirection.x, (double)labelDirection.y, 0.0);
+                                var labelDirection2 = new CMVector(labelDirection.x, labelDirection.y, 0.0);
 
                                 var origAxes = at.OrthoAxes;
                                 CMVector atomPos = at.OrthoCoordinates;
