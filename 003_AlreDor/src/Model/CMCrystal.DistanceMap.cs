@@ -9,7 +9,7 @@ namespace AlreDor.Model
 {
     public partial class CMCrystal : CMStructure, CMIRedBlueStereo
     {
-        private sealed partial class ct
+        private sealed partial class DistanceMapScan
         {
             public CMIProgressManager progressManager;
             public CMIntVector numVoxels;
@@ -21,7 +21,7 @@ namespace AlreDor.Model
             public double[] inputData;
             public int factorProgress;
 
-            internal void aon(int iVoxel, ParallelLoopState loopState)
+            internal void ScanVoxel(int iVoxel, ParallelLoopState loopState)
             {
                 bool isCancelled = progressManager != null && progressManager.IsCancel();
                 if (!isCancelled)
@@ -106,7 +106,7 @@ namespace AlreDor.Model
             }
 
             int numTotalVoxels = numVoxels.X * numVoxels.Y * numVoxels.Z;
-            ct scan = new ct();
+            DistanceMapScan scan = new DistanceMapScan();
             scan.progressManager = progressManager;
             scan.numVoxels = numVoxels;
             scan.rangeMin = rangeMin;
@@ -117,7 +117,7 @@ namespace AlreDor.Model
             scan.inputData = new double[numTotalVoxels];
             scan.factorProgress = Math.Max(1, numTotalVoxels / 100);
 
-            ParallelLoopResult loopResult = Parallel.For(0, numTotalVoxels, scan.aon);
+            ParallelLoopResult loopResult = Parallel.For(0, numTotalVoxels, scan.ScanVoxel);
             if (!loopResult.IsCompleted)
                 return null;
             return scan.inputData;
