@@ -123,7 +123,7 @@ namespace AlreDor.Model
             return scan.inputData;
         }
 
-        private sealed class cw
+        private sealed class SiteMergeSettings
         {
             public CMMatrix oriMatNew;
             public double mergeDistance;
@@ -133,7 +133,7 @@ namespace AlreDor.Model
         {
             public Dictionary<string, List<CMSite>> dict;
             public List<List<CMSite>> mArrayOfSiteArrays;
-            public cw aos;
+            public SiteMergeSettings settings;
 
             internal void aot(int iElmt)
             {
@@ -154,8 +154,8 @@ namespace AlreDor.Model
                     while (index < remaining.Count)
                     {
                         CMSite other = remaining[index];
-                        double distance = site.DistanceToSite(other, aos.oriMatNew);
-                        if (distance < aos.mergeDistance)
+                        double distance = site.DistanceToSite(other, settings.oriMatNew);
+                        if (distance < settings.mergeDistance)
                         {
                             group.Add(other);
                             // Removing shifts the next site into the current index, so index

@@ -607,11 +607,11 @@ namespace AlreDor.Model
 
       if (mergeDistance <= 0.0 || Sites.Count == 0) return;
 
-      cw aos = new cw();
-      aos.oriMatNew = OriMat;
-      aos.mergeDistance = mergeDistance;
+      SiteMergeSettings settings = new SiteMergeSettings();
+      settings.oriMatNew = OriMat;
+      settings.mergeDistance = mergeDistance;
       cx merge = new cx();
-      merge.aos = aos;
+      merge.settings = settings;
       merge.dict = Sites.GroupBy(site => site.PrincipalElementSymbol()).ToDictionary(group => group.Key, group => group.ToList());
       merge.mArrayOfSiteArrays = merge.dict.Keys.Select(key => new List<CMSite>()).ToList();
       Parallel.For(0, merge.dict.Count, merge.aot);
