@@ -129,13 +129,13 @@ namespace AlreDor.Model
             public double mergeDistance;
         }
 
-        private sealed class cx
+        private sealed class SiteMerge
         {
             public Dictionary<string, List<CMSite>> dict;
             public List<List<CMSite>> mArrayOfSiteArrays;
             public SiteMergeSettings settings;
 
-            internal void aot(int iElmt)
+            internal void MergeElementSites(int iElmt)
             {
                 string element = dict.Keys.ElementAt(iElmt);
                 List<CMSite> sites = dict[element];

@@ -610,11 +610,11 @@ namespace AlreDor.Model
       SiteMergeSettings settings = new SiteMergeSettings();
       settings.oriMatNew = OriMat;
       settings.mergeDistance = mergeDistance;
-      cx merge = new cx();
+      SiteMerge merge = new SiteMerge();
       merge.settings = settings;
       merge.dict = Sites.GroupBy(site => site.PrincipalElementSymbol()).ToDictionary(group => group.Key, group => group.ToList());
       merge.mArrayOfSiteArrays = merge.dict.Keys.Select(key => new List<CMSite>()).ToList();
-      Parallel.For(0, merge.dict.Count, merge.aot);
+      Parallel.For(0, merge.dict.Count, merge.MergeElementSites);
 
       SetSites(merge.mArrayOfSiteArrays.SelectMany(sites => sites).ToList());
       SetBonds(Bonds.Empty());
