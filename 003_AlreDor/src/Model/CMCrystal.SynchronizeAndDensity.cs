@@ -97,7 +97,7 @@ namespace AlreDor.Model
 				// (at most four, offset diagonally in the ab plane)
 				CMVector vector = new CMVector(-xPlus, yPlus, 0);
 				CMSite h = NewSiteInCrystalWithSymbol("H", string.Format(CultureInfo.InvariantCulture, "H{0}", ++nSites),
-											   CMVectorMath.Add((CMVector)(cation.FracCoordinates), vector));
+											   CMVectorMath.Add(cation.FracCoordinates, vector));
 				hydrogens.Add(h);
 				// Each extra hydrogen takes the next corner of the ab-plane diagonal pattern. Any
 				// count above four still gets only four hydrogens.
@@ -105,19 +105,19 @@ namespace AlreDor.Model
 				{
 					vector = new CMVector(-xPlus, -yPlus, 0);
 					h = NewSiteInCrystalWithSymbol("H", string.Format(CultureInfo.InvariantCulture, "H{0}", ++nSites),
-												   CMVectorMath.Add((CMVector)(cation.FracCoordinates), vector));
+												   CMVectorMath.Add(cation.FracCoordinates, vector));
 					hydrogens.Add(h);
 					if (numHydrogens > 2)
 					{
 						vector = new CMVector(xPlus, -yPlus, 0);
 						h = NewSiteInCrystalWithSymbol("H", string.Format(CultureInfo.InvariantCulture, "H{0}", ++nSites),
-													   CMVectorMath.Add((CMVector)(cation.FracCoordinates), vector));
+													   CMVectorMath.Add(cation.FracCoordinates, vector));
 						hydrogens.Add(h);
 						if (numHydrogens > 3)
 						{
 							vector = new CMVector(xPlus, yPlus, 0);
 							h = NewSiteInCrystalWithSymbol("H", string.Format(CultureInfo.InvariantCulture, "H{0}", ++nSites),
-														   CMVectorMath.Add((CMVector)(cation.FracCoordinates), vector));
+														   CMVectorMath.Add(cation.FracCoordinates, vector));
 							hydrogens.Add(h);
 						}
 					}
@@ -169,7 +169,7 @@ namespace AlreDor.Model
 				{
 					foreach (CMAtom atomB in listX)
 					{
-						var d = CMVectorMath.VectorDistance((CMVector) (atomB.OrthoCoordinates), (CMVector) (atomA.OrthoCoordinates));
+						var d = CMVectorMath.VectorDistance(atomB.OrthoCoordinates, atomA.OrthoCoordinates);
 						if (d < maxDistance)
 						{
 							AddBond(atomA, atomB);
@@ -398,7 +398,7 @@ namespace AlreDor.Model
 					 // This structure's fractional coordinates are converted with the template's
 					 // orientation matrix. That puts both sets of atoms in one Cartesian frame, so
 					 // they can be compared with the template atoms' OrthoCoordinates.
-					 turboAtoms[n].orthoCoordinates = CMMatrixMath.MultiplyVector(oriMat, (CMVector)(atom.FracCoordinates));
+					 turboAtoms[n].orthoCoordinates = CMMatrixMath.MultiplyVector(oriMat, atom.FracCoordinates);
 				}
 				
 				int[] siftIndicesX = new int[length];
