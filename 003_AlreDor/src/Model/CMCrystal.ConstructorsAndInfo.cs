@@ -47,8 +47,8 @@ public partial class CMCrystal : CMStructure, CMIRedBlueStereo
         // Sites are cloned before the atom loop below, which needs them to remap atom sites.
         SetSites(crystal._Sites.Clone());
 
-        ReciprocalMetricTensor = (CMMatrix) crystal.ReciprocalMetricTensor.Clone();
-        DirectMetricTensor = (CMMatrix) crystal.DirectMetricTensor.Clone();
+        ReciprocalMetricTensor = crystal.ReciprocalMetricTensor.Clone();
+        DirectMetricTensor = crystal.DirectMetricTensor.Clone();
         UseEllipsoids = crystal.UseEllipsoids;
         NumAtomsInCell = crystal.NumAtomsInCell;
 
@@ -171,9 +171,9 @@ public partial class CMCrystal : CMStructure, CMIRedBlueStereo
             // the later range and trimming rely on.
             this.MoveOriginToPoint(p1Atom.FracCoordinates);
 
-            CMIntVector axis2 = new CMIntVector((int) p1.Indices.H.NearestInteger(),
-                                             (int) p1.Indices.K.NearestInteger(),
-                                             (int) p1.Indices.L.NearestInteger());
+            CMIntVector axis2 = new CMIntVector(p1.Indices.H.NearestInteger(),
+                                             p1.Indices.K.NearestInteger(),
+                                             p1.Indices.L.NearestInteger());
 
             this.ProjectCellOntoPlane(axis2);
 
@@ -345,7 +345,7 @@ public partial class CMCrystal : CMStructure, CMIRedBlueStereo
 
         // Atoms are emptied before the new sites are set so Generate rebuilds all atoms from sites
         // alone.
-        this.SetAtoms(CMUtils.EnumerableExtensions.Empty<CMAtom>((IEnumerable<CMAtom>)Atoms));
+        this.SetAtoms(CMUtils.EnumerableExtensions.Empty<CMAtom>(Atoms));
         SetSites(sites);
 
         this.Generate();
