@@ -670,7 +670,7 @@ namespace AlreDor.Model
 
             if (num > 0)
             {
-                returnedPoint = CMVectorMath.CopyWithScale(origin, 1.0 / (double)num);
+                returnedPoint = CMVectorMath.CopyWithScale(origin, 1.0 / num);
                 return true;
             }
             else

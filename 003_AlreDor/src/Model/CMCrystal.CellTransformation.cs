@@ -644,7 +644,7 @@ namespace AlreDor.Model
                 }
                 else if (det > 0.0)
                 {
-                    double check = det * (double)num;
+                    double check = det * num;
                     isLatticeCentered = CMUtils.MathExtension.IsInteger(check);
                 }
                 else

@@ -28,7 +28,7 @@ namespace AlreDor.Model
                 {
                     // The voxel index is mapped to a point in the unit cube, then scaled by
                     // deltaRange and shifted by rangeMin into the sampled range.
-                    CMVector point = CMVolumetricDataset.PointForVoxelNumber((long)iVoxel, numVoxels, new CMVector(), new CMVector(1d, 1d, 1d));
+                    CMVector point = CMVolumetricDataset.PointForVoxelNumber(iVoxel, numVoxels, new CMVector(), new CMVector(1d, 1d, 1d));
                     for (int axis = 0; axis < 3; axis++)
                     {
                         point[axis] = point[axis] * deltaRange[axis];
