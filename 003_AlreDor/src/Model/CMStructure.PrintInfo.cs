@@ -366,7 +366,7 @@ namespace AlreDor.Model
             vectorRow.Cells.Add(DataTableCell(DataParagraph(StringFormatting.ConvertTags(new List<Inline>() { new Run(systemString) }, InfoFont))));
             // The result is a single table, returned as a block sequence so callers can add it
             // straight to a flow document.
-            return new List<Block>() { (Block)table };
+            return new List<Block>() { table };
         }
         /// <summary>
         /// Joins one line per selected bond. It returns an empty string when there is no selection.
@@ -463,7 +463,7 @@ namespace AlreDor.Model
             systemString = String.Format(CultureInfo.InvariantCulture, "{0:F3}, {1:F3}, {2:F3} Å", atom.OrthoCoordinates.X - PlotCentre.X, atom.OrthoCoordinates.Y - PlotCentre.Y, atom.OrthoCoordinates.Z - PlotCentre.Z);
             screenCoordRow.Cells.Add(DataTableCell(DataParagraph(StringFormatting.ConvertTags(new List<Inline>() { new Run(systemString) }, InfoFont))));
             }
-            return new List<Block>() { (Block)table };
+            return new List<Block>() { table };
         }
         /// <summary>
         /// Only selected polyhedra are reported, each followed by a blank line. It returns an empty
