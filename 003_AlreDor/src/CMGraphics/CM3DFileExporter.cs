@@ -2317,6 +2317,10 @@ namespace AlreDor.CMGraphics
 					CMVector r;
 					CMVectorMath.NormalizeInPlace(vDir);
 					r = CMVectorMath.Cross(vDir, axis);
+					// A vector along or against +y gives a zero cross product; any axis
+					// perpendicular to y serves then, so the x axis is used.
+					if (r.X == 0 && r.Y == 0 && r.Z == 0)
+						r = new CMVector(1, 0, 0);
 					// Angle from +y, the axis the unit shaft and cone are built along.
 					theta = -(float)Math.Acos(vDir.Y);
 					GlmNet.mat4 complete;
