@@ -352,9 +352,8 @@ namespace AlreDor.CMGraphics
 			}
 			else
 			{
-				// A new joint always starts at the thin radius, even when the first bond is not
-				// thin; a later thicker bond at the same atom raises it to 1 through the branch
-				// above, but a single thick bond leaves the joint at ThinBondRadiusFrac.
+				// The card's constructor gives a thin first bond ThinBondRadiusFrac and any other
+				// style 1; a later thicker bond at the same atom raises it through the branch above.
 				CMGraphicsElbowJointCard card = new CMGraphicsElbowJointCard(atom, bond, (float)structure.ThinBondRadiusFrac);
 				cards[atom] = card;
 			}
