@@ -70,7 +70,7 @@ namespace AlreDor.View
 			Point pos = e.MouseDevice.GetPosition(this);
 
 			// Window dragger
-			if (pos.Y < dragTopMargin && pos.X > buttonsTopMargin)
+			if (e.ChangedButton == MouseButton.Left && pos.Y < dragTopMargin && pos.X > buttonsTopMargin)
 			{
 				var window = this.GetVisualAncestor<Window>();
 				if (window != null)
