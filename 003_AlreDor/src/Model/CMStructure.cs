@@ -960,7 +960,7 @@ namespace AlreDor.Model
 						if (!string.IsNullOrEmpty(remainder))
 						{
 							double number = 0;
-							// Parsing uses the invariant culture. Text that does not parse leaves
+							// Parsing uses the current culture. Text that does not parse leaves
 							// the element pending, so it later gets 1.
 							if (double.TryParse(remainder, out number))
 							{
