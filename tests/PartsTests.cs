@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using AlreDor.CMGraphics.SurfaceReconstruction;
 using AlreDor.Model;
 using CMUtils;
@@ -167,14 +168,19 @@ namespace Tests
         public void FilledVolumeCountsTheVoxelsInsideTheThresholdOfTheDataRange()
         {
             // Eight voxels from 5 to 40 in a cell of 80: the upper half of the range (20 to 40)
-            // holds five of them, 5/8 of the cell.
-            var data = new CMVolumetricDataset(new double[] { 5, 10, 15, 20, 25, 30, 35, 40 }, new CMIntVector(2, 2, 2), new CMRange(0, 40));
-            data.Threshold = new CMRange(0.5, 1.0);
-            data.NumVoxels = new CMIntVector(2, 2, 2);
-            data.Voxels = new CMVoxelRec[8];
-            for (int i = 0; i < 8; i++)
-                data.Voxels[i] = new CMVoxelRec { Value = (float)data.InputData[i], Visible = true };
-            Assert.Equal(50.0, data.FilledVolumeForCellVolume(80.0), 9);
+            // holds five of them, 5/8 of the cell. Shown as absolute values, -5 to -40 spans 0 to
+            // 40, so the same five voxels lie inside.
+            foreach (int sign in new[] { 1, -1 })
+            {
+                var data = new CMVolumetricDataset(new double[] { 5, 10, 15, 20, 25, 30, 35, 40 }.Select(v => sign * v).ToArray(), new CMIntVector(2, 2, 2), sign > 0 ? new CMRange(0, 40) : new CMRange(-40, 0));
+                data.ShowAbsoluteValues = sign < 0;
+                data.Threshold = new CMRange(0.5, 1.0);
+                data.NumVoxels = new CMIntVector(2, 2, 2);
+                data.Voxels = new CMVoxelRec[8];
+                for (int i = 0; i < 8; i++)
+                    data.Voxels[i] = new CMVoxelRec { Value = (float)data.InputData[i], Visible = true };
+                Assert.Equal(50.0, data.FilledVolumeForCellVolume(80.0), 9);
+            }
         }
 
         [Fact]

@@ -1435,7 +1435,8 @@ namespace AlreDor.Model
             {
                 if (Voxels[iVoxel].Visible)
                 {
-                    if (Voxels[iVoxel].Value >= isoMin && Voxels[iVoxel].Value <= isoMax)
+                    double value = ShowAbsoluteValues ? Math.Abs(Voxels[iVoxel].Value) : Voxels[iVoxel].Value;
+                    if (value >= isoMin && value <= isoMax)
                     {
                         numVoxelsVisible++;
                     }
@@ -1478,7 +1479,8 @@ namespace AlreDor.Model
                         int pointNum = VoxelNumberForIndices(point);
                         if (!Voxels[pointNum].Visible) continue;
                         // If this point is outside the threshold, move on
-                        if (Voxels[pointNum].Value < isoMin || Voxels[pointNum].Value > isoMax) continue;
+                        double value = ShowAbsoluteValues ? Math.Abs(Voxels[pointNum].Value) : Voxels[pointNum].Value;
+                        if (value < isoMin || value > isoMax) continue;
 
                         // See how many nearest neighbours are not in this volume
                         int numExposedFaces = 0;
@@ -1491,7 +1493,8 @@ namespace AlreDor.Model
                             int adjacentPointNum = VoxelNumberForIndices(adjacentPoint);
                             if (Voxels[adjacentPointNum].Visible)
                             {
-                                if (Voxels[adjacentPointNum].Value < isoMin || Voxels[adjacentPointNum].Value > isoMax) numExposedFaces++;
+                                double adjacentValue = ShowAbsoluteValues ? Math.Abs(Voxels[adjacentPointNum].Value) : Voxels[adjacentPointNum].Value;
+                                if (adjacentValue < isoMin || adjacentValue > isoMax) numExposedFaces++;
                             }
                             else
                             {
