@@ -222,7 +222,7 @@ namespace AlreDor.Model
 				foreach (CMAtom atom in visibleAtoms)
 				{
 					// CN counts every primary bonded neighbour; only the visible ones are listed.
-					List<CMAtom> neighbours = PrimaryBondedNeighbours(atom);
+					List<CMAtom> neighbours = PrimaryBondedNeighbours(atom) ?? new List<CMAtom>();
 					writer.WriteLine("[{0}] {1,2}   {2,6} {3,12:F6}{4,12:F6}{5,12:F6}  {6,12:F5}{7,12:F5}{8,12:F5}", neighbours.Count, atom.PrincipalElementSymbol().ToUTF8(), atom.LabelForAtomOrSite().ToUTF8(),
 						atom.FracCoordinates.X, atom.FracCoordinates.Y, atom.FracCoordinates.Z, atom.OrthoCoordinates.X, atom.OrthoCoordinates.Y, atom.OrthoCoordinates.Z);
 					foreach (CMAtom neighbour in neighbours.Where(b => b.Visible))

@@ -134,7 +134,7 @@ namespace AlreDor.Model
 
                         // Follow by the bonds to each of these
 
-                        List<CMAtom> bondedNeighbours = saveCrystal.PrimaryBondedNeighbours(atom);
+                        List<CMAtom> bondedNeighbours = saveCrystal.PrimaryBondedNeighbours(atom) ?? new List<CMAtom>();
 
                         // Write these out each on a separate line, after an appropriate space
                         foreach (CMAtom bondedNeighbour in bondedNeighbours)

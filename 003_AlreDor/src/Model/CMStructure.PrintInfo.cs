@@ -83,7 +83,7 @@ namespace AlreDor.Model
             string1 += Environment.NewLine;
             string1 += String.Format(CultureInfo.InvariantCulture, "       Orthogonal (window) coordinates:  {{{0:F4} Å, {1:F4} Å, {2:F4} Å}}", atom.OrthoCoordinates.X, atom.OrthoCoordinates.Y, atom.OrthoCoordinates.Z);
             string1 += Environment.NewLine;
-            List<CMAtom> neighbours = this.PrimaryBondedNeighbours(atom);
+            List<CMAtom> neighbours = this.PrimaryBondedNeighbours(atom) ?? new List<CMAtom>();
             int visibleCount = neighbours.Count(a => a.Visible);
             string1 += String.Format(CultureInfo.InvariantCulture, "                   Coordination number:  {0} ({1} visible)", neighbours.Count, visibleCount);
             string1 += Environment.NewLine;
