@@ -1513,41 +1513,39 @@ namespace AlreDor.ViewModel
 				var crystalSys = crystal.CrystalSystem;
 				int i;
 				switch (crystalSys) {
-					case 8: // Isotropic
+					case 8: // Cubic
 						cell.crystalFamily = 1;
 						// The constraint codes give the native code cell-parameter couplings.
-						// Equal codes tie parameters together, and 0 keeps a parameter fixed.
+						// Equal codes tie parameters together, and 0 keeps a parameter fixed. The
+						// case numbers are CrystalSystem's, as CheckSymmetry returns them.
 						cell.constraints[0] = cell.constraints[1] = cell.constraints[2] = i = 1;
 						break;
-					case 4: // Hexagonal
-					case 5: // Tetragonal
-					case 7: // Rhombohedral
+					case 4: // Tetragonal
+					case 5: // Trigonal
+					case 7: // Hexagonal
 						cell.crystalFamily = 2;
 						cell.constraints[0] = cell.constraints[1] = i = 1;
 						cell.constraints[2] = 3;
 						break;
-					case 6: // Orthorhombic
+					case 6: // Rhombohedral
 						cell.crystalFamily = 3;
-						cell.constraints[0] = 1;
-						cell.constraints[1] = 2;
-						cell.constraints[2] = 3;
+						cell.constraints[0] = cell.constraints[1] = cell.constraints[2] = i = 1;
+						cell.constraints[3] = cell.constraints[4] = cell.constraints[5] = i = 4;
 						break;
-					case 3: // Monoclinic
+					case 3: // Orthorhombic
 						cell.crystalFamily = 4;
 						cell.constraints[0] = 1;
 						cell.constraints[1] = 2;
 						cell.constraints[2] = 3;
 						break;
-					case 2: // Triclinic
+					case 2: // Monoclinic
 						cell.crystalFamily = 5;
 						cell.constraints[0] = 1;
 						cell.constraints[1] = 2;
 						cell.constraints[2] = 3;
-						cell.constraints[3] = 4;
 						cell.constraints[4] = 5;
-						cell.constraints[5] = 6;
 						break;
-					case 1: // Super Cell
+					case 1: // Triclinic
 						cell.crystalFamily = 6;
 						cell.constraints[0] = 1;
 						cell.constraints[1] = 2;
