@@ -620,6 +620,7 @@ namespace AlreDor.Services
                     if (energyWindow == null)
                     {
                         energyWindow = SimulationEnergyWindow = new SimulationEnergyWindow() { DataContext = VMSimulationEnergy.Instance};
+                        VMSimulationEnergy.Instance.WindowDispatcher = energyWindow.Dispatcher;
                         Point p = WindowsUtil.ConvertPointToWPFUnits(window.Value.BottomRight);
                         energyWindow.Left = p.X - energyWindow.Width;
                         energyWindow.Top = p.Y - energyWindow.Height;

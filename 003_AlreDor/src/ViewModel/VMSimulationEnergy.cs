@@ -43,6 +43,11 @@ namespace AlreDor.ViewModel
         private GraphStyle GraphStyle;
         
         public CMPlotView PlotView { get; private set; }
+        /// <summary>
+        /// The dispatcher of the energy window's own thread, set by NavigationService when it
+        /// shows the window.
+        /// </summary>
+        public System.Windows.Threading.Dispatcher WindowDispatcher;
         public bool ShowAverage { get; set; }
         public bool ShowBaseLine { get; set; }
         public bool UseMovingMinimum { get; set; }
@@ -250,17 +255,27 @@ namespace AlreDor.ViewModel
            // Subscribes only once. Later runs reuse the same subscription.
            if (SimulationEnergyEventToken == null)
            {
-              // Events are delivered on the UI thread. The subscriber reference is kept
-              // alive, so the subscription lasts until the token is disposed.
+              // Events are delivered on a background thread and plotted on the energy window's
+              // own thread while it is open, where its commands also change the graph. The
+              // subscriber reference is kept alive, so the subscription lasts until the token is
+              // disposed.
               SimulationEnergyEventToken = SimulationEnergyEvent.Subscribe(o =>
               {
-                 // Once StopDataCollection has cleared the token, events already queued are
-                 // ignored instead of being plotted.
-                 if (SimulationEnergyEventToken != null)
+                 Action add = () =>
                  {
-                    AddEnergyValue(o);
-                 }
-              }, ThreadOption.UIThread, true);
+                    // Once StopDataCollection has cleared the token, events already queued are
+                    // ignored instead of being plotted.
+                    if (SimulationEnergyEventToken != null)
+                    {
+                       AddEnergyValue(o);
+                    }
+                 };
+                 var dispatcher = WindowDispatcher;
+                 if (dispatcher != null && !dispatcher.HasShutdownStarted)
+                    dispatcher.Invoke(add);
+                 else
+                    add();
+              }, ThreadOption.BackgroundThread, true);
            }
         }
 
