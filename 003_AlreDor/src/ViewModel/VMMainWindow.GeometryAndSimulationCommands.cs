@@ -596,7 +596,7 @@ namespace AlreDor.ViewModel
             var found = Process.GetProcessesByName("WinCD");
             if (found.Length == 0)
             {
-                PowderDiffractionPattern(crystal);
+                Application.Current.Dispatcher.Invoke(() => PowderDiffractionPattern(crystal));
             }
             else
             {
