@@ -16,90 +16,90 @@ namespace AlreDor.ViewModel
             // The setter is private, so only this class can replace the command, and a replacement
             // notifies the menu bindings. object.Equals uses reference equality unless the command
             // type overrides Equals.
-            get { return cgk; }
+            get { return minimizeCommand; }
             private set
             {
                 // A guard against equal values stops redundant notifications and keeps two-way
                 // bindings from feeding back.
-                if (object.Equals(cgk, value)) return;
-                cgk = value;
+                if (object.Equals(minimizeCommand, value)) return;
+                minimizeCommand = value;
                 OnPropertyChanged(nameof(MinimizeCommand));
             }
         }
 
         public ICommand TileWindowsCommand
         {
-            get { return cgl; }
+            get { return tileWindowsCommand; }
             private set
             {
-                if (object.Equals(cgl, value)) return;
-                cgl = value;
+                if (object.Equals(tileWindowsCommand, value)) return;
+                tileWindowsCommand = value;
                 OnPropertyChanged(nameof(TileWindowsCommand));
             }
         }
 
         public ICommand StackWindowsCommand
         {
-            get { return cgm; }
+            get { return stackWindowsCommand; }
             private set
             {
-                if (object.Equals(cgm, value)) return;
-                cgm = value;
+                if (object.Equals(stackWindowsCommand, value)) return;
+                stackWindowsCommand = value;
                 OnPropertyChanged(nameof(StackWindowsCommand));
             }
         }
 
         public ICommand PlotSizeCommand
         {
-            get { return cgn; }
+            get { return plotSizeCommand; }
             private set
             {
-                if (object.Equals(cgn, value)) return;
-                cgn = value;
+                if (object.Equals(plotSizeCommand, value)) return;
+                plotSizeCommand = value;
                 OnPropertyChanged(nameof(PlotSizeCommand));
             }
         }
 
         public ICommand ViewAlongBondCommand
         {
-            get { return cgo; }
+            get { return viewAlongBondCommand; }
             private set
             {
-                if (object.Equals(cgo, value)) return;
-                cgo = value;
+                if (object.Equals(viewAlongBondCommand, value)) return;
+                viewAlongBondCommand = value;
                 OnPropertyChanged(nameof(ViewAlongBondCommand));
             }
         }
 
         public ICommand MakeBondVerticalCommand
         {
-            get { return cgp; }
+            get { return makeBondVerticalCommand; }
             private set
             {
-                if (object.Equals(cgp, value)) return;
-                cgp = value;
+                if (object.Equals(makeBondVerticalCommand, value)) return;
+                makeBondVerticalCommand = value;
                 OnPropertyChanged(nameof(MakeBondVerticalCommand));
             }
         }
 
         public ICommand ViewAlongAtomsCommand
         {
-            get { return cgq; }
+            get { return viewAlongAtomsCommand; }
             private set
             {
-                if (object.Equals(cgq, value)) return;
-                cgq = value;
+                if (object.Equals(viewAlongAtomsCommand, value)) return;
+                viewAlongAtomsCommand = value;
                 OnPropertyChanged(nameof(ViewAlongAtomsCommand));
             }
         }
 
         public ICommand MakeAtomsVerticalCommand
         {
-            get { return cgr; }
+            get { return makeAtomsVerticalCommand; }
             private set
             {
-                if (object.Equals(cgr, value)) return;
-                cgr = value;
+                if (object.Equals(makeAtomsVerticalCommand, value)) return;
+                makeAtomsVerticalCommand = value;
                 OnPropertyChanged(nameof(MakeAtomsVerticalCommand));
             }
         }
@@ -113,59 +113,59 @@ namespace AlreDor.ViewModel
         // Status variables
         public bool Saved 
         {
-            get { return cgs; }
+            get { return saved; }
             set
             {
                 // A bool guard means that only a real flip of the saved state reaches the
                 // bindings.
-                if (cgs == (value)) return;
-                cgs = value;
+                if (saved == (value)) return;
+                saved = value;
                 OnPropertyChanged(nameof(Saved));
             }
         }
 
         public bool SaveAs
         {
-            get { return cgt; }
+            get { return saveAs; }
             set
             {
-                if (cgt == (value)) return;
-                cgt = value;
+                if (saveAs == (value)) return;
+                saveAs = value;
                 OnPropertyChanged(nameof(SaveAs));
             }
         }
 
         public string DocumentName
         {
-            get { return cgu; }
+            get { return documentName; }
             set
             {
                 // An ordinal comparison makes a change in case alone count as a new value. Two
                 // nulls compare equal, so clearing an already null name stays silent.
-                if (string.Equals(cgu, value, StringComparison.Ordinal)) return;
-                cgu = value;
+                if (string.Equals(documentName, value, StringComparison.Ordinal)) return;
+                documentName = value;
                 OnPropertyChanged(nameof(DocumentName));
             }
         }
 
         public string DocumentTitle
         {
-            get { return cgv; }
+            get { return documentTitle; }
             set
             {
-                if (string.Equals(cgv, value, StringComparison.Ordinal)) return;
-                cgv = value;
+                if (string.Equals(documentTitle, value, StringComparison.Ordinal)) return;
+                documentTitle = value;
                 OnPropertyChanged(nameof(DocumentTitle));
             }
         }
 
         public string DocumentPath
         {
-            get { return cgw; }
+            get { return documentPath; }
             set
             {
-                if (string.Equals(cgw, value, StringComparison.Ordinal)) return;
-                cgw = value;
+                if (string.Equals(documentPath, value, StringComparison.Ordinal)) return;
+                documentPath = value;
                 // The hook runs before the notification, so the hook sees the new path first. Any
                 // properties it changes notify ahead of DocumentPath.
                 OnDocumentPathChanged();
@@ -176,90 +176,90 @@ namespace AlreDor.ViewModel
         // Window state
         public double Left
         {
-            get { return cgx; }
+            get { return left; }
             set
             {
                 // Double equality treats NaN as unequal to itself. Assigning NaN again therefore
                 // always re-notifies, while 0.0 and -0.0 count as the same value.
-                if (cgx == (value)) return;
-                cgx = value;
+                if (left == (value)) return;
+                left = value;
                 OnPropertyChanged(nameof(Left));
             }
         }
 
         public double Top
         {
-            get { return cgy; }
+            get { return top; }
             set
             {
-                if (cgy == (value)) return;
-                cgy = value;
+                if (top == (value)) return;
+                top = value;
                 OnPropertyChanged(nameof(Top));
             }
         }
 
         public double Width
         {
-            get { return cgz; }
+            get { return width; }
             set
             {
-                if (cgz == (value)) return;
-                cgz = value;
+                if (width == (value)) return;
+                width = value;
                 OnPropertyChanged(nameof(Width));
             }
         }
 
         public double Height
         {
-            get { return cha; }
+            get { return height; }
             set
             {
-                if (cha == (value)) return;
-                cha = value;
+                if (height == (value)) return;
+                height = value;
                 OnPropertyChanged(nameof(Height));
             }
         }
 
         public double MinWidth
         {
-            get { return chb; }
+            get { return minWidth; }
             set
             {
-                if (chb == (value)) return;
-                chb = value;
+                if (minWidth == (value)) return;
+                minWidth = value;
                 OnPropertyChanged(nameof(MinWidth));
             }
         }
 
         public double MinHeight
         {
-            get { return chc; }
+            get { return minHeight; }
             set
             {
-                if (chc == (value)) return;
-                chc = value;
+                if (minHeight == (value)) return;
+                minHeight = value;
                 OnPropertyChanged(nameof(MinHeight));
             }
         }
 
         public double BorderWidth
         {
-            get { return chd; }
+            get { return borderWidth; }
             set
             {
-                if (chd == (value)) return;
-                chd = value;
+                if (borderWidth == (value)) return;
+                borderWidth = value;
                 OnPropertyChanged(nameof(BorderWidth));
             }
         }
 
         public double BorderHeight
         {
-            get { return che; }
+            get { return borderHeight; }
             set
             {
-                if (che == (value)) return;
-                che = value;
+                if (borderHeight == (value)) return;
+                borderHeight = value;
                 OnPropertyChanged(nameof(BorderHeight));
             }
         }
@@ -267,13 +267,13 @@ namespace AlreDor.ViewModel
         // Manage layout for the main plot and sidebar
         public GridLength LogHeight
         {
-            get { return chf; }
+            get { return logHeight; }
             set
             {
                 // The GridLength equality operator compares both the value and the unit type. Star
                 // 1 and Pixel 1 are different values and will notify.
-                if (chf == (value)) return;
-                chf = value;
+                if (logHeight == (value)) return;
+                logHeight = value;
                 // The layout hook runs before bindings hear of the new height, so anything it
                 // updates is already consistent.
                 OnLogHeightChanged();
@@ -283,11 +283,11 @@ namespace AlreDor.ViewModel
 
         public GridLength StructuresListWidth
         {
-            get { return chg; }
+            get { return structuresListWidth; }
             set
             {
-                if (chg == (value)) return;
-                chg = value;
+                if (structuresListWidth == (value)) return;
+                structuresListWidth = value;
                 OnStructuresListWidthChanged();
                 OnPropertyChanged(nameof(StructuresListWidth));
             }
@@ -295,13 +295,13 @@ namespace AlreDor.ViewModel
 
         public Size MiddleViewSize
         {
-            get { return chh; }
+            get { return middleViewSize; }
             set
             {
                 // The static Size.Equals compares width and height, so a new Size with the same
                 // dimensions is ignored.
-                if (Size.Equals(chh, value)) return;
-                chh = value;
+                if (Size.Equals(middleViewSize, value)) return;
+                middleViewSize = value;
                 OnPropertyChanged(nameof(MiddleViewSize));
             }
         }
@@ -312,24 +312,24 @@ namespace AlreDor.ViewModel
         /// </summary>
         private double LogRelativeHeight
         {
-            get { return chi; }
+            get { return logRelativeHeight; }
             set
             {
-                if (chi == (value)) return;
-                chi = value;
+                if (logRelativeHeight == (value)) return;
+                logRelativeHeight = value;
                 OnPropertyChanged(nameof(LogRelativeHeight));
             }
         }
 
         public WindowState WindowState
         {
-            get { return chj; }
+            get { return windowState; }
             set
             {
                 // WindowState is an enum, so the comparison is by value. The hook runs for real
                 // state changes only.
-                if (chj == (value)) return;
-                chj = value;
+                if (windowState == (value)) return;
+                windowState = value;
                 OnWindowStateChanged();
                 OnPropertyChanged(nameof(WindowState));
             }
@@ -337,22 +337,22 @@ namespace AlreDor.ViewModel
 
         public bool IconView
         {
-            get { return chk; }
+            get { return iconView; }
             set
             {
-                if (chk == (value)) return;
-                chk = value;
+                if (iconView == (value)) return;
+                iconView = value;
                 OnPropertyChanged(nameof(IconView));
             }
         }
 
         public bool SidebarVisible
         {
-            get { return chl; }
+            get { return sidebarVisible; }
             set
             {
-                if (chl == (value)) return;
-                chl = value;
+                if (sidebarVisible == (value)) return;
+                sidebarVisible = value;
                 // The side hook runs only when the value actually flips, so setting the same
                 // visibility twice does nothing.
                 OnSidebarVisibleChanged();
@@ -362,11 +362,11 @@ namespace AlreDor.ViewModel
 
         public bool InspectorVisible
         {
-            get { return chm; }
+            get { return inspectorVisible; }
             set
             {
-                if (chm == (value)) return;
-                chm = value;
+                if (inspectorVisible == (value)) return;
+                inspectorVisible = value;
                 OnInspectorVisibleChanged();
                 OnPropertyChanged(nameof(InspectorVisible));
             }
@@ -374,11 +374,11 @@ namespace AlreDor.ViewModel
 
         public bool LogVisible
         {
-            get { return chn; }
+            get { return logVisible; }
             set
             {
-                if (chn == (value)) return;
-                chn = value;
+                if (logVisible == (value)) return;
+                logVisible = value;
                 OnLogVisibleChanged();
                 OnPropertyChanged(nameof(LogVisible));
             }
@@ -386,11 +386,11 @@ namespace AlreDor.ViewModel
 
         public bool GridVisible
         {
-            get { return cho; }
+            get { return gridVisible; }
             set
             {
-                if (cho == (value)) return;
-                cho = value;
+                if (gridVisible == (value)) return;
+                gridVisible = value;
                 OnGridVisibleChanged();
                 OnPropertyChanged(nameof(GridVisible));
             }
@@ -398,11 +398,11 @@ namespace AlreDor.ViewModel
 
         public bool RulerVisible
         {
-            get { return chp; }
+            get { return rulerVisible; }
             set
             {
-                if (chp == (value)) return;
-                chp = value;
+                if (rulerVisible == (value)) return;
+                rulerVisible = value;
                 OnRulerVisibleChanged();
                 OnPropertyChanged(nameof(RulerVisible));
             }
@@ -410,11 +410,11 @@ namespace AlreDor.ViewModel
 
         public bool LegendVisible
         {
-            get { return chq; }
+            get { return legendVisible; }
             set
             {
-                if (chq == (value)) return;
-                chq = value;
+                if (legendVisible == (value)) return;
+                legendVisible = value;
                 OnLegendVisibleChanged();
                 OnPropertyChanged(nameof(LegendVisible));
             }
@@ -422,11 +422,11 @@ namespace AlreDor.ViewModel
 
         public bool ScaleBarVisible
         {
-            get { return chr; }
+            get { return scaleBarVisible; }
             set
             {
-                if (chr == (value)) return;
-                chr = value;
+                if (scaleBarVisible == (value)) return;
+                scaleBarVisible = value;
                 OnScaleBarVisibleChanged();
                 OnPropertyChanged(nameof(ScaleBarVisible));
             }
@@ -434,11 +434,11 @@ namespace AlreDor.ViewModel
 
         public bool ToolstripVisible
         {
-            get { return chs; }
+            get { return toolstripVisible; }
             set
             {
-                if (chs == (value)) return;
-                chs = value;
+                if (toolstripVisible == (value)) return;
+                toolstripVisible = value;
                 // The graph view's tool strip shows by its own flag.
                 GraphView.ToolStrip.ShowToolstrip = value;
                 OnPropertyChanged(nameof(ToolstripVisible));
@@ -447,22 +447,22 @@ namespace AlreDor.ViewModel
 
         public bool UtilitiesVisible
         {
-            get { return cht; }
+            get { return utilitiesVisible; }
             set
             {
-                if (cht == (value)) return;
-                cht = value;
+                if (utilitiesVisible == (value)) return;
+                utilitiesVisible = value;
                 OnPropertyChanged(nameof(UtilitiesVisible));
             }
         }
 
         public bool UseVerticalLayout
         {
-            get { return chu; }
+            get { return useVerticalLayout; }
             set
             {
-                if (chu == (value)) return;
-                chu = value;
+                if (useVerticalLayout == (value)) return;
+                useVerticalLayout = value;
                 OnUseVerticalLayoutChanged();
                 OnPropertyChanged(nameof(UseVerticalLayout));
             }
@@ -470,12 +470,12 @@ namespace AlreDor.ViewModel
 
         public string LogSearchText
         {
-            get { return chv; }
+            get { return logSearchText; }
             set
             {
                 // There is no equality guard here. Assigning the same text again still runs the
                 // search hook and raises a notification.
-                chv = value;
+                logSearchText = value;
                 OnLogSearchTextChanged();
                 OnPropertyChanged(nameof(LogSearchText));
             }
@@ -523,14 +523,14 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return chw;
+                return infoInspectorVisible;
             }
             set
             {
                 // This guard keeps the derived tab-index notification from firing when the flag is
                 // already at the target value.
-                if (chw == value) return;
-                chw = value;
+                if (infoInspectorVisible == value) return;
+                infoInspectorVisible = value;
                 // The tab index is derived from this flag, so bindings to it must be told as well.
                 // It is raised before the hook so the index is current when the hook runs.
                 OnPropertyChanged(nameof(SelectedInspectorTabIndex));
@@ -543,12 +543,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return chx;
+                return structureInspectorVisible;
             }
             set
             {
-                if (chx == value) return;
-                chx = value;
+                if (structureInspectorVisible == value) return;
+                structureInspectorVisible = value;
                 // The tab index is derived from this flag too; see the note on
                 // InfoInspectorVisible.
                 OnPropertyChanged(nameof(SelectedInspectorTabIndex));
@@ -561,12 +561,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return chy;
+                return atomsInspectorVisible;
             }
             set
             {
-                if (chy == value) return;
-                chy = value;
+                if (atomsInspectorVisible == value) return;
+                atomsInspectorVisible = value;
                 // This flag does not take part in SelectedInspectorTabIndex, so only its own name
                 // is raised. The same holds for the other inspector flags that are not Info,
                 // Structure or Extras.
@@ -579,12 +579,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return chz;
+                return bondsInspectorVisible;
             }
             set
             {
-                if (chz == value) return;
-                chz = value;
+                if (bondsInspectorVisible == value) return;
+                bondsInspectorVisible = value;
                 OnBondsInspectorVisibleChanged();
                 OnPropertyChanged(nameof(BondsInspectorVisible));
             }
@@ -594,12 +594,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return cia;
+                return volumeInspectorVisible;
             }
             set
             {
-                if (cia == value) return;
-                cia = value;
+                if (volumeInspectorVisible == value) return;
+                volumeInspectorVisible = value;
                 OnVolumeInspectorVisibleChanged();
                 OnPropertyChanged(nameof(VolumeInspectorVisible));
             }
@@ -609,12 +609,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return cib;
+                return planesInspectorVisible;
             }
             set
             {
-                if (cib == value) return;
-                cib = value;
+                if (planesInspectorVisible == value) return;
+                planesInspectorVisible = value;
                 OnPlanesInspectorVisibleChanged();
                 OnPropertyChanged(nameof(PlanesInspectorVisible));
             }
@@ -624,12 +624,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return cic;
+                return extrasInspectorVisible;
             }
             set
             {
-                if (cic == value) return;
-                cic = value;
+                if (extrasInspectorVisible == value) return;
+                extrasInspectorVisible = value;
                 // Extras is the third input to the tab index, so its change must also refresh
                 // SelectedInspectorTabIndex.
                 OnPropertyChanged(nameof(SelectedInspectorTabIndex));
@@ -642,12 +642,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return cid;
+                return modelInspectorVisible;
             }
             set
             {
-                if (cid == value) return;
-                cid = value;
+                if (modelInspectorVisible == value) return;
+                modelInspectorVisible = value;
                 OnModelInspectorVisibleChanged();
                 OnPropertyChanged(nameof(ModelInspectorVisible));
             }
@@ -657,12 +657,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return cie;
+                return renderInspectorVisible;
             }
             set
             {
-                if (cie == value) return;
-                cie = value;
+                if (renderInspectorVisible == value) return;
+                renderInspectorVisible = value;
                 OnRenderInspectorVisibleChanged();
                 OnPropertyChanged(nameof(RenderInspectorVisible));
             }
@@ -672,12 +672,12 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                return cif;
+                return selectionInspectorVisible;
             }
             set
             {
-                if (cif == value) return;
-                cif = value;
+                if (selectionInspectorVisible == value) return;
+                selectionInspectorVisible = value;
                 OnSelectionInspectorVisibleChanged();
                 OnPropertyChanged(nameof(SelectionInspectorVisible));
             }
@@ -685,22 +685,22 @@ namespace AlreDor.ViewModel
 
         public bool CacheSidebarVisible
         {
-            get { return cig; }
+            get { return cacheSidebarVisible; }
             set
             {
-                if (cig == (value)) return;
-                cig = value;
+                if (cacheSidebarVisible == (value)) return;
+                cacheSidebarVisible = value;
                 OnPropertyChanged(nameof(CacheSidebarVisible));
             }
         }
 
         public bool CacheInspectorVisible
         {
-            get { return cih; }
+            get { return cacheInspectorVisible; }
             set
             {
-                if (cih == (value)) return;
-                cih = value;
+                if (cacheInspectorVisible == (value)) return;
+                cacheInspectorVisible = value;
                 OnPropertyChanged(nameof(CacheInspectorVisible));
             }
         }
@@ -710,24 +710,24 @@ namespace AlreDor.ViewModel
         /// </summary>
         public bool KeywordsVisible
         {
-            get { return cii; }
+            get { return keywordsVisible; }
             private set
             {
-                if (cii == (value)) return;
-                cii = value;
+                if (keywordsVisible == (value)) return;
+                keywordsVisible = value;
                 OnPropertyChanged(nameof(KeywordsVisible));
             }
         }
 
         public object SelectionInspector
         {
-            get { return cij; }
+            get { return selectionInspector; }
             private set
             {
                 // The value is held as object, so equality follows the runtime type's Equals. The
                 // default for a type that does not override it is reference identity.
-                if (object.Equals(cij, value)) return;
-                cij = value;
+                if (object.Equals(selectionInspector, value)) return;
+                selectionInspector = value;
                 OnPropertyChanged(nameof(SelectionInspector));
             }
         }
@@ -737,33 +737,33 @@ namespace AlreDor.ViewModel
         /// </summary>
         public ICommand CloseSelectionInspectorCommand
         {
-            get { return cik; }
+            get { return closeSelectionInspectorCommand; }
             private set
             {
-                if (object.Equals(cik, value)) return;
-                cik = value;
+                if (object.Equals(closeSelectionInspectorCommand, value)) return;
+                closeSelectionInspectorCommand = value;
                 OnPropertyChanged(nameof(CloseSelectionInspectorCommand));
             }
         }
 
         public bool AutoRotate
         {
-            get { return cil; }
+            get { return autoRotate; }
             set
             {
-                if (cil == (value)) return;
-                cil = value;
+                if (autoRotate == (value)) return;
+                autoRotate = value;
                 OnPropertyChanged(nameof(AutoRotate));
             }
         }
 
         public bool ShowSpinPopup
         {
-            get { return cim; }
+            get { return showSpinPopup; }
             set
             {
-                if (cim == (value)) return;
-                cim = value;
+                if (showSpinPopup == (value)) return;
+                showSpinPopup = value;
                 OnPropertyChanged(nameof(ShowSpinPopup));
             }
         }
@@ -778,187 +778,187 @@ namespace AlreDor.ViewModel
         /// </summary>
         public VMDepthFading VMDepthFading
         {
-            get { return cin; }
+            get { return depthFadingVM; }
             private set
             {
-                if (object.Equals(cin, value)) return;
-                cin = value;
+                if (object.Equals(depthFadingVM, value)) return;
+                depthFadingVM = value;
                 OnPropertyChanged(nameof(VMDepthFading));
             }
         }
 
         public VMBackground VMBackground
         {
-            get { return cio; }
+            get { return backgroundVM; }
             private set
             {
-                if (object.Equals(cio, value)) return;
-                cio = value;
+                if (object.Equals(backgroundVM, value)) return;
+                backgroundVM = value;
                 OnPropertyChanged(nameof(VMBackground));
             }
         }
 
         public VMSelection VMSelection
         {
-            get { return cip; }
+            get { return selectionVM; }
             private set
             {
-                if (object.Equals(cip, value)) return;
-                cip = value;
+                if (object.Equals(selectionVM, value)) return;
+                selectionVM = value;
                 OnPropertyChanged(nameof(VMSelection));
             }
         }
 
         public VMLighting VMLighting
         {
-            get { return ciq; }
+            get { return lightingVM; }
             private set
             {
-                if (object.Equals(ciq, value)) return;
-                ciq = value;
+                if (object.Equals(lightingVM, value)) return;
+                lightingVM = value;
                 OnPropertyChanged(nameof(VMLighting));
             }
         }
 
         public VMReflectance VMReflectance
         {
-            get { return cir; }
+            get { return reflectanceVM; }
             private set
             {
-                if (object.Equals(cir, value)) return;
-                cir = value;
+                if (object.Equals(reflectanceVM, value)) return;
+                reflectanceVM = value;
                 OnPropertyChanged(nameof(VMReflectance));
             }
         }
 
         public VMPerspective VMPerspective
         {
-            get { return cis; }
+            get { return perspectiveVM; }
             private set
             {
-                if (object.Equals(cis, value)) return;
-                cis = value;
+                if (object.Equals(perspectiveVM, value)) return;
+                perspectiveVM = value;
                 OnPropertyChanged(nameof(VMPerspective));
             }
         }
 
         public VMStereo VMStereo
         {
-            get { return cit; }
+            get { return stereoVM; }
             private set
             {
-                if (object.Equals(cit, value)) return;
-                cit = value;
+                if (object.Equals(stereoVM, value)) return;
+                stereoVM = value;
                 OnPropertyChanged(nameof(VMStereo));
             }
         }
 
         public VMAxes VMAxes
         {
-            get { return ciu; }
+            get { return axesVM; }
             private set
             {
-                if (object.Equals(ciu, value)) return;
-                ciu = value;
+                if (object.Equals(axesVM, value)) return;
+                axesVM = value;
                 OnPropertyChanged(nameof(VMAxes));
             }
         }
 
         public VMSurface VMSurface
         {
-            get { return civ; }
+            get { return surfaceVM; }
             private set
             {
-                if (object.Equals(civ, value)) return;
-                civ = value;
+                if (object.Equals(surfaceVM, value)) return;
+                surfaceVM = value;
                 OnPropertyChanged(nameof(VMSurface));
             }
         }
 
         public VMLabels VMLabels
         {
-            get { return ciw; }
+            get { return labelsVM; }
             private set
             {
-                if (object.Equals(ciw, value)) return;
-                ciw = value;
+                if (object.Equals(labelsVM, value)) return;
+                labelsVM = value;
                 OnPropertyChanged(nameof(VMLabels));
             }
         }
 
         public VMUnitCell VMUnitCell
         {
-            get { return cix; }
+            get { return unitCellVM; }
             private set
             {
-                if (object.Equals(cix, value)) return;
-                cix = value;
+                if (object.Equals(unitCellVM, value)) return;
+                unitCellVM = value;
                 OnPropertyChanged(nameof(VMUnitCell));
             }
         }
 
         public VMRadii VMRadii
         {
-            get { return ciy; }
+            get { return radiiVM; }
             private set
             {
-                if (object.Equals(ciy, value)) return;
-                ciy = value;
+                if (object.Equals(radiiVM, value)) return;
+                radiiVM = value;
                 OnPropertyChanged(nameof(VMRadii));
             }
         }
 
         public VMPolyhedral VMPolyhedral
         {
-            get { return ciz; }
+            get { return polyhedralVM; }
             private set
             {
-                if (object.Equals(ciz, value)) return;
-                ciz = value;
+                if (object.Equals(polyhedralVM, value)) return;
+                polyhedralVM = value;
                 OnPropertyChanged(nameof(VMPolyhedral));
             }
         }
 
         public VMLatticePlanes VMLatticePlanes
         {
-            get { return cja; }
+            get { return latticePlanesVM; }
             private set
             {
-                if (object.Equals(cja, value)) return;
-                cja = value;
+                if (object.Equals(latticePlanesVM, value)) return;
+                latticePlanesVM = value;
                 OnPropertyChanged(nameof(VMLatticePlanes));
             }
         }
 
         public VMVolumetricData VMVolumetricData
         {
-            get { return cjb; }
+            get { return volumetricDataVM; }
             private set
             {
-                if (object.Equals(cjb, value)) return;
-                cjb = value;
+                if (object.Equals(volumetricDataVM, value)) return;
+                volumetricDataVM = value;
                 OnPropertyChanged(nameof(VMVolumetricData));
             }
         }
 
         public VMLine VMLine
         {
-            get { return cjc; }
+            get { return lineVM; }
             private set
             {
-                if (object.Equals(cjc, value)) return;
-                cjc = value;
+                if (object.Equals(lineVM, value)) return;
+                lineVM = value;
                 OnPropertyChanged(nameof(VMLine));
             }
         }
 
         public VMRange VMRange
         {
-            get { return cjd; }
+            get { return rangeVM; }
             private set
             {
-                if (object.Equals(cjd, value)) return;
-                cjd = value;
+                if (object.Equals(rangeVM, value)) return;
+                rangeVM = value;
                 OnPropertyChanged(nameof(VMRange));
             }
         }
@@ -969,55 +969,55 @@ namespace AlreDor.ViewModel
         /// </summary>
         public VMInspectorPanelBase VMViewDirection
         {
-            get { return cje; }
+            get { return viewDirectionVM; }
             private set
             {
-                if (object.Equals(cje, value)) return;
-                cje = value;
+                if (object.Equals(viewDirectionVM, value)) return;
+                viewDirectionVM = value;
                 OnPropertyChanged(nameof(VMViewDirection));
             }
         }
 
         public VMRotator VMRotator
         {
-            get { return cjf; }
+            get { return rotatorVM; }
             private set
             {
-                if (object.Equals(cjf, value)) return;
-                cjf = value;
+                if (object.Equals(rotatorVM, value)) return;
+                rotatorVM = value;
                 OnPropertyChanged(nameof(VMRotator));
             }
         }
 
         public VMCluster VMCluster
         {
-            get { return cjg; }
+            get { return clusterVM; }
             private set
             {
-                if (object.Equals(cjg, value)) return;
-                cjg = value;
+                if (object.Equals(clusterVM, value)) return;
+                clusterVM = value;
                 OnPropertyChanged(nameof(VMCluster));
             }
         }
 
         public VMSpin VMSpin
         {
-            get { return cjh; }
+            get { return spinVM; }
             private set
             {
-                if (object.Equals(cjh, value)) return;
-                cjh = value;
+                if (object.Equals(spinVM, value)) return;
+                spinVM = value;
                 OnPropertyChanged(nameof(VMSpin));
             }
         }
 
         public VMAnnotation VMAnnotation
         {
-            get { return cji; }
+            get { return annotationVM; }
             private set
             {
-                if (object.Equals(cji, value)) return;
-                cji = value;
+                if (object.Equals(annotationVM, value)) return;
+                annotationVM = value;
                 OnPropertyChanged(nameof(VMAnnotation));
             }
         }

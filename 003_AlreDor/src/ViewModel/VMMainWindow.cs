@@ -358,126 +358,120 @@ namespace AlreDor.ViewModel
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand resetDefaultsCommand;
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand maximizeCommand;
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string maximizeCommandHeader;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cgk;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cgl;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cgm;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cgn;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cgo;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cgp;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cgq;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cgr;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cgs;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cgt;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string cgu;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string cgv;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string cgw;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand minimizeCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand tileWindowsCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand stackWindowsCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand plotSizeCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand viewAlongBondCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand makeBondVerticalCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand viewAlongAtomsCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand makeAtomsVerticalCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool saved;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool saveAs;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string documentName;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string documentTitle;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string documentPath;
 
 		//---------------------------------------------------------------------------
 		//   Window layout
 		//---------------------------------------------------------------------------
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double cgx;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double left;
 		/// <summary>
 		/// Every double in this layout block starts at 0 until it is assigned.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double cgy;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double cgz;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double cha;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double chb;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double chc;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double chd;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double che;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double top;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double width;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double height;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double minWidth;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double minHeight;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double borderWidth;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double borderHeight;
 		/// <summary>
 		/// default(GridLength) has a value of 0 and the unit type Auto. It is not 0 pixels and not
 		/// star sizing.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private GridLength chf;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private GridLength chg;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private GridLength logHeight;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private GridLength structuresListWidth;
 		/// <summary>
 		/// default(Size) is 0 by 0. That is not Size.Empty, whose width and height are negative
 		/// infinity.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private Size chh;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double chi;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private Size middleViewSize;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private double logRelativeHeight;
 		/// <summary>
 		/// default(WindowState) is Normal, the enum's zero value.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private WindowState chj;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chk;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chl;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chm;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chn;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cho;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chp;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chq;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chr;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private WindowState windowState;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool iconView;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool sidebarVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool inspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool logVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool gridVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool rulerVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool legendVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool scaleBarVisible;
 		// Starts true, as the tool strip starts shown, so a false loaded from the preferences reaches it.
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chs = true;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cht;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chu;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string chv;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chw;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chx;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chy;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool chz;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cia;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cib;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cic;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cid;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cie;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cif;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cig;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cih;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cii;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool toolstripVisible = true;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool utilitiesVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool useVerticalLayout;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private string logSearchText;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool infoInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool structureInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool atomsInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool bondsInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool volumeInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool planesInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool extrasInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool modelInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool renderInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool selectionInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cacheSidebarVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cacheInspectorVisible;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool keywordsVisible;
 		/// <summary>
 		/// Null until assigned. Its type is object, so a reader must cast it before use.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private object cij;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private object selectionInspector;
 		/// <summary>
 		/// Declared among the layout fields rather than in the Commands block above.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand cik;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cil;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool cim;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private ICommand closeSelectionInspectorCommand;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool autoRotate;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private bool showSpinPopup;
 
 		//---------------------------------------------------------------------------
 		//   Inspector panel view models
 		//---------------------------------------------------------------------------
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMDepthFading cin;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMDepthFading depthFadingVM;
 		/// <summary>
 		/// Each inspector panel view model stays null until it is created. Bindings to a null panel
 		/// show nothing and do not throw.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMBackground cio;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMSelection cip;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMLighting ciq;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMReflectance cir;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMPerspective cis;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMStereo cit;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMAxes ciu;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMSurface civ;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMLabels ciw;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMUnitCell cix;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMRadii ciy;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMPolyhedral ciz;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMLatticePlanes cja;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMVolumetricData cjb;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMLine cjc;
-		/// <summary>
-		/// The field name says range item, but its type is VMRange.
-		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMRange cjd;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMBackground backgroundVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMSelection selectionVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMLighting lightingVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMReflectance reflectanceVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMPerspective perspectiveVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMStereo stereoVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMAxes axesVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMSurface surfaceVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMLabels labelsVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMUnitCell unitCellVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMRadii radiiVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMPolyhedral polyhedralVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMLatticePlanes latticePlanesVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMVolumetricData volumetricDataVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMLine lineVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMRange rangeVM;
 		/// <summary>
 		/// Typed as the base class VMInspectorPanelBase, so only the base members are reachable
 		/// without a cast.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMInspectorPanelBase cje;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMRotator cjf;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMCluster cjg;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMSpin cjh;
-		/// <summary>
-		/// Unlike its neighbours, this field name has no VM suffix.
-		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMAnnotation cji;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMInspectorPanelBase viewDirectionVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMRotator rotatorVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMCluster clusterVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMSpin spinVM;
+		[DebuggerBrowsable(DebuggerBrowsableState.Never)] private VMAnnotation annotationVM;
 
 		/// <summary>
 		/// This field is static, so every VMMainWindow instance shares the one list. Filling or
