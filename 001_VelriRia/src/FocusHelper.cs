@@ -19,7 +19,7 @@ namespace VelriRia
             }
 
             DependencyObject scope = FocusManager.GetFocusScope(element);
-            FocusManager.SetFocusedElement(scope, parent as IInputElement);
+            FocusManager.SetFocusedElement(scope, parent);
         }
     }
 }

@@ -366,7 +366,7 @@ namespace VelriRia
         pt2.y = (int)pt.Y;
         if (!CMWin32.ClientToScreen(hWnd, out pt2)) return new Point();
 
-        return new Point((double)pt2.x, (double)pt2.y);
+        return new Point(pt2.x, pt2.y);
     }
 
     // For handling the case where the parent is active and I want the child to come to the foreground.

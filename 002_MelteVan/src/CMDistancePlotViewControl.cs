@@ -19,7 +19,7 @@ namespace MelteVan
     private double DragStartPosition;
     private double DragDeltaX;
     private DateTime DragTime;
-    private Cursor HandCursor = new Cursor((System.IO.Stream)Application.GetResourceStream(new Uri("pack://application:,,,/MelteVan;Component/Resources/CMRotateFistCursor.cur")).Stream, true);
+    private Cursor HandCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/MelteVan;Component/Resources/CMRotateFistCursor.cur")).Stream, true);
     private const int MOUSEWHEELDELTA = 120;
     private const double kDiffractionPlotTimeSafetyFactor = 1.5;
     private DateTime SaveTouchTime;

@@ -328,7 +328,7 @@ namespace MelteVan
 			// on both sides so the segment that crosses each edge is still drawn.
 			double binSize = plot.Points.Last().X;
 			binSize -= plot.Points.First().X;
-			binSize /= (double)plot.Points.Count;
+			binSize /= plot.Points.Count;
 			double xClipBegin = XMinPlot - Math.Abs(binSize);
 			double xClipEnd = XMaxPlot + Math.Abs(binSize);
 
@@ -1714,7 +1714,7 @@ namespace MelteVan
 				{
 					// Line and Bar
 					Rect r1 = new Rect(legend.Left + 6.0, r.Top, 32, 0.5 * lineHeight);
-					CMColor color = plot.Color.Clone() as CMColor;
+					CMColor color = plot.Color.Clone();
 					color.Alpha = plot.Opacity;
 					context.DrawRectangle(new SolidColorBrush(color.ToColor()), null, r1);
 				}

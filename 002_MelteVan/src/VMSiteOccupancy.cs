@@ -295,7 +295,7 @@ namespace MelteVan
             // Set first so the assignments below are not rebalanced one at a time.
             IgnoreOccupancyChanges = true;
             //Use the MaxOccupancy if it's available
-            double tempOccupancy = (MaxOccupancy != null ? MaxOccupancy.Value : TotalOccupancy) / ((double)Occupancy.Count());
+            double tempOccupancy = (MaxOccupancy != null ? MaxOccupancy.Value : TotalOccupancy) / Occupancy.Count();
             foreach (T o in Occupancy)
             {
                 o.Occupancy = tempOccupancy;

@@ -68,9 +68,9 @@ namespace CMUtils.Internal {
 				}
 			set {
 				switch( i ) {
-					case 0: this.X = ( T ) value ; break ;
-					case 1: this.Y = ( T ) value ; break ;
-					case 2: this.Z = ( T ) value ; break ;
+					case 0: this.X = value ; break ;
+					case 1: this.Y = value ; break ;
+					case 2: this.Z = value ; break ;
 					default: throw new System.IndexOutOfRangeException( "Vector access" ) ;
 					}
 				}
