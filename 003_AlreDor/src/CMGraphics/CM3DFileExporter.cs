@@ -2227,7 +2227,7 @@ namespace AlreDor.CMGraphics
 			float[] initialVertices = new float[nverts];
 			for (int count = 0; count < detailLevel; count++)
 			{
-				double x = (double)count / (double)detailLevel;
+				double x = (double)count / detailLevel;
 				initialVertices[count*3] 	= (float)Math.Sin(x * 6.2831f);
 				initialVertices[count*3+1]	= 0.0f;
 				initialVertices[count*3+2]	= (float)Math.Cos(x * 6.2831f);
@@ -2479,8 +2479,8 @@ namespace AlreDor.CMGraphics
 						for (int jCount = 0; jCount < numToShow; jCount++)
 						{
 							CMVector holder	= new ((double)(cellMin.X + j + (increment + gap)*jCount*step1),
-							                       (double)(cellMin.Y + step),
-							                       (double)(cellMin.Z + i));
+							                       cellMin.Y + step,
+							                       cellMin.Z + i);
 							holder = CMMatrixMath.MultiplyVector(matrix, holder);
 							holder = CMVectorMath.SubtractVector(holder, plotCentre);
 							GlmNet.mat4 translation 	= GlmNet.glm.translate(GlmNet.mat4.identity(), new GlmNet.vec3(
@@ -2515,9 +2515,9 @@ namespace AlreDor.CMGraphics
 					{
 						for (int count = 0; count < numToShow; count++)
 						{
-							CMVector holder	= new ((double)(cellMin.X + i),
+							CMVector holder	= new (cellMin.X + i,
 							                       (double)(cellMin.Y + step2 + (increment + gap)*count*step1),
-							                       (double)(cellMin.Z + j));
+							                       cellMin.Z + j);
 							holder = CMMatrixMath.MultiplyVector(matrix, holder);
 							holder 	= CMVectorMath.SubtractVector(holder, plotCentre);
 							GlmNet.mat4 translation 	= GlmNet.glm.translate(GlmNet.mat4.identity(), new GlmNet.vec3(
@@ -2551,8 +2551,8 @@ namespace AlreDor.CMGraphics
 					{
 						for (int count = 0; count < numToShow; count++)
 						{
-							CMVector holder	= new ((double)(cellMin.X + j),
-							                       (double)(cellMin.Y + i),
+							CMVector holder	= new (cellMin.X + j,
+							                       cellMin.Y + i,
 							                       (double)(cellMin.Z + step2 + (increment + gap)*count*step1));
 							holder = CMMatrixMath.MultiplyVector(matrix, holder);
 							holder	= CMVectorMath.SubtractVector(holder, plotCentre);

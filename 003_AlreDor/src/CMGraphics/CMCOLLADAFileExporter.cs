@@ -1157,9 +1157,9 @@ namespace AlreDor.CMGraphics
                 // In the 6-entry layout, the vertex indices sit at 0, 2 and 4 of each group.
                 for (int i = 0; i < segmentTriangleCount; i++)
                 {
-                    int index0 = (int)sphereSegments.Indices[i * 6];
-                    int index1 = (int)sphereSegments.Indices[i * 6 + 2];
-                    int index2 = (int)sphereSegments.Indices[i * 6 + 4];
+                    int index0 = sphereSegments.Indices[i * 6];
+                    int index1 = sphereSegments.Indices[i * 6 + 2];
+                    int index2 = sphereSegments.Indices[i * 6 + 4];
 
                     indicesString +=
                         String.Format("{0} {1} {2}  ",
@@ -1169,13 +1169,13 @@ namespace AlreDor.CMGraphics
             {
                 for (int i = 0; i < segmentTriangleCount; i++)
                 {
-                    int vertex0 = (int)sphereSegments.Indices[i * 9];
-                    int vertex1 = (int)sphereSegments.Indices[i * 9 + 2];
-                    int vertex2 = (int)sphereSegments.Indices[i * 9 + 3];
+                    int vertex0 = sphereSegments.Indices[i * 9];
+                    int vertex1 = sphereSegments.Indices[i * 9 + 2];
+                    int vertex2 = sphereSegments.Indices[i * 9 + 3];
 
-                    int color0 = (int)sphereSegments.Indices[i * 9 + 5];
-                    int color1 = (int)sphereSegments.Indices[i * 9 + 6];
-                    int color2 = (int)sphereSegments.Indices[i * 9 + 8];
+                    int color0 = sphereSegments.Indices[i * 9 + 5];
+                    int color1 = sphereSegments.Indices[i * 9 + 6];
+                    int color2 = sphereSegments.Indices[i * 9 + 8];
 
 
                     indicesString +=
@@ -1340,12 +1340,12 @@ namespace AlreDor.CMGraphics
             int indicesCount = cm3DMeshForExport.Indices.Count/6;
             for (int i = 0; i < indicesCount; i++)
             {
-                int index0 = (int)cm3DMeshForExport.Indices[i * 6];
-                int index1 = (int)cm3DMeshForExport.Indices[i * 6 + 1];
-                int index2 = (int)cm3DMeshForExport.Indices[i * 6 + 2];
-                int index3 = (int)cm3DMeshForExport.Indices[i * 6 + 3];
-                int index4 = (int)cm3DMeshForExport.Indices[i * 6 + 4];
-                int index5 = (int)cm3DMeshForExport.Indices[i * 6 + 5];
+                int index0 = cm3DMeshForExport.Indices[i * 6];
+                int index1 = cm3DMeshForExport.Indices[i * 6 + 1];
+                int index2 = cm3DMeshForExport.Indices[i * 6 + 2];
+                int index3 = cm3DMeshForExport.Indices[i * 6 + 3];
+                int index4 = cm3DMeshForExport.Indices[i * 6 + 4];
+                int index5 = cm3DMeshForExport.Indices[i * 6 + 5];
                 indicesString +=
                     String.Format("{0} {1} {2} {3} {4} {5}  ",
                         index0,index1,index2,index3,index4,index5);
@@ -1931,7 +1931,7 @@ namespace AlreDor.CMGraphics
                 if (CMGraphicsAtomsManager.DoesEllipsoidStyleHaveEquators(ellipsoid.EllipsoidStyle))
                 {
                     string lineKey;
-                    CMColor lineColor = new CMColor((Byte)0, (Byte)0, (Byte)0);
+                    CMColor lineColor = new CMColor(0, 0, 0);
                     // Hollow equatorial styles draw rings in the atom colour. Every other style
                     // with equators draws them in black.
                     if ((ellipsoid.EllipsoidStyle == CMEllipsoidStyle.kEllipsoidStyleHollowEquatorial) ||
@@ -1955,7 +1955,7 @@ namespace AlreDor.CMGraphics
                 if (CMGraphicsAtomsManager.DoesEllipsoidStyleHaveAxes(ellipsoid.EllipsoidStyle))
                 {
                     string lineKey;
-                    CMColor lineColor = new CMColor((Byte)0, (Byte)0, (Byte)0);
+                    CMColor lineColor = new CMColor(0, 0, 0);
                     lineKey = "0.000.000.00X";
                     if (!AtomMaterials.ContainsKey(lineKey))
                     {
@@ -2434,7 +2434,7 @@ namespace AlreDor.CMGraphics
                 instanceGeometry.AppendChild(bindMaterial);
                 techniqueCommon = Doc.CreateElement("technique_common");
                 bindMaterial.AppendChild(techniqueCommon);
-                CMColor lineColor = new CMColor((Byte)0, (Byte)0, (Byte)0);
+                CMColor lineColor = new CMColor(0, 0, 0);
                 if ((atom.EllipsoidStyle == CMEllipsoidStyle.kEllipsoidStyleHollowEquatorial) ||
                     (atom.EllipsoidStyle == CMEllipsoidStyle.kEllipsoidStyleHollowEquatorialOctant))
                 {

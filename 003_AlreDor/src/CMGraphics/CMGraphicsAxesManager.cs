@@ -375,7 +375,7 @@ namespace AlreDor.CMGraphics
 			// For high-quality output each pixel covers half as much of the view, so twice the
 			// reciprocal is used, matching gain in AxialProjection.
 			float gain = graphicsEngine.DrawHiQ ? 2f : 1f;
-			gl.Uniform2f(pixelSizeLoc, gain / (float) viewPort.Width, gain / (float) viewPort.Height);
+			gl.Uniform2f(pixelSizeLoc, gain / viewPort.Width, gain / viewPort.Height);
 
 			//	Draw all labels for the crystal structure
 			//	Because the flat labels pixel size on screen depends on number of coords, we just use a standard 3 labels
@@ -589,7 +589,7 @@ namespace AlreDor.CMGraphics
 			// and (n-1, 2n-1, n), joining the last segment to the first on both rings.
 			index = 9 * howMany + 6 * (howMany - 1);
 			elements[index+1] = (GLUInt) (howMany);
-			elements[index+2] = (GLUInt) (0);
+			elements[index+2] = 0;
 			elements[index+4] = (GLUInt) (2 * howMany - 1);
 
             GLUIntArray array = new GLUInt[1];
@@ -871,7 +871,7 @@ namespace AlreDor.CMGraphics
 			// These are half sizes, because the orthographic volume runs from -v to +v. A
 			// side-by-side stereo pair halves the width again, and high-quality output divides
 			// both by the gain. For example, a 1000 pixel wide view in pair mode gives 250.
-			float[] viewportDimensions = { (float) viewportSize.Width / stereoFactor / gain, (float) viewportSize.Height / unit / gain };
+			float[] viewportDimensions = { viewportSize.Width / stereoFactor / gain, viewportSize.Height / unit / gain };
 			
 			//	Set projection matrix - orthographic to make sure our rendering has constant width rectangle
 			//	This is the point where we need to think about the 3D plot specs as well if the rmade structures don't do that for us

@@ -485,8 +485,8 @@ namespace AlreDor.CMGraphics {
             // already match physical pixels, so AA is off.
             if ((scalingFactor <= 1.0) && vRAMFlag) {
                 //AA mode -> Render to double-size buffers then scale down.
-                BufferWidth = 2 * (int)ViewportWidth;
-                BufferHeight = 2 * (int)ViewportHeight;
+                BufferWidth = 2 * ViewportWidth;
+                BufferHeight = 2 * ViewportHeight;
                 UseAntialiasing = true;
             }
             else {
@@ -936,9 +936,9 @@ namespace AlreDor.CMGraphics {
                 // Tile position as a fraction of the whole image. The y value is flipped, because
                 // row 0 is the top tile while textures start at the bottom. With 2 rows, row 0
                 // gives 0.5 and row 1 gives 0.
-                offsets[0] = (float)ScreenSection[0] / (float)ProjectionMatrixScale.Width;
+                offsets[0] = ScreenSection[0] / (float)ProjectionMatrixScale.Width;
                 float reverseOffset = (1.0f - 1.0f / (float)ProjectionMatrixScale.Height);
-                offsets[1] = (float)ScreenSection[1] / (float)ProjectionMatrixScale.Height;
+                offsets[1] = ScreenSection[1] / (float)ProjectionMatrixScale.Height;
                 offsets[1] = reverseOffset - offsets[1];
 
                 gl.Uniform2f(uniform2, offsets[0], offsets[1]);
@@ -950,7 +950,7 @@ namespace AlreDor.CMGraphics {
                     break;
                 case CMBackPictureLayout.kBackPictureLayoutScale:
                     flags += 64;
-                    float viewportRatio = (float)ViewportWidth / (float)ViewportHeight;
+                    float viewportRatio = (float)ViewportWidth / ViewportHeight;
                     float imageRatio = BackgroundImageWidth / BackgroundImageHeight;
                     // Scale layout stretches the image to cover the viewport on its tighter axis
                     // and keeps its aspect ratio.
@@ -963,14 +963,14 @@ namespace AlreDor.CMGraphics {
                     break;
                 case CMBackPictureLayout.kBackPictureLayoutCentre:
                     flags += 128;
-                    gl.Uniform2f(uniformLocation, (float)ViewportWidth / (BackgroundImageWidth * (float)ProjectionMatrixScale.Width), (float)ViewportHeight / (BackgroundImageHeight * (float)ProjectionMatrixScale.Height));
+                    gl.Uniform2f(uniformLocation, ViewportWidth / (BackgroundImageWidth * (float)ProjectionMatrixScale.Width), ViewportHeight / (BackgroundImageHeight * (float)ProjectionMatrixScale.Height));
                     break;
                 case CMBackPictureLayout.kBackPictureLayoutTile:
                     flags += 256;
                     // Tile layout repeats the image at its natural pixel size. The offset moves
                     // along by whole viewports for each export tile.
-                    gl.Uniform2f(uniform2, (float)ViewportWidth * (float)ScreenSection[0] / BackgroundImageWidth, (float)ViewportHeight * (float)ScreenSection[1] / BackgroundImageHeight);
-                    gl.Uniform2f(uniformLocation, (float)ViewportWidth / BackgroundImageWidth, (float)ViewportHeight / BackgroundImageHeight);
+                    gl.Uniform2f(uniform2, (float)ViewportWidth * ScreenSection[0] / BackgroundImageWidth, (float)ViewportHeight * ScreenSection[1] / BackgroundImageHeight);
+                    gl.Uniform2f(uniformLocation, ViewportWidth / BackgroundImageWidth, ViewportHeight / BackgroundImageHeight);
                     break;
                 }
             }
@@ -985,7 +985,7 @@ namespace AlreDor.CMGraphics {
             gl.Uniform1i(uniformLocation, flags);
 
             uniformLocation = gl.GetUniformLocation(shader, "screenSize");
-            gl.Uniform2f(uniformLocation, (float)ViewportWidth, (float)ViewportHeight);
+            gl.Uniform2f(uniformLocation, ViewportWidth, ViewportHeight);
         }
 
         //Support for depth peeling
@@ -1506,8 +1506,8 @@ namespace AlreDor.CMGraphics {
             gl.BindTexture(gl.TEXTURE_2D, WatermarkTexture);
 
 
-            float screenWidth = (float)ViewportWidth;
-            float screenHeight = (float)ViewportHeight;
+            float screenWidth = ViewportWidth;
+            float screenHeight = ViewportHeight;
 
             float watermarkWidth = WatermarkTextureSize.Width;
             float watermarkHeight = WatermarkTextureSize.Height;
@@ -1744,7 +1744,7 @@ namespace AlreDor.CMGraphics {
             gl.Uniform1i(uniformLoc, 0);
 
             uniformLoc = gl.GetUniformLocation(shader, "textureSize");
-            gl.Uniform1i(uniformLoc, (int)kPreviewIconSize);
+            gl.Uniform1i(uniformLoc, kPreviewIconSize);
 
             gl.Disable(gl.DEPTH_TEST);
             gl.Disable(gl.CULL_FACE);
@@ -2949,10 +2949,10 @@ namespace AlreDor.CMGraphics {
             // Fits the screen's limiting axis into 640x480. For a 1920x1080 screen, the factor is
             // 480 / 1080 ≈ 0.44.
             if (outputAspect > imageAspect) {
-                overallScale = (double)kPreviewImageSize.Height / (double)screenSize.Height;
+                overallScale = (double)kPreviewImageSize.Height / screenSize.Height;
             }
             else {
-                overallScale = (double)kPreviewImageSize.Width / (double)screenSize.Width;
+                overallScale = (double)kPreviewImageSize.Width / screenSize.Width;
             }
 
             ActivePlotSpecs.Scale *= overallScale;
@@ -2999,8 +2999,8 @@ namespace AlreDor.CMGraphics {
 
             newBitmap.UnlockBits(bmpData);
 
-            ViewportWidth = (int)viewportSize.Width;
-            ViewportHeight = (int)viewportSize.Height;
+            ViewportWidth = viewportSize.Width;
+            ViewportHeight = viewportSize.Height;
             gl.Viewport(0, 0, ViewportWidth, ViewportHeight);
 
             gl.BindFramebuffer(gl.FRAMEBUFFER, 0);
@@ -3177,8 +3177,8 @@ namespace AlreDor.CMGraphics {
 
             gl.BindVertexArray(0);
 
-            ViewportWidth = (int)viewportSize[0];
-            ViewportHeight = (int)viewportSize[1];
+            ViewportWidth = viewportSize[0];
+            ViewportHeight = viewportSize[1];
             gl.Viewport(0, 0, viewportSize[0], viewportSize[1]);
 
             ImageWidth = viewportSize[0];
@@ -3782,7 +3782,7 @@ namespace AlreDor.CMGraphics {
         protected Bitmap FinishPreview(Size imageSize) {
             DrawComposite(PreviewBuffers, 2);
 
-            gl.Viewport(0, 0, (int)imageSize.Width, (int)imageSize.Height);
+            gl.Viewport(0, 0, imageSize.Width, imageSize.Height);
             Size drawingSize = new Size(kPreviewIconSize, kPreviewIconSize);
             // The texture coordinate at the edge of the 2x region within the 1024 texture. For a
             // 240 icon, (480 - 1) / 1024 ≈ 0.468.
@@ -3796,17 +3796,17 @@ namespace AlreDor.CMGraphics {
         protected Bitmap CompletePreviewImage(Size imageSize) {
             gl.BindFramebuffer(gl.FRAMEBUFFER, PreviewBuffers.OutputFramebuffer);
 
-            Bitmap newBitmap = new Bitmap((int)imageSize.Width, (int)imageSize.Height);
-            byte[] byteData = new byte[4 * (int)imageSize.Width * (int)imageSize.Height];
-            byte[] newByteData = new byte[4 * (int)imageSize.Width * (int)imageSize.Height];
+            Bitmap newBitmap = new Bitmap(imageSize.Width, imageSize.Height);
+            byte[] byteData = new byte[4 * imageSize.Width * imageSize.Height];
+            byte[] newByteData = new byte[4 * imageSize.Width * imageSize.Height];
 
-            int rowLength = (int)imageSize.Width * 4;
-            gl.ReadPixels(0, 0, (int)imageSize.Width, (int)imageSize.Height, gl.BGRA, gl.UNSIGNED_BYTE, byteData);
+            int rowLength = imageSize.Width * 4;
+            gl.ReadPixels(0, 0, imageSize.Width, imageSize.Height, gl.BGRA, gl.UNSIGNED_BYTE, byteData);
 
-            System.Drawing.Imaging.BitmapData bmpData = newBitmap.LockBits(new System.Drawing.Rectangle(0, 0, (int)imageSize.Width, (int)imageSize.Height),
+            System.Drawing.Imaging.BitmapData bmpData = newBitmap.LockBits(new System.Drawing.Rectangle(0, 0, imageSize.Width, imageSize.Height),
                     System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-            for (int i = (int)imageSize.Height - 1, j = 0; i >= 0; i--, j++) {
+            for (int i = imageSize.Height - 1, j = 0; i >= 0; i--, j++) {
                 int rowOffset = rowLength * i;
                 Array.Copy(byteData, rowOffset, newByteData, j * rowLength, rowLength);
             }

@@ -353,7 +353,7 @@ namespace AlreDor.CMGraphics {
 						ConcaveNormals.Add(smoothNormal);
 					}
 
-					pos = pos / (float)(pcount);
+					pos = pos / pcount;
 
 					// Save Centroid
 					Vertices.Add(pos);

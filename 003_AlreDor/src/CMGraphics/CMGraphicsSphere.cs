@@ -477,7 +477,7 @@ namespace AlreDor.CMGraphics
                     // At the last point of a ring, the next index wraps to the ring's first vertex
                     // instead of spilling into the next ring.
                     if (inner_ellipsoidLevel < verticesPerEllipsoidStep - 1) equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 2] = ellipsoidBottomLevelIndex + inner_ellipsoidLevel + 1;
-                    else equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 2] = (uint)ellipsoidBottomLevelIndex;
+                    else equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 2] = ellipsoidBottomLevelIndex;
                     equatorToIndex += 1;
 
                     equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 0] = ellipsoidTopLevelIndex + inner_ellipsoidLevel;
@@ -634,7 +634,7 @@ namespace AlreDor.CMGraphics
                     equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 0] = ellipsoidTopLevelIndex + inner_ellipsoidLevel;
                     equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 1] = ellipsoidBottomLevelIndex + inner_ellipsoidLevel;
                     if (inner_ellipsoidLevel < verticesPerEllipsoidStep - 1) equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 2] = ellipsoidBottomLevelIndex + inner_ellipsoidLevel + 1;
-                    else equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 2] = (uint)ellipsoidBottomLevelIndex;
+                    else equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 2] = ellipsoidBottomLevelIndex;
                     equatorToIndex += 1;
 
                     equatorCompatibilityIndices[(3 * (int)equatorToIndex) + 0] = ellipsoidTopLevelIndex + inner_ellipsoidLevel;
@@ -747,8 +747,8 @@ namespace AlreDor.CMGraphics
             //equator at x linspace
             for (r = 0; r < verticesPerEllipsoidStep; r++)
             {
-                Indices[CountIndex + (2 * r)] = (uint)(2 * r);
-                Indices[CountIndex + (2 * r) + 1] = (uint)(2 * r + 1);
+                Indices[CountIndex + (2 * r)] = 2 * r;
+                Indices[CountIndex + (2 * r) + 1] = 2 * r + 1;
             }
             Indices[CountIndex + (2 * r)] = 0;
             Indices[CountIndex + (2 * r) + 1] = 1;
@@ -765,8 +765,8 @@ namespace AlreDor.CMGraphics
             //at y linspace equator
             for (r = 0; r < verticesPerEllipsoidStep; r++)
             {
-                Indices[CountIndex + 3 + (2 * r)] = (uint)(CountIndex + 2 * r);
-                Indices[CountIndex + 3 + (2 * r) + 1] = (uint)(CountIndex + 2 * r + 1);
+                Indices[CountIndex + 3 + (2 * r)] = CountIndex + 2 * r;
+                Indices[CountIndex + 3 + (2 * r) + 1] = CountIndex + 2 * r + 1;
             }
             Indices[CountIndex + 3 + (2 * r)] = CountIndex;
             Indices[CountIndex + 3 + (2 * r) + 1] = CountIndex + 1;
@@ -777,8 +777,8 @@ namespace AlreDor.CMGraphics
             //at z linspace equator
             for (r = 0; r < verticesPerEllipsoidStep; r++)
             {
-                Indices[CountIndex + 6 + (2 * r)] = (uint)(CountIndex + 2 * r);
-                Indices[CountIndex + 6 + (2 * r) + 1] = (uint)(CountIndex + 2 * r + 1);
+                Indices[CountIndex + 6 + (2 * r)] = CountIndex + 2 * r;
+                Indices[CountIndex + 6 + (2 * r) + 1] = CountIndex + 2 * r + 1;
             }
             Indices[CountIndex + 6 + (2 * r)] = CountIndex;
             Indices[CountIndex + 6 + (2 * r) + 1] = CountIndex + 1;
@@ -836,14 +836,14 @@ namespace AlreDor.CMGraphics
             }
 
             // There are 8N strip indices plus the closing pair. For N = 16 that is 130 indices.
-            int compatibilityVerticesCount = (int)verticesCount / 3 + 2;       //for each "equator", 3D array geometry counts
+            int compatibilityVerticesCount = verticesCount / 3 + 2;       //for each "equator", 3D array geometry counts
             uint[] Indices = new uint[compatibilityVerticesCount];
 
             //equator at x linspace
             for (r = 0; r < verticesPerEllipsoidStep; r++)
             {
-                Indices[2 * r] = (uint)(2 * r);
-                Indices[2 * r + 1] = (uint)(2 * r + 1);
+                Indices[2 * r] = 2 * r;
+                Indices[2 * r + 1] = 2 * r + 1;
             }
             Indices[2 * r] = 0;
             Indices[2 * r + 1] = 1;
@@ -951,7 +951,7 @@ namespace AlreDor.CMGraphics
                     if (ePrefab == null) return;
                     gl.DrawElementsInstanced(gl.GL_TRIANGLES, (int)ePrefab.BodyTriangles, gl.GL_UNSIGNED_INT, IntPtr.Zero, instances);
                     gl.Uniform1i(o, 1);
-                    gl.DrawElementsInstanced(gl.GL_TRIANGLES, (int)ePrefab.CutoutTriangles, gl.GL_UNSIGNED_INT, new IntPtr((long)(4 * ePrefab.BodyTriangles)), instances);
+                    gl.DrawElementsInstanced(gl.GL_TRIANGLES, (int)ePrefab.CutoutTriangles, gl.GL_UNSIGNED_INT, new IntPtr(4 * ePrefab.BodyTriangles), instances);
                 }
             }
             else
@@ -993,7 +993,7 @@ namespace AlreDor.CMGraphics
             CMGraphicsPrefab level = Prefabs[DetailLevel.Equators];
 
             // This must match the restart marker written into the compatibility equator indices.
-            gl.PrimitiveRestartIndex((uint)UInt16.MaxValue);
+            gl.PrimitiveRestartIndex(UInt16.MaxValue);
             gl.Enable(gl.GL_PRIMITIVE_RESTART);
 
             int o = gl.GetUniformLocation(shader, "ellipsoidRotationMatrices");
@@ -1166,7 +1166,7 @@ namespace AlreDor.CMGraphics
             float lineWidth = 2.0f;
             // The line width scales with the shorter preview side. A 120-pixel side gives 2 * 120
             // / 60 = 4.
-            lineWidth *= (float)Math.Min(previewSize.Width, previewSize.Height) / 60f;
+            lineWidth *= Math.Min(previewSize.Width, previewSize.Height) / 60f;
             o = gl.GetUniformLocation(shader, "lineWidth");
             if (o != -1) gl.Uniform1f(o, lineWidth);
 
@@ -1510,7 +1510,7 @@ namespace AlreDor.CMGraphics
             if (o != -1)
             {
                 float lineWidth = 2.0f;
-                lineWidth *= (float)previewSize.Width / 60f;
+                lineWidth *= previewSize.Width / 60f;
                 gl.Uniform1f(o, lineWidth);
             }
 
@@ -1540,7 +1540,7 @@ namespace AlreDor.CMGraphics
                 {
                     gl.DrawElements(gl.GL_TRIANGLES, (int)ePrefab.BodyTriangles, gl.GL_UNSIGNED_INT, IntPtr.Zero);
                     if (o1 != -1) gl.Uniform1i(o1, 1);
-                    gl.DrawElementsInstanced(gl.GL_TRIANGLES, (int)ePrefab.CutoutTriangles, gl.GL_UNSIGNED_INT, new IntPtr((long)(4 * ePrefab.BodyTriangles)), 1);
+                    gl.DrawElementsInstanced(gl.GL_TRIANGLES, (int)ePrefab.CutoutTriangles, gl.GL_UNSIGNED_INT, new IntPtr(4 * ePrefab.BodyTriangles), 1);
                 }
                 else
                 {

@@ -185,7 +185,7 @@ namespace AlreDor.CMGraphics
             gl.Uniform2f(location, 1f / previewSize.Width, 1f / previewSize.Height);
 
             location = gl.GetUniformLocation(shader, "polyMaterial");
-            gl.Uniform4f(location, (float)material.Ambient, (float)material.Diffuse, (float)material.Specular, (float)material.Focus);
+            gl.Uniform4f(location, (float)material.Ambient, (float)material.Diffuse, (float)material.Specular, material.Focus);
 
             // Two units are taken from the engine for this draw and handed back after it. Their
             // values are TEXTURE0-based enums, so the sampler uniforms get the difference.

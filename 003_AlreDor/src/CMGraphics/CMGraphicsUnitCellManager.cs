@@ -382,7 +382,7 @@ namespace AlreDor.CMGraphics
                 gl.Uniform4f(uCel_unitCellColor, (float)frame.LineColor.Red,
                                                  (float)frame.LineColor.Green,
                                                  (float)frame.LineColor.Blue,
-                                                 (float)1);
+                                                 1);
                 gl.Uniform1f(uCel_lineWidth, (float)frame.LineWidth);
                 gl.Uniform1i(uCel_lineStyle, (int)frame.Style);
 
@@ -397,7 +397,7 @@ namespace AlreDor.CMGraphics
                 gl.Uniform4f(uCel_structureCentre, (float)structure.PlotCentre.X,
                                                    (float)structure.PlotCentre.Y,
                                                    (float)structure.PlotCentre.Z,
-                                                   (float)0);
+                                                   0);
 
                 if (plot_specs.UseDepthFading)
                 {
@@ -518,7 +518,7 @@ namespace AlreDor.CMGraphics
                 gl.Uniform4f(uLab_structureCentre, (float)structure.PlotCentre.X,
                                                    (float)structure.PlotCentre.Y,
                                                    (float)structure.PlotCentre.Z,
-                                                   (float)0);
+                                                   0);
 
                 var ori = CMGraphicsExtensions.ToMat4(structure.OriMat);
                 gl.UniformMatrix4fv(uLab_orientationMatrix, 1, gl.GL_TRUE, (ori).to_array());
@@ -579,7 +579,7 @@ namespace AlreDor.CMGraphics
                 gl.Uniform4f(uFace_structureCentre, (float)structure.PlotCentre.X,
                                                     (float)structure.PlotCentre.Y,
                                                     (float)structure.PlotCentre.Z,
-                                                    (float)0);
+                                                    0);
                 var ori = CMGraphicsExtensions.ToMat4(structure.OriMat);
                 gl.UniformMatrix4fv(uFace_orientationMatrix, 1, gl.GL_TRUE, (ori).to_array());
 

@@ -92,7 +92,7 @@ namespace AlreDor.CMGraphics
             uint roundsOffset = (uint)(setStart + baseRounds * 3);
             for (i = 0; i < baseRounds; i++)
             {
-                elements[setStart + i * 3] = (uint)0;
+                elements[setStart + i * 3] = 0;
                 elements[setStart + i * 3 + 1] = i + 1;
                 elements[setStart + i * 3 + 2] = i + 2;
                 elements[roundsOffset + i * 3] = (uint)detailLevel;

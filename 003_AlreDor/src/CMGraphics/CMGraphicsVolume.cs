@@ -831,7 +831,7 @@ namespace AlreDor.CMGraphics
                             fourVertices[j][2], nextflag);
                         // This reads back the slot AddVertex just set for this flag, to find the
                         // vertex the accumulators belong to.
-                        var curIndex = (int) MeshVolume(fourVertices[j][0], fourVertices[j][1],
+                        var curIndex = MeshVolume(fourVertices[j][0], fourVertices[j][1],
                             fourVertices[j][2], nextflag + 1)-1;
                         countArray[curIndex]++;
                         nproxs[curIndex] += nprox;
@@ -1703,7 +1703,7 @@ namespace AlreDor.CMGraphics
                         newIndex = numberOfVertices;
                         isNew = true;
                     }
-                    SetMeshVolume(ix, iy, iz, 0, (int) newIndex);
+                    SetMeshVolume(ix, iy, iz, 0, newIndex);
                     break;
                 case 1:
                     newIndex = MeshVolume(ix, iy, iz, 1);
@@ -1713,7 +1713,7 @@ namespace AlreDor.CMGraphics
                         newIndex = numberOfVertices;
                         isNew = true;
                     }
-                    SetMeshVolume(ix, iy, iz, 2, (int) newIndex);
+                    SetMeshVolume(ix, iy, iz, 2, newIndex);
                     break;
                 case 0:
                 default:
@@ -1728,7 +1728,7 @@ namespace AlreDor.CMGraphics
                             isNew = true;
                         }
                     }
-                    SetMeshVolume(ix, iy, iz, 1, (int) newIndex);
+                    SetMeshVolume(ix, iy, iz, 1, newIndex);
                     break;
             }
             // Only corners that have a vertex extend the area smoothing scans.

@@ -101,8 +101,8 @@ namespace AlreDor.CMGraphics
             Logger.Instance.Info(majorVersion);
 
             graphView = null;
-            ViewportWidth = (int)kPreviewImageSize.Width;
-            ViewportHeight = (int)kPreviewImageSize.Height;
+            ViewportWidth = kPreviewImageSize.Width;
+            ViewportHeight = kPreviewImageSize.Height;
 
             // The designer check keeps shader compilation and other GPU work out of the visual
             // designer.
@@ -249,12 +249,12 @@ namespace AlreDor.CMGraphics
             // we will fail to find certain surfaces on our hardware, though on most
             // systems we will still function because some emulation algorithms will find
             // a surface anyway.
-            int totalPixelFormats = CMWin32.DescribePixelFormat(DeviceContextHandle, 1, (uint)pfd.nSize, null);
+            int totalPixelFormats = CMWin32.DescribePixelFormat(DeviceContextHandle, 1, pfd.nSize, null);
 
             // Pixel format indices are 1-based, hence the inclusive loop from 1.
             for (int formatLoopIndex = 1; formatLoopIndex <= totalPixelFormats; formatLoopIndex++)
             {
-                CMWin32.DescribePixelFormat(DeviceContextHandle, formatLoopIndex, (uint)pfd.nSize, pfd);
+                CMWin32.DescribePixelFormat(DeviceContextHandle, formatLoopIndex, pfd.nSize, pfd);
 
                 // Skips formats without RGBA colour of at least 24 bits, 8 alpha bits, 16 depth
                 // bits, OpenGL window support and double buffering, and any generic software
