@@ -2556,7 +2556,7 @@ namespace AlreDor.Files
 
                 if (numberOfDecimalPlaces > 0)
                 {
-                    sigma = (double)nsigma / Math.Pow(10.0, numberOfDecimalPlaces);
+                    sigma = nsigma / Math.Pow(10.0, numberOfDecimalPlaces);
                 }
                 else
                 {

@@ -1033,7 +1033,7 @@ namespace AlreDor.Files
         private void GetUnicodeNotes()
         {
             int length = File.ReadEndiannessInt32();
-            string notes = File.GetEncoding().GetString(File.ReadBytes(length)) as string;
+            string notes = File.GetEncoding().GetString(File.ReadBytes(length));
             if (string.IsNullOrEmpty(theStructure.Notes))
             {
                 theStructure.Notes = notes;

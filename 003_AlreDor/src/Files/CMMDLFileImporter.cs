@@ -90,7 +90,7 @@ namespace AlreDor.Files
             while (LineIndex < NumLines)
             {
                 // Progress is the fraction of lines consumed.
-                SetProgressAmount((double)LineIndex / (double)NumLines);
+                SetProgressAmount((double)LineIndex / NumLines);
                 line = Lines[LineIndex++];
                 if (!ReadCountsLine(line, out numAtoms, out numBonds))
                     continue;
@@ -168,7 +168,7 @@ namespace AlreDor.Files
             for (int i = 0; i < numAtoms && LineIndex < NumLines; i++)
             {
                 line = Lines[LineIndex++];
-                SetProgressAmount((double)LineIndex / (double)NumLines);
+                SetProgressAmount((double)LineIndex / NumLines);
                 CMAtom atom = LoadAtomFromString(line);
                 if (atom == null)
                 {

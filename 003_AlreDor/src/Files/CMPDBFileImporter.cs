@@ -399,7 +399,7 @@ namespace AlreDor.Files
                 int numInt = Convert.ToInt32(num);
                 if (numInt == atomSerialNumber)
                 {
-                    atom = site as CMSite;
+                    atom = site;
                     break;
                 }
             }

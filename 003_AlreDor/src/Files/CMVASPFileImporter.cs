@@ -161,7 +161,7 @@ namespace AlreDor.Files
                 // Announce progress if we can
                 if (Structures.Count > 1)
                 {
-                    double progress = 1.0 * this.LineIndex / ((double)this.NumLines);
+                    double progress = 1.0 * this.LineIndex / this.NumLines;
                     double progressPerStructure = 1.0 * this.LineIndex / (1.0 * Structures.Count);
                     // The total is estimated from the average number of lines per structure so
                     // far. For example, 3 structures after line 300 of 1000 lines gives 100 lines

@@ -192,7 +192,7 @@ namespace AlreDor.Files
                 {
                     // the structures in this file are of identical size,
                     // so we can predict how many structures we'll encounter.
-                    numStructures = (int)(1.0 * NumLines / (mol.Atoms.Count + 2)).NearestInteger();
+                    numStructures = (1.0 * NumLines / (mol.Atoms.Count + 2)).NearestInteger();
 
                     string msg = string.Format("Loading {0} structures...", numStructures);
                     SetProgressMessage(msg);

@@ -1759,7 +1759,7 @@ namespace AlreDor.Files
     {
       // The shift is done on int; bit 31 still lands in the right place once cast to uint, and the
       // byte path never shifts past bit 23.
-      return (uint)(x | (uint)(1 << bitNum));
+      return x | (uint)(1 << bitNum);
     }
 
     private List<CMAtom> AtomsToSaveForStructure(CMStructure structure)

@@ -113,7 +113,7 @@ namespace AlreDor.Model
 				}
 
 				//multiply numberInCell by factor to get count of least poulated occupant in this site
-				double countOfLeastPopulatedOccupantInSite = (double)site.NumInCell * occupancyFactorForLeastPopulatedOccupant / normalizationFactor;
+				double countOfLeastPopulatedOccupantInSite = site.NumInCell * occupancyFactorForLeastPopulatedOccupant / normalizationFactor;
 
 				//keep track of the least populated occupant count among all sites
 				if (countOfLeastPopulatedOccupantInSite < countOfLeastPopulatedSiteOccupant)
@@ -427,7 +427,7 @@ namespace AlreDor.Model
 					{
 						// Reference comparison: a site counts as selected only if it is the same
 						// object, not an equal copy.
-						if ((object)site == selSite)
+						if (site == selSite)
 						{
 							siteIsSelected = true;
 							break;
@@ -461,7 +461,7 @@ namespace AlreDor.Model
 
 				// Runs of atoms from the same site reuse the last lookup; the Contains test runs
 				// again only when the site changes.
-				if ((object)atom.Site == lastSite)
+				if (atom.Site == lastSite)
 				{
 					//same site, same result
 					atom.Selected = lastSelection;
@@ -531,7 +531,7 @@ namespace AlreDor.Model
 					bool atomIsDoomed = false;
 					foreach (CMSite stSite in doomedSites)
 					{
-						if ((object)foundAtom.Site == stSite)
+						if (foundAtom.Site == stSite)
 						{
 							atomIsDoomed = true;
 							break;
@@ -586,7 +586,7 @@ namespace AlreDor.Model
 				foreach (CMAtom atom0 in visibleAtoms)
 				{
 					//look for identical atoms
-					if ((object)atom0.Site == atomNew.Site)
+					if (atom0.Site == atomNew.Site)
 					{
 						//are the fractional cordinates roundoff identical?
 						//search should be a little faster if we check the fractional coordinates like this...
@@ -683,7 +683,7 @@ namespace AlreDor.Model
 			//Check all other bonds in the crystal
 			foreach (CMBond bond in Bonds)
 			{
-				if ((object)bond == targetBond)
+				if (bond == targetBond)
 					continue;
 
 				//shortcut this if the atoms sites aren't even the same
@@ -691,8 +691,8 @@ namespace AlreDor.Model
 				CMSite checkSite2 = bond.Atom2.Site;
 				// A candidate must join the same pair of sites, in either order, and have the
 				// target's length within kMinDeltaX.
-				if ((((object)checkSite1 == targetSite1) && ((object)checkSite2 == targetSite2))
-					   || (((object)checkSite1 == targetSite2) && ((object)checkSite2 == targetSite1)))
+				if (((checkSite1 == targetSite1) && (checkSite2 == targetSite2))
+					   || ((checkSite1 == targetSite2) && (checkSite2 == targetSite1)))
 				{
 					if (Math.Abs(bond.Length() - targetBondLen) > kMinDeltaX)
 						continue;

@@ -384,9 +384,9 @@ namespace AlreDor.Model
       if (w > 0 && w < maxHkl) maxHkl = w;
 
       for (int i = 2; i <= maxHkl; i++) {
-        double fu = (float)u / (float)i;
-        double fv = (float)v / (float)i;
-        double fw = (float)w / (float)i;
+        double fu = (float)u / i;
+        double fv = (float)v / i;
+        double fw = (float)w / i;
 
         if (fu - (int)fu > 0.0 || fv - (int)fv > 0.0 || fw - (int)fw > 0.0) {
           continue;

@@ -236,7 +236,7 @@ namespace AlreDor.Model
                     // This steps along axis i by maxIndex / index. For example, with range1
                     // (0,0,0), maxIndex 2 and indices (1,2,0), the points are (2,0,0) and (0,1,0).
                     // Both satisfy hx+ky+lz = 2, so their average also lies on the plane.
-                    index[i][i] += (double) maxIndex * ind;
+                    index[i][i] += maxIndex * ind;
                     // A negative index puts the point below range1. The shift is added to every
                     // point through offset, so all of them move together.
                     if (index[i][i] < range1[i])

@@ -170,7 +170,7 @@ namespace AlreDor.Model
 					if (kTransc[j] == A.Substring(2))
 					{
 						strings[i] += (kNumerc[j]);
-						strings[i] += (char)((kNumerc[j] > ' ') ? '/' : ' ');
+						strings[i] += (kNumerc[j] > ' ') ? '/' : ' ';
 						strings[i] += kDenomc[j];
 						break;
 					}
@@ -778,7 +778,7 @@ namespace AlreDor.Model
 			// Rotation and translation are cloned so that the copy can be changed independently.
 			var newObject = new CMSymmetryOperator
 			{
-				Rotation = (CMIntMatrix)Rotation.Clone(),
+				Rotation = Rotation.Clone(),
 				Transformation = Transformation.Clone()
 			};
 
