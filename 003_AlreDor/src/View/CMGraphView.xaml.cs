@@ -1297,8 +1297,8 @@ namespace AlreDor.View
 			// Create an image big enough to hold both the GL control image passed
 			// and the adorners which are not part of the GL control
 			var rtb = new RenderTargetBitmap(
-			  (int)image.Width + (int)Math.Round(pos.X),
-			  (int)image.Height + (int)Math.Round(pos.Y),
+			  image.Width + (int)Math.Round(pos.X),
+			  image.Height + (int)Math.Round(pos.Y),
 			  96,
 			  96,
 			  PixelFormats.Pbgra32);
@@ -2028,7 +2028,7 @@ namespace AlreDor.View
 			wndClass.hIconSm = IntPtr.Zero;
 			CMWin32.RegisterClassEx(ref wndClass);
 
-			WindowHandle = CMWin32.CreateWindowEx((CMWin32.WindowStylesEx)0, "CMGraphViewRenderWindow", "",
+			WindowHandle = CMWin32.CreateWindowEx(0, "CMGraphViewRenderWindow", "",
 				CMWin32.WindowStyles.WS_POPUP | CMWin32.WindowStyles.WS_CLIPSIBLINGS | CMWin32.WindowStyles.WS_CLIPCHILDREN,
 				0, 0, width, height, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 

@@ -383,7 +383,7 @@ namespace AlreDor.ViewModel
 				{
 					// Every added view model gets a handler so its edits are written to the model;
 					// Reset events carry no item lists and are not handled here.
-					INotifyPropertyChanged latticePlane = item as VMLatticePlane as INotifyPropertyChanged;
+					INotifyPropertyChanged latticePlane = item as VMLatticePlane;
 					latticePlane.PropertyChanged += VMLatticePlanes_PropertyChanged;
 				}
 			}
@@ -391,7 +391,7 @@ namespace AlreDor.ViewModel
 			{
 				foreach (var item in e.OldItems)
 				{
-					INotifyPropertyChanged latticePlane = item as VMLatticePlane as INotifyPropertyChanged;
+					INotifyPropertyChanged latticePlane = item as VMLatticePlane;
 					latticePlane.PropertyChanged -= VMLatticePlanes_PropertyChanged;
 				}
 			}

@@ -1036,7 +1036,7 @@ namespace AlreDor.ViewModel
 			// This is the ratio of units to the pixels reported for them. If TransformToPixels
 			// reports 1500 for 1000, the factor is 1000 / 1500 ≈ 0.667. The property is static, so
 			// each new browser overwrites it.
-			BackingScaleFactor = 1000f / (float)width;
+			BackingScaleFactor = 1000f / width;
 
 			//Drag
 			CanDrag = false;
@@ -1153,7 +1153,7 @@ namespace AlreDor.ViewModel
 			SelectedBrowserElements.CollectionChanged += (s, e) => OnSelectedBrowserElementsChanged();
 
 			// Fixed collections
-			FixedCollections = new VMLibraryBrowserElement("Collections", BrowserCollection.None, (string)null);
+			FixedCollections = new VMLibraryBrowserElement("Collections", BrowserCollection.None, null);
 			FixedCollections.AddChildren(Documentation);
 			FixedCollections.AddChildren(Recent);
 			FixedCollections.AddChildren(Favourites);
@@ -2007,7 +2007,7 @@ namespace AlreDor.ViewModel
 		{
 			if (element.Children != null)
 			{
-				var c = new VMLibraryBrowserElement(element.Title, BrowserCollection.Favourite, (string)null) { IsFavourite = true };
+				var c = new VMLibraryBrowserElement(element.Title, BrowserCollection.Favourite, null) { IsFavourite = true };
 				c.AddChildren(null);
 
 				foreach (var child in element.Children)
@@ -2090,7 +2090,7 @@ namespace AlreDor.ViewModel
 					{
 						if (Directory.Exists(file))
 						{
-							var browserCollection = new VMLibraryBrowserCollection(Path.GetFileName(file), BrowserCollection.Favourite, (string)null) { IsFavourite = true };
+							var browserCollection = new VMLibraryBrowserCollection(Path.GetFileName(file), BrowserCollection.Favourite, null) { IsFavourite = true };
 							targetCollection.AddChildren(browserCollection);
 							GetFileSystemEntries(browserCollection, file);
 						}
@@ -2148,7 +2148,7 @@ namespace AlreDor.ViewModel
 			var targetCollection = dropInfo.TargetCollection.Cast<VMLibraryBrowserElement>();
 			if (targetCollection != null)
 			{
-				return (object)targetCollection != Collections;
+				return targetCollection != Collections;
 			}
 			return false;
 		}
@@ -2389,7 +2389,7 @@ namespace AlreDor.ViewModel
 
 		private void OnNewFolderCommand()
 		{
-			var newFolder = new VMLibraryBrowserElement("Folder", SelectedCollection.BrowserCollection, (string)null) { IsFavourite = true };
+			var newFolder = new VMLibraryBrowserElement("Folder", SelectedCollection.BrowserCollection, null) { IsFavourite = true };
 			newFolder.AddChildren(null);
 			SelectedCollection.AddChildren(newFolder);
 			newFolder.CreatePreview(true, null, default);

@@ -629,7 +629,7 @@ namespace AlreDor.ViewModel
         {
             get
             {
-                foreach (IAppender appender in ((log4net.Core.ILoggerWrapper)Logger.Instance).Logger.Repository.GetAppenders())
+                foreach (IAppender appender in Logger.Instance.Logger.Repository.GetAppenders())
                 {
                     if (appender is WindowLoggerAppender)
                         return appender as WindowLoggerAppender;

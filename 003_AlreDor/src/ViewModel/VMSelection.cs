@@ -2129,8 +2129,8 @@ namespace AlreDor.ViewModel
                 {
                     // Clones, so a bond and its specification never share a colour object; a later
                     // edit to one does not show in the other.
-                    bond.Color1 = (CMColor)spec.Color1.Clone();
-                    bond.Color2 = (CMColor)spec.Color2.Clone();
+                    bond.Color1 = spec.Color1.Clone();
+                    bond.Color2 = spec.Color2.Clone();
                     bond.IsPrimaryBond = spec.IsPrimaryBond;
                     bond.Style = spec.Style;
                     bond.ShowLabel = spec.ShowLabel;
@@ -2166,8 +2166,8 @@ namespace AlreDor.ViewModel
                 }
 
                 lastSpec = spec;
-                spec.Color1 = (CMColor)bond.Color1.Clone();
-                spec.Color2 = (CMColor)bond.Color2.Clone();
+                spec.Color1 = bond.Color1.Clone();
+                spec.Color2 = bond.Color2.Clone();
                 spec.IsPrimaryBond = bond.IsPrimaryBond;
                 spec.Style = bond.Style;
                 spec.ShowLabel = bond.ShowLabel;
@@ -2182,8 +2182,8 @@ namespace AlreDor.ViewModel
                     CMBondSpecification parentspec = b.Spec;
                     if (parentspec == spec)
                     {
-                        b.Color1 = (CMColor)bond.Color1.Clone();
-                        b.Color2 = (CMColor)bond.Color2.Clone();
+                        b.Color1 = bond.Color1.Clone();
+                        b.Color2 = bond.Color2.Clone();
                         b.IsPrimaryBond = bond.IsPrimaryBond;
                         b.Style = bond.Style;
                         b.ShowLabel = bond.ShowLabel;

@@ -99,13 +99,13 @@ namespace AlreDor.ViewModel
             {
                 Int32 nAtoms                = NumAtomsPerSubCell * (Multiplicity * Multiplicity * Multiplicity);
                 // A thousand atoms is taken as one page; above that Multiplicity is reduced.
-                Double pageOccupancyFactor  = ((Double)nAtoms) / (1000.0);                  // volume of page
+                Double pageOccupancyFactor  = nAtoms / (1000.0);                  // volume of page
 
                 if (pageOccupancyFactor > 1)
                 {
                     // With 27 subcells and 2000 atoms the factor is 2, so 13.5 subcells, giving
                     // multiplicity 3.
-                    Double minOccsForPage   = (Double)(Multiplicity * Multiplicity * Multiplicity) / pageOccupancyFactor;
+                    Double minOccsForPage   = (Multiplicity * Multiplicity * Multiplicity) / pageOccupancyFactor;
                     Int32 minMultiForPage   = MultiplicityForSubcellCount(minOccsForPage);
                     // The page limit never pushes Multiplicity below the composition minimum.
                     if (minMultiForPage < MinMultiplicity) minMultiForPage = MinMultiplicity;

@@ -35,9 +35,9 @@ public class VMSite : BindableBase {
 	/// Writes straight into the site's coordinate vector and marks CoordinationChanged; the cast
 	/// assumes FracCoordinates is a CDVectorRec&lt;double&gt;.
 	/// </summary>
-	public double X { get => ((CDVectorRec<double>)Site.FracCoordinates).X; set { if (X == value) return; ((CDVectorRec<double>)Site.FracCoordinates).X = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.X); } }
-	public double Y { get => ((CDVectorRec<double>)Site.FracCoordinates).Y; set { if (Y == value) return; ((CDVectorRec<double>)Site.FracCoordinates).Y = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.Y); } }
-	public double Z { get => ((CDVectorRec<double>)Site.FracCoordinates).Z; set { if (Z == value) return; ((CDVectorRec<double>)Site.FracCoordinates).Z = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.Z); } }
+	public double X { get => Site.FracCoordinates.X; set { if (X == value) return; Site.FracCoordinates.X = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.X); } }
+	public double Y { get => Site.FracCoordinates.Y; set { if (Y == value) return; Site.FracCoordinates.Y = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.Y); } }
+	public double Z { get => Site.FracCoordinates.Z; set { if (Z == value) return; Site.FracCoordinates.Z = value; CoordinationChanged = true; OnPropertyChanged(PropertyNames.Z); } }
 
 	[DebuggerBrowsable(DebuggerBrowsableState.Never)] private CMThermalEllipsoid thermalEllipsoid;
 	public CMThermalEllipsoid ThermalEllipsoid {
@@ -65,12 +65,12 @@ public class VMSite : BindableBase {
 	/// Null when the ellipsoid is not anisotropic; setting null or setting on an isotropic site
 	/// changes nothing but still raises the notice.
 	/// </summary>
-	public double? U1 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U1 : (double?)null; set { if (U1 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U1 = value.Value; OnPropertyChanged(PropertyNames.U1); } }
-	public double? U2 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U2 : (double?)null; set { if (U2 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U2 = value.Value; OnPropertyChanged(PropertyNames.U2); } }
-	public double? U3 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U3 : (double?)null; set { if (U3 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U3 = value.Value; OnPropertyChanged(PropertyNames.U3); } }
-	public double? U4 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U4 : (double?)null; set { if (U4 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U4 = value.Value; OnPropertyChanged(PropertyNames.U4); } }
-	public double? U5 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U5 : (double?)null; set { if (U5 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U5 = value.Value; OnPropertyChanged(PropertyNames.U5); } }
-	public double? U6 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U6 : (double?)null; set { if (U6 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U6 = value.Value; OnPropertyChanged(PropertyNames.U6); } }
+	public double? U1 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U1 : null; set { if (U1 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U1 = value.Value; OnPropertyChanged(PropertyNames.U1); } }
+	public double? U2 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U2 : null; set { if (U2 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U2 = value.Value; OnPropertyChanged(PropertyNames.U2); } }
+	public double? U3 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U3 : null; set { if (U3 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U3 = value.Value; OnPropertyChanged(PropertyNames.U3); } }
+	public double? U4 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U4 : null; set { if (U4 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U4 = value.Value; OnPropertyChanged(PropertyNames.U4); } }
+	public double? U5 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U5 : null; set { if (U5 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U5 = value.Value; OnPropertyChanged(PropertyNames.U5); } }
+	public double? U6 { get => HasAnisotropicEllipsoid ? (ThermalEllipsoid as CMThermalEllipsoidUij).U6 : null; set { if (U6 == value) return; if (HasAnisotropicEllipsoid && value.HasValue) (ThermalEllipsoid as CMThermalEllipsoidUij).U6 = value.Value; OnPropertyChanged(PropertyNames.U6); } }
 
 	/// <summary>
 	/// Null when there is no ellipsoid; a null value is ignored.

@@ -140,7 +140,7 @@ namespace AlreDor.ViewModel
 			IEnumerable targetCollection = dropInfo.TargetCollection;
 			var draggedSpec = dropInfo.Data as VMBondSpecification;
 
-			if (draggedSpec != null && (object)targetCollection == Bonds)
+			if (draggedSpec != null && targetCollection == Bonds)
 			{
 				int oldIndex = Bonds.IndexOf(draggedSpec);
 

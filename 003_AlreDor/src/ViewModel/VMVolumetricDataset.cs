@@ -1057,7 +1057,7 @@ namespace AlreDor.ViewModel
             // 10 Å with 50 voxels gives 0.20 Å.
             str = string.Format(CultureInfo.InvariantCulture, "{0:F2} x {1:F2} x {2:F2} Å", Crystal.A / VolumetricDataset.NumInputData.X, Crystal.B / VolumetricDataset.NumInputData.Y, Crystal.C / VolumetricDataset.NumInputData.Z);
             StringFormatting.CreateNewLabelValue(table, "Voxel Size:", str);
-            double vol = Crystal.Volume / (double)(size);
+            double vol = Crystal.Volume / size;
             str = string.Format(CultureInfo.InvariantCulture, "({0:E5} Å³)", vol);
             StringFormatting.CreateNewLabelValue(table, "", str);
 

@@ -42,7 +42,7 @@ namespace AlreDor.View.Overlays
             Length = AtomVector.Length;
 
             Label = new FormattedText(string.Format("{0:F3} Å", Length), System.Globalization.CultureInfo.CurrentCulture, 
-                                      FlowDirection.LeftToRight, CMOverlayUtils.LabelTypeface, (float)16, CMOverlayUtils.LabelBrush);
+                                      FlowDirection.LeftToRight, CMOverlayUtils.LabelTypeface, 16, CMOverlayUtils.LabelBrush);
         }
 
         protected override void Draw(DrawingContext drawingContext)

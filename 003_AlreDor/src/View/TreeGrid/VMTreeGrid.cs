@@ -53,7 +53,7 @@ namespace AlreDor.View.TreeGrid
             }
             set
             {
-                if (object.Equals((object)this.selectedAtoms, (object)value))
+                if (object.Equals(this.selectedAtoms, value))
                     return;
                 this.selectedAtoms = value;
                 OnPropertyChanged("SelectedAtoms");
