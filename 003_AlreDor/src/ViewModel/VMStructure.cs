@@ -1772,9 +1772,8 @@ namespace AlreDor.ViewModel
 			var selectedAtomRows = new List<VMAtom>();
 			var treeRowsToBeExpanded = new List<VMAtom>();
 			
-			foreach (var theItem in args.Atoms)
+			foreach (var item in args.Atoms)
 			{
-                var item = theItem as CMAtomDescriptor;
                 if (item is CMAtom)
 				{
 					var theAtom = (CMAtom)item;
