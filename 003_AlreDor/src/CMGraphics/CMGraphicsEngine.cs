@@ -3357,7 +3357,7 @@ namespace AlreDor.CMGraphics {
             BeginPreview(PreviewBuffers);
 
             if (style != CMSphereStyle.kSphereStyleRenderedTranslucent) {
-                Spheres.DrawSingleSphere(shader, atom, reflectivity, spotlightVectors, spotlightIntensities, ambientIntensity, 1.4f, offset, size, false, true, true);
+                Spheres.DrawSingleSphere(shader, atom, reflectivity, spotlightVectors, spotlightIntensities, ambientIntensity, CMGraphicsSphere.kSpherePreviewRadius, offset, size, false, true, true);
             }
 
             BeginTransparency(PreviewBuffers);
@@ -3371,7 +3371,7 @@ namespace AlreDor.CMGraphics {
                 // The translucent icon uses a fixed alpha of 0.75. The atom's own colour is put
                 // back afterwards.
                 atom.Color.Alpha = 0.75;
-                Spheres.DrawSingleSphere(shader, atom, reflectivity, spotlightVectors, spotlightIntensities, ambientIntensity, 1.4f, offset, size, true, true, true);
+                Spheres.DrawSingleSphere(shader, atom, reflectivity, spotlightVectors, spotlightIntensities, ambientIntensity, CMGraphicsSphere.kSpherePreviewRadius, offset, size, true, true, true);
                 atom.Color = oldAlphaColor;
             }
 
@@ -3581,27 +3581,27 @@ namespace AlreDor.CMGraphics {
             switch (polyStyle) {
             case CMPolyStyle.kPolyStyleAtomSticks:
                 if (useEllipsoid) {
-                    DrawEllipsoid(ellipsoidStyle, atom.PlotEllipsoidAsSphere, color, reflectivity, 0.7f, kEllipsoidOffset, transparent, size);
+                    DrawEllipsoid(ellipsoidStyle, atom.PlotEllipsoidAsSphere, color, reflectivity, CMGraphicsSphere.kPolyhedralPreviewEllipsoidRadius, kEllipsoidOffset, transparent, size);
                 }
                 else {
-                    DrawSphere(atom, reflectivity, 0.45f, gl.ContextVersion == GLContextVersion.Default ? kAtomOffset : kAtomOffset320, transparent, size);
+                    DrawSphere(atom, reflectivity, CMGraphicsSphere.kPolyhedralPreviewSphereRadius, gl.ContextVersion == GLContextVersion.Default ? kAtomOffset : kAtomOffset320, transparent, size);
                 }
                 break;
             case CMPolyStyle.kPolyStyleAtom:
                 if (useEllipsoid) {
-                    DrawEllipsoid(ellipsoidStyle, atom.PlotEllipsoidAsSphere, color, reflectivity, 1.0f, noOffset, transparent, size);
+                    DrawEllipsoid(ellipsoidStyle, atom.PlotEllipsoidAsSphere, color, reflectivity, CMGraphicsSphere.kEllipsoidPreviewRadius, noOffset, transparent, size);
                 }
                 else {
-                    DrawSphere(atom, reflectivity, 1.4f, noOffset, transparent, size);
+                    DrawSphere(atom, reflectivity, CMGraphicsSphere.kSpherePreviewRadius, noOffset, transparent, size);
                 }
                 break;
             case CMPolyStyle.kPolyStyleTranslucentAtomSticks:
             case CMPolyStyle.kPolyStyleTranslucentAtom:
                 if (useEllipsoid) {
-                    DrawEllipsoid(ellipsoidStyle, atom.PlotEllipsoidAsSphere, color, reflectivity, 0.7f, kEllipsoidOffset, transparent, size);
+                    DrawEllipsoid(ellipsoidStyle, atom.PlotEllipsoidAsSphere, color, reflectivity, CMGraphicsSphere.kPolyhedralPreviewEllipsoidRadius, kEllipsoidOffset, transparent, size);
                 }
                 else {
-                    DrawSphere(atom, reflectivity, 0.45f, gl.ContextVersion == GLContextVersion.Default ? kAtomOffset : kAtomOffset320, transparent, size);
+                    DrawSphere(atom, reflectivity, CMGraphicsSphere.kPolyhedralPreviewSphereRadius, gl.ContextVersion == GLContextVersion.Default ? kAtomOffset : kAtomOffset320, transparent, size);
                 }
                 break;
             }
@@ -3687,7 +3687,7 @@ namespace AlreDor.CMGraphics {
 
             color.Alpha = 1;
 
-            DrawEllipsoid(style, plotSphere, color, reflectivity, 1.0f, noOffset, false, size);
+            DrawEllipsoid(style, plotSphere, color, reflectivity, CMGraphicsSphere.kEllipsoidPreviewRadius, noOffset, false, size);
 
             BeginTransparency(PreviewBuffers);
             for (int layer = 0; layer < 2; layer++) {
@@ -3696,7 +3696,7 @@ namespace AlreDor.CMGraphics {
                     color.Alpha = 0.5;
                     gl.ActiveTexture(gl.TEXTURE7);
                     gl.BindTexture(gl.TEXTURE_2D, PreviewBuffers.ABufferMinDepthTextureOne);
-                    DrawEllipsoid(style, plotSphere, color, reflectivity, 1.0f, noOffset, true, size);
+                    DrawEllipsoid(style, plotSphere, color, reflectivity, CMGraphicsSphere.kEllipsoidPreviewRadius, noOffset, true, size);
                 }
                 FinishTransparentFrame(PreviewBuffers, layer);
             }
