@@ -631,7 +631,7 @@ namespace AlreDor.ViewModel
                     if (targetWindowHandle != IntPtr.Zero)
                     {
                         //WM_COPYDATA = 0x004a
-                        var response = CMWin32.SendMessage(targetWindowHandle, 0x004a, mainWindowHandle, copyDataPtr);
+                        var response = CMWin32.SendMessage(targetWindowHandle, CMWin32.WM_COPYDATA, mainWindowHandle, copyDataPtr);
                         if (response != IntPtr.Zero)
                         { 
                             //Got a response - stop - no need to try to send to other versions
