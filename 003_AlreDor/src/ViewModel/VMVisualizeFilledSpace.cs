@@ -120,7 +120,7 @@ namespace AlreDor.ViewModel
         {
             // The base constructor sets VoxelSize first. These values are what a plain Surface
             // view starts with.
-            ProbeRadius = 1.41;
+            ProbeRadius = CMStructure.kWaterVanDerWaalsRadius;
             SurfaceType = CMSurfaceType.kSurfaceTypeSolventExcluded;
             TreatHiddenAtomsAsVoids = true;
             MakePeriodic = true;

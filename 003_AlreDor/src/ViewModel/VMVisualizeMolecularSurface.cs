@@ -13,7 +13,7 @@ namespace AlreDor.ViewModel
             SelectedAtomsOnly = true;
             TreatHiddenAtomsAsVoids = true;
             MakePeriodic = false;
-            ProbeRadius = 1.41;
+            ProbeRadius = CMStructure.kWaterVanDerWaalsRadius;
             SurfaceType = CMSurfaceType.kSurfaceTypeSolventExcluded;
             HasSelection = false;
             ShowVoids = false;

@@ -106,7 +106,7 @@ namespace AlreDor.ViewModel
         {
             // The radius is set before the surface type, and only solvent-excluded surfaces show
             // it.
-            ProbeRadius = 1.41;
+            ProbeRadius = CMStructure.kWaterVanDerWaalsRadius;
             SurfaceType = CMSurfaceType.kSurfaceTypeSolventExcluded;
 
             // by default hidden atoms are voids for efficiency & speed

@@ -12,7 +12,7 @@ namespace AlreDor.ViewModel
             SelectedAtomsOnly = false;
             TreatHiddenAtomsAsVoids = true;
             MakePeriodic = true;
-            ProbeRadius = 1.41;
+            ProbeRadius = CMStructure.kWaterVanDerWaalsRadius;
             SurfaceType = CMSurfaceType.kSurfaceTypeSpaceFilling;
             HasSelection = false;
             ShowVoids = true;
