@@ -927,7 +927,7 @@ namespace AlreDor.CMGraphics {
                 gl.ActiveTexture(textureUnit);
                 gl.BindTexture(gl.TEXTURE_2D, BackgroundTexture);
                 // Sampler uniforms take the unit index, not the enum. 0x84C0 is GL_TEXTURE0.
-                gl.Uniform1i(uniformLocation, (int)textureUnit - 0x84C0);
+                gl.Uniform1i(uniformLocation, (int)textureUnit - (int)gl.TEXTURE0);
 
                 //in offset format, since offset is done for us in the shaders
                 uniformLocation = gl.GetUniformLocation(shader, "backgroundScaleFactor");
@@ -2787,7 +2787,7 @@ namespace AlreDor.CMGraphics {
 
         public void ReleaseTextureUnit(uint unit) {
             // Takes the GL_TEXTURE0+i enum and subtracts 0x84C0 (GL_TEXTURE0) to get the index.
-            TextureUnits.Remove((int)unit - 0x84C0);
+            TextureUnits.Remove((int)unit - (int)gl.TEXTURE0);
         }
 
         public void ReleaseAllTextureUnits() {
