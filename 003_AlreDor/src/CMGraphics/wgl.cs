@@ -34,7 +34,7 @@ namespace AlreDor.CMGraphics
 		static extern IntPtr wglCreateContext(IntPtr hdc);
 
 		[DllImport( "opengl32.dll", EntryPoint = "wglDeleteContext" )]
-		static extern int wglDeleteContext(IntPtr hdc);
+		static extern int wglDeleteContext(IntPtr hglrc);
 
 		[DllImport( "opengl32.dll", EntryPoint = "wglMakeCurrent", SetLastError = true )]
 		static extern int wglMakeCurrent(IntPtr hdc, IntPtr hglrc);
@@ -47,12 +47,9 @@ namespace AlreDor.CMGraphics
 			return wglCreateContext( hdc );
 		}
 
-		/// <summary>
-		/// Despite its name, the parameter is the rendering context to delete.
-		/// </summary>
-		public static int DeleteContext(IntPtr hdc)
+		public static int DeleteContext(IntPtr hglrc)
 		{
-			return wglDeleteContext( hdc );
+			return wglDeleteContext( hglrc );
 		}
 
 		public static int MakeCurrent(IntPtr hdc, IntPtr hglrc)
