@@ -354,10 +354,9 @@ namespace AlreDor.Model
 
             foreach (List<CMAtom> fragment in fragments)
             {
-                // Despite its name, foundDuplicate is true when the fragment is new. It becomes
-                // false only when an existing path equals this fragment read backwards, so each
-                // ring is kept in one direction only.
-                bool foundDuplicate = true;
+                // isNew becomes false only when an existing path equals this fragment read
+                // backwards, so each ring is kept in one direction only.
+                bool isNew = true;
                 foreach (List<CMAtom> existingPath in paths)
                 {
                     int numMatch = 0;
@@ -374,10 +373,10 @@ namespace AlreDor.Model
                     }
 
                     if (numMatch == fragment.Count)
-                        foundDuplicate = false;
+                        isNew = false;
                 }
 
-                if (foundDuplicate)
+                if (isNew)
                 {
                     paths.Add(fragment);
                 }
