@@ -403,7 +403,7 @@ namespace AlreDor.Model
       CMVector oldCornerMax = new CMVector( 1.0, 1.0, 1.0 );
       CMVector newCornerMax = CMMatrixMath.MultiplyVector( latticeToOrtho, oldCornerMax );
 
-      CMVector[] updatedFracPosForSites = new CMVector[ Sites.Count ];
+      CMVector[] orthoOffsetsForSites = new CMVector[ Sites.Count ];
       int[] sideForSites = new int[ Sites.Count ];
       int j = 0;
       foreach ( CMSite site in Sites )
@@ -413,24 +413,23 @@ namespace AlreDor.Model
         CMVector oldOrtho = CMMatrixMath.MultiplyVector( latticeToOrtho, oldFrac );
 
         double sigDist = latticePlane.SignedDistanceToPoint( oldOrtho );
-        CMVector newFrac = null;
+        CMVector orthoOffset = null;
         // A site exactly on the plane (sigDist 0) goes to the far-corner group only when the
         // origin is also on the plane.
         if ( ( sigDist < 0.0 && oldSignedDistance >= 0.0 ) || ( sigDist > 0.0 && oldSignedDistance <= 0.0 ) )
         {
           sideForSites[ j ] = 1;
-          // This holds an ortho offset, not fractional coordinates, despite the array's name. It
-          // is re-added to the new corner after the cell grows, which opens the gap between the
-          // two halves.
-          newFrac = CMVectorMath.SubtractVector( oldOrtho, newCornerMax );
+          // The ortho offset is re-added to the new corner after the cell grows, which opens the
+          // gap between the two halves.
+          orthoOffset = CMVectorMath.SubtractVector( oldOrtho, newCornerMax );
         }
         else
         {
           sideForSites[ j ] = 0;
-          newFrac = CMVectorMath.SubtractVector( oldOrtho, newOrigin );
+          orthoOffset = CMVectorMath.SubtractVector( oldOrtho, newOrigin );
         }
 
-        updatedFracPosForSites[ j ] = newFrac;
+        orthoOffsetsForSites[ j ] = orthoOffset;
         j++;
       }
 
@@ -486,11 +485,11 @@ namespace AlreDor.Model
         CMVector newOrtho;
         if ( sideForSites[ j ] == 0 )
         {
-          newOrtho = CMVectorMath.Add( newOrigin, updatedFracPosForSites[ j ] );
+          newOrtho = CMVectorMath.Add( newOrigin, orthoOffsetsForSites[ j ] );
         }
         else
         {
-          newOrtho = CMVectorMath.Add( newCornerMax, updatedFracPosForSites[ j ] );
+          newOrtho = CMVectorMath.Add( newCornerMax, orthoOffsetsForSites[ j ] );
         }
 
         site.FracCoordinates = CMMatrixMath.MultiplyVector( orthoToLattice, newOrtho );
