@@ -633,11 +633,11 @@ namespace AlreDor.ViewModel
 			foreach (var site in crystal.Sites) {
 				var thisSitePtr = new IntPtr ((IntPtr.Size == 8 ? SessionData.sites.ToInt64 (): SessionData.sites.ToInt32 ()) + siteRecSize * iSite);
 				var siteRec = (CMModelingCalculationWrapper.RelaxSiteRec)System.Runtime.InteropServices.Marshal.PtrToStructure (thisSitePtr, typeof(CMModelingCalculationWrapper.RelaxSiteRec));
-				var ortCoords = new CMVector (siteRec.x[0], siteRec.x[1], siteRec.x[2]);
-				var ortCoordsPrev = site.FracCoordinates;
-				// The site record holds fractional coordinates despite the variable name. The
+				var fracCoords = new CMVector (siteRec.x[0], siteRec.x[1], siteRec.x[2]);
+				var fracCoordsPrev = site.FracCoordinates;
+				// The site record holds fractional coordinates. The
 				// displacement is new fractional minus old fractional.
-				sitesDisplacements[iSite] = CMVectorMath.SubtractVector(ortCoords, ortCoordsPrev);
+				sitesDisplacements[iSite] = CMVectorMath.SubtractVector(fracCoords, fracCoordsPrev);
 				++iSite;
 			}
 			crystal.UpdateWithSiteDisplacements(sitesDisplacements);
