@@ -209,7 +209,7 @@ namespace AlreDor.CMGraphics {
                 for (int corner = 0; corner < 4; corner++) {
                     int i = 2 * (4 * wall + corner);
                     CMVector location = new CMVector(walls[i], walls[i + 1], wall == 0 ? -1.0 : 0.0);
-                    colors.AddRange(ffb(ColorAtLocation(location, plotSpecs.LightDirection1, plotSpecs.LightDirection2, normals[wall], wall == 1, plotSpecs)));
+                    colors.AddRange(RgbWithOpacity(ColorAtLocation(location, plotSpecs.LightDirection1, plotSpecs.LightDirection2, normals[wall], wall == 1, plotSpecs)));
                 }
             }
             float[] wallColors = colors.ToArray();
@@ -243,7 +243,7 @@ namespace AlreDor.CMGraphics {
             return new CMColor(intensity, intensity, intensity, Opacity);
         }
 
-        private IEnumerable<float> ffb(CMColor c) => new float[] { (float)c.Red, (float)c.Green, (float)c.Blue, Opacity };
+        private IEnumerable<float> RgbWithOpacity(CMColor c) => new float[] { (float)c.Red, (float)c.Green, (float)c.Blue, Opacity };
 
 
 
