@@ -12,7 +12,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Formatters.Binary;
+using System.Formats.Nrbf;
 using System.Threading;
 using System.Timers;
 using System.Windows;
@@ -869,16 +869,6 @@ namespace AlreDor
             thread.Start();
         }
 
-        private sealed class SyncRecBinder : SerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                if (typeName == typeof(CrystalDiffractSyncRec).FullName)
-                    return typeof(CrystalDiffractSyncRec);
-                throw new SerializationException("Unexpected type in sync message: " + typeName);
-            }
-        }
-
         static IntPtr WndProc(System.IntPtr hwnd, int msg, IntPtr wParam, System.IntPtr lParam, ref bool handled)
         {
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
@@ -892,8 +882,12 @@ namespace AlreDor
                         byte[] buffer = new byte[cds.cbData];
                         Marshal.Copy(cds.lpData, buffer, 0, cds.cbData);
                         MemoryStream ms = new MemoryStream(buffer);
-                        var bf = new BinaryFormatter { Binder = new SyncRecBinder() };
-                        var sync = (CrystalDiffractSyncRec)bf.Deserialize(ms);
+                        // The record is read as data, building no object that the message names;
+                        // only a sync record's fields are taken from it.
+                        ClassRecord record = NrbfDecoder.DecodeClassRecord(ms);
+                        if (record.TypeName.FullName != typeof(CrystalDiffractSyncRec).FullName)
+                            throw new SerializationException("Unexpected type in sync message: " + record.TypeName.FullName);
+                        var sync = new CrystalDiffractSyncRec { version = record.GetInt32("version"), replace = record.GetBoolean("replace"), title = record.GetString("title"), data = record.GetString("data") };
                         mainWindow.CrystalViewerSyncMessages.Enqueue(sync);
                         mainWindow.CrystalViewerEvent.Set();
                         handled = true;
