@@ -653,7 +653,19 @@ namespace AlreDor.ViewModel
 				}
 				else
 				{
-					SaveFile(new FileStream(DocumentPath, FileMode.Create));
+					// The document is exported to memory and written over the original only once
+					// the export has succeeded, so a failed export leaves the original whole.
+					try
+					{
+						MemoryStream buffer = new MemoryStream();
+						if (SaveFile(buffer))
+							File.WriteAllBytes(DocumentPath, buffer.ToArray());
+					}
+					catch (Exception exp)
+					{
+						Saved = false;
+						DisplayMessage.ShowAlert("Error exporting data: ", exp.ToString());
+					}
 				}
 			}
 		}
