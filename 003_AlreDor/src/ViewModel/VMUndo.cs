@@ -100,7 +100,15 @@ namespace AlreDor.ViewModel
 		public void SaveUndoDocument()
 		{
 			StructuresListChanged = true;
-			SaveUndoLevel();
+			try
+			{
+				SaveUndoLevel();
+			}
+			catch (Exception e)
+			{
+				IsPaused = false;
+				Logger.Instance.WarnFormat("Exception saving undo file: {0}", e.ToString());
+			}
 		}
 		public void NoteStructuresListChanged()
 		{
@@ -193,12 +201,13 @@ namespace AlreDor.ViewModel
 			}
 			catch (Exception e)
 			{
+				IsPaused = false;
 				Logger.Instance.WarnFormat("Exception saving undo file: {0}", e.ToString());
 			}
 		}
 
 		// try to do this off of the main thread
-		private async void SaveUndoLevel()
+		private void SaveUndoLevel()
         {
 			// Pausing stops change notifications raised while exporting from queuing another save.
 			IsPaused = true;
@@ -255,7 +264,7 @@ namespace AlreDor.ViewModel
 
 						using (FileStream dataFile = File.Create(filePath))
 						{
-							await dataReader.CopyToAsync(dataFile);
+							dataReader.CopyTo(dataFile);
 						}
 
 						// The first snapshot only becomes the current state; there is nothing
