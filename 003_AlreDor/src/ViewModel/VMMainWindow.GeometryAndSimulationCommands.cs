@@ -170,19 +170,19 @@ namespace AlreDor.ViewModel
         }
 
         /// <summary>
-        /// The same best-fit routine as the line fit is reused. Its returned direction is treated
-        /// here as the plane's vector, with no SimplifyComponents step before conversion.
+        /// The normal of the best-fit plane through the selected atoms is used as the plane's
+        /// vector, with no SimplifyComponents step before conversion.
         /// </summary>
         private void OnFitPlaneThroughPointsCommand()
         {
             double sumErrorSquared = 0;
             int selectionCount = 0;
             CMVector centroid = new CMVector();
-            CMVector lineOrient = BestFitLineThroughSelectedAtomsWithCount(out selectionCount, out centroid, out sumErrorSquared);
+            CMVector planeNormal = BestFitPlaneThroughSelectedAtomsWithCount(ref selectionCount, ref centroid, ref sumErrorSquared);
             CMMatrix mat = CurrentStructure.OriMat;
             CMMatrix invMat;
             CMMatrixMath.Invert(mat, out invMat);
-            CMVector latticeVector = CMMatrixMath.MultiplyVector(invMat, lineOrient);
+            CMVector latticeVector = CMMatrixMath.MultiplyVector(invMat, planeNormal);
             CMVector plotCentre = CurrentStructure.PlotCentre;
             CMVector addedTerms = CMVectorMath.Add(centroid, plotCentre);
             CMVector unitCell = CMMatrixMath.MultiplyVector(invMat, addedTerms);
