@@ -177,8 +177,6 @@ namespace AlreDor.ViewModel
         {
             Updating = true;
 
-            SaveThetaX = ThetaX; SaveThetaY = ThetaY; SaveThetaZ = ThetaZ;
-
             // A single wrap keeps each angle within 0 to 360 when a step is no larger than 360 in
             // size. For example, 350 + 20 gives 10, and exactly 360 is kept as 360.
             double newthetaX = ThetaX + rX; if (newthetaX > 360) newthetaX -= 360; else if (newthetaX < 0) newthetaX += 360;
@@ -186,6 +184,7 @@ namespace AlreDor.ViewModel
             double newthetaZ = ThetaZ + rZ; if (newthetaZ > 360) newthetaZ -= 360; else if (newthetaZ < 0) newthetaZ += 360;
 
             ThetaX = newthetaX; ThetaY = newthetaY; ThetaZ = newthetaZ;
+            SaveThetaX = ThetaX; SaveThetaY = ThetaY; SaveThetaZ = ThetaZ;
 
             SourceMolecule.Rotate((float)rX, (float)rY, (float)rZ);
 
