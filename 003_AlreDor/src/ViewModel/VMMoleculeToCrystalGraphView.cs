@@ -26,9 +26,9 @@ namespace AlreDor.ViewModel
         }
 
         /// <summary>
-        /// When RotateMolecule is set, only the placed molecule turns, once per visible structure,
-        /// and redraw is not used. Otherwise each visible structure turns and replots. With no
-        /// visible structures nothing rotates.
+        /// When RotateMolecule is set, only the placed molecule turns, once however many
+        /// structures are visible, and redraw is not used. Otherwise each visible structure turns
+        /// and replots. With no visible structures nothing rotates.
         /// </summary>
         public override void Rotate(double xAmount, double yAmount, double zAmount, bool redraw = true)
         {
@@ -38,6 +38,7 @@ namespace AlreDor.ViewModel
                 if (RotateMolecule)
                 {
                     VMMoleculeToCrystal.RotateMolecule(xAmount, yAmount, zAmount);
+                    break;
                 }
                 else
                 {
