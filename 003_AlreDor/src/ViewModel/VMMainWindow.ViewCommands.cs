@@ -624,11 +624,10 @@ namespace AlreDor.ViewModel
                     valid.Add(structure);
                 }
             }
-            // With exactly one candidate, PrimarySelection is relaxed, not the queued structure,
-            // so the two may differ.
+            // With exactly one candidate, it is relaxed at once, without the worker.
             if (valid.Count == 1)
             {
-                PrimarySelection.Relax();
+                valid[0].Relax();
                 return;
             }
             else if (valid.Count == 0)
