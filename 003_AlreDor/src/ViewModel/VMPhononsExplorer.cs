@@ -85,6 +85,8 @@ namespace AlreDor.ViewModel
 		private LegendEvent LegendEvent;
 		private VMStructure SourceStructure;
 		private VMLegend Legend;
+		private BackgroundWorker DispersionCurvesWorker;
+		private bool DispersionCurvesPending;
 		
 		public CMDispersionPlotView PlotView { get; set; }
 		
@@ -526,14 +528,21 @@ namespace AlreDor.ViewModel
 		
 		
 		/// <summary>
-		/// A new worker is created for every request. Its completion handler runs back on the
-		/// creating (UI) thread, where the plots and the 3D view can be touched. The progress bar
-		/// is first shown with an unbounded maximum. Once the worker reports progress it switches
-		/// to a 0..100 scale.
+		/// A new worker is created for every request. While one still runs, it is cancelled instead
+		/// and the next starts when it completes, so two never compute on the structure at once.
+		/// Its completion handler runs back on the creating (UI) thread, where the plots and the 3D
+		/// view can be touched. The progress bar is first shown with an unbounded maximum. Once the
+		/// worker reports progress it switches to a 0..100 scale.
 		/// </summary>
 		private void RecalculateDispersionCurvesBackground()
 		{
-			var dispersionCurvesThread = new BackgroundWorker
+			if (DispersionCurvesWorker != null && DispersionCurvesWorker.IsBusy)
+			{
+				DispersionCurvesPending = true;
+				DispersionCurvesWorker.CancelAsync();
+				return;
+			}
+			var dispersionCurvesThread = DispersionCurvesWorker = new BackgroundWorker
 			{
 				WorkerReportsProgress = true,
 				WorkerSupportsCancellation = true
@@ -554,11 +563,18 @@ namespace AlreDor.ViewModel
 		}
 		
 		/// <summary>
-		/// A cancelled run leaves the plots untouched and only shows a notice. The progress bar is
+		/// A run that a newer request cancelled or outdated only starts the next one. Otherwise a
+		/// cancelled run leaves the plots untouched and only shows a notice. The progress bar is
 		/// hidden in either case.
 		/// </summary>
 		private void DispersionCurvesThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (DispersionCurvesPending)
+			{
+				DispersionCurvesPending = false;
+				RecalculateDispersionCurvesBackground();
+				return;
+			}
 			if (!e.Cancelled)
 			{
 				PlotDispersionCurves();
