@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using Xceed.Wpf.Toolkit;
@@ -175,8 +176,8 @@ namespace MelteVan
             // The slider spans ±10% of the value, with ticks at both ends and the middle. For
             // example, 50 gives about 45 to 55 with a tick every 5, and a zero value gives a
             // zero-width range.
-            slider.Maximum = (double)(value * (1 + 0.1));
-            slider.Minimum = (double)(value * (1 - 0.1));
+            slider.Maximum = (double)(value + Math.Abs((double)value) * 0.1);
+            slider.Minimum = (double)(value - Math.Abs((double)value) * 0.1);
             slider.TickFrequency = ((double)slider.Maximum - (double)slider.Minimum) / 2;
         }
 
@@ -195,8 +196,8 @@ namespace MelteVan
             // 100 steps over a span of 20% of the value make each increment 0.2% of the value.
             int numberOfDivisions = 100;    // Arbitrary.
             // Functionally this sets Max and Min which prevents big mistakes.
-            decimalUpDown.Maximum = (decimal)(value * (1 + 0.1));
-            decimalUpDown.Minimum = (decimal)(value * (1 - 0.1));
+            decimalUpDown.Maximum = (decimal)(value + Math.Abs((double)value) * 0.1);
+            decimalUpDown.Minimum = (decimal)(value - Math.Abs((double)value) * 0.1);
             if (autoIncrement)
             {
                 // Sets the increment on the DecimalUpDown when autoincrement is set.
