@@ -127,8 +127,8 @@ namespace MelteVan
 				if ((bool)e.NewValue != value)
 				{
 					ctrl.LightVector = new CMVector(ctrl.LightVector.X, ctrl.LightVector.Y, -1.0*ctrl.LightVector.Z);
+					ctrl.InSouthHemisphere = !ctrl.InSouthHemisphere;
 				}
-				ctrl.InSouthHemisphere = !ctrl.InSouthHemisphere;
 			}
 		}
 		#endregion
