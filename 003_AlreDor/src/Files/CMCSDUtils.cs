@@ -17,11 +17,11 @@ namespace AlreDor.Files
 	internal struct CSDOpsRec
 	{
 		/// <summary>
-		/// Marshalled as 9 shorts in a row, laid out as a 3x3 rotation matrix; 3 more shorts hold
+		/// Marshalled as 9 shorts in a row, the 3x3 rotation matrix row by row; 3 more shorts hold
 		/// the translation.
 		/// </summary>
 		[MarshalAs(UnmanagedType.ByValArray, SizeConst=9)]
-		public Int16[,] rot;
+		public Int16[] rot;
 
 		[MarshalAs(UnmanagedType.ByValArray, SizeConst=3)]
 		public Int16[] trans;

@@ -419,7 +419,7 @@ namespace AlreDor.Files
             CSDOpsRec[] csdOps = new CSDOpsRec[200];
             for (int i = 0; i < 200; i++)
             {
-                csdOps[i].rot = new short[3, 3];
+                csdOps[i].rot = new short[9];
                 csdOps[i].trans = new short[3];
             }
             // Each record line packs five operators, so the line count is numSymmOps / 5 rounded
@@ -447,7 +447,7 @@ namespace AlreDor.Files
                     for (int row = 0; row < 3; row++)
                     {
                         for (int colm = 0; colm < 3; colm++)
-                            csdOps[opCount].rot[row, colm] = (short)(line[charInx++] - '0');
+                            csdOps[opCount].rot[row * 3 + colm] = (short)(line[charInx++] - '0');
                         char lineChar = line[charInx++];
                         // Only '1' in the tens position counts; any other character gives 0, so
                         // the index stays in the range 0 to 19.
@@ -648,7 +648,7 @@ namespace AlreDor.Files
             {
                 for (int j = 0; j < 3; j++)
                 {
-                    switch (csdOps.rot[i, j])
+                    switch (csdOps.rot[i * 3 + j])
                     {
                         // Rotation digits are stored offset by one: 0 maps to -1, 1 to 0, and 2 or
                         // any other digit to 1.
