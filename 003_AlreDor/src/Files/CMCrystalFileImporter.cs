@@ -1919,9 +1919,9 @@ namespace AlreDor.Files
                 frame.Single = File.ReadBoolean();
                 bool useDashedOutline = File.ReadBoolean();
                 if (useDashedOutline)
-                    frame.Style = CMCellFrameStyle.kCellFrameStyleSolid;
-                else
                     frame.Style = CMCellFrameStyle.kCellFrameStyleDashed;
+                else
+                    frame.Style = CMCellFrameStyle.kCellFrameStyleSolid;
                 frame.UseOverlapCorrection = File.ReadBoolean();
                 frame.EmphasizeFrontEdges = true;
                 frame.ShowLabels = File.ReadBoolean();
