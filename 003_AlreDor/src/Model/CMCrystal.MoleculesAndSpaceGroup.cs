@@ -287,23 +287,23 @@ namespace AlreDor.Model
             int molCount = 0;
             foreach (List<CMAtom> molecule in mols)
             {
-                // The comparer returns only -1 or 1 and never 0, and it checks Compare against
-                // exactly 1 rather than any positive value, so equal keys are not treated as ties.
+                // Atoms go in reverse alphabetical order of element symbol, then of label; atoms
+                // with the same symbol and label compare equal.
                 molecule.Sort((atomA, atomB) =>
                 {
                     CMSite sa = atomA.Site;
                     CMSite sb = atomB.Site;
 
                     int rval = string.Compare(sa.PrincipalElementSymbol(), sb.PrincipalElementSymbol(), true);
-                    if (rval == 1)
+                    if (rval > 0)
                         return -1;
                     else if (rval == 0)
                     {
                         rval = string.Compare(sa.Label, sb.Label, true);
-                        if (rval == 1)
+                        if (rval > 0)
                             return -1;
 
-                        return 1;
+                        return rval == 0 ? 0 : 1;
                     }
 
                     return 1;
