@@ -212,7 +212,7 @@ namespace AlreDor.CMGraphics
             if (CurrentEllipsoids != null)
             {
                 // With nothing to draw, all tracking is dropped. The buffer objects are not
-                // cleared here; only ClearAtomsForStructure calls Clear on them.
+                // cleared here.
                 if (EllipsoidsToDraw.Count == 0)
                 {
                     AllEllipsoidBuffers = new List<CMGraphicsAtomBuffers>();
@@ -247,6 +247,7 @@ namespace AlreDor.CMGraphics
                                 EllipsoidBuffersByStructure.TryGetValue(structure, out buffers);
                                 if (buffers != null)
                                 {
+                                    buffers.Clear();
                                     EllipsoidBuffersByStructure.Remove(structure);
                                 }
                             }
@@ -301,11 +302,9 @@ namespace AlreDor.CMGraphics
 
                 List<CMModel.CMAtom> atomsWithEllipsoids = new List<CMModel.CMAtom>();
 
-                // At this point buffersAreCurrent is always false, so this test never passes and
-                // every visible structure is rebuilt, not only the changed ones.
-                if (CurrentEllipsoids.ContainsKey(structure) && EllipsoidBuffersByStructure.ContainsKey(structure) && buffersAreCurrent == true)
+                // Unchanged structures keep their buffers, which tempBufferList already holds.
+                if (CurrentEllipsoids.ContainsKey(structure) && EllipsoidBuffersByStructure.ContainsKey(structure))
                 {
-                    tempBufferList.Add(EllipsoidBuffersByStructure[structure]);
                     continue;
                 }
 
@@ -500,8 +499,8 @@ namespace AlreDor.CMGraphics
         }
 
         /// <summary>
-        /// Unlike ellipsoids, once any visible structure changes, all structures with vector cards
-        /// are rebuilt, including invisible ones.
+        /// Unlike ellipsoids, once any visible structure changes, every structure with vector cards
+        /// and no current buffers is rebuilt, including invisible ones.
         /// </summary>
         private void ProcessVectorLists()
         {
@@ -538,6 +537,7 @@ namespace AlreDor.CMGraphics
                         CurrentVectors.Remove(structure);
                         if (VectorBuffersByStructure.ContainsKey(structure))
                         {
+                            VectorBuffersByStructure[structure].Clear();
                             VectorBuffersByStructure.Remove(structure);
                         }
                     }
@@ -566,6 +566,9 @@ namespace AlreDor.CMGraphics
 
                 foreach (CMModel.CMStructure structure in VectorsToDraw.Keys)
                 {
+                    // Unchanged structures keep their buffers, which tempBufferList already holds.
+                    if (CurrentVectors.ContainsKey(structure) && VectorBuffersByStructure.ContainsKey(structure))
+                        continue;
                     CMGraphicsAtomVectorBuffers buffers = new CMGraphicsAtomVectorBuffers();
                     List<CMGraphicsAtomVectorCard> v = VectorsToDraw[structure];
                     List<CMModel.CMAtomVector> currentVectors = v.Select(card => card.Vector).ToList();
@@ -625,6 +628,7 @@ namespace AlreDor.CMGraphics
                         CurrentElbows.Remove(structure);
                         if (ElbowBuffersByStructure.ContainsKey(structure))
                         {
+                            ElbowBuffersByStructure[structure].Clear();
                             ElbowBuffersByStructure.Remove(structure);
                         }
                     }
@@ -647,6 +651,9 @@ namespace AlreDor.CMGraphics
             foreach (CMModel.CMStructure structure in ElbowsToDraw.Keys)
             {
                 if (structure.Visible == false)
+                    continue;
+                // Unchanged structures keep their buffers, which tempBufferList already holds.
+                if (CurrentElbows.ContainsKey(structure) && ElbowBuffersByStructure.ContainsKey(structure))
                     continue;
 
                 elbowCards = ElbowsToDraw[structure].Values.ToArray();
