@@ -458,11 +458,10 @@ namespace AlreDor.CMGraphics
             // Buffers have to be updated
             foreach (CMModel.CMStructure structure in LabelsToDraw.Keys)
             {
-                // Structures still tracked keep their buffers, but they were already carried in
-                // tempBufferList, so this adds them a second time.
+                // Structures still tracked keep their buffers, which tempBufferList already
+                // carries.
                 if (CurrentLabels.ContainsKey(structure) && LabelBuffersByStructure.ContainsKey(structure))
                 {
-                    tempBufferList.Add(LabelBuffersByStructure[structure]);
                     continue;
                 }
                 labels = LabelsToDraw[structure];
