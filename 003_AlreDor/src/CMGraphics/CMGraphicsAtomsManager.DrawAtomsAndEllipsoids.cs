@@ -204,13 +204,6 @@ namespace AlreDor.CMGraphics {
                 }
             }
 
-            // The multi-colour atoms are drawn only in the transparent pass. When the pass is
-            // opaque, the method unbinds the vertex array and returns before reaching them.
-            if (!plotSpecs.Transparent) {
-                gl.BindVertexArray(0);
-                return;
-            }
-
             foreach (CMGraphicsMultiColoredAtomBuffers buffers in AllMultiColorAtomBuffers) {
                 var structure = buffers.Structure;
 
