@@ -762,8 +762,7 @@ namespace AlreDor.CMGraphics
             var lengthLocation = gl.GetUniformLocation(shader, "bondLength");
             var screenSizeLocation = gl.GetUniformLocation(shader, "screenSize");
             var widthLocation = gl.GetUniformLocation(shader, "lineWidth");
-            // This binds the four side points. The count of 12 drawn below goes past those four
-            // points.
+            // This binds the four side points, drawn below as two lines.
             BindAtDetailLevel(CMCylinderDetail.kDetailLevelOutlineSide);
             gl.VertexAttribPointer(0, 3, gl.FLOAT, false, 0, IntPtr.Zero);
             gl.EnableVertexAttribArray(0);
@@ -790,18 +789,18 @@ namespace AlreDor.CMGraphics
             gl.Uniform1f(lengthLocation, length);
             gl.Uniform2f(screenSizeLocation, CMGraphicsEngine.kBondPreviewSize.Width, CMGraphicsEngine.kBondPreviewSize.Height);
             gl.Uniform1f(widthLocation, 5.0f);
-            gl.DrawArrays(gl.LINES, 0, 12);
+            gl.DrawArrays(gl.LINES, 0, 4);
             // Striated bonds also get side lines turned 60°, 90° and 120° around the bond axis.
             if (style == CMBondStyle.kBondStyleStriatedCylinder) {
                 var nrotate = rotationMatrix * glm.rotate(mat4.identity(), 1.0471976f, new vec3(0.0f, 1.0f, 0.0f));
                 gl.UniformMatrix4fv(transformLocation, 1, 0, nrotate.to_array());
-                gl.DrawArrays(gl.LINES, 0, 12);
+                gl.DrawArrays(gl.LINES, 0, 4);
                 nrotate = rotationMatrix * glm.rotate(mat4.identity(), 1.5707964f, new vec3(0.0f, 1.0f, 0.0f));
                 gl.UniformMatrix4fv(transformLocation, 1, 0, nrotate.to_array());
-                gl.DrawArrays(gl.LINES, 0, 12);
+                gl.DrawArrays(gl.LINES, 0, 4);
                 nrotate = rotationMatrix * glm.rotate(mat4.identity(), 2.0943952f, new vec3(0.0f, 1.0f, 0.0f));
                 gl.UniformMatrix4fv(transformLocation, 1, 0, nrotate.to_array());
-                gl.DrawArrays(gl.LINES, 0, 12);
+                gl.DrawArrays(gl.LINES, 0, 4);
             }
             // bandCount must stay at 2 or more, because the gap below divides by bandCount - 1.
             int bandCount;
