@@ -348,13 +348,14 @@ namespace AlreDor.CMGraphics
                 }
                 vertex += 6 * quads;
             }
-            // This is the index of the last vertex, which is the bottom pole.
+            // This is the index of the last vertex, which is the bottom pole. Its fan joins the
+            // last ring, the one just before it.
             var panultimate = vertexCount / 3 - 1;
             for (uint quad = 0; quad < quads; quad++) {
                 indices[vertex + quad * 3] = (uint)panultimate;
-                indices[vertex + quad * 3 + 1] = (uint)(panultimate - quad + 1);
+                indices[vertex + quad * 3 + 1] = (uint)(panultimate - quad - 1);
                 if (quad < quads - 1)
-                    indices[vertex + quad * 3 + 2] = (uint)(panultimate - quad + 2);
+                    indices[vertex + quad * 3 + 2] = (uint)(panultimate - quad - 2);
                 else
                     indices[vertex + quad * 3 + 2] = (uint)(panultimate - 1);
             }
