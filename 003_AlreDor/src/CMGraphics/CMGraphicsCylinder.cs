@@ -275,9 +275,10 @@ namespace AlreDor.CMGraphics
             var angle = (float)Math.PI / rings;
             for (int ring = 0; ring < rings; ring++) {
                 float x = 0.0f;
-                int startVertex = quads * 3 * ring;
+                int startVertex = vertex + quads * 3 * (rings - 1 - ring);
                 // Ring r rises by sin(r·π/16) and shrinks by cos of that angle, so ring 0 is the
-                // full-width rim at y = 1.
+                // full-width rim at y = 1. The rings are stored after the pole from the top down,
+                // so the rim comes last, next to the bottom rim.
                 var y = 1.0f + (float)Math.Sin(ring * angle * 0.5);
                 var sizeY = (float)Math.Cos(ring * angle * 0.5);
                 for (int quad = 0; quad < quads; quad++) {
