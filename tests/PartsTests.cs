@@ -224,5 +224,22 @@ namespace Tests
             point.next = new KDPoint { x = 0.1f, y = -1, z = -1 };
             Assert.Equal(1.5 * Math.PI, point.PlanarAngle(), 5);
         }
+
+        class SegmentedExporter : AlreDor.CMGraphics.CMCOLLADAFileExporter
+        {
+            public AlreDor.CMGraphics.CM3DMeshForExport Segments(CMAtom atom) => GenerateSegmentedMeshForAtom(atom);
+        }
+
+        [Fact]
+        public void APartlyFilledPieChartAtomIsExportedWithTheRestInOpaqueBlack()
+        {
+            List<CMElement> saved = CMElements.CurrentElements;
+            var fe = new CMElement { Symbol = "Fe" };
+            CMElements.CurrentElements = new List<CMElement> { fe };
+            var mesh = new SegmentedExporter().Segments(new CMAtom("Fe") { SphereStyle = CMSphereStyle.kSphereStyleFilledPieChart,
+                Occupants = new List<CMSiteOccupant> { new CMSiteOccupant("Fe", 0.5) } });
+            CMElements.CurrentElements = saved;
+            Assert.Equal(1.0, mesh.Colors[1].Alpha);
+        }
     }
 }

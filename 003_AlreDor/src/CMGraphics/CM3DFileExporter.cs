@@ -363,7 +363,7 @@ namespace AlreDor.CMGraphics
 				// sees the same number of entries.
 				while (i < CMGraphicsMultiColoredAtomBuffers.kNumAtomColors)
 				{
-					colors.Add(new CMColor(0,0,0,1));
+					colors.Add(new CMColor(0.0, 0.0, 0.0, 1.0));
 					i++;
 				}
 				break;
