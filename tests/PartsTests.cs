@@ -231,7 +231,7 @@ namespace Tests
         }
 
         [Fact]
-        public void APartlyFilledPieChartAtomIsExportedWithTheRestInOpaqueBlack()
+        public void APartlyFilledPieChartAtomIsExportedOverOpaqueBlackAndLeavesItsElementsColour()
         {
             List<CMElement> saved = CMElements.CurrentElements;
             var fe = new CMElement { Symbol = "Fe" };
@@ -240,6 +240,7 @@ namespace Tests
                 Occupants = new List<CMSiteOccupant> { new CMSiteOccupant("Fe", 0.5) } });
             CMElements.CurrentElements = saved;
             Assert.Equal(1.0, mesh.Colors[1].Alpha);
+            Assert.Equal(1.0, fe.Color.Alpha);
         }
     }
 }

@@ -351,10 +351,10 @@ namespace AlreDor.CMGraphics
 					{
 						// Throws if an occupant symbol is not among the current elements, because
 						// FirstOrDefault then returns null.
-						color	= elements.FirstOrDefault((CMElement e) => e.Symbol.Equals(occ.Symbol)).Color;
+						color	= elements.FirstOrDefault((CMElement e) => e.Symbol.Equals(occ.Symbol)).Color.Clone();
 						// Occupancies 0.5, 0.3, 0.2 give alphas 0.5, 0.8 and 1.0.
 						color.Alpha = i < 3 ? cumulativeOcc + occ.Occupancy : 1.0;
-						colors.Add(color.Clone());
+						colors.Add(color);
 						cumulativeOcc += (float)occ.Occupancy;
 					}
 					i++;

@@ -897,7 +897,7 @@ namespace AlreDor.CMGraphics
                         {
                             // The occupant's symbol must be present in CurrentElements. Otherwise
                             // FirstOrDefault returns null and reading Color throws.
-                            CMColor color = elements.FirstOrDefault(e => e.Symbol.Equals(occ.Symbol)).Color;
+                            CMColor color = elements.FirstOrDefault(e => e.Symbol.Equals(occ.Symbol)).Color.Clone();
                             color.Alpha = index < 3 ? startAngle + occ.Occupancy : 1.0;
 
                             // The invariant culture keeps '.' as the decimal mark, so the id reads
