@@ -1273,7 +1273,7 @@ namespace AlreDor.CMGraphics
                         if (Math.Sign(avgLocation.x) == Math.Sign(avgLocation.y)) color = new CMColor(0.9, 0.9, 0.9, 1.0); else color = atom.Color;
                         break;
                     case CMSphereStyle.kSphereStyleRenderedTranslucent:
-                        color = atom.Color;
+                        color = atom.Color.Clone();
                         // Translucent atoms are drawn at half alpha; there is no depth peeling, so
                         // overlaps follow the sort order alone.
                         color.Alpha = 0.5;
