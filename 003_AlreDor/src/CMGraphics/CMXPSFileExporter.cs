@@ -872,7 +872,7 @@ namespace AlreDor.CMGraphics
             )
             {
                 ExportMesh(VacancyMesh, atom, structure, finalTransform);
-                var color = new CMColor(0, 0, 0, 1);
+                var color = new CMColor(0.0, 0.0, 0.0, 1.0);
                 if (atom.SphereStyle == CMSphereStyle.kSphereStyleHollowVacancy || atom.SphereStyle == CMSphereStyle.kSphereStyleHollowDashedVacancy)
                     color = atom.Color;
                 ExportLineMesh(VacancyOutlineMesh, VacancyOutlineMesh, finalTransform, color, atom.SphereStyle == CMSphereStyle.kSphereStyleHollowDashedVacancy, (float)structure.AtomBondLineWidth);
@@ -880,7 +880,7 @@ namespace AlreDor.CMGraphics
             else
             {
                 ExportMesh(AtomMesh, atom, structure, finalTransform);
-                var color = new CMColor(0, 0, 0, 1);
+                var color = new CMColor(0.0, 0.0, 0.0, 1.0);
                 switch (atom.SphereStyle)
                 {
                     case CMSphereStyle.kSphereStyleRenderedTranslucent:
