@@ -1364,12 +1364,14 @@ namespace AlreDor.CMGraphics
 					normals.Add((float)normal.X);
 					normals.Add((float)normal.Y);
 					normals.Add((float)normal.Z);
-					int nextCount = (j+1) % iterCnt;
-					indices.Add(offset + j2);	indices.Add(j);
-					indices.Add(offset + k);	indices.Add(j);
+					// One normal per ellipse point, so the earlier ellipses hold offset / 2 normals.
+					int thisCount = offset / 2 + j;
+					int nextCount = offset / 2 + (j+1) % iterCnt;
+					indices.Add(offset + j2);	indices.Add(thisCount);
+					indices.Add(offset + k);	indices.Add(thisCount);
 					indices.Add(offset + k2);	indices.Add(nextCount);
 
-					indices.Add(offset + k);	indices.Add(j);
+					indices.Add(offset + k);	indices.Add(thisCount);
 					indices.Add(offset + l2);	indices.Add(nextCount);
 					indices.Add(offset + k2);	indices.Add(nextCount);
 				}
