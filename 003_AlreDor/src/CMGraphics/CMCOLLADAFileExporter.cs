@@ -1553,7 +1553,8 @@ namespace AlreDor.CMGraphics
             if (BondsToExport.Count > 0)
                 WriteBondGeometry();
             if (BondsToExport.Count == 0) return;
-            var bondIndex = 0;
+            // Numbering goes on from the materials written for earlier structures.
+            var bondIndex = BondMaterials.Count;
             foreach (CMBond bond in BondsToExport)
             {
                 string materialKey = MaterialKeyForBond(bond);
@@ -1581,8 +1582,9 @@ namespace AlreDor.CMGraphics
         void WritePolyhedra(CMStructure structure)
         {
             if (!(structure.ModelType == CMModelType.kModelTypePolyhedral)) return;
-            int geometriesAdded = 0;
-            int materialsAdded = 0;
+            // Numbering goes on from the geometries and materials written for earlier structures.
+            int geometriesAdded = PolyhedronModels.Count;
+            int materialsAdded = PolyMaterials.Count;
 
             foreach (CMPolyhedron poly in structure.Polyhedra)
             {
@@ -1975,7 +1977,8 @@ namespace AlreDor.CMGraphics
         /// </summary>
         void WriteGeometryForEllipsoids(IList<CMAtom> ellipsoids, CMStructure structure)
         {
-            int ellipsoidGeometriesAdded = 0;
+            // Numbering goes on from the geometries written for earlier structures.
+            int ellipsoidGeometriesAdded = EllipsoidModels.Count;
             // The orientation matrix is applied to the structure first, so the OrthoAxes read
             // below are in the displayed orientation.
             structure.ApplyOrientationMatrix(structure.OriMat);
