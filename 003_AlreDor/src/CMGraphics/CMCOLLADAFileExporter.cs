@@ -3322,9 +3322,9 @@ namespace AlreDor.CMGraphics
         {
             if (structure.AtomVectors == null || structure.AtomVectors.Count == 0) return;
 
-            var vectorMaterials = new Dictionary<string, string>();
+            var vectorMaterials = new Dictionary<string, string>(VectorMaterials);
             CMReflectivity reffectivity = structure.BondReflectivity;
-            int materialAndEffectCount = 0;
+            int materialAndEffectCount = vectorMaterials.Count;
 
             // For each vector: need a material and an effect. If the material already exists, use
             // that instead of writing a new one
@@ -3348,8 +3348,7 @@ namespace AlreDor.CMGraphics
                     vectorMaterials[signature] = vectorMaterial;
                 }
             }
-            // The map is replaced, not merged, so only the most recently written structure's
-            // vector materials are looked up.
+            // The map holds the vector materials of every structure written so far.
             VectorMaterials = vectorMaterials;
 
             WriteVectorConeGemetry();
