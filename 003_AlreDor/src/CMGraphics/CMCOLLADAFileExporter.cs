@@ -1944,10 +1944,10 @@ namespace AlreDor.CMGraphics
                     lineKey = String.Format("{0:F3}{1:F3}{2:F3}R", lineColor.Red, lineColor.Green, lineColor.Blue);
                     if (!AtomMaterials.ContainsKey(lineKey))
                     {
-                        // Ring and axes ids take their number from the most recently written atom
-                        // material. No separate counter is kept.
-                        string ringEffectName = String.Format("EllipsoidRingEffect_{0}", atomMaterial-1);
-                        string ringMaterialName = String.Format("EllipsoidRingMaterial_{0}", atomMaterial - 1);
+                        // Ring ids take their number from the count of materials written so far,
+                        // so a second ring colour beside the same atom material gets its own id.
+                        string ringEffectName = String.Format("EllipsoidRingEffect_{0}", AtomMaterials.Count);
+                        string ringMaterialName = String.Format("EllipsoidRingMaterial_{0}", AtomMaterials.Count);
                         WritePlainEffectForColor(lineColor, ringEffectName);
                         WriteMaterialWithName(ringMaterialName, ringEffectName);
                         AtomMaterials[lineKey] = ringMaterialName;
