@@ -1858,7 +1858,7 @@ namespace AlreDor.CMGraphics
                 technique.AppendChild(constant);
                 XmlElement emission = Doc.CreateElement("emission");
                 constant.AppendChild(emission);
-                polyColor = new CMColor();
+                polyColor = polyColor.Clone();
                 switch (structure.PolyFrameStyle)
                 {
                     case CMPolyFrameStyle.kPolyFrameStyleDark:
