@@ -138,10 +138,11 @@ namespace AlreDor.Model
 
         public override void ColorByMolecule()
         {
-            // SitesAndFormulaeForMolecules returns null when no molecules are found, so pair.Item2
-            // throws in that case.
+            // SitesAndFormulaeForMolecules returns null when no molecules are found, and then
+            // nothing is coloured.
             Tuple<List<string>, List<List<CMAtomDescriptor>>, List<int>> pair =
                 SitesAndFormulaeForMolecules();
+            if (pair == null) return;
 
             List<List<CMAtomDescriptor>> sitesForMols = pair.Item2;
             WindowLogger.Instance.InfoFormat(CultureInfo.InvariantCulture,
