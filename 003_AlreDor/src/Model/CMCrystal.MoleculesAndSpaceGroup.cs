@@ -574,9 +574,9 @@ namespace AlreDor.Model
 
             List<CMAtom> visAtoms = VisibleAtoms.ToList();
 
-            // SelectedAtoms is enumerated lazily, so after the deselection loop it no longer
-            // yields the earlier atoms and the restore loop below may give nothing back.
-            IEnumerable<CMAtom> selA = SelectedAtoms;
+            // SelectedAtoms is enumerated lazily, so it is copied before the deselection loop for
+            // the restore loop below.
+            IEnumerable<CMAtom> selA = SelectedAtoms.ToList();
             foreach (CMAtom atom in selA)
             {
                 atom.Selected = false;
