@@ -641,7 +641,7 @@ namespace AlreDor.Files
 				}
 				else
 				{
-					scaleFactor = ScaleFactorFromUnits(line);
+					scaleFactor = ScaleFactorFromUnits(line.ToLower());
 				}
 			}
 
