@@ -242,5 +242,16 @@ namespace Tests
             Assert.Equal(1.0, mesh.Colors[1].Alpha);
             Assert.Equal(1.0, fe.Color.Alpha);
         }
+
+        [Fact]
+        public void TheVectorConeBaseFanCoversTheWholeRingWithoutADegenerateTriangle()
+        {
+            // Base triangles are those using the base normal, index 8 for a ring of 8.
+            var mesh = new SegmentedExporter().GenerateVectorConeMesh(8);
+            var baseTriangles = Enumerable.Range(0, mesh.Indices.Count / 6).Where(t => mesh.Indices[t * 6 + 1] == 8)
+                .Select(t => new[] { mesh.Indices[t * 6], mesh.Indices[t * 6 + 2], mesh.Indices[t * 6 + 4] }).ToList();
+            Assert.All(baseTriangles, t => Assert.Equal(3, t.Distinct().Count()));
+            Assert.Equal(Enumerable.Range(0, 8), baseTriangles.SelectMany(t => t).Distinct().OrderBy(i => i));
+        }
     }
 }

@@ -2280,9 +2280,9 @@ namespace AlreDor.CMGraphics
 			// Base is fanned from ring vertex 0.
 			for (int i = 0; i < detailLevel - 2; i++)
 			{
-				indices.Add(i);	indices.Add(detailLevel);
-				indices.Add(0); indices.Add(detailLevel);
 				indices.Add(i + 1);	indices.Add(detailLevel);
+				indices.Add(0); indices.Add(detailLevel);
+				indices.Add(i + 2);	indices.Add(detailLevel);
 			}
 			
 			mesh.Vertices	= vertices;
