@@ -253,5 +253,17 @@ namespace Tests
             Assert.All(baseTriangles, t => Assert.Equal(3, t.Distinct().Count()));
             Assert.Equal(Enumerable.Range(0, 8), baseTriangles.SelectMany(t => t).Distinct().OrderBy(i => i));
         }
+
+        [Fact]
+        public void ASlicedBondIsClosedOnItsEndRingsWithTheCapNormals()
+        {
+            // Two slices of rings of 8 at y = -1, 0 and 1 hold vertices 0-23; normals 24 (+y) and
+            // 25 (-y) are the caps'.
+            var mesh = new SegmentedExporter { BondDetailLevel = 8 }.GenerateSlicedBondMesh(2);
+            var caps = Enumerable.Range(0, mesh.Indices.Count / 6).Where(t => mesh.Indices[t * 6 + 1] >= 24).ToList();
+            Assert.Equal(12, caps.Count);
+            Assert.Equal(new[] { (24, 2), (25, 0) }, caps.SelectMany(t => new[] { 0, 2, 4 }
+                .Select(k => (mesh.Indices[t * 6 + k + 1], mesh.Indices[t * 6 + k] / 8))).Distinct().OrderBy(p => p));
+        }
     }
 }

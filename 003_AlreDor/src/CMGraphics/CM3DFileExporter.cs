@@ -696,15 +696,15 @@ namespace AlreDor.CMGraphics
 			List<int> indices = [];
 			// Side normals share the vertex index, so each index is doubled.
 			indices.AddRange(meshIndices.SelectMany(a => new[] { a, a }));
-			int topCenter	= BondDetailLevel * 2 + 2;
+			int topCenter	= BondDetailLevel * (slices + 1) + 2;
 			for (int i = 2; i < BondDetailLevel; i++)
 			{
 				indices.Add(0); indices.Add(topCenter - 1); indices.Add(i-1);
 				indices.Add(topCenter - 1); indices.Add(i); indices.Add(topCenter - 1);
 			}
-			for (int i = 2 + BondDetailLevel; i < BondDetailLevel * 2; i++)
+			for (int i = 2 + BondDetailLevel * slices; i < BondDetailLevel * (slices + 1); i++)
 			{
-				indices.Add(BondDetailLevel); indices.Add(topCenter - 2); indices.Add(i);
+				indices.Add(BondDetailLevel * slices); indices.Add(topCenter - 2); indices.Add(i);
 				indices.Add(topCenter - 2); indices.Add(i-1); indices.Add(topCenter - 2);
 			}
 			mesh.Indices = indices;
