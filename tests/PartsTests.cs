@@ -264,6 +264,9 @@ namespace Tests
             Assert.Equal(12, caps.Count);
             Assert.Equal(new[] { (24, 2), (25, 0) }, caps.SelectMany(t => new[] { 0, 2, 4 }
                 .Select(k => (mesh.Indices[t * 6 + k + 1], mesh.Indices[t * 6 + k] / 8))).Distinct().OrderBy(p => p));
+            // No triangle corner takes an unset, zero normal.
+            Assert.All(mesh.Indices.Where((n, k) => k % 2 == 1), n => Assert.NotEqual(0f,
+                Math.Abs(mesh.Normals[n * 3]) + Math.Abs(mesh.Normals[n * 3 + 1]) + Math.Abs(mesh.Normals[n * 3 + 2])));
         }
     }
 }

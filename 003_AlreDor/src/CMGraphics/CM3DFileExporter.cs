@@ -678,7 +678,7 @@ namespace AlreDor.CMGraphics
 			
 			// Two extra normals after the per-vertex ones, +y then -y, for the caps.
 			float[] planarVertices = new float[nverts+6];			// Captop + capbottom
-			for (int i = 0; i < slices; i++)
+			for (int i = 0; i <= slices; i++)
 			{
 				for (int j = 0; j < BondDetailLevel; j++)
 				{
