@@ -45,6 +45,9 @@ namespace AlreDor.CMGraphics
         Dictionary<string, string> BondMaterials = new Dictionary<string, string>();
 
         // Poly export
+        // Polyhedron keys carry the structure's place in this list, as their shape and effect
+        // depend on the structure.
+        List<CMStructure> StructuresToExport;
         Dictionary<string, string> PolyMaterials = new Dictionary<string, string>();
         Dictionary<string, string> VectorMaterials = new Dictionary<string, string>();
         Dictionary<string, string> PolyhedronModels = new Dictionary<string, string>();
@@ -64,6 +67,7 @@ namespace AlreDor.CMGraphics
             // With any required argument null, the method returns without error and no file is
             // written.
             if ((structures == null) || (fileName == null) || (plotSpecs == null)) return;
+            StructuresToExport = structures.ToList();
 
             Doc = new XmlDocument();
             XmlNode docNode = Doc.CreateXmlDeclaration("1.0", "UTF-8", "no");
@@ -449,14 +453,14 @@ namespace AlreDor.CMGraphics
             node.AppendChild(translate);
 
             // Keeps only the fractional part by truncating toward zero, so 1.25 becomes 0.25 and
-            // -0.25 stays -0.25. Polyhedra whose host atoms differ by whole lattice steps get the
-            // same signature and share one geometry written in WritePolyhedra.
+            // -0.25 stays -0.25. Polyhedra of one structure whose host atoms differ by whole lattice
+            // steps get the same signature and share one geometry written in WritePolyhedra.
             CMVector hostAtomFracCoords = poly.HostAtom.FracCoordinates;
             hostAtomFracCoords.X -= (int)hostAtomFracCoords.X;
             hostAtomFracCoords.Y -= (int)hostAtomFracCoords.Y;
             hostAtomFracCoords.Z -= (int)hostAtomFracCoords.Z;
 
-            string polyhedronSignature = String.Format("{0:F3}{1:F3}{2:F3}", hostAtomFracCoords.X, hostAtomFracCoords.Y, hostAtomFracCoords.Z);
+            string polyhedronSignature = String.Format("{0:F3}{1:F3}{2:F3} {3}", hostAtomFracCoords.X, hostAtomFracCoords.Y, hostAtomFracCoords.Z, StructuresToExport.IndexOf(structure));
             string polyhedronGeometry = PolyhedronModels.ContainsKey(polyhedronSignature) ? PolyhedronModels[polyhedronSignature] : null;
 
             XmlElement instanceGeometry = Doc.CreateElement("instance_geometry");
@@ -471,7 +475,7 @@ namespace AlreDor.CMGraphics
             bindMaterial.AppendChild(techniqueCommon);
 
             CMColor polyColor = poly.HostAtom.Color;
-            string colorKey = String.Format("{0:F3} {1:F3} {2:F3}", polyColor.Red, polyColor.Green, polyColor.Blue);
+            string colorKey = String.Format("{0:F3} {1:F3} {2:F3} {3}", polyColor.Red, polyColor.Green, polyColor.Blue, StructuresToExport.IndexOf(structure));
             // The indexer throws KeyNotFoundException if WritePolyhedra did not record this
             // colour. This key must keep the same space-separated format used there.
             string materialName = this.PolyMaterials[colorKey];
@@ -1576,7 +1580,8 @@ namespace AlreDor.CMGraphics
         #region Poly writing
 
         /// <summary>
-        /// Writes one material per host colour and one geometry per host-atom fractional signature.
+        /// Writes one material per host colour and one geometry per host-atom fractional signature,
+        /// each within the structure.
         /// ExportPolyhedron later reads both dictionaries.
         /// </summary>
         void WritePolyhedra(CMStructure structure)
@@ -1591,7 +1596,7 @@ namespace AlreDor.CMGraphics
                 // Hidden polyhedra and styles that draw no polyhedron get no material or geometry.
                 if (!poly.Visible || !PolyStyleHasPoly(poly.Style)) continue;
                 CMColor polyColor = poly.HostAtom.Color;
-                string colorKey = String.Format("{0:F3} {1:F3} {2:F3}", polyColor.Red, polyColor.Green, polyColor.Blue);
+                string colorKey = String.Format("{0:F3} {1:F3} {2:F3} {3}", polyColor.Red, polyColor.Green, polyColor.Blue, StructuresToExport.IndexOf(structure));
                 string material = PolyMaterials.ContainsKey(colorKey) ? PolyMaterials[colorKey] : null;
 
                 if (material == null)
@@ -1612,7 +1617,7 @@ namespace AlreDor.CMGraphics
                 hostAtomFracCoords.Y -= (int)hostAtomFracCoords.Y;
                 hostAtomFracCoords.Z -= (int)hostAtomFracCoords.Z;
 
-                string polyhedronSignature = String.Format("{0:F3}{1:F3}{2:F3}", hostAtomFracCoords.X, hostAtomFracCoords.Y, hostAtomFracCoords.Z);
+                string polyhedronSignature = String.Format("{0:F3}{1:F3}{2:F3} {3}", hostAtomFracCoords.X, hostAtomFracCoords.Y, hostAtomFracCoords.Z, StructuresToExport.IndexOf(structure));
                 string polyhedronGeometry = PolyhedronModels.ContainsKey(polyhedronSignature) ? PolyhedronModels[polyhedronSignature] : null;
 
                 if(polyhedronGeometry == null)
