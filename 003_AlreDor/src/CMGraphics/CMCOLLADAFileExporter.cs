@@ -455,7 +455,7 @@ namespace AlreDor.CMGraphics
             // Keeps only the fractional part by truncating toward zero, so 1.25 becomes 0.25 and
             // -0.25 stays -0.25. Polyhedra of one structure whose host atoms differ by whole lattice
             // steps get the same signature and share one geometry written in WritePolyhedra.
-            CMVector hostAtomFracCoords = poly.HostAtom.FracCoordinates;
+            CMVector hostAtomFracCoords = poly.HostAtom.FracCoordinates.Clone();
             hostAtomFracCoords.X -= (int)hostAtomFracCoords.X;
             hostAtomFracCoords.Y -= (int)hostAtomFracCoords.Y;
             hostAtomFracCoords.Z -= (int)hostAtomFracCoords.Z;
@@ -1612,7 +1612,7 @@ namespace AlreDor.CMGraphics
                     ++materialsAdded;
                 }
 
-                CMVector hostAtomFracCoords = poly.HostAtom.FracCoordinates;
+                CMVector hostAtomFracCoords = poly.HostAtom.FracCoordinates.Clone();
                 hostAtomFracCoords.X -= (int)hostAtomFracCoords.X;
                 hostAtomFracCoords.Y -= (int)hostAtomFracCoords.Y;
                 hostAtomFracCoords.Z -= (int)hostAtomFracCoords.Z;
