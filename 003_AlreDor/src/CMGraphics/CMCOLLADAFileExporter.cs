@@ -45,8 +45,8 @@ namespace AlreDor.CMGraphics
         Dictionary<string, string> BondMaterials = new Dictionary<string, string>();
 
         // Poly export
-        // Polyhedron keys carry the structure's place in this list, as their shape and effect
-        // depend on the structure.
+        // Polyhedron keys and unit cell ids carry the structure's place in this list, as their
+        // shape and effect depend on the structure.
         List<CMStructure> StructuresToExport;
         Dictionary<string, string> PolyMaterials = new Dictionary<string, string>();
         Dictionary<string, string> VectorMaterials = new Dictionary<string, string>();
@@ -122,7 +122,7 @@ namespace AlreDor.CMGraphics
                 {
                     // Any structure that is not a molecule is treated as a CMCrystal. The unit
                     // cell edge material, edge geometry and face geometry are written once per
-                    // crystal, under fixed ids.
+                    // crystal; the materials and the face geometry carry its place in the list.
                     WriteUnitCellMaterialForCrystal(structure as CMCrystal);
                     WriteUnitCellGeometryForCrystal(structure as CMCrystal);
                     WriteUnitCellFaceGeometryForCrystal(structure as CMCrystal);
@@ -2898,7 +2898,7 @@ namespace AlreDor.CMGraphics
 
             XmlElement instanceMaterial = Doc.CreateElement("instance_material");
             instanceMaterial.Attributes.Append(AttributeWithName("symbol", "UnitCellMaterial"));
-            instanceMaterial.Attributes.Append(AttributeWithName("target", "#UnitCellEdgeMaterial"));
+            instanceMaterial.Attributes.Append(AttributeWithName("target", String.Format("#UnitCellEdgeMaterial_{0}", StructuresToExport.IndexOf(crystal))));
             techniqueCommon.AppendChild(instanceMaterial);
             ++unitCellSegmentID;
         }
@@ -2909,6 +2909,7 @@ namespace AlreDor.CMGraphics
         void WriteUnitCellFaceGeometryForCrystal(CMCrystal crystal)
         {
             if (!crystal.CellFrame.FillFaces) return;
+            string name = String.Format("UnitCellFaceGeometry_{0}", StructuresToExport.IndexOf(crystal));
 
             CM3DMeshForExport cm3DMeshForExport = GenerateUnitCellFaceMesh(crystal);
 
@@ -2934,24 +2935,24 @@ namespace AlreDor.CMGraphics
 
 
             XmlElement geometry = Doc.CreateElement("geometry");
-            geometry.Attributes.Append(AttributeWithName("id", "UnitCellFaceGeometry"));
+            geometry.Attributes.Append(AttributeWithName("id", name));
             GeometriesLibrary.AppendChild(geometry);
             XmlElement mesh = Doc.CreateElement("mesh");
             geometry.AppendChild(mesh);
 
             XmlElement source = Doc.CreateElement("source");
-            source.Attributes.Append(AttributeWithName("id", "UnitCellFaceGeometry_vertexSource"));
+            source.Attributes.Append(AttributeWithName("id", String.Format("{0}_vertexSource", name)));
             mesh.AppendChild(source);
 
             XmlElement floatArray = Doc.CreateElement("float_array");
-            floatArray.Attributes.Append(AttributeWithName("id", "UnitCellFaceGeometry_vertexArray"));
+            floatArray.Attributes.Append(AttributeWithName("id", String.Format("{0}_vertexArray", name)));
             floatArray.Attributes.Append(AttributeWithName("count", String.Format("{0}", verticesCount*3)));
             floatArray.InnerText = verticesString;
             source.AppendChild(floatArray);
             XmlElement techniqueCommon = Doc.CreateElement("technique_common");
             source.AppendChild(techniqueCommon);
             XmlElement accessor = Doc.CreateElement("accessor");
-            accessor.Attributes.Append(AttributeWithName("source", "#UnitCellFaceGeometry_vertexArray"));
+            accessor.Attributes.Append(AttributeWithName("source", String.Format("#{0}_vertexArray", name)));
             accessor.Attributes.Append(AttributeWithName("count", String.Format("{0}", verticesCount)));
             accessor.Attributes.Append(AttributeWithName("stride", "3"));
             techniqueCommon.AppendChild(accessor);
@@ -2969,10 +2970,10 @@ namespace AlreDor.CMGraphics
             accessor.AppendChild(paramZ);
 
             XmlElement normalSource = Doc.CreateElement("source");
-            normalSource.Attributes.Append(AttributeWithName("id", "UnitCellFaceGeometry_normalSource"));
+            normalSource.Attributes.Append(AttributeWithName("id", String.Format("{0}_normalSource", name)));
             mesh.AppendChild(normalSource);
             XmlElement normal_array1 = Doc.CreateElement("float_array");
-            normal_array1.Attributes.Append(AttributeWithName("id", "UnitCellFaceGeometry_normalArray"));
+            normal_array1.Attributes.Append(AttributeWithName("id", String.Format("{0}_normalArray", name)));
             normal_array1.Attributes.Append(AttributeWithName("count", String.Format("{0}", normalsCount*3)));
             normal_array1.InnerText = normalsString;
             normalSource.AppendChild(normal_array1);
@@ -2980,7 +2981,7 @@ namespace AlreDor.CMGraphics
             XmlElement techniqueCommon2 = Doc.CreateElement("technique_common");
             normalSource.AppendChild(techniqueCommon2);
             accessor = Doc.CreateElement("accessor");
-            accessor.Attributes.Append(AttributeWithName("source", "#UnitCellFaceGeometry_normalArray"));
+            accessor.Attributes.Append(AttributeWithName("source", String.Format("#{0}_normalArray", name)));
             accessor.Attributes.Append(AttributeWithName("count", String.Format("{0}", normalsCount)));
             accessor.Attributes.Append(AttributeWithName("stride", "3"));
             techniqueCommon2.AppendChild(accessor);
@@ -2999,11 +3000,11 @@ namespace AlreDor.CMGraphics
             accessor.AppendChild(paramZ);
 
             XmlElement vertices = Doc.CreateElement("vertices");
-            vertices.Attributes.Append(AttributeWithName("id", "UnitCellFaceGeometry_vertices"));
+            vertices.Attributes.Append(AttributeWithName("id", String.Format("{0}_vertices", name)));
             mesh.AppendChild(vertices);
             XmlElement input = Doc.CreateElement("input");
             input.Attributes.Append(AttributeWithName("semantic", "POSITION"));
-            input.Attributes.Append(AttributeWithName("source", "#UnitCellFaceGeometry_vertexSource"));
+            input.Attributes.Append(AttributeWithName("source", String.Format("#{0}_vertexSource", name)));
             vertices.AppendChild(input);
 
             XmlElement triangles2 = Doc.CreateElement("triangles");
@@ -3015,7 +3016,7 @@ namespace AlreDor.CMGraphics
             XmlElement triangles2input = Doc.CreateElement("input");
             triangles2input.Attributes.Append(AttributeWithName("offset", "0"));
             triangles2input.Attributes.Append(AttributeWithName("semantic", "VERTEX"));
-            triangles2input.Attributes.Append(AttributeWithName("source", "#UnitCellFaceGeometry_vertices"));
+            triangles2input.Attributes.Append(AttributeWithName("source", String.Format("#{0}_vertices", name)));
             triangles2.AppendChild(triangles2input);
 
             XmlElement pe = Doc.CreateElement("p");
@@ -3026,12 +3027,13 @@ namespace AlreDor.CMGraphics
 
         protected override void ExportUnitCellFaces(CMCrystal crystal)
         {
+            int cell = StructuresToExport.IndexOf(crystal);
             var unitCellNode = Doc.CreateElement("node");
             unitCellNode.Attributes.Append(AttributeWithName("id", "UnitCellFaces"));
             unitCellNode.Attributes.Append(AttributeWithName("name", "UnitCellFaces"));
             MainScene.AppendChild(unitCellNode);
             XmlElement instanceGeometry = Doc.CreateElement("instance_geometry");
-            instanceGeometry.Attributes.Append(AttributeWithName("url", "#UnitCellFaceGeometry"));
+            instanceGeometry.Attributes.Append(AttributeWithName("url", String.Format("#UnitCellFaceGeometry_{0}", cell)));
             unitCellNode.AppendChild(instanceGeometry);
 
             XmlElement bindMaterial = Doc.CreateElement("bind_material");
@@ -3041,7 +3043,7 @@ namespace AlreDor.CMGraphics
 
             XmlElement instanceMaterial = Doc.CreateElement("instance_material");
             instanceMaterial.Attributes.Append(AttributeWithName("symbol", "UnitCellFaceMaterial"));
-            instanceMaterial.Attributes.Append(AttributeWithName("target", "#UnitCellFaceMaterial"));
+            instanceMaterial.Attributes.Append(AttributeWithName("target", String.Format("#UnitCellFaceMaterial_{0}", cell)));
             techniqueCommon.AppendChild(instanceMaterial);
 
         }
@@ -3052,8 +3054,9 @@ namespace AlreDor.CMGraphics
         /// </summary>
         void WriteUnitCellMaterialForCrystal(CMCrystal crystal)
         {
+            int cell = StructuresToExport.IndexOf(crystal);
             XmlElement effect = Doc.CreateElement("effect");
-            effect.Attributes.Append(AttributeWithName("id", "UnitCellEdgeEffect"));
+            effect.Attributes.Append(AttributeWithName("id", String.Format("UnitCellEdgeEffect_{0}", cell)));
             EffectsLibrary.AppendChild(effect);
             XmlElement profileCommon = Doc.CreateElement("profile_COMMON");
             effect.AppendChild(profileCommon);
@@ -3069,16 +3072,16 @@ namespace AlreDor.CMGraphics
             emissionColor.InnerText = String.Format("{0} {1} {2} 1.00", lineColor.Red, lineColor.Green, lineColor.Blue);
             emission.AppendChild(emissionColor);
             XmlElement material = Doc.CreateElement("material");
-            material.Attributes.Append(AttributeWithName("id", "UnitCellEdgeMaterial"));
+            material.Attributes.Append(AttributeWithName("id", String.Format("UnitCellEdgeMaterial_{0}", cell)));
             MaterialsLibrary.AppendChild(material);
             XmlElement instanceEffect = Doc.CreateElement("instance_effect");
-            instanceEffect.Attributes.Append(AttributeWithName("url", "#UnitCellEdgeEffect"));
+            instanceEffect.Attributes.Append(AttributeWithName("url", String.Format("#UnitCellEdgeEffect_{0}", cell)));
             material.AppendChild(instanceEffect);
             
             if (crystal.CellFrame.FillFaces)
             {
                 XmlElement effect2 = Doc.CreateElement("effect");
-                effect2.Attributes.Append(AttributeWithName("id", "UnitCellFaceEffect"));
+                effect2.Attributes.Append(AttributeWithName("id", String.Format("UnitCellFaceEffect_{0}", cell)));
                 EffectsLibrary.AppendChild(effect2);
                 XmlElement profileCommon2 = Doc.CreateElement("profile_COMMON");
                 effect2.AppendChild(profileCommon2);
@@ -3107,10 +3110,10 @@ namespace AlreDor.CMGraphics
                 }
 
                 XmlElement material2 = Doc.CreateElement("material");
-                material2.Attributes.Append(AttributeWithName("id", "UnitCellFaceMaterial"));
+                material2.Attributes.Append(AttributeWithName("id", String.Format("UnitCellFaceMaterial_{0}", cell)));
                 MaterialsLibrary.AppendChild(material2);
                 XmlElement instanceEffect2 = Doc.CreateElement("instance_effect");
-                instanceEffect2.Attributes.Append(AttributeWithName("url", "#UnitCellFaceEffect"));
+                instanceEffect2.Attributes.Append(AttributeWithName("url", String.Format("#UnitCellFaceEffect_{0}", cell)));
                 material2.AppendChild(instanceEffect2);
             }
         }
