@@ -824,6 +824,7 @@ namespace AlreDor.ViewModel
 				using (CMStreamWriter sr	= new CMStreamWriter(fs))
 				{
 					string unitsString	= string.Empty;
+					double factor		= 1.0;
 					
 					switch (FrequencyUnits)
 					{
@@ -832,9 +833,11 @@ namespace AlreDor.ViewModel
 							break;
 						case CMFrequencyUnits.kFrequencyUnitsMilliEV:
 							unitsString = CMMilliEVSuffix;
+							factor		= kWavenumbersToMilliEV;
 							break;
 						case CMFrequencyUnits.kFrequencyUnitsTerahertz:
 							unitsString	= CMTerahertzSuffix;
+							factor		= kWavenumbersToTerahertz;
 							break;
 						default:
 							return;
@@ -860,14 +863,14 @@ namespace AlreDor.ViewModel
 						
 						foreach (var vibration in dispersion)
 						{
-							// The frequency is written as stored, labelled with the currently
+							// The frequency is stored in wavenumbers and written in the currently
 							// selected unit.
 							sr.WriteLine("\n    {0,-3:F0} Wave vector: [{1:F3}, {2:F3}, {3:F3}]; Frequency: {4:F3} {5}; Eigenvectors\n",
 								++i,
 								vibration.WaveVector.X,
 								vibration.WaveVector.Y,
 								vibration.WaveVector.Z,
-								vibration.Frequency,
+								factor * vibration.Frequency,
 								unitsString);
 							
 							foreach (var eigenvector in vibration.Eigenvectors)
