@@ -773,8 +773,10 @@ namespace AlreDor.ViewModel
 			var md = PrimarySelection.ModelType		= model.Value;
 			
 			// Every animation frame gets the same model type, so the movie and the animation show
-			// one consistent model.
-			foreach (var structure in Structures)
+			// one consistent model; frames generated later are cloned from the symmetry-free
+			// crystal and take it from there.
+			SourceCrystalNoSymmetry.ModelType = md;
+			foreach (var structure in Structures ?? Enumerable.Empty<CMStructure>())
 			{
 				structure.ModelType	= md;
 			}
@@ -1013,7 +1015,7 @@ namespace AlreDor.ViewModel
 		/// </summary>
 		private void SynchronizeOrientationMatrix(CMMatrix newOriMat)
 		{
-			foreach (var structure in Structures)
+			foreach (var structure in Structures ?? Enumerable.Empty<CMStructure>())
 			{
 				structure.ApplyOrientationMatrix(newOriMat, true, true);
 			}
