@@ -75,10 +75,19 @@ namespace AlreDor.ViewModel
 					IProgressBarService progress = ContainerLocator.Container.Resolve<IProgressBarService>();
 					// The worker thread runs the XPS export while the UI thread blocks in
 					// ShowSync, so progress.Hide inside the thread is what releases the UI; the
-					// short sleep lets the progress window appear before work starts.
+					// short sleep lets the progress window appear before work starts. A failure is
+					// kept and reported here once the window is gone.
+					Exception exportError = null;
 					Thread thread = new Thread(() => {
 						Thread.Sleep(100);
-						exporter.ExportStructures(structures, filePath, plotSpecs, scale, transparentBackground, progress);
+						try
+						{
+							exporter.ExportStructures(structures, filePath, plotSpecs, scale, transparentBackground, progress);
+						}
+						catch (Exception exc)
+						{
+							exportError = exc;
+						}
 						progress.Hide();
 					})
 					{
@@ -93,6 +102,12 @@ namespace AlreDor.ViewModel
 					thread.SetApartmentState(ApartmentState.STA);
 					thread.Start();
 					progress.ShowSync("", exporter.CancelCommand);
+
+					if (exportError != null)
+					{
+						Logger.Instance.ErrorFormat("Could not save the exported image {0}: {1}", filePath, exportError.ToString());
+						DisplayMessage.ShowError("Error saving the file", "There was an unexpected error saving the file, check the log for more information.");
+					}
 				}
 				else
 				{
