@@ -96,6 +96,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ASiteTypeTheSiteAlreadyHoldsEditsThatEllipsoid()
+        {
+            // A site with its own isotropic 0.02 ellipsoid is given the type Uiso: the editor
+            // shows 0.02, and an edit reaches the site's ellipsoid.
+            var site = new CMSite { ThermalEllipsoid = CMThermalEllipsoid.CreateUIso(0.02) };
+            var vm = new AlreDor.ViewModel.VMSite { Site = site, SiteType = AlreDor.ViewModel.SiteType.Uiso };
+            Assert.Equal(0.02, vm.UIso);
+            vm.UIso = 0.03;
+            Assert.Equal(0.03, site.ThermalEllipsoid.UIso);
+        }
+
+        [Fact]
         public void BondRulesOverlapOnlyForTheSamePairAndTouchingRanges()
         {
             // CMStructure merges an incoming rule into an existing one when they overlap.

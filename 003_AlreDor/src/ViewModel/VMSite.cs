@@ -111,14 +111,16 @@ public class VMSite : BindableBase {
 				if (Site.ThermalEllipsoid is not { IsAnisotropic: false }) {
 					Site.ThermalEllipsoid = thermalEllipsoid = CMThermalEllipsoid.CreateUIso(0.1);
 					ThermalEllipsoid = thermalEllipsoid;
-				}
+				} else
+					ThermalEllipsoid = Site.ThermalEllipsoid;
 				break;
 			case SiteType.Uij:
 				// An existing anisotropic ellipsoid is kept along with its Uij values.
 				if (Site.ThermalEllipsoid is not { IsAnisotropic: true }) {
 					Site.ThermalEllipsoid = thermalEllipsoid = new CMThermalEllipsoidUij();
 					ThermalEllipsoid = thermalEllipsoid;
-				}
+				} else
+					ThermalEllipsoid = Site.ThermalEllipsoid;
 				break;
 			default:
 				// Only reached by a SiteType value outside the three cases.
