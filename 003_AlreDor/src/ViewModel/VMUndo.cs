@@ -62,6 +62,9 @@ namespace AlreDor.ViewModel
 		private Thread UndoThread;
 		private static int kUndoTimerInterval = 200;
 		private AutoResetEvent UndoTimerEvent = new AutoResetEvent(false);
+		// Taken by the worker's saves and the UI's undo and redo, which share the stacks, the file
+		// lists and the current path.
+		private readonly object UndoLock = new object();
 
 		public void Init(VMMainWindow vmMainWindow)
 		{
@@ -99,10 +102,13 @@ namespace AlreDor.ViewModel
 		}
 		public void SaveUndoDocument()
 		{
-			StructuresListChanged = true;
 			try
 			{
-				SaveUndoLevel();
+				lock (UndoLock)
+				{
+					StructuresListChanged = true;
+					SaveUndoLevel();
+				}
 			}
 			catch (Exception e)
 			{
@@ -118,30 +124,36 @@ namespace AlreDor.ViewModel
 
 		public void Undo()
 		{
-			if (UndoStack.Count == 0)
-				return;
+			lock (UndoLock)
+			{
+				if (UndoStack.Count == 0)
+					return;
 
-			var fileURL = UndoStack.Pop();
-			// The state on screen moves to the opposite stack so that redo can return to it.
-			RedoStack.Push(CurrentBufferPath);
+				var fileURL = UndoStack.Pop();
+				// The state on screen moves to the opposite stack so that redo can return to it.
+				RedoStack.Push(CurrentBufferPath);
 
-			RestoreDocumentState(fileURL);
+				RestoreDocumentState(fileURL);
 
-			VMUtils.RaiseCanExecuteChanged(UndoCommand);
-			VMUtils.RaiseCanExecuteChanged(RedoCommand);
+				VMUtils.RaiseCanExecuteChanged(UndoCommand);
+				VMUtils.RaiseCanExecuteChanged(RedoCommand);
+			}
 		}
 		public void Redo()
 		{
-			if (RedoStack.Count == 0)
-				return;
+			lock (UndoLock)
+			{
+				if (RedoStack.Count == 0)
+					return;
 
-			var fileURL = RedoStack.Pop();
-			UndoStack.Push(CurrentBufferPath);
+				var fileURL = RedoStack.Pop();
+				UndoStack.Push(CurrentBufferPath);
 
-			RestoreDocumentState(fileURL);
+				RestoreDocumentState(fileURL);
 
-			VMUtils.RaiseCanExecuteChanged(UndoCommand);
-			VMUtils.RaiseCanExecuteChanged(RedoCommand);
+				VMUtils.RaiseCanExecuteChanged(UndoCommand);
+				VMUtils.RaiseCanExecuteChanged(RedoCommand);
+			}
 		}
 
 		~VMUndo()
@@ -197,7 +209,10 @@ namespace AlreDor.ViewModel
 
 			try
 			{
-				SaveUndoLevel();
+				lock (UndoLock)
+				{
+					SaveUndoLevel();
+				}
 			}
 			catch (Exception e)
 			{
