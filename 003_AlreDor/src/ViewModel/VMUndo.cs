@@ -350,10 +350,10 @@ namespace AlreDor.ViewModel
 				importSucceeded = importer.Import(stream, Path.GetFileNameWithoutExtension(fileURL));
 			}
 
-			// On this early return IsPaused stays true, so no further undo levels are saved.
 			if (!importSucceeded)
 			{
 				Logger.Instance.Debug("failed to import buffer file!");
+				IsPaused = false;
 				return;
 			}
 
@@ -376,6 +376,8 @@ namespace AlreDor.ViewModel
 				if (importer.StructureListIndices.Count != importer.Structures.Count)
 				{
 					Logger.Instance.Debug("consistency check failed in -restoreDocumentStateWithURL:");
+					MainWindow.RestoringState = false;
+					IsPaused = false;
 					return;
 				}
 
