@@ -271,7 +271,7 @@ namespace AlreDor.ViewModel
 					if (MakeRoomForDataSize(dataLen))
 					{
 						// The size is counted before the file is written, so a failed write still
-						// uses up budget until the file is evicted.
+						// uses up budget; its eviction gives back only what reached the file.
 						FileBufferSize += dataLen;
 
 						string filePath = CreateHistoryPath();
@@ -528,7 +528,8 @@ namespace AlreDor.ViewModel
 
 					string undoToDelete = FileBuffer.First();
 
-					long fileSize = new FileInfo(undoToDelete).Length;
+					// A snapshot whose write failed may have no file, and then gives back no size.
+					long fileSize = File.Exists(undoToDelete) ? new FileInfo(undoToDelete).Length : 0;
 
 					FileBuffer.RemoveAt(0);
 					// An evicted file leaves whichever history list holds it, so undo and redo
