@@ -371,9 +371,10 @@ namespace AlreDor.ViewModel
 			// its old slot among the current structures.
 			if (importer.StructureListIndices != null)
 			{
-				// The imported structures and their slot indices must pair one for one before any
-				// slot is overwritten.
-				if (importer.StructureListIndices.Count != importer.Structures.Count)
+				// The imported structures and their slot indices must pair one for one, and each slot
+				// must still exist (a structure may have been deleted since), before any slot is
+				// overwritten.
+				if (importer.StructureListIndices.Count != importer.Structures.Count || importer.StructureListIndices.Any(i => i >= MainWindow.Structures.Count))
 				{
 					Logger.Instance.Debug("consistency check failed in -restoreDocumentStateWithURL:");
 					MainWindow.RestoringState = false;
