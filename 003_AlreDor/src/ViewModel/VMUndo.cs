@@ -504,9 +504,8 @@ namespace AlreDor.ViewModel
 		private bool MakeRoomForDataSize(long dataLen)
         {
             // MaxUndoBufferSizePerWindow is in megabytes, so a limit of 50 gives 50 * 1024 * 1024
-            // = 52428800 bytes; the product is taken in int before widening, so it overflows past
-            // 2047.
-            long maxDataThreshold = (int)UserPreferences.MaxUndoBufferSizePerWindow * 1024 * 1024;
+            // = 52428800 bytes.
+            long maxDataThreshold = (long)UserPreferences.MaxUndoBufferSizePerWindow * 1024 * 1024;
 
             // A single snapshot larger than the whole limit is refused outright instead of
             // evicting every file for nothing.
