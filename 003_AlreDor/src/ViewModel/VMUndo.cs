@@ -158,10 +158,11 @@ namespace AlreDor.ViewModel
 
 		~VMUndo()
 		{
-			// Wakes the worker so that Join can return; the worker only exits its loop once
-			// IsRunning is false.
+			// Stops and wakes the worker so that Join can return; the worker only exits its loop
+			// once IsRunning is false.
 			if (UndoThread != null)
 			{
+				IsRunning = false;
 				UndoTimerEvent.Set();
 				UndoThread.Join();
 			}
