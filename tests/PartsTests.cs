@@ -256,6 +256,18 @@ namespace Tests
         }
 
         [Fact]
+        public void EverySegmentedSphereTriangleJoinsTheSameOrAdjacentRings()
+        {
+            // Vertex 0 is the north pole (ring 0), rings 1-99 hold 100 vertices each, and 9901 is
+            // the south pole (ring 100); corners are every third index entry.
+            var mesh = new SegmentedExporter().Segments(new CMAtom("Fe") { SphereStyle = CMSphereStyle.kSphereStyleFilledTwoTone,
+                Color = new CMColor(1.0, 0.0, 0.0, 1.0) });
+            Func<int, int> ring = v => v == 9901 ? 100 : (v + 99) / 100;
+            Assert.All(Enumerable.Range(0, mesh.Indices.Count / 9).Select(t => new[] { 0, 3, 6 }.Select(k => ring(mesh.Indices[t * 9 + k])).ToList()),
+                r => Assert.InRange(r.Max() - r.Min(), 0, 1));
+        }
+
+        [Fact]
         public void TheVectorConeBaseFanCoversTheWholeRingWithoutADegenerateTriangle()
         {
             // Base triangles are those using the base normal, index 8 for a ring of 8.

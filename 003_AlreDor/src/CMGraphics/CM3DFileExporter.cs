@@ -246,9 +246,9 @@ namespace AlreDor.CMGraphics
 			}
 			meshIndices[(arrayPos-1)*3+2] = 1;
 			j = 0;
-			// Triangle runs here are one layer shorter than in GenerateAtomMesh, so the bottom-cap
-			// loop covers the remaining slots.
-			nLayers = (detailLevelSq-3)*detailLevel + 1;
+			// The same triangle runs as in GenerateAtomMesh, so the bottom-cap loop covers only the
+			// last ring.
+			nLayers = (detailLevelSq-2)*detailLevel + 1;
 			for (int layer = 1; layer < nLayers; layer++, arrayPos++)
 			{
 				meshIndices[arrayPos*3] 	= layer;
@@ -262,7 +262,7 @@ namespace AlreDor.CMGraphics
 				Colors[arrayPos*3] = Colors[arrayPos*3+1] = Colors[arrayPos*3+2] = j;
 			}
 			j = 0;
-			nLayers = (detailLevelSq-2)*detailLevel + 1;
+			nLayers = (detailLevelSq-1)*detailLevel + 1;
 			for (int layer = detailLevel + 1; layer < nLayers; layer++, arrayPos++)
 			{
 				meshIndices[arrayPos*3] 	= layer;
