@@ -312,7 +312,7 @@ namespace AlreDor.Files
 
 				line = line.TrimStart(TrimCharacters);
 				
-				if (line.StartsWith("!"))
+				if (line.Length < 1 || line.StartsWith("!"))
 				{
 					// ignore comments
 					continue;
@@ -439,7 +439,7 @@ namespace AlreDor.Files
 
 				line = line.TrimStart(TrimCharacters);
 				
-				if (line.StartsWith("!"))
+				if (line.Length < 1 || line.StartsWith("!"))
 				{
 					// ignore comments
 					continue;
@@ -554,7 +554,7 @@ namespace AlreDor.Files
 				string line = Lines[LineIndex++];
 				line = line.TrimStart(TrimCharacters);
 				
-				if (line.StartsWith("!"))
+				if (line.Length < 1 || line.StartsWith("!"))
 				{
 					// ignore comments
 					continue;
