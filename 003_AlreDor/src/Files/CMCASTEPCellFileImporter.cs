@@ -580,9 +580,9 @@ namespace AlreDor.Files
 
 				string[]	items = linetrimmed.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
 				
-				// Only four-field lines are atoms; any other line is taken as a units line and
-				// sets the scale for the atoms after it.
-				if (items.Length == 4)
+				// Lines of four or more fields are atoms; any other line is taken as a units line
+				// and sets the scale for the atoms after it.
+				if (items.Length >= 4)
 				{
 					atom = items[0];
 
