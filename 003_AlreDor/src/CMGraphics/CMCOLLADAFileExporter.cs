@@ -660,7 +660,7 @@ namespace AlreDor.CMGraphics
             perspective.AppendChild(znear);
 
             XmlElement zfar = Doc.CreateElement("zfar");
-            zfar.InnerText = String.Format("{0}f", ZRange * 2.0);
+            zfar.InnerText = String.Format("{0}", ZRange * 2.0);
             perspective.AppendChild(zfar);
         }
 
