@@ -641,8 +641,9 @@ namespace AlreDor.CMGraphics
             }
             XRange = (float)Math.Abs(maxCoords.X - minCoords.X);
             YRange = (float)Math.Abs(maxCoords.Y - minCoords.Y);
-            // The depth range is doubled here and doubled again for zfar. A raw range of 22 gives
-            // ZRange 44 and zfar 88.
+            // The depth range is doubled here, and zfar is sixteen times it, as for the orthographic
+            // camera, so it reaches past the eye at 2.5 ZRange. A raw range of 22 gives ZRange 44
+            // and zfar 704.
             ZRange = (float)Math.Abs(maxCoords.Z - minCoords.Z) * 2.0f;
 
             // create the xfov
@@ -660,7 +661,7 @@ namespace AlreDor.CMGraphics
             perspective.AppendChild(znear);
 
             XmlElement zfar = Doc.CreateElement("zfar");
-            zfar.InnerText = String.Format("{0}", ZRange * 2.0);
+            zfar.InnerText = String.Format("{0}", ZRange * 16.0);
             perspective.AppendChild(zfar);
         }
 
