@@ -1216,10 +1216,12 @@ namespace AlreDor.CMGraphics
 
         /// <summary>
         /// Writes the shared "BondGeometry" mesh. It is instanced for every bond segment and every
-        /// vector shaft.
+        /// vector shaft, so WriteBonds and WriteVectors both ask for it and only the first call
+        /// writes it.
         /// </summary>
         void WriteBondGeometry()
         {
+            if (GeometriesLibrary.SelectSingleNode("geometry[@id='BondGeometry']") != null) return;
             int detailLevel = BondDetailLevel;
             CM3DMeshForExport cm3DMeshForExport = GenerateBondMesh();
 
@@ -1554,7 +1556,7 @@ namespace AlreDor.CMGraphics
         {
             if (structure.ModelType == CMModelType.kModelTypeSpaceFilling) return;
             GetBondsToExport(structure);
-            // The bond mesh is written only when this structure has bonds to show.
+            // The bond mesh is written here only when this structure has bonds to show.
             if (BondsToExport.Count > 0)
                 WriteBondGeometry();
             if (BondsToExport.Count == 0) return;
@@ -3248,7 +3250,7 @@ namespace AlreDor.CMGraphics
 
         /// <summary>
         /// Each vector node holds a cone child and a shaft child. The shaft uses "#BondGeometry",
-        /// which WriteBonds writes only when the structure has bonds.
+        /// which WriteVectors writes when WriteBonds has not.
         /// </summary>
         protected override void ExportVector(CMAtomVector vector, CMStructure structure, mat4 coneMatrix, mat4 shaftMatrix)
         {
@@ -3325,7 +3327,7 @@ namespace AlreDor.CMGraphics
 
         /// <summary>
         /// Writes one lit material per distinct vector colour, using the bond reflectivity, and
-        /// then the cone mesh.
+        /// then the cone mesh and the bond mesh for the shafts.
         /// </summary>
         void WriteVectors(CMStructure structure)
         {
@@ -3361,6 +3363,7 @@ namespace AlreDor.CMGraphics
             VectorMaterials = vectorMaterials;
 
             WriteVectorConeGemetry();
+            WriteBondGeometry();
         }
 
 
