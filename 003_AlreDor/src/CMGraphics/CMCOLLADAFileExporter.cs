@@ -121,8 +121,8 @@ namespace AlreDor.CMGraphics
                 if (!structure.IsMolecule)
                 {
                     // Any structure that is not a molecule is treated as a CMCrystal. The unit
-                    // cell edge material, edge geometry and face geometry are written once per
-                    // crystal; the materials and the face geometry carry its place in the list.
+                    // cell edge material and face geometry are written once per crystal and carry
+                    // its place in the list; the shared edge geometry is written once per file.
                     WriteUnitCellMaterialForCrystal(structure as CMCrystal);
                     WriteUnitCellGeometryForCrystal(structure as CMCrystal);
                     WriteUnitCellFaceGeometryForCrystal(structure as CMCrystal);
@@ -1981,7 +1981,8 @@ namespace AlreDor.CMGraphics
         }
 
         /// <summary>
-        /// Writes one mesh per distinct axis shape and, where needed, its ring mesh.
+        /// Writes one mesh per distinct axis shape and, where needed, its ring mesh and the axis
+        /// mesh.
         /// </summary>
         void WriteGeometryForEllipsoids(IList<CMAtom> ellipsoids, CMStructure structure)
         {
@@ -1995,6 +1996,9 @@ namespace AlreDor.CMGraphics
             {
                 if (ellipsoid.PlotEllipsoidAsSphere || !ellipsoid.Visible)
                     continue;
+                // Axes are drawn with the unit cell segment mesh, which crystals write too.
+                if (CMGraphicsAtomsManager.DoesEllipsoidStyleHaveAxes(ellipsoid.EllipsoidStyle))
+                    WriteUnitCellGeometryForCrystal(structure as CMCrystal);
                 
                 CMMatrix orthoAxes = ellipsoid.OrthoAxes;
                 CMVector vec1 = new CMVector();
@@ -2542,8 +2546,8 @@ namespace AlreDor.CMGraphics
                         XmlElement instanceGeometry = Doc.CreateElement("instance_geometry");
                         instanceGeometry.Attributes.Append(
                             AttributeWithName("url", "#UnitCellSectionGeometry"));
-                        // Reuses the unit cell segment mesh, which WriteUnitCellGeometryForCrystal
-                        // writes only for crystals.
+                        // Reuses the unit cell segment mesh, which WriteGeometryForEllipsoids has
+                        // written for molecules too.
                         axisSegment.AppendChild(instanceGeometry);
                         XmlElement bindMaterial = Doc.CreateElement("bind_material");
                         instanceGeometry.AppendChild(bindMaterial);
@@ -2748,10 +2752,13 @@ namespace AlreDor.CMGraphics
 
         /// <summary>
         /// Shared mesh "UnitCellSectionGeometry" for one cell edge. Each edge is one instance in
-        /// ExportUnitCellSegment.
+        /// ExportUnitCellSegment, and each piece of an ellipsoid axis one in AddAxesForEllipsoid.
+        /// The mesh reads nothing of the crystal, which may be null, and only the first call
+        /// writes it.
         /// </summary>
         void WriteUnitCellGeometryForCrystal(CMCrystal crystal)
         {
+            if (GeometriesLibrary.SelectSingleNode("geometry[@id='UnitCellSectionGeometry']") != null) return;
             CM3DMeshForExport segment = GenerateMeshForUnitCellSegment();
 
             string stringVertices = "";
