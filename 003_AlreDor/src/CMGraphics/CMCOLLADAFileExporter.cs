@@ -769,10 +769,11 @@ namespace AlreDor.CMGraphics
         void WriteAtoms(CMStructure structure)
         {
             // Wireframe models draw no atoms, so neither geometry nor materials are written for
-            // them.
+            // them here.
             if (structure.ModelType == CMModelType.kModelTypeWireFrame) return;
-            // "AtomGeometry" is written on every call, even when no atom is exported afterwards.
-            WriteAtomGeometry(100, null, standardAtomName, false);
+            // "AtomGeometry" is written once per file, even when no atom is exported afterwards.
+            if (GeometriesLibrary.SelectSingleNode("geometry[@id='AtomGeometry']") == null)
+                WriteAtomGeometry(100, null, standardAtomName, false);
             GetAtomsToExport(structure);
             if (AtomsToExport.Count == 0) return;
 
@@ -1560,6 +1561,11 @@ namespace AlreDor.CMGraphics
             if (BondsToExport.Count > 0)
                 WriteBondGeometry();
             if (BondsToExport.Count == 0) return;
+            // Sphere-style bonds are drawn with the atom mesh, which WriteAtoms skips for
+            // wireframe models.
+            if (BondsToExport.Any(b => CMGraphicsBondsManager.IsBondStyleSpheres(b.Style)) &&
+                GeometriesLibrary.SelectSingleNode("geometry[@id='AtomGeometry']") == null)
+                WriteAtomGeometry(100, null, standardAtomName, false);
             // Numbering goes on from the materials written for earlier structures.
             var bondIndex = BondMaterials.Count;
             foreach (CMBond bond in BondsToExport)
