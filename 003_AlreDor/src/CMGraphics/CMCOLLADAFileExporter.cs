@@ -1987,8 +1987,8 @@ namespace AlreDor.CMGraphics
         }
 
         /// <summary>
-        /// Writes one mesh per distinct axis shape and, where needed, its ring mesh and the axis
-        /// mesh.
+        /// Writes one mesh per distinct axis shape and style and, where needed, its ring mesh and
+        /// the axis mesh.
         /// </summary>
         void WriteGeometryForEllipsoids(IList<CMAtom> ellipsoids, CMStructure structure)
         {
@@ -2025,10 +2025,11 @@ namespace AlreDor.CMGraphics
                 vec3 = CMVectorMath.SubtractVector(vec3, ellipsoidCoordinates);
                 var ellipsoidMatrix = new CMMatrix(vec1, vec2, vec3);
 
-                // Nine F3 components. Ellipsoids equal to 3 decimals share one geometry.
+                // Nine F3 components and the style, which decides the cut-out and the ring.
+                // Ellipsoids equal to 3 decimals in one style share one geometry.
                 // ExportEllipsoid builds the same key, and the two must stay identical.
                 string ellipsoidKey = String.Format(
-                    "{0:F3}{1:F3}{2:F3}{3:F3}{4:F3}{5:F3}{6:F3}{7:F3}{8:F3}",
+                    "{0:F3}{1:F3}{2:F3}{3:F3}{4:F3}{5:F3}{6:F3}{7:F3}{8:F3}{9}",
                     ellipsoidMatrix[0][0],
                     ellipsoidMatrix[1][0],
                     ellipsoidMatrix[2][0],
@@ -2037,7 +2038,8 @@ namespace AlreDor.CMGraphics
                     ellipsoidMatrix[2][1],
                     ellipsoidMatrix[0][2],
                     ellipsoidMatrix[1][2],
-                    ellipsoidMatrix[2][2]);
+                    ellipsoidMatrix[2][2],
+                    ellipsoid.EllipsoidStyle);
 
                 string ellipsoidModel = EllipsoidModels.ContainsKey(ellipsoidKey) ? EllipsoidModels[ellipsoidKey] : null;
                 if (ellipsoidModel == null)
@@ -2381,7 +2383,7 @@ namespace AlreDor.CMGraphics
             var ellipsoidMatrix = new CMMatrix(vec1, vec2, vec3);
 
             string ellipsoidKey = String.Format(
-                    "{0:F3}{1:F3}{2:F3}{3:F3}{4:F3}{5:F3}{6:F3}{7:F3}{8:F3}",
+                    "{0:F3}{1:F3}{2:F3}{3:F3}{4:F3}{5:F3}{6:F3}{7:F3}{8:F3}{9}",
                     ellipsoidMatrix[0][0],
                     ellipsoidMatrix[1][0],
                     ellipsoidMatrix[2][0],
@@ -2390,7 +2392,8 @@ namespace AlreDor.CMGraphics
                     ellipsoidMatrix[2][1],
                     ellipsoidMatrix[0][2],
                     ellipsoidMatrix[1][2],
-                    ellipsoidMatrix[2][2]);
+                    ellipsoidMatrix[2][2],
+                    atom.EllipsoidStyle);
 
             string ellipsoidModel = EllipsoidModels.ContainsKey(ellipsoidKey) ? EllipsoidModels[ellipsoidKey] : null;
             if(ellipsoidModel == null)
